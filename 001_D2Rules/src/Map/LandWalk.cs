@@ -1,0 +1,170 @@
+namespace D2.Rules.Map;
+
+/// <summary>
+/// Обход клеток карты от центра источника: захват ближайших клеток и расширение по кристаллам.
+/// </summary>
+public static class LandWalk
+{
+    /// <summary>
+    /// Берёт клетки в порядке расстояния от центра (по четырём соседям), пропуская отвергнутые
+    /// и собственные, пока не наберёт квоту.
+    /// </summary>
+    public static IReadOnlyList<(int Kk, int Row)> Walk(
+        int size, (int Kk, int Row) centre, int quota,
+        Func<(int Kk, int Row), bool> own,
+        Func<(int Kk, int Row), bool> rejected)
+    {
+        ArgumentNullException.ThrowIfNull(own);
+        ArgumentNullException.ThrowIfNull(rejected);
+        var ochered = new List<Entry>();
+        // The centre is marked seen up front, so it is never captured.
+        var viden = new HashSet<(int Kk, int Row)> { centre };
+        var captured = new List<(int Kk, int Row)>();
+        Expand(ochered, size, centre, 1);
+        while (ochered.Count > 0)
+        {
+            var (dist, cell) = Pop(ochered);
+            // A cell may be queued several times. Its first pop carries the smallest distance, and
+            // later copies are dropped. Rejected cells are never expanded, so the walk does not
+            // pass through them.
+            if (!viden.Add(cell) || rejected(cell)) continue;
+            // Own cells are walked through without counting toward the quota.
+            if (!own(cell))
+            {
+                captured.Add(cell);
+                // The cell that fills the quota is not expanded.
+                if (captured.Count == quota) break;
+            }
+            Expand(ochered, size, cell, dist);
+        }
+        return captured;
+    }
+
+    /// <summary>Элемент очереди: расстояние и клетка.</summary>
+    private readonly record struct Entry(int Dist, (int Kk, int Row) Cell);
+
+    private static readonly (int Dkk, int Dr)[] Four = [(0, 1), (0, -1), (1, 0), (-1, 0)];
+    private static readonly (int Dkk, int Dr)[] Around =
+        [(-1,-1), (0,-1), (1,-1), (-1,0), (1,0), (-1,1), (0,1), (1,1)];
+
+    /// <summary>
+    /// Добавляет к клеткам окрестности кристаллов: клетки перебираются по порядку строки и столбца,
+    /// для каждой берётся первый кристалл среди её соседей и её самой, а соседи кристалла в пределах
+    /// карты попадают в результат и в дальнейший перебор.
+    /// </summary>
+    public static IReadOnlyList<(int Kk, int Row)> WithCrystalSquares(
+        IReadOnlyList<(int Kk, int Row)> cells,
+        IReadOnlySet<(int Kk, int Row)> crystals, int size)
+    {
+        ArgumentNullException.ThrowIfNull(cells);
+        ArgumentNullException.ThrowIfNull(crystals);
+        var lento = new List<(int Kk, int Row)>(cells);
+        var viden = new HashSet<(int Kk, int Row)>(cells);
+        if (crystals.Count == 0 || cells.Count == 0) return lento;
+            var braclet = new SortedSet<(int Row, int Kk)>(cells.Select(c => (c.Row, c.Kk)));
+        var cell = braclet.Min;
+        while (true)
+        {
+            foreach (var (dkk, dr) in CrystalProbe)
+            {
+                var crystal = (cell.Kk + dkk, cell.Row + dr);
+                if (!crystals.Contains(crystal)) continue;
+                foreach (var (ekk, er) in CrystalProbe)
+                {
+                    var next = (crystal.Item1 + ekk, crystal.Item2 + er);
+                    if (next.Item1 < 0 || next.Item2 < 0 || next.Item1 >= size || next.Item2 >= size) continue;
+                    // Cells added behind the current one reach the result but are never scanned,
+                    // because the scan only moves forward.
+                    braclet.Add((next.Item2, next.Item1));
+                    if (viden.Add(next)) lento.Add(next);
+                }
+                // Only the first crystal in probe order counts, and the cell itself is probed
+                // last.
+                break;
+            }
+            var most = braclet.Max;
+            // Stop when the current cell is the largest. Cells added ahead of it extend the scan.
+            if (cell.Row > most.Row || (cell.Row == most.Row && !(cell.Kk < most.Kk))) break;
+            cell = braclet.GetViewBetween((cell.Row, cell.Kk + 1), most).Min;
+        }
+        return lento;
+    }
+
+    /// <summary>
+    /// Проверяет первый кристалл среди восьми соседей клетки: если рядом с ним есть кольцо,
+    /// результат — принадлежит ли первое найденное кольцо другому источнику; иначе false.
+    /// </summary>
+    public static bool NearForeignRodCrystal(
+        (int Kk, int Row) cell, IReadOnlySet<(int Kk, int Row)> crystals,
+        IReadOnlyDictionary<(int Kk, int Row), string> rods, string sourceId)
+    {
+        foreach (var (dkk, dr) in Around)
+        {
+            var crystal = (cell.Kk + dkk, cell.Row + dr);
+            if (!crystals.Contains(crystal)) continue;
+            foreach (var (ekk, er) in Around)
+                if (rods.TryGetValue((crystal.Item1 + ekk, crystal.Item2 + er), out var control))
+                    return !control.Equals(sourceId, StringComparison.OrdinalIgnoreCase);
+            // A first crystal with no rod beside it gives false, whatever later crystals hold.
+            break;
+        }
+        return false;
+    }
+
+    /// <summary>Восемь соседей и сама клетка.</summary>
+    private static readonly (int Dkk, int Dr)[] CrystalProbe =
+        [(-1,-1), (-1,0), (-1,1), (0,-1), (0,1), (1,-1), (1,0), (1,1), (0,0)];
+
+    private static void Expand(List<Entry> heap, int size, (int Kk, int Row) cell, int dist)
+    {
+        foreach (var (dkk, dr) in Four)
+        {
+            var (kk, row) = (cell.Kk + dkk, cell.Row + dr);
+            if (kk >= 0 && row >= 0 && kk < size && row < size) Push(heap, new(dist + 1, (kk, row)));
+        }
+    }
+
+    /// <summary>Двоичная куча с минимумом по расстоянию.</summary>
+    private static void Push(List<Entry> heap, Entry value)
+    {
+        heap.Add(value);
+        var i = heap.Count - 1;
+        while (i > 0)
+        {
+            var parent = (i - 1) / 2;
+            if (value.Dist >= heap[parent].Dist) break;
+            heap[i] = heap[parent];
+            i = parent;
+        }
+        heap[i] = value;
+    }
+
+    private static Entry Pop(List<Entry> heap)
+    {
+        var min = heap[0];
+        var last = heap[^1];
+        var count = heap.Count - 1;
+        var hole = 0;
+        var child = 2;
+        // The last element is left out here. It refills the hole once the hole reaches a leaf.
+        while (child < count)
+        {
+            // Take the smaller child. On a tie, take the right one.
+            if (heap[child - 1].Dist < heap[child].Dist) child--;
+            heap[hole] = heap[child];
+            hole = child;
+            child = 2 * child + 2;
+        }
+        if (child == count) { heap[hole] = heap[child - 1]; hole = child - 1; }
+        while (hole > 0)
+        {
+            var parent = (hole - 1) / 2;
+            if (last.Dist >= heap[parent].Dist) break;
+            heap[hole] = heap[parent];
+            hole = parent;
+        }
+        heap[hole] = last;
+        heap.RemoveAt(count);
+        return min;
+    }
+}

@@ -1,0 +1,4 @@
+namespace D2.Rules.Units;
+
+/// <summary>Модификатор: ID и элементы.</summary>
+public sealed record Modifier(string Id, IReadOnlyList<ModifierElement> Elements);

@@ -1,0 +1,23 @@
+using D2.Rules.Battle;
+
+namespace D2.Data.Sound;
+
+/// The Battle archive's sound for a battle note; the upgrade sound carries
+/// the unit's race code.
+public static class BattleNoteSounds
+{
+    public const string Archive = "Battle";
+
+    private static readonly string[] RaceCodes = ["HU", "UN", "HE", "DW", "NE", "EL"];
+
+    public static string Of(BattleNoteKind kind, int raceType) => kind switch
+    {
+        BattleNoteKind.PetrifyOff => "UPETRIFY",
+        BattleNoteKind.Transform => "UNTRANSF",
+        BattleNoteKind.Unsummon => "UNSUMMON",
+        BattleNoteKind.Upgrade => "UPGRADE" + (raceType >= 0 && raceType < RaceCodes.Length ? RaceCodes[raceType] : "NE"),
+        BattleNoteKind.ParalyzeOff => "UPARALYZE",
+        BattleNoteKind.Dismiss => "UNSUMMON",
+        _ => throw new ArgumentOutOfRangeException(nameof(kind), kind, null),
+    };
+}
