@@ -19,8 +19,8 @@ public static class GamePaths
     {
         ArgumentException.ThrowIfNullOrEmpty(gameDir);
         // The environment variable wins. When D2_GAME_DIR is set, --dir is ignored and GameDir is
-        // left unchanged.
-        if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("D2_GAME_DIR")))
-            GameDir = Path.GetFullPath(gameDir);
+        // that folder.
+        var env = Environment.GetEnvironmentVariable("D2_GAME_DIR");
+        GameDir = Path.GetFullPath(env is { Length: > 0 } ? env : gameDir);
     }
 }

@@ -6,7 +6,7 @@ namespace D2.Rules.Battle;
 /// Строка Gattacks.txt — атака типа юнита.
 /// </summary>
 public sealed record AttackType(string Id, int Initiative, AttackClass Class, int Power, int Reach,
-    int QtyDamage, int QtyHeal, bool CritHit, int Level, bool Infinite = false, int Source = SourceUnset,
+    int QtyDamage, int QtyHeal, bool CritHit, int Level, bool Infinite = false, int Source = AttackType.SourceUnset,
     IReadOnlyList<string>? Wards = null, string AltAttackId = "")
 {
     /// <summary>Reach, при котором атака достаёт до всех позиций.</summary>

@@ -106,6 +106,8 @@ public enum StackOrder
     Bezerk = 10,
     /// <summary>Помогать.</summary>
     Assist = 11,
+    /// <summary>Берсерк на город (нейтральный владелец).</summary>
+    BezerkCity = 12,
     /// <summary>Красть.</summary>
     Steal = 13,
     /// <summary>Защищать город.</summary>

@@ -1,11 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
-using D2.Rules.Heroes;
 using D2.Rules.Magic;
-using D2.Rules.Resources;
 using D2.Rules.Units;
-using D2.Contracts;
-using D2.Contracts.Surface;
-using D2.Rules.State;
 
 namespace D2.Rules.Battle;
 

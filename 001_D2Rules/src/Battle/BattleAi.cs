@@ -13,12 +13,11 @@ public static class BattleAi
     {
         AiContext ctx = new AiContext(state, rng, constants);
         AiDecision d = Choose(ctx, unit);
-        if (d.Action == AiAction.Summon && ctx.SummonSlot >= 0)
+        // A summon is chosen as an Attack; only a summon sets ctx.SummonSlot.
+        if (d.Action == AiAction.Attack && ctx.SummonSlot >= 0)
         {
-            // Copies the record first, so setting SummonSlot leaves the instance returned by the
-            // inner Choose untouched.
-            d = d with { };
-            d.SummonSlot = ctx.SummonSlot;
+            // Copies the record, so the instance returned by the inner Choose stays untouched.
+            d = d with { SummonSlot = ctx.SummonSlot };
         }
 
         return d;
@@ -86,10 +85,10 @@ public static class BattleAi
     {
         AttackType a1 = unit.Attack;
         AttackType a2 = unit.Attack2;
-        // With no second attack, a direct one, or a Stun or Freeze second, the target is searched
+        // With no second attack, a direct one, or a Petrify or Paralyze second, the target is searched
         // with the first attack alone.
         if (AiTargets.IsDirect(a1.Class) && (a2 == null || AiTargets.IsDirect(a2.Class) ||
-                                             a2.Class is AttackClass.Stun or AttackClass.Freeze))
+                                             a2.Class is AttackClass.Petrify or AttackClass.Paralyze))
             return AiDecision.AttackOrDefend(AiTargets.FindNonAll(ctx, a1, dmg, targets));
         // When the first attack is direct, the second one decides the target.
         AttackType attack = AiTargets.IsDirect(a1.Class) ? a2 : a1;

@@ -359,7 +359,7 @@ public sealed class BattleSim(BattleState state, IRng rng, RulesConstants consta
         }
 
         MarkUsed(bearer, index);
-        return Attacks.Apply(bearer, attack, target, rng, constants, state.Round, state, isAttacker: true);
+        return Attacks.Apply(bearer, attack, target, rng, constants, state.Round, state, itemAttack: true);
     }
 
     // a potion drunk in battle; its modifier lands in Potions and must not be
@@ -739,7 +739,7 @@ public sealed class BattleSim(BattleState state, IRng rng, RulesConstants consta
             // passes an empty pool, so FindIndex gives -1 and position becomes 0.
             int reduction = Formulas.MageLeaderPowerReduction(unit.Type.GlobalId, position);
             var o = Attacks.Apply(unit, attack, t, rng, constants, round, state,
-                powerReduction: reduction, forceFirstHit: sureFirst);
+                powerReduction: reduction, sureHit: sureFirst);
             state.Actions.Add(new ActionNote(round, unit.Id, t.Id, 1, attack.Class));
             // The forced hit is spent on the first target that is not immune; an immune target
             // leaves it for the next one. Only a landed primary on a target still alive qualifies
@@ -843,7 +843,7 @@ public sealed class BattleSim(BattleState state, IRng rng, RulesConstants consta
         {
             AttackClass.TransformSelf when target!.Attacker != unit.Attacker => alt,
             AttackClass.Doppelganger when !BattleTargets.CopyTargets(state, unit, attack,
-                    requireSelf: true).Contains(target!) => alt,
+                    human: true).Contains(target!) => alt,
             _ => attack,
         };
     }

@@ -7,13 +7,6 @@ namespace D2.Rules.Battle;
 
 public sealed record RetreatMark(string UnitId, int LogIndex);
 
-public enum RetreatStatus
-{
-    Untouched,
-    DeniedKeepsChoice,
-    Denied,
-}
-
 public sealed record UsedItem(string UnitId, int Index);
 
 public sealed record ActionNote(int Round, string Unit, string Target, int Attack, AttackClass Class);
@@ -103,6 +96,6 @@ public sealed class BattleState
         var holders = Allies(summoner).Where(u => u.Alive && !u.Retreated && !u.Unsummoned).ToList();
         var cells = new List<int>();
         cells.AddRange(Enumerable.Range(0, 6).Where(p => !holders.Any(u => u.Covers(p))));
-        return new Captured<int>(cells);
+        return cells.AsReadOnly();
     }
 }

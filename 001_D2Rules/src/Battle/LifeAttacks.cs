@@ -162,15 +162,19 @@ internal static class LifeAttacks
 
     /// <summary>
     /// Пропорциональный пересчёт очков под новый максимум; нулевой результат поднимается до 1,
-    /// кроме нуля очков при zeroStaysZero.
+    /// кроме нуля очков при zeroStaysZero. При gainShortfallAndRounding недостача от деления
+    /// возвращается юниту: результат округляется вверх (конец превращения).
     /// </summary>
-    public static int ScaleHp(int hp, int oldHpMax, int newHpMax, bool zeroStaysZero = false)
+    public static int ScaleHp(int hp, int oldHpMax, int newHpMax, bool zeroStaysZero = false,
+        bool gainShortfallAndRounding = false)
     {
         // Guards against division by zero. Hp is only clamped to the new maximum.
         if (oldHpMax <= 0) return Math.Min(hp, newHpMax);
         // Multiply before dividing: 30 of 60 under a new max of 100 gives 50, while 1 of 200 under
         // 50 gives 0 and is raised to 1.
-        int scaled = hp * newHpMax / oldHpMax;
+        int scaled = gainShortfallAndRounding
+            ? (hp * newHpMax + oldHpMax - 1) / oldHpMax
+            : hp * newHpMax / oldHpMax;
         if (scaled == 0 && !(zeroStaysZero && hp == 0)) scaled = 1;
         return scaled;
     }

@@ -14,7 +14,11 @@ public enum BattleNoteKind
     /// <summary>Повышение уровня.</summary>
     LevelUp = 4,
     /// <summary>Призванный исчез в бою.</summary>
-    UnsummonedInBattle = 5
+    UnsummonedInBattle = 5,
+    /// <summary>Юнит бежал с поля боя.</summary>
+    Fled = 6,
+    /// <summary>Бежать не удалось.</summary>
+    RefusedToFlee = 7
 }
 
 /// <summary>Результат отступления.</summary>

@@ -12,7 +12,7 @@ public static class TransformAttacks
     {
         target.ExtraTurn = true;
         target.TurnBegunRound = -1;
-        return new AttackOutcome(false, 0, 0, Success: true, false, 0, 0);
+        return new AttackOutcome(false, 0, 0, Applied: true, false, 0, 0);
     }
 
     public static AttackOutcome Doppelganger(
@@ -27,7 +27,7 @@ public static class TransformAttacks
         // Cleared after the retype so the doppelganger flag is the only transform status left.
         attacker.ClearTransformStatuses();
         attacker.TransformedDoppelganger = true;
-        return new AttackOutcome(false, 0, 0, Success: true, false, 0, 0);
+        return new AttackOutcome(false, 0, 0, Applied: true, false, 0, 0);
     }
 
     public static AttackOutcome TransformSelf(
@@ -82,11 +82,11 @@ public static class TransformAttacks
         // With no candidate type the target stays unchanged and the attack reports no success.
         if (choices.Count == 0)
         {
-            return new AttackOutcome(Missed: false, 0, 0, false, false, 0, 0);
+            return new AttackOutcome(Miss: false, 0, 0, false, false, 0, 0);
         }
         LifeAttacks.Retype(target, LifeAttacks.Pick(choices, cls, attack, state), g, keepHp);
         apply(target);
-        return new AttackOutcome(Missed: false, 0, 0, Success: true, false, 0, 0);
+        return new AttackOutcome(Miss: false, 0, 0, Applied: true, false, 0, 0);
     }
 
     public static void AfterBattle(BattleState state)

@@ -1,15 +1,5 @@
 namespace D2.Rules.Battle;
 
-public enum TurnChoiceKind
-{
-    Pass,
-    Retreat,
-    Flee,
-    Spell,
-    Titan,
-    DragonRow,
-}
-
 /// <summary>
 /// Defaults of null and -1 stand for no target, item or summon slot.
 /// </summary>

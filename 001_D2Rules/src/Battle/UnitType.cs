@@ -122,7 +122,7 @@ public sealed record BattleSide()
     /// <summary>
     /// An unset side gets Order = Attack, while AiOrder defaults to None and OrderTarget to "".
     /// </summary>
-    public StackOrder Order { get; init; } = StackOrder.Attack;
+    public StackOrder Order { get; init; } = StackOrder.AttackStack;
     public string OrderTarget { get; init; } = "";
     public StackOrder AiOrder { get; init; } = StackOrder.None;
     public int Movement { get; init; }

@@ -106,13 +106,13 @@ public static class ItemUse
         return item.Category switch
         {
             ItemCategory.PotionBoost or ItemCategory.PotionPermanent =>
-                !living ? PotionResult.TargetDead
-                : modifierAlreadyApplied ? PotionResult.WhyDrink
+                !living ? PotionResult.CannotBoostDead
+                : modifierAlreadyApplied ? PotionResult.AlreadyApplied
                 : PotionResult.Ok,
             ItemCategory.PotionHeal => !living ? PotionResult.CannotHealDead
-                : hp >= hpMax ? PotionResult.TargetFullHealth
+                : hp >= hpMax ? PotionResult.AlreadyAtFullHp
                 : PotionResult.Ok,
-            ItemCategory.PotionRevive => living ? PotionResult.TargetAlive : PotionResult.Ok,
+            ItemCategory.PotionRevive => living ? PotionResult.AlreadyAlive : PotionResult.Ok,
             _ => PotionResult.Ok,
         };
     }

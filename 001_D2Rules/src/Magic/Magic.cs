@@ -42,6 +42,8 @@ public enum EquipRefusal
     DeadLeader = 8,
     /// <summary>Предмет нельзя надеть.</summary>
     NotEquippable = 9,
+    /// <summary>Слот не принимает предмет.</summary>
+    NoWearing = 10,
     /// <summary>Предмет не даёт эффекта.</summary>
     NoEffect = 11,
 }

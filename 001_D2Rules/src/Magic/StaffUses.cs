@@ -65,7 +65,7 @@ public sealed class StaffUses
         ArgumentNullException.ThrowIfNull(item);
         // Checks run in a fixed order, and the first failure names the refusal. A hero at the
         // limit without mana is told NoMana.
-        if (item.Category is not (ItemCategory.LifeStaff or ItemCategory.HolyStaff))
+        if (item.Category is not ItemCategory.Wand)
         {
             return Refuse(StaffRefusal.NotAStaff, treasury);
         }

@@ -11,6 +11,10 @@ public enum AiLeaderKind
     Summon = 2,
     /// <summary>Иллюзия.</summary>
     Illusion = 3,
+    /// <summary>Лидер-вор жезлов (rodless: крадёт жезлы); группируется как вор.</summary>
+    Rodless = 4,
+    /// <summary>Лидер-грабитель; группируется как вор.</summary>
+    RoundRobbin = 5,
 }
 
 /// <summary>Роль лидера для ИИ.</summary>

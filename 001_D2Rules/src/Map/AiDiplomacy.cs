@@ -47,7 +47,7 @@ public static class AiDiplomacy
         int own = 0;
         foreach (Tile tile in map.Tiles)
         {
-            if (tile.Ground != GroundType.Plain) continue;
+            if (tile.Ground != Ground.Plain) continue;
             land++;
             if (tile.Terrain == terrain) own++;
         }

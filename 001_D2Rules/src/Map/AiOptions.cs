@@ -1,9 +1,5 @@
-using D2.Contracts;
 using D2.Rules.Magic;
-using D2.Rules.Races;
-using D2.Rules.Stacking;
 using D2.Rules.Units;
-using D2.Rules.Upkeep;
 
 namespace D2.Rules.Map;
 

@@ -6,13 +6,17 @@ public enum AiSecureStep
     /// <summary>Ничего.</summary>
     None = 0,
     /// <summary>Стоять.</summary>
-    Stay,
+    Hold,
     /// <summary>Идти по пути.</summary>
-    Path,
+    WalkIn,
     /// <summary>Атаковать город.</summary>
     AttackCity,
     /// <summary>Войти.</summary>
     Enter,
     /// <summary>Выгнать.</summary>
-    KickOut
+    Evict,
+    /// <summary>Отпустить город: он чужой подрасы, и выгнать из него нельзя.</summary>
+    Release,
+    /// <summary>Ждать: занявший город отряд ещё почти цел (урон ниже Captured).</summary>
+    Wait
 }

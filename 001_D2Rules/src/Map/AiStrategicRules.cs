@@ -59,12 +59,12 @@ public static class AiStrategicRules
     private const int AiSpellNone = 2;
 
     /// <summary>Стоимость ухода за ранеными: лечение плюс оживление, если оно возможно; null — ухода не нужно.</summary>
-    public static Utility.Bank? CareCost(AiCareUnit unit)
+    public static Bank? CareCost(AiCareUnit unit)
     {
         ArgumentNullException.ThrowIfNull(unit);
         if (!unit.CanRevive && !unit.CanHeal) return null;
         // When revival is possible the heal cost is included even if CanHeal is false.
-        return unit.HealCost + (unit.CanRevive ? unit.ReviveCost : Rules.Utility.Bank.Zero);
+        return unit.HealCost + (unit.CanRevive ? unit.ReviveCost : Bank.Zero);
     }
 
     /// <summary>
@@ -228,7 +228,7 @@ public static class AiStrategicRules
     /// наибольшим ходом, иначе случайный; никого — null.
     /// </summary>
     public static AiLeaderOption? PickLeader(
-        IReadOnlyList<AiLeaderOption> options, AiLeaderRole role, Utility.Bank purse, bool assist, Rng.IRng rng)
+        IReadOnlyList<AiLeaderOption> options, AiLeaderRole role, Bank purse, bool assist, Rng.IRng rng)
     {
         ArgumentNullException.ThrowIfNull(options);
         ArgumentNullException.ThrowIfNull(rng);
@@ -372,7 +372,7 @@ public static class AiStrategicRules
 
     /// <summary>Кандидаты на рост городов, допущенные бюджетом.</summary>
     public static IReadOnlyList<string> GrowCandidates(
-        IEnumerable<(string City, bool NeedsGrow, Utility.Bank Cost)> villages, AiBudget budget)
+        IEnumerable<(string City, bool NeedsGrow, Bank Cost)> villages, AiBudget budget)
     {
         ArgumentNullException.ThrowIfNull(villages);
         ArgumentNullException.ThrowIfNull(budget);
@@ -384,20 +384,20 @@ public static class AiStrategicRules
     /// <summary>
     /// Известно меньше половины предела заклинаний.
     /// </summary>
-    public static bool ResearchReserve(int known, Magic.LordCategory lord) =>
-        known < (lord == Magic.LordCategory.Mage ? KnownLimitMage : KnownLimit) / 2;
+    public static bool ResearchReserve(int known, LordCategory lord) =>
+        known < (lord == LordCategory.Mage ? KnownLimitMage : KnownLimit) / 2;
 
     /// <summary>
     /// Выбор заклинания для изучения в ход ИИ: раз в 5 ходов, пока не достигнут
     /// предел известных; первое изучаемое по уровню и порядку категорий.
     /// </summary>
     public static AiSpellOption? PickResearch(
-        int day, int known, Magic.LordCategory lord, IReadOnlyList<AiSpellOption> spells)
+        int day, int known, LordCategory lord, IReadOnlyList<AiSpellOption> spells)
     {
         ArgumentNullException.ThrowIfNull(spells);
         // Day 0 also passes this check.
         if (day % ResearchPeriod != 0) return null;
-        if (known >= (lord == Magic.LordCategory.Mage ? KnownLimitMage : KnownLimit)) return null;
+        if (known >= (lord == LordCategory.Mage ? KnownLimitMage : KnownLimit)) return null;
         // Spells above level 4 are never chosen.
         for (var level = 1; level <= MaxResearchLevel; level++)
             foreach (var category in ResearchOrder)

@@ -61,12 +61,12 @@ public static class AiTacticEval
 
     public static AiFortStep FortStep(bool selfIsVisitor, bool adjacent, bool occupied)
         => selfIsVisitor
-            ? AiFortStep.Hold
+            ? AiFortStep.Stay
             : !adjacent
-                ? AiFortStep.WalkIn
+                ? AiFortStep.Move
                 : occupied
                     ? AiFortStep.Enter
-                    : AiFortStep.Evict;
+                    : AiFortStep.KickOut;
 
     /// <summary>
     /// Picks the reachable ring cell closest to the source by Chebyshev distance. Ties keep the
@@ -167,7 +167,7 @@ public static class AiTacticEval
         ArgumentNullException.ThrowIfNull(w);
         // Near the site the weight counts twice. Example: Bags 100, influence 10, distance 3 gives
         // 210.
-        var s = w.Bags + influence;
+        double s = w.Bags + influence;
         if (distance < Near)
         {
             s += w.Bags;
@@ -278,7 +278,7 @@ public static class AiTacticEval
             return Impossible;
         }
 
-        var s = w.Heal;
+        double s = w.Heal;
         // Damage above 0.9 doubles the weight; otherwise the weight is scaled by damage. Example:
         // Heal 200, damage 0.5, distance 10 gives 80, and 88 with code6.
         s = damage > 0.9 ? s + s : s * damage;
@@ -335,7 +335,7 @@ public static class AiTacticEval
         bool capturedByOther)
     {
         ArgumentNullException.ThrowIfNull(w);
-        var s = w.HireUnits;
+        double s = w.HireUnits;
         if (occupied)
         {
             s *= 0.5;
@@ -362,7 +362,7 @@ public static class AiTacticEval
         int statusToday)
     {
         ArgumentNullException.ThrowIfNull(w);
-        var s = w.HireMercs;
+        double s = w.HireMercs;
         s += influence;
         if (distance > 20)
         {
@@ -399,7 +399,7 @@ public static class AiTacticEval
         AiWeights w, int free, double hireGap, int notReady, bool leaderAlive)
     {
         ArgumentNullException.ThrowIfNull(w);
-        var s = w.HireUnits;
+        double s = w.HireUnits;
         if (free == 0)
         {
             if (hireGap < 1)
@@ -426,7 +426,7 @@ public static class AiTacticEval
             return Impossible;
         }
 
-        var s = w.Heal;
+        double s = w.Heal;
         if (f.OccupiedByOther)
         {
             s *= 0.9;
@@ -461,7 +461,7 @@ public static class AiTacticEval
             return Impossible;
         }
 
-        var s = targetNeutral ? w.StacksN : (targetHuman ? w.StacksP : w.StacksR);
+        double s = targetNeutral ? w.StacksN : (targetHuman ? w.StacksP : w.StacksR);
         if (targetNeutral)
         {
             s *= 0.5;
@@ -515,7 +515,7 @@ public static class AiTacticEval
             return Impossible;
         }
 
-        var s = f.Human ? w.StacksP : w.StacksR;
+        double s = f.Human ? w.StacksP : w.StacksR;
         s *= 1.5;
         if (!f.HasSpyRiotSteal || f.OnlyDuelWithRod)
         {

@@ -2,9 +2,6 @@ using D2.Rules.Battle;
 
 namespace D2.Rules.Map;
 
-/// <summary>Приказ, который тактика хочет дать отряду.</summary>
-public sealed record AiOrderChange(string StackId, StackOrder Order, string Target);
-
 /// <summary>
 /// Правила тактики о приказах отрядам. Сюда входят смена приказа, оборона городов,
 /// раздел приказов между отрядами и очередь хода.

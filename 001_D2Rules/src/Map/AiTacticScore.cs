@@ -401,9 +401,9 @@ public static class AiTacticScore
     public static bool GuardsBag(StackOrder effectiveOrder, bool bagInLocation, bool bagInBox)
     {
         bool defendsLocation = effectiveOrder == StackOrder.DefendLocation && bagInLocation;
-        // && binds before ||, so the box test only applies under orders other than Free and
-        // DefendBox.
-        return defendsLocation || effectiveOrder is not (StackOrder.Free or StackOrder.DefendBox) && bagInBox;
+        // && binds before ||, so the box test only applies under orders other than Roam and
+        // DefendLocation.
+        return defendsLocation || effectiveOrder is not (StackOrder.Roam or StackOrder.DefendLocation) && bagInBox;
     }
 
     /// <summary>EntityLogic.cpp AttackBag's box: the visibility box — 4 cells each way.</summary>
@@ -508,20 +508,20 @@ public static class AiTacticScore
     }
 
     /// <summary>EntityLogic.cpp constant scores: the city-defence plan 150 (225 when the city's
-    /// tile is highly defensible), attacks and assist 150, gold 500, retreat 2000. Null for the
+    /// tile is highly defensible), attacks, assist, holding a city, guarding and moving to a
+    /// location 150, gold 500, retreat 2000. Null for the
     /// actions whose scoring is dynamic.</summary>
     public static double? Constant(AiActionType type, bool defendCityHigh = false)
     {
         return type switch
         {
             AiActionType.DefendCity => defendCityHigh ? 150 * 1.5 : 150,
-            AiActionType.Attack
-                or AiActionType.AttackStack
+            AiActionType.AttackStack
                 or AiActionType.AttackCity
-                or AiActionType.AttackTower
-                or AiActionType.AttackEnemyStacks
-                or AiActionType.AssistMove
-                or AiActionType.BattleParty => 150,
+                or AiActionType.SecureCity
+                or AiActionType.Guard
+                or AiActionType.MoveToLocation
+                or AiActionType.AssistMove => 150,
             AiActionType.GiveItems => 500,
             AiActionType.Retreat => 2000,
             _ => null,

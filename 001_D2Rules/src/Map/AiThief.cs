@@ -3,28 +3,6 @@ using D2.Rules.Rng;
 namespace D2.Rules.Map;
 
 /// <summary>
-/// What kind of site the thief is acting against. The call site picks the kind
-/// from what it just found; the AI's choices branch on it.
-/// </summary>
-public enum ThiefTargetKind
-{
-    /// <summary>
-    /// A leader.
-    /// </summary>
-    Leader,
-
-    /// <summary>
-    /// A fortification — a city or tower the thief is outside of.
-    /// </summary>
-    Fortification,
-
-    /// <summary>
-    /// A group of units on a tile.
-    /// </summary>
-    Stack,
-}
-
-/// <summary>
 /// The facts about a target that the thief's decision turns on. The call site
 /// reduces what it just found to these; all of it is computable without a single
 /// API type.

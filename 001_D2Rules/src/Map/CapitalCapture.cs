@@ -40,7 +40,7 @@ public static class CapitalCapture
 
         // Only a capital can fall here. An empty StackId means no stack is inside, and an empty
         // garrison alone does not make an ordinary site fall.
-        return capital.Kind == MapSiteKind.Capital
+        return capital.Kind == SiteKind.Capital
             && capital.StackId.Length == 0
             && LiveGuards(capital, units) == 0;
     }
@@ -112,7 +112,7 @@ public static class CapitalCapture
 
         if (!CapitalFalls(capital, map.Units))
         {
-            string reason = capital.Kind != MapSiteKind.Capital
+            string reason = capital.Kind != SiteKind.Capital
                 ? $"объект {capital.Id} — не столица ({capital.Kind}): это захват города"
                 : $"столица {capital.Id} не пала: внутри отряд {capital.StackId} " +
                   $"или живых в гарнизоне {LiveGuards(capital, map.Units)}";
@@ -137,13 +137,13 @@ public static class CapitalCapture
         if (Treasury.CaptureEndsInVictory(LiveOpponents(map, captorId, rules),
                                           HasWinEvent(events ?? ScenarioEventSet.Empty, captorRace.Value),
                                           humanActor, multiplayer))
-            return new CapitalCaptureOutcome(WonTheGame: true, Refusal: null,
-                CaptorBank: captor.Bank, CapturedBank: loser.Bank,
-                NewOwner: "", UpdatedCapital: capital,
-                RodsTransferred: System.Array.Empty<string>(),
-                StacksTransferred: System.Array.Empty<string>());
+            return new CapitalCaptureOutcome(Victory: true, Refused: null,
+                Captor: captor.Bank, Loser: loser.Bank,
+                CapturedBy: "", Capital: capital,
+                RodsRazed: System.Array.Empty<string>(),
+                Berserk: System.Array.Empty<string>());
 
-        (Bank captorBank, Bank capturedBank) = Treasury.CapitalCapture(captor.Bank, loser.Bank);
+        (Bank captorBank, Bank capturedBank) = Treasury.CapitalCapture(captor.Bank, loser.Bank, false);
 
         bool humanTakesCaptured = false;
 
@@ -164,10 +164,10 @@ public static class CapitalCapture
         stacks.AddRange(System.Linq.Enumerable.Select(
             System.Linq.Enumerable.Where(map.Stacks.Values, s => Same(s.Owner, loser.Id)), s => s.Id));
 
-        return new CapitalCaptureOutcome(WonTheGame: humanTakesCaptured, Refusal: null,
-            CaptorBank: captorAfter, CapturedBank: capturedAfter,
-            NewOwner: newOwner, UpdatedCapital: updatedCapital,
-            RodsTransferred: rods, StacksTransferred: stacks);
+        return new CapitalCaptureOutcome(Victory: humanTakesCaptured, Refused: null,
+            Captor: captorAfter, Loser: capturedAfter,
+            CapturedBy: newOwner, Capital: updatedCapital,
+            RodsRazed: rods, Berserk: stacks);
     }
 
     /// <summary>
@@ -175,10 +175,10 @@ public static class CapitalCapture
     /// using the banks.
     /// </summary>
     private static CapitalCaptureOutcome Refuse(MapSite capital, string why) =>
-        new(WonTheGame: false, Refusal: why, CaptorBank: Bank.Zero, CapturedBank: Bank.Zero,
-            NewOwner: "", UpdatedCapital: capital,
-            RodsTransferred: System.Array.Empty<string>(),
-            StacksTransferred: System.Array.Empty<string>());
+        new(Victory: false, Refused: why, Captor: Bank.Zero, Loser: Bank.Zero,
+            CapturedBy: "", Capital: capital,
+            RodsRazed: System.Array.Empty<string>(),
+            Berserk: System.Array.Empty<string>());
 
     /// <summary>
     /// Крыло расы — как в <see cref="ContractRules"/> (Grace.dbf

@@ -26,7 +26,7 @@ namespace D2.Rules.Map;
 public abstract record EventCondition(int Category, string Name)
 {
     /// <summary>Return a copy of this condition.</summary>
-    public abstract EventCondition Copy();
+    public virtual EventCondition Copy() => this with { };
 }
 /// <summary>L_FREQUENCY: the event's frequency.</summary>
 public sealed record FrequencyCondition(

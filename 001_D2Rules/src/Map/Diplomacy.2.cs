@@ -334,7 +334,7 @@ public static class Diplomacy
             var relation = relations[i];
             // & binds tighter than |, so the old value bits are cleared before the new ones go in.
             // The largest value, 100, becomes 200 and fits inside the mask.
-            relation.Raw = relation.Raw & ~CurrentMask | (uint)(clamped << CurrentShift);
+            relation = relation with { Raw = relation.Raw & ~CurrentMask | (uint)(clamped << CurrentShift) };
             // The modified value is written back at the same index of the working list.
             relations[i] = relation;
             return;
@@ -353,7 +353,7 @@ public static class Diplomacy
             // 0x40007FFE keeps bits 1 to 14 and bit 30. Bits 0, 15 to 29 and 31 are cleared, then
             // bit 0 gets the flag and bits 15 to 29 get the turn's low 15 bits. Turn 40000 is
             // stored as 7232.
-            relation.Raw = relation.Raw & 0x40007FFEu | (ally ? 1u : 0u) | (uint)((turn & 0x7FFF) << 15);
+            relation = relation with { Raw = relation.Raw & 0x40007FFEu | (ally ? 1u : 0u) | (uint)((turn & 0x7FFF) << 15) };
             work[i] = relation;
             // Only the first matching pair is changed.
             return work;

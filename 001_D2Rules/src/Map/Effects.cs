@@ -36,7 +36,7 @@ public abstract record EventEffect(int Category, string Name)
 	/// Creates a shallow copy of this instance
 	/// </summary>
 	/// <returns>A new copy of this effect</returns>
-	public abstract EventEffect Copy();
+	public virtual EventEffect Copy() => this with { };
 }
 
 /// <summary>

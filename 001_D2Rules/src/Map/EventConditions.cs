@@ -117,7 +117,7 @@ public static class EventConditions
         if (city == null) return false;
         // For a non-city site the owner is tested directly. For a city, only the capturer of a
         // captured owner is tested, so the city of an uncaptured player never satisfies this.
-        if (city.Kind != SiteKind.City)
+        if (city.Kind != SiteKind.Village)
             return w.Affects(e, city.Owner);
         // Город побеждённого игрока засчитывается его победителю.
         return w.Map.Players.TryGetValue(city.Owner, out var host) && host.CapturedBy.Length > 0
@@ -130,7 +130,7 @@ public static class EventConditions
     /// </summary>
     private static bool OwnsItem(string type, ScenarioEvent e, EventWorld w) =>
         w.Map.Stacks.Values.Any(s => w.Holds(s.Items.Concat(s.Equipment), type) && w.Affects(e, s.Owner))
-        || w.Map.Sites.Any(s => s.Kind is SiteKind.City or SiteKind.Ruin && w.Holds(s.Items, type)
+        || w.Map.Sites.Any(s => s.Kind is SiteKind.Capital or SiteKind.Village or SiteKind.Ruin && w.Holds(s.Items, type)
             && w.Affects(e, s.Owner));
 
     /// <summary>

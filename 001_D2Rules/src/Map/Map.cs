@@ -1,5 +1,3 @@
-using D2.Contracts;
-
 // Rule-side types and helpers for the world map and city economy.
 //   CityInfo    - per-race city base values.
 //   BuildingType- one buildable building, with its unlock/cost data.

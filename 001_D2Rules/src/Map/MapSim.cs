@@ -65,5 +65,5 @@ public sealed record MapRoute(
     string Scenario,
     string StackId,
     IReadOnlyList<(int X, int Y)> Path,
-    IReadOnlyList<(int X, int Y, int CityCount)> Turns,
+    IReadOnlyList<(int Turn, int X, int Y)> Turns,
     IReadOnlyList<int> Checkpoints);

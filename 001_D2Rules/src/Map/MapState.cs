@@ -3,7 +3,7 @@ namespace D2.Rules.Map;
 using System.Linq;
 using System.Text.Json.Serialization;
 
-public sealed class MapState
+public sealed record MapState
 {
     public required int Size { get; init; }
 

@@ -157,8 +157,8 @@ public static class Movement
     public static int StartMovement(MapUnit leader, int baseMove, IReadOnlyDictionary<string, Units.Modifier>? modifiers = null)
     {
         ArgumentNullException.ThrowIfNull(leader);
-        // Only Move is read from the result.
-        return Units.EffectiveStats.OfStack(Chain(leader, modifiers), baseMove, 0, 0).Move;
+        // Only MoveAllowance is read from the result.
+        return Units.EffectiveStats.OfStack(Chain(leader, modifiers), baseMove, 0, 0).MoveAllowance;
     }
 
     /// <summary>

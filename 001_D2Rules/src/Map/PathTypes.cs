@@ -20,7 +20,7 @@ public sealed record StackPath(IReadOnlyList<PathPoint> Points, int Reachable) {
             // Reachable past the end yields every point after the origin. For example, with 5
             // points and Reachable 2, this returns Points[1] and Points[2].
             r.AddRange(Points.Skip(1).Take(int.Max(0, Reachable)));
-            return new ReadOnlyList<PathPoint>(r);
+            return r.AsReadOnly();
         }
     }
 

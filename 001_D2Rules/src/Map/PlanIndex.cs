@@ -22,7 +22,7 @@ internal static class PlanIndex
         {
             var cells = new List<(int, int)>();
             cells.AddRange(map.Plan.Where(p => p.Value.Contains(objectId, StringComparer.OrdinalIgnoreCase)).Select(p => p.Key).Order());
-            return new StructuralList<(int, int)>(cells);
+            return cells.AsReadOnly();
         }
         return Built.GetValue(map.Plan, Build).TryGetValue(objectId, out var cells_) ? cells_ : [];
     }

@@ -128,7 +128,7 @@ public static class ScenarioObjectives
         // forts holding the item, merchants stocking it, ruins guarding it,
         // stacks carrying it (shown as their fort when inside one), and
         // bags lying on the map
-        foreach (MapSite fort in sites.Where(s => s.Kind <= SiteKind.Outpost && world.Holds(s.Items, type)))
+        foreach (MapSite fort in sites.Where(s => s.Kind <= SiteKind.Village && world.Holds(s.Items, type)))
             yield return fort.Id;
         foreach (MapSite merchant in sites.Where(s => s.Kind == SiteKind.Merchant
             && s.Stock.Any(i => i.Item.Equals(type, StringComparison.OrdinalIgnoreCase))))
@@ -145,10 +145,10 @@ public static class ScenarioObjectives
 
     /// <summary>
     /// Returns null when the stack is inside nothing, when the site is unknown, or when its kind is
-    /// above Outpost.
+    /// above Village.
     /// </summary>
     private static string FortOf(MapStack stack, EventWorld world)
-        => stack.Inside.Length > 0 && world.Site(stack.Inside) is { Kind: <= SiteKind.Outpost } fort
+        => stack.Inside.Length > 0 && world.Site(stack.Inside) is { Kind: <= SiteKind.Village } fort
             ? fort.Id : null;
 
     /// <summary>A stack is drawable while it stands inside no site; a

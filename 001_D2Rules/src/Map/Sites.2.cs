@@ -34,6 +34,8 @@ public enum Ground
     Plain = 0,
     /// <summary>Лес.</summary>
     Forest = 1,
+    /// <summary>Код 2: покрытие, на котором кристаллы приносят доход наравне с равниной.</summary>
+    Guarded = 2,
     /// <summary>Вода.</summary>
     Water = 3,
     /// <summary>Горы.</summary>
@@ -102,7 +104,7 @@ public enum CityGrowCheck
 public enum ReviveCheck
 {
     /// <summary>Можно.</summary>
-    Allowed = 0,
+    Ok = 0,
     /// <summary>Не хватает казны.</summary>
     NotEnoughBank = 2,
     /// <summary>Юнит жив.</summary>
@@ -110,5 +112,5 @@ public enum ReviveCheck
     /// <summary>Нет храма.</summary>
     NoTemple = 6,
     /// <summary>Не в укреплении.</summary>
-    NotInFortification = 7,
+    NotInFort = 7,
 }

@@ -255,7 +255,7 @@ public static class Thieves
 
         // The else branch is (fort.Size ?? 1), so a ruin always uses the capital morale row and a
         // site with no size uses row 1.
-        return CityResistance(rules, fort.Kind == MapObjectKind.Ruin ? null : fort.Size ?? 1);
+        return CityResistance(rules, fort.Kind == SiteKind.Ruin ? null : fort.Size ?? 1);
     }
 
     /// <summary>Бросок: сначала значение, потом смещение, оба в диапазоне 0..99.</summary>

@@ -14,5 +14,5 @@ public readonly record struct Tile(byte Raw)
     public Ground Ground => (Ground)(Raw >> 3 & 7);
 
     /// <summary>Сухая земля: войти можно; цену берут от <see cref="Terrain"/>. Остальное запрещено.</summary>
-    public bool Passable => Ground is Ground.Brown or Ground.Green;
+    public bool Passable => Ground is Ground.Plain or Ground.Forest;
 }

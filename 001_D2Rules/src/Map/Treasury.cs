@@ -132,7 +132,7 @@ public static class Treasury
     public static (Bank PayerTreasury, Bank RecipientTreasury) Tribute(Bank payer, Bank recipient, long gold)
     {
         // Only the gold row carries tribute.
-        var sum = Economy.Currency(Wallets.Gold, gold);
+        var sum = Economy.Currency(0, gold);
         // The payer is charged whether or not the purse covers the sum.
         return (Pay(payer, sum), Apply(recipient, sum));
     }

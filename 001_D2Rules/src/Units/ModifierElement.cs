@@ -1,8 +1,3 @@
-using D2.Modifs.Elements;
-using D2.Sqd.Records;
-using D2.Sqd.Types;
-using D2.Sqd.Types.Extensions;
-
 namespace D2.Rules.Units;
 
 /// Один элемент модификатора — одна запись из ХабаСкиллов/ХабаСкиллов(Е). Это не абилка и не иммунитет: модификатор на них только ссылается.

@@ -8,14 +8,6 @@ public sealed record SkillChosen(
 	IReadOnlyList<string> Taken
 );
 
-/// Почему отказано в очередном улучшении.
-public enum SkillRefusal {
-	None,
-	NothingPending, //ничего не ждёт выбора
-	LimitReached, //лимит взятых улучшений достигнут
-	NotAvailable //улучшения с таким номером нет среди доступных
-}
-
 //Проверяет возможность и результат выбора юнитом улучшения
 public static class SkillChoice {
 	public const int DefaultLimit = 15; //Лимит взятых навыков

@@ -1,5 +1,4 @@
 using D2.Rules.Battle;
-using D2.Sqd.Types;
 
 namespace D2.Rules.Units;
 
@@ -90,7 +89,7 @@ public sealed class UnitGenerator {
 		var up2 = Upgrade(growth.DynUpg2Id, type.Id);
 		var steps = UnitGrowth.StepsFor(type.Level, growth.DynUpgLevel, level);
 
-		var grown = UnitGrowth.Of(type, growth.DynUpgLevel, level, up1, up2, upDepth: 0, depth: 0);
+		var grown = UnitGrowth.Of(type, growth.DynUpgLevel, level, up1, up2);
 		var attackOf = (AttackType? a) => a is null ? null : UnitGrowth.OfAttack(a, steps, up1, up2);
 		// The grown type takes implId as its Id and keeps the source type's id as GlobalId.
 		return new UnitImpl(grown.Type with { Id = implId, GlobalId = type.Id }, attackOf(attack), attackOf(attack2));

@@ -186,7 +186,7 @@ public static class UpgradeRace
         ArgumentNullException.ThrowIfNull(map);
         var race = RacePlayer(map.Subraces, subraceOwners, subrace);
         // A null or empty race never counts as occupying land, so promotion is allowed.
-        var raceOccupied = race is { Length: > 0 } && map.Sites.Any(s => s.Kind == Map.MapSiteKind.Land &&
+        var raceOccupied = race is { Length: > 0 } && map.Sites.Any(s => s.Kind == Map.SiteKind.Capital &&
             string.Equals(s.Owner, race, StringComparison.OrdinalIgnoreCase));
         return !(raceOccupied && !string.IsNullOrEmpty(owner) &&
             !string.Equals(owner, EmptyId, StringComparison.OrdinalIgnoreCase) &&

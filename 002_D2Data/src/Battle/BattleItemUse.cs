@@ -38,9 +38,9 @@ public sealed record BattleItemUse(
         Target,
         Miss: Outcome?.Miss ?? false,
         Damage: Math.Max(0, TargetHpBefore - TargetHpAfter),
-        HpAfter: TargetHpAfter,
-        StrikeCount: 1,
-        CritDamage: Outcome?.CritDamage ?? 0);
+        TargetHpAfter: TargetHpAfter,
+        Attack: 1,
+        Crit: Outcome?.CritDamage ?? 0);
 
     /// <summary>Удар не пробил иммунитет цели.</summary>
     public bool Immune => Outcome?.Immune ?? false;
@@ -62,9 +62,9 @@ public sealed record BattleItemUse(
         // gives null rather than throwing.
         if (!item.IsPotion) return rules.Attacks.GetValueOrDefault(item.AttackId);
 
-        // Potion maps to Supportive and HerbBag to HerbBag; every other potion category falls back
-        // to Magic.
-        var klass = item.Category switch { ItemCategory.Potion => AttackClass.Supportive, ItemCategory.HerbBag => AttackClass.HerbBag, _ => AttackClass.Magic };
+        // A healing potion shows as Heal and a reviving one as Revive; the boosting and permanent
+        // potions, which lay a modifier, show as BoostDamage.
+        var klass = item.Category switch { ItemCategory.PotionHeal => AttackClass.Heal, ItemCategory.PotionRevive => AttackClass.Revive, _ => AttackClass.BoostDamage };
         // Potions never consult rules.Attacks, so a potion need not appear there. Each call builds
         // a new attack named by the item's own id.
         return new AttackType(item.Id, 0, klass, 0, 2, 0, 0, false, 1, false, -1, null, "");

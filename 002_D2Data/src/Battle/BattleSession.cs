@@ -213,7 +213,7 @@ public sealed class BattleSession
         // The unit stays on turn while it has attacks left, no winner exists, it is still on the
         // field and something is left to hit. With AttacksPerTurn 2, the first strike sets _hit to
         // 1 and keeps the turn; the second sets it to 2 and ends it.
-        if (_hit < unit.AttacksPerTurn() && Winner is null && unit.OnField && Targets().Count > 0)
+        if (_hit < Attacks.AttacksPerTurn(unit) && Winner is null && unit.OnField && Targets().Count > 0)
             return records;
         FinishTurn();
         return records;
@@ -292,7 +292,7 @@ public sealed class BattleSession
         var choice = _sim.Decide(unit);
         if (choice.Action == AiAction.Defend) { DefendTurn(unit); return []; }
         if (choice.Action == AiAction.Retreat) { RetreatTurn(unit); return []; }
-        if (choice.Action == AiAction.Item)
+        if (choice.Action == AiAction.UseItem)
         {
             // An item choice with no target or an index outside the unit's items ends the turn as
             // a skip.
@@ -327,8 +327,8 @@ public sealed class BattleSession
         var allies = _state.Allies(b).Where(u => !u.Retreated && !u.Hidden);
         var found = item.Category switch
         {
-            ItemCategory.Revive => allies.Where(u => !u.Alive && !u.Revived),       // revived once
-            ItemCategory.Heal   => allies.Where(u => u.Alive && u.Hp < u.HpMax),
+            ItemCategory.PotionRevive => allies.Where(u => !u.Alive && !u.Revived),       // revived once
+            ItemCategory.PotionHeal   => allies.Where(u => u.Alive && u.Hp < u.HpMax),
             _                   => allies.Where(u => u.Alive && u.Chain.All(m =>
                 !m.Id.Equals(item.PotionModifierId, StringComparison.OrdinalIgnoreCase))),
         };
@@ -350,14 +350,14 @@ public sealed class BattleSession
         if (item is { } index && index >= 0 && index < unit.BattleItems.Count)
         {
             var one = unit.BattleItems[index];
-            return (one is { IsPotion: true, Category: ItemCategory.Revive } && fallenAlly)
+            return (one is { IsPotion: true, Category: ItemCategory.PotionRevive } && fallenAlly)
                 ? RevivedOnce : null;
         }
         foreach (var attackType in new[] { unit.Attack, unit.Attack2 })
         {
             // The first revive or clone skill decides.
             if (attackType?.Class == AttackClass.Revive) return fallenAlly ? RevivedOnce : null;
-            if (attackType?.Class == AttackClass.Clone)
+            if (attackType?.Class == AttackClass.Doppelganger)
                 return target.Type.Category == 8 ? NoGuardianCopy : null;
         }
         return null;

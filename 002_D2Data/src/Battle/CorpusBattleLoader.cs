@@ -262,10 +262,10 @@ public static class CorpusBattleLoader
             Order = (StackOrder)have.Order,
             OrderTarget = have.OrderTarget,
             AiOrder = (StackOrder)have.AiOrder,
+            // The attacker passes movement worked out from the save. The defender passes null and
+            // keeps the saved Move.
+            Movement = movement ?? have.Move,
         };
-        // The attacker passes movement worked out from the save. The defender passes null and
-        // keeps the saved Move.
-        side.Movement = movement ?? have.Move;
         return side;
     }
 

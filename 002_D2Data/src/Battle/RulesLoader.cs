@@ -51,19 +51,19 @@ public static class RulesLoader
 			// no dynamic upgrade.
 			growth[unitId] = new GrowthRef(Ref(r.GetString("DYN_UPG1")), r.GetInt("DYN_UPG_LV"), Ref(r.GetString("DYN_UPG2")));
 			// A unit with no immunity rows gets an empty array rather than a missing entry.
-			units[unitId] = new UnitType(id: unitId,
-				level: r.GetInt("LEVEL"),
-				hit: r.GetInt("HIT_POINT"),
-				armor: r.GetInt("ARMOR"),
-				attackId: r.GetString("ATTACK_ID"),
-				attack2Id: r.GetString("ATTACK2_ID"),
-				attackTwice: r.GetBool("ATCK_TWICE"),
-				small: r.GetBool("SIZE_SMALL"),
-				xpKilled: r.GetInt("XP_KILLED"),
-				xpNext: r.GetInt("XP_NEXT"),
-				immunities: immune.TryGetValue(unitId, out var im) ? im : Array.Empty<ImmunityGrant>(),
-				immunityCategories: immuneCat.TryGetValue(unitId, out var ic) ? ic : Array.Empty<ImmunityGrant>(),
-				prevId: Ref(r.GetString("PREV_ID")))
+			units[unitId] = new UnitType(Id: unitId,
+				Level: r.GetInt("LEVEL"),
+				HitPoints: r.GetInt("HIT_POINT"),
+				Armor: r.GetInt("ARMOR"),
+				AttackId: r.GetString("ATTACK_ID"),
+				Attack2Id: r.GetString("ATTACK2_ID"),
+				AttackTwice: r.GetBool("ATCK_TWICE"),
+				SizeSmall: r.GetBool("SIZE_SMALL"),
+				XpKilled: r.GetInt("XP_KILLED"),
+				XpNext: r.GetInt("XP_NEXT"),
+				ImmunitiesBySource: immune.TryGetValue(unitId, out var im) ? im : Array.Empty<ImmunityGrant>(),
+				ImmunitiesByClass: immuneCat.TryGetValue(unitId, out var ic) ? ic : Array.Empty<ImmunityGrant>(),
+				PrevId: Ref(r.GetString("PREV_ID")))
 			{
 				Category = r.GetInt("UNIT_CAT"),
 				Branch = r.GetInt("BRANCH"),
@@ -73,19 +73,19 @@ public static class RulesLoader
 
 		// 4) Постоянные боя (GVARS.DBF, одна запись).
 		var v = GameTables.Read(globalsDir, "GVars.dbf").Rows[0];
-		// Only the first GVars row is read, and an empty table fails there. The defense and attack
-		// ratios are fixed numbers, not read from the table.
+		// Only the first GVars row is read, and an empty table fails there. The damage, armour and
+		// leader-bonus caps are fixed numbers, not read from the table.
 		var constants = new RulesConstants(
-			batInit: v.GetInt("BAT_INIT"),
-			batDamage: v.GetInt("BAT_DAMAGE"),
-			defenseNumerator: 300, defenseDenominator: 90, attackNumerator: 100,
-			batLowerDefense: v.GetInt("DFENDBONUS"),
-			batRetreatThreshold: v.GetInt("BAT_BREAK"),
-			batRetreatPenalty: v.GetInt("BAT_BMODIF"),
-			batBoost: [v.GetInt("BATBOOSTD1"), v.GetInt("BATBOOSTD2"), v.GetInt("BATBOOSTD3"), v.GetInt("BATBOOSTD4")],
-			batLower: [v.GetInt("BATLOWERD1"), v.GetInt("BATLOWERD2")],
-			batLowerInitiative: v.GetInt("BATLOWERI1"),
-			batRound: v.GetInt("BAT_ROUND"));
+			BatInit: v.GetInt("BAT_INIT"),
+			BatDamage: v.GetInt("BAT_DAMAGE"),
+			MaxDamage: 300, MaxArmor: 90, LeaderBonusMaxDamage: 100,
+			DefendBonus: v.GetInt("DFENDBONUS"),
+			BatBreak: v.GetInt("BAT_BREAK"),
+			BatBmodif: v.GetInt("BAT_BMODIF"),
+			BatBoostDamage: [v.GetInt("BATBOOSTD1"), v.GetInt("BATBOOSTD2"), v.GetInt("BATBOOSTD3"), v.GetInt("BATBOOSTD4")],
+			BatLowerDamage: [v.GetInt("BATLOWERD1"), v.GetInt("BATLOWERD2")],
+			BatLowerIni: v.GetInt("BATLOWERI1"),
+			BatRound: v.GetInt("BAT_ROUND"));
 
 		var summons = Summons(globalsDir);
 		// 5) Модификаторы.
@@ -198,11 +198,11 @@ public static class RulesLoader
 			// TryAdd compares IDs case-insensitively, so IDs that differ only in case also count
 			// as a duplicate.
 			if (!result.TryAdd(id, new DynUpgrade(id, Bank.Parse(r.GetString("ENROLL_C")),
-				    hit: r.GetInt("HIT_POINT"), armor: r.GetInt("ARMOR"), regen: r.GetInt("REGEN"),
-				    xpKilled: r.GetInt("XP_KILLED"), xpNext: r.GetInt("XP_NEXT"),
-				    move: r.GetInt("MOVE"), negotiate: r.GetInt("NEGOTIATE"),
-				    damage: r.GetInt("DAMAGE"), heal: r.GetInt("HEAL"),
-				    initiative: r.GetInt("INITIATIVE"), power: r.GetInt("POWER"))))
+				    HitPoints: r.GetInt("HIT_POINT"), Armor: r.GetInt("ARMOR"), Regen: r.GetInt("REGEN"),
+				    XpKilled: r.GetInt("XP_KILLED"), XpNext: r.GetInt("XP_NEXT"),
+				    Move: r.GetInt("MOVE"), Negotiate: r.GetInt("NEGOTIATE"),
+				    Damage: r.GetInt("DAMAGE"), Heal: r.GetInt("HEAL"),
+				    Initiative: r.GetInt("INITIATIVE"), Power: r.GetInt("POWER"))))
 				throw new InvalidDataException($"GDynUpgr.DBF: UPGRADE_ID \"{id}\" встречается дважды");
 		}
 

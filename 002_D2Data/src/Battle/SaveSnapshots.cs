@@ -6,7 +6,7 @@ using System.Text.Json;
 using Kaitai;
 using D2.Data.Corpus;
 using Scenario = D2.Data.Sg.SgFile;
-using Kaitai.Sg;
+using static Kaitai.Sg;
 using D2.Rules.Battle;
 using D2.Rules.Magic;
 using D2.Rules.Map;
@@ -310,7 +310,7 @@ public sealed class SaveSnapshots
 
     static bool DifferOnlyBy(IReadOnlyList<SavedUnit> seen, IReadOnlySet<string> levelGranted)
     {
-        var common = seen.Select(u => u.Modifiers)
+        var common = seen.Select(u => u.Modifiers.AsEnumerable())
             .Aggregate((a, b) => a.Intersect(b, StringComparer.OrdinalIgnoreCase))
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
         foreach (SavedUnit u in seen)
@@ -580,7 +580,7 @@ public sealed class SaveSnapshots
         if (cast.Target.Length > 0)
         {
             return tables.Items.TryGetValue(cast.Origin, out Item? item)
-                && item.Category == ItemCategory.Potion
+                && item.IsPotion
                 && item.PotionModifierId.Length > 0
                     ? (item.PotionModifierId, new HashSet<string>([cast.Target], StringComparer.OrdinalIgnoreCase))
                     : null;

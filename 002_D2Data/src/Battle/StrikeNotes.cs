@@ -88,7 +88,7 @@ public sealed class StrikeNotes
         AttackClass.LowerDamage => "X008TA0012",
         AttackClass.LowerInitiative => "X008TA0013",
         AttackClass.Poison => "X008TA0026",
-        AttackClass.Frost => "X008TA0027",
+        AttackClass.Frostbite => "X008TA0027",
         AttackClass.Blister => "X160TA0011",
         AttackClass.BestowWards => "X160TA0013",
         AttackClass.Shatter => "X160TA0019",
@@ -233,7 +233,7 @@ public sealed class StrikeNotes
         string? id = tick.Class switch
         {
             AttackClass.Poison => "X008TA0014",
-            AttackClass.Frost => "X008TA0015",
+            AttackClass.Frostbite => "X008TA0015",
             AttackClass.Blister => "X160TA0022",
             _ => null,
         };
@@ -309,10 +309,10 @@ public sealed class StrikeNotes
         AttackType landed = EffectiveStats.OfAttack(attack, striker.Chain).Attack;
         if (!Immunity.Checked(landed.Class)) return Shield.None;
         (ImmunityLevel source, ImmunityLevel secondary) = Immunity.LevelsFor(target, landed.Source, landed.Class);
-        if (source == ImmunityLevel.Immune || secondary == ImmunityLevel.Immune)
+        if (source == ImmunityLevel.Always || secondary == ImmunityLevel.Always)
             return Shield.Immune;
-        return source == ImmunityLevel.Resist && Immunity.OnceLive(target, landed.Source)
-                || secondary == ImmunityLevel.Resist && Immunity.OnceLive(target, landed.Class)
+        return source == ImmunityLevel.Once && Immunity.OnceLive(target, landed.Source)
+                || secondary == ImmunityLevel.Once && Immunity.OnceLive(target, landed.Class)
             ? Shield.Ward
             : Shield.None;
     }

@@ -1,4 +1,3 @@
-using D2.Data.Binary;
 using D2.Rules.Map;
 
 namespace D2.Data.Corpus;

@@ -45,3 +45,13 @@ public sealed record BattleEndEvent(
 
 /// <summary>Token AUTOBATTLE_FORCED — session flag.</summary>
 public sealed record AutobattleForcedEvent(long Seq, long Tid) : CorpusEvent(Seq, Tid);
+
+/// <summary>
+/// One battle out of the journal: its BATTLE_START, the BATTLE_END (null when the journal ends
+/// before it) and every event between them in seq order, the start and end included.
+/// </summary>
+public sealed record Battle(BattleStartEvent Start, BattleEndEvent? End, IReadOnlyList<CorpusEvent> Events)
+{
+    /// <summary>The unit catalogue of the battle's first BATTLE_UNITS; null when it has none (v1 journals, a cut battle).</summary>
+    public IReadOnlyList<UnitIdentity>? Units => Events.OfType<BattleUnitsEvent>().FirstOrDefault()?.Units;
+}

@@ -108,9 +108,3 @@ public sealed record GateAttemptEvent(long Seq, long Tid, string Site, string Ob
 public sealed record UiInputEvent(long Seq, long Tid, string Kind, byte[] Xb,
         long X, long Y, string? Object, long TextChannel, byte[]? TextPayload)
     : CorpusEvent(Seq, Tid);
-
-/// <summary>
-/// Only Seq, Tid and Kind are typed here, so a recording whose kind this reader does not recognise
-/// still yields an event in its sequence position instead of failing the load.
-/// </summary>
-public sealed record UnknownEvent(long Seq, long Tid, string Kind) : CorpusEvent(Seq, Tid);

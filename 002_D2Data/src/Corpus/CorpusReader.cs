@@ -637,6 +637,7 @@ public static partial class CorpusReader
         long? NL(string n)           => GetLongOrNull(root, ev, seq, n);
         long? NLA(string n)          => root.TryGetProperty(n, out var v) ? GetLongOrNull(root, ev, seq, n) : null;
         string? NS(string n)         => GetStringOrNull(root, ev, seq, n);
+        bool B(string n)             => GetBool(root, ev, seq, n);
         bool? NB(string n)           => GetBoolOrNull(root, ev, seq, n);
         double? NF(string n)         => Double(GetObject(root, ev, seq, n));
         JsonElement O(string n)      => GetObject(root, ev, seq, n);

@@ -148,6 +148,71 @@ public static partial class JournalCache
             Battles = new Lazy<IReadOnlyList<Battle>>(() => CorpusReader.BattlesOf(All()));
         }
 
+        /// Один проход по файлу: начало и длина каждой непустой строки (без перевода строки) и её вид по
+        /// <see cref="KindOf"/>; сами строки не разбираются.
+        public static Journal Index(string path, DateTime written, long length)
+        {
+            var starts = new List<long>();
+            var lengths = new List<int>();
+            var kinds = new List<int>();
+            var ids = new Dictionary<string, int>(StringComparer.Ordinal);
+            var names = ids.GetAlternateLookup<ReadOnlySpan<char>>();
+            var name = new char[128];
+            byte[] buffer = new byte[1 << 16];
+            int filled = 0;   // bytes held in buffer
+            long origin = 0;  // file offset of buffer[0]
+            using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 1, FileOptions.SequentialScan))
+            {
+                int head = 0;  // start of the current line in buffer
+                int scan = 0;  // where the search for '\n' resumes
+                bool eof = false;
+                while (true)
+                {
+                    int nl = buffer.AsSpan(scan, filled - scan).IndexOf((byte)'\n');
+                    if (nl >= 0 || eof)
+                    {
+                        int end = nl >= 0 ? scan + nl : filled;
+                        Add(buffer.AsSpan(head, end - head), origin + head);
+                        if (nl < 0) break;
+                        head = scan = end + 1;
+                        continue;
+                    }
+                    // No full line in the buffer: move the tail to the front, grow for a line longer than the buffer.
+                    if (head > 0)
+                    {
+                        buffer.AsSpan(head, filled - head).CopyTo(buffer);
+                        origin += head;
+                        filled -= head;
+                        head = 0;
+                    }
+                    else if (filled == buffer.Length)
+                        Array.Resize(ref buffer, (int)Math.Min(Array.MaxLength, (long)buffer.Length * 2));
+                    scan = filled;
+                    int read = stream.Read(buffer, filled, buffer.Length - filled);
+                    if (read == 0) eof = true;
+                    filled += read;
+                }
+            }
+            // Смещения годны только для файла той длины, под которую заведён ключ кэша.
+            if (origin + filled != length)
+                throw new InvalidOperationException($"{path}: журнал переписан, пока строился указатель");
+            return new Journal(path, written, length, starts, lengths, kinds, ids);
+
+            void Add(ReadOnlySpan<byte> line, long start)
+            {
+                // As File.ReadLines: a UTF-8 BOM before the first line, a trailing CR and empty lines are dropped.
+                if (start == 0 && line is [0xEF, 0xBB, 0xBF, ..]) { line = line[3..]; start = 3; }
+                if (line.EndsWith("\r"u8)) line = line[..^1];
+                if (line.Length == 0) return;
+                starts.Add(start);
+                lengths.Add(line.Length);
+                kinds.Add(KindOf(line, ids, names, name));
+            }
+        }
+
+        /// Разобраны ли уже события этого вида.
+        private bool Warm(int kind) => Volatile.Read(ref _parsed[kind]) != null;
+
         /// Вид строки — номер её идентификатора; новый идентификатор получает следующий номер, строка без него — -1.
         private static int KindOf(ReadOnlySpan<byte> line, Dictionary<string, int> ids,
             Dictionary<string, int>.AlternateLookup<ReadOnlySpan<char>> names, Span<char> buffer)

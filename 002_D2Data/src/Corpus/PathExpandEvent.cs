@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Text.Json.Serialization;
-using D2.Rules;
 
 namespace D2.Data.Corpus;
 

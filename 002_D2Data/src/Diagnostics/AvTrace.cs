@@ -1,4 +1,3 @@
-using D2.Data.Assets;
 using D2.Rules.Battle;
 using D2.Rules.Map;
 using static System.FormattableString;

@@ -66,15 +66,15 @@ public static class DaySnapshot
         var units = ids
             .Select(id => map.Units.GetValueOrDefault(id)).OfType<MapUnit>()
             .Where(u => u.Hp > 0).ToList();
-        // The capital is the first Castle in site order, or null when there is none. Duplicate
-        // Lair ids make ToDictionary throw. "leaders" counts stacks, not units.
+        // The capital is the first Capital in site order, or null when there is none. Duplicate
+        // Village ids make ToDictionary throw. "leaders" counts stacks, not units.
         var s = new Dictionary<string, object?>
         {
             ["bank"] = Values(p.Bank),
-            ["capital"] = sites.FirstOrDefault(f => f.Kind == SiteKind.Castle)?.Id,
-            ["villages"] = sites.Where(f => f.Kind == SiteKind.Lair).OrderBy(f => f.Id, StringComparer.Ordinal)
+            ["capital"] = sites.FirstOrDefault(f => f.Kind == SiteKind.Capital)?.Id,
+            ["villages"] = sites.Where(f => f.Kind == SiteKind.Village).OrderBy(f => f.Id, StringComparer.Ordinal)
                 .ToDictionary(f => f.Id, f => f.Size ?? 0),
-            ["riot"] = sites.Where(f => f.Kind == SiteKind.Lair && Fortifications.Rioting(f.RiotTurn))
+            ["riot"] = sites.Where(f => f.Kind == SiteKind.Village && Fortifications.Rioting(f.RiotTurn))
                 .Select(f => f.Id).ToList(),
             ["stacks"] = stacks.Count,
             ["units"] = units.Count,

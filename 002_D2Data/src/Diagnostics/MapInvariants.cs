@@ -1,7 +1,6 @@
 using System.Runtime.CompilerServices;
 using D2.Data.Battle;
 using D2.Data.Play;
-using D2.Rules;
 using D2.Rules.Magic;
 using D2.Rules.Map;
 using D2.Rules.Units;
@@ -30,11 +29,11 @@ public static class MapInvariants
         foreach (MapStack s in map.Stacks.Values)
             yield return new(s.Id, s.UnitIds, s.Slots, StackCapacity(map, s, book));
         foreach (MapSite site in map.Sites.Where(s => !s.Gone &&
-            s.Kind is SiteKind.Merchant or SiteKind.Guarded or SiteKind.Ruin))
+            s.Kind is SiteKind.Merchant or SiteKind.Village or SiteKind.Ruin))
         {
-            // A guarded site's garrison size comes from the rules by its size, with no size
+            // A village's garrison size comes from the rules by its size, with no size
             // counted as 1. Merchants and ruins get the whole grid.
-            int max = site.Kind == SiteKind.Guarded
+            int max = site.Kind == SiteKind.Village
                 ? Fortifications.GarrisonCapacity(site.Size ?? 1)
                 : 6;
             yield return new(site.Id, site.Guards, site.GuardSlots, max);
@@ -100,8 +99,8 @@ public static class MapInvariants
         var mods = leader.Modifiers.Select(m => book.Rules.Modifiers?.GetValueOrDefault(m))
             .OfType<Modifier>().ToList();
         // Whatever the rules grant, a stack never holds more than the grid.
-        return Math.Min(EffectiveStats.OfStack(mods, outposts: 0, pathfinding: 0,
-            leadership).Capacity, Cells);
+        return Math.Min(EffectiveStats.OfStack(mods, 0, 0,
+            leadership).Leadership, Cells);
     }
 
     private static void Groups(MapState map, GameBook? book, List<Violation> found)
@@ -245,7 +244,7 @@ public static class MapInvariants
                 continue;
             if (!sites.TryGetValue(s.Inside, out MapSite? site))
                 found.Add(new("inside", s.Id, "внутри " + s.Inside + ", а такого объекта нет"));
-            else if (site.Kind is SiteKind.Merchant or SiteKind.Guarded &&
+            else if (site.Kind is SiteKind.Merchant or SiteKind.Village &&
                 !site.StackId.Equals(s.Id, StringComparison.OrdinalIgnoreCase))
                 found.Add(new("inside", s.Id, "внутри " + site.Id +
                     ", а визитёр там " + (site.StackId.Length > 0 ? site.StackId : "-")));

@@ -96,7 +96,7 @@ public static class GameImport
                 // The index counts chapters after sorting by SCEN_NO, so elf briefing names are
                 // 1-based: the third chapter gets BRIEFEL3. A campaign with no CScen rows gets an
                 // empty chapter list.
-                info.Chapters = [.. chapters[Str(r, "CAMP_ID")].OrderBy(c => Int(c, "SCEN_NO"))
+                info = info with { Chapters = [.. chapters[Str(r, "CAMP_ID")].OrderBy(c => Int(c, "SCEN_NO"))
                     .Select((c, index) =>
                     {
                         // SCEN_ID is only trimmed, unlike Str, which also upper-cases.
@@ -109,7 +109,7 @@ public static class GameImport
                         return new ChapterInfo(Int(c, "SCEN_NO"),
                             Scenario(sg, id, "", typeById, _ => chapterEnding),
                             Str(c, "SMK_BRIEF"), Str(c, "WAV_WIN"), briefing);
-                    })];
+                    })] };
                 return info;
             }));
         return list;

@@ -32,20 +32,20 @@ public static class BattleFaces
     {
         // Only these faces take a tint; any other face leaves the tile white without consulting
         // Color, so a colour added there for a new face also needs the face listed here.
-        bool indexed = face is BattleFace.Warded or BattleFace.Armored
+        bool indexed = face is BattleFace.Warded or BattleFace.Shielded
             or BattleFace.Missed or BattleFace.Healed
-            or BattleFace.Burned or BattleFace.Normal
-            or BattleFace.LowerDamage or BattleFace.Dying
-            or BattleFace.LowerInitiative or BattleFace.Silenced
+            or BattleFace.Plain or BattleFace.Normal
+            or BattleFace.LowerDamage or BattleFace.Experience
+            or BattleFace.LowerInitiative or BattleFace.Petrified
             or BattleFace.Poisoned or BattleFace.Frostbitten
-            or BattleFace.Blistered or BattleFace.Drain
-            or BattleFace.Boosted or BattleFace.Blind
-            or BattleFace.Deaf or BattleFace.Transformed
+            or BattleFace.Blistered or BattleFace.DrainHealed
+            or BattleFace.Boosted or BattleFace.Waited
+            or BattleFace.Pass or BattleFace.Transformed
             or BattleFace.Revived or BattleFace.Summoned
             or BattleFace.GiveAttack;
         // These faces get a wound variant drawn above them while the unit is wounded; every other
         // face draws alone.
-        bool warded = face is BattleFace.Shattered or BattleFace.Burned
+        bool warded = face is BattleFace.Shattered or BattleFace.Plain
             or BattleFace.Normal or BattleFace.Poisoned
             or BattleFace.Frostbitten or BattleFace.Blistered
             or BattleFace.Hit or BattleFace.DrainLevel;
@@ -61,19 +61,19 @@ public static class BattleFaces
     /// <summary>The whole-tile tint for a face.</summary>
     public static UiColor Color(BattleFace face) => face switch
     {
-        BattleFace.Warded or BattleFace.Shattered or BattleFace.Thorns
+        BattleFace.Warded or BattleFace.Shattered or BattleFace.Banished
             => new UiColor(0xFF, 0x00, 0x00),
-        BattleFace.Armored or BattleFace.Toughened
+        BattleFace.Shielded or BattleFace.Defending
             => new UiColor(0xFF, 0xFF, 0x00),
-        BattleFace.Blind or BattleFace.Deaf or BattleFace.Missed
+        BattleFace.Waited or BattleFace.Pass or BattleFace.Missed
             => new UiColor(0x00, 0x00, 0xFF),
-        BattleFace.Drain or BattleFace.Healed
+        BattleFace.DrainHealed or BattleFace.Healed
             => new UiColor(0x00, 0xFF, 0x00),
-        BattleFace.Burned or BattleFace.Normal
+        BattleFace.Plain or BattleFace.Normal
             => new UiColor(0x80, 0x80, 0x80),
-        BattleFace.Dying
+        BattleFace.Experience
             => new UiColor(0xFF, 0xFF, 0x40),
-        BattleFace.Silenced or BattleFace.Paralyzed or BattleFace.Transformed
+        BattleFace.Petrified or BattleFace.Paralyzed or BattleFace.Transformed
             => new UiColor(0xFF, 0x00, 0xFF),
         BattleFace.Poisoned
             => new UiColor(0x80, 0x80, 0x00),
@@ -111,12 +111,12 @@ public static class BattleFaces
             return BattleFace.Poisoned;
         }
 
-        if (HasDot(unit, AttackClass.NumbCold))
+        if (HasDot(unit, AttackClass.Frostbite))
         {
             return BattleFace.Frostbitten;
         }
 
-        if (HasDot(unit, AttackClass.BurnDamage))
+        if (HasDot(unit, AttackClass.Blister))
         {
             return BattleFace.Blistered;
         }
@@ -146,27 +146,27 @@ public static class BattleFaces
         // A null class, or any class not listed, falls to the default and shows Hit.
         BattleFace face = cls switch
         {
-            AttackClass.Paralyze or AttackClass.MultiInfected
+            AttackClass.Paralyze or AttackClass.Petrify
                 => BattleFace.Paralyzed, // face untouched
             AttackClass.Heal => BattleFace.Healed,
-            AttackClass.Boost => BattleFace.Boosted,
-            AttackClass.Lower => BattleFace.LowerDamage,
+            AttackClass.BoostDamage => BattleFace.Boosted,
+            AttackClass.LowerDamage => BattleFace.LowerDamage,
             AttackClass.LowerInitiative => BattleFace.LowerInitiative,
             AttackClass.Poison => BattleFace.Poisoned,
-            AttackClass.NumbCold => BattleFace.Frostbitten,
-            AttackClass.BurnDamage => BattleFace.Blistered,
-            AttackClass.Ward => BattleFace.Warded,
-            AttackClass.DisarmTraps => BattleFace.Shattered,
+            AttackClass.Frostbite => BattleFace.Frostbitten,
+            AttackClass.Blister => BattleFace.Blistered,
+            AttackClass.BestowWards => BattleFace.Warded,
+            AttackClass.Shatter => BattleFace.Shattered,
             AttackClass.Revive => BattleFace.Revived,
-            AttackClass.CureCauses => BattleFace.Cured,
+            AttackClass.Cure => BattleFace.Cured,
             AttackClass.Drain => BattleFace.DrainLevel,
             AttackClass.GiveAttack => BattleFace.GiveAttack,
-            AttackClass.Wormify or AttackClass.Toadify
-                or AttackClass.Bugify => BattleFace.Transformed,
+            AttackClass.TransformSelf or AttackClass.TransformOther
+                or AttackClass.Doppelganger => BattleFace.Transformed,
             AttackClass.Summon => BattleFace.Summoned,
             _ => BattleFace.Hit,
         };
-        // Paralyze and MultiInfected return null, so the resting face stays as it was.
+        // Paralyze and Petrify return null, so the resting face stays as it was.
         if (face is BattleFace.Paralyzed)
         {
             return null;
@@ -184,7 +184,7 @@ public static class BattleFaces
         cls switch
         {
             AttackClass.Poison => BattleFace.Poisoned,
-            AttackClass.NumbCold => BattleFace.Frostbitten,
+            AttackClass.Frostbite => BattleFace.Frostbitten,
             _ => BattleFace.Blistered,
         },
         false);

@@ -41,13 +41,13 @@ public sealed record BattleMarkSets(
         if (_last is { } hit && hit.Book == book) return hit.Sets;
         BattleMarkSets sets = new(
             Set(book.Spells.Values
-                .Where(s => s.Category == SpellCategory.Readings)
+                .Where(s => s.Category == SpellCategory.Boost)
                 .Select(s => s.ModifierId)),
             Set(book.Spells.Values
-                .Where(s => s.Category == SpellCategory.Curses)
+                .Where(s => s.Category == SpellCategory.Lower)
                 .Select(s => s.ModifierId)),
             Set(book.Items.Values
-                .Where(i => i.Category == ItemCategory.Potions)
+                .Where(i => i.Category == ItemCategory.PotionBoost)
                 .Select(i => i.PotionModifierId)));
         _last = (book, sets);
         return sets;

@@ -145,7 +145,7 @@ public static class BattlePanel
             icons.Add((unit.BoostDamageLevel - 1, $"FIBOOST{unit.BoostDamageLevel}"));
         }
 
-        if (HasDot(unit, AttackClass.Frost))
+        if (HasDot(unit, AttackClass.Frostbite))
         {
             icons.Add((5, "FIFROSTBITE"));
         }

@@ -84,29 +84,29 @@ public sealed partial class BattleScene
     /// <summary>Коды анимаций, что идут при попадании, по виду эффекта.</summary>
     private static readonly Dictionary<AttackClass, string> ClassCodes = new()
     {
-        [AttackClass.Slow] = "PARA",
-        [AttackClass.Stun] = "PETR",
-        [AttackClass.PhysicalDamage] = "DAMA",
+        [AttackClass.Paralyze] = "PARA",
+        [AttackClass.Petrify] = "PETR",
+        [AttackClass.Damage] = "DAMA",
         [AttackClass.Drain] = "DRAN",
         [AttackClass.Heal] = "HEAL",
         [AttackClass.Fear] = "FEAR",
-        [AttackClass.MagicResistance] = "BDAM",
-        [AttackClass.Disable] = "LDAM",
-        [AttackClass.Decompose] = "LINI",
+        [AttackClass.BoostDamage] = "BDAM",
+        [AttackClass.LowerDamage] = "LDAM",
+        [AttackClass.LowerInitiative] = "LINI",
         [AttackClass.Poison] = "POIS",
-        [AttackClass.EnergyWeb] = "FBIT",
+        [AttackClass.Frostbite] = "FBIT",
         [AttackClass.Blister] = "BLIS",
-        [AttackClass.BurningWord] = "BWRD",
+        [AttackClass.BestowWards] = "BWRD",
         [AttackClass.Shatter] = "SHAT",
-        [AttackClass.Resurrection] = "RVIV",
-        [AttackClass.Undead] = "DOVR",
-        [AttackClass.Curing] = "CURE",
+        [AttackClass.Revive] = "RVIV",
+        [AttackClass.DrainOverflow] = "DOVR",
+        [AttackClass.Cure] = "CURE",
         [AttackClass.Summon] = "SUMM",
-        [AttackClass.DemonLevel] = "DLVL",
-        [AttackClass.GroupAttackKill] = "GATK",
-        [AttackClass.TimeStop] = "TSLF",
-        [AttackClass.Entropy] = "TOTH",
-        [AttackClass.DispelEnchantment] = "DPEL",
+        [AttackClass.DrainLevel] = "DLVL",
+        [AttackClass.GiveAttack] = "GATK",
+        [AttackClass.TransformSelf] = "TSLF",
+        [AttackClass.TransformOther] = "TOTH",
+        [AttackClass.Doppelganger] = "DPEL",
     };
 
     /// <summary>
@@ -172,6 +172,9 @@ public sealed partial class BattleScene
         if (BothPanels || SpotShown) return attacker == Layout.OwnAttacks ? !mainLeft : mainLeft;
         return attacker == MainShowsAttackers ? mainLeft : null;
     }
+
+    /// <summary>Показано ли табло этой стороны.</summary>
+    public bool PanelShown(bool attacker) => PanelLeft(attacker) is not null;
 
     public bool ActiveFaceLeft(bool attacker) => attacker == Layout.OwnAttacks;
 
@@ -651,8 +654,8 @@ public sealed partial class BattleScene
 
     /// <summary>Помогающие атаки, для которых выделяются свои.</summary>
     public static bool SupportFrame(AttackClass cls) =>
-        cls is AttackClass.Heal or AttackClass.MagicResistance or AttackClass.Resurrection
-            or AttackClass.Curing or AttackClass.GroupAttackKill or AttackClass.BurningWord;
+        cls is AttackClass.Heal or AttackClass.BoostDamage or AttackClass.Revive
+            or AttackClass.Cure or AttackClass.GiveAttack or AttackClass.BestowWards;
 
     /// <summary>Показываются ли предметы лидера в ход игрока.</summary>
     public static bool ShowsItems(BattleUnit? unit, bool humanTurn) =>

@@ -239,6 +239,33 @@ public sealed partial class MapScene {
         return layers;
     }
 
+    /// <summary>A stack on its cell: the leader's picture for its facing, standing or moving, its
+    /// shadow and the banner of its subrace. Left out: a stack inside a fortress, the stack the
+    /// scene hides, another player's invisible stack when there is a viewer, and a stack with
+    /// nobody alive.</summary>
+    private void AddStack(StackLook s, bool moving) {
+        if (s.Inside.Length > 0 || !s.AnyAlive || s.LeaderType.Length == 0) return;
+        if (_hidden is not null && s.Id.Equals(_hidden, StringComparison.OrdinalIgnoreCase)) return;
+        if (s.Invisible && _viewer is not null
+            && !s.Owner.Equals(_viewer, StringComparison.OrdinalIgnoreCase)) return;
+        // A leader that cannot swim is drawn afloat on water: G000UU0001MOVE3 walks facing 3,
+        // G000UU0001WMOV3 is the same step on water.
+        var water = IsWater(s.X, s.Y) && !SwimsBonus(s.LeaderType);
+        var action = (moving, water) switch {
+            (true, false) => "MOVE",
+            (false, false) => "STOP",
+            (true, true) => "WMOV",
+            _ => "WSTP",
+        };
+        var art = string.Create(CultureInfo.InvariantCulture, $"{s.LeaderType}{action}{s.Facing}");
+        Add(Unit(), art, "STACKS", s.X, s.Y, 1, 1, s.Id);
+        Add(Unit(), art + "S", "STACKS_SHADOW", s.X, s.Y, 1, 1, s.Id, shadow: true, quiet: true);
+        // The banner number comes from the subrace; a subrace without one carries no banner.
+        if (_looks.Banners.TryGetValue(s.Subrace, out var banner))
+            Obj(string.Create(CultureInfo.InvariantCulture, $"BANNER{banner:00}"), "BANNERS", s.X, s.Y, 1, 1, s.Id,
+                quiet: true);
+    }
+
     /// <summary>The archive that holds the unit art.</summary>
     private static string Unit() => "IsoUnit";
 
@@ -268,7 +295,7 @@ public sealed partial class MapScene {
         for (int x = 0; x < map.Size; x++)
             for (int y = 0; y < map.Size; y++) {
                 var cell = map.Tiles[x, y];
-                if (cell.Ground != Ground.Land || cell.Terrain is < 1 or > 6) continue;
+                if (cell.Ground != Ground.Forest || cell.Terrain is < 1 or > 6) continue;
                 // Terrain 2, group 3 and image 7 give DWF0307.
                 Add("IsoTerrn", $"{TerrainCodes[cell.Terrain]}F{_looks.TreeGroup[x, y]:00}{_looks.TreeImage[x, y]:00}",
                     "TREES", x, y, 1, 1, $"лес {x},{y}");

@@ -100,7 +100,7 @@ public sealed class MiniMap {
         // Water is filled even when hidden, and the fog pass paints over it later.
         if (tile.Ground == Ground.Water) Fill(image, x, y, "ISOWA");
         else if (hidden) return;
-        else Fill(image, x, y, tile.Ground == Ground.Cliff ? "ISOMO"
+        else Fill(image, x, y, tile.Ground == Ground.Mountain ? "ISOMO"
             : Shore(x, y) ? "ISOWB" : Pattern(tile));
     }
 

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Linq;
+using D2.Data.Gfx;
 using Microsoft.Win32.SafeHandles;
 
 namespace D2.Data.Import;
@@ -257,5 +258,28 @@ public sealed class FfArchive : IDisposable
 
 /// <summary>Файл архива *.FF: id записи, имя, размер и смещение данных.</summary>
 public sealed record FfEntry(int Id, string Name, int Size, long Offset);
+
+/// <summary>
+/// Кадр из -IMAGES.OPT: базовый лист, размер, части и два поля заголовка блока — байт палитры
+/// и 16-битное число режима наложения.
+/// </summary>
+public sealed record FfFrame(string Name, int BaseFileId, string BaseName, int Width, int Height,
+    byte Palette, short Cycle, IReadOnlyList<FfPiece> Pieces)
+{
+    /// <summary>
+    /// A non-zero palette byte marks a keyed palette sheet: index 0 is the transparent key, and
+    /// PngCodec paints it magenta so that CutKey clears it. Zero means the sheet keeps its own
+    /// colours.
+    /// </summary>
+    public int? TransparentIndex => Palette != 0 ? 0 : null;
+
+    /// <summary>
+    /// The block's 16-bit mode as a catalogue opacity: 1..255 is an alpha, 300 additive and 400
+    /// subtractive (GfxAssets.BlendOf). Any other value, 0 included, is unknown and gives null, so
+    /// the catalogue leaves the frame opaque rather than hiding it.
+    /// </summary>
+    public int? Opacity => Cycle is >= 1 and <= 255 or Gfx.GfxAssets.AddOpacity or Gfx.GfxAssets.SubtractOpacity
+        ? Cycle : null;
+}
 
 public readonly record struct FfPiece(int FrameX, int FrameY, int BaseX, int BaseY, int W, int H);

@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.IO;
+using D2.Data.Gfx;
 
 namespace D2.Data.Import;
 

@@ -1,5 +1,4 @@
 using System.Text;
-using D2.Gfx;
 
 namespace D2.Data.Import;
 

@@ -1,3 +1,5 @@
+using D2.Data.Gfx;
+
 namespace D2.Data.Import;
 
 /// <summary>Image encoding and decoding.</summary>

@@ -63,4 +63,25 @@ public static partial class ImportFiles
         Rename(built, final);
         if (Directory.Exists(old)) Directory.Delete(old, recursive: true);
     }
+
+    /// <summary>
+    /// Переименование каталога. Антивирус или индексатор может ненадолго держать файл внутри,
+    /// поэтому неудача повторяется несколько раз с паузой; последняя ошибка уходит наружу.
+    /// </summary>
+    private static void Rename(string from, string to)
+    {
+        const int Attempts = 5;
+        for (int attempt = 1; ; attempt++)
+        {
+            try
+            {
+                Directory.Move(from, to);
+                return;
+            }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException && attempt < Attempts)
+            {
+                Thread.Sleep(100 * attempt);
+            }
+        }
+    }
 }

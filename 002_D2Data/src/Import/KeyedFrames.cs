@@ -2,6 +2,8 @@ using System.Buffers.Binary;
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text;
+using D2.Data.Gfx;
+using D2.Data.Dbf;
 
 namespace D2.Data.Import;
 
@@ -129,7 +131,7 @@ public static class KeyedFrames
 }
 
 /// <summary>Локализованные имена: <c>leader-names.en/ru.json</c>.</summary>
-/// <remarks>Tleader.dbf читается вручную: заголовок dBASE и записи фиксированной ширины.</remarks>
+/// <remarks>Tleader.dbf читается как текст полей (<see cref="DbfTable.ReadText"/>): заголовок dBASE и записи фиксированной ширины.</remarks>
 public static class LeaderNamesImport
 {
     public const string Step = "leader-names";
@@ -191,65 +193,20 @@ public static class LeaderNamesImport
             : throw new InvalidDataException($"{path}: нет поля {name}");
     }
 
-    /// <summary>Заголовок dBASE читается вручную: число записей, смещение первой записи
-    /// и ширина записи берутся из заголовка, описания полей идут по 32 байта до 0x0D.</summary>
+    /// <summary>Записи таблицы dBASE (<see cref="DbfTable.ReadText"/>) как текст полей без
+    /// пробелов по краям.</summary>
     internal static List<Dictionary<string, string>> ReadDbf(string path, Encoding encoding)
     {
         ArgumentNullException.ThrowIfNull(encoding);
-        var data = File.ReadAllBytes(path);
-        if (data.Length < 32)
-            throw new InvalidDataException($"{path}: не dBASE (короче заголовка)");
-        // Offset 4 holds the record count, 8 the header length (first record offset), 10 the
-        // record width.
-        var count = BinaryPrimitives.ReadUInt32LittleEndian(data.AsSpan(4));
-        var dataAt = BinaryPrimitives.ReadUInt16LittleEndian(data.AsSpan(8));
-        var width = BinaryPrimitives.ReadUInt16LittleEndian(data.AsSpan(10));
-
-        // описания полей: имя, длина, по 32 байта, после идёт возврат каретки
-        var fields = new List<(string Name, int Length)>();
-        var at = 32;
-        for (;;)
-        {
-            if (at >= data.Length)
-                throw new InvalidDataException($"{path}: заголовок полей без конца (0x0D)");
-            if (data[at] == 0x0D)
-                break;
-            // Needs the byte at offset 16 of the descriptor, the field length, 0..255; names are
-            // the first 11 bytes up to a zero byte.
-            if (at + 17 > data.Length)
-                throw new InvalidDataException($"{path}: описание поля обрывается");
-            var span = data.AsSpan(at, 11);
-            var zero = span.IndexOf((byte)0);
-            fields.Add((Encoding.ASCII.GetString(zero < 0 ? span : span[..zero]), data[at + 16]));
-            at += 32;
-        }
-
+        var (fields, records) = DbfTable.ReadText(path, encoding);
         var rows = new List<Dictionary<string, string>>();
-        for (ulong i = 0; i < count; i++)
+        foreach (var record in records)
         {
-            // In long so count times width cannot overflow before the bounds check.
-            var start = dataAt + ((long)i * width);
-            if (start + width > data.Length)
-                throw new InvalidDataException($"{path}: запись {i} за концом файла");
-            // первый байт записи — признак удаления: '*' — запись удалена
-            var record = data.AsSpan((int)start, width);
-            if (record.Length > 0 && record[0] == 0x2A)
-                continue;
-
             var row = new Dictionary<string, string>(StringComparer.Ordinal);
-            // Skips the deletion-flag byte; fields follow in descriptor order.
-            var position = 1;
-            foreach (var (name, length) in fields)
-            {
-                // поле, выходящее за ширину записи, обрезается по её концу
-                var available = Math.Clamp(record.Length - position, 0, length);
-                // Every field type is read as trimmed text; a repeated field name keeps the last
-                // value.
-                row[name] = PyCompat.Strip(encoding.GetString(
-                    record.Slice(Math.Min(position, record.Length), available)));
-                position += length;
-            }
-
+            // Every field type is read as trimmed text; a repeated field name keeps the last
+            // value.
+            for (var f = 0; f < fields.Count; f++)
+                row[fields[f].Name] = PyCompat.Strip(record[f]);
             rows.Add(row);
         }
 

@@ -1,6 +1,6 @@
 using D2.Rules.Map;
 using Kaitai;
-using Kaitai.Sg;
+using static Kaitai.Sg;
 using EventCondition = D2.Rules.Map.EventCondition;
 using EventEffect = D2.Rules.Map.EventEffect;
 

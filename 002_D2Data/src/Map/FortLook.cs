@@ -1,4 +1,3 @@
-using D2.Rules;
 using D2.Rules.Map;
 
 namespace D2.Data.Map;

@@ -177,7 +177,7 @@ public static class MapCards
         MapState map = c.Map;
         switch (site.Kind)
         {
-            case SiteKind.Capital or SiteKind.City:
+            case SiteKind.Capital or SiteKind.Village:
             {
                 string race = RaceOf(c, races, site.Owner);
                 // A captured player's capital shows only its information line.
@@ -222,26 +222,26 @@ public static class MapCards
                 }, screen => Widen(screen, guards, StackImage, StackText, 1));
             }
 
-            case SiteKind.Tower:
-                // A tower that is gone shows no card.
+            case SiteKind.Bag:
+                // A bag that is gone shows no card.
                 return site.Gone
                     ? null
                     : Card("DLG_R_C_MISC", site.Id, ui => ui.SetText("TXT_INFO", c.Text("X005TA0171")));
 
-            case SiteKind.Lair or SiteKind.Artifact or SiteKind.Library or SiteKind.Node:
+            case SiteKind.Mercenaries or SiteKind.Merchant or SiteKind.Mage or SiteKind.Trainer:
             {
                 string type = c.Text(site.Kind switch
                 {
-                    SiteKind.Lair => "X005TA0873",
-                    SiteKind.Library => "X005TA0874",
-                    SiteKind.Artifact => "X005TA0875",
-                    _ => "X005TA0876" // node
+                    SiteKind.Mercenaries => "X005TA0873",
+                    SiteKind.Mage => "X005TA0874",
+                    SiteKind.Merchant => "X005TA0875",
+                    _ => "X005TA0876" // trainer
                 });
                 return Card("DLG_R_C_MISC", site.Id, ui => ui.SetText("TXT_INFO", Fill(c.Text("X005TA0868"),
                        ("NAME", site.Name), ("TYPE", type), ("DESC", site.Description))));
             }
 
-            case SiteKind.Building:
+            case SiteKind.Crystal:
             {
                 // The building counts as free when it is unowned or its owner's race is not
                 // playable.

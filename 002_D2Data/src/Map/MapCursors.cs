@@ -104,28 +104,28 @@ public static class MapCursors
         foreach (MapSite site in SitesAt(map, x, y))
             switch (site.Kind)
             {
-                case SiteKind.City: case SiteKind.Stronghold:
+                case SiteKind.Village: case SiteKind.Capital:
                     if (Own(c, site.Owner))
                         return InGate(map, site, x, y) && site.StackId.Length == 0 && !planter && kind != RodPlanter
                             ? EnterCity
                             : Strat(c, x, y);
                     // A city whose owner player has been captured offers no action.
-                    if (site.Kind == SiteKind.City
+                    if (site.Kind == SiteKind.Village
                         && map.Players.TryGetValue(site.Owner, out MapPlayer? other)
                         && other.CapturedBy.Length > 0)
                         return Strat(c, x, y);
                     if (Allied(c, site.Owner)) return Alliance;
                     return rebel ? Nego : leading && !planter ? MapCursors.Battle : Strat(c, x, y);
-                case SiteKind.Ruins:
+                case SiteKind.Ruin:
                     // This continue moves on to the next site in the loop. A looted ruin does not
                     // decide the shape.
                     if (site.LooterId.Length > 0) continue;
                     return !leading || planter ? Strat(c, x, y) : rebel ? Nego : MapCursors.Battle;
-                case SiteKind.Cache:
+                case SiteKind.Bag:
                     // A cache that is gone does not decide the shape either.
                     if (site.Gone) continue;
                     return planter ? Strat(c, x, y) : TakeBag;
-                case SiteKind.Merchant: case SiteKind.Mage: case SiteKind.Mercenary: case SiteKind.Trainer:
+                case SiteKind.Merchant: case SiteKind.Mage: case SiteKind.Mercenaries: case SiteKind.Trainer:
                     return !leading || planter ? Strat(c, x, y) : rebel ? Nego : Visit;
             }
         MapRod? rod = RodAt(map, x, y);
@@ -204,7 +204,7 @@ public static class MapCursors
             .OfType<MapSite>();
 
     private static MapSite? FortAt(MapState map, int x, int y) =>
-        SitesAt(map, x, y).FirstOrDefault(s => s.Kind is SiteKind.City or SiteKind.Stronghold);
+        SitesAt(map, x, y).FirstOrDefault(s => s.Kind is SiteKind.Village or SiteKind.Capital);
 
     private static MapRod? RodAt(MapState map, int x, int y) =>
         Ids(map, x, y).Select(id => map.Rods.GetValueOrDefault(id))

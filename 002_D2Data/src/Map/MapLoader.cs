@@ -1,9 +1,9 @@
 using System.Globalization;
 using D2.Data.Sg;
-using D2.Rules;
 using D2.Rules.Map;
 using Kaitai;
-using Kaitai.Sg;
+using static Kaitai.Sg;
+using Tile = D2.Rules.Map.Tile;
 
 namespace D2.Data.Map;
 

@@ -1,7 +1,7 @@
 using D2.Data.Sg;
 using D2.Rules.Map;
 using Kaitai;
-using Kaitai.Sg;
+using static Kaitai.Sg;
 
 namespace D2.Data.Map;
 
@@ -31,19 +31,19 @@ public static class MapLooksLoader {
             Map = map,
             TreeImage = image,
             TreeGroup = group,
-            Forts = new([
+            Forts = [
                 .. data.OfType<Capital>().Select(c => Fort(c.City, true, 0, false)),
-                .. data.OfType<MidVillage>().Select(v => Fort(v.City, false, (int)v.Size.Value, v.RiotT.Value != 0))]),
-            Ruins = new([.. data.OfType<MidRuin>().Select(r => new RuinLook(r.RuinId.String, X(r.Position), Y(r.Position), !IsEmpty(r.Looter.String), (int)r.Image.Value))]),
-            Sites = new([.. Sites(data)]),
-            Crystals = new([.. data.OfType<MidCrystal>().Select(c => new CrystalLook(c.CrystalId.String, X(c.Position), Y(c.Position), (int)c.Reource.Value))]),
-            Bags = new([.. data.OfType<MidBag>().Select(b => new BagLook(b.BagId.String, X(b.Position), Y(b.Position), (int)b.Image.Value))]),
-            Tombs = new([.. data.OfType<MidTomb>().Select(t => new TombLook(t.TombId.String, X(t.Position), Y(t.Position)))]),
-            Rods = new([.. data.OfType<MidRod>().Select(r => new RodLook(r.RodId.String, X(r.Position), Y(r.Position), r.Owner.String))]),
-            Landmarks = new([.. data.OfType<MidLandmark>().Select(l => new LandmarkLook(l.LmarkId.String, X(l.Position), Y(l.Position), l.Type.String.ToUpperInvariant()))]),
-            Mountains = new([.. data.OfType<MidMountains>().SelectMany(m => m.Mountains).Select(m => new MountainLook((int)m.IdMount.Value, X(m.Position), Y(m.Position), (int)m.Size.X.Value, (int)m.Size.Y.Value, (int)m.Image.Value, (int)m.Race.Value))]),
-            Roads = new([.. data.OfType<MidRoad>().Select(r => new RoadLook(r.RoadId.String, X(r.Position), Y(r.Position), (int)r.Index.Value, (int)r.Var.Value))]),
-            Stacks = new([.. data.OfType<MidStack>().Select(s => Stack(s, map, names))]),
+                .. data.OfType<MidVillage>().Select(v => Fort(v.City, false, (int)v.Size.Value, v.RiotT.Value != 0))],
+            Ruins = [.. data.OfType<MidRuin>().Select(r => new RuinLook(r.RuinId.String, X(r.Position), Y(r.Position), !IsEmpty(r.Looter.String), (int)r.Image.Value))],
+            Sites = [.. Sites(data)],
+            Crystals = [.. data.OfType<MidCrystal>().Select(c => new CrystalLook(c.CrystalId.String, X(c.Position), Y(c.Position), (int)c.Reource.Value))],
+            Bags = [.. data.OfType<MidBag>().Select(b => new BagLook(b.BagId.String, X(b.Position), Y(b.Position), (int)b.Image.Value))],
+            Tombs = [.. data.OfType<MidTomb>().Select(t => new TombLook(t.TombId.String, X(t.Position), Y(t.Position)))],
+            Rods = [.. data.OfType<MidRod>().Select(r => new RodLook(r.RodId.String, X(r.Position), Y(r.Position), r.Owner.String))],
+            Landmarks = [.. data.OfType<MidLandmark>().Select(l => new LandmarkLook(l.LmarkId.String, X(l.Position), Y(l.Position), l.Type.String.ToUpperInvariant()))],
+            Mountains = [.. data.OfType<MidMountains>().SelectMany(m => m.Mountains).Select(m => new MountainLook((int)m.IdMount.Value, X(m.Position), Y(m.Position), (int)m.Size.X.Value, (int)m.Size.Y.Value, (int)m.Image.Value, (int)m.Race.Value))],
+            Roads = [.. data.OfType<MidRoad>().Select(r => new RoadLook(r.RoadId.String, X(r.Position), Y(r.Position), (int)r.Index.Value, (int)r.Var.Value))],
+            Stacks = [.. data.OfType<MidStack>().Select(s => Stack(s, map, names))],
             Banners = data.OfType<MidSubrace>().ToDictionary(s => s.SubraceId.String, s => (int)s.Banner.Value, StringComparer.OrdinalIgnoreCase),
         };
     }

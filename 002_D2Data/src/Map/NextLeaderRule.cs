@@ -30,6 +30,6 @@ public static class NextLeaderRule
     /// </summary>
     static bool InRiot(MapState map, MapStack stack) =>
         stack.Inside.Length > 0
-        && map.Sites.FirstOrDefault(s => s.Id.Equals(stack.Inside, StringComparison.OrdinalIgnoreCase)) is { Kind: SiteKind.Town } town
+        && map.Sites.FirstOrDefault(s => s.Id.Equals(stack.Inside, StringComparison.OrdinalIgnoreCase)) is { Kind: SiteKind.Village } town
         && Fortifications.Rioting(town.RiotTurn);
 }

@@ -1,6 +1,6 @@
 using D2.Data.Sg;
 using D2.Rules.Map;
-using Kaitai.Sg;
+using static Kaitai.Sg;
 
 namespace D2.Data.Map;
 
@@ -116,7 +116,7 @@ public static class SiteLoader
                     Buys = BuysOf(m), Mission = m.Mission.Value != 0
                 };
             case MidSiteMercs m:
-                return Of(id, SiteKind.Hire, raw, m.Site, m.Visitors) with
+                return Of(id, SiteKind.Mercenaries, raw, m.Site, m.Visitors) with
                 {
                     Roster = m.Units.Select(
                         u => new MercenaryOffer(u.UnitId.String, (int)u.UnitLevel.Value, u.UnitUniq.Value != 0)).ToList()
@@ -125,7 +125,7 @@ public static class SiteLoader
             case MidRod r:
                 return new MapSite
                 {
-                    Id = id, Kind = SiteKind.Portal, RawKind = raw, Owner = Ref(r.Owner),
+                    Id = id, Kind = SiteKind.Rod, RawKind = raw, Owner = Ref(r.Owner),
                     X = (int)r.Position.X.Value, Y = (int)r.Position.Y.Value
                 };
             case MidSiteTrainer t:

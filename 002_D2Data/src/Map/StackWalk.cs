@@ -1,5 +1,3 @@
-using D2.Rules;
-
 namespace D2.Data.Map;
 
 /// <summary>Шаг отряда на карте: частота тика <see cref="AnimClock.StackWalk"/>.</summary>

@@ -40,6 +40,32 @@ internal sealed class ChooseRaceLogic(MenuContext context) : IScreenLogic {
 			? _context.Catalog.Campaigns.FirstOrDefault(c => c.Id == id && c.Chapters.Count > 0)
 			: null;
 
+	public void Open(UiScreenState ui) {
+		// A saga offers the races whose saga exists; otherwise the playable races. A limit set by
+		// the custom campaign choice narrows either list. The order follows Ring, so the arrows
+		// step through neighbours.
+		var offered = _context.Setup.Saga
+			? SagaOfRace.Where(HasSaga).Select(p => p.Key)
+			: _context.Catalog.Races.Where(r => r.Playable).Select(r => r.Type);
+		if (_context.Setup.RaceLimit is { Count: > 0 } limit) {
+			offered = offered.Where(limit.Contains);
+		}
+		_races = [.. offered.Distinct().OrderBy(t => Array.IndexOf(Ring, t) is var i and >= 0 ? i : int.MaxValue)];
+
+		foreach (var arrow in Arrows(ui)) {
+			ui.SetHidden(arrow.Id, _races.Length < 2);
+		}
+		if (_races.Length == 0) {
+			return;
+		}
+
+		// A race kept from an earlier setup stays picked only if it is still on offer.
+		if (!_races.Contains(_context.Setup.Race)) {
+			_context.Setup.Race = _races[0];
+		}
+		Show(ui);
+	}
+
 	public UiScreen Shape(UiScreen screen) {
 		// OrderBy is stable, so elements keep their order within the video group and within the
 		// rest.
@@ -47,7 +73,7 @@ internal sealed class ChooseRaceLogic(MenuContext context) : IScreenLogic {
 
 		// Стрелки рисуются поверх раскадровки: она идёт первой.
 		return screen with {
-			Elements = [.. screen.Elements.OrderBy(e => e.Kind == UiKind.Video ? 0 : 1)],
+			Elements = [.. screen.Elements.OrderBy(e => e.Id == UiScreenState.BackgroundId ? 0 : 1)],
 		};
 	}
 

@@ -106,7 +106,7 @@ internal sealed class ImportLeaderLogic : IWindowLogic
             new(null, new UiPoint(0, 0), context.Text("X005TA0734"), text),
             .. _leaders.Select(l => new UiCard("Faces:" + l.Leader.UnitType.ToUpperInvariant() + "FACE", new UiPoint(0, 4),
                 UiTemplate.Fill(context.Text("X005TA0735"), ("NAME", l.Leader.Name), ("LEVEL", l.Leader.Level)), text,
-                Dim: l.Leader.Race != pick.Race)),
+                Dimmed: l.Leader.Race != pick.Race)),
         ]);
     }
 

@@ -1,4 +1,6 @@
 using D2.Data.Leaders;
+using D2.Data.Ui;
+using D2.Data.Ui.Windows;
 
 namespace D2.Data.Menu;
 

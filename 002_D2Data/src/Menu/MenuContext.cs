@@ -3,7 +3,6 @@ using D2.Data.Map;
 using D2.Data.Play;
 using D2.Data.Ui;
 using D2.Data.Ui.Windows;
-using D2.Rules;
 
 namespace D2.Data.Menu;
 

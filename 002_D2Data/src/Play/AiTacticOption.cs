@@ -29,4 +29,10 @@ public sealed record AiTacticOption(AiActionType Type, string Stack, string Targ
     /// <summary>Whether the prep move is currently due (stack at its build
     /// cell, every engineer on its spot), or null when not known.</summary>
     public bool? Ready { get; init; }
+
+    /// <summary>The target's live priority the candidate is weighed with.</summary>
+    public int Priority { get; init; } = AiTacticScore.DefaultPriority;
+
+    /// <summary>Why the priority was set ("cover", "nobleFriend"), empty when it was not.</summary>
+    public string Reason { get; init; } = "";
 }

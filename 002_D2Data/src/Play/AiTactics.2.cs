@@ -19,16 +19,16 @@ public static partial class AiTactics
         (int sx, int sy) = Position(map, stack);
         string orderTarget = OrderOf(stack).target;
         string type = map.Units.TryGetValue(stack.LeaderId, out MapUnit? leader) ? leader.TypeId : "";
-        // Summon-category and staff-summon leaders may only target sites that already hold a
+        // Summon-category and noble leaders may only target sites that already hold a
         // stack. The filter further down drops empty sites for them.
-        bool barredFromEmpty = UnitCategory.IsSummonImpl(book.CategoryOf(type)) || book.CategoryOf(type) == UnitCategory.StaffSummon;
+        bool barredFromEmpty = UnitCategory.IsSummonImpl(book.CategoryOf(type)) || book.CategoryOf(type) == UnitCategory.Noble;
         int radius = turn.Radius;
         // These are the entrances of foreign, non-neutral fortresses. With a non-zero radius, any
         // site whose entrance lies within that Chebyshev radius of one of them is dropped unless
         // it is a win target. An enemy fortress is at distance 0 from its own entrance, so it is
         // dropped too.
         var capitals = Forts(map)
-            .Where(f => f.Kind == SiteKind.Fortress && !Same(f.Owner, stack.Owner) && !NeutralOwner(session, f.Owner))
+            .Where(f => f.Kind == SiteKind.Capital && !Same(f.Owner, stack.Owner) && !NeutralOwner(session, f.Owner))
             .Select(Entrance).ToList();
 
         // The ordered target gets key 0.0 so it sorts ahead of the others. Equal distances fall
@@ -36,9 +36,9 @@ public static partial class AiTactics
         return [.. Forts(map)
             .Where(f => !Same(f.Subrace, stack.Subrace) && !Allied(session, stack.Owner, f.Owner))
             .Where(f => f.StackId.Length > 0 || !barredFromEmpty)
-            .Where(f => !(f.Kind == SiteKind.Fortress && map.Players.TryGetValue(f.Owner, out MapPlayer? diggerOwner) && diggerOwner.CapturedBy.Length > 0))
+            .Where(f => !(f.Kind == SiteKind.Capital && map.Players.TryGetValue(f.Owner, out MapPlayer? diggerOwner) && diggerOwner.CapturedBy.Length > 0))
             // караван в бунте не цель
-            .Where(f => !(f.Kind == SiteKind.Caravan && f.RiotTurn is > 0))
+            .Where(f => !(f.Kind == SiteKind.Village && f.RiotTurn is > 0))
             .Where(f => !Guarded(session, stack, f))
             .Where(f => !turn.Excluded.Contains(f.Id))
             .Select(f => (f, w: Entrance(f)))
@@ -107,13 +107,13 @@ public static partial class AiTactics
     {
         MapState map = session.Map;
         (int sx, int sy) = Position(map, stack);
-        // Action types other than the two mapped here give None, which sends the option through
+        // Action types other than the two mapped here give Normal, which sends the option through
         // Made below.
         AttackEvalKind kind = type switch
         {
-            AiActionType.SIAttack => AttackEvalKind.AttackAi,
-            AiActionType.SIJoin => AttackEvalKind.JoinAi,
-            _ => AttackEvalKind.None,
+            AiActionType.AttackCityBezerk => AttackEvalKind.Bezerk,
+            AiActionType.AttackCityRoam => AttackEvalKind.Roam,
+            _ => AttackEvalKind.Normal,
         };
         if (!GroupCanFight(session, stack)) yield break;
 
@@ -124,7 +124,7 @@ public static partial class AiTactics
             (int ex, int ey) = Entrance(fort);
             // The footprint is 5 cells for a fortress and 4 for a caravan, the same sizes Entrance
             // uses.
-            int size = fort.Kind == SiteKind.Fortress ? 5 : 4;
+            int size = fort.Kind == SiteKind.Capital ? 5 : 4;
             map.Players.TryGetValue(fort.Owner, out MapPlayer? owner);
             double P = CityStrength(session, stack, fort);
             bool human = owner?.IsHuman ?? false;
@@ -132,19 +132,19 @@ public static partial class AiTactics
             bool attackerRace = NeutralOwner(session, stack.Owner);
             bool targetRace = NeutralOwner(session, fort.Owner);
             var facts = new AttackCityFacts(
-                MainEnemy: !Allied(session, stack.Owner, fort.Owner), Human: human,
-                Influence: AiTacticScore.MaxInfluence(turn.Grid, fort.X, fort.Y, size, size),
-                Dist: Cheb((sx, sy), (ex, ey)), Joined: false, FortGuards: fort.Guards.Count,
-                ArmyGuard: P, Handled: turn.CapturedByOther(stack.Id, fort.Id),
-                SiegeNow: turn.Memo.Status(stack.Id, fort.Id, ex, ey, turn.Day),
+                Hostile: !Allied(session, stack.Owner, fort.Owner), TargetHuman: human,
+                MaxInfluence: AiTacticScore.MaxInfluence(turn.Grid, fort.X, fort.Y, size, size),
+                Distance: Cheb((sx, sy), (ex, ey)), Occupied: false, GarrisonCount: fort.Guards.Count,
+                Strength: P, CapturedByOther: turn.CapturedByOther(stack.Id, fort.Id),
+                StatusToday: turn.Memo.Status(stack.Id, fort.Id, ex, ey, turn.Day),
 
                 // осада вчерашнего дня, не сегодняшнего
-                SiegePrev: turn.Memo.Status(stack.Id, fort.Id, ex, ey, turn.Day - 1),
-                Usurpation: summon, AttackKind: kind, AttackerRace: attackerRace, TargetRace: targetRace);
+                StatusYesterday: turn.Memo.Status(stack.Id, fort.Id, ex, ey, turn.Day - 1),
+                SummonAttacker: summon, Kind: kind, AttackerRaceNeutral: attackerRace, TargetRaceNeutral: targetRace);
             var side = new AttackSide(P, AiTacticScore.CityThresholdPassed(P, attackerRace, human, targetRace),
                 human, targetRace, fort.Guards, false, false);
             var attack = new AiTacticOption(type, stack.Id, fort.Id, ex, ey);
-            if (kind == AttackEvalKind.None)
+            if (kind == AttackEvalKind.Normal)
             {
                 // Made may replace the option or drop it; a null result skips this site.
                 AiTacticOption? made = Made(session, turn, stack, attack, side.Passed);
@@ -168,7 +168,7 @@ public static partial class AiTactics
 
         // The influence grid is built from the player's own sites. A missing Size counts as 0.
         IEnumerable<(int X, int Y, int Radius)> forts = Forts(map).Where(f => Same(f.Owner, playerId))
-            .Select(f => { (int x, int y) = Entrance(f); return (x, y, AiTacticScore.FortRadius(f.Kind == SiteKind.Fortress, f.Size ?? 0)); });
+            .Select(f => { (int x, int y) = Entrance(f); return (x, y, AiTacticScore.FortRadius(f.Kind == SiteKind.Capital, f.Size ?? 0)); });
         return new AiTacticTurn(playerId, weights, AiTacticScore.InfluenceGrid(map.Size, forts), map.Turn, memo)
         {
             Forces = forces ?? session.ForcesOf(playerId) ?? AiSpells.Forces(session, playerId),
@@ -240,10 +240,10 @@ public static partial class AiTactics
     }
 
     // Крепости и караваны
-    public static IEnumerable<MapSite> Forts(MapState map) => map.Sites.Where(f => f.Kind is SiteKind.Fortress or SiteKind.Caravan);
+    public static IEnumerable<MapSite> Forts(MapState map) => map.Sites.Where(f => f.Kind is SiteKind.Capital or SiteKind.Village);
 
     public static (int X, int Y) Entrance(MapSite fort)
-        => AiTacticScore.AnchorCell(fort.X, fort.Y, fort.Kind == SiteKind.Fortress ? 5 : 4);
+        => AiTacticScore.AnchorCell(fort.X, fort.Y, fort.Kind == SiteKind.Capital ? 5 : 4);
 
     public static (int X, int Y) Position(MapState map, MapStack stack)
     {
@@ -342,10 +342,10 @@ public static partial class AiTactics
         string type = map.Units.TryGetValue(stack.LeaderId, out MapUnit? leader) ? leader.TypeId : "";
         var leaderKind = book.CategoryOf(type) switch
         {
-            UnitCategory.StaffSummon => AiLeaderKind.Staff,
-            UnitCategory.UsurpationSummon => AiLeaderKind.Usurpation,
-            UnitCategory.ShamanSummon => AiLeaderKind.Shaman,
-            _ => AiLeaderKind.Ordinary,
+            UnitCategory.Noble => AiLeaderKind.Noble,
+            UnitCategory.Summon => AiLeaderKind.Summon,
+            UnitCategory.Illusion => AiLeaderKind.Illusion,
+            _ => AiLeaderKind.Other,
         };
         return AiTacticLists.Classify(barred, leaderKind, book.LeaderCategoryOf(type) == 4);
     }
@@ -368,8 +368,8 @@ public static partial class AiTactics
         MapSite? fort = stack.Inside.Length > 0 ? Forts(map).FirstOrDefault(f => Same(f.Id, stack.Inside)) : null;
         bool prisoner = map.Players.TryGetValue(stack.Owner, out MapPlayer? owner) && owner.CapturedBy.Length > 0;
         // The injured check applies only when the stack is inside a known site.
-        var flags = new AiStackFlags(fort is { Kind: SiteKind.Caravan, RiotTurn: > 0 }, prisoner, fort is not null && InjuredInside(session, stack),
-            session.WaterOnly(stack), stack.LeaderAlive, stack.Inside.Length > 0, OrderOf(stack).order == StackOrder.Leave);
+        var flags = new AiStackFlags(fort is { Kind: SiteKind.Village, RiotTurn: > 0 }, prisoner, fort is not null && InjuredInside(session, stack),
+            session.WaterOnly(stack), stack.LeaderAlive, stack.Inside.Length > 0, OrderOf(stack).order == StackOrder.Steal);
         return AiTacticLists.Build(KindOf(session, stack), flags);
     }
 }

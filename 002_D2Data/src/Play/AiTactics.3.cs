@@ -28,9 +28,9 @@ public static partial class AiTactics
         // it moves. Distances stay measured from where this stack was first handled.
         if (!Same(turn.FilterFor.Item1, stack.Id))
             turn.FilterFor = (stack.Id, position.X, position.Y);
-        // Under an Except order whose kind names a known zone, distances are measured from that
+        // Under a DefendLocation order whose kind names a known zone, distances are measured from that
         // zone instead of from the stack.
-        var here = order == StackOrder.Except
+        var here = order == StackOrder.DefendLocation
                 && session.State.Events.Zones.GetValueOrDefault(orderKind)
                     is { } loitered
             ? (loitered.X, loitered.Y)
@@ -93,11 +93,11 @@ public static partial class AiTactics
                 if (rejected) turn.WeakAttacks = true;
             }
             // Readiness is recomputed for the trace only when a trace sink exists and the pick
-            // depends on a rod or trebuchet preparation.
+            // depends on a spell or helper preparation.
             if (picked is { } trace)
                 session.TracePick(
                     turn.Player, session.AiTrace == null || trace.Action.Prep is not
-                        { Kind: AiPrepKind.RodMilitary or AiPrepKind.Trebuchet }
+                        { Kind: AiPrepKind.Spell or AiPrepKind.Assist }
                         ? trace
                         : trace with { Action = trace.Action with {
                             Ready = AttackReady(session, stack, trace.Action, routes),
@@ -106,14 +106,14 @@ public static partial class AiTactics
         }
     }
 
-    // Assisted stacks of the player that are led by a human kind, strongest first.
+    // Assisted stacks of the player that are led by a fighter, strongest first.
     public static IReadOnlyList<MapStack> AssistLeaders(GameSession session, string playerId)
     {
         ArgumentNullException.ThrowIfNull(session);
         return [.. session.Map.Stacks.Values
             .Where(s => Same(s.Owner, playerId)
-                        && OrderOf(s).Order == StackOrder.Assisted
-                        && KindOf(session, s) == AiStackKind.Human)
+                        && OrderOf(s).order == StackOrder.Assist
+                        && KindOf(session, s) == AiStackKind.Fighter)
             .OrderByDescending(s => Strength(session, s), Comparer<double>.Default)
             .ThenBy(s => s.Id, StringComparer.OrdinalIgnoreCase)];
     }
@@ -124,7 +124,7 @@ public static partial class AiTactics
         ArgumentNullException.ThrowIfNull(session);
         ArgumentNullException.ThrowIfNull(stack);
         var c = session.Book.Rules.Constants;
-        return Fighters(session, stack.UnitIds, usableOnly: true)
+        return Fighters(session, stack.UnitIds)
             .Sum(u => AiStrength.Unit(u, false, 1, c));
     }
 
@@ -144,10 +144,10 @@ public static partial class AiTactics
             ? map.Size / 2
             : 0;
         var races = session.Book.Economy.Races;
-        // Capitals are collected only while a radius is in effect. They must be castles of another
+        // Capitals are collected only while a radius is in effect. They must be capitals of another
         // owner whose race is playable.
         turn.ForeignCapitals = turn.Radius == 0 ? [] : [.. Forts(map)
-            .Where(f => f.Kind == SiteKind.Castle && !Same(f.Owner, stack.Owner)
+            .Where(f => f.Kind == SiteKind.Capital && !Same(f.Owner, stack.Owner)
                         && map.Players.TryGetValue(f.Owner, out var p)
                         && races.TryGetValue(p.RaceId, out var race) && race.Playable)
             .Select(Entrance)];
@@ -188,7 +188,7 @@ public static partial class AiTactics
         if (map.Stacks.TryGetValue(target, out var stack)) return stack.AiPriority;
         foreach (var site in map.Sites)
             if (Same(site.Id, target))
-                return site.Gone || site.Kind == SiteKind.Landmark ? null : site.AiPriority;
+                return site.Gone || site.Kind == SiteKind.Other ? null : site.AiPriority;
         return null;
     }
 
@@ -215,9 +215,9 @@ public static partial class AiTactics
     {
         // Compared by equality further down. Any score equal to this value counts as rejected.
         const double Rejected = -2.000666666e+06;
-        if (action.Fort == AiFortStep.Raise)
+        if (action.Fort == AiFortStep.KickOut)
         {
-            // A raise is judged by the neighbouring guest stack, which must be able to leave the
+            // A kick-out is judged by the neighbouring guest stack, which must be able to leave the
             // cell and route to it.
             if (!session.Map.Stacks.TryGetValue(action.Guest, out var neighbor)
                 || !CanExit(session, neighbor, action.X, action.Y)) return Rejected;
@@ -225,11 +225,11 @@ public static partial class AiTactics
             turn.Excluded.UnionWith(PathExclusions(session.Map, action.X, action.Y));
             return Rejected;
         }
-        // Waiting never needs a route.
-        if (action.Type == AiActionType.Wait) return score;
+        // An order change never needs a route.
+        if (action.Type == AiActionType.ChangeOrder) return score;
         bool fight = action.Type is
-            AiActionType.AttackCityAll or AiActionType.AttackMonster or AiActionType.AttackStack
-            or AiActionType.AttackDef or AiActionType.Assault;
+            AiActionType.AttackCity or AiActionType.AttackStackBezerk or AiActionType.AttackStack
+            or AiActionType.AttackCityBezerk or AiActionType.AttackParty;
         // Direct fights skip the route check. Everything else must have a route.
         if (!fight || !action.Direct)
         {
@@ -239,13 +239,13 @@ public static partial class AiTactics
             bool route = HasRoute(session, stack, action, routes);
             if (!route) turn.Excluded.UnionWith(PathExclusions(session.Map, action.X, action.Y));
             if (!route) score = Rejected;
-            // Non-fights are finished here. Routed fights still face the trebuchet check.
+            // Non-fights are finished here. Routed fights still face the helper check.
             if (!fight || score == Rejected) return score;
         }
-        // Only a ready trebuchet preparation adds a requirement: the preparing stack must itself
+        // Only a ready helper preparation adds a requirement: the preparing stack must itself
         // reach the cell today. Direct is cleared and Reach is set to 0 so its route aims at the
         // exact cell.
-        if (action.Prep is not { Kind: AiPrepKind.Trebuchet }
+        if (action.Prep is not { Kind: AiPrepKind.Assist }
             || !AttackReady(session, stack, action, routes)) return score;
         return session.Map.Stacks.TryGetValue(action.Prep.Id, out var self)
                && ArrivesToday(session, self, action with { Stack = self.Id, Direct = false, Reach = 0 }, routes)
@@ -297,7 +297,7 @@ public static partial class AiTactics
         // route stops short by a reserve. Otherwise the target cell itself is the goal.
         if (reach <= 1 || path.Points.Count == 0) return (action.X, action.Y);
         var options = session.MoveOptionsOf(stack) with { ForbidWaterOnLand = true };
-        var search = PathFinder.Target(session.Map, stack, action.X, action.Y, options);
+        var search = PathFinder.Target(session.Map, stack, action.X, action.Y, options, MovementRules.Vanilla);
         return (search.X != action.X || search.Y != action.Y)
             ? (action.X, action.Y)
             : (path.Points[^1].X, path.Points[^1].Y);
@@ -307,9 +307,9 @@ public static partial class AiTactics
         AiTacticOption action, AiTactics.RouteCache routes)
     {
         var origin = PathFinder.Start(session.Map, stack);
-        // Standing on the target, or lowering a fort, counts as having a route without a search.
+        // Standing on the target, or staying in a fort, counts as having a route without a search.
         return (origin.X == action.X && origin.Y == action.Y)
-               || action.Fort == AiFortStep.Lower
+               || action.Fort == AiFortStep.Stay
                || routes.Get(session, stack, action).Points.Count > 0;
     }
 
@@ -317,20 +317,20 @@ public static partial class AiTactics
     public static (int Mode, int Reach) MoveMode(GameSession session, AiTacticOption action)
     {
         ArgumentNullException.ThrowIfNull(session);
-        // Match order matters. Raise overrides the type. Assist gets reach 2 only when the partner
+        // Match order matters. A kick-out overrides the type. Assist gets reach 2 only when the partner
         // stands on the action cell. A bag act is checked before the zone test.
-        if (action.Fort == AiFortStep.Raise) return (1, 0);
+        if (action.Fort == AiFortStep.KickOut) return (1, 0);
         return action.Type switch
         {
-            AiActionType.Ruins or AiActionType.PickVisit or AiActionType.Pick or AiActionType.Retreat
+            AiActionType.TakeBag or AiActionType.SecureCity or AiActionType.TakeBagRoam or AiActionType.Retreat
                 => (2, 0),
-            AiActionType.PickRod => (1, 2),
-            AiActionType.Assist when session.Map.Stacks.TryGetValue(action.Target, out var partner)
+            AiActionType.PlantRod => (1, 2),
+            AiActionType.AssistMove when session.Map.Stacks.TryGetValue(action.Target, out var partner)
                                      && Position(session.Map, partner) == (action.X, action.Y)
                 => (1, 2),
-            AiActionType.AssistCtl or AiActionType.AssistRun when action.Act == AiMoveAct.Bag
+            AiActionType.DefendLocation or AiActionType.MoveToLocation when action.Act == AiMoveAct.Bag
                 => (0, 0),
-            AiActionType.AssistCtl or AiActionType.AssistRun when
+            AiActionType.DefendLocation or AiActionType.MoveToLocation when
                     session.State.Events.Zones.ContainsKey(action.Target)
                 => (2, 0),
             _ => (1, action.Reach)
@@ -346,17 +346,17 @@ public static partial class AiTactics
         var (mode, reach) = MoveMode(session, action);
         var map = session.Map;
         var options = session.MoveOptionsOf(stack) with { ForbidWaterOnLand = true };
-        var masks = PathFinder.AiMasks(map, stack, action.X, action.Y, mode, options,
-            hostile: (x, y) => Allied(session, x, y), clear: true, hostileBlocks: PathHostile(session, stack),
+        var masks = PathFinder.AiMasks(map, stack, action.X, action.Y, mode, options, MovementRules.Vanilla,
+            allied: (x, y) => Allied(session, x, y), bags: true, hostile: PathHostile(session, stack),
             invisible: MaskInvisible(session));
         // The reserve applies only when the search lands on the target itself. For example, reach
         // 3 leaves a reserve of 2; reach 0 or 1 leaves none.
-        bool exact = PathFinder.Target(map, stack, action.X, action.Y, options) is var goal
+        bool exact = PathFinder.Target(map, stack, action.X, action.Y, options, MovementRules.Vanilla) is var goal
             && goal.X == action.X && goal.Y == action.Y;
-        return PathFinder.Find(map, stack, action.X, action.Y, options,
-            allowance: session.DayAllowance(stack), hostile: ReachHostile(session, stack),
+        return PathFinder.Find(map, stack, action.X, action.Y, options, MovementRules.Vanilla,
+            dayAllowance: session.DayAllowance(stack), hostile: ReachHostile(session, stack),
             masks: masks,
-            reserve: exact && reach > 1 ? reach - 1 : 0, keep: null);
+            stopShort: exact && reach > 1 ? reach - 1 : 0, trace: null);
     }
     public static (int X, int Y) CommandGoal(
         GameSession session, MapStack stack, AiTacticOption action, StackPath path)
@@ -367,7 +367,7 @@ public static partial class AiTactics
         ArgumentNullException.ThrowIfNull(path);
         int reach = MoveMode(session, action).Reach;
         var options = session.MoveOptionsOf(stack) with { ForbidWaterOnLand = true };
-        var search = PathFinder.Target(session.Map, stack, action.X, action.Y, options);
+        var search = PathFinder.Target(session.Map, stack, action.X, action.Y, options, MovementRules.Vanilla);
         // Unlike SearchGoal, reach 1 already takes the path's end. When the search does not land
         // on the target, the searched cell is returned.
         return search == (action.X, action.Y) && reach >= 1 && path.Points.Count > 0
@@ -376,46 +376,46 @@ public static partial class AiTactics
 
     private static IEnumerable<(AiTacticOption, double)> Build(
         GameSession session, AiTacticTurn turn, MapStack stack, AiActionType type)
-        => type is AiActionType.SiegeEase or AiActionType.DefendCityEscape or AiActionType.Pick
+        => type is AiActionType.AttackStackRoam or AiActionType.AttackCityRoam or AiActionType.TakeBagRoam
            && stack.Inside.Length > 0
             ? []
             : type switch
             {
-                AiActionType.Assist => AssistMove(session, stack),
+                AiActionType.AssistMove => AssistMove(session, stack),
                 AiActionType.GiveItems => GiveItems(session, stack),
-                AiActionType.Heal => HealRevive(session, turn, stack),
-                AiActionType.PickVisit => SecureCity(session, stack),
+                AiActionType.HealRevive => HealRevive(session, turn, stack),
+                AiActionType.SecureCity => SecureCity(session, stack),
                 AiActionType.DefendCity => DefendCity(session, stack),
-                AiActionType.PickRod => RodPlan(session, turn, stack),
-                AiActionType.RodAttack => AttackAnyRod(session, turn, stack),
-                AiActionType.Ruins => TakeBag(session, turn, stack, false),
-                AiActionType.Pick => TakeBag(session, turn, stack, true),
-                AiActionType.AttackMonster
+                AiActionType.PlantRod => RodPlan(session, turn, stack),
+                AiActionType.AttackRod => AttackAnyRod(session, turn, stack),
+                AiActionType.TakeBag => TakeBag(session, turn, stack, false),
+                AiActionType.TakeBagRoam => TakeBag(session, turn, stack, true),
+                AiActionType.AttackStackBezerk
                 or AiActionType.AttackStack
-                or AiActionType.Assault
-                or AiActionType.SiegeEase => AttackStacks(session, turn, stack, type),
-                AiActionType.AttackCityAll
-                or AiActionType.AttackDef
-                or AiActionType.DefendCityEscape => AttackCities(session, turn, stack, type),
-                AiActionType.VisitRuins => VisitRuins(session, turn, stack),
-                AiActionType.GoGuard => Guard(session, stack),
+                or AiActionType.AttackParty
+                or AiActionType.AttackStackRoam => AttackStacks(session, turn, stack, type),
+                AiActionType.AttackCity
+                or AiActionType.AttackCityBezerk
+                or AiActionType.AttackCityRoam => AttackCities(session, turn, stack, type),
+                AiActionType.VisitRuin => VisitRuins(session, turn, stack),
+                AiActionType.Guard => Guard(session, stack),
                 AiActionType.VisitTrainer => VisitTrainers(session, turn, stack),
                 AiActionType.VisitMerchant => VisitMerchants(session, turn, stack),
                 AiActionType.VisitMage => VisitMages(session, turn, stack),
                 AiActionType.NobleStack => NobleStacks(session, turn, stack),
                 AiActionType.NobleCity => NobleCities(session, turn, stack),
                 AiActionType.NobleMerchant => NobleMerchants(session, turn, stack),
-                AiActionType.Hire => HireMercs(session, turn, stack),
+                AiActionType.HireMercs => HireMercs(session, turn, stack),
                 AiActionType.HireUnit => HireUnit(session, turn, stack),
                 AiActionType.Retreat => Retreat(session, turn, stack),
                 AiActionType.VisitTemple => VisitTemples(session, turn, stack),
-                AiActionType.Side => StayInside(session, turn, stack),
+                AiActionType.StayInside => StayInside(session, turn, stack),
                 AiActionType.DefendParty => DefendParty(session, turn, stack),
-                AiActionType.AssistCtl => DefendLocation(session, turn, stack),
-                AiActionType.AssistRun => MoveToLocation(session, turn, stack),
-                AiActionType.Summoner => EnterCityRoam(session, stack),
-                AiActionType.Transit => SummonAttack(session, turn, stack),
-                AiActionType.Manage
+                AiActionType.DefendLocation => DefendLocation(session, turn, stack),
+                AiActionType.MoveToLocation => MoveToLocation(session, turn, stack),
+                AiActionType.EnterCityRoam => EnterCityRoam(session, stack),
+                AiActionType.SummonAttack => SummonAttack(session, turn, stack),
+                AiActionType.ChangeOrder
                     => System.Array.Empty<(AiTacticOption, double)>(),
                 _ => System.Array.Empty<(AiTacticOption, double)>()
             };
@@ -443,7 +443,7 @@ public static partial class AiTactics
         if (score is not { } value) yield break;
         var position = Position(map, stack);
         yield return (new AiTacticOption(
-            AiActionType.Side,
+            AiActionType.StayInside,
             stack.Id,
             stack.Inside,
             position.X,

@@ -13,7 +13,7 @@ public static partial class AiTactics
     static IEnumerable<(AiTacticOption, double)> AssistMove(GameSession session, MapStack stack)
     {
         var map = session.Map;
-        string target = OrderOf(stack).Target;
+        string target = OrderOf(stack).target;
         // An empty order target, or a target stack no longer on the map, yields no option.
         if (target.Length == 0 || !map.Stacks.TryGetValue(target, out var other)) yield break;
         var (tx, ty) = Position(map, other);
@@ -62,12 +62,12 @@ public static partial class AiTactics
             var step = FortStepOf(map, stack, fort, self, e);
             int today = turn.Memo.Status(stack.Id, fort.Id, e.X, e.Y, turn.Day);
             var facts = new AiHealFacts(
-                StackCentred: true,
-                VisitToday: today,
-                StandsInside: Occupied(fort, stack),
+                SameSubrace: true,
+                StatusToday: today,
+                OccupiedByOther: Occupied(fort, stack),
                 Healthy: healthy,
-                ToEntrance: Cheb(self, e),
-                Dead: dead,
+                Distance: Cheb(self, e),
+                HasDead: dead,
                 LeaderAlive: stack.LeaderAlive,
                 CapturedByOther: turn.CapturedByOther(stack.Id, fort.Id));
             double score = AiTacticEval.HealRevive(turn.Weights, facts);
@@ -100,14 +100,14 @@ public static partial class AiTactics
             fort.Guards.Count,
             map.Stacks.TryGetValue(fort.StackId, out var guest) ? Damage(session, guest) : 0d);
         // A guest to evict yields at most one option, and no other step is tried after it.
-        if (step == AiSecureStep.KickGuest)
+        if (step == AiSecureStep.Evict)
         {
             var kick = KickOut(session, AiActionType.SecureCity, stack, fort);
             if (kick is not null)
                 yield return (kick, AiTacticScore.Constant(AiActionType.SecureCity).Value);
             yield break;
         }
-        if (step == AiSecureStep.Attack)
+        if (step == AiSecureStep.AttackCity)
         {
             yield return (
                 new AiTacticOption(AiActionType.SecureCity, stack.Id, fort.Id,
@@ -115,12 +115,12 @@ public static partial class AiTactics
                 AiTacticScore.Constant(AiActionType.SecureCity).Value);
             yield break;
         }
-        // Occupy aims at the fort's own cell. Enter and RemoveItems aim at its entrance. Any other
+        // Hold aims at the fort's own cell. Enter and WalkIn aim at its entrance. Any other
         // step yields nothing.
         var point = step switch
         {
-            AiSecureStep.Occupy => (fort.X, fort.Y),
-            AiSecureStep.Enter or AiSecureStep.RemoveItems => entrance,
+            AiSecureStep.Hold => (fort.X, fort.Y),
+            AiSecureStep.Enter or AiSecureStep.WalkIn => entrance,
             _ => ((int X, int Y)?)null,
         };
         if (point is null) yield break;
@@ -128,9 +128,9 @@ public static partial class AiTactics
             new AiTacticOption(AiActionType.SecureCity, stack.Id, fort.Id,
                 point.Value.X, point.Value.Y, step switch
                 {
-                    AiSecureStep.Enter => AiFortStep.OnFort,
-                    AiSecureStep.RemoveItems => AiFortStep.RemoveItems,
-                    _ => AiFortStep.Occupy,
+                    AiSecureStep.Enter => AiFortStep.Enter,
+                    AiSecureStep.WalkIn => AiFortStep.Move,
+                    _ => AiFortStep.Stay,
                 }, false, null, 0, "", AiMoveAct.Move, null),
             AiTacticScore.Constant(AiActionType.SecureCity).Value);
     }
@@ -189,7 +189,7 @@ public static partial class AiTactics
             var e = Entrance(fort);
             var step = FortStepOf(map, stack, fort, self, e);
             // The defence score depends only on whether the stack already stands on the fort.
-            double score = AiTacticEval.DefendCityScore(step == AiFortStep.OnFort);
+            double score = AiTacticEval.DefendCityScore(step == AiFortStep.Stay);
             if (step == AiFortStep.KickOut)
             {
                 var kick = KickOut(session, AiActionType.DefendCity, stack, fort);
@@ -251,7 +251,7 @@ public static partial class AiTactics
     internal static (AiTacticOption, double)? ChangeOrderOption(
         GameSession session, MapStack stack, string target, (int X, int Y)? point = default) =>
         AiTacticOrders.ChangeOrder((StackOrder)stack.Order,
-            (StackOrder)stack.AiOrder, KindOf(session, stack) is AiStackKind.WarMage or AiStackKind.Merc,
+            (StackOrder)stack.AiOrder, KindOf(session, stack) is AiStackKind.Thief or AiStackKind.Rod,
                 NeutralOwner(session, stack.Owner)) is not null
             ? (new AiTacticOption(AiActionType.ChangeOrder, stack.Id, target,
                 point?.X ?? -1, point?.Y ?? -1, null, false, null, 0, "",
@@ -292,13 +292,60 @@ public static partial class AiTactics
             if (roam && !AiTacticEval.TakeBagRoamAdmits(step)) continue;
             yield return (
                 new AiTacticOption(
-                    roam ? AiActionType.AttackWalk : AiActionType.Undefined,
+                    roam ? AiActionType.TakeBagRoam : AiActionType.TakeBag,
                     stack.Id, bag.Id, bag.X, bag.Y, null, false, null, 0, "",
                     AiMoveAct.Move, null),
                 AiTacticEval.TakeBag(turn.Weights,
                     AiTacticScore.Influence(turn.Grid, bag.X, bag.Y), step,
                     rodLeader, turn.CapturedByOther(stack.Id, bag.Id)));
         }
+    }
+    /// <summary>The rod leader's plan over the nearest foreign crystals: attack the foreign rods
+    /// standing by a crystal, otherwise plant a rod on the crystal's best free neighbour.</summary>
+    static IEnumerable<(AiTacticOption, double)> RodPlan(
+        GameSession session, AiTacticTurn turn, MapStack stack)
+    {
+        var map = session.Map;
+        var self = Position(map, stack);
+        var crystals = Crystals(session, turn, stack);
+        var allyLand = AllyLand(session, stack);
+        // A rod within two cells of a crystal holds it, as RodNear counts.
+        var cells = crystals.Select(c => AiTacticScore.RodCell(c.X, c.Y, self.X, self.Y,
+            (x, y) => RodNear(map, x, y), allyLand, (x, y) => RodRefusal(map, x, y, stack))).ToList();
+        bool captured = map.Players.TryGetValue(stack.Owner, out var owner) && owner.CapturedBy.Length > 0;
+        var plan = AiTacticEval.RodPlan(captured, stack.LeaderAlive, crystals.Select((c, i) => new AiCrystal(
+            [.. map.Rods.Values.Where(r => !Same(r.Owner, stack.Owner)
+                && Math.Abs(r.X - c.X) <= 2 && Math.Abs(r.Y - c.Y) <= 2).Select(r => r.Id)],
+            cells[i], cells[i] is { } cell ? Cheb(self, cell) : int.MaxValue)));
+        foreach (var candidate in plan)
+        {
+            if (candidate.Type == AiActionType.AttackRod)
+            {
+                if (map.Rods.TryGetValue(candidate.Rod, out var rod)) yield return AttackRod(session, turn, stack, rod, self);
+                continue;
+            }
+            var crystal = crystals[candidate.Crystal];
+            var (x, y) = cells[candidate.Crystal]!.Value;
+            yield return (
+                new AiTacticOption(AiActionType.PlantRod, stack.Id, crystal.Id, x, y,
+                    null, false, null, 0, "", AiMoveAct.Move, null),
+                AiTacticScore.PlantRod(turn.Weights, AiTacticScore.Influence(turn.Grid, x, y), Cheb(self, (x, y)),
+                    crystal.Resource == 0, turn.CapturedByOther(stack.Id, crystal.Id),
+                    turn.Memo.Status(stack.Id, crystal.Id, x, y, turn.Day)));
+        }
+    }
+    /// <summary>Attacks on the nearest rods of other owners, for a living leader of a free owner.</summary>
+    static IEnumerable<(AiTacticOption, double)> AttackAnyRod(
+        GameSession session, AiTacticTurn turn, MapStack stack)
+    {
+        var map = session.Map;
+        if (!stack.LeaderAlive
+            || map.Players.TryGetValue(stack.Owner, out var owner) && owner.CapturedBy.Length > 0)
+            yield break;
+        var self = Position(map, stack);
+        foreach (var rod in Nearest(map.Rods.Values.Where(r => !Same(r.Owner, stack.Owner)),
+            r => (r.Id, r.X, r.Y), self, turn))
+            yield return AttackRod(session, turn, stack, rod, self);
     }
     static bool RodNear(MapState map, int x, int y) =>
         map.Rods.Values.Any(r => Math.Abs(r.X - x) <= 2 && Math.Abs(r.Y - y) <= 2);
@@ -320,7 +367,7 @@ public static partial class AiTactics
     static bool RodRefusal(MapState map, int x, int y, MapStack own)
     {
         // Off-map cells refuse here, before map.At is reached.
-        if (!map.Contains(x, y) || map.At(x, y).Ground != GroundType.Grass) return true;
+        if (!map.Contains(x, y) || map.At(x, y).Ground != Ground.Plain) return true;
         // Objects of kind "LO" and the building stack itself never block the cell. Anything else
         // listed there does.
         if (map.Plan.TryGetValue((x, y), out var there)

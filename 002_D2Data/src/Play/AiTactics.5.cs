@@ -1,3 +1,4 @@
+using D2.Rules.Battle;
 using D2.Rules.Map;
 
 namespace D2.Data.Play;
@@ -17,9 +18,9 @@ public static partial class AiTactics
     private static bool FortUsable(MapState map, MapSite fort)
     {
         // A RiotTurn that is null or not positive means no riot.
-        if (fort.Kind == SiteKind.Fort && fort.RiotTurn is > 0) return false;
-        // A city whose owner is missing from Players counts as usable.
-        return fort.Kind != SiteKind.City || !map.Players.TryGetValue(fort.Owner, out MapPlayer? other) || other.CapturedBy.Length == 0;
+        if (fort.Kind == SiteKind.Village && fort.RiotTurn is > 0) return false;
+        // A capital whose owner is missing from Players counts as usable.
+        return fort.Kind != SiteKind.Capital || !map.Players.TryGetValue(fort.Owner, out MapPlayer? other) || other.CapturedBy.Length == 0;
     }
 
     /// <summary>
@@ -37,7 +38,7 @@ public static partial class AiTactics
         {
             if (CanExit(session, guest, eX + dX, eY + dY)) { dest = (eX + dX, eY + dY); break; }
         }
-        return new AiTacticOption(type, stack.Id, fort.Id, dest.X, dest.Y, AiFortStep.Kick, false, null, 0, guest.Id, AiMoveAct.Move, null);
+        return new AiTacticOption(type, stack.Id, fort.Id, dest.X, dest.Y, AiFortStep.KickOut, false, null, 0, guest.Id, AiMoveAct.Move, null);
     }
 
     /// <summary>Клетка лежит на карте и гость может в неё выйти.</summary>
@@ -72,7 +73,7 @@ public static partial class AiTactics
     /// </summary>
     private static IEnumerable<(AiTacticOption? Action, double Score)> MoveToLocation(GameSession session, AiTacticTurn turn, MapStack stack)
     {
-        string target = OrderOf(stack).Target;
+        string target = OrderOf(stack).target;
         EventZone? zone = session.State.Events.Zones.GetValueOrDefault(target);
         // A target that is not a known zone gives no option.
         if (zone is null) yield break;
@@ -121,7 +122,7 @@ public static partial class AiTactics
         // allied.
         if (HostileTo(session, stack, other, countInside: true) && !Allied(session, stack.Owner, other.Owner))
         {
-            bool onTarget = stack.Order == (int)StackOrder.Attack && Same(stack.OrderTarget, other.Id);
+            bool onTarget = stack.Order == (int)StackOrder.AttackStack && Same(stack.OrderTarget, other.Id);
             // If AttackOn gives P of zero, the target is skipped, unless the stack's attack order
             // names this very stack.
             if (AttackOn(session, stack, other, false).P == 0 && !onTarget) return null;
@@ -261,8 +262,8 @@ public static partial class AiTactics
         if (plan.FirstOrDefault(o => Kind(o) == "KC") is { } far
             && map.Stacks.TryGetValue(far, out MapStack? host)
             && !HostileTo(session, stack, host, countInside: true)) return false;
-        if (stack.Order != (int)StackOrder.RaidNoMove) return true;
-        // Under the RaidNoMove order, a one-cell path onto any of these object kinds is useless.
+        if (stack.Order != (int)StackOrder.Stand) return true;
+        // Under the Stand order, a one-cell path onto any of these object kinds is useless.
         return !plan.Any(o => Kind(o) is "FT" or "CR" or "RU" or "MM" or "RD" or "SI");
     }
 
@@ -280,9 +281,9 @@ public static partial class AiTactics
         if (Same(stack.Id, other.Id)) return false;
         MapState map = session.Map;
         int kindI;
-        // Same-subrace stacks are never hostile, except when the own subrace is of kind Fiends.
+        // Same-subrace stacks are never hostile, except when the own subrace is the neutral one.
         // Then this check is skipped, and only the race and visibility rules below decide.
-        if (!(map.Subraces.TryGetValue(stack.Subrace, out kindI) && kindI == (int)SubraceKind.Fiends) && Same(stack.Subrace, other.Subrace)) return false;
+        if (!(map.Subraces.TryGetValue(stack.Subrace, out kindI) && kindI == NeutralSubrace) && Same(stack.Subrace, other.Subrace)) return false;
         if (!ignoreRace)
         {
             var races = session.Book.Economy.Races;
@@ -295,6 +296,11 @@ public static partial class AiTactics
         if (!countInside && other.Inside.Length > 0) return false;
         return seeInvisible || !session.Invisible(other.Id);
     }
+
+    /// <summary>Тип расы владельца; null — владелец или его раса неизвестны.</summary>
+    private static int? PlayerRaceType(MapState map, IReadOnlyDictionary<string, RaceInfo> races, string ownerId)
+        => map.Players.TryGetValue(ownerId, out MapPlayer? player) && races.TryGetValue(player.RaceId, out RaceInfo? race)
+            ? race.RaceType : null;
 
     public static Func<MapStack, bool, bool> PathHostile(GameSession session, MapStack stack) =>
         (other, atTarget) => HostileTo(session, stack, other, seeInvisible: true, countInside: true, ignoreRace: atTarget);
@@ -341,7 +347,7 @@ public static partial class AiTactics
             var kept = new List<PathPoint>();
             // Keeps Reachable + 1 points. For example, Reachable 2 keeps the first 3 points.
             kept.AddRange(path.Points.Take(path.Reachable + 1));
-            path.Points = [.. kept];
+            path = path with { Points = [.. kept] };
         }
         return path;
     }
@@ -376,6 +382,51 @@ public static partial class AiTactics
         }
     }
 
+    /// <summary>Защита отряда из приказа: враги в радиусе вокруг него.</summary>
+    private static IEnumerable<(AiTacticOption, double)> DefendParty(GameSession session, AiTacticTurn turn, MapStack stack)
+    {
+        MapState map = session.Map;
+        // A party that is gone gives no option.
+        if (!map.Stacks.TryGetValue(OrderOf(stack).target, out MapStack? party)) return [];
+        return DefendAround(session, stack, AiActionType.DefendParty, party.Id, Position(map, party),
+            AiTacticEval.DefendPartyRadius(session.Book.PartyRange));
+    }
+
+    /// <summary>Защита точки из приказа: враги в радиусе вокруг зоны события.</summary>
+    private static IEnumerable<(AiTacticOption, double)> DefendLocation(GameSession session, AiTacticTurn turn, MapStack stack)
+    {
+        EventZone? zone = session.State.Events.Zones.GetValueOrDefault(OrderOf(stack).target);
+        if (zone is null) return [];
+        return DefendAround(session, stack, AiActionType.DefendLocation, zone.Id, (zone.X, zone.Y), session.Book.LocationRange);
+    }
+
+    /// <summary>
+    /// Атака каждого врага, которого допускает DefendEnemyAdmits в радиусе вокруг охраняемой точки;
+    /// без врагов — вернуться к ней, если отряд не стоит на ней.
+    /// </summary>
+    private static IEnumerable<(AiTacticOption, double)> DefendAround(GameSession session, MapStack stack,
+        AiActionType type, string keep, (int X, int Y) at, int radius)
+    {
+        MapState map = session.Map;
+        bool selfWaterOnly = session.WaterOnly(stack);
+        bool canFight = GroupCanFight(session, stack);
+        bool any = false;
+        foreach (MapStack s in map.Stacks.Values.OrderBy(static o => o.Id, StringComparer.OrdinalIgnoreCase))
+        {
+            (int X, int Y) e = Position(map, s);
+            if (Same(s.Owner, stack.Owner)
+                || !AiTacticEval.DefendEnemyAdmits(Same(s.Id, stack.Id), s.Inside.Length > 0, Cheb(at, e), radius,
+                    selfWaterOnly, session.IsWater(e.X, e.Y), session.Invisible(s.Id), canFight,
+                    Allied(session, stack.Owner, s.Owner))) continue;
+            any = true;
+            yield return (new AiTacticOption(type, stack.Id, s.Id, e.X, e.Y, null, false, null, 0, "", AiMoveAct.Attack, null),
+                AiTacticScore.Constant(AiActionType.AttackStack).Value);
+        }
+        if (!any && Position(map, stack) != at)
+            yield return (new AiTacticOption(type, stack.Id, keep, at.X, at.Y, null, false, null, 0, "", AiMoveAct.Move, null),
+                AiTacticScore.Constant(AiActionType.MoveToLocation).Value);
+    }
+
     /// <summary>Тип расы лидера отряда, −1 — неизвестен.</summary>
     private static int LeaderRaceType(GameSession session, MapStack stack)
     {
@@ -405,7 +456,7 @@ public static partial class AiTactics
             // The score is computed once and shared by both the kick and the move option.
             double score = AiTacticEval.HireUnit(turn.Weights, fort.StackId.Length > 0, free, Cheb(self, entrance),
                 CanTakeFromGarrison(session, fort, free), turn.CapturedByOther(stack.Id, fort.Id));
-            if (step == AiFortStep.Kick)
+            if (step == AiFortStep.KickOut)
             {
                 AiTacticOption? kick = KickOut(session, AiActionType.HireUnit, stack, fort);
                 // If there is no guest stack to evict, the fort is skipped.

@@ -346,8 +346,75 @@ public static partial class AiTactics
         }
     }
 
+    private static IEnumerable<(AiTacticOption, double)> NobleStacks(GameSession session, AiTacticTurn turn, MapStack stack)
+    {
+        MapState map = session.Map;
+        var self = Position(map, stack);
+        string moveTarget = OrderOf(stack).target;
+        bool summonLeader = SummonLeader(session, stack);
+        var others = map.Stacks.Values.Where(s => !Same(s.Owner, stack.Owner));
+        foreach (var target in Nearest(others, s => { var p = Position(map, s); return (s.Id, p.X, p.Y); }, self, turn))
+        {
+            (int X, int Y) at = Position(map, target);
+            var actions = session.ThiefActions(stack.Id, target.Id);
+            var score = AiTacticEval.NobleStack(turn.Weights, new AiNobleStackFacts(
+                session.Invisible(target.Id),
+                target.Inside.Length > 0,
+                NeutralOwner(session, target.Owner),
+                Same(target.Id, moveTarget),
+                summonLeader,
+                Allied(session, stack.Owner, target.Owner),
+                map.Players.TryGetValue(target.Owner, out MapPlayer? owner) && owner.IsHuman,
+                SpyRiotSteal(actions),
+                // Only a duel is open, and the target's leader carries a rod.
+                actions.Count > 0 && actions.All(a => a == ThiefAction.Duel) && RodLeader(session, target),
+                AiTacticScore.Influence(turn.Grid, at.X, at.Y),
+                Cheb(self, at),
+                turn.Memo.Status(stack.Id, target.Id, at.X, at.Y, turn.Day),
+                turn.Memo.Status(stack.Id, target.Id, at.X, at.Y, turn.Day - 1)));
+            if (score == -2.000666666e+06)
+            {
+                continue;
+            }
+
+            yield return (new AiTacticOption(AiActionType.NobleStack, stack.Id, target.Id, at.X, at.Y, null, Cheb(self, at) <= 1), score);
+        }
+    }
+
+    /// <summary>
+    /// A noble carrying items gives them at the merchant; otherwise it trades there, which needs an open thief
+    /// action against the shop.
+    /// </summary>
+    private static IEnumerable<(AiTacticOption, double)> NobleMerchants(GameSession session, AiTacticTurn turn, MapStack stack)
+    {
+        MapState map = session.Map;
+        var self = Position(map, stack);
+        foreach (MapSite site in PlaceTargets(session, turn, stack))
+        {
+            if (site.Kind != SiteKind.Merchant)
+            {
+                continue;
+            }
+
+            (int X, int Y) at = SiteEntrance(site);
+            int influence = AiTacticScore.Influence(turn.Grid, at.X, at.Y);
+            int today = turn.Memo.Status(stack.Id, site.Id, at.X, at.Y, turn.Day);
+            int yesterday = turn.Memo.Status(stack.Id, site.Id, at.X, at.Y, turn.Day - 1);
+            var score = stack.Items.Count > 0
+                ? AiTacticEval.NobleMerchantGive(turn.Weights, influence, Cheb(self, at), today, yesterday)
+                : AiTacticEval.NobleMerchantTrade(turn.Weights, session.ThiefActions(stack.Id, site.Id).Count > 0,
+                    influence, Cheb(self, at), today, yesterday);
+            if (score == -2.000666666e+06)
+            {
+                continue;
+            }
+
+            yield return (new AiTacticOption(AiActionType.NobleMerchant, stack.Id, site.Id, at.X, at.Y, null, Cheb(self, at) <= 1), score);
+        }
+    }
+
     private static bool SpyRiotSteal(IReadOnlyList<ThiefAction> actions)
-        => actions.Any(a => a is ThiefAction.Bribery or ThiefAction.Steal or ThiefAction.Riot);
+        => actions.Any(a => a is ThiefAction.Bribe or ThiefAction.StealItem or ThiefAction.RiotCity);
 
     private static bool EnemyExists(GameSession session, string playerId)
     {

@@ -1,49 +1,6 @@
 using D2.Rules.Battle;
 using D2.Rules.Magic;
 using D2.Rules.Map;
-using D2.Rules.Structures;
-using AiPrep = (
-	D2.Rules.Map.AiActionType Kind,
-	int OtherStackIndex,
-	string OtherStackId,
-	string GoldSiteId,
-	int StepX,
-	int StepY,
-	D2.Rules.Map.AiSpellTarget? Cast,
-	string ActId,
-	string MeetId,
-	string MeetCast,
-	int ThiefMode
-);
-using Level = D2.Rules.Magic.SpellLevel;
-using AiEvalTarget = (
-	D2.Rules.Map.AiEvalTargetKind Kind,
-	System.Collections.Generic.IReadOnlyList<D2.Rules.Battle.BattleUnit>? Us,
-	double OurTotalStrength,
-	int Index,
-	string Id,
-	bool? Solo,
-	bool? Structure,
-	bool? OpenCanOccupy,
-	bool? OpenRoadBlocked,
-	double? Wealth,
-	double? Staff,
-	double? Threat,
-	bool? Base,
-	bool? Empty,
-	bool? RuinedFortress,
-	bool? Abandoned,
-	bool? MonsterHome,
-	double? Resource,
-	double? Points,
-	bool? Owned,
-	bool? Defector,
-	bool? Indie,
-	bool? Mission,
-	bool? Dark,
-	bool? Final,
-	bool? Raidable
-);
 
 namespace D2.Data.Play;
 
@@ -64,7 +21,7 @@ public static partial class AiTactics
 		(int X, int Y) self = Position(map, stack);
 		foreach (MapSite site in PlaceTargets(session, turn, stack))
 		{
-			if (site.Kind != SiteKind.LordTower || !site.Mission)
+			if (site.Kind != SiteKind.Merchant || !site.Mission)
 			{
 				continue;
 			}
@@ -88,7 +45,7 @@ public static partial class AiTactics
 			}
 			// The last flag is set when the entrance is at most one Cheb step away, including
 			// standing on it.
-			yield return (new AiTacticOption(AiActionType.Visit, stack.Id, site.Id, at.X, at.Y, null, Cheb(self, at) <= 1), score);
+			yield return (new AiTacticOption(AiActionType.VisitTemple, stack.Id, site.Id, at.X, at.Y, null, Cheb(self, at) <= 1), score);
 		}
 	}
 	/// <returns>Whether the site stocks an affordable item that revives a dead unit or heals an injured one.</returns>
@@ -109,7 +66,7 @@ public static partial class AiTactics
 			}
 			// && binds tighter than ||, so a Restore item counts only when a unit is dead, and a
 			// Heal item only when one is injured.
-			return item.Category == ItemCategory.Restore && dead || item.Category == ItemCategory.Heal && injured;
+			return item.Category == ItemCategory.PotionRevive && dead || item.Category == ItemCategory.PotionHeal && injured;
 		});
 	}
 	/// <returns>0 able / 2 no player, no revive rate or not enough funds / 5 leader missing or alive / 6 no temple built / 7 stack not inside a site</returns>
@@ -140,7 +97,7 @@ public static partial class AiTactics
 		ArgumentNullException.ThrowIfNull(session);
 		MapState map = session.Map;
 		if (!map.Stacks.TryGetValue(stackId, out MapStack? stack)
-			|| map.Sites.FirstOrDefault(s => Same(s.Id, siteId)) is not { Kind: SiteKind.LordTower })
+			|| map.Sites.FirstOrDefault(s => Same(s.Id, siteId)) is not { Kind: SiteKind.Merchant })
 		{
 			return [];
 		}
@@ -174,7 +131,7 @@ public static partial class AiTactics
 			{
 				if (r.Count > 0 && items.TryGetValue(r.Item, out Item? item) && session.ItemPrice(stack, item) is { } price && !Economy.NotEnough(purse, price))
 				{
-					Economy.Payment(purse, price);
+					purse = Treasury.Pay(purse, price);
 					bought.Add(r.Item);
 					return true;
 				}
@@ -182,15 +139,6 @@ public static partial class AiTactics
 			return false;
 		}
 	}
-	// ported actions
-	public static readonly IReadOnlySet<AiActionType> Ported = new HashSet<AiActionType>
-		{ AiActionType.Visit, AiActionType.Sail, AiActionType.Revive, AiActionType.Sleep, AiActionType.Thief, AiActionType.Seek,
-		  AiActionType.Transport, AiActionType.Raze, AiActionType.Join, AiActionType.Break, AiActionType.Attack, AiActionType.Outpost,
-		  AiActionType.Explore, AiActionType.Strong, AiActionType.Spell, AiActionType.Meet, AiActionType.Kick, AiActionType.Learn,
-		  AiActionType.Grab, AiActionType.Track, AiActionType.Spy, AiActionType.Sack, AiActionType.Range, AiActionType.Quiet, AiActionType.CastOk,
-		  AiActionType.Scorched, AiActionType.Guard, AiActionType.Call, AiActionType.Approach, AiActionType.GoTo, AiActionType.Doom,
-		  AiActionType.Upgrade, AiActionType.Downgrade, AiActionType.Avoid, AiActionType.KeepMoving, AiActionType.LeaveMap };
-
 	private static readonly int[] FrontCells = [0, 2, 4];
 
 	// the kick-out neighbour fan, in scan order
@@ -198,9 +146,9 @@ public static partial class AiTactics
 
 	// blocker scan cells: the centre first, then the neighbours
 	private static readonly (int, int)[] BlockerCells = [(0, 0), (1, 1), (0, 1), (1, 0), (-1, 1), (1, -1), (0, -1), (-1, -1), (-1, 0)];
-	// support-magic attack classes of a duel side
-	private static readonly HashSet<AttackClass> DuelSupportClasses = [AttackClass.FingerOfDeath, AttackClass.DrainLife, AttackClass.Drown, AttackClass.Curse,
-		AttackClass.Possession, AttackClass.Immolation, AttackClass.FireStorm, AttackClass.MassInvisibility, AttackClass.Blizzard];
+	// status attack classes that make a duel side weak
+	private static readonly HashSet<AttackClass> DuelSupportClasses = [AttackClass.Paralyze, AttackClass.Fear, AttackClass.Petrify, AttackClass.Poison,
+		AttackClass.Frostbite, AttackClass.Blister, AttackClass.LowerDamage, AttackClass.LowerInitiative, AttackClass.TransformOther];
 
 	private sealed record AttackSide(double P, bool Passed, bool Human, bool RaceNeutral, IReadOnlyList<string> Units, bool StackOutside, bool SpellBank);
 

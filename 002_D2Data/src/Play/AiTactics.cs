@@ -26,6 +26,10 @@ public static partial class AiTactics
     private const double CityHelpFrom = 10;
     private const double CityHelpReach = 8;
 
+    /// <summary>Cheb reach of the owner's stacks that walk up to help an attack, and of those that help with a spell.</summary>
+    private const int HelpReach = 8;
+    private const int HelpSpellReach = 3;
+
     public const double HealDamage = 0.1;
 
     private const double MainEnemyShare = 0.4;   // fPlMainEnemyUnitThreshold
@@ -109,13 +113,13 @@ public static partial class AiTactics
         if (fort is null) return 0;                   // no fort record — as bad as a field battle
 
         GameBook book = session.Book;
-        // A capital always uses the capital armor. A castle of size n uses AiCityArmor[n - 1], so
+        // A capital always uses the capital armor. A village of size n uses AiCityArmor[n - 1], so
         // size 2 reads the second entry. A missing size or one beyond the list, and any other site
         // kind, give 0.
         return fort.Kind switch
         {
             SiteKind.Capital => book.AiCapitalArmor,
-            SiteKind.Castle when fort.Size is { } size and >= 1 && size <= book.AiCityArmor.Count
+            SiteKind.Village when fort.Size is { } size and >= 1 && size <= book.AiCityArmor.Count
                 => book.AiCityArmor[size - 1],
             _ => 0,
         };
@@ -143,7 +147,7 @@ public static partial class AiTactics
     /// <summary>The battle unit used for AI estimates, with the armor, immunities and attack its modifiers give it.</summary>
     internal static BattleUnit Fighter(GameRules rules, MapUnit mu, bool fullHp = false)
     {
-        BattleUnit unit = MapBattle.Unit(mu, 0, rules, customAttack: false);
+        BattleUnit unit = MapBattle.Unit(mu, 0, rules, isAttacker: false);
         if (fullHp) unit.Hp = unit.HpMax;   // the base of a damage estimate
         // Without modifiers the unit is returned as the map gave it.
         if (unit.Modifiers.Count == 0)
@@ -276,8 +280,8 @@ public static partial class AiTactics
         var self = Position(map, stack);
         // For a quest change, a goal stack that no longer exists yields a changed order first. It
         // is yielded even when the stack cannot fight.
-        if (type == AiActionType.QuestChange)
-            if (OrderOf(stack) is (StackOrder.GotoStack, var goal) && !map.Stacks.ContainsKey(goal)
+        if (type == AiActionType.AttackParty)
+            if (OrderOf(stack) is (StackOrder.AttackStack, var goal) && !map.Stacks.ContainsKey(goal)
                 && ChangeOrderOption(session, stack, goal, null) is { } change)
                 yield return change;
         if (!GroupCanFight(session, stack)) yield break;
@@ -287,10 +291,10 @@ public static partial class AiTactics
         // Every other action type is evaluated as a field attack on a path.
         AttackEvalKind kind = type switch
         {
-            AiActionType.Trade => AttackEvalKind.Item,
-            AiActionType.Duel => AttackEvalKind.Duel,
-            AiActionType.QuestChange => AttackEvalKind.Quest,
-            _ => AttackEvalKind.FieldPath,
+            AiActionType.AttackStackRoam => AttackEvalKind.Roam,
+            AiActionType.AttackStackBezerk => AttackEvalKind.Bezerk,
+            AiActionType.AttackParty => AttackEvalKind.Party,
+            _ => AttackEvalKind.Normal,
         };
         // The owner's field leaders are counted once for all targets.
         int fieldLeaders = FieldLeaders(session, stack.Owner);
@@ -299,25 +303,25 @@ public static partial class AiTactics
             var at = Position(map, target);
             AiAttackStrength strength = AttackStrength(session, stack, target, cache);
             bool neutral = NeutralOwner(session, target.Owner);
-            bool guardsBag = neutral && AiTacticScore.GuardsBag(OrderOf(target).Tactic, false, BagInBox(map, at));
+            bool guardsBag = neutral && AiTacticScore.GuardsBag(OrderOf(target).order, false, BagInBox(map, at));
             MapPlayer? owner = map.Players.GetValueOrDefault(target.Owner);
             // Penalty statuses are read for this day and the day before at the target's tile.
             int today = turn.Memo.Status(stack.Id, target.Id, at.Item1, at.Item2, turn.Day);
             int yesterday = turn.Memo.Status(stack.Id, target.Id, at.Item1, at.Item2, turn.Day - 1);
             var mods = new AttackModifierFacts(
-                Enemy: turn.MainEnemy.Length > 0 && Same(target.Owner, turn.MainEnemy),
-                DefenderOutside: false, ItemTarget: false, SummonTarget: TargetKind(session, target) == 1,
-                DefenderInCity: target.Inside.Length > 0, DefenderNeutral: neutral,
+                TargetOwnerIsTacticEnemy: turn.MainEnemy.Length > 0 && Same(target.Owner, turn.MainEnemy),
+                InOperationTargets: false, IsMoveToTarget: false, RecordKind1: TargetKind(session, target) == 1,
+                TargetInside: target.Inside.Length > 0, TargetNeutral: neutral,
                 CapturedByOther: turn.CapturedByOther(stack.Id, target.Id),
-                CurrentPenalties: today, PreviousPenalties: yesterday);
+                StatusToday: today, StatusYesterday: yesterday);
             bool human = owner?.IsHuman ?? false;
             var facts = new AttackStackFacts(
-                TurnPenalties: today, TargetNeutral: neutral, TargetHuman: human, AttackerNeutral: neutral,
+                Status: today, TargetNeutral: neutral, TargetFlag88: human, TargetRaceNeutral: neutral,
                 Influence: AiTacticScore.Influence(turn.Grid, at.Item1, at.Item2),
                 Distance: Cheb(self, at),
-                Modifiers: AiTacticScore.AttackModifiers(1, mods),
-                TargetStrength: strength.P, GuardsBag: guardsBag, FieldLeaders: fieldLeaders,
-                NeutralActor: attackerNeutral, Kind: kind);
+                Adjust: AiTacticScore.AttackModifiers(1, mods),
+                Strength: strength.P, NeutralNear: guardsBag, NeutralCount: fieldLeaders,
+                AttackerNeutral: attackerNeutral, Kind: kind);
             var side = new AttackSide(strength.P,
                 AiTacticScore.ThresholdPassed(strength.P, attackerNeutral, human, neutral),
                 human, neutral, target.UnitIds, target.Inside.Length == 0,
@@ -325,7 +329,7 @@ public static partial class AiTactics
             var attack = new AiTacticOption(type, stack.Id, target.Id, at.Item1, at.Item2);
             // Only field attacks go through the threshold check. A weak field attack is dropped
             // unless weak attacks are allowed this turn.
-            if (kind == AttackEvalKind.FieldPath)
+            if (kind == AttackEvalKind.Normal)
             {
                 AiTacticOption? made = Made(session, turn, stack, attack, side.Passed);
                 if (made is null) continue;
@@ -375,7 +379,7 @@ public static partial class AiTactics
         GameSession session, AiTacticTurn turn, MapStack stack, AiTacticOption attack, double score,
         AttackSide target)
     {
-        bool city = attack.Type == AiActionType.Siege;
+        bool city = attack.Type == AiActionType.AttackCity;
         // The exact value -2.000666666e+06 marks a rejected attack. A zero score drops every
         // attack except a siege, which goes on with score 0.
         if (score == -2.000666666e+06 || !city && score == 0) yield break;
@@ -397,14 +401,14 @@ public static partial class AiTactics
         }
         // A target below the threshold adds one more option with an empty stop preparation at -1,
         // -1. It is scored just under the last preparation.
-        if (!target.Passed) yield return (attack with { Prep = new AiPrep(AiPrepKind.AfterStop, "", "", -1, -1, false) }, s);
+        if (!target.Passed) yield return (attack with { Prep = new AiPrep(AiPrepKind.Attack, "", "", -1, -1, false) }, s);
     }
 
-    /// <summary>Only sieges, attacks and quest changes of a non-neutral stack under an attack order get preparations.</summary>
+    /// <summary>Only sieges, attacks and quest changes of a non-neutral stack under the normal order get preparations.</summary>
     private static bool Prepares(GameSession session, MapStack stack, AiActionType type) =>
-        (type is AiActionType.Siege or AiActionType.Attack || type == AiActionType.QuestChange)
-        && AiTactic.Admits(StackOrder.Attack, type, false, 0, 0)
-        && OrderOf(stack).Tactic == StackOrder.Attack
+        (type is AiActionType.AttackCity or AiActionType.AttackStack || type == AiActionType.AttackParty)
+        && AiTactic.Admits(StackOrder.Normal, type, false, 0, 0)
+        && OrderOf(stack).order == StackOrder.Normal
         && !NeutralOwner(session, stack.Owner);
 
     /// <summary>The spell or the helper moves that go before the attack, and whether the stack attacks alone without them.</summary>
@@ -438,10 +442,10 @@ public static partial class AiTactics
     {
         GameBook book = session.Book;
         MapState map = session.Map;
-        // Helpers must be the owner's own, not ignored, not gone and not empty, with a known
+        // Helpers must be the owner's own, not ignored and not empty, with a known
         // leader that is not a thief.
         List<MapStack> ours = map.Stacks.Values
-            .Where(s => Same(s.Owner, stack.Owner) && !s.AiIgnore && !s.Gone && s.UnitIds.Count > 0
+            .Where(s => Same(s.Owner, stack.Owner) && !s.AiIgnore && s.UnitIds.Count > 0
                 && map.Units.TryGetValue(s.LeaderId, out MapUnit? lead) && book.LeaderCategoryOf(lead.TypeId) is not ThiefLeaderCategory)
             .ToList();
 
@@ -450,9 +454,9 @@ public static partial class AiTactics
         var inside = new List<AiPrep>();
         // A stack within both reaches appears in both groups. Each group runs from the highest id
         // key down.
-        inside.AddRange(ByKey(ours.Where(s => Chebyshev(s, attack.X, attack.Y) <= AiTacticScore.HelpReach))
-            .Concat(ByKey(ours.Where(s => Chebyshev(s, attack.X, attack.Y) <= AiTacticScore.HelpSpellReach)))
-            .Select(s => new AiPrep(AiPrepKind.AfterStop, s.Id, "", attack.X, attack.Y, false)));
+        inside.AddRange(ByKey(ours.Where(s => Cheb(Position(map, s), (attack.X, attack.Y)) <= HelpReach))
+            .Concat(ByKey(ours.Where(s => Cheb(Position(map, s), (attack.X, attack.Y)) <= HelpSpellReach)))
+            .Select(s => new AiPrep(AiPrepKind.Assist, s.Id, "", attack.X, attack.Y, false)));
         return inside;
     }
 

@@ -152,8 +152,8 @@ public static class BattleAftermath
             var next = book.XpNextOf(u.TypeId, u.Level);
             var cap = map.Limits?.MaxLeader ?? 0;
             // A cap of zero means leaders have no level cap.
-            var capped = path == Experience.UpgradePath.Level && cap > 0 && u.Level >= cap;
-            var tierMade = path == Experience.UpgradePath.Level
+            var capped = path == Experience.UpgradePath.Leader && cap > 0 && u.Level >= cap;
+            var tierMade = path == Experience.UpgradePath.Leader
                 && GeneratedImpls.NextTierCreated(generated, u.TypeId, u.Level, cap, book);
             // The total is absolute experience for levelling. The amount is the gain that creature
             // upgrades apply.
@@ -168,7 +168,7 @@ public static class BattleAftermath
             if (herald is not null) herald.Xp += total - u.Xp;
             if (after.Level != u.Level || !after.TypeId.Equals(u.TypeId, StringComparison.OrdinalIgnoreCase))
             {
-                state.Notes.Add(new BattleNote(state.Round, id, BattleNoteKind.UnitUpgraded));
+                state.Notes.Add(new BattleNote(state.Round, id, BattleNoteKind.LevelUp));
                 if (herald is not null && !after.TypeId.Equals(u.TypeId, StringComparison.OrdinalIgnoreCase)
                     && book.Rules.Units.TryGetValue(after.TypeId, out var nextType))
                 {
@@ -205,7 +205,7 @@ public static class BattleAftermath
         var needs = untyped.Any(s => { var b = book.UpgradeBuilding.GetValueOrDefault(s.Id, ""); return b.Length == 0 || built.Contains(b); });
         var path = Experience.PathOf(category, unit.DynLevel, untyped.Count, needs, modder);
 
-        if (path == Experience.UpgradePath.Level)
+        if (path == Experience.UpgradePath.Leader)
         {
             var grown = Experience.LevelUpLeader(
                 new LeaderProgress(unit.Level, xp, stack.UpgradeCount),

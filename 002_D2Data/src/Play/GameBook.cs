@@ -130,15 +130,15 @@ public sealed class GameBook
                 {
                     // Only these four step types get a base. Any other AiStepType is absent from
                     // the per-category map.
-                    [AiStepType.Units] = r.GetInt("B_UNITS"),
-                    [AiStepType.Leaders] = r.GetInt("B_LEADERS"),
+                    [AiStepType.HireUnit] = r.GetInt("B_UNITS"),
+                    [AiStepType.HireLeader] = r.GetInt("B_LEADERS"),
                     [AiStepType.Capital] = r.GetInt("B_CAP"),
-                    [AiStepType.Cities] = r.GetInt("B_CITIES"),
+                    [AiStepType.GrowCities] = r.GetInt("B_CITIES"),
                 }),
             AiStayMinHp = ai.ToDictionary(r => r.GetInt("CATEGORY"), r => r.GetInt("HP_STAYMIN")),
             AiHealMinHp = ai.ToDictionary(r => r.GetInt("CATEGORY"), r => r.GetInt("HP_HEALMIN")),
             Sideshow = GameTables.Read(rulesDir, "Gunits.dbf").Rows
-                .Where(r => r.GetInt("UNIT_CAT") == 0 && r.GetInt("BRANCH") == (int)UnitBranch.Man
+                .Where(r => r.GetInt("UNIT_CAT") == 0 && r.GetInt("BRANCH") == UnitBranch.Fighter
                     && (r.GetString("PREV_ID").Length == 0
                         || r.GetString("PREV_ID").Equals("g000000000", StringComparison.OrdinalIgnoreCase))
                     && r.GetString("ENROLL_B").Length > 0
@@ -259,7 +259,7 @@ public sealed class GameBook
     {
         ArgumentNullException.ThrowIfNull(itemType);
         // An unknown item or any non-scroll item is named by its own id in upper case.
-        if (!Items.TryGetValue(itemType, out Item? i) || i.Category != ItemCategory.SpellScroll)
+        if (!Items.TryGetValue(itemType, out Item? i) || i.Category != ItemCategory.Scroll)
             return itemType.ToUpperInvariant();
         // A scroll whose spell has no known race falls to 0 and so to SCROLLHU. RACE_TYPE 4, or
         // any value not listed, yields an empty name.

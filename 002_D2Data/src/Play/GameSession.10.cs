@@ -19,7 +19,7 @@ public sealed partial class GameSession
         MapStack stack = map.Stacks[stackId];
         // First throws when no site has this id. Ids compare case-insensitively.
         MapSite site = map.Sites.First(s => s.Id.Equals(siteId, StringComparison.OrdinalIgnoreCase));
-        bool town = site.Kind is SiteKind.Capital or SiteKind.City;
+        bool town = site.Kind is SiteKind.Capital or SiteKind.Village;
         // Entering an own town skips the visit rules. The stack is only placed inside.
         if (town && site.Owner.Equals(stack.Owner, StringComparison.OrdinalIgnoreCase))
         {
@@ -29,7 +29,7 @@ public sealed partial class GameSession
             {
                 return new VisitReport(siteId, $"в {siteId} уже стоит отряд {site.StackId}", false, false, null, null, false);
             }
-            if (site.Kind == SiteKind.City && Fortifications.Rioting(site.RiotTurn))
+            if (site.Kind == SiteKind.Village && Fortifications.Rioting(site.RiotTurn))
             {
                 return new VisitReport(siteId, RiotRefusal, false, false, null, null, false);
             }
@@ -43,7 +43,7 @@ public sealed partial class GameSession
         {
             return new VisitReport(siteId, result.Blocked, false, false, null, null, false);
         }
-        if (site.Kind == SiteKind.City && result.Captured && !LeaderCaptures(map, stack))
+        if (site.Kind == SiteKind.Village && result.Captured && !LeaderCaptures(map, stack))
         {
             Observer?.Happened(new TurnSight(TurnSightKind.CaptureRefused, stack.Owner, site.X, site.Y, site.Id));
             return new VisitReport(siteId, CaptureRefusal, false, false, null, null, false);
@@ -104,7 +104,7 @@ public sealed partial class GameSession
         {
             Dictionary<string, string> minted = items.ToDictionary(p => p.Key, p => p.Value, StringComparer.OrdinalIgnoreCase);
             // Fallen star items are handed over in reverse order.
-            IEnumerable<string> order = site.Kind == SiteKind.FallenStar ? Enumerable.Reverse(result.ItemsGained) : result.ItemsGained;
+            IEnumerable<string> order = site.Kind == SiteKind.Bag ? Enumerable.Reverse(result.ItemsGained) : result.ItemsGained;
             foreach (string type in order)
             {
                 // A type that is already an item id is handed over as that id. Only new entries
@@ -126,7 +126,7 @@ public sealed partial class GameSession
         IReadOnlyDictionary<(int, int), IReadOnlyList<string>>? landPlan = after.Gone ? PlanWithout(map, site.Id) : null;
         map = With(map, stacks, null, players, landPlan, null, default(int?), null, sites, items, null, null, null, null, null, null, null, next);
         bool occupied = true;
-        if (site.Kind == SiteKind.City && result.Captured)
+        if (site.Kind == SiteKind.Village && result.Captured)
         {
             (map, occupied) = VillageCaptured(map, site, map.Sites.First(s => Same(s.Id, site.Id)));
         }
@@ -162,7 +162,7 @@ public sealed partial class GameSession
         if (site.Kind == SiteKind.Ruin && site.LooterId.Length == 0 && after.LooterId.Length > 0) Observer?.Happened(new TurnSight(TurnSightKind.Looted, stack.Owner, site.X, site.Y, site.Id) { Bank = result.Gained });
         // && binds tighter than ||, so a fallen star always reports its items, while a ruin
         // reports only when at least one id was handed over.
-        if (site.Kind == SiteKind.FallenStar || site.Kind == SiteKind.Ruin && ids.Count > 0) Given(TurnSightKind.ItemsGiven, stack.Owner, site.X, site.Y, site.Id, ids, false);
+        if (site.Kind == SiteKind.Bag || site.Kind == SiteKind.Ruin && ids.Count > 0) Given(TurnSightKind.ItemsGiven, stack.Owner, site.X, site.Y, site.Id, ids, false);
         if (events) RunMoveEvents(stack.Id, moveChecked);
         return new VisitReport(siteId, null, town, result.Captured, result.Gained, result.ItemsGained, over);
     }
@@ -236,7 +236,7 @@ public sealed partial class GameSession
     /// <summary>Виды крепостей, пересчитанные по карте.</summary>
     private static IReadOnlyList<FortLook> FortLooks(IReadOnlyList<FortLook> forts, MapState map) => [.. forts.Select(f =>
     {
-        MapSite? hold = map.Sites.FirstOrDefault(s => (s.Kind == SiteKind.City || s.Kind == SiteKind.Capital) && s.X == f.X && s.Y == f.Y);
+        MapSite? hold = map.Sites.FirstOrDefault(s => (s.Kind == SiteKind.Village || s.Kind == SiteKind.Capital) && s.X == f.X && s.Y == f.Y);
         MapStack? held = hold is null ? null : map.Stacks.GetValueOrDefault(hold.StackId ?? "");
         // HoldId is filled only when the stationed stack id equals the fort id under ==.
         return f with { Health = held?.Health, Order = held?.Order, Inside = held?.Inside ?? "", HoldId = hold is not null && held is not null && hold.StackId == f.Id ? hold.StackId : "" };

@@ -42,7 +42,7 @@ public sealed partial class GameSession
         var before = HiddenNear(fog, x, y, scout);
         // Fog.Reveal writes into this array in place, so the hidden count has to be taken before
         // the call. Any change in the count means new ground showed.
-        Fog.Reveal(fog, x, y, scout, FogShape.Round);
+        Fog.Reveal(fog, x, y, scout, FogShape.Circle);
         return HiddenNear(fog, x, y, scout) != before;
     }
 
@@ -75,7 +75,7 @@ public sealed partial class GameSession
             // Owner ids compare ignoring case, as elsewhere in this class.
             if (!stack.Owner.Equals(playerId, System.StringComparison.OrdinalIgnoreCase))
                 continue;
-            Fog.Reveal(fog, stack.X, stack.Y, ScoutRange(map, stack), FogShape.Round);
+            Fog.Reveal(fog, stack.X, stack.Y, ScoutRange(map, stack), FogShape.Circle);
         }
 
         // Capitals and cities: each sees as far as the race's city table gives for
@@ -91,7 +91,7 @@ public sealed partial class GameSession
         // Guards the Min below, which throws on an empty sequence when the race has no city rows.
         if (scouting.Count == 0)
             return;
-        var site = map.Sites.Where(s => (s.Kind is SiteKind.Capital or SiteKind.City)
+        var site = map.Sites.Where(s => (s.Kind is SiteKind.Capital or SiteKind.Village)
                                         && s.Owner.Equals(playerId, System.StringComparison.OrdinalIgnoreCase));
         foreach (var s in site)
         {
@@ -103,7 +103,7 @@ public sealed partial class GameSession
             // A city reveals from every cell of its plan, so a larger site sees from its whole
             // footprint.
             foreach (var (x, y) in LandModel.PlanCells(map, s.Id))
-                Fog.Reveal(fog, x, y, radius, FogShape.Round);
+                Fog.Reveal(fog, x, y, radius, FogShape.Circle);
         }
     }
 
@@ -303,8 +303,8 @@ public sealed partial class GameSession
         DiplomacyChecks?.Add(new AiDiploCheck(playerId, targetId, Map.Turn, pair.Current, pair.Ally,
             forts, otherForts, share, pair.Ally ? null : AiDiplomacy.OfferChance(book.Diplomacy, pair.Current, Map.Turn, share),
             pair.Ally ? AiDiplomacy.BreakChance(pair, Map.Turn, forts, otherForts, breakFirst, breakLast) : null,
-            pair.Current > book.Diplomacy.Neutral && !(decision.Action == AiDiploAction.OfferAlliance
-                || decision.Action == AiDiploAction.BreakAlliance) ? pair.Current * 20 / Percent : null,
+            pair.Current > book.Diplomacy.Neutral && !(decision.Action == AiDiploAction.Offer
+                || decision.Action == AiDiploAction.Break) ? pair.Current * 20 / Percent : null,
             decision, Rng.Steps - mark));
         return decision;
     }
@@ -317,24 +317,24 @@ public sealed partial class GameSession
     {
         switch (action)
         {
-            case AiDiploAction.React:
-                Chat(playerId, targetId, AiMessage.React, report);
+            case AiDiploAction.Hate:
+                Chat(playerId, targetId, AiMessage.Hate, report);
                 return true;
-            case AiDiploAction.BreakAlliance:
+            case AiDiploAction.Break:
             {
                 // Nothing changes and no message is sent when the two are not allies.
                 if (!BreakAlliance(playerId, targetId))
                     return false;
                 report?.Add($"{playerId} разрывает союз с {targetId}");
-                Chat(playerId, targetId, AiMessage.BreakAlliance, report);
+                Chat(playerId, targetId, AiMessage.AiBreakAlliance, report);
                 // Only a computer target answers the break; a human just receives the message.
                 if (!IsHuman(targetId))
-                    Chat(targetId, playerId, AiMessage.BreakAllianceAnswer, report);
+                    Chat(targetId, playerId, AiMessage.PlayerBreakAlliance, report);
                 return true;
             }
-            case AiDiploAction.OfferAlliance:
+            case AiDiploAction.Offer:
             {
-                Chat(playerId, targetId, AiMessage.OfferAlliance, report);
+                Chat(playerId, targetId, AiMessage.AiOffersAlliance, report);
                 report?.Add($"{playerId} предлагает союз {targetId}");
                 // A human's answer comes later through AnswerAllianceOffer. The call still reports
                 // true because the offer was made.
@@ -413,7 +413,7 @@ public sealed partial class GameSession
         report?.Add($"{target} {(accept ? "принимает" : "отклоняет")} союз с {proposer}");
         // Only a computer proposer sends the answer note.
         if (!IsHuman(proposer))
-            Chat(proposer, target, accept ? AiMessage.AnswerAlliance : AiMessage.RefuseAllianceNote, report);
+            Chat(proposer, target, accept ? AiMessage.PlayerAcceptsAlliance : AiMessage.PlayerRefusedAlliance, report);
     }
 
     private bool BreakAlliance(string playerId, string targetId)

@@ -1,6 +1,5 @@
 using D2.Data.Map;
 using D2.Rules.Battle;
-using D2.Rules.Combat;
 using D2.Rules.Magic;
 using D2.Rules.Map;
 using D2.Rules.Rng;
@@ -20,9 +19,9 @@ public sealed partial class GameSession
         // The defender is a stack's owner, then a city's or node's owner; otherwise there is no
         // owner and the target counts as a plain stack.
         var defender = Map.Stacks.TryGetValue(targetId, out var foe)
-            ? (foe.Owner, BattleTarget.Normal)
-            : Map.Sites.FirstOrDefault(s => s.Id.Equals(targetId, StringComparison.OrdinalIgnoreCase)) is { Kind: SiteKind.City or SiteKind.Node } site
-            ? (site.Owner, BattleTarget.Nodeguard)
+            ? (foe.Owner, BattleTarget.Stack)
+            : Map.Sites.FirstOrDefault(s => s.Id.Equals(targetId, StringComparison.OrdinalIgnoreCase)) is { Kind: SiteKind.Capital or SiteKind.Village } site
+            ? (site.Owner, BattleTarget.Fortification)
             : ("", BattleTarget.Stack);
         // An unknown or unplayable race on either side leaves relations untouched.
         if (RaceTypeOf(defender.Item1) is not int defenderRace) return;
@@ -74,14 +73,14 @@ public sealed partial class GameSession
             }
             // With ??=, the first city, node or rod keeps the owner unless a visible stack outside
             // a site comes later.
-            if (Map.Sites.FirstOrDefault(s => s.Id.Equals(id, StringComparison.OrdinalIgnoreCase)) is { Kind: SiteKind.City or SiteKind.Node } site) owner ??= site.Owner;
+            if (Map.Sites.FirstOrDefault(s => s.Id.Equals(id, StringComparison.OrdinalIgnoreCase)) is { Kind: SiteKind.Capital or SiteKind.Village } site) owner ??= site.Owner;
             else if (Map.Rods.TryGetValue(id, out var rod)) owner ??= rod.Owner;
         }
         // A stack is never refused by its own owner's holdings; owners compare without case.
         return owner is not null && !owner.Equals(stack.Owner, StringComparison.OrdinalIgnoreCase) && AiTactics.Allied(this, stack.Owner, owner);
     }
 
-    private static int FortCount(MapState map, string playerId) => map.Sites.Count(s => s.Kind is SiteKind.City or SiteKind.Node && s.Owner.Equals(playerId, StringComparison.OrdinalIgnoreCase));
+    private static int FortCount(MapState map, string playerId) => map.Sites.Count(s => s.Kind is SiteKind.Capital or SiteKind.Village && s.Owner.Equals(playerId, StringComparison.OrdinalIgnoreCase));
 
     /// <summary>An event's stack raised from its template at the event's zone:
     /// the leader and its troops seated, the owner's fog lifted around the
@@ -195,13 +194,13 @@ public sealed partial class GameSession
         var neutral = NeutralSubrace(stack);
         return order switch
         {
-            StackOrder.Raise => !IsNeutral(stack.Owner) && target.Length == 0,
-            StackOrder.Attack => site == "KC" && !Same(target, stack.Id) && mark is not null && (neutral || !Same(mark.Subrace, stack.Subrace)),
-            StackOrder.Support => !neutral && site == "KC" && !Same(target, stack.Id) && mark is not null && Same(mark.Subrace, stack.Subrace),
-            StackOrder.Scout => !neutral && site == "FT",
-            StackOrder.GoDead or StackOrder.Rout => site == "LO",
-            StackOrder.Rob => target.Length == 0 || mark is not null && Same(mark.Subrace, stack.Subrace) && mark.Order == 1 && mark.AiOrder == 1,
-            StackOrder.Rampage => target.Length == 0 || site == "FT",
+            StackOrder.Roam => !IsNeutral(stack.Owner) && target.Length == 0,
+            StackOrder.AttackStack => site == "KC" && !Same(target, stack.Id) && mark is not null && (neutral || !Same(mark.Subrace, stack.Subrace)),
+            StackOrder.DefendStack => !neutral && site == "KC" && !Same(target, stack.Id) && mark is not null && Same(mark.Subrace, stack.Subrace),
+            StackOrder.SecureCity => !neutral && site == "FT",
+            StackOrder.MoveToLocation or StackOrder.DefendLocation => site == "LO",
+            StackOrder.Assist => target.Length == 0 || mark is not null && Same(mark.Subrace, stack.Subrace) && mark.Order == 1 && mark.AiOrder == 1,
+            StackOrder.Bezerk => target.Length == 0 || site == "FT",
             _ => target.Length == 0,
         };
     }
@@ -217,7 +216,7 @@ public sealed partial class GameSession
         // without effect.
         if (onTriggerer && (triggerer is null || spell.Area == WholeMap)) return true;
         var caster = "";
-        if (spell.Category is SpellCategory.Create or SpellCategory.Fog or SpellCategory.Reveal || spell.Area == WholeMap)
+        if (spell.Category is SpellCategory.Summon or SpellCategory.Fog or SpellCategory.Unfog || spell.Area == WholeMap)
         {
             var owned = playerId.Length > 0 && !playerId.Equals(NoPlayer, StringComparison.OrdinalIgnoreCase);
             caster = owned ? playerId : onTriggerer ? triggerer!.Owner : "";
@@ -226,37 +225,37 @@ public sealed partial class GameSession
         }
         switch (spell.Category)
         {
-        case SpellCategory.Create:
+        case SpellCategory.Summon:
             if (caster.Length == 0 || SummonCell(x, y, spell.SummonUnitId) is not { } cell) return true;
             Summon(caster, spell.SummonUnitId, cell);
             return true;
         // Guarded cases run before their plain twins, so a non-whole-map spell whose range holds
         // no acceptable stack passes without effect; All over an empty range is true, so an empty
         // range passes too.
-        case SpellCategory.Damage or SpellCategory.Attack when spell.Area != WholeMap && TargetsOf(spell, x, y).All(s => !EventTargetOk(spell, s, caster)):
+        case SpellCategory.Attack or SpellCategory.Heal when spell.Area != WholeMap && TargetsOf(spell, x, y).All(s => !EventTargetOk(spell, s, caster)):
             return true;
-        case SpellCategory.Damage or SpellCategory.Attack:
+        case SpellCategory.Attack or SpellCategory.Heal:
             Strike(caster, spell, x, y);
             return true;
-        // Damage and Attack get no caster unless they cover the whole map, so EventTargetOk then
+        // Attack and Heal get no caster unless they cover the whole map, so EventTargetOk then
         // skips its side test and judges each stack by its units alone.
-        case SpellCategory.Special or SpellCategory.Spread
-            or SpellCategory.Move or SpellCategory.Hide
+        case SpellCategory.Lower or SpellCategory.Boost
+            or SpellCategory.RestoreMove or SpellCategory.Invisibility
             when spell.Area != WholeMap && TargetsOf(spell, x, y).All(s => !EventTargetOk(spell, s, caster)):
             return true;
-        case SpellCategory.Move:
+        case SpellCategory.RestoreMove:
             RestoreMoveSpell(caster, spell, x, y);
             return true;
-        case SpellCategory.Hide:
+        case SpellCategory.Invisibility:
             HideSpell(caster, spell, x, y);
             return true;
-        case SpellCategory.Special or SpellCategory.Spread:
+        case SpellCategory.Lower or SpellCategory.Boost:
             ModifySpell(caster, spell, x, y);
             return true;
         // A reveal names the triggerer's own field; with no caster — a card
         // of magic's natural one, at a site no player rules — it has none,
         // the flavour entry spent quietly.
-        case SpellCategory.Reveal:
+        case SpellCategory.Unfog:
             if (caster.Length > 0) UnfogSpell(caster, spell, x, y);
             return true;
         case SpellCategory.Fog:
@@ -281,17 +280,17 @@ public sealed partial class GameSession
         if (caster.Length > 0)
         {
             var own = Same(stack.Owner, caster);
-            // Damage and Special spare the caster's own and allied stacks, while every other
+            // Attack and Lower spare the caster's own and allied stacks, while every other
             // category takes only the caster's own stacks.
-            if (spell.Category is SpellCategory.Damage or SpellCategory.Special
+            if (spell.Category is SpellCategory.Attack or SpellCategory.Lower
                 ? own || AiTactics.Allied(this, caster, stack.Owner) : !own) return false;
         }
         // Missing and dead units are left out of the count.
         var fighters = stack.UnitIds.Select(id => Map.Units.GetValueOrDefault(id)).OfType<MapUnit>().Where(u => u.Hp > 0).ToList();
         return spell.Category switch
         {
-            SpellCategory.Damage => fighters.Any(u => !Immune(u, spell.DamageSource)),
-            SpellCategory.Attack => fighters.Sum(u => HpMax(u) - u.Hp) > 0,
+            SpellCategory.Attack => fighters.Any(u => !Immune(u, spell.DamageSource)),
+            SpellCategory.Heal => fighters.Sum(u => HpMax(u) - u.Hp) > 0,
             _ => true,
         };
     }

@@ -1,18 +1,10 @@
 using System.Linq;
 using System.Runtime.CompilerServices;
 
-using D2.Data.Info;
-using D2.Data.Language;
 using D2.Data.Map;
-using D2.Data.Skill;
-using D2.Rules.Army;
 using D2.Rules.Battle;
-using D2.Rules.Campaign;
-using D2.Rules.Hero;
-using D2.Rules.Hotseat;
 using D2.Rules.Map;
 using D2.Rules.Rng;
-using D2.Rules.Skill;
 
 namespace D2.Data.Play;
 
@@ -58,7 +50,7 @@ public sealed partial class GameSession
             try
             {
                 foreach (string id in triggered)
-                    names.AddRange(Check("", Map.Stacks.ContainsKey(id) ? id : "", report));
+                    names.AddRange(Check("", Map.Stacks.ContainsKey(id) ? id : "", report, null));
             }
             finally
             {
@@ -324,11 +316,11 @@ public sealed partial class GameSession
             string target = effect.TargetId.Equals(NoPlayer, StringComparison.OrdinalIgnoreCase)
                 ? "" : effect.TargetId;
             // A neutral-owned stack cannot defend and stands its ground instead.
-            if (order == (int)StackOrder.Defend && IsNeutral(stack.Owner))
-                order = (int)StackOrder.StandGround;
-            if (NeutralSubrace(stack) && order is (int)StackOrder.Attack or (int)StackOrder.Eliminate)
+            if (order == (int)StackOrder.DefendStack && IsNeutral(stack.Owner))
+                order = (int)StackOrder.Stand;
+            if (NeutralSubrace(stack) && order is (int)StackOrder.AttackStack or (int)StackOrder.Bezerk)
             {
-                order = (int)StackOrder.StandGround;
+                order = (int)StackOrder.Stand;
                 target = "";
             }
             // Orders that are still refused are skipped silently, and the effect still reports
@@ -371,8 +363,8 @@ public sealed partial class GameSession
                 ? s with { StackId = "" } : s).ToList();
         MapState state = With(
             Map, stacks, units,
-            Plan: PlanWithout(Map, stackId),
-            Sites: sites);
+            plan: PlanWithout(Map, stackId),
+            sites: sites);
         // A destroyed record keeps the killer and the template id of the removed stack.
         state = WithDestroyed(state, state.Destroyed!.Append(
                 new DestroyedStack(stack.Id, killer, stack.TemplateId)).ToArray());

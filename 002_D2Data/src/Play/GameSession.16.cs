@@ -2,14 +2,9 @@ using D2.Data.Battle;
 using D2.Data.Leaders;
 using D2.Data.Magic;
 using D2.Data.Map;
-using D2.Data.Save;
 using D2.Rules.Battle;
-using D2.Rules.Capture;
-using D2.Rules.Combat;
-using D2.Rules.Encounter;
 using D2.Rules.Map;
 using D2.Rules.Magic;
-using D2.Rules.Spawn;
 using D2.Rules.Units;
 
 namespace D2.Data.Play;
@@ -31,7 +26,7 @@ public sealed partial class GameSession
         // spell already known is never added twice.
         players[playerId] = player with { KnownSpells = [.. player.KnownSpells, spellId.ToUpperInvariant()] };
         State = State with { Looks = Retold(Looks, With(Map, players: players), Looks.Stacks) };
-        var castle = Map.Sites.FirstOrDefault(s => s.Kind == SiteKind.Castle && Same(s.Owner, playerId));
+        var castle = Map.Sites.FirstOrDefault(s => s.Kind == SiteKind.Capital && Same(s.Owner, playerId));
         // A player without a castle is reported at 0,0.
         Given(TurnSightKind.SpellsGiven, playerId, castle?.X ?? 0, castle?.Y ?? 0, eventId, [spellId.ToUpperInvariant()]);
     }
@@ -66,7 +61,7 @@ public sealed partial class GameSession
         // even after the game is over.
         if (!Over) State = State with { Info = State.Info with { Winner = playerId } };      // EVENTS.CPP:2432-2440 Rod_Type(5)
         // MCHARACT.CPP:5926-5929: MPause_Now — остановка заклинаний («последняя бутылка»).
-        State = State with { Looks = Retold(Looks, With(Map, itemCasts: [], spellCasts: [])) };
+        State = State with { Looks = Retold(Looks, With(Map, itemCasts: [], spellCasts: []), Looks.Stacks) };
     }
 
     /// <summary>Порт Name_Up_Char Who_Call: startname из startsoun.txt по StartText TextFind без учёта регистра (DATAGAME.CPP:1593-1608).</summary>
@@ -168,8 +163,8 @@ public sealed partial class GameSession
             Negotiate = extra?.Negotiate ?? 0, TerrainBonus = options.PlainsBonus && options.ForestBonus && options.WaterBonus,
             ImmuneSources = [.. ExportSources.Where(s => sources.GetValueOrDefault(s) == ImmunityLevel.Always)],
             ImmuneClasses = [.. ExportClasses.Select(c => (int)c).Where(c => classes.GetValueOrDefault(c) == ImmunityLevel.Always)],
-            WardSources = [.. ExportSources.Where(s => sources.GetValueOrDefault(s) == ImmunityLevel.Resist)],
-            WardClasses = [.. ExportClasses.Select(c => (int)c).Where(c => classes.GetValueOrDefault(c) == ImmunityLevel.Resist)],
+            WardSources = [.. ExportSources.Where(s => sources.GetValueOrDefault(s) == ImmunityLevel.Once)],
+            WardClasses = [.. ExportClasses.Select(c => (int)c).Where(c => classes.GetValueOrDefault(c) == ImmunityLevel.Once)],
             Abilities = [.. ExportAbilities.Where(abilities.Contains)], Modifiers = [.. leader.Modifiers.Where(m => !temporary.Contains(m)).Select(Up)],
             Equipment = items, UpgradeCount = stack.UpgradeCount,
         };
@@ -185,12 +180,12 @@ public sealed partial class GameSession
     /// <summary>
     /// Only magic and blind attack classes export a level; every other class exports 0.
     /// </summary>
-    static int AttackLevel(AttackType a) => a.Class is AttackClass.Magic or AttackClass.Blind or AttackClass.BlindReach ? a.Level : 0;            // ZList.H:766-783
+    static int AttackLevel(AttackType a) => a.Class is AttackClass.BoostDamage or AttackClass.LowerDamage or AttackClass.LowerInitiative ? a.Level : 0;            // ZList.H:766-783
     /// <summary>
     /// Damaging classes are capped: QtyDamage 300 with cap 250 exports 250. Heal exports QtyHeal
     /// uncapped, and all other classes export 0.
     /// </summary>
-    static int Damage(AttackType a, int cap) => a.Class is AttackClass.Physical or AttackClass.Spirit or AttackClass.DrainOverflow ? Math.Min(a.QtyDamage, cap) :            // Attk.QMax
+    static int Damage(AttackType a, int cap) => a.Class is AttackClass.Damage or AttackClass.Drain or AttackClass.DrainOverflow ? Math.Min(a.QtyDamage, cap) :            // Attk.QMax
         a.Class == AttackClass.Heal ? a.QtyHeal : 0;                                                                                            // ZList.H:683,691,832
 
     /// <summary>
@@ -213,7 +208,7 @@ public sealed partial class GameSession
     /// <summary>Отряд в замке игрока с живым лидером: отряд, тип лидера и имя лидера.</summary>
     public (string Stack, string Unit, string Type)? FirstLeader(string playerId)
     {
-        var site = Map.Sites.FirstOrDefault(s => s.Kind == SiteKind.Castle && s.Owner.Equals(playerId, StringComparison.OrdinalIgnoreCase));
+        var site = Map.Sites.FirstOrDefault(s => s.Kind == SiteKind.Capital && s.Owner.Equals(playerId, StringComparison.OrdinalIgnoreCase));
         // Returns null when the player has no castle, the castle holds no stack, or the leader is
         // dead or missing.
         if (site == null || site.StackId.Length == 0 || !Map.Stacks.TryGetValue(site.StackId, out var stack) || !stack.LeaderAlive
@@ -259,7 +254,7 @@ public sealed partial class GameSession
         if (item.Category == ItemCategory.Wand)
         {                                            // NOSPELL.DBF:3171-3175, ...DBF:40363-40377
             if (!ItemUse.CanPay(player.Bank, item)) return ItemCastNoMana;     // NOSPELL.DBF:3195-3200, SESSION.CPP:26502-26505, MOMAGIC.CPP:3772-3775
-            var righteous = Book.LordCategory(player.LordId) == LordCategory.Righteous;
+            var righteous = (LordCategory)Book.LordCategory(player.LordId) == LordCategory.Mage;
             var casts = map.ItemCasts.Count(c => Same(c.PlayerId, stack.Owner) && Same(c.Origin, itemId) && SpellCast.Live(c.TurnStop, map.Turn, true));
             if (casts >= (righteous ? 2 : 1)) return righteous ? ItemCastWandUsedTwice : ItemCastWandUsed;  // NOSPELL.DBF:8491-8497,61245-61251, MOMAGIC.CPP:3776-3782
         }
@@ -269,7 +264,7 @@ public sealed partial class GameSession
         {
             if (!map.Contains(x, y)) return "клетка вне карты";
             var known = map.Fog.TryGetValue(player.FogId, out var f) && f[x, y];
-            if ((spell.Category == SpellCategory.Showing ? !known : known)) return spell.Category == SpellCategory.Showing ? "клетка не под туманом" : "клетка под туманом";
+            if ((spell.Category == SpellCategory.Unfog ? !known : known)) return spell.Category == SpellCategory.Unfog ? "клетка не под туманом" : "клетка под туманом";
         }
         return TargetRefusal(stack.Owner, spell, x, y);
     }

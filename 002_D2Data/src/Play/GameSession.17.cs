@@ -37,9 +37,9 @@ public sealed partial class GameSession
 
         // A killer that is a site carries the loot itself.
         var sites = map.Sites.ToList();
-        // Only Monster and NativeGroup sites can count as the killer.
+        // Only ruin sites can count as the killer.
         int across = killer.Length > 0
-            ? sites.FindIndex(s => Same(s.Id, killer) && (s.Kind == SiteKind.Monster || s.Kind == SiteKind.NativeGroup))
+            ? sites.FindIndex(s => Same(s.Id, killer) && s.Kind == SiteKind.Ruin)
             : -1;
         if (across >= 0)
         {
@@ -188,12 +188,12 @@ public sealed partial class GameSession
         int width = maxX - minX, height = maxY - minY;
         // 100..104 fit a block; anything else is closed.
         var grid = new int[width, height];
-        // A cell off the map, a cell whose ground is not void, or a cell under a kept mountain is
+        // A cell off the map, a cell whose ground is not plain, or a cell under a kept mountain is
         // Closed.
         for (int x = minX; x < maxX; x++)
             for (int y = minY; y < maxY; y++)
                 grid[x - minX, y - minY] = In(tiles, x, y)
-                    && tiles[x, y].Ground == D2.Rules.Map.Ground.Void
+                    && tiles[x, y].Ground == D2.Rules.Map.Ground.Plain
                     && !kept.Any(m => Covers(m, x, y))
                     ? Letter(tiles[x, y].Terrain)
                     : Closed;

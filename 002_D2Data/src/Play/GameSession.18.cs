@@ -1,4 +1,3 @@
-using D2.Data.Data;
 using D2.Data.Map;
 using D2.Rules.Magic;
 using D2.Rules.Map;
@@ -243,7 +242,7 @@ public sealed partial class GameSession
             var book = RequireBook();
             // Map is read again here so the relations come from the state after the rod was
             // removed.
-            var diplomacy = Diplomacy.RodDestroyed(Map.Relations, Diplomacy.PlayerRaces(Map, book.Economy), book.Diplomacy, droppedBy, droppedOn, droppedOnAlly: true);
+            var diplomacy = Diplomacy.RodDestroyed(Map.Relations, Diplomacy.PlayerRaces(Map, book.Economy), book.Diplomacy, droppedBy, droppedOn, blamed: true);
             State = State with { Looks = Retold(Looks, With(Map, relations: diplomacy.Relations), Looks.Stacks) };
         }
         return null;

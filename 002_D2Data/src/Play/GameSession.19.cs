@@ -1,10 +1,7 @@
 using D2.Data.Map;
-using D2.Rules.Abilities;
 using D2.Rules.Battle;
-using D2.Rules.Items;
 using D2.Rules.Map;
 using D2.Rules.Magic;
-using D2.Rules.Path;
 
 namespace D2.Data.Play;
 
@@ -168,7 +165,7 @@ public sealed partial class GameSession
         MapState state = Map;
         if (!state.Stacks.TryGetValue(stackId, out MapStack? stack)) return $"нет отряда {stackId}";
         MapSite? site = state.Sites.FirstOrDefault(s => s.Id.Equals(siteId, StringComparison.OrdinalIgnoreCase));
-        if (site is null || site.Kind != SiteKind.MageTower) return $"{siteId} — не башня мага";
+        if (site is null || site.Kind != SiteKind.Mage) return $"{siteId} — не башня мага";
         if (!book.Spells.TryGetValue(spellId, out Spell? spell)) return $"нет заклинания {spellId}";
         MapPlayer buyer = state.Players[stack.Owner];
         Trade<SpellBooks> trade = SiteTrade.BuySpell(new SpellBooks(site.Spells, buyer.KnownSpells),

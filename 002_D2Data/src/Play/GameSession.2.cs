@@ -120,7 +120,7 @@ public sealed partial class GameSession
         // Without a book only stacks give sight.
         if (Book is null) { return seen; }
 
-        foreach (var site in map.Sites.Where(s => Same(s.Owner, playerId) && s.Kind is SiteKind.City or SiteKind.Castle or SiteKind.Sign or SiteKind.Crypt))
+        foreach (var site in map.Sites.Where(s => Same(s.Owner, playerId) && s.Kind is SiteKind.Village or SiteKind.Capital))
         {
             var cells = LandModel.PlanCells(map, site.Id);
             if (!cells.Any(c => Near(c.X, c.Y)) || !map.Players.TryGetValue(site.Owner, out var owner)) { continue; }
@@ -130,7 +130,7 @@ public sealed partial class GameSession
                 .GroupBy(c => c.Size).ToDictionary(g => g.Key, g => g.First().Scout);
             if (rcp.Count == 0) { continue; }
             // A city is looked up as size 5, any other site by its own size or 1.
-            int cityScout = site.Kind == SiteKind.City ? 5 : (site.Size ?? 1);
+            int cityScout = site.Kind == SiteKind.Village ? 5 : (site.Size ?? 1);
             // An unknown size falls back to the smallest radius of the race.
             int radius = rcp.TryGetValue(cityScout, out var hit) ? hit : rcp.Values.Min();
             Mark(cells.Min(c => c.X) - radius, cells.Min(c => c.Y) - radius,
@@ -174,15 +174,15 @@ public sealed partial class GameSession
             var site = state.Sites.FirstOrDefault(s => Same(s.Id, id));
             // Only the first entry that is not passed over decides: a live bag is reused and
             // anything else refuses, so a bag listed after another object is never reached.
-            if (site is { Kind: SiteKind.MidBag, Gone: false }) { bagId = site.Id; return null; }   // кидать в уже лежащий мешок
+            if (site is { Kind: SiteKind.Bag, Gone: false }) { bagId = site.Id; return null; }   // кидать в уже лежащий мешок
             return "клетка занята";
         }
         // A reused bag returns before this check, so dropping into it is allowed even with no
         // items and on any ground.
         if (stack.Items.Count == 0) { return "у отряда нет предметов"; }
         var ground = state.At(x, y).Ground;
-        // A new bag may lie only on plain, desert or forest.
-        return ground is Ground.Plain or Ground.Desert or Ground.Forest
+        // A new bag may lie only on plain or forest.
+        return ground is Ground.Plain or Ground.Forest
             ? null
             : $"мешок не лежит на такой земле ({state.At(x, y).Ground})";
     }
@@ -209,7 +209,7 @@ public sealed partial class GameSession
         // The id avoids every site id and every id on the plan, and the advanced counter is stored
         // with the map.
         bagId = NewId(ref dropIds, state.Sites.Select(s => s.Id).Concat(state.Plan.Values.SelectMany(v => v)), stackId, "BG");
-        var site = new MapSite { Id = bagId, Kind = SiteKind.MidBag, RawKind = "MidBag", X = x, Y = y };
+        var site = new MapSite { Id = bagId, Kind = SiteKind.Bag, RawKind = "MidBag", X = x, Y = y };
         // Plan and site lists are copied so the previous map stays unchanged.
         var plan = state.Plan.ToDictionary(p => p.Key, p => p.Value);
         var cell = plan.GetValueOrDefault((x, y)) ?? Array.Empty<string>();
@@ -234,7 +234,7 @@ public sealed partial class GameSession
         var state = Map;
         var bag = state.Sites.FirstOrDefault(s => Same(s.Id, bagId));
         // Unknown ids, sites that are not bags and bags still holding items are left alone.
-        if (bag is not { Kind: SiteKind.MidBag } || bag.Items.Count > 0) { return; }
+        if (bag is not { Kind: SiteKind.Bag } || bag.Items.Count > 0) { return; }
         var plan = state.Plan.ToDictionary(p => p.Key, p => p.Value);
         if (plan.TryGetValue((bag.X, bag.Y), out var cell))
         {

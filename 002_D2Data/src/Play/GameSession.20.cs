@@ -63,7 +63,7 @@ public sealed partial class GameSession
 			if (!ReferenceEquals(s, site)) return s;
 			return s with { Roster = trade.State };
 		}).ToList();
-		State = State with { Looks = Retold(Looks, With(map, stacks: stacks, units: units, players: players, sites: sites, ids: ids), Looks.Stacks) };
+		State = State with { Looks = Retold(Looks, With(map, stacks: stacks, units: units, players: players, sites: sites, idNext: ids), Looks.Stacks) };
 		Observer?.Happened(new TurnSight(TurnSightKind.Bought, player.Id, 0, 0, unitId));
 		return null;
 	}

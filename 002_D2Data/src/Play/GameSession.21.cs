@@ -93,16 +93,16 @@ public sealed partial class GameSession
     private bool IntoOwnFort(AiTacticOption a)
     {
         var site = Map.Sites.FirstOrDefault(f => f.Id.Equals(a.Target, StringComparison.OrdinalIgnoreCase));
-        // Assault, Defend, NormalMove, Guard and GiveItems need the site's owner to match the
-        // stack's owner. TakeRefuge instead needs the subrace to match.
-        return site is not null && ((a.Type is AiActionType.Assault or AiActionType.Defend or AiActionType.NormalMove
+        // SecureCity, DefendCity, MoveToLocation, Guard and GiveItems need the site's owner to match the
+        // stack's owner. EnterCityRoam instead needs the subrace to match.
+        return site is not null && ((a.Type is AiActionType.SecureCity or AiActionType.DefendCity or AiActionType.MoveToLocation
             or AiActionType.Guard or AiActionType.GiveItems) && site.Owner.Equals(Map.Stacks[a.Stack].Owner, StringComparison.OrdinalIgnoreCase)
-            || a.Type == AiActionType.TakeRefuge && site.Subrace.Equals(Map.Stacks[a.Stack].Subrace, StringComparison.OrdinalIgnoreCase));
+            || a.Type == AiActionType.EnterCityRoam && site.Subrace.Equals(Map.Stacks[a.Stack].Subrace, StringComparison.OrdinalIgnoreCase));
     }
 
     /// <summary>Scenario control point for fort scaling; null for a lair or plain site.</summary>
     private MapSite? ScenarioFort(AiTacticOption a) =>
-        a.Type is AiActionType.CaptureTown or AiActionType.BesiegeTown or AiActionType.HoldTown
+        a.Type is AiActionType.AttackCity or AiActionType.AttackCityBezerk or AiActionType.AttackCityRoam
             ? AiTactics.Forts(Map).FirstOrDefault(f => f.Id.Equals(a.Target, StringComparison.OrdinalIgnoreCase))
             : null;
 
@@ -115,18 +115,18 @@ public sealed partial class GameSession
     /// </summary>
     private int Arrive(AiTacticOption a) => a.Type switch
     {
-        AiActionType.BuildBridge => PlaceRod(a.Stack, a.X, a.Y) is null ? 2 : 1,
-        AiActionType.BreakRod => BreakRod(a.Stack, a.Target) is null ? 2 : 1,
-        AiActionType.Hide or AiActionType.HideInTown
-            => Enter(a.Stack, a.Target, walked: true).Refused is null ? 2 : 1,
-        AiActionType.Charm
+        AiActionType.PlantRod => PlaceRod(a.Stack, a.X, a.Y) is null ? 2 : 1,
+        AiActionType.AttackRod => BreakRod(a.Stack, a.Target) is null ? 2 : 1,
+        AiActionType.StayInside
+            => Enter(a.Stack, a.Target).Refused is null ? 2 : 1,
+        AiActionType.AttackStack
             => Strike(a.Stack, a.Target) ? 2 : 1, // landed, or spent, one way or the other
-        AiActionType.TakeRefuge
-            => Enter(a.Stack, a.Target, walked: true).Refused is null ? 2 : 1,
-        AiActionType.Assault or AiActionType.Defend or AiActionType.NormalMove or AiActionType.Guard
+        AiActionType.EnterCityRoam
+            => Enter(a.Stack, a.Target).Refused is null ? 2 : 1,
+        AiActionType.SecureCity or AiActionType.DefendCity or AiActionType.MoveToLocation or AiActionType.Guard
             => Map.Sites.FirstOrDefault(f => f.Id.Equals(a.Target, StringComparison.OrdinalIgnoreCase))
                is { } site && site.Owner.Equals(Map.Stacks[a.Stack].Owner, StringComparison.OrdinalIgnoreCase)
-                ? Enter(a.Stack, a.Target, walked: true).Refused is null ? 2 : 1
+                ? Enter(a.Stack, a.Target).Refused is null ? 2 : 1
                 : 1,
         _ => 2,
     };
@@ -156,7 +156,7 @@ public sealed partial class GameSession
         var helpers = new Dictionary<string, MapStack>(StringComparer.OrdinalIgnoreCase);
         if (leaders.Count == 0)
         {
-            foreach (var stack in own.Where(s => AiTactics.OrderOf(s).Item1 == StackOrder.Harass))
+            foreach (var stack in own.Where(s => AiTactics.OrderOf(s).Item1 == StackOrder.Assist))
                 helpers[stack.Id] = stack with { AiOrder = (int)StackOrder.Normal, AiOrderTarget = "" };
             Apply(helpers, report);
             return;
@@ -165,7 +165,7 @@ public sealed partial class GameSession
         var planned = new int[leaders.Count];
         // Only harassers still without a target are dealt out. The case-insensitive id order keeps
         // the assignment repeatable between runs.
-        foreach (var stack in own.Where(s => s.AiOrder == (int)StackOrder.Harass && s.AiOrderTarget.Length == 0)
+        foreach (var stack in own.Where(s => s.AiOrder == (int)StackOrder.Assist && s.AiOrderTarget.Length == 0)
             .OrderBy(s => s.Id, StringComparer.OrdinalIgnoreCase))
         {
             var typeId = Map.Units.TryGetValue(stack.LeaderId, out var unit) ? unit.TypeId : "";
@@ -196,10 +196,10 @@ public sealed partial class GameSession
         var book = Book;
         var map = Map;
         var stacks = AiSpells.NormalStacks(this, playerId).Select(s => (s.Id, role: map.Units.TryGetValue(s.LeaderId, out var unit)
-            ? AiStrategicRules.RoleOf(book.LeaderCategoryOf(unit.TypeId)) : AiLeaderRole.Hero)).ToList();
+            ? AiStrategicRules.RoleOf(book.LeaderCategoryOf(unit.TypeId)) : AiLeaderRole.Fighter)).ToList();
         var wanted = AiEconomy.LeaderFlags(this, playerId, AiEconomy.LeaderCounts(this, playerId));
-        IReadOnlyList<string> rolesFor = [.. stacks.Where(r => r.role == AiLeaderRole.Pretender).Select(r => r.Id)];
-        IReadOnlyList<string> searchers = [.. stacks.Where(r => r.role == AiLeaderRole.Hero).Select(r => r.Id)];
+        IReadOnlyList<string> rolesFor = [.. stacks.Where(r => r.role == AiLeaderRole.Thief).Select(r => r.Id)];
+        IReadOnlyList<string> searchers = [.. stacks.Where(r => r.role == AiLeaderRole.Fighter).Select(r => r.Id)];
         var changes = AiTacticOrders.Strategic(rolesFor, searchers, wanted.Assist, wanted.DefendCity, wanted.Steal);
         if (changes.Count == 0) return;
         // The case-insensitive copy lets change ids match the map's keys regardless of case. A
@@ -275,10 +275,10 @@ public sealed partial class GameSession
         if (map.Stacks.ContainsKey(targetId)) return ThiefTargetKind.Hero;
         return map.Sites.FirstOrDefault(s => Same(s.Id, targetId))?.Kind switch
         {
-            SiteKind.Site or SiteKind.Capital => ThiefTargetKind.Site,
-            SiteKind.Mines => ThiefTargetKind.Mines,
-            SiteKind.Timer => ThiefTargetKind.Shrine,
-            SiteKind.Obelisk => ThiefTargetKind.Obelisk,
+            SiteKind.Capital or SiteKind.Village => ThiefTargetKind.Fortification,
+            SiteKind.Ruin => ThiefTargetKind.Ruin,
+            SiteKind.Merchant => ThiefTargetKind.Merchant,
+            SiteKind.Mage => ThiefTargetKind.MageTower,
             _ => null,
         };
     }

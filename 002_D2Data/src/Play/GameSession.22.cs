@@ -31,15 +31,15 @@ public sealed partial class GameSession
                 HasLeader = stack.LeaderAlive,
                 UnitCount = AliveCount(stack.UnitIds),
                 ItemCount = stack.Items.Count,
-                RiotPossible = at is { Kind: SiteKind.City } && !Fortifications.Rioting(at.RiotTurn),
+                RiotPossible = at is { Kind: SiteKind.Village } && !Fortifications.Rioting(at.RiotTurn),
             };
         }
         // Every kind other than Stack is a site, and First throws if no site has this id.
         MapSite fort = map.Sites.First(f => Same(f.Id, targetId));
         switch (kind)
         {
-            case ThiefTargetKind.Fort:
-                bool rioting = fort.Kind == SiteKind.City && Fortifications.Rioting(fort.RiotTurn);
+            case ThiefTargetKind.Fortification:
+                bool rioting = fort.Kind == SiteKind.Village && Fortifications.Rioting(fort.RiotTurn);
                 MapPlayer me = map.Players.GetValueOrDefault(playerId);
                 return new(kind)
                 {
@@ -48,11 +48,11 @@ public sealed partial class GameSession
                     OwnerAllied = AiTactics.Allied(this, playerId, fort.Owner),
                     Rioting = rioting,
                     // A riot can be caused only in a city that is not rioting already.
-                    RiotPossible = fort.Kind == SiteKind.City && !rioting,
+                    RiotPossible = fort.Kind == SiteKind.Village && !rioting,
                     HasVisitor = fort.StackId.Length > 0,
                     UnitCount = AliveCount(fort.Guards),
                     HasUnitAboveOneHp = fort.Guards.Any(u => map.Units.TryGetValue(u, out MapUnit unit) && unit.Hp > 1),
-                    IsVillage = fort.Kind == SiteKind.City,
+                    IsVillage = fort.Kind == SiteKind.Village,
                     HasSpellToSteal = me != null && StealableSpells(playerId, fort.Owner).Count > 0,
                     BribeCost = BribeCost(fort),
                 };
@@ -116,7 +116,7 @@ public sealed partial class GameSession
         // and cities resist; ruins, merchants and the rest give 0.
         if (map.Stacks.TryGetValue(targetId, out MapStack stack) && map.Units.TryGetValue(stack.LeaderId, out MapUnit leader))
             resistance = Thieves.StackResistance(RequireBook().NegotiateOf(leader.TypeId, leader.Level));
-        else if (map.Sites.FirstOrDefault(f => Same(f.Id, targetId)) is { Kind: SiteKind.Fortress or SiteKind.City } fort)
+        else if (map.Sites.FirstOrDefault(f => Same(f.Id, targetId)) is { Kind: SiteKind.Capital or SiteKind.Village } fort)
             resistance = Thieves.FortResistance(ThiefRules, fort);
         return Thieves.Chance(ThiefRules, action, resistance);
     }
@@ -195,13 +195,13 @@ public sealed partial class GameSession
         ThiefRules rules = ThiefRules;
         switch (action)
         {
-            case ThiefAction.SpyEnemy:
+            case ThiefAction.Spy:
                 // A stack target gives its own owner; otherwise the owner of the site with this id
                 // is marked.
                 MarkSpied(thief.Owner, Map.Stacks.TryGetValue(targetId, out MapStack scout)
                     ? scout.Owner : Map.Sites.First(f => Same(f.Id, targetId)).Owner);
                 return "";
-            case ThiefAction.PoisonEnemy:
+            case ThiefAction.PoisonStack:
                 value = rules.PoisonStack;
                 Poison(Map.Stacks[targetId].UnitIds, rules.PoisonStack);
                 return "";
@@ -210,12 +210,12 @@ public sealed partial class GameSession
                 MapSite city = Map.Sites.First(f => Same(f.Id, targetId));
                 Poison(city.Guards.Concat(Map.Stacks.TryGetValue(city.StackId, out MapStack inCity) ? inCity.UnitIds : (IReadOnlyList<string>)Array.Empty<string>()), rules.PoisonCity);
                 return "";
-            case ThiefAction.AttackBlind:
+            case ThiefAction.Duel:
                 // The battle starts only if the target stack still exists, but the target id is
                 // returned either way.
                 if (Map.Stacks.ContainsKey(targetId)) AiBattle(thief.Id, targetId, true, false);
                 return targetId;
-            case ThiefAction.AttackSpell:
+            case ThiefAction.StealMerchant:
                 return StealFromMerchant(thief.Id, targetId, pick);
             case ThiefAction.StealItem:
                 return StealItem(thief.Id, targetId, pick);
@@ -224,10 +224,10 @@ public sealed partial class GameSession
             case ThiefAction.StealGold:
                 MoveGold(Map.Sites.First(f => Same(f.Id, targetId)).Owner, thief.Owner, value);
                 return "";
-            case ThiefAction.BribeRaiders:
+            case ThiefAction.Bribe:
                 BribeFort(thief.Id, targetId);
                 return "";
-            case ThiefAction.CauseFortRiot:
+            case ThiefAction.RiotCity:
                 Riot(targetId);
                 return "";
             case ThiefAction.Assassinate:
@@ -235,7 +235,7 @@ public sealed partial class GameSession
             case ThiefAction.Misfit:
                 Misfit(targetId, rng);
                 return "";
-            case ThiefAction.StealSpellMage:
+            case ThiefAction.StealMage:
                 return StealFromMage(thief.Owner, targetId, pick);
             case ThiefAction.SpyRuin:
                 SpyRuin(thief.Owner, targetId);

@@ -1,7 +1,5 @@
-using D2.Data.Artifacts;
 using D2.Data.Map;
-using D2.Data.Save;
-using D2.Rules.Combat;
+using D2.Rules.Battle;
 using D2.Rules.Magic;
 using D2.Rules.Map;
 using D2.Rules.Rng;
@@ -119,9 +117,9 @@ public sealed partial class GameSession
     /// кроме бунтующих городов, — каждая по своей цене с учётом зарядов.
     /// </summary>
     internal IReadOnlyList<AiGiftItem> GiftItems(string playerId) => Map.Sites
-        .Where(s => s.Kind is SiteKind.Capital or SiteKind.City
+        .Where(s => s.Kind is SiteKind.Capital or SiteKind.Village
             && s.Owner.Equals(playerId, StringComparison.OrdinalIgnoreCase)
-            && (s.Kind != SiteKind.City || !Fortifications.Rioting(s.RiotTurn)))
+            && (s.Kind != SiteKind.Village || !Fortifications.Rioting(s.RiotTurn)))
         .SelectMany(g => g.Items.Where(i => Map.ItemTypes.TryGetValue(i, out var type) && Book.Items.TryGetValue(type, out _))
             .Select(i => new AiGiftItem(g.Id, i, (int)Treasury.ItemValue(Book.Items[Map.ItemTypes[i]], Map.TalismanCharges.GetValueOrDefault(i)).Gold)))
         .ToList();
@@ -135,7 +133,7 @@ public sealed partial class GameSession
         var spells = Book.Spells;
         var known = new HashSet<string>(Map.Players[targetId].KnownSpells, StringComparer.OrdinalIgnoreCase);
         var picks = Map.Players[playerId].KnownSpells
-            .Where(id => spells.TryGetValue(id, out var spell) && spell.Category != SpellCategory.SummonOnly && !known.Contains(id))
+            .Where(id => spells.TryGetValue(id, out var spell) && spell.Category != SpellCategory.Summon && !known.Contains(id))
             .Select(id => id.ToUpperInvariant()).Distinct(StringComparer.Ordinal).Order(StringComparer.Ordinal)
             .Select(id => new AiGiftSpell(id, spells[id].Level, (int)spells[id].BuyCost.Gold))
             .ToList();
@@ -162,7 +160,7 @@ public sealed partial class GameSession
         report?.Add($"{playerId} дарит {targetId} {offer.Gold} золота");
         PayTribute(playerId, targetId, offer.Gold);
         ReactToGold(targetId, playerId, report);
-        Chat(playerId, targetId, AiMessage.ThankGold, report);
+        Chat(playerId, targetId, AiMessage.AiGiveGold, report);
         return true;
     }
 
@@ -211,11 +209,11 @@ public sealed partial class GameSession
         {
             if (!map.Players[playerId].KnownSpells.Contains(thing, StringComparer.OrdinalIgnoreCase)
                 || !Book.Spells.TryGetValue(thing, out var canSell)) return new ProposalResult(null, "заклинание не известно");
-            if (canSell.Category == SpellCategory.SummonOnly) return new ProposalResult(null, "призыв не продаётся");
+            if (canSell.Category == SpellCategory.Summon) return new ProposalResult(null, "призыв не продаётся");
             return new ProposalResult(ProposeTrade(playerId, targetId, new AiTradeOffer(kind, thing.ToUpperInvariant(), "", gold), report), null);
         }
         else if (fort is null || !map.Sites.Any(s => s.Id.Equals(fort, StringComparison.OrdinalIgnoreCase)
-            && s.Kind is SiteKind.Capital or SiteKind.City
+            && s.Kind is SiteKind.Capital or SiteKind.Village
             && s.Owner.Equals(playerId, StringComparison.OrdinalIgnoreCase) && s.Items.Contains(thing, StringComparer.OrdinalIgnoreCase)))
             return new ProposalResult(null, "предмета нет в складе крепости");
 

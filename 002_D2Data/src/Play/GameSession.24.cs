@@ -1,4 +1,5 @@
 using D2.Data.Map;
+using D2.Rules.Battle;
 using D2.Rules.Map;
 using D2.Rules.Magic;
 using D2.Rules.Units;
@@ -15,7 +16,7 @@ public sealed partial class GameSession
         // The giver's race is passed first and the recipient's second.
         bool eternal = Diplomacy.AtEternalWar(Map.Relations, b, a);
         Chat(recipient, giver,
-            eternal ? AiMessage.Gold_EternalWar : AiMessage.Gold_Good, report);
+            eternal ? AiMessage.Hate : AiMessage.PlayerGiveGold, report);
     }
 
     /// Игрок отвечает на предложение сделки. null — ответ ушёл; иначе —
@@ -139,7 +140,7 @@ public sealed partial class GameSession
             + $"{proposer}: {offer.Object} за {offer.Gold}");
         // Only a computer proposer answers in chat.
         if (!IsHuman(proposer))
-            Chat(proposer, payerId, accept ? AiMessage.TradeAccept : AiMessage.TradeRefuse, report);
+            Chat(proposer, payerId, accept ? AiMessage.TradeAccepted : AiMessage.TradeRefused, report);
         return accept;
     }
 
@@ -166,7 +167,7 @@ public sealed partial class GameSession
 
     /// Столица игрока: первый её город. Без неё сделка не состоится.
     private MapSite? CapitalOf(string playerId) => Map.Sites.FirstOrDefault(s =>
-        s.Kind == SiteKind.Town && s.Owner.Equals(playerId, StringComparison.OrdinalIgnoreCase));
+        s.Kind == SiteKind.Capital && s.Owner.Equals(playerId, StringComparison.OrdinalIgnoreCase));
 
     /// Клетки отряда в основном составе — либо стек, либо стража места.
     public UnitCells? GroupCells(string groupId)
@@ -186,7 +187,7 @@ public sealed partial class GameSession
             return Math.Min(Leadership(stack), 6);
         var group = Map.Sites.FirstOrDefault(s => Same(s.Id, groupId));
         // A fortress with no size is treated as size 1.
-        return group is { Kind: SiteKind.Fortress }
+        return group is { Kind: SiteKind.Capital }
             ? Fortifications.GarrisonCapacity(group.Size ?? 1)
             : 6;
     }
@@ -210,9 +211,9 @@ public sealed partial class GameSession
         // Modifier ids with no rule entry are skipped.
         var mods = leader.Modifiers.Select(m => book.Rules.Modifiers?.GetValueOrDefault(m))
             .OfType<Modifier>().ToList();
-        // Only leadership is read, so attack and defense start at 0.
-        return EffectiveStats.OfStack(mods, baseAttack: 0, baseDefense: 0,
-            baseLeadership: typeLead).Leadership;
+        // Only leadership is read.
+        return EffectiveStats.OfStack(mods,
+            leadership: typeLead).Leadership;
     }
 
     /// Скидка в процентах, которую даёт вожак отряда; 0 — если его нет.
@@ -282,7 +283,7 @@ public sealed partial class GameSession
         string leader = Map.Stacks.TryGetValue(groupId, out var stack) ? stack.LeaderId : "";
         return leaving.FirstOrDefault(id => Same(id, leader) ||
             Map.Units.TryGetValue(id, out var u)
-            && book.CategoryOf(u.TypeId) == UnitCategory.Hero);
+            && book.CategoryOf(u.TypeId) == UnitCategory.Leader);
     }
 
     /// Записать клетки в отряд или в стражу места: состав и раскладку разом.

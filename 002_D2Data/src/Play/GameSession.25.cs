@@ -1,8 +1,5 @@
 using D2.Data.Battle;
-using D2.Data.Classes;
-using D2.Data.Decisions;
 using D2.Data.Map;
-using D2.Data.Units;
 using D2.Rules.Battle;
 using D2.Rules.Map;
 

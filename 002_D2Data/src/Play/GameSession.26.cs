@@ -1,25 +1,4 @@
-using System.Buffers.Binary;
-using System.Collections.Frozen;
-using D2.Data.Artifacts;
-using D2.Rules;
-using D2.Rules.Abilities;
-using D2.Rules.Ai;
-using D2.Rules.Combat;
-using D2.Rules.Consts;
-using D2.Rules.Events;
-using D2.Rules.Heroes;
-using D2.Data.Dsl;
-using D2.Rules.Items;
-using D2.Rules.Map;
-using D2.Rules.Mercenaries;
-using D2.Rules.Model;
-using D2.Rules.Monsters;
-using D2.Rules.Resources;
 using D2.Rules.Rng;
-using D2.Rules.Specialties;
-using D2.Rules.Tactical;
-using D2.Rules.Town;
-using D2.Rules.Unit;
 
 namespace D2.Data.Play;
 
@@ -45,14 +24,4 @@ public sealed partial class GameSession
         /// </summary>
         public int Next(int maxValue) => maxValue == 0 ? 0 : crt.Next() % maxValue;
     }
-
-    /// <summary>One engine step of an Auto run's player: where the
-    /// hero went, which events fired when it landed, and whether the
-    /// step cut the path (hero ended there with pts left); otherwise
-    /// what the hero did in place — attack the named enemy stack, or
-    /// nothing.</summary>
-    private readonly record struct AiStep(
-        IReadOnlyList<PathPoint> Today, IReadOnlyList<EventFiring> Fired,
-        bool Cut, string? Attack, StackPath Path);
-
 }

@@ -45,7 +45,7 @@ public sealed partial class GameSession
         if (RaceTypeOf(playerId) is null || RaceTypeOf(targetId) is null) return "не ведёт дипломатию";
         if (!BreakAlliance(playerId, targetId)) return "союза нет";
         report?.Add(playerId + " разрывает союз с " + targetId);
-        if (!IsHuman(targetId)) Chat(targetId, playerId, AiMessage.BreakAlliance, report);
+        if (!IsHuman(targetId)) Chat(targetId, playerId, AiMessage.PlayerBreakAlliance, report);
         return null;
     }
 
@@ -94,8 +94,8 @@ public sealed partial class GameSession
         // An empty list is stored as null.
         var site = captured with { PreviousOwners = defeated.Count > 0 ? defeated : null };
         map = With(map, null, null, null, null, null, null, null, [.. map.Sites.Select(s => Same(s.Id, site.Id) ? site : s)], null, null, null, null, null, null, null, null, null);
-        // GoTo orders are dropped only when the site had a subrace before capture.
-        if (before.Subrace.Length > 0) map = DropOrders(map, StackOrder.GoTo, site.Id, site.Subrace);
+        // SecureCity orders are dropped only when the site had a subrace before capture.
+        if (before.Subrace.Length > 0) map = DropOrders(map, StackOrder.SecureCity, site.Id, site.Subrace);
         // An owner without a race also counts as unlockable.
         bool unlockable = RaceTypeOf(map, site.Owner) is not { } race || !defeated.Contains(race);
         return (CaptureLand(map, site), unlockable);
@@ -128,7 +128,7 @@ public sealed partial class GameSession
     /// </summary>
     private MapState StackOwnerChanged(MapState map, string stackId)
         => map.Stacks.TryGetValue(stackId, out var captured)
-            ? DropOrders(map, StackOrder.Defend, captured.Id, captured.Subrace, false)
+            ? DropOrders(map, StackOrder.DefendStack, captured.Id, captured.Subrace, false)
             : map;
 
     /// <summary>
@@ -189,9 +189,9 @@ public sealed partial class GameSession
             if (!this.Map.Contains(x, y)) return "клетка вне карты";
             // A player with no fog grid sees every cell as unfogged.
             bool fogged = this.Map.Fog.TryGetValue(player.FogId, out var fog) && fog[x, y];
-            // Reveal needs a fogged cell. Every other category needs a visible one.
-            if (spell.Category == SpellCategory.Reveal ? !fogged : fogged)
-                return spell.Category == SpellCategory.Reveal ? "клетка не под туманом" : "клетка под туманом";
+            // Unfog needs a fogged cell. Every other category needs a visible one.
+            if (spell.Category == SpellCategory.Unfog ? !fogged : fogged)
+                return spell.Category == SpellCategory.Unfog ? "клетка не под туманом" : "клетка под туманом";
         }
         if (!player.KnownSpells.Contains(spellId, StringComparer.OrdinalIgnoreCase)) return "не изучено";
         // Лорд категории 0 бросает заклинание дважды за ход, прочие — раз.
@@ -209,26 +209,26 @@ public sealed partial class GameSession
     {
         bool area = spell.Area > 1 && spell.Area != WholeMap;
         string? error = null;
-        // A fortress or tower under an area spell blocks every category except Capture, Reveal and
-        // Nature. When this error is set, the category switch is skipped.
-        if (area && spell.Category is not (SpellCategory.Capture or SpellCategory.Reveal or SpellCategory.Nature)
-            && this.Map.Sites.Any(f => f.Kind is SiteKind.Fortress or SiteKind.Tower && Covers(f, x, y)))
+        // A fortress or tower under an area spell blocks every category except Fog, Unfog and
+        // ChangeTerrain. When this error is set, the category switch is skipped.
+        if (area && spell.Category is not (SpellCategory.Fog or SpellCategory.Unfog or SpellCategory.ChangeTerrain)
+            && this.Map.Sites.Any(f => f.Kind is SiteKind.Capital or SiteKind.Village && Covers(f, x, y)))
             error = "в центре площади крепость";
         else switch (spell.Category)
         {
-            case SpellCategory.Capture or SpellCategory.Reveal:
+            case SpellCategory.Fog or SpellCategory.Unfog:
                 break;
             case SpellCategory.Summon:
                 if (!Placeable(x, y, spell.SummonUnitId)) error = "сюда нельзя призвать";
                 break;
-            case SpellCategory.Nature:
+            case SpellCategory.ChangeTerrain:
                 if (TerrainCells(spell, x, y).Count == 0) error = "земля здесь не меняется";
                 break;
-            case SpellCategory.Attack:
+            case SpellCategory.RemoveRod:
                 if (RodAt(x, y) is { } rod) error = Rods.SpellRefusal(rod, playerId);
                 else error = "нет жезла";
                 break;
-            case SpellCategory.Armageddon:
+            case SpellCategory.Invisibility:
                 // Бросается только на свой отряд.
                 if (StackAt(x, y) is { } node && Same(node.Owner, playerId)) return null;
                 else error = "нет цели";
@@ -258,7 +258,7 @@ public sealed partial class GameSession
         // An invisible enemy stack gives the same message as an empty cell.
         if (Invisible(stack.Id)) return own ? "свой невидимый отряд" : "нет цели";
         bool ally = !own && AiTactics.Allied(this, playerId, stack.Owner);
-        if (spell.Category is SpellCategory.Damage or SpellCategory.Unmake)
+        if (spell.Category is SpellCategory.Attack or SpellCategory.Lower)
         {
             if (own) return "свой отряд";
             if (ally) return "союзник";
@@ -266,21 +266,20 @@ public sealed partial class GameSession
         else if (!own && !(spell.Category == SpellCategory.Boost && ally)) return "чужой отряд";
         if (stack.Inside.Length > 0) return "отряд в крепости";
         // Unit ids missing from the map and dead units are ignored. If none remain, All is true
-        // and Sum is 0, so a Damage spell reports "все иммунны" and healing reports "лечить
+        // and Sum is 0, so an Attack spell reports "все иммунны" and healing reports "лечить
         // некого".
         var units = stack.UnitIds.Select(id => this.Map.Units.GetValueOrDefault(id))
             .OfType<MapUnit>().Where(u => u.Hp > 0).ToList();
-        // Arm order matters: an Unmake already cast on the leader reports "уже наложено" before
+        // Arm order matters: a Lower already cast on the leader reports "уже наложено" before
         // the armour check runs.
         return spell.Category switch
         {
-            SpellCategory.Damage when units.All(u => Immune(u, spell.DamageSource)) => "все иммунны",
-            SpellCategory.HealUnits when units.Sum(u => HpMax(u) - u.Hp) <= 0 => "лечить некого",
+            SpellCategory.Attack when units.All(u => Immune(u, spell.DamageSource)) => "все иммунны",
+            SpellCategory.Heal when units.Sum(u => HpMax(u) - u.Hp) <= 0 => "лечить некого",
             SpellCategory.RestoreMove when stack.Move >= DayAllowance(stack) => "запас хода полон",
-            SpellCategory.Illusion when IsIllusion(stack.LeaderId) => "лидер — иллюзия",
-            SpellCategory.Boost or SpellCategory.Unmake
+            SpellCategory.Boost or SpellCategory.Lower
                 when CastOnLeader(stack.LeaderId, spell) => "уже наложено",
-            SpellCategory.Unmake
+            SpellCategory.Lower
                 when LowersArmor(spell) && ArmorOf(stack) == 0 => "брони нет",
             _ => null,
         };

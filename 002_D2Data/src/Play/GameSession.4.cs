@@ -3,15 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using D2.Data.Map;
 using D2.Rules.Battle;
-using D2.Rules.Buildings;
-using D2.Rules.Factions;
-using D2.Data.Expr;
-using D2.Rules.Graphs;
-using D2.Rules.Heroes;
 using D2.Rules.Magic;
-using D2.Rules.Economy;
 using D2.Rules.Map;
-using D2.Rules.Races;
 using D2.Rules.Units;
 
 namespace D2.Data.Play;
@@ -36,7 +29,7 @@ public sealed partial class GameSession
         // still applies, except for categories that place or reshape rather than hit stacks.
         if (lodging is not null && !command) return (lodging, null);
         if (lodging is not null && spell.Category is not (SpellCategory.Summon
-            or SpellCategory.Unfog or SpellCategory.Fog or SpellCategory.Terrain or SpellCategory.RodOfLead)
+            or SpellCategory.Unfog or SpellCategory.Fog or SpellCategory.ChangeTerrain or SpellCategory.RemoveRod)
             && TargetRefusal(playerId, spell, x, y) is { } refuse) return (refuse, null);
         var map = Map;
         // The copy is case-insensitive, so playerId matches whatever case the map uses.
@@ -65,20 +58,20 @@ public sealed partial class GameSession
     {
         switch (spell.Category)
         {
-            case SpellCategory.Damage:
-            case SpellCategory.DamageAndResurrection:
+            case SpellCategory.Attack:
+            case SpellCategory.Heal:
                 Strike(playerId, spell, x, y);
                 return;
             case SpellCategory.Summon:
                 Summon(playerId, spell.SummonUnitId, (x, y), summonTarget);
                 return;
-            case SpellCategory.Weaken or SpellCategory.Strengthen:
+            case SpellCategory.Lower or SpellCategory.Boost:
                 ModifySpell(playerId, spell, x, y);
                 return;
             case SpellCategory.RestoreMove:
                 RestoreMoveSpell(playerId, spell, x, y);
                 return;
-            case SpellCategory.Hide:
+            case SpellCategory.Invisibility:
                 HideSpell(playerId, spell, x, y);
                 return;
             case SpellCategory.Unfog:
@@ -87,13 +80,13 @@ public sealed partial class GameSession
             case SpellCategory.Fog:
                 FogSpell(playerId, spell, x, y);
                 return;
-            case SpellCategory.Terrain:
+            case SpellCategory.ChangeTerrain:
                 TerrainSpell(spell, x, y);
                 return;
-            case SpellCategory.RodOfLead:
+            case SpellCategory.RemoveRod:
                 RodSpell(x, y);
                 return;
-            case SpellCategory.WardOfMetal:
+            case SpellCategory.GiveWards:
                 WardSpell(playerId, spell, x, y);
                 return;
         }
@@ -113,19 +106,19 @@ public sealed partial class GameSession
         var map = Map;
         var units = map.Units.ToDictionary(p => p.Key, p => p.Value, StringComparer.OrdinalIgnoreCase);
         var struck = new List<string>();
-        foreach (var (stack, level) in Targets(playerId, spell, x, y).ToList())
+        foreach (var (stack, level) in Targets(playerId, spell, x, y, true).ToList())
         {
             // Levels past the end of SpellPower reuse its last entry.
             var power = book.SpellPower[Math.Min(level, book.SpellPower.Count - 1)];
-            // Damage leaves illusion-led stacks out of struck entirely, so they are neither looted
+            // Attack leaves illusion-led stacks out of struck entirely, so they are neither looted
             // nor removed.
-            if (spell.Category == SpellCategory.Damage && IsIllusion(stack.LeaderId)) continue;
+            if (spell.Category == SpellCategory.Attack && IsIllusion(stack.LeaderId)) continue;
             struck.Add(stack.Id);
             foreach (var id in stack.UnitIds)
             {
                 // Units at 0 hp are skipped by both damage and healing.
                 if (!units.TryGetValue(id, out var u) || u.Hp <= 0) continue;
-                if (spell.Category == SpellCategory.Damage)
+                if (spell.Category == SpellCategory.Attack)
                 {
                     // MAGIC §7: «не действует» из списка иммунитета не ранит <i>вовсе</i>.
                     if (Immune(u, spell.DamageSource)) continue;
@@ -159,7 +152,7 @@ public sealed partial class GameSession
 
     /// <summary>Ставит на клетку новый стек из одного призванного юнита, выросшего до своего уровня;
     /// заданную цель он преследует.</summary>
-    internal void Summon(string playerId, string unitType, (int x, int y) at, string? target)
+    internal void Summon(string playerId, string unitType, (int x, int y) at, string? target = null)
     {
         var book = RequireBook();
         var map = Map;
@@ -173,12 +166,12 @@ public sealed partial class GameSession
         var slots = LeaderSlots(grown.Type, book.Rules);
         // The subrace comes from the caster's first castle, else from its first stack, else it is
         // empty.
-        var subrace = map.Sites.FirstOrDefault(f => f.Kind == SiteKind.Castle && Same(f.Owner, playerId))?.Subrace
+        var subrace = map.Sites.FirstOrDefault(f => f.Kind == SiteKind.Capital && Same(f.Owner, playerId))?.Subrace
                       ?? map.Stacks.Values.FirstOrDefault(s => Same(s.Owner, playerId))?.Subrace ?? "";
         var aiCast = AiTactics.NeutralOwner(this, playerId);
-        var order = !string.IsNullOrEmpty(target) ? StackOrder.ChaseAndStand
-                  : aiCast ? StackOrder.AttackEnemy
-                  : StackOrder.Homeward;
+        var order = !string.IsNullOrEmpty(target) ? StackOrder.AttackStack
+                  : aiCast ? StackOrder.Bezerk
+                  : StackOrder.Normal;
         var stack = new MapStack
         {
             Id = stackId, Owner = playerId, Subrace = subrace, LeaderId = leaderId, LeaderAlive = true,

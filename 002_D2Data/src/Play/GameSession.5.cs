@@ -1,3 +1,8 @@
+using D2.Rules.Battle;
+using D2.Rules.Magic;
+using D2.Rules.Map;
+using D2.Rules.Units;
+
 namespace D2.Data.Play;
 
 public sealed partial class GameSession
@@ -38,19 +43,19 @@ public sealed partial class GameSession
     /// <summary>Заклинание со стековым эффектом.</summary>
 
     private static bool OnStack(Rules.Magic.SpellCategory c)
-        => c is Rules.Magic.SpellCategory.Enchantment or Rules.Magic.SpellCategory.Curse
-            or Rules.Magic.SpellCategory.Damage or Rules.Magic.SpellCategory.DirectDamage
-            or Rules.Magic.SpellCategory.Destruction or Rules.Magic.SpellCategory.Transformation;
+        => c is Rules.Magic.SpellCategory.Boost or Rules.Magic.SpellCategory.Lower
+            or Rules.Magic.SpellCategory.Attack or Rules.Magic.SpellCategory.Heal
+            or Rules.Magic.SpellCategory.RestoreMove or Rules.Magic.SpellCategory.GiveWards;
 
 
     private bool Immune(MapUnit unit, int source)
-        => Rules.Battle.Immunity.LevelsFor(MapBattle.Unit(unit, 0, RequireBook().Rules), source, AttackClass.Magical).Magics != ImmunityLevel.Immunity;
+        => Rules.Battle.Immunity.LevelsFor(MapBattle.Unit(unit, 0, RequireBook().Rules), source, AttackClass.Damage).BySource == ImmunityLevel.Always;
 
 
     /// <summary>Является ли юнит иллюзией.</summary>
 
     private bool IsIllusion(string unitId)
-        => Map.Units.TryGetValue(unitId, out var u) && RequireBook().CategoryOf(u.TypeId) == UnitCategory.Illusions;
+        => Map.Units.TryGetValue(unitId, out var u) && RequireBook().CategoryOf(u.TypeId) == UnitCategory.Illusion;
 
 
     /// <summary>Невидим ли стек (§14 невидимость).</summary>
@@ -69,7 +74,7 @@ public sealed partial class GameSession
     {
         // For example, a fortress at (10, 20) covers x 10–14 and y 20–24, while other sites cover
         // 4×4.
-        var size = fort.Kind == SiteKind.Fortress ? 5 : 4;
+        var size = fort.Kind == SiteKind.Capital ? 5 : 4;
         return x >= fort.X && y >= fort.Y && x < fort.X + size && y < fort.Y + size;
     }
 
@@ -142,8 +147,8 @@ public sealed partial class GameSession
     private static bool SkipsExperienceCode(GameBook book, MapUnit unit, int maxLeader)
     {
         var cat = book.CategoryOf(unit.TypeId);
-        return cat is UnitCategory.Units or UnitCategory.Summoned ||
-               (cat == UnitCategory.Leaders && unit.Level >= maxLeader);
+        return cat is UnitCategory.Soldier or UnitCategory.Summon ||
+               (cat == UnitCategory.Leader && unit.Level >= maxLeader);
     }
     public BuildStatus Build(string playerId, string buildingId, bool ai = false)
     {
@@ -155,7 +160,7 @@ public sealed partial class GameSession
 
         var status = Economy.CanBuild(map, playerId, buildingId, book.Economy, ai,
             map.Limits?.MaxUnit is > 0 and var at ? at : int.MaxValue, player.ConstructionTurn == map.Turn);
-        if (status != BuildStatus.Ok) return status;
+        if (status != BuildStatus.CanBeBuilt) return status;
 
         var building = book.Economy.Buildings[buildingId];
         // AI builds of buildings flagged by IgnoresCost leave the bank untouched.
@@ -227,7 +232,7 @@ public sealed partial class GameSession
         var book = RequireBook();
         var map = Map;
         var fort = SiteOf(map, fortId);
-        if (fort.Kind is not (SiteKind.Fortress or SiteKind.Tower)) return $"{fortId} — не укрепление";
+        if (fort.Kind is not (SiteKind.Capital or SiteKind.Village)) return $"{fortId} — не укрепление";
         var player = map.Players[fort.Owner];
 
         if (!Economy.HireList(map, player.Id, book.Economy).Contains(unitType, StringComparer.OrdinalIgnoreCase))
@@ -239,7 +244,7 @@ public sealed partial class GameSession
         var slots = fort.GuardSlots.Count == 6 ? fort.GuardSlots : (IReadOnlyList<int>)[-1, -1, -1, -1, -1, -1];
         // Only fortresses are fixed at 6. Other sites take capacity from their Size, with a
         // missing Size counted as 1.
-        var capacity = fort.Kind != SiteKind.Fortress ? Fortifications.GarrisonCapacity(fort.Size ?? 1) : 6;
+        var capacity = fort.Kind != SiteKind.Capital ? Fortifications.GarrisonCapacity(fort.Size ?? 1) : 6;
         var wide = !type.SizeSmall;
         // Free room is capacity minus occupied cells, so a placed wide unit uses two.
         if (!AiStrategicRules.Placeable(slots, capacity - slots.Count(c => c >= 0), wide)) return "в гарнизоне нет места";

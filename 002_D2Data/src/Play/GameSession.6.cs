@@ -13,12 +13,12 @@ public sealed partial class GameSession
     /// Новый отряд стоит внутри укрепления и обороняется. Возвращает причину отказа или <c>null</c>.
     /// </summary>
     public string? HireLeader(
-        string fortId, string leaderType, StackOrder aiOrder = StackOrder.Defend, string name = "")
+        string fortId, string leaderType, StackOrder aiOrder = StackOrder.DefendCity, string name = "")
     {
         var book = RequireBook();
         var map = Map;
         var fort = SiteOf(map, fortId);
-        if (fort.Kind is not (SiteKind.Village or SiteKind.City)) return fortId + " — не укрепление";
+        if (fort.Kind is not (SiteKind.Village or SiteKind.Capital)) return fortId + " — не укрепление";
         if (fort.StackId.Length > 0) return "в " + fortId + " уже стоит отряд " + fort.StackId;
         var player = map.Players[fort.Owner];
         var leaders = book.RaceLeaders.GetValueOrDefault(player.RaceId);
@@ -48,7 +48,7 @@ public sealed partial class GameSession
         stacks[stackId] = new MapStack
         {
             Id = stackId, Owner = player.Id, Subrace = fort.Subrace, LeaderId = unitId, LeaderAlive = true,
-            X = fort.X, Y = fort.Y, Inside = fort.Id, UnitIds = [unitId], Slots = slots, Order = (int)StackOrder.Defend,
+            X = fort.X, Y = fort.Y, Inside = fort.Id, UnitIds = [unitId], Slots = slots, Order = (int)StackOrder.DefendCity,
             AiOrder = (int)aiOrder,
         };
         // The movement allowance is computed against a map that already holds the new unit, since
@@ -65,8 +65,8 @@ public sealed partial class GameSession
         players[player.Id] = player with { Bank = Treasury.Pay(player.Bank, cost) };
         var look = new StackLook(
             Id: stackId, X: fort.X, Y: fort.Y, Owner: player.Id, Subrace: fort.Subrace,
-            Kind: type.Id.ToUpperInvariant(), First: true, Defending: true, FrameCount: 4,
-            Inside: fort.Id, Active: false, Name: name);
+            LeaderType: type.Id.ToUpperInvariant(), LeaderAlive: true, AnyAlive: true, Facing: 4,
+            Inside: fort.Id, Invisible: false, LeaderName: name);
         State = State with
         {
             Looks = Retold(
@@ -116,7 +116,7 @@ public sealed partial class GameSession
         var price = Treasury.CityGrowthPrice(book.Economy, player.RaceId, village.Size ?? 1, book.LordCategory(player.LordId));
         var check = Fortifications.CheckGrow(village.Size ?? 1, village.RiotTurn ?? 0, village.GrowthTurn ?? 0, map.Turn, player.Bank, price);
         // Any result other than Ok is returned before payment or growth.
-        if (check != CityGrowCheck.Ok) return check;
+        if (check != CityGrowCheck.Allowed) return check;
         var sites = map.Sites.Select(s => ReferenceEquals(s, village) ? Fortifications.Grow(s, map.Turn) : s).ToList();
         var players = map.Players.ToDictionary(p => p.Key, p => p.Value, StringComparer.OrdinalIgnoreCase);
         players[player.Id] = player with { Bank = Treasury.Pay(player.Bank, price) };
@@ -146,7 +146,7 @@ public sealed partial class GameSession
             r => r.Spell.Equals(spellId, StringComparison.OrdinalIgnoreCase)).Spell;
         if (learnable is null) return (spellId + " нет в списке лорда " + player.LordId, Bank.Zero);
         var price = Treasury.SpellResearchPrice(
-            book.LordResearch[player.LordId].First(r => r.Spell.Equals(learnable, StringComparison.OrdinalIgnoreCase)).Price,
+            book.LordResearch[player.LordId].First(r => r.Spell.Equals(learnable, StringComparison.OrdinalIgnoreCase)).Research,
             book.LordCategory(player.LordId));
         // From here on, refusals still carry the price so callers can show it.
         if (player.KnownSpells.Contains(spellId, StringComparer.OrdinalIgnoreCase)) return ("уже известно", price);
@@ -199,8 +199,8 @@ public sealed partial class GameSession
         if (!book.Treasury.Units.TryGetValue(unit.TypeId, out var costs)) return "нет цен типа " + unit.TypeId;
         var church = Healing.HasTemple(player.Buildings, book.Economy.Buildings);
         var result = revive
-            ? Healing.Revive(unit.Hp, Treasury.RevivePrice(costs), player.Bank, church, needed: true)
-            : Healing.Heal(unit.Hp, HpMax(unit), costs.Heal, player.Bank, church, needed: true);
+            ? Healing.Revive(unit.Hp, Treasury.RevivePrice(costs), player.Bank, church, insideFort: true)
+            : Healing.Heal(unit.Hp, HpMax(unit), costs.Heal, player.Bank, church, insideFort: true);
         if (result.Refused is { } refused) return refused;
         var units = map.Units.ToDictionary(p => p.Key, p => p.Value, StringComparer.OrdinalIgnoreCase);
         units[unitId] = unit with { Hp = result.Hp };

@@ -113,9 +113,9 @@ public sealed partial class GameSession(GameState state, MapArtData art, GameBoo
             return PathFinder.Find(Map, stack, x, y, mask, MovementRules.Vanilla, DayAllowance(stack), null);
         // The stack's own invisibility sets the seen value to 1.
         var masks = PathFinder.AiMasks(Map, stack, x, y,
-            seen: Invisible(stack.Id) ? 1 : 0, opt: mask, MovementRules.Vanilla,
-            allied: (a, b) => AiTactics.Allied(this, a, b), peace: false, traitor: false,
-            hostile: AiTactics.PathHostile(this, stack), steer: s => Invisible(s.Id));
+            mode: Invisible(stack.Id) ? 1 : 0, opt: mask, MovementRules.Vanilla,
+            allied: (a, b) => AiTactics.Allied(this, a, b), bags: false, allStacks: false,
+            hostile: AiTactics.PathHostile(this, stack), invisible: s => Invisible(s.Id));
         return PathFinder.Find(Map, stack, x, y, mask, MovementRules.Vanilla,
             DayAllowance(stack), HumanReachHostile(stack, false), masks);
     }
@@ -144,12 +144,12 @@ public sealed partial class GameSession(GameState state, MapArtData art, GameBoo
             || !Map.Units.TryGetValue(stack.LeaderId, out var leader)
             || !UnitCategory.IsSummonImpl(Book.CategoryOf(leader.TypeId))) return false;
         // Only villages and towers count, and the first match is used.
-        var site = Map.Sites.FirstOrDefault(s => s.Kind is SiteKind.Village or SiteKind.Tower && ids.Contains(s.Id, StringComparer.OrdinalIgnoreCase));
+        var site = Map.Sites.FirstOrDefault(s => s.Kind is SiteKind.Village or SiteKind.Capital && ids.Contains(s.Id, StringComparer.OrdinalIgnoreCase));
         // A rioting tower is left to its own line rather than refused.
         return site is not null && site.Subrace.Length > 0
             && site.Subrace.Equals(stack.Subrace, StringComparison.OrdinalIgnoreCase)
             && !Map.Stacks.ContainsKey(site.StackId)
-            && (site.Kind != SiteKind.Tower || !Fortifications.Rioting(site.RiotTurn));
+            && (site.Kind != SiteKind.Village || !Fortifications.Rioting(site.RiotTurn));
     }
 
     /// <summary>
@@ -194,7 +194,7 @@ public sealed partial class GameSession(GameState state, MapArtData art, GameBoo
             if (Map.Plan.TryGetValue(sq, out var ids)
                 && ids.Any(id => (Map.Stacks.ContainsKey(id) && !Same(id, stack.Id))
                     || Map.Rods.ContainsKey(id)
-                    || Map.Sites.Any(s => s.Kind == SiteKind.City && !s.Gone && Same(s.Id, id))))
+                    || Map.Sites.Any(s => s.Kind == SiteKind.Village && !s.Gone && Same(s.Id, id))))
                 return false;
         }
         return true;

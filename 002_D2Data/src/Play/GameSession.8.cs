@@ -127,7 +127,7 @@ public sealed partial class GameSession
         _aiPicks++;
         // A ready cast-for-target prep is traced with the prep's cast target and cell, not the
         // action's own.
-        var action = pick.Action is { } a && a.Prep is { Kind: AiPrepKind.CastForTarget } p && a.Ready == true
+        var action = pick.Action is { } a && a.Prep is { Kind: AiPrepKind.Spell } p && a.Ready == true
             ? a with { Target = p.CastTarget, X = p.X, Y = p.Y }
             : pick.Action;
         trace.Picked(playerId, Map.Turn, action, pick.Score, candidates);
@@ -169,7 +169,7 @@ public sealed partial class GameSession
         State = State with { Looks = Retold(Looks, map, Looks.Stacks) };
         StrategicOrders(playerId, report);   // the superior's marches, before the production
         // The race's fortresses with no stack of their own are arranged before anything steps.
-        foreach (var fort in Map.Sites.Where(s => s.Kind <= SiteKind.Fortress && s.StackId.Length == 0 && s.Owner.Equals(playerId, StringComparison.OrdinalIgnoreCase)).ToList())
+        foreach (var fort in Map.Sites.Where(s => s.Kind <= SiteKind.Village && s.StackId.Length == 0 && s.Owner.Equals(playerId, StringComparison.OrdinalIgnoreCase)).ToList())
             AiStackUnits.Arrange(this, fort.Id, true);
         // Re-read, since the strategic orders and Arrange have replaced Map since the turn began.
         map = Map;
@@ -179,11 +179,11 @@ public sealed partial class GameSession
         var last = AiStrategic.ListOrder.ToDictionary(t => t, memory.LastSpendOf);
         var rules = AiEconomy.BudgetRules(this, playerId);
         var reserve = AiStrategicRules.ResearchReserve(player.KnownSpells.Count, (LordCategory)book.LordCategory(player.LordId));
-        var budget = new AiBudget(AiStrategic.ListOrder.ToDictionary(t => t, t => AiBudget.StartOf(t, day, last[t], player.Bank, player.SpellBank, rules, reserve && t == AiStepType.Spells)), player.Bank) { SpellStart = player.SpellBank };
+        var budget = new AiBudget(AiStrategic.ListOrder.ToDictionary(t => t, t => AiBudget.StartOf(t, day, last[t], player.Bank, player.SpellBank, rules, reserve && t == AiStepType.SpellResearch)), player.Bank) { SpellStart = player.SpellBank };
 
         // Spells is reserved only when the research reserve applies, matching the start computed
         // for it just above.
-        budget.Reserved = reserve ? new HashSet<AiStepType> { AiStepType.Spells } : new HashSet<AiStepType>();
+        budget.Reserved = reserve ? new HashSet<AiStepType> { AiStepType.SpellResearch } : new HashSet<AiStepType>();
         var start = budget;
         var recorded = memory.MemoKeys();
         try
@@ -205,7 +205,7 @@ public sealed partial class GameSession
                 // Only successful steps stamp their type's last day; that day feeds the next
                 // turn's starting budget through memory.
                 last[done.Action.Type] = day;
-                report.Add(done.Action.Type is AiStepType.Build or AiStepType.Spells or AiStepType.UnitUpgrade ? $"{playerId} {done.Action.Type} {done.Action.Target} {done.Action.Id}" : $"{playerId} {done.Action.Type} {done.Action.Target}");
+                report.Add(done.Action.Type is AiStepType.Capital or AiStepType.SpellResearch or AiStepType.UpgradeLeader ? $"{playerId} {done.Action.Type} {done.Action.Target} {done.Action.Id}" : $"{playerId} {done.Action.Type} {done.Action.Target}");
             }
             recorded = turn.Memo;
         }
@@ -284,7 +284,7 @@ public sealed partial class GameSession
         (int X, int Y) anchor;
         if (groups.Count != 1)
         {
-            var fort = before.Sites.FirstOrDefault(s => s.Kind == SiteKind.Fortress && s.Owner.Equals(playerId, StringComparison.OrdinalIgnoreCase));
+            var fort = before.Sites.FirstOrDefault(s => s.Kind == SiteKind.Capital && s.Owner.Equals(playerId, StringComparison.OrdinalIgnoreCase));
             anchor = fort is not null ? (fort.X, fort.Y) : cells[0];
         }
         else

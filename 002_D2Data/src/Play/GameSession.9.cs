@@ -299,6 +299,6 @@ public sealed partial class GameSession
         return new BattleSummary(survivors, notFlyers, left,
             state.Units.Count(u => u.Attacker && u.Retreated),
             state.Units.Count(u => !u.Attacker && u.Retreated),
-            Retreated: [.. state.Units.Where(u => u.Retreated).Select(u => u.Id).Order(StringComparer.OrdinalIgnoreCase)]);
+            RetreatedUnits: [.. state.Units.Where(u => u.Retreated).Select(u => u.Id).Order(StringComparer.OrdinalIgnoreCase)]);
     }
 }

@@ -57,7 +57,7 @@ public sealed partial class GameSession
         // A spell missing from the book counts as not a creation spell, so it can be stolen. Names
         // are matched ignoring case.
         return [.. owner.KnownSpells.Where(s =>
-            (!spells.TryGetValue(s, out var spell) || spell.Category != SpellCategory.Creation) &&
+            (!spells.TryGetValue(s, out var spell) || spell.Category != SpellCategory.Summon) &&
             !me.KnownSpells.Contains(s, StringComparer.OrdinalIgnoreCase))];
     }
 
@@ -86,8 +86,8 @@ public sealed partial class GameSession
 
         State = State with { Looks = Retold(Looks, With(st,
             players: nextPlayers), Looks.Stacks) };
-        Given(TurnSightKind.SpellsGiven, thief.Id, site.X, site.Y, siteId: fortId,
-            spells: new[] { spell.ToUpperInvariant() });
+        Given(TurnSightKind.SpellsGiven, thief.Id, site.X, site.Y, source: fortId,
+            ids: new[] { spell.ToUpperInvariant() });
         return spell.ToUpperInvariant();
     }
 
@@ -278,7 +278,7 @@ public sealed partial class GameSession
         players[me.Id] = me with { KnownSpells = [.. me.KnownSpells, spell.ToUpperInvariant()] };
         State = State with { Looks = Retold(Looks, With(st, players: players, sites: sites), Looks.Stacks) };
         Given(TurnSightKind.SpellsGiven, me.Id,
-            mage.X, mage.Y, siteId: siteId, spells: new[] { spell.ToUpperInvariant() });
+            mage.X, mage.Y, source: siteId, ids: new[] { spell.ToUpperInvariant() });
         return spell.ToUpperInvariant();
     }
 

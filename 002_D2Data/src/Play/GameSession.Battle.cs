@@ -142,7 +142,7 @@ public sealed partial class GameSession
         // for a non-neutral owner that has fog.
         if (after.Players.TryGetValue(defender.Owner, out var side) && !IsNeutral(defender.Owner)
             && after.Fog.TryGetValue(side.FogId, out var defenderFog))
-            Fog.Reveal(defenderFog, nx, ny, ScoutRange(after, after.Stacks[defender.Id]), FogShape.DiscusCir);
+            Fog.Reveal(defenderFog, nx, ny, ScoutRange(after, after.Stacks[defender.Id]), FogShape.Circle);
     }
 
     // убитая иллюзия расходится листвой (Game.pas:10071 — а убитого сверстника молчит, :9044)

@@ -36,9 +36,9 @@ public sealed partial class GameSession
         var stacksNow = map.Stacks.ToDictionary(p => p.Key, p => p.Value, StringComparer.OrdinalIgnoreCase);
         var casts = map.ItemCasts;
         // Такой предмет остаётся в сумке: плата с казны владельца и запись каста на этот ход.
-        if (item!.Category == ItemCategory.Use)
+        if (item!.Category == ItemCategory.Wand)
         {
-            // A Use item stays in the bag. Its price comes from the owner's bank, and the cast is
+            // A wand stays in the bag. Its price comes from the owner's bank, and the cast is
             // recorded with the turn stop for this turn.
             players[caster] = players[caster] with { Bank = ItemUse.Pay(players[caster].Bank, item) };
             casts = [.. casts, new CastRecord(caster, itemId, SpellCast.TurnStop(map.Turn))];
@@ -125,8 +125,8 @@ public sealed partial class GameSession
         if (refusal != PotionResult.Ok) return refusal.ToString();
         var result = item.Category switch
         {
-            ItemCategory.Heal => unit with { Hp = unit.Hp + ItemUse.HealAmount(item, unit.Hp, hpMax) },
-            ItemCategory.Restore => unit with { Hp = 1 },
+            ItemCategory.PotionHeal => unit with { Hp = unit.Hp + ItemUse.HealAmount(item, unit.Hp, hpMax) },
+            ItemCategory.PotionRevive => unit with { Hp = 1 },
             _ => unit with { Modifiers = [.. unit.Modifiers, item.PotionModifierId.ToUpperInvariant()] }
         };
         var units = map.Units.ToDictionary(p => p.Key, p => p.Value, StringComparer.OrdinalIgnoreCase);
@@ -137,7 +137,7 @@ public sealed partial class GameSession
         var potionOwner = map.Stacks.TryGetValue(holderId, out var holderStack)
             ? holderStack.Owner : map.Sites.First(s => Same(s.Id, holderId)).Owner;
         // Зелье с модификатором записывается как эффект на юните со сроком хода.
-        if (item.Category == ItemCategory.Potion && item.PotionModifierId.Length > 0)
+        if (item.Category == ItemCategory.PotionBoost && item.PotionModifierId.Length > 0)
             effects = [.. effects, new SpellEffectRecord(unitId, item.Id.ToUpperInvariant(),
                 item.PotionModifierId.ToUpperInvariant(), potionOwner, SpellCast.TurnStop(map.Turn))];
         var stacks = map.Stacks.ToDictionary(p => p.Key, p => p.Value, StringComparer.OrdinalIgnoreCase);
@@ -152,9 +152,9 @@ public sealed partial class GameSession
         }
         // Оживлённый командир снова ведёт свой отряд.
         MapStack? leaderStack = null;
-        // Only a Restore potion looks for a stack led by this unit. That stack is compacted and
+        // Only a revive potion looks for a stack led by this unit. That stack is compacted and
         // marked as led again.
-        if (item.Category == ItemCategory.Restore
+        if (item.Category == ItemCategory.PotionRevive
             && (leaderStack = stacks.Values.FirstOrDefault(s => Same(s.LeaderId, unitId))) is not null)
             stacks[leaderStack.Id] = Compacted(leaderStack) with { LeaderAlive = true };
         State = State with { Looks = Retold(Looks, With(map, stacks: stacks, units: units, spellEffects: effects, sites: sites), Looks.Stacks) };
@@ -164,7 +164,7 @@ public sealed partial class GameSession
     // Держатель предметов - отряд или не исчезнувший форт либо башня.
     private bool IsHolder(string holderId)
         => Map.Stacks.ContainsKey(holderId)
-            || Map.Sites.Any(s => Same(s.Id, holderId) && (s.Kind is SiteKind.Fort or SiteKind.Tower) && !s.Gone);
+            || Map.Sites.Any(s => Same(s.Id, holderId) && (s.Kind is SiteKind.Capital or SiteKind.Village) && !s.Gone);
 
     /// <summary>
     /// A stack checks its carried items through Equipment. A site must be a live fort or tower that
@@ -188,7 +188,7 @@ public sealed partial class GameSession
         // Занятый слот сперва освобождается: прежний предмет уходит в сумку.
         if (Equipment.Slots(stack)[slot].Length > 0) UnequipItem(stackId, slot);
         stack = Map.Stacks[stackId];
-        var outcome = D2.Rules.Magic.Equipment.Equip(stack, item, itemId, slot, LeaderAbilitiesOf(stack), leaderAlive, book.Rules.Modifiers, effects: LeaderEffectsOf(stack));
+        var outcome = D2.Rules.Magic.Equipment.Equip(stack, item, itemId, slot, LeaderAbilitiesOf(stack), leaderAlive, book.Rules.Modifiers, has: LeaderEffectsOf(stack));
         ApplyEquip(stack with { Equipment = outcome.Slots }, outcome, true);
         return outcome.Refusal;
     }
@@ -197,7 +197,7 @@ public sealed partial class GameSession
     public D2.Rules.Magic.EquipRefusal EquipCheck(string stackId, string itemId, int slot, bool checkEffect = true)
     {
         if (!Map.Stacks.TryGetValue(stackId, out var stack) || ItemOf(itemId) is not { } item)
-            return D2.Rules.Magic.EquipRefusal.NoItem;
+            return D2.Rules.Magic.EquipRefusal.NotEquippable;
         var leaderAlive = Map.Units.TryGetValue(stack.LeaderId, out var wearer) && wearer.Hp > 0;
         // With checkEffect false no modifier table is passed, so the check leaves out modifier
         // effects.
@@ -222,7 +222,7 @@ public sealed partial class GameSession
         // An empty Inside means the stack is in no site.
         if (!map.Stacks.TryGetValue(stackId, out var stack) || stack.Inside.Length == 0) return;
         var sites = map.Sites.ToList();
-        var index = sites.FindIndex(s => Same(s.Id, stack.Inside) && s.Kind is SiteKind.Fort or SiteKind.Tower);
+        var index = sites.FindIndex(s => Same(s.Id, stack.Inside) && s.Kind is SiteKind.Capital or SiteKind.Village);
         if (index < 0 || sites[index].Items.Count == 0) return;
         var taken = sites[index];
         // The site is emptied. Its items go to the end of the bag, sorted by id ignoring case.

@@ -13,7 +13,7 @@ public sealed partial class GameSession
     {
         if (!Map.Stacks.TryGetValue(stackId, out var stack) || stack.Inside.Length == 0 || stack.Items.Count == 0) return;
         // Only a capital or city takes items; a stack standing in any other site keeps them.
-        if (!Map.Sites.Any(s => Same(s.Id, stack.Inside) && s.Kind is SiteKind.Capital or SiteKind.City)) return;
+        if (!Map.Sites.Any(s => Same(s.Id, stack.Inside) && s.Kind is SiteKind.Capital or SiteKind.Village)) return;
 
         // The list is taken before unequipping so equipped items are handed over too; the fort
         // receives them in case-insensitive name order.
@@ -174,7 +174,7 @@ public sealed partial class GameSession
         var map = Map;
         if (!map.Stacks.TryGetValue(stackId, out var stack) || !stack.LeaderAlive
             || !map.Units.TryGetValue(stack.LeaderId, out var leader) || !map.Players.TryGetValue(stack.Owner, out var player))
-            return SkillRefusal.NotYours;
+            return SkillRefusal.NotAvailable;
 
         // The pending count is checked by SkillChoice.ByPlayer rather than here, unlike
         // SkillOffer.
@@ -192,19 +192,19 @@ public sealed partial class GameSession
         // and sight stay as they are.
         var elements = book.Rules.Modifiers?.GetValueOrDefault(gained)?.Elements ?? Array.Empty<ModifierElement>();
         // Hit points stay unchanged when HpMax gives no value.
-        if (elements.Any(e => e.Type == ModifierElementType.Hit_Points)
+        if (elements.Any(e => e.Type == ModifierElementType.Hp)
             && HpMax(changed, book) is { } rebuilt)
             changed = changed with { Hp = rebuilt };
         units[leader.Id] = changed;
 
         var stacks = map.Stacks.ToDictionary(p => p.Key, p => p.Value, StringComparer.OrdinalIgnoreCase);
         var updated = stack with { UpgradeCount = pick.Pending };
-        if (elements.Any(e => e.Type == ModifierElementType.Move_Allowance))
+        if (elements.Any(e => e.Type == ModifierElementType.MoveAllowance))
             updated = updated with { Move = Allowance(map with { Units = units }, updated) };
         stacks[stack.Id] = updated;
 
         var now = map with { Units = units, Stacks = stacks };
-        if (elements.Any(e => e.Type == ModifierElementType.Remote_Perception))
+        if (elements.Any(e => e.Type == ModifierElementType.ScoutingRange))
             RevealAround(now, updated, updated.X, updated.Y);
         State = State with { Looks = Retold(Looks, now, Looks.Stacks) };
         return SkillRefusal.None;

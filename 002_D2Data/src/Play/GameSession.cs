@@ -16,7 +16,7 @@ public sealed partial class GameSession
     const int WholeMap = 999;
     const int SummonPasses = 3;
 
-    static readonly D2.Rules.Map.MoveOptions SummonPlacing = new(Neutrals: true);
+    static readonly D2.Rules.Map.MoveOptions SummonPlacing = new();
     InvisibleIds? _invisible;
 
     readonly HashSet<string> _generated = new(StringComparer.OrdinalIgnoreCase);
@@ -82,9 +82,7 @@ public sealed partial class GameSession
         GameData.Surface, ShardSurface.BItem, ShardSurface.Mountain, ShardSurface.Ruins,
         GameData.DungeonOne, ShardSurface.BTerr, ShardSurface.BMisl, ShardSurface.Custom,
         GameData.DungeonTwo, ShardSurface.Ccomnt, ShardSurface.Ambient, ShardSurface.Init];
-    static readonly AttackClass[] ExportClasses = [
-        AttackClass.Close, AttackClass.Missile, AttackClass.ShortRange, AttackClass.Breath,
-        AttackClass.IceSpike, AttackClass.Heal, AttackClass.Penetrating];
+    static readonly AttackClass[] ExportClasses = Enum.GetValues<AttackClass>();
     static readonly int[] ExportAbilities = [
         AbilityId.Haste, AbilityId.Missile, AbilityId.Breath, AbilityId.Jadow,
         AbilityId.Whammy, AbilityId.Regeneration, AbilityId.Healer, AbilityId.HealingTouch];
@@ -109,14 +107,14 @@ public sealed partial class GameSession
 
     static readonly string[] TerrainBlockers = ["B000BB0101", "B000BB0201", "X000BB0101", "X000BB0105", "B000BB0401"];
     const int NeutralTerrain = 5;
-    AiForces _forces = new();
+    AiForces _forces = new([], []);
     string? _forcesOf;
 
     const int MaxTacticCycles = 16;
 
     const int StatusDone = 2;
 
-    static readonly (int, int)[] StepNeighbours = [(0, -1), (1, 0), (0, 1), (-1, 0), (1, -1), (-1, -1), (1, 1), (-1, 1)];
+    static readonly (int X, int Y)[] StepNeighbours = [(0, -1), (1, 0), (0, 1), (-1, 0), (1, -1), (-1, -1), (1, 1), (-1, 1)];
     const int AttackBlindReach = 10;
     const int StrategicOrdersDay = 1;
     readonly Dictionary<(string Giver, string Taker), AiTradeOffer> _gifts = new();
@@ -165,7 +163,7 @@ public sealed partial class GameSession
     {
         // Only capitals and cities count. Other sites owned by the player are ignored.
         IEnumerable<string> inSites = Map.Sites
-            .Where(s => s.Kind is SiteKind.Capital or SiteKind.City && s.Owner.Equals(playerId, StringComparison.OrdinalIgnoreCase))
+            .Where(s => s.Kind is SiteKind.Capital or SiteKind.Village && s.Owner.Equals(playerId, StringComparison.OrdinalIgnoreCase))
             .SelectMany(s => s.Items);
         IEnumerable<string> inStacks = Map.Stacks.Values
             .Where(s => s.Owner.Equals(playerId, StringComparison.OrdinalIgnoreCase))
@@ -353,6 +351,6 @@ public sealed partial class GameSession
         if (Map.Stacks.TryGetValue(owner, out var stack)) return stack.Items;
         MapSite? site = Map.Sites.FirstOrDefault(s => Same(s.Id, owner));
         // Removed sites and other kinds, such as merchants, have no bag here.
-        return site is { Kind: SiteKind.Capital or SiteKind.City or SiteKind.Bag, Gone: false } ? site.Items : null;
+        return site is { Kind: SiteKind.Capital or SiteKind.Village or SiteKind.Bag, Gone: false } ? site.Items : null;
     }
 }

@@ -24,7 +24,7 @@ public sealed partial class GameSession {
     /// stays as it was.
     /// </summary>
     private void HideSpell(string playerId, Spell spell, int x, int y) {
-        var hidden = Targets(playerId, spell, x, y, fog: false).Select(t => t.Stack.Id)
+        var hidden = Targets(playerId, spell, x, y, check: false).Select(t => t.Stack.Id)
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
         State = State with { Looks = Looks with { Stacks = [.. Looks.Stacks.Select(s =>
             hidden.Contains(s.Id) ? s with { Invisible = true } : s)] } };
@@ -200,13 +200,13 @@ public sealed partial class GameSession {
                 var knownStacks = Map.Stacks.Keys.ToHashSet(StringComparer.OrdinalIgnoreCase);
                 var (code, taken) = ExecuteTactic(option, turn);
                 if (Map.Destroyed.Count != destroyed) { AiTactics.StackDestroyed(this, turn); _forces = turn.Forces; }
-                var jousted = option.Type == AiActionType.Order
+                var jousted = option.Type == AiActionType.ChangeOrder
                     && Map.Stacks.TryGetValue(id, out var after)
-                    && AiTactics.OrderOf(after) is (StackOrder.BreakRod, "");
-                // After a loss, any own stack left breaking a rod with no target also triggers new
+                    && AiTactics.OrderOf(after) is (StackOrder.Assist, "");
+                // After a loss, any own stack left assisting with no target also triggers new
                 // helper assignments.
                 var fell = Map.Destroyed.Count != destroyed && Map.Stacks.Values.Any(s =>
-                    Same(s.Owner, playerId) && AiTactics.OrderOf(s) is (StackOrder.BreakRod, ""));
+                    Same(s.Owner, playerId) && AiTactics.OrderOf(s) is (StackOrder.Assist, ""));
                 if (jousted || fell) AssignHelpers(playerId, report);
                 turn.Memo = turn.Memo.With(taken.Stack, taken.Target, taken.X, taken.Y, turn.Day, code);
                 // TryAdd keeps the first stack recorded for a target.
@@ -239,7 +239,7 @@ public sealed partial class GameSession {
         for (var i = stack.Inside.Length > 0 ? 3 : 0; i < StepNeighbours.Length; i++) {
             var nx = x + StepNeighbours[i].X;
             var ny = y + StepNeighbours[i].Y;
-            if (Map.Contains(nx, ny) && PathFinder.CellCost(Map, stack, nx, ny, options) != 0) return true;
+            if (Map.Contains(nx, ny) && PathFinder.CellCost(Map, stack, nx, ny, options, MovementRules.Vanilla) != 0) return true;
         }
         return false;
     }
@@ -271,21 +271,21 @@ public sealed partial class GameSession {
         var players = new List<AiQueued>();
         foreach (var stack in Map.Stacks.Values.Where(s => s.Owner.Equals(playerId, StringComparison.OrdinalIgnoreCase))) {
             var (order, target) = AiTactics.OrderOf(stack);
-            // Sentries never take a tactic turn.
-            if (order == StackOrder.Sentry) continue;
+            // Standing stacks never take a tactic turn.
+            if (order == StackOrder.Stand) continue;
             var leader = Map.Units.TryGetValue(stack.LeaderId, out var u) ? u.TypeId : "";
-            // The BreakRod and Build orders decide the group before the leader's category is
+            // The Assist and DefendCity orders decide the group before the leader's category is
             // looked at.
             var group = order switch {
-                StackOrder.BreakRod => AiStackGroup.RodBreaker,
-                StackOrder.Build => AiStackGroup.Housekeeping,
-                _ when book.CategoryOf(leader) == ArcherCategory => AiStackGroup.Archer,
-                _ when book.CategoryOf(leader) == LeaderCategory => AiStackGroup.Leader,
-                _ when book.LeaderCategoryOf(leader) == ArcherCategory => AiStackGroup.Supported,
-                _ => AiStackGroup.Others};
+                StackOrder.Assist => AiStackGroup.Assist,
+                StackOrder.DefendCity => AiStackGroup.DefendCity,
+                _ when book.CategoryOf(leader) == ArcherCategory => AiStackGroup.Summon,
+                _ when book.CategoryOf(leader) == LeaderCategory => AiStackGroup.Noble,
+                _ when book.LeaderCategoryOf(leader) == ArcherCategory => AiStackGroup.Rod,
+                _ => AiStackGroup.Other};
             players.Add(new AiQueued(stack.Id, IdKey(stack.Id), group, target));
         }
-        return AiTacticOrders.TurnQueue(players);
+        return AiTacticOrders.TurnQueue(players, null);
     }
 
     /// <summary>
@@ -301,49 +301,49 @@ public sealed partial class GameSession {
     /// </summary>
     private int Execute(AiTacticOption o, AiTacticTurn turn) {
         switch (o.Type) {
-            case AiActionType.Order:
+            case AiActionType.ChangeOrder:
                 return ExecuteChangeOrder(o);
-            case AiActionType.Garrison:
+            case AiActionType.StayInside:
                 return 1;
-            case AiActionType.ThiefSteal or AiActionType.ThiefPick or AiActionType.ThiefSabotage:
+            case AiActionType.NobleCity or AiActionType.NobleStack or AiActionType.NobleMerchant:
                 return ExecuteThief(o, turn);
-            case AiActionType.GiveItem:
+            case AiActionType.GiveItems:
                 return ExecuteGive(o, turn);
         }
         if (o.Act == AiMoveAct.Attack) {
-            var hit = ExecuteAttack(o with { Reach = 0 }, turn);
-            // An AttackFriend step whose attack returns 2 reports 5, which TacticTurn records as a
+            var struck = ExecuteAttack(o with { Reach = 0 }, turn);
+            // An AttackParty step whose attack returns 2 reports 5, which TacticTurn records as a
             // capture.
-            return o.Type == AiActionType.AttackFriend && hit == 2 ? 5 : hit;
+            return o.Type == AiActionType.AttackParty && struck == 2 ? 5 : struck;
         }
         if (o.Act == AiMoveAct.Stand) return ExecuteStand(o);
         switch (o.Type) {
-            case AiActionType.Seek or AiActionType.Wander or AiActionType.Deselect or AiActionType.Hunt
-                or AiActionType.Chase or AiActionType.Raid or AiActionType.Siege or AiActionType.Ambush
-                or AiActionType.Escort:
+            case AiActionType.AttackStack or AiActionType.AttackCity or AiActionType.SummonAttack or AiActionType.AttackRod
+                or AiActionType.AttackStackBezerk or AiActionType.AttackCityBezerk or AiActionType.AttackParty or AiActionType.AttackStackRoam
+                or AiActionType.AttackCityRoam:
                 return ExecuteAttack(o, turn);
-            case AiActionType.TrainUnits:
+            case AiActionType.VisitTrainer:
                 return VisitTrainer(o, turn);
-            // The when applies to both types, so buying and selling both need a direct option;
+            // Visiting a merchant needs a direct option;
             // others fall through to the fort steps.
-            case AiActionType.BuyItems or AiActionType.SellItems when o.Direct:
+            case AiActionType.VisitMerchant when o.Direct:
                 return VisitShop(o, turn);
             case AiActionType.HireMercs:
                 return VisitMercs(o, turn);
-            case AiActionType.PrayHirelings when o.Direct:
+            case AiActionType.VisitTemple when o.Direct:
                 AiTactics.BuyAtTemple(this, turn, o.Stack, o.Target);
                 return 1;
         }
         // This runs before the stack is looked up in Map.Stacks.
-        if (o.Fort == AiFortStep.KickOutGuest) return KickOutGuest(o);
+        if (o.Fort == AiFortStep.KickOut) return KickOutGuest(o);
         var enterer = Map.Stacks[o.Stack];
-        if (o.Fort == AiFortStep.None) return 1;
+        if (o.Fort == AiFortStep.Stay) return 1;
         var from = AiTactics.Position(Map, enterer);
-        var reaches = o.Type is AiActionType.Site or AiActionType.Pickup or AiActionType.BuyPickUp
-            or AiActionType.Abandoned or AiActionType.RodGoal;
+        var reaches = o.Type is AiActionType.VisitRuin or AiActionType.TakeBag or AiActionType.TakeBagRoam
+            or AiActionType.VisitMage or AiActionType.AttackRod;
         // Site-like targets count as reached from an adjacent cell; the others need the stack on
         // the cell itself.
-        if (Near(from, (o.X, o.Y), reaches ? 1 : 0) || o.Fort == AiFortStep.AlreadyInside) return Arrive(o);
+        if (Near(from, (o.X, o.Y), reaches ? 1 : 0) || o.Fort == AiFortStep.Enter) return Arrive(o);
         var route = AiTactics.Route(this, enterer, o);
         var reaching = AiToday(o.Stack, route, o);
         var (path, firings, falls) = reaching;
@@ -359,23 +359,23 @@ public sealed partial class GameSession {
         // The path being one shorter than the route's points means the whole route was covered
         // today, since the points include the start cell.
         if (path.Count == route.Points.Count - 1 && IntoOwnFort(o))
-            Enter(o.Stack, o.Target, to: true);
+            Enter(o.Stack, o.Target);
         else if (path.Count == route.Points.Count - 1 && ScenarioFort(o) is { } wanted
                 && Map.Stacks.TryGetValue(o.Stack, out var set)
                 && (wanted.Owner.Length == 0 || !AiTactics.Allied(this, set.Owner, wanted.Owner))) {
             if (wanted.Owner.Equals(set.Owner, StringComparison.OrdinalIgnoreCase))
-                Enter(o.Stack, o.Target, to: true);
+                Enter(o.Stack, o.Target);
             else if (MapBattle.DefenderOf(Map, o.Target) is not null)
-                AiBattle(o.Stack, o.Target, MayDodge: false, KeepAll: true);
+                AiBattle(o.Stack, o.Target, duel: false, arrival: true);
             else
                 Strike(o.Stack, o.Target);
         } else if (path.Count == route.Points.Count - 1 && Map.Stacks.ContainsKey(o.Stack)
             && BagAt(o.X, o.Y) is { } near && Near((mark.X, mark.Y), (o.X, o.Y), 1))
-            Enter(o.Stack, near.Id, to: true);
-        else if (o.Type == AiActionType.Site && path.Count == route.Points.Count - 1 && Map.Stacks.ContainsKey(o.Stack) && Near((mark.X, mark.Y), (o.X, o.Y), 1)) {
-            if (MapBattle.DefenderOf(Map, o.Target) is not null) AiBattle(o.Stack, o.Target, MayDodge: false, KeepAll: true);
+            Enter(o.Stack, near.Id);
+        else if (o.Type == AiActionType.VisitRuin && path.Count == route.Points.Count - 1 && Map.Stacks.ContainsKey(o.Stack) && Near((mark.X, mark.Y), (o.X, o.Y), 1)) {
+            if (MapBattle.DefenderOf(Map, o.Target) is not null) AiBattle(o.Stack, o.Target, duel: false, arrival: true);
             else Strike(o.Stack, o.Target);
-        } else if (o.Type == AiActionType.RodGoal && path.Count == route.Points.Count - 1
+        } else if (o.Type == AiActionType.AttackRod && path.Count == route.Points.Count - 1
             && Map.Stacks.ContainsKey(o.Stack) && Near((mark.X, mark.Y), (o.X, o.Y), 1))
             BreakRod(o.Stack, o.Target);
         // Every step that moved and got this far reports 5, whichever branch ran.

@@ -61,6 +61,6 @@ public sealed class HotseatTurnLogic : IScreenLogic
     {
     }
 
-    private RaceInfo? RaceOf(MapPlayer p)
+    private D2.Data.Game.RaceInfo? RaceOf(MapPlayer p)
         => _catalog.Races.FirstOrDefault(r => r.Id.Equals(p.RaceId, StringComparison.OrdinalIgnoreCase));
 }

@@ -74,3 +74,15 @@ public sealed class LoadGameLogic(string dir, Action<string> load,
         return i >= 0 && i < _slots.Count ? _slots[i] : null;
     }
 }
+
+/// <summary>Element ids and text ids the load screen templates use, named as they are.</summary>
+internal static class TemplateWord
+{
+    public const string TLBOX_GAME_LIST = "TLBOX_GAME_LIST";
+    public const string TLBOX_GAME_SLOT = "TLBOX_GAME_SLOT";
+    public const string TXT_DESC = "TXT_DESC";
+    public const string TXT_DESCRIPTION = "TXT_DESCRIPTION";
+    public const string BTN_LOAD = "BTN_LOAD";
+    public const string X006TA0033 = "X006TA0033";
+    public const string X006TA0037 = "X006TA0037";
+}

@@ -18,7 +18,7 @@ public static class MapBattle
         var attacker = map.Stacks[attackerId];
         var defender = GroupOf(map, defenderId);
         var fort = defender.Fort;
-        var fortArmor = fort is not null && fort.Kind is SiteKind.Capital or SiteKind.City
+        var fortArmor = fort is not null && fort.Kind is SiteKind.Capital or SiteKind.Village
             ? Fortifications.Protection(book.Economy, rules.Modifiers ?? new Dictionary<string, Modifier>(), fort,
                 map.Players.GetValueOrDefault(fort.Owner)?.RaceId ?? "")
             : 0;
@@ -151,7 +151,7 @@ public static class MapBattle
     public static string? DefenderOf(MapState map, string targetId) =>
         map.Stacks.ContainsKey(targetId) ? targetId
             : map.Sites.FirstOrDefault(s => s.Id.Equals(targetId, StringComparison.OrdinalIgnoreCase)) is not { } fort ? null
-            : fort.Kind is SiteKind.Capital or SiteKind.City && fort.StackId.Length > 0 && map.Stacks.ContainsKey(fort.StackId) ? fort.StackId
+            : fort.Kind is SiteKind.Capital or SiteKind.Village && fort.StackId.Length > 0 && map.Stacks.ContainsKey(fort.StackId) ? fort.StackId
             : AliveGuards(map, fort) > 0 ? fort.Id : null;
 
     private static int AliveGuards(MapState map, MapSite site) =>
@@ -203,7 +203,7 @@ public static class MapBattle
     }
 
     public static BattleUnit Unit(MapUnit unit, int cell, GameRules rules,
-        bool isAttacker, int groupIndex = -1)
+        bool isAttacker = false, int groupIndex = -1)
     {
         ArgumentNullException.ThrowIfNull(unit);
         ArgumentNullException.ThrowIfNull(rules);
@@ -298,7 +298,7 @@ public static class MapBattle
         // Столицы — своя картинка на расу, город — CITY.
         if (group.Fort is { Kind: SiteKind.Capital } capital)
             return "CAP_" + RaceArt(map.Players.GetValueOrDefault(capital.Owner)?.RaceId ?? "");
-        if (group.Fort is { Kind: SiteKind.City })
+        if (group.Fort is { Kind: SiteKind.Village })
             return "CITY";
         if (group.Fort is { Kind: SiteKind.Ruin })
             return "RUIN";

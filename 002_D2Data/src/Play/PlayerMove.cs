@@ -35,7 +35,7 @@ public sealed record PlayerMove(
             var (tx, ty) = target ?? (path.Points[^1].X, path.Points[^1].Y);
             var dest = PathFinder.Target(session.Map, mover, tx, ty, o, MovementRules.Vanilla);
             (path, attack) = session.CommandPath(mover, path, dest,
-                session.HumanReachHostile(mover, keepPath: true), o);
+                session.HumanReachHostile(mover, seeInvisible: true), o);
         }
         var today = path.Today;
         // Nothing moves today, so no events are checked. The stop flag is false and the charge

@@ -5,7 +5,6 @@ using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using D2.Rules.Map;
-using D2.Rules.Player;
 
 namespace D2.Data.Play;
 

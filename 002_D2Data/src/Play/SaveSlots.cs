@@ -12,8 +12,8 @@ public static class SaveSlots {
     private static SaveKind KindOf(JsonElement info)
     {
         if (info.TryGetProperty("Campaign", out var campaign) && campaign.ValueKind == JsonValueKind.Object)
-            return campaign.TryGetProperty("Custom", out var custom) && custom.ValueKind == JsonValueKind.True ? SaveKind.Custom : SaveKind.Campaign;
-        return SaveKind.Standard;
+            return campaign.TryGetProperty("Custom", out var custom) && custom.ValueKind == JsonValueKind.True ? SaveKind.Custom : SaveKind.Saga;
+        return SaveKind.Quest;
     }
 
     public static IReadOnlyList<SaveSlot> List(string dir)

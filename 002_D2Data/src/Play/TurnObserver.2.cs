@@ -32,26 +32,6 @@ public sealed record TurnSight(TurnSightKind Kind, string PlayerId, int X,
     public string Text { get; init; } = "";
 }
 
-/// <summary>One move of the event traffic: <see cref="PlayerTurn"/> opens a player's turn,
-/// <see cref="StackMoving"/> reports a move as it happens, <see cref="Battle"/> resolves
-/// one cell on demand and returns its records to show (returning null keeps the
-/// automatic play).</summary>
-public interface ITurnObserver
-{
-    void PlayerTurn(string playerId);
-    void StackMoving(StackMove move);
-    IReadOnlyList<TurnRecord>? Battle(BattleState state);
-
-    /// <summary>Something happened that the watcher sees. One blocking call per event shown.</summary>
-    void Happened(TurnSight sight);
-
-    /// <summary>An alliance offered to a player. One blocking call.</summary>
-    void Offered(AllianceOffer offer);
-    void HumanTurn(string playerId);
-    void BattleEnded(BattleOutcome outcome);
-    void EventFired(EventFiring firing);
-}
-
 /// <summary>A stack changed cells — <paramref name="StackId"/> the stack, <paramref name="Owner"/>
 /// whose it is, <paramref name="Cells"/> the whole run, <paramref name="Attack"/> whether the run
 /// ended in a fight.</summary>

@@ -15,8 +15,8 @@ public interface ITurnObserver
     /// <summary>A computer stack walks a step.</summary>
     void StackMoving(StackMove move);
 
-    /// <summary>Hear a computer battle fight out.</summary>
-    IReadOnlyList<TurnRecord> Battle(BattleState state);
+    /// <summary>Hear a computer battle fight out; null keeps the automatic play.</summary>
+    IReadOnlyList<TurnRecord>? Battle(BattleState state);
 
     /// <summary>
     /// What a scout's own sight reads off another player's journey. An observer

@@ -12,12 +12,12 @@ public static class BattleNoteSounds
 
     public static string Of(BattleNoteKind kind, int raceType) => kind switch
     {
-        BattleNoteKind.PetrifyOff => "UPETRIFY",
-        BattleNoteKind.Transform => "UNTRANSF",
-        BattleNoteKind.Unsummon => "UNSUMMON",
-        BattleNoteKind.Upgrade => "UPGRADE" + (raceType >= 0 && raceType < RaceCodes.Length ? RaceCodes[raceType] : "NE"),
-        BattleNoteKind.ParalyzeOff => "UPARALYZE",
-        BattleNoteKind.Dismiss => "UNSUMMON",
+        BattleNoteKind.Unpetrified => "UPETRIFY",
+        BattleNoteKind.Untransformed => "UNTRANSF",
+        BattleNoteKind.Unsummoned => "UNSUMMON",
+        BattleNoteKind.LevelUp => "UPGRADE" + (raceType >= 0 && raceType < RaceCodes.Length ? RaceCodes[raceType] : "NE"),
+        BattleNoteKind.Unparalyzed => "UPARALYZE",
+        BattleNoteKind.UnsummonedInBattle => "UNSUMMON",
         _ => throw new ArgumentOutOfRangeException(nameof(kind), kind, null),
     };
 }

@@ -29,7 +29,7 @@ public static class BattleSoundPlan
     {
         [AttackClass.Heal] = "HEAL",
         [AttackClass.Poison] = "POISON",
-        [AttackClass.FrostBite] = "FRSTBITE",
+        [AttackClass.Frostbite] = "FRSTBITE",
         [AttackClass.Blister] = "BLISTER",
         [AttackClass.Shatter] = "SHATTER",
     };
@@ -38,7 +38,7 @@ public static class BattleSoundPlan
     public static string? DotSound(AttackClass kind) => kind switch
     {
         AttackClass.Poison => "POISON",
-        AttackClass.FrostBite => "FRSTBITE",
+        AttackClass.Frostbite => "FRSTBITE",
         AttackClass.Blister => "BLISTER",
         _ => null,
     };

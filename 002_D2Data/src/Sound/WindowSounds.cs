@@ -99,10 +99,10 @@ public static class WindowSounds
 
     public static string? OfPotion(ItemCategory category) => category switch
     {
-        ItemCategory.BuffPotion => "PBOOST",
-        ItemCategory.HealPotion => "PHEAL",
-        ItemCategory.FullHealPotion => "PREVIVE",
-        ItemCategory.FluteOrb => "USEITEM",
+        ItemCategory.PotionBoost => "PBOOST",
+        ItemCategory.PotionHeal => "PHEAL",
+        ItemCategory.PotionRevive => "PREVIVE",
+        ItemCategory.PotionPermanent => "USEITEM",
         _ => null,
     };
 

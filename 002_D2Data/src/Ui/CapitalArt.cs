@@ -1,5 +1,4 @@
 using System.Text.Json;
-using D2.Data.Dbf;
 
 namespace D2.Data.Ui;
 

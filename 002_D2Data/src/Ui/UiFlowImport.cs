@@ -335,9 +335,9 @@ public static class UiFlowImport
             // so the panel is B. A name closed before it is opened already has a count, so it
             // never joins Opened.
             var panel = o.Target is null ? o.Opened.FirstOrDefault(n => o.Net[n] > 0) : null;
-            // Target with the source hidden is Back, target alone is PushOver, source hidden alone
+            // Target with the source hidden is Goto, target alone is Open, source hidden alone
             // is Close, a surviving open is Panel, and anything else is None.
-            var action = o.Target is not null ? (o.Hidden ? UiFlowAction.Back : UiFlowAction.PushOver)
+            var action = o.Target is not null ? (o.Hidden ? UiFlowAction.Goto : UiFlowAction.Open)
                        : o.Hidden ? UiFlowAction.Close
                        : panel is not null ? UiFlowAction.Panel : UiFlowAction.None;
             // The edge carries a phase only when the burst changed it or saw a game_phase event.
@@ -345,7 +345,7 @@ public static class UiFlowImport
             {
                 Action = action,
                 Target = action == UiFlowAction.Panel ? panel : o.Target,
-                Via = action is UiFlowAction.PushOver or UiFlowAction.Back ? o.Via : null,
+                Via = action is UiFlowAction.Open or UiFlowAction.Goto ? o.Via : null,
                 Phase = phase == before && !o.PhaseEvent ? null : phase,
                 Message = o.Message,
             };

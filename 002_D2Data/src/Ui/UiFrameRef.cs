@@ -163,10 +163,10 @@ public readonly record struct UiFrameRef(
         if (frame.Length > 1 && frame[^1] == Mirror)
             frame = frame[..^1];
 
-        // A tint, a mask or a frame without an archive falls back to Draw.
+        // A tint, a mask or a frame without an archive falls back to a plain Opaque draw.
         return Parse(frame) is var (a, n, tint, _, mask) && tint is null && mask is null
             ? gfx.BlendOf(a, n, false)
-            : GfxBlend.Draw;
+            : GfxBlend.Opaque;
     }
 
     /// <summary>

@@ -35,8 +35,8 @@ public sealed class UiScreenState
         }
         foreach (var e in screen.Elements)
         {
-            // Panels get list state too, so they scroll and select like lists.
-            if (e.Kind is UiKind.List or UiKind.Panel) _lists[e.Id] = new ListState();
+            // Text lists get list state too, so they scroll and select like lists.
+            if (e.Kind is UiKind.List or UiKind.TextList) _lists[e.Id] = new ListState();
             if (e.Kind == UiKind.Spin) _spins[e.Id] = new SpinState();
             if (e.List is { } l && _lists.ContainsKey(e.Id))
                 foreach (var (button, move) in new[] { (l.Up,"up"),(l.Down,"down"),(l.Left,"left"),(l.Right,"right"),
@@ -560,7 +560,7 @@ public sealed class UiScreenState
             var e = _screen.Elements[i];
             // Only interactive kinds catch the pointer. Disabled, edge-blocked and hidden elements
             // let it pass to what lies beneath.
-            if (e.Kind is not (UiKind.Button or UiKind.Toggle or UiKind.List or UiKind.Panel or UiKind.Edit)) continue;
+            if (e.Kind is not (UiKind.Button or UiKind.Toggle or UiKind.List or UiKind.TextList or UiKind.Edit)) continue;
             if (Off(e.Id) || _hidden.Contains(e.Id)) continue;
             if (x >= e.Rect.X && x < e.Rect.Right && y >= e.Rect.Y && y < e.Rect.Bottom) return e;
         }

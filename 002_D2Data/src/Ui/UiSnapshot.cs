@@ -24,8 +24,8 @@ public sealed record UiVideoRef(string Name, bool Loop, int Run);
 public sealed record UiCard(
     string Image,
     UiPoint ImageAt,
-    string Text,
-    UiRect TextAt,
+    string Text = null,
+    UiRect TextAt = default,
     string Overlay = null,
     bool Dimmed = false);
 

@@ -52,11 +52,11 @@ public sealed record UiElement
     public bool Autorepeat => Kind == UiKind.Button && Legacy is { Count: >= 1 } && Legacy[0] == "1";
 
     /// <summary>
-    /// Only buttons, toggles, gauges and spins get a hint, and only when TextId passes IsTextId.
+    /// Only buttons, toggles and spins get a hint, and only when TextId passes IsTextId.
     /// </summary>
     [JsonIgnore]
     public string? Tooltip =>
-        Kind is UiKind.Button or UiKind.Toggle or UiKind.Gauge or UiKind.Spin && TextId is { } id && IsTextId(id) ? id : null;
+        Kind is UiKind.Button or UiKind.Toggle or UiKind.Spin && TextId is { } id && IsTextId(id) ? id : null;
 
     /// <summary>
     /// Accepts only ten-character ids: one of G, C, S or X in either case, three ASCII digits, two

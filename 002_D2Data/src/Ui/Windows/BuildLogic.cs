@@ -6,6 +6,9 @@ using D2.Rules.Map;
 
 namespace D2.Data.Ui.Windows;
 
+/// <summary>The display texts of one building, as named in Gbuild.dbf.</summary>
+public sealed record BuildingText(string NameTxt, string DescTxt);
+
 public sealed class BuildLogic : IWindowLogic, IScreenLogic
 {
     private static readonly UiColor BuiltTint = new(0, 0, 196);
@@ -244,13 +247,13 @@ public sealed class BuildLogic : IWindowLogic, IScreenLogic
         var book = _c.Session.RequireBook();
         switch (Status(id))
         {
-            case BuildStatus.NoGold:
+            case BuildStatus.InsufficientBank:
                 _requests.Add(new UiTell(_c.Text("X005TA0120")));
                 break;
-            case BuildStatus.NoBot:
+            case BuildStatus.AlreadyBuiltThisDay:
                 _requests.Add(new UiTell(_c.Text("X005TA0239")));
                 break;
-            case BuildStatus.Ok:
+            case BuildStatus.CanBeBuilt:
                 var question = UiTemplate.Fill(_c.Text("X005TA0240"), ("NAME", Name(id)), ("PRICE", book.Economy.Buildings[id].Cost.Gold));
                 // The viewer is taken now, so the answer builds for the player who was asked.
                 var player = _c.Viewer;
@@ -259,7 +262,7 @@ public sealed class BuildLogic : IWindowLogic, IScreenLogic
                     // The session decides again at confirmation; success closes the dialog, a
                     // refusal is shown and kept.
                     var result = _c.Session.Build(player, id);
-                    LastRefusal = result == BuildStatus.Ok ? null : result.ToString();
+                    LastRefusal = result == BuildStatus.CanBeBuilt ? null : result.ToString();
                     _requests.Add(LastRefusal is null ? new UiClose() : new UiTell(LastRefusal));
                 }));
                 break;
@@ -281,26 +284,27 @@ public sealed class BuildLogic : IWindowLogic, IScreenLogic
 
     /// <summary>
     /// Walks the prerequisite chain with cost ignored, so lack of gold never changes an icon.
-    /// Unknown anywhere in the chain hides the icon, and NoTurn anywhere makes it another path.
-    /// Otherwise the building's own NoPre gives NeedPrevious and any other status gives Can.
+    /// ExceedsMaxLevel anywhere in the chain hides the icon, and SiblingUnitBuilding anywhere makes
+    /// it another path. Otherwise the building's own NoRequiredBuilding gives NeedPrevious and any
+    /// other status gives Can.
     /// </summary>
     private BuildIcon BaseIcon(string buildingId)
     {
         var all = _c.Session.RequireBook().Economy.Buildings;
         var status = Status(buildingId, ignoreCost: true);
-        if (status == BuildStatus.Busy) return BuildIcon.Built;
-        var busy = status == BuildStatus.NoTurn;
+        if (status == BuildStatus.AlreadyBuilt) return BuildIcon.Built;
+        var busy = status == BuildStatus.SiblingUnitBuilding;
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         // Stops on a repeated id, on an id missing from the table, and on an empty or
         // self-referencing prerequisite, so a cyclic table cannot loop.
         for (var id = buildingId; seen.Add(id) && all.TryGetValue(id, out var b); id = b.RequiredId)
         {
             var s = Status(id, ignoreCost: true);
-            if (s == BuildStatus.Unknown) return BuildIcon.Hidden;
-            if (s == BuildStatus.NoTurn) busy = true;
+            if (s == BuildStatus.ExceedsMaxLevel) return BuildIcon.Hidden;
+            if (s == BuildStatus.SiblingUnitBuilding) busy = true;
             if (b.RequiredId.Length == 0 || b.RequiredId.Equals(id, StringComparison.OrdinalIgnoreCase)) break;
         }
-        return busy ? BuildIcon.OtherPath : status == BuildStatus.NoPre ? BuildIcon.NeedPrevious : BuildIcon.Can;
+        return busy ? BuildIcon.OtherPath : status == BuildStatus.NoRequiredBuilding ? BuildIcon.NeedPrevious : BuildIcon.Can;
     }
 
     private string Name(string id) =>

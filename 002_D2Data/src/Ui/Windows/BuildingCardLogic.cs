@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using D2.Data.Ui;
-using D2.Data.Ui.Battle;
-using D2.Data.Ui.Town;
 namespace D2.Data.Ui.Windows;
 
 /// <summary>The building card (video dialog): what the building enables.</summary>

@@ -203,7 +203,7 @@ public sealed class CarryOverLogic(WindowContext context, Action<CarryOver> done
             return new UiCard(icon, new UiPoint(),
                 $"{ItemName(i)}\n{book.Items.GetValueOrDefault(context.Map.ItemTypes[i])?.Value.Gold ?? 0}",
                 // the item's name and the gold it is worth, to the right of the battle icon
-                TextRect: new UiRect(ItemText, 0, 220, IconSize));
+                TextAt: new UiRect(ItemText, 0, 220, IconSize));
         }).ToList());
         ui.SetCards(Keep, _kept.Select(i => new UiCard(Icon(i), new UiPoint())).ToList());
     }

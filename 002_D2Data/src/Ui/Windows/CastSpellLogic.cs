@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Collections.ObjectModel;
 using D2.Rules.Magic;
 using D2.Rules.Map;
-using D2.Rules.Rpg;
 
 namespace D2.Data.Ui.Windows;
 
@@ -33,7 +33,7 @@ public sealed class CastSpellLogic : SpellBookLogic
         list.AddRange(C.Player.KnownSpells
             .Where(s => spells.TryGetValue(s, out var def) && def.Level == level)
             .Order(StringComparer.OrdinalIgnoreCase));
-        return new CanonList<string>(list);
+        return new ReadOnlyCollection<string>(list);
     }
 
     /// <summary>Запомненный уровень, иначе первый непустой.</summary>
@@ -107,7 +107,7 @@ public sealed class CastSpellLogic : SpellBookLogic
             () =>
             {
                 // A null refusal means the cast went through. Otherwise the refusal text is shown.
-                LastRefusal = C.Session.CastSpell(player, spellId);
+                LastRefusal = C.Session.CastSpell(player, spellId, 0, 0, false);
                 if (LastRefusal is not null)
                     Requests.Add(new UiTell(LastRefusal));
             }));

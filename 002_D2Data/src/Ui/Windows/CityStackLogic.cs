@@ -109,8 +109,7 @@ public sealed partial class CityStackLogic : IWindowLogic, IScreenLogic
         var elements = shaped.Elements.ToList();
         int doll = elements.FindIndex(e => e.Id == Doll);
         var rect = elements[doll].Rect;
-        rect.Width = GroupBgW;
-        rect.Height = GroupBgH;
+        rect = rect with { Width = GroupBgW, Height = GroupBgH };
         var background = elements[doll] with { Rect = rect };
         elements.RemoveAt(doll);
         // The doll background is moved to the start of the list, so it comes before the cells.
@@ -334,9 +333,9 @@ public sealed partial class CityStackLogic : IWindowLogic, IScreenLogic
         string id = FortId;
         // The growth answer uses the id copied at 297 for the same reason as the heal and revive
         // answers.
-        if (grow == CityGrowCheck.Ok) Ask(UiTemplate.Fill(_c.Text("X005TA0216"), ("LEVEL", level), ("COST", price)),
-            () => { var v = _c.Session.GrowCity(id); Report(v == CityGrowCheck.Ok ? null : v.ToString()); });
-        else if (grow == CityGrowCheck.Starving) Tell(UiTemplate.Fill(_c.Text("X005TA0217"), ("LEVEL", level), ("COST", price)), raw: true);
+        if (grow == CityGrowCheck.Allowed) Ask(UiTemplate.Fill(_c.Text("X005TA0216"), ("LEVEL", level), ("COST", price)),
+            () => { var v = _c.Session.GrowCity(id); Report(v == CityGrowCheck.Allowed ? null : v.ToString()); });
+        else if (grow == CityGrowCheck.NotEnoughBank) Tell(UiTemplate.Fill(_c.Text("X005TA0217"), ("LEVEL", level), ("COST", price)), raw: true);
         else LastRefusal = grow.ToString();
     }
 
@@ -419,9 +418,9 @@ public sealed partial class CityStackLogic : IWindowLogic, IScreenLogic
         ui.SetEnabled("BTN_NEXT_CITY", several);
         bool village = fort.Kind == SiteKind.Village;
         ui.SetHidden("BTN_GROW_CITY", !village);
-        // A starving village still gets an enabled button, so pressing it explains the problem.
-        // Any other failed check disables it.
-        ui.SetEnabled("BTN_GROW_CITY", village && GrowCheck(fort).grow is CityGrowCheck.Ok or CityGrowCheck.Starving);
+        // A village short of funds still gets an enabled button, so pressing it explains the
+        // problem. Any other failed check disables it.
+        ui.SetEnabled("BTN_GROW_CITY", village && GrowCheck(fort).grow is CityGrowCheck.Allowed or CityGrowCheck.NotEnoughBank);
         ui.SetImage("IMG_CITY", CityPicture(fort, player), UiImageAlign.Fit);
         bool guest = Guest is not null;
         ui.SetEnabled("BTN_EXIT_CITY", guest);
@@ -689,6 +688,34 @@ public sealed partial class CityStackLogic : IWindowLogic, IScreenLogic
             || _c.Session.GroupCells(id) is not { } cells) return null;
         // The potion's target is the unit id in that cell, not the cell index.
         return DropFrames.Potion(_c, item.stack, item.item, cells, cell.cell) != DropFrame.None ? cells.Cells[cell.cell] : null;
+    }
+
+    /// <summary>Takes up the item under the pointer: a bag or store cell, or a filled paperdoll
+    /// slot of the visitor.</summary>
+    bool PressItems(int x, int y, UiScreenState ui)
+    {
+        _itemDrag = ListAt(_bag, Bag, BagCells.Count, x, y, ui) is { } b ? ('l', b)
+            : ListAt(_store, Store, StoreCells.Count, x, y, ui) is { } r ? ('r', r)
+            : Paperdoll && _doll.SlotAt(x, y) is { } s && Guest is { } guest
+                && Equipment.Slots(guest)[s] is { Length: > 0 } ? ('s', s) : null;
+        return _itemDrag is not null;
+    }
+
+    /// <summary>Whether the carried item would be taken at the point, by the same rules as
+    /// ReleaseItems; null when no item is carried.</summary>
+    bool? ItemDropAccepts(int x, int y)
+    {
+        if (_itemDrag is not { } pick) return null;
+        if (PotionTarget(x, y) is not null) return true;
+        bool overBag = Guest is not null && Inside(_bag, x, y);
+        bool overStore = Inside(_store, x, y);
+        return pick.where switch
+        {
+            'l' => overStore || SlotTarget(x, y) is not null,
+            'r' => overBag || SlotTarget(x, y) is not null,
+            's' => overBag || overStore,
+            _ => false,
+        };
     }
 
     bool ReleaseItems(int x, int y)

@@ -1,3 +1,4 @@
+using System.Collections.ObjectModel;
 using D2.Data.Play;
 using D2.Rules.Map;
 
@@ -46,7 +47,7 @@ public sealed class DiplomacyModel
                 .Where(p => !p.Id.Equals(self.Id, StringComparison.OrdinalIgnoreCase) && playable(p))
                 .OrderBy(p => p.Id, StringComparer.Ordinal).Take(3);
             List<MapPlayer> list = [self, .. others];
-            return new ReadOnly<MapPlayer>(list);
+            return new ReadOnlyCollection<MapPlayer>(list);
         }
     }
 

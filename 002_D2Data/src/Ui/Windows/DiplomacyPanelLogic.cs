@@ -169,7 +169,7 @@ public sealed class DiplomacyPanelLogic(
 						if (offer is { } accepted)
 						{
 							context.Announce(accepted
-								? TurnSightKind.AllianceFormed : TurnSightKind.AllianceRefused, selected.Id);
+								? TurnSightKind.AllianceMade : TurnSightKind.AllianceRefused, selected.Id);
 							_requests.Add(new UiTell(UiTemplate.Fill(context.Text(accepted ? "X005TA0290" : "X005TA0300"),
 								("PLAYER", (object)selected.Name), ("RACE", (object)_model.RaceName(selected)))));
 						}
@@ -194,10 +194,10 @@ public sealed class DiplomacyPanelLogic(
 				}));
 				break;
 			case "BTN_TRADE_SPELL":
-				// Special spells and ids missing from the book do not count, so a player holding
+				// Summon spells and ids missing from the book do not count, so a player holding
 				// only those is told there is nothing to trade.
 				if (!self.KnownSpells.Any(s => book.Spells.TryGetValue(s, out Spell? spell) &&
-					spell.Category != SpellCategory.Special))
+					spell.Category != SpellCategory.Summon))
 				{
 					Tell("X005TA0505");
 				}

@@ -192,10 +192,8 @@ public static class DropFrames
 			item, c.Session.Holds(holderId, itemId), unit.Hp, c.Session.HpMax(unit), modifierHeld);
 		return result switch
 		{
-			PotionResult.Success => DropFrame.Valid,
-			PotionResult.CantBeRepaired when item.Category == ItemCategory.PotionRevive => DropFrame.Valid,
-			PotionResult.NoEffect or PotionResult.AlreadyHasModifier or PotionResult.AlreadyFullyEnchanted
-				=> DropFrame.Invalid,
+			PotionResult.Ok => DropFrame.Valid,
+			PotionResult.AlreadyAtFullHp or PotionResult.AlreadyApplied => DropFrame.Invalid,
 			_ => DropFrame.None,
 		};
 	}

@@ -213,9 +213,9 @@ public sealed partial class ExchangeLogic
     private void Equip(string stack, string item, int slot)
     {
         var refusal = _c.Session.EquipItem(stack, item, slot);
-        // The refusal is kept as its enum name, with None mapped to null. A message is shown only
+        // The refusal is kept as its enum name, with Ok mapped to null. A message is shown only
         // when RefusalText supplies one.
-        LastRefusal = refusal == EquipRefusal.None ? null : refusal.ToString();
+        LastRefusal = refusal == EquipRefusal.Ok ? null : refusal.ToString();
         if (ManageStackLogic.RefusalText(refusal) is { } reason) _requests.Add(new UiTell(_c.Text(reason)));
     }
 }

@@ -48,8 +48,8 @@ public sealed partial class ExchangeLogic(WindowContext context, string leftStac
         _rightFirst = screen.Elements.First(e => e.Id == "IMG_RSLOT1").Rect;
         // The left group is laid out reversed so the two columns mirror each other. CellAt has to
         // pass the same reversed flag for each side.
-        var shaped = UnitGroupLayout.Expand(screen, "IMG_LSLOT1", Left, reversed: true);
-        shaped = UnitGroupLayout.Expand(shaped, "IMG_RSLOT1", Right, reversed: false);
+        var shaped = UnitGroupLayout.Expand(screen, "IMG_LSLOT1", Left, leftSide: true);
+        shaped = UnitGroupLayout.Expand(shaped, "IMG_RSLOT1", Right, leftSide: false);
         var elements = shaped.Elements.ToList();
         // Each background is widened to 350x386 and moved to the front of the list so it draws
         // beneath everything else. The right one is inserted first, so the left one ends up at

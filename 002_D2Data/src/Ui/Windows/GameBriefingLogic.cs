@@ -1,7 +1,6 @@
 using System.Text.RegularExpressions;
 using D2.Data.Game;
 using D2.Data.Menu;
-using D2.Rules.Catalog;
 namespace D2.Data.Ui.Windows;
 
 /// <summary>DLG_SCENARIO_BRIEFING: after a short delay the long mission briefing

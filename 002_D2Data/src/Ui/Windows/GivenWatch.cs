@@ -1,8 +1,6 @@
 using D2.Data.Play;
 using D2.Rules.Battle;
-using D2.Rules.Heroes;
 using D2.Rules.Map;
-using D2.Rules.Stacks;
 namespace D2.Data.Ui.Windows;
 
 /// <summary>Holds on to item and spell gifts made to human players until the

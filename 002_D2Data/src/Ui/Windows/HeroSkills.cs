@@ -1,5 +1,4 @@
 namespace D2.Data.Ui.Windows;
-using D2.Rules.Heroes;
 using D2.Rules.Map;
 
 /// <summary>The leader skills of a stack: their rows with name and description

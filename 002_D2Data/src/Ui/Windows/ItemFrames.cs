@@ -62,8 +62,8 @@ public static class ItemFrames
                 ? DropFrame.Valid : DropFrame.Invalid;
         }
         // Items dragged from the bag get the full equip check.
-        var refusal = session.EquipCheck(stackId, itemId, slot, wear: true);
-        return refusal == EquipRefusal.None ? DropFrame.Valid : DropFrame.Invalid;
+        var refusal = session.EquipCheck(stackId, itemId, slot, checkEffect: true);
+        return refusal == EquipRefusal.Ok ? DropFrame.Valid : DropFrame.Invalid;
     }
 
     /// <summary>Writes every slot's frame; a null state clears them back to no image.</summary>
@@ -78,7 +78,7 @@ public static class ItemFrames
             if (ui.Screen.Elements.Any(e => e.Id == element))
             {
                 // Any frame that DropFrames.Image maps to null clears the image.
-                var image = state is null ? null : DropFrames.Image(state(i));
+                var image = state is null ? null : DropFrames.Image(state(i), false);
                 if (image is null) ui.SetImage(element, null);
                 else ui.SetImage(element, image,
                     UiImageAlign.Center);

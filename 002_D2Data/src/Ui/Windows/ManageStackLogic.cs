@@ -1,11 +1,11 @@
 using D2.Data.Map;
 using D2.Data.Menu;
-using D2.Rules.Combat;
 using D2.Rules.Map;
 using D2.Rules.Magic;
-using Magic = D2.Rules.Magic;
 
 namespace D2.Data.Ui.Windows;
+
+using Magic = D2.Rules.Magic;
 
 /// <summary>
 /// Manage-stack window: leader portrait, name and abilities, paper doll slots and item bag,
@@ -92,7 +92,7 @@ public sealed class ManageStackLogic : IWindowLogic, IScreenLogic
         (UiRect rect, UiList spec) = (bag.Rect, bag.List ?? new UiList());
         _bag = rect;
         _bagSpec = spec;
-        UiScreen shaped = UnitGroupLayout.Expand(screen, Anchor, Group);
+        UiScreen shaped = UnitGroupLayout.Expand(screen, Anchor, Group, true);
         UiScreen? face = _screens.FirstOrDefault(s => s.Id == "DLG_PAPERDOLL");
         // Without the paper doll screen, _slots stays empty and SlotAt never hits.
         if (face is null) return shaped;
@@ -284,22 +284,14 @@ public sealed class ManageStackLogic : IWindowLogic, IScreenLogic
     {
         EquipRefusal result = _c.Session.EquipItem(StackId, item, slot);
         // A refusal is stored by its enum name, and success clears it.
-        LastRefusal = result == EquipRefusal.None ? null : result.ToString();
+        LastRefusal = result == EquipRefusal.Ok ? null : result.ToString();
         if (RefusalText(result) is { } msg) _requests.Add(new UiTell(_c.Text(msg)));
     }
 
-    /// <summary>Text key for an equip refusal; None has no message.</summary>
+    /// <summary>Text key for an equip refusal; Ok has no message, every refusal the general one.</summary>
     public static string? RefusalText(EquipRefusal refusal) => refusal switch
     {
-        EquipRefusal.None => null,
-        EquipRefusal.HeroOnly => "X005TA0601",
-        EquipRefusal.UnitOnly => "X005TA0602",
-        EquipRefusal.RaceOnly => "X005TA0603",
-        EquipRefusal.HeroRaceOnly => "X005TA0696",
-        EquipRefusal.HeroUnitOnly => "X005TA0697",
-        EquipRefusal.HeroRaceMismatch => "X005TA0698",
-        EquipRefusal.ArtefactMax => "X005TA0651",
-        EquipRefusal.BootsFull => "X005TA0810",
+        EquipRefusal.Ok => null,
         _ => "X005TA0608"
     };
 
@@ -324,7 +316,7 @@ public sealed class ManageStackLogic : IWindowLogic, IScreenLogic
         int avail = _c.Session.Leadership(stack);
         // USED counts occupied cells, or 0 when the group has no cells.
         var leadership = UiTemplate.Fill(_c.Text("X005TA0575"), ("USED", cells?.Occupied ?? 0), ("AVAIL", avail));
-        int scout = Fog.Radius(stack, map, _c.Session.RequireBook().ScoutByType, modifiers: _c.Session.RequireBook().Rules.Modifiers);
+        int scout = _c.Session.ScoutRange(stack);
         ui.SetText("TXT_STACK_STATS", UiTemplate.Fill(_c.Text("X005TA0400"), ("MOVE1", stack.Move), ("MOVE2", _c.Session.DayAllowance(stack)), ("LEADERSHIP", leadership), ("SCOUTRNG", scout)));
         ui.SetText("TXT_LEADER_ABILITY", _c.Text("X005TA0185"));
         ui.SetCards(Skills, SkillRows(stack).Select(r => new UiCard("Icons:" + r.Icon, new UiPoint(0, 0), UiTemplate.Fill(_c.Text("X005TA0940"), ("ABIL", _c.Text(r.Skill))), new(36, 0, 122, 36))).ToList());

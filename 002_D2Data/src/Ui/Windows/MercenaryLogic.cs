@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using D2.Rules.Battle;
 using D2.Rules.Map;
-using D2.Rules.Play;
-using D2.Rules.Text;
 
 namespace D2.Data.Ui.Windows;
 
@@ -102,7 +100,7 @@ public sealed class MercenaryLogic : SiteLogic
 
     protected override Func<int, DropFrame> FrameState(UnitCells? cells)
     {
-        if (Dismissing) return p => DropFrames.Dismiss(C, StackId, cells, p, dragging: false);
+        if (Dismissing) return p => DropFrames.Dismiss(C, StackId, cells, p, garrison: false);
         if (_drag is not { } d || d >= Roster.Count) return base.FrameState(cells);
         var big = C.Session.RequireBook().Rules.Units.TryGetValue(Roster[d].UnitType, out var type) && !type.SizeSmall;
         // Worked out once per call, not once per cell.

@@ -262,9 +262,9 @@ public sealed class MerchantLogic:SiteLogic
     /// </summary>
     bool Affordable(int index)=>index<Stock.Count&&!(Gold<C.Session.ItemPrice(Stack,C.Session.RequireBook().Items[Stock[index].Item]).Gold);
     /// <summary>
-    /// Unknown items and JustForCount items cannot be sold.
+    /// Unknown items and Special items cannot be sold.
     /// </summary>
-    bool Sells(string item)=>C.Session.ItemOf(item) is {}d&&d.Category!=ItemCategory.JustForCount;
+    bool Sells(string item)=>C.Session.ItemOf(item) is {}d&&d.Category!=ItemCategory.Special;
     /// <summary>
     /// A slot holding an empty string counts as empty.
     /// </summary>
@@ -273,11 +273,10 @@ public sealed class MerchantLogic:SiteLogic
     {
         if(C.Session.ItemOf(item) is not {}d)return;
         Describe(ui,C.Map.ItemTypes[item]);
-        // JustForCount items get a text without a price.
+        // Special items get a text without a price.
         var offer=d.Category switch
         {
-            ItemCategory.JustForCount=>C.Text("X005TA0346"),
-            ItemCategory.ScrollOfTown=>UiTemplate.Fill(C.Text("X005TA0589"),("PRICE",SellPrice(item))),
+            ItemCategory.Special=>C.Text("X005TA0346"),
             _=>UiTemplate.Fill(C.Text("X005TA0101"),("PRICE",SellPrice(item))),
         };
         ui.SetText("TXT_DDFEEDBACK",offer);

@@ -83,11 +83,11 @@ public sealed class NoticeWatch : ITurnObserver
 
     /// <summary>The sights that change what a selection would offer</summary>
     private static bool IsSelection(TurnSightKind kind) =>
-        kind is TurnSightKind.OwnerChanged or TurnSightKind.UnitChanged;
+        kind is TurnSightKind.OwnerChanged;
 
     public static bool IsMessage(TurnSightKind kind) =>
         kind is TurnSightKind.SpyCaught or TurnSightKind.SpyLost or TurnSightKind.IllusionKilled
-            or TurnSightKind.CaptureRefused or TurnSightKind.AngryNewLord;
+            or TurnSightKind.CaptureRefused;
 
     public const string RuinWonText = "X005TA0042";
 

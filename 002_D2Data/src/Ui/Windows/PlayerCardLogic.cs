@@ -73,13 +73,13 @@ public sealed class PlayerCardLogic : IWindowLogic, IScreenLogic
     }
 
     /// <summary>
-    /// Any category other than Lord or Hero gets the third text.
+    /// Any category other than Warrior or Mage gets the third text.
     /// </summary>
     private string LordType(MapPlayer player) =>
         (LordCategory)_context.Session.RequireBook().LordCategory(player.LordId) switch
         {
-            LordCategory.Lord => "X005TA0066",
-            LordCategory.Hero => "X005TA0065",
+            LordCategory.Warrior => "X005TA0066",
+            LordCategory.Mage => "X005TA0065",
             _ => "X005TA0067"
         };
 

@@ -32,11 +32,8 @@ public static class PotionDrops
         Enum.TryParse<PotionResult>(refusal, out var result)
             ? result switch
             {
-                PotionResult.WrongUnit => "X005TA0593",
-                PotionResult.CannotParalyze => "X005TA0643",
-                PotionResult.AlreadyUnlimited => "X005TA0596",
-                PotionResult.HealthFull => "X005TA0594",
-                PotionResult.LevelMaximum => "X005TA0595",
+                PotionResult.AlreadyApplied => "X005TA0596",
+                PotionResult.AlreadyAtFullHp => "X005TA0594",
                 _ => null
             }
             : null;

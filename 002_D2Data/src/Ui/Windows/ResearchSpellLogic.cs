@@ -45,7 +45,7 @@ public sealed class ResearchSpellLogic : SpellBookLogic
         // when the spell is not yet known.
         IEnumerable<string> granted =
             book.LordResearch.GetValueOrDefault(C.Player.LordId)
-                ?.Select(r => r.SpellId) ?? [];
+                ?.Select(r => r.Spell) ?? [];
         List<string> list = [];
         // A spell that is both granted and known shows once. Ids missing from the book are
         // dropped, and the case-insensitive sort keeps the order stable.
@@ -76,7 +76,7 @@ public sealed class ResearchSpellLogic : SpellBookLogic
     protected override string Cost(string spellId)
     {
         // Only the cost is used here. Any refusal reason from the check is ignored.
-        Bank cost = C.Session.ResearchCheck(C.Viewer, spellId).cost;
+        Bank cost = C.Session.ResearchCheck(C.Viewer, spellId).Price;
         Spell spell = C.Session.RequireBook().Spells[spellId];
         return C.Text("X005TA0286") + ManaLines(cost) + C.Text("X005TA0207")
                + ManaLines(spell.CastingCost);

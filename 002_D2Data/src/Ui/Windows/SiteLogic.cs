@@ -112,7 +112,7 @@ public abstract partial class SiteLogic : IWindowLogic, IScreenLogic
         // First throws if the screen has no element with the anchor id. First must be set before
         // any press or release, because CellAt measures the group's cells from this rectangle.
         First = screen.Elements.First(e => e.Id == _anchor).Rect;
-        return UnitGroupLayout.Expand(screen, _anchor, "S", shown: true);
+        return UnitGroupLayout.Expand(screen, _anchor, "S", leftSide: true);
     }
 
     /// <inheritdoc />
@@ -164,6 +164,18 @@ public abstract partial class SiteLogic : IWindowLogic, IScreenLogic
             LastRefusal = C.Session.MoveInGroup(StackId, from, to);
         // True means a drag was pending, even if nothing moved, so Release still repaints.
         return true;
+    }
+
+    /// <summary>Engancha para arrastrar la unidad del casillero pulsado del grupo que da la audiencia; un casillero vacío o un punto fuera del grupo no enganchan nada.</summary>
+    protected void PressUnit(int x, int y) =>
+        _unitDrag = CellAt(x, y) is { } position && C.Session.GroupCells(StackId) is { } cells
+            && cells.Cells[position].Length > 0 ? position : null;
+
+    /// <summary>Si el arrastre del grupo que da la audiencia se suelta aquí: sin arrastre no hay opinión; fuera del grupo, no; dentro, lo que diga su recuadro.</summary>
+    public virtual bool? DropAccepts(int x, int y, UiScreenState ui)
+    {
+        if (_unitDrag is not { } from) return null;
+        return CellAt(x, y) is { } to && DropFrames.Unit(C.Session, StackId, from, StackId, to) == DropFrame.Valid;
     }
 
     /// <summary>La ficha del ratón que lleva lo que se está arrastrando: la imagen de la unidad del casillero.</summary>

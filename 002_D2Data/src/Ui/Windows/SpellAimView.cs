@@ -31,9 +31,9 @@ public static class SpellAimView
         var wanted = valid ? "SPELLVAL" : "SPELLINV";
         if (session.Book?.Spells.TryGetValue(spellId, out var spell) != true || spell is null || !map.Contains(x, y))
             return new AimView(valid, wanted, Array.Empty<AimMark>(), false, Array.Empty<AimMark>());
-        // The flag is true only for spread and circular spells.
+        // The flag is true only for fog and unfog spells.
         return new AimView(valid, wanted, Area(session, viewer, spell, x, y),
-            spell.Category is SpellCategory.Spread or SpellCategory.Circular,
+            spell.Category is SpellCategory.Fog or SpellCategory.Unfog,
             Target(session, viewer, spell, x, y, accepted));
     }
 
@@ -45,9 +45,9 @@ public static class SpellAimView
     {
         // An area of 1 or less is a single cell and needs no outline.
         if (spell.Area <= 1 || spell.Area >= WholeMap) return Array.Empty<AimMark>();
-        // Non-spread spells get one mark at the pointer whose name carries the area, e.g. area 3
+        // Spells other than fog get one mark at the pointer whose name carries the area, e.g. area 3
         // gives "SPLAREA3".
-        if (spell.Category != SpellCategory.Spread) return [new(x, y, $"SPLAREA{spell.Area}")];
+        if (spell.Category != SpellCategory.Fog) return [new(x, y, $"SPLAREA{spell.Area}")];
         // Half-width of the square: area 5 gives radius 2, a 5x5 block of 25 cells, and area 4
         // also gives 5x5. At the map edge the block is clipped, e.g. the pointer at (0,0) with
         // radius 2 keeps 3x3 = 9 cells. Size bounds both axes.
@@ -63,7 +63,7 @@ public static class SpellAimView
 
     /// <summary>What a spell is cast at, marked in the spot; summonings and area spells mark no target.</summary>
     private static IReadOnlyList<AimMark> Target(GameSession session, string viewer, Spell spell, int x, int y, Func<int, int, bool> canCast)
-        => spell.Category is SpellCategory.Summon or SpellCategory.Spread or SpellCategory.Circular
+        => spell.Category is SpellCategory.Summon or SpellCategory.Fog or SpellCategory.Unfog
             ? Array.Empty<AimMark>() : TargetMarks(session, viewer, x, y, canCast);
 
     /// <summary>The cells a spell can be aimed at - a group of four cells from the pointer - and whether
@@ -97,10 +97,10 @@ public static class SpellAimView
         ArgumentNullException.ThrowIfNull(session);
         var map = session.Map;
         bool Held(string? stackId) => stackId is not null && map.Stacks.TryGetValue(stackId, out var stack) && stack.Owner.Equals(viewer, StringComparison.OrdinalIgnoreCase);
-        // Either an own stack standing in the open (empty Inside) or a stack or village site whose
+        // Either an own stack standing in the open (empty Inside) or a capital or village site whose
         // StackId resolves to a stack of the viewer. Owners compare ignoring case.
         return map.Stacks.Values.Any(s => s.X == x && s.Y == y && s.Inside.Length == 0 && s.Owner.Equals(viewer, StringComparison.OrdinalIgnoreCase))
-            || map.Sites.Any(s => s.Kind is SiteKind.Stack or SiteKind.Village && s.X == x && s.Y == y && s.StackId.Length > 0 && Held(s.StackId));
+            || map.Sites.Any(s => s.Kind is SiteKind.Capital or SiteKind.Village && s.X == x && s.Y == y && s.StackId.Length > 0 && Held(s.StackId));
     }
 
     /// <summary>Whether anything stands at the cell - a visible stack, a guarded site,
@@ -115,7 +115,7 @@ public static class SpellAimView
         return map.Stacks.Values.Any(s => s.X == x && s.Y == y && s.Inside.Length == 0
                 && (s.Owner.Equals(viewer, StringComparison.OrdinalIgnoreCase)
                     || looks.Stacks.FirstOrDefault(l => l.Id.Equals(s.Id, StringComparison.OrdinalIgnoreCase))?.Invisible != true))
-            || map.Sites.Any(s => (s.Kind is SiteKind.Stack or SiteKind.Village) && s.StackId.Length > 0 && s.X == x && s.Y == y)
+            || map.Sites.Any(s => (s.Kind is SiteKind.Capital or SiteKind.Village) && s.StackId.Length > 0 && s.X == x && s.Y == y)
             || looks.Bags.Any(b => b.X == x && b.Y == y && map.Sites.Any(s => s.Id.Equals(b.Id, StringComparison.OrdinalIgnoreCase) && !s.Gone))
             || looks.Crystals.Any(c => c.X == x && c.Y == y)
             || looks.Rods.Any(r => r.X == x && r.Y == y)

@@ -1,6 +1,4 @@
 using D2.Data.Dbf;
-using D2.Data.Ui.Actions;
-using D2.Data.Artifacts;
 using D2.Data.Map;
 using D2.Data.Menu;
 using D2.Rules.Map;

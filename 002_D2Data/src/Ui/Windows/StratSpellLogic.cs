@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using D2.Rules.Map;
-using D2.Rules.Rpg;
 
 namespace D2.Data.Ui.Windows;
 

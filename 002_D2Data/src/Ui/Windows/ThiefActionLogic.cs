@@ -77,6 +77,17 @@ public sealed class ThiefActionsLogic(WindowContext context, string stackId, str
 
     public bool Allows(string element, UiScreenState ui) => element is not ("BTN_OK" or "BTN_CANCEL");
 
+    /// <summary>Пункты по именам; строка 0 выбрана, если список не пуст.</summary>
+    public void Open(UiScreenState ui)
+    {
+        ArgumentNullException.ThrowIfNull(ui);
+        var shown = Shown;
+        ui.SetItems(List, [.. shown.Select(Name)]);
+        _selected = 0;
+        if (shown.Count > 0) ui.Select(List, 0);
+        Describe(ui);
+    }
+
     private string Name(ThiefAction a)
         => _texts.Actions.TryGetValue((int)a, out var pair) ? _context.Text(pair.Item1) : a.ToString();
 

@@ -49,10 +49,10 @@ public static class ThiefWindows
         // Incorruptibility is checked before the action list, so it wins even when actions exist.
         if (c.Session.ThiefIncorruptible(stackId, targetId))
         { return new UiOpen(ThiefNoActionsLogic.Screen,
-            new ThiefNoActionsLogic(c, stackId, targetId, incorruptible: true)); }
+            new ThiefNoActionsLogic(c, stackId, targetId, hanged: true)); }
         return c.Session.ThiefActions(stackId, targetId).Count == 0
             ? new UiOpen(ThiefNoActionsLogic.Screen,
-                new ThiefNoActionsLogic(c, stackId, targetId, incorruptible: false))
+                new ThiefNoActionsLogic(c, stackId, targetId, hanged: false))
             : new UiOpen(ThiefActionsLogic.Screen,
                 new ThiefActionsLogic(c, stackId, targetId, texts));
     }
@@ -64,6 +64,6 @@ public static class ThiefWindows
         if (c is null || !c.Map.Stacks.TryGetValue(stackId, out MapStack stack)
             || !c.Map.Units.TryGetValue(stack.LeaderId, out MapUnit leader) || leader.Hp <= 0)
         { return false; }
-        return c.Session.RequireBook().CategoryOf(leader.TypeId) == UnitTypeCategory.Thief;
+        return c.Session.RequireBook().LeaderCategoryOf(leader.TypeId) == Thieves.LeaderCategory;
     }
 }

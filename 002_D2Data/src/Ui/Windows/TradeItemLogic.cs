@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using D2.Data.Menu;
+using D2.Data.Play;
 using D2.Rules.Map;
 
 /// <summary>
@@ -25,10 +26,10 @@ public sealed class TradeItemLogic(WindowContext context, string targetId, Stack
 
     public UiRequest? TakeRequest() => _requests.Take();
 
-    /// <summary>The viewer's own forts, anti-magic ones included, plain forts first.</summary>
+    /// <summary>The viewer's own forts, villages included, the capital first.</summary>
     public IReadOnlyList<MapSite> Forts => [.. context.Map.Sites
-        .Where(s => s.Kind is SiteKind.Fort or SiteKind.AntiMagicFort && s.Owner.Equals(context.Viewer, StringComparison.OrdinalIgnoreCase))
-        .OrderBy(s => s.Kind is SiteKind.Fort ? 0 : 1).ThenBy(s => s.Id, StringComparer.Ordinal)];
+        .Where(s => s.Kind is SiteKind.Capital or SiteKind.Village && s.Owner.Equals(context.Viewer, StringComparison.OrdinalIgnoreCase))
+        .OrderBy(s => s.Kind is SiteKind.Capital ? 0 : 1).ThenBy(s => s.Id, StringComparer.Ordinal)];
 
     /// <summary>
     /// With no forts, or _fort past the end, the store is empty rather than throwing.
@@ -142,6 +143,6 @@ public sealed class TradeItemLogic(WindowContext context, string targetId, Stack
         string name = texts.Items.TryGetValue(type, out string? n) ? context.Text(n) : type;
 
         _requests.Add(new UiOpen(TradePriceLogic.Screen, new TradePriceLogic(
-            context, targetId, new AiTradeOffer(AiGiftKind.Item, thing, fort.Id), ItemCells.IconFrame(type, context), name, value)));
+            context, targetId, new AiTradeOffer(AiGiftKind.Item, thing, fort.Id, 0), ItemCells.IconFrame(type, context), name, value)));
     }
 }

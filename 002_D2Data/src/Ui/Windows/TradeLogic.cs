@@ -19,9 +19,9 @@ public sealed record TradeOffer(string From, string To, string ThingId, bool IsI
     {
         ArgumentNullException.ThrowIfNull(offer);
         ArgumentNullException.ThrowIfNull(map);
-        // A missing trade and a tribute both fall through this pattern and give null, so the
+        // A missing trade and a gold tribute both fall through this pattern and give null, so the
         // screen only ever shows an item or a spell.
-        if (offer.Trade is not { Kind: not AiGiftKind.Tribute } trade) return null;
+        if (offer.Trade is not { Kind: not AiGiftKind.Gold } trade) return null;
         bool item = trade.Kind is AiGiftKind.Item;
         // For an item the trade names an instance, which the map resolves to its type. An unmapped
         // instance and any spell id pass through unchanged.

@@ -64,16 +64,16 @@ public sealed class TradeSpellLogic(WindowContext context, string targetId, IRea
         {
             return;
         }
-        // Special spells cannot be traded, and the player is told so.
-        if (spell.Category is SpellCategory.SpecialSpell)
+        // Summon spells cannot be traded, and the player is told so.
+        if (spell.Category is SpellCategory.Summon)
         {
             Requests.Add(new UiTell(C.Text("X005TA0638")));
             return;
         }
-        // Only a plain fort counts here, and the id is empty when the viewer owns none. The price
+        // Only the capital counts here, and the id is empty when the viewer owns none. The price
         // screen passes no container for spells in any case.
-        string fort = C.Map.Sites.FirstOrDefault(s => s.Kind == SiteKind.Fort && s.Owner.Equals(C.Viewer, StringComparison.OrdinalIgnoreCase))?.Id ?? "";
+        string fort = C.Map.Sites.FirstOrDefault(s => s.Kind == SiteKind.Capital && s.Owner.Equals(C.Viewer, StringComparison.OrdinalIgnoreCase))?.Id ?? "";
         Requests.Add(new UiOpen(TradePriceLogic.Screen, new TradePriceLogic(
-            C, targetId, new AiTradeOffer(AiGiftKind.Spell, spellId, fort), "IconSpel:" + spellId.ToUpperInvariant(), Name(spellId), spell.BuyCost.Gold)));
+            C, targetId, new AiTradeOffer(AiGiftKind.Spell, spellId, fort, 0), "IconSpel:" + spellId.ToUpperInvariant(), Name(spellId), spell.BuyCost.Gold)));
     }
 }

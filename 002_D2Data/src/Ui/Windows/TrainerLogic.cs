@@ -1,4 +1,5 @@
 using System.Linq;
+using D2.Data.Menu;
 using D2.Rules.Map;
 
 namespace D2.Data.Ui.Windows;

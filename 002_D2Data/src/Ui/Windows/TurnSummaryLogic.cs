@@ -1,7 +1,6 @@
 using D2.Data.Menu;
 using D2.Data.Play;
 using D2.Rules.Map;
-using D2.Rules.Items;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -36,7 +35,7 @@ public sealed class TurnSummaryLogic : IWindowLogic, IScreenLogic
         ui.SetText("TXT_TITLE", _context.Text("X005TA0917"));
         UiList list = ItemCells.Spec(ui, List);
         // One card per summary line.
-        ui.SetCards(List, new ac<UiCard>(new System.Collections.Generic.List<UiCard>(Entries.Select(e =>
+        ui.SetCards(List, new System.Collections.ObjectModel.ReadOnlyCollection<UiCard>(new System.Collections.Generic.List<UiCard>(Entries.Select(e =>
             new UiCard(null, new UiPoint(0, 0), e.Text, new UiRect(0, 0, list.CellWidth, list.CellHeight))))));
     }
     public void Handle(UiEvent e, UiScreenState ui)

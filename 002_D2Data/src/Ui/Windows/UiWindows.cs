@@ -1,10 +1,8 @@
+using System.Collections.ObjectModel;
 using D2.Data;
-using D2.Data.Items;
 using D2.Data.Magic;
 using D2.Data.Play;
-using D2.Rules.Explore;
 using D2.Rules.Map;
-using D2.Rules.Text;
 using Map = D2.Rules.Map;
 
 namespace D2.Data.Ui.Windows;
@@ -111,8 +109,8 @@ public sealed class AllianceOfferLogic : IWindowLogic
         if (LastRefusal is null && context.Session.State.Info.Humans.Contains(offer.From, StringComparer.OrdinalIgnoreCase))
             context.Announce(
                 offer.Exchange
-                    ? accepted ? TurnSightKind.ExchangeAccepted : TurnSightKind.ExchangeRefused
-                    : accepted ? TurnSightKind.AllianceAccepted : TurnSightKind.AllianceRefused,
+                    ? accepted ? TurnSightKind.Traded : TurnSightKind.TradeRefused
+                    : accepted ? TurnSightKind.AllianceMade : TurnSightKind.AllianceRefused,
                 offer.Exchange ? "" : offer.From
             );
 
@@ -250,13 +248,11 @@ public sealed class PaperdollView
 
         // The element is copied before its rect is replaced; a missing frame leaves the list as it
         // was.
-        var e = elements[at] with {};
         var r = elements[at].Rect;
 
         // The frame becomes 350 by 386, the paperdoll's size.
-        r.Width = Width;
-        r.Height = Height;
-        e.Rect = r;
+        r = r with { Width = Width, Height = Height };
+        var e = elements[at] with { Rect = r };
 
         elements.RemoveAt(at);
         elements.Insert(0, e);
@@ -283,8 +279,7 @@ public sealed class PaperdollView
         var doll = source.Elements
             .Select(e =>
             {
-                var c = e with {};
-                c.Rect = e.Rect with { X = e.Rect.X + origin.X, Y = e.Rect.Y + origin.Y };
+                var c = e with { Rect = e.Rect with { X = e.Rect.X + origin.X, Y = e.Rect.Y + origin.Y } };
                 return c;
             })
             .ToList();
@@ -429,7 +424,7 @@ public sealed class PickupDropLogic : IWindowLogic
             // Matching is by id, ignoring case, so every carried copy of a worn id is left out.
             items.AddRange(Stack.Items.Where(i => !slots.Contains(i, StringComparer.OrdinalIgnoreCase)));
 
-            return new ReadOnly<string>(items);
+            return new ReadOnlyCollection<string>(items);
         }
     }
 
@@ -596,7 +591,7 @@ public sealed class PickupDropLogic : IWindowLogic
 
         // A refusal is kept as the enum's name; a tell is queued only when RefusalText has a text
         // for it.
-        LastRefusal = result == D2.Rules.Magic.EquipRefusal.Accepted ? null : result.ToString();
+        LastRefusal = result == D2.Rules.Magic.EquipRefusal.Ok ? null : result.ToString();
 
         if (ManageStackLogic.RefusalText(result) is { } tell)
             _requests.Add(new UiTell(context.Text(tell)));
@@ -618,7 +613,7 @@ public sealed class PickupDropLogic : IWindowLogic
         // The owner must be on the map; the indexer throws otherwise.
         ui.SetText("TXT_GOLD", $"{context.Map.Players[Stack.Owner].Bank.Gold}");
 
-        ui.SetCards(Bag, new ReadOnly<UiCard>(StackCells.Select(c => ItemCells.Card(c, context, ItemCells.Spec(ui, Bag))).ToList()));
-        ui.SetCards(Ground, new ReadOnly<UiCard>(GroundCells.Select(c => ItemCells.Card(c, context, ItemCells.Spec(ui, Ground))).ToList()));
+        ui.SetCards(Bag, new ReadOnlyCollection<UiCard>(StackCells.Select(c => ItemCells.Card(c, context, ItemCells.Spec(ui, Bag))).ToList()));
+        ui.SetCards(Ground, new ReadOnlyCollection<UiCard>(GroundCells.Select(c => ItemCells.Card(c, context, ItemCells.Spec(ui, Ground))).ToList()));
     }
 }

@@ -100,8 +100,8 @@ public sealed class UnitCardLogic : IWindowLogic
             ("XP", Experience(unit)),
             ("HP1", Math.Max(0, unit.Hp)), ("HP2", _context.Session.HpMax(unit)),
             ("ARMOR", Armor(unit, type, chain)),
-            ("IMMU", Immunities(type, stats, ImmunityLevel.Immune)),
-            ("WARD", Immunities(type, stats, ImmunityLevel.Protected))));
+            ("IMMU", Immunities(type, stats, ImmunityLevel.Always)),
+            ("WARD", Immunities(type, stats, ImmunityLevel.Once))));
 
         ui.SetText("TXT_ATTACK_INFO", AttackInfo(type, chain));
 
@@ -147,14 +147,14 @@ public sealed class UnitCardLogic : IWindowLogic
         MapSite? fort = map.Sites.FirstOrDefault(s => fortId.Length > 0
             ? s.Id.Equals(fortId, StringComparison.OrdinalIgnoreCase)
             : s.Guards.Contains(unit.Id, StringComparer.OrdinalIgnoreCase));
-        if (fort is not { Kind: SiteKind.Fort or SiteKind.City }) yield break;
+        if (fort is not { Kind: SiteKind.Capital or SiteKind.Village }) yield break;
         // An owner who is not among the players takes the race of the first race with RaceType 4.
         string race = map.Players.TryGetValue(fort.Owner, out MapPlayer? owner)
             ? owner.RaceId
             : economy.Races.Values.FirstOrDefault(r => r.RaceType == 4)?.Id ?? "";
         // A fort adds only its race's protection. The city lookup and the site bonus below apply
         // to cities only.
-        if (fort.Kind == SiteKind.Fort)
+        if (fort.Kind == SiteKind.Capital)
         {
             if (economy.Races.TryGetValue(race, out RaceInfo? info)) yield return info.ProtectionId;
             yield break;
@@ -240,8 +240,8 @@ public sealed class UnitCardLogic : IWindowLogic
     private static string Effect(AttackClass c) => c switch
     {
         AttackClass.Heal or AttackClass.BestowWards => "X005TA0504",
-        AttackClass.Boost => "X005TA0534",
-        AttackClass.Weakness => "X005TA0547",
+        AttackClass.BoostDamage => "X005TA0534",
+        AttackClass.LowerDamage => "X005TA0547",
         AttackClass.LowerInitiative => "X005TA0551",
         _ => "X005TA0503",
     };
@@ -252,9 +252,9 @@ public sealed class UnitCardLogic : IWindowLogic
         // Boost, weakness and heal return at once, with no damage cap and no difference.
         switch (raw.Class)
         {
-            case AttackClass.Boost:
+            case AttackClass.BoostDamage:
                 return UiTemplate.Fill(Text("X005TA0535"), ("BOOST", constants.BoostDamagePercent(raw.Level)));
-            case AttackClass.Weakness:
+            case AttackClass.LowerDamage:
                 return UiTemplate.Fill(Text("X005TA0550"), ("LOWER", constants.LowerDamagePercent(raw.Level)));
             case AttackClass.Heal:
                 return Num(raw.QtyHeal);

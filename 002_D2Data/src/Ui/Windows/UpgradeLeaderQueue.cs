@@ -81,7 +81,7 @@ public static class UpgradeLeaderQueue
         foreach (var u in all)
         {
             var elements = modifiers.TryGetValue(u.ModifId, out var m) ? m.Elements : Array.Empty<Rules.Units.ModifierElement>();
-            if (elements.Any(e => e.Type == Rules.Units.ModifierElementType.DoAbility && e.Ability is { } a && abilities.Contains(a)))
+            if (elements.Any(e => e.Type == Rules.Units.ModifierElementType.LeaderAbility && e.Ability is { } a && abilities.Contains(a)))
                 continue;
             // move means any Leadership element. Only the first such skill that passes every
             // filter is kept.
@@ -89,7 +89,7 @@ public static class UpgradeLeaderQueue
             if (half && elements.Any(e => e.Type == Rules.Units.ModifierElementType.Leadership && e.Number > 0)) continue;
             if (move && hasMove) continue;
             // With options null, no terrain skill is dropped.
-            if (allTerrain && elements.Any(e => e.Type == Rules.Units.ModifierElementType.Meadow)) continue;
+            if (allTerrain && elements.Any(e => e.Type == Rules.Units.ModifierElementType.MoveAbility)) continue;
             // hasMove is set only after all filters pass, so a skipped leadership skill does not
             // hide a later one.
             hasMove |= move;

@@ -4,6 +4,13 @@ using D2.Rules.Map;
 
 namespace D2.Data.Ui.Windows;
 
+/// <summary>Leader ability ids the windows test by name.</summary>
+public static class UnitAbility
+{
+    /// <summary>The leader can use wands and scrolls.</summary>
+    public const int Magic = GameSession.WandScrollAbility;
+}
+
 /// <summary>
 /// Dialog listing the stack's spell-carrying wands and scrolls. It shows the selected spell's
 /// details and the treasury, and queues close, message and cast requests.
