@@ -14,7 +14,7 @@ public partial class Node : GodotObject
     public enum InternalMode { Disabled = 0, Front = 1, Back = 2 }
     public enum ProcessModeEnum { Inherit = 0, Pausable = 1, WhenPaused = 2, Always = 3, Disabled = 4 }
 
-    private static readonly ConcurrentDictionary<(Type, string), bool> Overrides = new();
+    private static readonly ConcurrentDictionary<(Type, string), bool> OverrideCache = new();
     private static long _nodeCount;
 
     private readonly List<Node> _children = new();
@@ -181,9 +181,11 @@ public partial class Node : GodotObject
     }
 
     internal bool Overrides(string method)
-        => Overrides.GetOrAdd((GetType(), method), key =>
+        => OverrideCache.GetOrAdd((GetType(), method), key =>
             key.Item1.GetMethod(method, BindingFlags.Public | BindingFlags.Instance)?.DeclaringType is { } t
             && t != typeof(Node) && t.Assembly != typeof(Node).Assembly);
+
+    internal void EnterAsRoot(SceneTree tree) => SetTree(tree);
 
     private void SetTree(SceneTree tree)
     {

@@ -53,6 +53,8 @@ public partial class SceneTree : MainLoop
         return timer;
     }
 
+    internal void AttachRoot(Window root) => root.EnterAsRoot(this);
+
     internal static void Defer(Action action) => Deferred.Enqueue(action);
 
     internal static void QueueDelete(Node node) => DeleteQueue.Enqueue(node);

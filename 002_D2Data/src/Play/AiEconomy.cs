@@ -29,9 +29,9 @@ public static class AiEconomy
             case AiStepType.Capital:
                 // A single evaluation, so at most one building per step.
                 return new[] { new AiEvaluation("", () => Capital(session, playerId, budget)) };
-            case AiStepType.Hire when session.HireUnitsEnabled:
+            case AiStepType.HireUnit when session.HireUnitsEnabled:
                 return HireUnit(session, playerId, budget);
-            case AiStepType.Heal:
+            case AiStepType.HealRevive:
                 return HealRevive(session, playerId, budget);
             case AiStepType.HireLeader when session.HireLeadersEnabled:
                 return HireLeader(session, playerId, budget);
@@ -40,11 +40,11 @@ public static class AiEconomy
             case AiStepType.HireLeader when session.JournalLeaders is { Count: >= 1 } journal:
                 return new[] { new AiEvaluation(journal[0].Fort,
                     () => new[] { new AiStepAction(AiStepType.HireLeader, journal[0].Fort, journal[0].UnitType) }) };
-            case AiStepType.Grow:
+            case AiStepType.GrowCities:
                 return GrowCities(session, playerId, budget);
-            case AiStepType.Upgrade:
+            case AiStepType.UpgradeLeader:
                 return UpgradeLeader(session, playerId);
-            case AiStepType.Research:
+            case AiStepType.SpellResearch:
                 return SpellResearch(session, playerId, budget);
             case AiStepType.Diplomacy:
                 return Diplomacy(session, playerId);
@@ -58,15 +58,15 @@ public static class AiEconomy
     {
         return action.Type switch
         {
-            AiStepType.Capital => session.Build(playerId, action.Target, true) == BuildStatus.Ok,
-            AiStepType.Hire => session.HireUnit(action.Id, action.Target) == null,
-            AiStepType.Heal => Care(session, action.Id, action.Target),
+            AiStepType.Capital => session.Build(playerId, action.Target, true) == BuildStatus.CanBeBuilt,
+            AiStepType.HireUnit => session.HireUnit(action.Id, action.Target) == null,
+            AiStepType.HealRevive => Care(session, action.Id, action.Target),
             AiStepType.HireLeader when session.JournalLeaders != null
                 => session.ExecuteJournalLeader(action),
             AiStepType.HireLeader => ExecuteHireLeader(session, action),
-            AiStepType.Grow => session.GrowCity(action.Id) == CityGrowCheck.Ok,
-            AiStepType.Upgrade => session.ChooseSkill(action.Id, action.Target) == SkillRefusal.None,
-            AiStepType.Research => session.ResearchSpell(playerId, action.Target) == null,
+            AiStepType.GrowCities => session.GrowCity(action.Id) == CityGrowCheck.Allowed,
+            AiStepType.UpgradeLeader => session.ChooseSkill(action.Id, action.Target) == SkillRefusal.None,
+            AiStepType.SpellResearch => session.ResearchSpell(playerId, action.Target) == null,
             AiStepType.Diplomacy => Enum.TryParse<AiDiploAction>(action.Target, out var diplo)
                 && session.ExecuteDiplomacy(playerId, action.Id, diplo, report),
             _ => false,
@@ -127,13 +127,13 @@ public static class AiEconomy
                 // They then see gold and slots as left by earlier steps.
                 yield return new AiEvaluation("", () =>
                 {
-                    if (!budget.Allows(AiStepType.Hire,
+                    if (!budget.Allows(AiStepType.HireUnit,
                             Economy.HireCost(option.UnitId, book.Economy))
                         || session.HireUnitCheck(fortId, option.UnitId) != null)
                     {
                         return [];
                     }
-                    return [new AiStepAction(AiStepType.Hire, fortId, option.UnitId)];
+                    return [new AiStepAction(AiStepType.HireUnit, fortId, option.UnitId)];
                 });
             }
         }
@@ -159,7 +159,7 @@ public static class AiEconomy
                 LeaderUpgrade? choice = SkillChoice.ByAi(session.SkillOffer(stackId));
                 return choice == null
                     ? []
-                    : [new AiStepAction(AiStepType.Upgrade, stackId,
+                    : [new AiStepAction(AiStepType.UpgradeLeader, stackId,
                         choice.ModifId.ToUpperInvariant())];
             });
         }
@@ -176,23 +176,23 @@ public static class AiEconomy
         // Spells absent from the book are dropped. A spell with no AI category entry gets category
         // 1.
         var options = (book.LordResearch.GetValueOrDefault(player.LordId)
-                ?? Array.Empty<(string SpellId, Bank Cost)>())
-            .Where(x => book.Spells.ContainsKey(x.SpellId))
-            .Select(x => new AiSpellOption(x.SpellId, book.Spells[x.SpellId].Level,
-                book.Spells[x.SpellId].Category,
-                session.ResearchCheck(playerId, x.SpellId).Error == null,
-                book.SpellAiCategory.GetValueOrDefault(x.SpellId, 1)))
+                ?? Array.Empty<(string Spell, Bank Research)>())
+            .Where(x => book.Spells.ContainsKey(x.Spell))
+            .Select(x => new AiSpellOption(x.Spell, book.Spells[x.Spell].Level,
+                book.Spells[x.Spell].Category,
+                session.ResearchCheck(playerId, x.Spell).Refused == null,
+                book.SpellAiCategory.GetValueOrDefault(x.Spell, 1)))
             .ToList();
         AiSpellOption? pick = AiStrategicRules.PickResearch(session.Map.Turn,
             player.KnownSpells.Count, (LordCategory)book.LordCategory(player.LordId), options);
         if (pick == null)
             yield break;
         // Price is read once here, while the budget test runs later inside the closure.
-        Bank price = session.ResearchCheck(playerId, pick.Id).Cost;
+        Bank price = session.ResearchCheck(playerId, pick.Id).Price;
         string spellId = pick.Id.ToUpperInvariant();
-        yield return new AiEvaluation(spellId, () => !budget.Allows(AiStepType.Research, price)
+        yield return new AiEvaluation(spellId, () => !budget.Allows(AiStepType.SpellResearch, price)
             ? []
-            : [new AiStepAction(AiStepType.Research, playerId, spellId)]);
+            : [new AiStepAction(AiStepType.SpellResearch, playerId, spellId)]);
     }
 
     /// <summary>
@@ -216,14 +216,14 @@ public static class AiEconomy
                 village.Size ?? 1, book.LordCategory(player.LordId));
             // A missing riot or growth turn counts as 0 for the check.
             bool can = Fortifications.CheckGrow(village.Size ?? 1, village.RiotTurn ?? 0,
-                village.GrowthTurn ?? 0, map.Turn, player.Bank, price) == CityGrowCheck.Ok;
+                village.GrowthTurn ?? 0, map.Turn, player.Bank, price) == CityGrowCheck.Allowed;
             string villageId = village.Id;
             // Wrapped as a one-item candidate list so the shared budget rule decides; an empty
             // result means no step.
             yield return new AiEvaluation(villageId, () => AiStrategicRules.GrowCandidates(
                     [(villageId, can, price)], budget).Count == 0
                 ? []
-                : [new AiStepAction(AiStepType.Grow, villageId, villageId)]);
+                : [new AiStepAction(AiStepType.GrowCities, villageId, villageId)]);
         }
     }
 
@@ -252,10 +252,10 @@ public static class AiEconomy
                 AiCareUnit? care = CareUnit(session, book, unit, player.Bank, temple);
                 // Unlike hiring, budget is checked while listing; the closure does no recheck.
                 if (care == null || AiStrategicRules.CareCost(care) is not Bank cost
-                    || budget.Allows(AiStepType.Heal, cost) == false)
+                    || budget.Allows(AiStepType.HealRevive, cost) == false)
                     continue;
                 yield return new AiEvaluation("", () =>
-                    new[] { new AiStepAction(AiStepType.Heal, placeId, unitId) });
+                    new[] { new AiStepAction(AiStepType.HealRevive, placeId, unitId) });
             }
         }
     }
@@ -316,7 +316,7 @@ public static class AiEconomy
     /// aiIsSmallMelee: small unit with a melee attack of reach 3.
     /// </summary>
     private static bool SmallMelee(UnitImpl u)
-        => u.Type.SizeSmall && u.Attack is { Reach: 3, Class: AttackClass.Melee };
+        => u.Type.SizeSmall && u.Attack is { Reach: 3, Class: AttackClass.Damage };
 
     // ═══ economy: capital works (aiBuildCapitalWorks, ai.c 3440-3540) ═══
 
@@ -392,10 +392,10 @@ public static class AiEconomy
             rods = 0, thieves = 0, thiefNormal = 0, thiefAssist = 0, thiefSteal = 0;
         foreach (MapStack stack in map.Stacks.Values)
         {
-            // Counted only when the stack is owned, holds InTower, is not AI-ignored, has a leader
+            // Counted only when the stack is owned, holds the normal order, is not AI-ignored, has a leader
             // of the player's race, and that leader is not a summon.
             if (!stack.Owner.Equals(playerId, StringComparison.OrdinalIgnoreCase)
-                || stack.Order != (int)StackOrder.InTower || stack.AiIgnore
+                || stack.Order != (int)StackOrder.Normal || stack.AiIgnore
                 || !map.Units.TryGetValue(stack.LeaderId, out MapUnit? leader)
                 || !book.RaceOf(leader.TypeId).Equals(player.RaceId, StringComparison.OrdinalIgnoreCase)
                 || UnitCategory.IsSummonImpl(book.CategoryOf(leader.TypeId)))
@@ -417,7 +417,7 @@ public static class AiEconomy
                     break;
                 case AiLeaderRole.Thief:
                     thieves++;
-                    if (tickets == StackOrder.StealBuilding) thiefSteal++;
+                    if (tickets == StackOrder.Steal) thiefSteal++;
                     else if (tickets == StackOrder.Assist) thiefAssist++;
                     else thiefNormal++;
                     break;
@@ -453,7 +453,7 @@ public static class AiEconomy
         // Only villages count here, so the capital never needs a defender.
         int cities = map.Sites.Count(x => x.Kind == SiteKind.Village
             && x.Owner.Equals(playerId, StringComparison.OrdinalIgnoreCase));
-        bool needy = map.Sites.Any(x => x.Kind == SiteKind.Monument);
+        bool needy = map.Sites.Any(x => x.Kind == SiteKind.Merchant);
         // Targets are other players who are not neutral and not yet spied on.
         bool targets = map.Players.Keys.Any(p => !p.Equals(playerId,
             StringComparison.OrdinalIgnoreCase) && !AiTactics.NeutralOwner(session, p)
@@ -478,7 +478,7 @@ public static class AiEconomy
             List<string> olka = site.Guards.ToList();
             if (site.StackId.Length > 0 && map.Stacks.TryGetValue(site.StackId, out MapStack? field))
                 olka.AddRange(field.UnitIds);
-            double strength = AiTactics.UnitsStrength(session, olka, garrison: false,
+            double strength = AiTactics.UnitsStrength(session, olka, ignoreCity: false,
                 CityRankEnemies, AiTactics.AiFortArmor(session, site.Id));
             strengths.Add((site.Id, strength));
         }
@@ -505,7 +505,7 @@ public static class AiEconomy
             }
         }
         // Adjusted after the attitude override, so an override is also scaled by turn.
-        bases[AiStepType.Hire] = AiStrategicRules.HireUnitBudgetBase(map.Turn, bases[AiStepType.Hire]);
+        bases[AiStepType.HireUnit] = AiStrategicRules.HireUnitBudgetBase(map.Turn, bases[AiStepType.HireUnit]);
         bases[AiStepType.Capital] = AiStrategicRules.CapitalBudgetBase(
             Healing.HasTemple(player.Buildings, book.Economy.Buildings),
             AiTactics.FieldLeaders(session, playerId), bases[AiStepType.Capital]);
@@ -602,13 +602,13 @@ public static class AiEconomy
                 yield break;
             if (!budget.Allows(AiStepType.HireLeader, option.Cost))
                 continue;
-            StackOrder tickets = StackOrder.InTower;
+            StackOrder tickets = StackOrder.Normal;
             switch (role)
             {
                 case AiLeaderRole.Fighter:
                     tickets = order == 1 ? StackOrder.DefendCity
                         : order == 2 ? StackOrder.Assist
-                        : StackOrder.InTower;
+                        : StackOrder.Normal;
                     // Counts are bumped when the proposal is yielded, not when it is executed, so
                     // the next fort in the same pass sees the new leader in its share pick. A
                     // proposal later refused by Execute still counts for the rest of this
@@ -623,8 +623,8 @@ public static class AiEconomy
                     };
                     break;
                 case AiLeaderRole.Thief:
-                    tickets = order == 2 ? StackOrder.StealBuilding
-                        : order == 1 ? StackOrder.Assist : StackOrder.InTower;
+                    tickets = order == 2 ? StackOrder.Steal
+                        : order == 1 ? StackOrder.Assist : StackOrder.Normal;
                     counts = counts with
                     {
                         Thieves = counts.Thieves + 1,
@@ -640,7 +640,7 @@ public static class AiEconomy
             }
             string unitType = option.UnitId;
             // The leader target packs the unit type and the numeric stack order as "type|order".
-            // ExecuteHireLeader splits on '|' and falls back to InTower when the order part is
+            // ExecuteHireLeader splits on '|' and falls back to Normal when the order part is
             // missing or not a number, so a unit id containing '|' would break the round trip.
             string target = unitType + "|" + (int)tickets;
             yield return new AiEvaluation(fortId, () => new[]
@@ -657,7 +657,7 @@ public static class AiEconomy
     {
         string[] parts = action.Target.Split('|');
         StackOrder order = parts.Length > 1 && int.TryParse(parts[1], out int value)
-            ? (StackOrder)value : StackOrder.InTower;
+            ? (StackOrder)value : StackOrder.Normal;
         MapSite fort = session.Map.Sites.First(x => x.Id.Equals(action.Id, System.StringComparison.OrdinalIgnoreCase));
         IReadOnlyList<string> forenames = session.Book.LeaderNames.GetValueOrDefault(
             session.Map.Players[fort.Owner].RaceId) ?? Array.Empty<string>();

@@ -6,6 +6,7 @@ using System.Linq;
 using D2.Rules.Battle;
 using D2.Rules.Map;
 using D2.Rules.Magic;
+using D2.Rules.Units;
 using D2.Rules.Rng;
 using static D2.Rules.Units.ImmunityLevel;
 
@@ -32,15 +33,15 @@ public static class AiSpells
         int tier = AiSpellRules.Tier(Group(session, targetUnits).Select(g => g.Level).ToArray());
         var plan = AiSpellRules.TierPlan(tier, false);
         var books = FitBeforeAttack(session, attacker, targetId, targetUnits, point, kinds,
-            plan.Min, plan.Max, spellBank);
+            plan.Level, plan.Holds, spellBank);
         if (books.Count == 0)
         {
             // The retry uses offensive spells only, with the bounds Fallback gives. A null result
             // ends the attempt.
-            var retry = AiBeforeAttack.Fallback(plan.Min, passed);
+            var retry = AiBeforeAttack.Fallback(plan.Level, passed);
             if (retry is null) return null;
             books = FitBeforeAttack(session, attacker, targetId, targetUnits, point,
-                new[] { SpellCategory.Offensive }, retry.Value.Min, retry.Value.Max, spellBank);
+                new[] { SpellCategory.Attack }, retry.Value.Min, retry.Value.Max, spellBank);
             if (books.Count == 0) return null;
         }
         var category = books.Select(s => s.Category).Distinct().ToList();
@@ -89,10 +90,10 @@ public static class AiSpells
     private static (string CellOn, (int X, int Y) CellAt) CastPoint(GameSession session,
         MapStack attacker, string targetId, (int X, int Y) point, Spell spell) => spell.Category switch
     {
-        SpellCategory.Offensive => (targetId, point),      // the point under attack
+        SpellCategory.Attack or SpellCategory.Lower => (targetId, point),      // the point under attack
         SpellCategory.Summon => (targetId,                 // BATTLE_CELL_SUMMON: the nearest free cell around
             session.SummonCell(point.X, point.Y, spell.SummonUnitId) ?? (-1, -1)),
-        SpellCategory.Defence or SpellCategory.GlobalSpell                 // BATTLE_CELL_ON
+        SpellCategory.Boost               // BATTLE_CELL_ON
             => (attacker.Id, AiTactics.Position(session.Map, attacker)),
         _ => throw new UnreachableException($"категория {spell.Category} не бывает перед атакой"),
     };
@@ -267,7 +268,7 @@ public static class AiSpells
                     // the rod, and d = 4 gives 32.
                     if (Math.Max(Math.Abs(x - rod.X), Math.Abs(y - rod.Y)) != d) continue;
                     if (!map.Contains(x, y)) continue;
-                    if (map.At(x, y).Ground != Ground.Path) continue;
+                    if (map.At(x, y).Ground != Ground.Plain) continue;
                     if (session.SpellRefusal(playerId, spell.Id, x, y, true) is null) return (x, y);
                 }
         // When no cell takes the spell, the rod's own cell is returned.
@@ -278,7 +279,7 @@ public static class AiSpells
     {
         var map = session.Map;
         var book = session.Book;
-        var seat = map.Sites.FirstOrDefault(s => s.Kind == SiteKind.Main && Same(s.Owner, playerId));
+        var seat = map.Sites.FirstOrDefault(s => s.Kind == SiteKind.Capital && Same(s.Owner, playerId));
         if (seat is null) return;
         var own = AiTactics.Entrance(seat);
         bool Intruded(string owner)
@@ -324,10 +325,10 @@ public static class AiSpells
                     // CastCommand can succeed but report an unpaid charge, so the report has three
                     // forms.
                     var refused = session.CastCommand(playerId, spell.Id, cell.X, cell.Y, false);
-                    report.Add(refused.Refusal is not null
-                        ? $"заклинание {playerId} {spell.Id} ({cell.X},{cell.Y}) отказ: {refused.Refusal}"
-                        : refused.Charge is not null
-                            ? $"заклинание {playerId} {spell.Id} ({cell.X},{cell.Y}) без оплаты: {refused.Charge}"
+                    report.Add(refused.Error is not null
+                        ? $"заклинание {playerId} {spell.Id} ({cell.X},{cell.Y}) отказ: {refused.Error}"
+                        : refused.Commands is not null
+                            ? $"заклинание {playerId} {spell.Id} ({cell.X},{cell.Y}) без оплаты: {refused.Commands}"
                             : $"заклинание {playerId} {spell.Id} ({cell.X},{cell.Y})");
                     break;
                 }
@@ -392,7 +393,7 @@ public static class AiSpells
         {
             var tile = session.Map.At(crystal.X, crystal.Y);
             // Crystals on other kinds of ground are never guarded.
-            if (tile.Ground is not Ground.Path and not Ground.Grass) continue;   // the bag stands on a map cell
+            if (tile.Ground is not Ground.Plain) continue;   // the bag stands on a map cell
             if (tile.Terrain != home) continue;                        // own terrain only
             foreach (var id in intruders)
             {
@@ -431,11 +432,11 @@ public static class AiSpells
     {
         var tier = AiSpellRules.Tier(Group(session, enemy).Select(g => g.Level).ToArray());
         var plan = AiSpellRules.StrikePlan(tier, session.Map.Turn);
-        Choose(session, playerId, enemy, AiTactics.Position(session.Map, enemy), plan.Count,
+        Choose(session, playerId, enemy, AiTactics.Position(session.Map, enemy), plan.Units,
             new[]
             {
-                new AiSpellWish(SpellCategory.Offensive, plan.Min, plan.Max),
-                new AiSpellWish(SpellCategory.Summon, plan.Min, plan.Max),
+                new AiSpellWish(SpellCategory.Attack, plan.Level, plan.Holds),
+                new AiSpellWish(SpellCategory.Summon, plan.Level, plan.Holds),
             }, false, rng, report, why: why);
     }
 
@@ -460,11 +461,11 @@ public static class AiSpells
             // than one level of recursion.
             if (fallback) return;
             // fallback = AIChooseSpell without an upper bound: drop the ones above the cheapest
-            var cap = new AiSpellWish(SpellCategory.Offensive, 2, 2);
+            var cap = new AiSpellWish(SpellCategory.Attack, 2, 2);
             // Only the first offensive wish sets the cap. For Offensive 4-6 the retry is Offensive
             // 2-3. A summon-only wish, or an offensive one from level 2 or lower, keeps the cap at
             // 2-2.
-            foreach (var w in wishes.Where(w => w.Category == SpellCategory.Offensive).Take(1))
+            foreach (var w in wishes.Where(w => w.Category == SpellCategory.Attack).Take(1))
                 if (w.MinLevel > 2) cap = cap with { MaxLevel = w.MinLevel - 1 };
             Choose(session, playerId, target, at, 1, new[] { cap }, true, rng, report, why);
             return;
@@ -510,7 +511,7 @@ public static class AiSpells
     {
         var rules = session.Book.Rules;
         int source; AttackClass? cls = null;
-        if (spell.Category == SpellCategory.Offensive) source = spell.DamageSource;
+        if (spell.Category == SpellCategory.Attack) source = spell.DamageSource;
         else if (spell.Category == SpellCategory.Summon && rules.ImplOf(spell.SummonUnitId)?.Attack is { } attack)
         { source = attack.Source; cls = attack.Class; }
         else return true;                                  // no victims by source
@@ -522,10 +523,10 @@ public static class AiSpells
             if (!session.Map.Units.TryGetValue(id, out var unit)) continue;
             total++;
             var battle = MapBattle.Unit(unit, 0, rules, false, -1);
-            var levels = Rules.Battle.Immunity.LevelsFor(battle, source, cls ?? AttackClass.Wounding);
+            var levels = Rules.Battle.Immunity.LevelsFor(battle, source, cls ?? AttackClass.Damage);
             // Offensive spells are judged on physical immunity alone. A summon's attack also
-            // counts a unit as immune when its special level is not Normal.
-            if (levels.Physical != Normal || (cls is not null && levels.Special != Normal)) immune++;
+            // counts a unit as immune when its class level is not NotImmune.
+            if (levels.BySource != ImmunityLevel.NotImmune || (cls is not null && levels.ByClass != ImmunityLevel.NotImmune)) immune++;
         }
         return AiSpellRules.FewImmune(immune, total);
     }

@@ -19,11 +19,11 @@ public sealed record AiTacticOption(AiActionType Type, string Stack, string Targ
 {
     /// <summary>The key the hex's memo is kept under. An eval move is one
     /// click for both its stacks (the main hop and its guest), so it keys
-    /// under the guest. A fort-building prep step keys under its fort
+    /// under the guest. A helper prep step keys under its helper
     /// unless it is known not to be ready; anything else keys under its
     /// stack.</summary>
     public string KeyStack => Guest.Length > 0 ? Guest
-        : Prep is { Kind: AiPrepKind.BuildFort } && Ready != false ? Prep.Id
+        : Prep is { Kind: AiPrepKind.Assist } && Ready != false ? Prep.Id
         : Stack;
 
     /// <summary>Whether the prep move is currently due (stack at its build

@@ -50,7 +50,7 @@ public static partial class AiTactics
         }
 
         var self = Position(map, stack);
-        foreach (var site in map.Sites.Where(s => s.Kind == SiteKind.MercenaryGuild && s.Roster.Count > 0))
+        foreach (var site in map.Sites.Where(s => s.Kind == SiteKind.Mercenaries && s.Roster.Count > 0))
         {
             if (!MercsAffordable(session, turn, stack, site, free))
             {
@@ -159,7 +159,7 @@ public static partial class AiTactics
         ArgumentNullException.ThrowIfNull(session);
         ArgumentNullException.ThrowIfNull(rng);
         var map = session.Map;
-        if (!map.Stacks.TryGetValue(stackId, out MapStack? stack) || map.Sites.FirstOrDefault(s => Same(s.Id, siteId)) is not { Kind: SiteKind.MercenaryGuild })
+        if (!map.Stacks.TryGetValue(stackId, out MapStack? stack) || map.Sites.FirstOrDefault(s => Same(s.Id, siteId)) is not { Kind: SiteKind.Mercenaries })
         {
             return false;
         }
@@ -444,7 +444,7 @@ public static partial class AiTactics
         {
             // An incorruptible target gets a bribery report with its last flag set, and the visit
             // is not cancelled.
-            return new ThiefReport(ThiefAction.Bribery, targetId, null, default, false, 0, true);
+            return new ThiefReport(ThiefAction.Bribe, targetId, null, default, false, 0, true);
         }
 
         IReadOnlyList<ThiefAction> actions = session.ThiefActions(stackId, targetId);
@@ -477,7 +477,7 @@ public static partial class AiTactics
     {
         ArgumentNullException.ThrowIfNull(session);
         MapState map = session.Map;
-        return map.Sites.FirstOrDefault(f => Same(f.Id, targetId)) is { Kind: SiteKind.Capital or SiteKind.City, StackId: { Length: > 0 } g } && map.Stacks.ContainsKey(g) ? g : targetId;
+        return map.Sites.FirstOrDefault(f => Same(f.Id, targetId)) is { Kind: SiteKind.Capital or SiteKind.Village, StackId: { Length: > 0 } g } && map.Stacks.ContainsKey(g) ? g : targetId;
     }
 
     /// <summary>Picks the thief action for a target and, for a theft, the item it takes.</summary>
@@ -492,7 +492,7 @@ public static partial class AiTactics
         }
 
         IReadOnlyList<ThiefAction> available = session.ThiefActions(stackId, targetId);
-        var ledBy11 = OrderOf(stack).Item1 == StackOrder.Tactics;
+        var ledBy11 = OrderOf(stack).Item1 == StackOrder.Assist;
         var thief = map.Players.TryGetValue(stack.Owner, out MapPlayer? owner) && session.Book.LordCategory(owner.LordId) is 2;
         if (AiThief.Choose(ledBy11, thief, available, ThiefFacts(session, stack, targetId), rng) is not { } c)
         {
@@ -502,13 +502,13 @@ public static partial class AiTactics
         // A theft takes the item at the chosen index from the target stack, and an out-of-range
         // index gives null. A corruption takes the shop's dearest stocked item. Any other action
         // carries no item.
-        return (c.Action, c.ItemIndex is { } i && c.Action is ThiefAction.Steal && map.Stacks.TryGetValue(targetId, out MapStack? t) && i >= 0 && i < t.Items.Count ? t.Items[i] : c.Action is ThiefAction.Corruption && map.Sites.FirstOrDefault(s => Same(s.Id, targetId)) is { } st ? DearestStock(session, st) : null);
+        return (c.Action, c.ItemIndex is { } i && c.Action is ThiefAction.StealItem && map.Stacks.TryGetValue(targetId, out MapStack? t) && i >= 0 && i < t.Items.Count ? t.Items[i] : c.Action is ThiefAction.StealMerchant && map.Sites.FirstOrDefault(s => Same(s.Id, targetId)) is { } st ? DearestStock(session, st) : null);
     }
 
     private static AiThiefTarget ThiefFacts(GameSession session, MapStack thief, string targetId)
     {
         MapState map = session.Map;
-        var kind = session.ThiefKindOf(targetId) ?? ThiefTargetKind.City;
+        var kind = session.ThiefKindOf(targetId) ?? ThiefTargetKind.Fortification;
         ThiefTargetState? state = session.ThiefTarget(thief.Owner, targetId);
         // Only gold counts toward the bribe. An unknown owner counts as 0, and the cost must be
         // strictly below the gold.
@@ -519,12 +519,12 @@ public static partial class AiTactics
         {
             Kind = kind,
             DuelAllowed = group is not null && !session.LeaderAbilitiesOf(group).Contains(13),
-            HasGroup = group is not null || kind == ThiefTargetKind.Altar,
+            HasGroup = group is not null || kind == ThiefTargetKind.Fortification,
             UnitCount = group?.UnitIds.Count ?? site?.Guards.Count ?? 0,
             ItemCount = group?.Items.Count ?? 0,
             BribeAffordable = state is not null && state.BribeCost < purse,
             SpellToSteal = state?.HasSpellToSteal ?? false,
-            MerchantStocked = site is { Kind: SiteKind.MagicShop } && site.Stock.Any(r => r.Count > 0),
+            MerchantStocked = site is { Kind: SiteKind.Merchant } && site.Stock.Any(r => r.Count > 0),
             MisfitUseful = MisfitUseful(session, group?.UnitIds ?? site?.Guards ?? (IReadOnlyList<string>)[]),
             DuelWeakLeader = group is not null && DuelWeakLeader(session, group.LeaderId),
             OwnerNeutral = site is not null && NeutralOwner(session, site.Owner),
@@ -562,7 +562,7 @@ public static partial class AiTactics
 
         // "&&" binds tighter than "||", so a support class qualifies whatever its reach or damage.
         // The HP limit above still applies.
-        return attack.Reach == 1 && attack.Class == AttackClass.Normal && attack.QtyDamage < DuelWeakDamage || DuelSupportClasses.Contains(attack.Class);
+        return attack.Reach == 1 && attack.Class == AttackClass.Damage && attack.QtyDamage < DuelWeakDamage || DuelSupportClasses.Contains(attack.Class);
     }
 
     /// <summary>The stocked item with the highest buy price at a shop; the first one on ties.</summary>

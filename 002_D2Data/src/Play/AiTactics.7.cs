@@ -22,7 +22,7 @@ public static partial class AiTactics
 
     // A visitable place: a merchant, trainer or mage site, or the kind between them.
     private static bool IsPlace(SiteKind kind) =>
-        kind is >= SiteKind.Merchant and <= SiteKind.Tower;
+        kind is >= SiteKind.Merchant and <= SiteKind.Mage;
 
     /// <summary>
     /// Every visitable site that is not gone, nearest first.
@@ -161,7 +161,7 @@ public static partial class AiTactics
             var adjacent = Cheb(self, (x, y)) <= 1;
             if (adjacent && stack.Move < 1) continue;
             yield return (new AiTacticOption(AiActionType.VisitMerchant, stack.Id, site.Id, x, y,
-                Adjacent: adjacent), score);
+                Direct: adjacent), score);
         }
     }
 
@@ -176,7 +176,7 @@ public static partial class AiTactics
         var wants = stack.Items.Count;
         if (session.State.Info.SuggestedLevel >= SupportRange)
             wants -= stack.Items
-                .Select(session.ItemOf).Count(it => it is not null && it.Category == ItemCategory.Link);
+                .Select(session.ItemOf).Count(it => it is not null && it.Category == ItemCategory.Valuable);
         // Can be zero or negative when the group carries more items than it has units. Callers
         // skip below 1, and the buying loop then never runs. Example on a higher difficulty: 4
         // units and 3 items, 1 of them a link item, gives 2 carried and 2 wanted.
@@ -252,7 +252,7 @@ public static partial class AiTactics
         var self = Position(map, stack);
         foreach (var site in PlaceTargets(session, turn, stack))
         {
-            if (site.Kind != SiteKind.Tower) continue;
+            if (site.Kind != SiteKind.Mage) continue;
             var (x, y) = SiteEntrance(site);
             var useful = MageBuyable(session, turn.Purse, stack, site).Count > 0;
             var deficit = SpellDeficit(session, stack.Owner);
@@ -266,7 +266,7 @@ public static partial class AiTactics
             var adjacent = Cheb(self, (x, y)) <= 1;
             if (adjacent && stack.Move < 1) continue;
             yield return (new AiTacticOption(AiActionType.VisitMage, stack.Id, site.Id, x, y,
-                Adjacent: adjacent), score);
+                Direct: adjacent), score);
         }
     }
 
@@ -316,7 +316,7 @@ public static partial class AiTactics
         ArgumentNullException.ThrowIfNull(rng);
         var map = session.Map;
         if (!map.Stacks.TryGetValue(stackId, out var stack)
-            || map.Sites.FirstOrDefault(s => Same(s.Id, siteId)) is not { Kind: SiteKind.Tower } site)
+            || map.Sites.FirstOrDefault(s => Same(s.Id, siteId)) is not { Kind: SiteKind.Mage } site)
             return [];
         var pool = turn?.Purse ?? map.Players[stack.Owner].Bank;
         var shelf = MageBuyable(session, pool, stack, site).ToList();
@@ -364,8 +364,8 @@ public static partial class AiTactics
             if (fort.StackId.Length > 0) continue;
             var entered = Entrance(fort);
             var d = Cheb(self, entered);
-            // Distance exactly 1 is a single move. Any other distance, including 0, is a march.
-            var step = d == 1 ? AiFortStep.Move : AiFortStep.March;
+            // Every distance, including 0 and 1, is a move.
+            var step = AiFortStep.Move;
             yield return (new AiTacticOption(AiActionType.EnterCityRoam, stack.Id, fort.Id,
                     entered.X, entered.Y, Fort: step), AiTacticEval.EnterCityRoam(d));
         }
@@ -497,8 +497,7 @@ public static partial class AiTactics
     {
         // Missing or dead units (Hp 0 or below) never count as fighters.
         var attack = session.Map.Units.TryGetValue(id, out var row) && row.Hp > 0 ? FirstAttack(session, row) : null;
-        return attack is { Class: AttackClass.Melee or AttackClass.MeleeDrainAp or AttackClass.Missile
-            or AttackClass.MissileBypassArmor or AttackClass.Spell or AttackClass.MissileBreath };
+        return attack is { } a && AiTargets.IsDamaging(a.Class);
     });
 
     /// <summary>

@@ -77,9 +77,9 @@ public static partial class CampaignStore
                 if (e == null || e.Format != Format || e.Version > Version || e.Campaign == null) continue;
                 set.Add(e.Campaign with
                 {
-                    Chapters = new(e.Campaign.Chapters.Select(c => c.Scenario.File.Length == 0
+                    Chapters = [.. e.Campaign.Chapters.Select(c => c.Scenario.File.Length == 0
                         ? c
-                        : c with { Scenario = c.Scenario with { File = Path.Combine(sub, c.Scenario.File) } }).ToList())
+                        : c with { Scenario = c.Scenario with { File = Path.Combine(sub, c.Scenario.File) } })]
                 });
             }
             catch (Exception e) when (e is JsonException or IOException)

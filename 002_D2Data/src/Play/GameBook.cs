@@ -26,7 +26,7 @@ public sealed class GameBook
     public IReadOnlySet<string> MountainLandmarks { get; private init; } = new HashSet<string>();
     public IReadOnlyDictionary<string, IReadOnlyList<string>> LordBuildings { get; private init; }
         = new Dictionary<string, IReadOnlyList<string>>();
-    public TreasuryRules Treasury { get; private init; } = new([], Bank.Zero, []);
+    public TreasuryRules Treasury { get; private init; } = new(new Dictionary<string, UnitCosts>(), Bank.Zero, new Dictionary<string, int>());
     public IReadOnlyDictionary<int, AiWeights> AiWeights { get; private init; } = new Dictionary<int, AiWeights>();
     public IReadOnlyDictionary<int, AiStrategicRules.AiLeaderShares> AiLeaderShares { get; private init; }
         = new Dictionary<int, AiStrategicRules.AiLeaderShares>();

@@ -36,8 +36,8 @@ public static class GameSave
         MapState map = GameSession.KnownSpellsSorted(Healed(e.Looks.Map));
         // Drops a bag when a Bag site with the same id, ignoring case, is marked Gone.
         MapLooks looks = GameSession.Retold(e.Looks, GameSession.With(map, idNext: GameSession.IdNextOf(map)), e.Looks.Stacks)
-            with { Bags = new([.. e.Looks.Bags.Where(b => !map.Sites.Any(s => s.Kind == SiteKind.Bag && s.Gone
-                && s.Id.Equals(b.Id, StringComparison.OrdinalIgnoreCase)))]) };
+            with { Bags = [.. e.Looks.Bags.Where(b => !map.Sites.Any(s => s.Kind == SiteKind.Bag && s.Gone
+                && s.Id.Equals(b.Id, StringComparison.OrdinalIgnoreCase)))] };
         return new GameState(e.Info, looks)
         {
             Ai = e.Ai ?? new Dictionary<string, AiMemory>(),

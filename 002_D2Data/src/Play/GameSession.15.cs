@@ -381,17 +381,20 @@ public sealed partial class GameSession
     static IReadOnlyDictionary<string, MapStack> ReleasedHelpers(
         IReadOnlyDictionary<string, MapStack> stacks, IReadOnlyList<string> killed)
     {
-        // Only killed[0] is matched, as a prefix of OrderTarget. When nothing matches, the same
-        // dictionary is returned uncopied.
-        if (killed.Count == 0
-            || !stacks.Values.Any(h => h.Mnemonic.Equals("ST", StringComparison.Ordinal)
-                    && h.Type == "K"
-                    && h.OrderTarget.AsSpan().StartsWith(killed[0].AsSpan(), StringComparison.OrdinalIgnoreCase)))
+        // A stack whose order or AI order targets a killed stack goes back to the normal order
+        // with no target. When nothing matches, the same dictionary is returned uncopied.
+        bool Aims(string target) => target.Length > 0 && killed.Any(k => Same(k, target));
+        if (killed.Count == 0 || !stacks.Values.Any(h => Aims(h.OrderTarget) || Aims(h.AiOrderTarget)))
             return stacks;
-        return stacks.ToDictionary(p => p.Key, p =>
-            p.Value.Mnemonic.Equals("ST", StringComparison.Ordinal)
-            && p.Value.Type == "K"
-            && p.Value.OrderTarget.AsSpan().StartsWith(killed[0].AsSpan(), StringComparison.OrdinalIgnoreCase)
-            ? p.Value with { Awaiting = null } : p.Value, StringComparer.OrdinalIgnoreCase);
+        return stacks.ToDictionary(p => p.Key, p => p.Value switch
+        {
+            var h when Aims(h.OrderTarget) && Aims(h.AiOrderTarget) => h with
+            {
+                Order = (int)StackOrder.Normal, OrderTarget = "", AiOrder = (int)StackOrder.Normal, AiOrderTarget = "",
+            },
+            var h when Aims(h.OrderTarget) => h with { Order = (int)StackOrder.Normal, OrderTarget = "" },
+            var h when Aims(h.AiOrderTarget) => h with { AiOrder = (int)StackOrder.Normal, AiOrderTarget = "" },
+            var h => h,
+        }, StringComparer.OrdinalIgnoreCase);
     }
 }

@@ -138,7 +138,7 @@ public sealed partial class GameSession
     private MapState DropOrders(MapState map, StackOrder order, string targetId, string subrace, bool templates = true)
     {
         // An empty subrace matches stacks of any subrace.
-        var leadings = map.Stacks.Values.Where(s => s.Order == order
+        var leadings = map.Stacks.Values.Where(s => s.Order == (int)order
             && string.Equals(s.OrderTarget, targetId, StringComparison.OrdinalIgnoreCase)
             && (subrace.Length == 0 || string.Equals(s.Subrace, subrace, StringComparison.OrdinalIgnoreCase))).ToList();
         if (leadings.Count > 0)
@@ -151,7 +151,7 @@ public sealed partial class GameSession
         // Event templates are left unchanged unless templates is true.
         if (!templates) return map;
         var events = State.Events;
-        var templated = events.Templates.Values.Where(t => t.Order == order
+        var templated = events.Templates.Values.Where(t => t.Order == (int)order
             && string.Equals(t.OrderTarget, targetId, StringComparison.OrdinalIgnoreCase)
             && (subrace.Length == 0 || string.Equals(t.Subrace, subrace, StringComparison.OrdinalIgnoreCase))).ToList();
         if (templated.Count == 0) return map;
@@ -163,12 +163,16 @@ public sealed partial class GameSession
         return map;
     }
 
-    private int? RaceTypeOf(MapState map, string playerId)
+    internal int? RaceTypeOf(MapState map, string playerId)
         => Book is { } book && map.Players.TryGetValue(playerId, out var player)
             && book.Economy.Races.TryGetValue(player.RaceId, out var race) ? race.RaceType : null;
 
     private bool IsNeutralIn(MapState map, string playerId)
         => RaceTypeOf(map, playerId) == 4;
+
+    /// <summary>The order a stack or template falls back to once its target is gone: a neutral
+    /// owner's stands, anyone else's moves normally.</summary>
+    private int StackOrderOf(string ownerId) => IsNeutral(ownerId) ? (int)StackOrder.Stand : (int)StackOrder.Normal;
 
     // ---------------------------------------------------------------- заклинания
 

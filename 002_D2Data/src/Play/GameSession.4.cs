@@ -199,16 +199,18 @@ public sealed partial class GameSession
     /// <summary>Убирает с карты истёкшие призывы вместе со всем, что от них зависит.</summary>
     internal MapState ExpireSummons(MapState map, string playerId)
     {
-        var book = Book;
-        var gone = map.Stacks.Values.Where(s =>
-            s.LeaderId.StartsWith("IN", StringComparison.OrdinalIgnoreCase)
-            && book.Unit(map.Units[s.LeaderId].TypeId).Race is { Id.Length: > 0 } race
-            && Relations.Is(Relations.Of(playerId, map.Stacks[s.LeaderId].Owner, numerator: 3), race.Decl))
+        if (Book is not { } book) return map;
+        // The player's stacks led by a summoned unit whose lifetime (counted from the turn it was
+        // summoned, MapUnit.Creation) has run out.
+        var gone = map.Stacks.Values.Where(s => Same(s.Owner, playerId)
+            && map.Units.TryGetValue(s.LeaderId, out var leader)
+            && book.CategoryOf(leader.TypeId) == UnitCategory.Summon
+            && book.LifeTimeOf(leader.TypeId) is > 0 and var life && map.Turn - leader.Creation >= life)
             .Select(s => s.Id).ToHashSet(StringComparer.OrdinalIgnoreCase);
         // When nothing expires, the same map instance is returned unchanged.
         if (gone.Count == 0) return map;
-        // Everything descending from an expired stack is removed along with it.
-        var dead = gone.SelectMany(Descendants).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        // Each expired stack is removed along with its units.
+        var dead = gone.SelectMany(id => map.Stacks[id].UnitIds.Prepend(id)).ToHashSet(StringComparer.OrdinalIgnoreCase);
         var plan = map.Plan.ToDictionary(p => p.Key, p => p.Value);
         foreach (var ((x, y), ids) in map.Plan)
             if (ids.Any(gone.Contains)) plan[(x, y)] = [.. ids.Where(i => !dead.Contains(i))];
@@ -216,12 +218,11 @@ public sealed partial class GameSession
                                .ToDictionary(StringComparer.OrdinalIgnoreCase);
         var units = map.Units.Where(p => !dead.Contains(p.Key))
                              .ToDictionary(StringComparer.OrdinalIgnoreCase);
-        // Сайты переходят к нейтральному владельцу.
-        var sites = new List<MapSite>();
-        sites.AddRange(map.Sites.Select(f => f with { Owner = NeutralOwner }));
+        // Sites that held an expired stack keep their place but lose the link.
+        var sites = map.Sites.Select(f => gone.Contains(f.StackId) ? f with { StackId = "" } : f).ToList();
+        var destroyed = gone.Select(id => new DestroyedStack(id, "", map.Stacks[id].TemplateId)).ToList();
         map = With(map, stacks: stacks, units: units, plan: plan, sites: sites);
-        // Each destroyed record uses the stack id in both fields.
-        return WithDestroyed(map, [.. map.Destroyed, .. gone.Select(id => new DestroyedStack(id, id))]);
+        return WithDestroyed(map, [.. map.Destroyed, .. destroyed]);
     }
 
 

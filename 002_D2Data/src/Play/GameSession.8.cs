@@ -179,11 +179,13 @@ public sealed partial class GameSession
         var last = AiStrategic.ListOrder.ToDictionary(t => t, memory.LastSpendOf);
         var rules = AiEconomy.BudgetRules(this, playerId);
         var reserve = AiStrategicRules.ResearchReserve(player.KnownSpells.Count, (LordCategory)book.LordCategory(player.LordId));
-        var budget = new AiBudget(AiStrategic.ListOrder.ToDictionary(t => t, t => AiBudget.StartOf(t, day, last[t], player.Bank, player.SpellBank, rules, reserve && t == AiStepType.SpellResearch)), player.Bank) { SpellStart = player.SpellBank };
-
-        // Spells is reserved only when the research reserve applies, matching the start computed
-        // for it just above.
-        budget.Reserved = reserve ? new HashSet<AiStepType> { AiStepType.SpellResearch } : new HashSet<AiStepType>();
+        var budget = new AiBudget(AiStrategic.ListOrder.ToDictionary(t => t, t => AiBudget.StartOf(t, day, last[t], player.Bank, player.SpellBank, rules, reserve && t == AiStepType.SpellResearch)), player.Bank)
+        {
+            SpellStart = player.SpellBank,
+            // SpellResearch is reserved only when the research reserve applies, matching the start
+            // computed for it just above.
+            Reserved = reserve ? new HashSet<AiStepType> { AiStepType.SpellResearch } : new HashSet<AiStepType>(),
+        };
         var start = budget;
         var recorded = memory.MemoKeys();
         try
@@ -241,7 +243,7 @@ public sealed partial class GameSession
         {
             if (Same(other.Id, playerId)) continue;
             // Same-realm sides never count as allies here.
-            var fromMine = player.RealmId is int mine && other.RealmId is int them && mine != them && Diplomacy.AreAllies(map.Relations, mine, them);
+            var fromMine = RaceTypeOf(map, player.Id) is int mine && RaceTypeOf(map, other.Id) is int them && mine != them && Diplomacy.AreAllies(map.Relations, mine, them);
             if (edits[playerId].Spied.Contains(other.Id, StringComparer.OrdinalIgnoreCase))
             {
                 if (fromMine || other.CapturedBy.Length > 0) continue;   // allies' spies are never found; a race the target swallowed has no spy left to hit
@@ -266,6 +268,9 @@ public sealed partial class GameSession
         // The map is returned unchanged when no spy moved.
         return changed ? With(map, players: edits) : map;
     }
+
+    /// <summary>The cell still lies in neutral land.</summary>
+    private static bool BareAt(MapState map, int x, int y) => map.Tiles[x, y].Terrain == NeutralTerrain;
 
     // MGEGCLA's UpdateLandSpreading credit, diffed: every land cell that was bare before and is
     // not after, row by row. One sight for the whole raise even though the scan runs once per

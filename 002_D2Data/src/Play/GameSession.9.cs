@@ -27,10 +27,11 @@ public sealed partial class GameSession
 
         var owner = map.Players[playerId];
         var limits = map.Stacks.ToDictionary(p => p.Key, p => p.Value, StringComparer.OrdinalIgnoreCase);
-        var castFixed = map.SpellCasts.Where(c => ValidFacing(c.Facing)).ToList();
-        var itemFixed = map.ItemCasts.Where(c => ValidFacing(c.Facing)).ToList();
-        // Only casts with a valid facing are kept. Null is passed when none was dropped.
-        map = With(map, limits, castCasts: castFixed.Count == map.SpellCasts.Count ? null : castFixed,
+        // Only casts still live are kept: this player's own from his last turn end now. Null is
+        // passed when none was dropped.
+        var castFixed = map.SpellCasts.Where(c => SpellCast.Live(c.TurnStop, map.Turn, Same(c.PlayerId, playerId))).ToList();
+        var itemFixed = map.ItemCasts.Where(c => SpellCast.Live(c.TurnStop, map.Turn, Same(c.PlayerId, playerId))).ToList();
+        map = With(map, limits, spellCasts: castFixed.Count == map.SpellCasts.Count ? null : castFixed,
             itemCasts: itemFixed.Count == map.ItemCasts.Count ? null : itemFixed);
         map = ExpireEffects(map, playerId);
 

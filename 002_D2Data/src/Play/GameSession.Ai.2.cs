@@ -2,6 +2,7 @@ using D2.Data.Battle;
 using D2.Rules.Battle;
 using D2.Rules.Magic;
 using D2.Rules.Map;
+using D2.Rules.Rng;
 
 namespace D2.Data.Play;
 public sealed partial class GameSession
@@ -19,9 +20,9 @@ public sealed partial class GameSession
         if (AiTactics.Position(Map, stack) is var from && a.Reach == 0 && Near(from, (tx, ty), 1))
             return Strike(a.Stack, a.Target) ? 2 : 1;
 
-        // This outcome is returned once the stack has moved: 5 for a sneak, 2 for any other
+        // This outcome is returned once the stack has moved: 5 for a party attack, 2 for any other
         // attack.
-        var spent = a.Type == AiActionType.Sneak ? 5 : 2;
+        var spent = a.Type == AiActionType.AttackParty ? 5 : 2;
         var path = AiTactics.Route(this, stack, a);
         var step = AiToday(a.Stack, path, a);
         var (today, fired, cut) = step;
@@ -118,13 +119,13 @@ public sealed partial class GameSession
         {
             // Entering a bag can remove the stack, so each step checks that it still exists.
             if (Map.Stacks.ContainsKey(stackId) &&
-                BagAt(step.X, step.Y) is { } bag) Enter(stackId, bag.Id, mustEnter: true, mayEnd: false);
+                BagAt(step.X, step.Y) is { } bag) Enter(stackId, bag.Id);
         }
         // When the whole planned day was walked and the path is cut at a bag, the stack also
         // enters that bag past its last step.
         if (!cut && path is not null && points.Count == path.Today.Count &&
             path.CutAt is var (cx, cy) &&
-            Map.Stacks.ContainsKey(stackId) && BagAt(cx, cy) is { } blocked) Enter(stackId, blocked.Id, mustEnter: true, mayEnd: false);
+            Map.Stacks.ContainsKey(stackId) && BagAt(cx, cy) is { } blocked) Enter(stackId, blocked.Id);
         return false;
     }
 
@@ -139,7 +140,7 @@ public sealed partial class GameSession
             !Map.Stacks.ContainsKey(vital)) return false;
         // The zero-step charge is paid before the strike. The action may remove the stack, so it
         // is checked again.
-        ActInPlace(stackId, mustFight: true, step.Path.ChargeFor(0, false));
+        ActInPlace(stackId, attack: true, step.Path.ChargeFor(0, false));
         return Map.Stacks.ContainsKey(stackId) && StrikeObject(stackId, vital, turn);
     }
 
@@ -149,7 +150,7 @@ public sealed partial class GameSession
         var thief = Map.Stacks[stackId];
         // An invisible foe is fought even by a thief. A visit always answers true.
         if (AiTactics.KindOf(this, thief) == AiStackKind.Thief && !Invisible(foe))
-            AiTactics.ThiefVisit(this, turn?.Rng ?? Rng, stackId, foe);
+            AiTactics.ThiefVisit(this, turn?.Rng ?? (IRng)Rng, stackId, foe);
         else return AiBattle(stackId, foe, arrival: true);
         return true;
     }
@@ -162,11 +163,11 @@ public sealed partial class GameSession
         // needs moves left.
         if (!Map.Stacks.TryGetValue(stackId, out var stack) || stack.Move <= 0 ||
             path.Reachable != 0 || path.CutAt is not var (bx, by) || BagAt(bx, by) is not { } bag) return false;
-        Enter(stackId, bag.Id, mustEnter: true, mayEnd: false);
+        Enter(stackId, bag.Id);
         return true;
     }
 
-    private MapSite BagAt(int x, int y) => Map.Sites.FirstOrDefault(b => b.Kind == SiteKind.Bags && !b.Gone && b.X == x && b.Y == y);
+    private MapSite BagAt(int x, int y) => Map.Sites.FirstOrDefault(b => b.Kind == SiteKind.Bag && !b.Gone && b.X == x && b.Y == y);
 
     /// <summary>Walk a guest out of the target fort along its own route. A guest inside with no
     /// moves left and a path reachable now walks only the free steps past its first square.</summary>
@@ -230,8 +231,8 @@ public sealed partial class GameSession
     /// <summary>A merchant's or mage's site visit: buy at the merchant, otherwise at the mage.</summary>
     private int VisitShop(AiTacticOption a, AiTacticTurn turn)
     {
-        var rng = turn?.Rng ?? Rng;
-        if (a.Type == AiActionType.Merchant) AiTactics.BuyAtMerchant(this, turn, rng, a.Stack, a.Target);
+        var rng = turn?.Rng ?? (IRng)Rng;
+        if (a.Type == AiActionType.VisitMerchant) AiTactics.BuyAtMerchant(this, turn, rng, a.Stack, a.Target);
         else AiTactics.BuyAtMage(this, turn, rng, a.Stack, a.Target);
         return 2;
     }
@@ -271,27 +272,27 @@ public sealed partial class GameSession
             if (AiMove(a.Stack, today, before, step.Path.ChargeFor(today.Count, cut), fired, cut, step.Path, strike: step.Attack, turn: turn)) return 2;
             arrived = !cut && today.Count == path.Points.Count - 1 && Near(new(today[^1].X, today[^1].Y), (a.X, a.Y), 1);
         }
-        var rng = turn?.Rng ?? Rng;
+        var rng = turn?.Rng ?? (IRng)Rng;
         if (arrived) AiTactics.HireAtMercs(this, turn, rng, a.Stack, a.Target);
         return 2;
     }
 
-    /// <summary>A prepared attack's call: a named preparation or an attack not yet ready is made as
-    /// a plain attack; a mount preparation casts its spell; otherwise the helper stack walks toward
+    /// <summary>A prepared attack's call: a bare attack preparation or an attack not yet ready is made as
+    /// a plain attack; a spell preparation casts its spell; otherwise the helper stack walks toward
     /// the target and strikes it once beside it.</summary>
     private (int Outcome, AiTacticOption Next) ExecutePrepared(AiTacticOption a, AiTacticTurn turn)
     {
         var prep = a.Prep!;
         var attacker = Map.Stacks[a.Stack];
-        if (prep.Kind == AiPrepKind.Named) return (ExecuteAttack(a, turn), a);
+        if (prep.Kind == AiPrepKind.Attack) return (ExecuteAttack(a, turn), a);
 
         if (!AiTactics.AttackReady(this, attacker, a)) return (ExecuteAttack(a, turn), a);
 
-        if (prep.Kind == AiPrepKind.Mount)
+        if (prep.Kind == AiPrepKind.Spell)
         {
             var keyStack = a with { Target = prep.CastTarget, X = prep.X, Y = prep.Y };
             CastSpell(attacker.Owner, prep.Id, prep.X, prep.Y, prep.SpellBank,
-                      RequireBook().Spells.TryGetValue(prep.Id, out var mount) && mount.Category == SpellCategory.Mount ? a.Target : null);
+                      RequireBook().Spells.TryGetValue(prep.Id, out var mount) && mount.Category == SpellCategory.Summon ? a.Target : null);
             return (2, keyStack);
         }
 
@@ -331,7 +332,7 @@ public sealed partial class GameSession
             (!Map.Stacks.ContainsKey(targetId) && !Map.Sites.Any(f => f.Id.Equals(targetId, StringComparison.OrdinalIgnoreCase))))
             return false;
         if (AiTactics.KindOf(this, helper) == AiStackKind.Thief)
-            AiTactics.ThiefVisit(this, turn?.Rng ?? Rng, helperId, targetId);
+            AiTactics.ThiefVisit(this, turn?.Rng ?? (IRng)Rng, helperId, targetId);
         else return Strike(helperId, targetId);
         return true;
     }
@@ -342,7 +343,7 @@ public sealed partial class GameSession
     {
         if (!Map.Stacks.TryGetValue(a.Stack, out var stack)) return 1;
         if (AiTacticOrders.ChangeOrder((StackOrder)stack.Order, (StackOrder)stack.AiOrder,
-                                       AiTactics.KindOf(this, stack) is AiStackKind.Thief or AiStackKind.Wizard,
+                                       AiTactics.KindOf(this, stack) is AiStackKind.Thief or AiStackKind.Rod,
                                        AiTactics.NeutralOwner(this, stack.Owner)) is not var (order, packed)) return 1;
         var stacks = Map.Stacks.ToDictionary(p => p.Key, p => p.Value, StringComparer.OrdinalIgnoreCase);
         // packed means the AI order changes. Either way, the matching order target is cleared.
@@ -360,9 +361,9 @@ public sealed partial class GameSession
         var stacks = Map.Stacks.ToDictionary(p => p.Key, p => p.Value, StringComparer.OrdinalIgnoreCase);
         // The stack's own order is set first. Only a stack already staying gets its AI order set
         // to stay.
-        stacks[stack.Id] = stack.Order != (int)StackOrder.Stay
-            ? stack with { Order = (int)StackOrder.Stay, OrderTarget = "" }
-            : stack with { AiOrder = (int)StackOrder.Stay, AiOrderTarget = "" };
+        stacks[stack.Id] = stack.Order != (int)StackOrder.Stand
+            ? stack with { Order = (int)StackOrder.Stand, OrderTarget = "" }
+            : stack with { AiOrder = (int)StackOrder.Stand, AiOrderTarget = "" };
         State = State with { Looks = Retold(Looks, With(Map, stacks), Looks.Stacks) };
         return 1;
     }
@@ -371,7 +372,7 @@ public sealed partial class GameSession
     private bool Strike(string attackerId, string targetId) =>
         MapBattle.DefenderOf(Map, targetId) is null
             ? Map.Stacks.TryGetValue(attackerId, out var attacker) && attacker.Move > 0 &&
-              Enter(attackerId, targetId, mustEnter: true, mayEnd: false).Refused is null
+              Enter(attackerId, targetId).Refused is null
             : AiBattle(attackerId, targetId);
 
     /// <summary>Fight a defended target: the observer plays the battle when it can, otherwise it is

@@ -19,17 +19,17 @@ public static class AiStackItems
         ArgumentNullException.ThrowIfNull(report);
         if (!session.Map.Stacks.TryGetValue(stackId, out var stack)) return;
         var kind = AiTactics.KindOf(session, stack);
-        if (kind == AiStackKind.PlayerCaptain) return;
+        if (kind == AiStackKind.Summon) return;
 
         var inFort = stack.Inside.Length > 0;
-        if ((kind is AiStackKind.Attacker or AiStackKind.Raider) && inFort)
+        if ((kind is AiStackKind.Fighter) && inFort)
         {
             var before = stack.Items.Count;
             session.TakeFortItems(stackId);
             // Reported only if the item count grew; `stack` is the record read before the take.
             if (session.Map.Stacks[stackId].Items.Count > before) report.Add("склад " + stackId + " " + stack.Inside);
         }
-        else if ((kind is AiStackKind.Keeper or AiStackKind.Guard) && inFort && stack.Items.Count > 0)
+        else if ((kind is AiStackKind.Neutral or AiStackKind.Rod) && inFort && stack.Items.Count > 0)
         {
             session.GiveFortItems(stackId);
             // Reported only when every item was handed over.
@@ -64,13 +64,13 @@ public static class AiStackItems
         foreach (var id in stack.UnitIds.ToList())
         {
             if (!session.Map.Units.TryGetValue(id, out var unit)) continue;
-            if (unit.Hp <= 0) Drink(session, stackId, id, ItemCategory.ResurrectPotion, report);
+            if (unit.Hp <= 0) Drink(session, stackId, id, ItemCategory.PotionRevive, report);
             // Looked up again after the resurrection attempt. A unit that is still dead is
             // skipped, and a revived one can also be healed the same pass.
             if (!session.Map.Units.TryGetValue(id, out unit) || unit.Hp <= 0) continue;
             // With HpMax 100: Hp 74 gets a healing potion, Hp 75 does not.
             if (session.HpMax(unit) * HealBelow > unit.Hp)
-                Drink(session, stackId, id, ItemCategory.HealingPotion, report);
+                Drink(session, stackId, id, ItemCategory.PotionHeal, report);
         }
     }
 
@@ -123,7 +123,7 @@ public static class AiStackItems
                 if (stack.Equipment.Contains(item, StringComparer.OrdinalIgnoreCase)) continue;
                 if (session.ItemOf(item) is not { } candidate) continue;
                 if (Equipment.Check(candidate, slot, leaderAbilities, leaderAlive, book.Rules.Modifiers,
-                    leaderEffects) != EquipRefusal.None) continue;
+                    leaderEffects) != EquipRefusal.Ok) continue;
                 var score = Score(session, stack, item, slot, previous);
                 if (score > bestScore) (best, bestScore) = (item, score);
             }
@@ -131,7 +131,7 @@ public static class AiStackItems
             if (!Same(best, current) && best.Length > 0)
             {
                 var refusal = session.EquipItem(stackId, best, slot);
-                report.Add($"надеть {stackId} слот {slot} {best}{(refusal == EquipRefusal.None ? "" : " отказ: " + refusal)}");
+                report.Add($"надеть {stackId} слот {slot} {best}{(refusal == EquipRefusal.Ok ? "" : " отказ: " + refusal)}");
             }
 
             // Левая рука подбирается по тому, что в правой
@@ -154,7 +154,7 @@ public static class AiStackItems
         // candidate needs more than 1), and an empty slot gets the first item that passes Check.
         if (slot is not (2 or 3)) return 1;
         int gold = (int)item.Value.Gold, heal = item.HealHitPoints;
-        bool weakerThanLeader = item.Category is ItemCategory.NormalWeapon or ItemCategory.ShootWeapon
+        bool weakerThanLeader = item.Category is ItemCategory.Talisman or ItemCategory.Orb
                                 && WeakerThanLeader(session, stack, item);
         // The offsets rank categories as long as gold and heal stay below 10,000. Right hand:
         // weapon 100 gold → 40,100 (shooting) or 30,100; healing potion healing 50 → 20,050. Left
@@ -164,24 +164,24 @@ public static class AiStackItems
         {
             null => item.Category switch
             {
-                ItemCategory.HealingPotion => heal + 20_000,
-                ItemCategory.ResurrectPotion => 10_000,
-                ItemCategory.NormalWeapon => weakerThanLeader ? 0 : gold + 30_000,
-                ItemCategory.ShootWeapon => weakerThanLeader ? 0 : gold + 40_000,
+                ItemCategory.PotionHeal => heal + 20_000,
+                ItemCategory.PotionRevive => 10_000,
+                ItemCategory.Talisman => weakerThanLeader ? 0 : gold + 30_000,
+                ItemCategory.Orb => weakerThanLeader ? 0 : gold + 40_000,
                 _ => 0,
             },
-            ItemCategory.HealingPotion or ItemCategory.ResurrectPotion => item.Category switch
+            ItemCategory.PotionHeal or ItemCategory.PotionRevive => item.Category switch
             {
-                ItemCategory.HealingPotion => heal + 40_000,
-                ItemCategory.ResurrectPotion => 30_000,
+                ItemCategory.PotionHeal => heal + 40_000,
+                ItemCategory.PotionRevive => 30_000,
                 _ => 0,
             },
-            ItemCategory.NormalWeapon or ItemCategory.ShootWeapon => item.Category switch
+            ItemCategory.Talisman or ItemCategory.Orb => item.Category switch
             {
-                ItemCategory.HealingPotion => heal + 40_000,
-                ItemCategory.ResurrectPotion => 30_000,
-                ItemCategory.ShootWeapon => weakerThanLeader ? 0 : gold + 20_000,
-                ItemCategory.NormalWeapon => weakerThanLeader ? 0 : gold + 10_000,
+                ItemCategory.PotionHeal => heal + 40_000,
+                ItemCategory.PotionRevive => 30_000,
+                ItemCategory.Orb => weakerThanLeader ? 0 : gold + 20_000,
+                ItemCategory.Talisman => weakerThanLeader ? 0 : gold + 10_000,
                 _ => 0,
             },
             _ => 0,
@@ -201,7 +201,7 @@ public static class AiStackItems
             return false;
         if (!session.Map.Units.TryGetValue(stack.LeaderId, out var leader)) return false;
 
-        var equipped = MapBattle.Unit(leader, 0, rules, demoralized: true);
+        var equipped = MapBattle.Unit(leader, 0, rules, isAttacker: true);
         var best = AiTargets.DamageEstimate(equipped, rules.Constants, rules)
                    * (equipped.Attack.Reach == 1 ? 3 : 1);
         // Reach 1 is tripled on both sides. A leader estimate of 40 at reach 1 gives 120 against a
@@ -231,13 +231,13 @@ public static class AiStackUnits
                      : D2.Rules.Units.EffectiveStats.OfAttack(unit.Attack, unit.Modifiers).Attack;
 
         // Units that are not small go in the center. Small units with a normal reach-3 attack go
-        // to SideO, all others to SideD.
-        var line = !unit.Type.SizeSmall ? ArrangeLine.Center
-                   : (attack is { Reach: 3, Class: AttackClass.Normal }) ? ArrangeLine.SideO : ArrangeLine.SideD;
+        // to Melee, all others to Back.
+        var line = !unit.Type.SizeSmall ? ArrangeLine.Big
+                   : (attack is { Reach: 3, Class: AttackClass.Damage }) ? ArrangeLine.Melee : ArrangeLine.Back;
 
-        var role = !AiTargets.IsDamaging(attack.Class) ? ArrangeRole.Rod
-                   : unit.Type.Branch switch { 4 => ArrangeRole.Visionary, 1 => ArrangeRole.Mage, _ => ArrangeRole.Fighter };
-        var value = AiTactics.UnitsStrength(session, [unitId], demoralized: false);
+        var role = !AiTargets.IsDamaging(attack.Class) ? ArrangeRole.Support
+                   : unit.Type.Branch switch { 4 => ArrangeRole.Sideshow, 1 => ArrangeRole.Archer, _ => ArrangeRole.Other };
+        var value = AiTactics.UnitsStrength(session, [unitId], false, 1, 0);
 
         return new ArrangeUnit(unitId, value, line, role);
     }
@@ -267,7 +267,7 @@ public static class AiStackUnits
         ArgumentNullException.ThrowIfNull(report);
         var map = session.Map;
         if (!map.Stacks.TryGetValue(stackId, out var stack) || stack.Inside.Length == 0) return;
-        if (map.Sites.FirstOrDefault(s => Same(s.Id, stack.Inside) && s.Kind is SiteKind.City or SiteKind.Fortress) is not { } fort) return;
+        if (map.Sites.FirstOrDefault(s => Same(s.Id, stack.Inside) && s.Kind is SiteKind.Village or SiteKind.Capital) is not { } fort) return;
 
         var book = session.RequireBook();
         // Units of book category 8 are never taken from the garrison.
@@ -275,7 +275,7 @@ public static class AiStackUnits
             .Where(id => map.Units.TryGetValue(id, out var u) && book.CategoryOf(u.TypeId) != 8);
 
         // Очередь: юниты стека без лидера, затем гарнизон
-        var orderAttack = AiTactics.OrderOf(stack).Item1 is StackOrder.Patrol or StackOrder.PatrolPursue;
+        var orderAttack = AiTactics.OrderOf(stack).Item1 is StackOrder.Assist or StackOrder.DefendStack;
         // The leader is left out. The stack's own units go in so the queue can rank them against
         // the garrison, but Place never moves them.
         var queue = stack.UnitIds
@@ -308,13 +308,13 @@ public static class AiStackUnits
         var rec = queue[0];
         // With leader ability 13, Rod-role units are never taken. From HighSuggestedLevel on,
         // units above level 1 are not taken either.
-        if (rod && (rec.Role == ArrangeRole.Rod || (high && session.Map.Units[rec.Id].Level > 1))) return;
+        if (rod && (rec.Role == ArrangeRole.Support || (high && session.Map.Units[rec.Id].Level > 1))) return;
         var stack = session.GroupCells(stackId);
         if (stack is null || stack.PositionOf(rec.Id) >= 0) return; // уже в стеке — не кандидат
         var pos = session.GroupCells(fortId)?.PositionOf(rec.Id) ?? -1;
         if (pos < 0) return;
 
-        var layout = rec.Line is ArrangeLine.Center or ArrangeLine.SideO ? D2.Rules.Map.GroupArrange.Front : D2.Rules.Map.GroupArrange.Back;
+        var layout = rec.Line is ArrangeLine.Big or ArrangeLine.Melee ? D2.Rules.Map.GroupArrange.Front : D2.Rules.Map.GroupArrange.Back;
         // Tests that the swap would be accepted before a cell is chosen.
         bool Free(int c) => session.SwapRefusal(fortId, pos, stackId, c) is null;
         var cell = layout.FirstOrDefault(c => stack.Cells[c].Length == 0 && Free(c), -1);
@@ -324,7 +324,7 @@ public static class AiStackUnits
                                 && queue.FirstOrDefault(q => Same(q.Id, stack.Cells[c])) is not null && Free(c), -1);
         // A back-line unit may take a front cell from a queued unit with less than half its score.
         // Score 100 displaces 49 but not 50.
-        if (cell < 0 && rec.Line == ArrangeLine.SideD)
+        if (cell < 0 && rec.Line == ArrangeLine.Back)
             cell = D2.Rules.Map.GroupArrange.Front.FirstOrDefault(c => stack.Cells[c].Length > 0
                                 && queue.FirstOrDefault(q => Same(q.Id, stack.Cells[c])) is { } other
                                 && other.Score * 2 < rec.Score && Free(c), -1);
@@ -345,7 +345,7 @@ public static class AiStackUnits
         ArgumentNullException.ThrowIfNull(report);
         if (!session.Map.Stacks.TryGetValue(stackId, out var stack) || stack.Inside.Length == 0) return;
         var fortId = stack.Inside;
-        if (!session.Map.Sites.Any(s => Same(s.Id, fortId) && s.Kind is SiteKind.City or SiteKind.Fortress)) return;
+        if (!session.Map.Sites.Any(s => Same(s.Id, fortId) && s.Kind is SiteKind.Village or SiteKind.Capital)) return;
 
         // Revival runs before healing so revived units are also healed.
         foreach (var id in stack.UnitIds)

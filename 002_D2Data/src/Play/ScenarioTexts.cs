@@ -144,14 +144,16 @@ public static class ScenarioTexts
 			return e with { Effects = effects };
 		}).ToList();
 
-		// Here clone still shares Looks with the source. It is replaced before returning.
-		ScenarioData clone = scenario with { Events = scenario.Events with { Events = events, Templates = templates } };
 		// The copy lets Map and Stacks be replaced without touching the source scenario's Looks.
-		MapLooks looks = scenario.Looks with { };
-		looks.Map = GameSession.With(map, null, null, players, null, null, null, null, sites, null, null, null, null, null, null, null, null, null);
-		looks.Stacks = stacks;
-		clone.Looks = looks;
-		return clone;
+		return scenario with
+		{
+			Events = scenario.Events with { Events = events, Templates = templates },
+			Looks = scenario.Looks with
+			{
+				Map = GameSession.With(map, null, null, players, null, null, null, null, sites, null, null, null, null, null, null, null, null, null),
+				Stacks = stacks,
+			},
+		};
 	}
 
 	/// <summary>

@@ -23,15 +23,15 @@ public sealed class ThiefActionsLogic(WindowContext context, string stackId, str
     /// <summary>Отчёт о выполненном действии; пусто, пока действие не выполнено.</summary>
     public ThiefReport? Report { get; private set; }
 
-    /// <summary>Выполненное действие — вход в гильдию воров (<see cref="ThiefAction.GuildEntry"/>)?</summary>
+    /// <summary>Выполненное действие — вызов на дуэль (<see cref="ThiefAction.Duel"/>), после которого путь вора не годится?</summary>
     public bool DropsRoute => Drops(Report);
 
     /// <summary>
-    /// True only for an accepted GuildEntry. Success is not checked, so a failed attempt also
+    /// True only for an accepted Duel. Success is not checked, so a failed attempt also
     /// counts.
     /// </summary>
     public static bool Drops(ThiefReport? report)
-        => report is not null && report.Refused is null && report.Action == ThiefAction.GuildEntry;
+        => report is not null && report.Refused is null && report.Action == ThiefAction.Duel;
 
     private string? ThiefOwner
         => _context.Map.Stacks.TryGetValue(_stackId, out var stack) ? stack.Owner : null;
@@ -158,12 +158,12 @@ public sealed class ThiefActionsLogic(WindowContext context, string stackId, str
         var action = shown[_selected];
         switch (action)
         {
-            case ThiefAction.StealItem or ThiefAction.ReplaceItem
-                or ThiefAction.ReplaceSpell or ThiefAction.StealSpell:
+            case ThiefAction.StealItem or ThiefAction.StealMerchant
+                or ThiefAction.StealMage or ThiefAction.StealSpell:
                 _requests.Add(new UiOpen(StealLogic.Screen(action),
                     new StealLogic(_context, _stackId, _targetId, action, pick => Act(action, pick))));
                 break;
-            case ThiefAction.BribeOfficial:
+            case ThiefAction.Bribe:
                 // If the thief's owner or the target cannot be found, the confirmation shows a
                 // price of 0.
                 var price = ThiefOwner is { } owner
@@ -231,11 +231,11 @@ public sealed class StealLogic(WindowContext context, string stackId, string tar
     /// <summary>
     /// Only the two spell actions use the spell dialog. Every other action opens the item dialog.
     /// </summary>
-    public static string Screen(ThiefAction action) => action is ThiefAction.StealSpell or ThiefAction.ReplaceSpell
+    public static string Screen(ThiefAction action) => action is ThiefAction.StealSpell or ThiefAction.StealMage
         ? "DLG_STEAL_SPELL"
         : "DLG_STEAL_ITEM";
 
-    private bool Spells => _action is ThiefAction.StealSpell or ThiefAction.ReplaceSpell;
+    private bool Spells => _action is ThiefAction.StealSpell or ThiefAction.StealMage;
 
     public UiRequest? TakeRequest() => _requests.Take();
 
@@ -253,11 +253,11 @@ public sealed class StealLogic(WindowContext context, string stackId, string tar
                 case ThiefAction.StealItem when map.Stacks.TryGetValue(_targetId, out var holder):
                     // Copies is the number of ids folded into one cell.
                     return [.. ItemCells.Fold(holder.Items, map).Select(c => (c.Type, c.Top, c.Ids.Count))];
-                case ThiefAction.ReplaceItem when site is not null:
+                case ThiefAction.StealMerchant when site is not null:
                     // Only stock rows with a positive count are offered. The item key also serves
                     // as the label.
                     return [.. site.Stock.Where(r => r.Count > 0).Select(r => (r.Item, r.Item, r.Count))];
-                case ThiefAction.ReplaceSpell when site is not null:
+                case ThiefAction.StealMage when site is not null:
                     // Только спеллы, которых игрок ещё не знает.
                     return [.. site.Spells.Where(s => !me.KnownSpells.Contains(s, StringComparer.OrdinalIgnoreCase))
                         .Select(s => (s, s, 1))];
@@ -360,22 +360,19 @@ public sealed class ThiefResultLogic(WindowContext context, ThiefReport report, 
         var piece = _context.Map.Units.TryGetValue(_report.Taken, out var unit) ? _context.UnitName(unit.TypeId) : _report.Taken;
         return _report.Action switch
         {
-            ThiefAction.Poison => _context.Text(kind == ThiefTargetKind.Watchtower
-                ? "X005TA0554" : kind == ThiefTargetKind.Army
-                ? "X005TA0562" : "X005TA0548"),
-            ThiefAction.GuildEntry => _context.Text("X005TA0562"),
+            ThiefAction.PoisonStack => _context.Text("X005TA0562"),
+            ThiefAction.PoisonCity => _context.Text("X005TA0548"),
             ThiefAction.StealItem => _context.Text("X005TA0549"),
             ThiefAction.StealSpell => _context.Text("X005TA0555"),
-            ThiefAction.Disturb => _context.Text("X005TA0558"),
-            ThiefAction.Rob => _context.Text("X005TA0552"),
-            ThiefAction.ScoutParty => UiTemplate.Fill(_context.Text("X005TA0563"), ("PARTYNAME", _targetName)),
-            ThiefAction.ScoutCity => UiTemplate.Fill(_context.Text("X005TA0546"), ("CITYNAME", _targetName)),
+            ThiefAction.RiotCity => _context.Text("X005TA0558"),
+            ThiefAction.Spy when kind == ThiefTargetKind.Stack => UiTemplate.Fill(_context.Text("X005TA0563"), ("PARTYNAME", _targetName)),
+            ThiefAction.Spy => UiTemplate.Fill(_context.Text("X005TA0546"), ("CITYNAME", _targetName)),
             ThiefAction.Assassinate => UiTemplate.Fill(_context.Text("X005TA0557"), ("UNITNAME", piece)),
-            ThiefAction.BribeOfficial => _context.Text("X005TA0556"),
+            ThiefAction.Bribe => _context.Text("X005TA0556"),
             ThiefAction.StealGold => UiTemplate.Fill(_context.Text("X005TA0559"), ("AMOUNT", _report.Value)),
-            ThiefAction.ReplaceItem => _context.Text("X005TA0564"),
-            ThiefAction.ReplaceSpell => _context.Text("X005TA0561"),
-            ThiefAction.ContractMurder => _context.Text("X005TA0566"),
+            ThiefAction.StealMerchant => _context.Text("X005TA0564"),
+            ThiefAction.StealMage => _context.Text("X005TA0561"),
+            ThiefAction.Duel => _context.Text("X005TA0566"),
             _ => "",
         };
     }
@@ -406,14 +403,13 @@ public sealed class ThiefNoActionsLogic(WindowContext context, string stackId, s
     {
         ArgumentNullException.ThrowIfNull(ui);
         // A hanged thief always gets its own message, whatever the target. The rioting-city case
-        // must stay above the plain Site case, or it would never match.
+        // must stay above the plain Fortification case, or it would never match.
         var code = _hanged ? "X005TA0525" : _context.Session.ThiefKindOf(_targetId) switch
         {
-            ThiefTargetKind.Site when _context.Map.Sites.FirstOrDefault(s => s.Id.Equals(_targetId, StringComparison.OrdinalIgnoreCase)) is { Kind: SiteKind.City } city
+            ThiefTargetKind.Fortification when _context.Map.Sites.FirstOrDefault(s => s.Id.Equals(_targetId, StringComparison.OrdinalIgnoreCase)) is { Kind: SiteKind.Village } city
                 && Fortifications.Rioting(city.RiotTurn) => "X005TA0689",
-            ThiefTargetKind.Site => "X005TA0526",
-            ThiefTargetKind.Watchtower => "X005TA0655",
-            ThiefTargetKind.Army => "X005TA0527",
+            ThiefTargetKind.Fortification => "X005TA0526",
+            ThiefTargetKind.Stack => "X005TA0527",
             _ => "X005TA0528",
         };
         ui.SetText("TXT_MESSAGE", _context.Text(code));
