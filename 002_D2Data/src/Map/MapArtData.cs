@@ -10,7 +10,7 @@ namespace D2.Data.Map;
 /// передвижения юнитов, их имена, ход и обзор, и число картинок гор. Собирается из игры
 /// (<see cref="Import"/>) в <c>data/map/art.json</c>; моды накладываются через <see cref="Merge"/>.
 /// </summary>
-public sealed partial class MapArtData
+public sealed class MapArtData
 {
     public const string FileName = "art.json";
 
@@ -127,8 +127,8 @@ public sealed partial class MapArtData
         return [.. byUnit.Select(p => new MoveBonus(p.Key, [.. p.Value]))];
     }
 
-    [GeneratedRegex(@"\AMOM([A-Z]{2})(\d\d)(\d\d)\z", RegexOptions.IgnoreCase)]
-    private static partial Regex MountainName();
+    private static readonly Regex MountainName = new(@"\AMOM([A-Z]{2})(\d\d)(\d\d)\z",
+        RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
     private static List<MountainImages> MountainsOf(string archive)
     {
@@ -138,7 +138,7 @@ public sealed partial class MapArtData
         Dictionary<(string, int), int> counts = [];
         foreach (var name in ff.Frames.Keys.Concat(ff.Entries.Select(e => Path.GetFileNameWithoutExtension(e.Name))))
         {
-            if (MountainName().Match(name) is not { Success: true } m) continue;
+            if (MountainName.Match(name) is not { Success: true } m) continue;
             var key = (m.Groups[1].Value.ToUpperInvariant(), int.Parse(m.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture));
             var image = int.Parse(m.Groups[3].Value, System.Globalization.CultureInfo.InvariantCulture);
             counts[key] = Math.Max(counts.GetValueOrDefault(key), image + 1);

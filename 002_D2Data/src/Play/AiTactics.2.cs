@@ -122,7 +122,7 @@ public static partial class AiTactics
         foreach (MapSite fort in FortTargets(session, turn, stack).Where(f => f.StackId.Length == 0))
         {
             (int ex, int ey) = Entrance(fort);
-            // The footprint is 5 cells for a fortress and 4 for a caravan, the same sizes Entrance
+            // The footprint is 5 cells for a capital and 4 for a village, the same sizes Entrance
             // uses.
             int size = fort.Kind == SiteKind.Capital ? 5 : 4;
             map.Players.TryGetValue(fort.Owner, out MapPlayer? owner);

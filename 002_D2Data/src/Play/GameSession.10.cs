@@ -237,8 +237,12 @@ public sealed partial class GameSession
     private static IReadOnlyList<FortLook> FortLooks(IReadOnlyList<FortLook> forts, MapState map) => [.. forts.Select(f =>
     {
         MapSite? hold = map.Sites.FirstOrDefault(s => (s.Kind == SiteKind.Village || s.Kind == SiteKind.Capital) && s.X == f.X && s.Y == f.Y);
-        MapStack? held = hold is null ? null : map.Stacks.GetValueOrDefault(hold.StackId ?? "");
-        // HoldId is filled only when the stationed stack id equals the fort id under ==.
-        return f with { Health = held?.Health, Order = held?.Order, Inside = held?.Inside ?? "", HoldId = hold is not null && held is not null && hold.StackId == f.Id ? hold.StackId : "" };
+        // A fort with no site on its cell keeps its look; otherwise owner, level, riot and garrison
+        // follow the site.
+        return hold is null ? f : f with
+        {
+            Owner = hold.Owner, Level = hold.Size ?? f.Level,
+            Riot = hold.Kind == SiteKind.Village && Fortifications.Rioting(hold.RiotTurn), Garrison = hold.StackId ?? "",
+        };
     })];
 }

@@ -184,15 +184,10 @@ public sealed partial class GameSession
     private static System.Collections.Generic.IReadOnlyList<StackLook> LeaderLooks(
         System.Collections.Generic.IReadOnlyList<StackLook> stacks, MapState map)
     {
-        // When any look has a picture at or above 0x800000, the list is returned in its given
-        // order.
-        if (stacks.Any(l => l.Picture >= 0x800000))
-            return stacks;
-
         // Ids standing on plan cells and stacks without a leader go first. The remaining leaders
         // come last, so they are drawn over the others.
         var last = map.Plan.Values.SelectMany(o => o)
-            .Concat(map.Stacks.Values.Where(s => !s.IsLeader).Select(s => s.Id))
+            .Concat(map.Stacks.Values.Where(s => !s.LeaderAlive).Select(s => s.Id))
             .ToHashSet(System.StringComparer.Ordinal);
         var followers = stacks.Where(l => last.Contains(l.Id)).ToList();
         // Where keeps the input order inside each group.
@@ -276,7 +271,7 @@ public sealed partial class GameSession
     /// </summary>
     internal System.Collections.Generic.IReadOnlyList<string> DiplomacyTargets(string playerId)
         => [.. Map.Players.Values.Where(p => !p.IsHuman && p.Id != playerId
-                && RaceTypeOf(p.Id).HasValue && !Accounts.IsBarbarian(p.Id))
+                && RaceTypeOf(p.Id).HasValue && !IsNeutral(p.Id))
             .Select(p => p.Id).OrderBy(i => i, System.StringComparer.Ordinal)];
 
     internal AiDiploDecision DiplomacyDecision(string playerId, string targetId)
@@ -446,7 +441,13 @@ public sealed partial class GameSession
     {
         var players = current.ToDictionary(p => p.Key, p => p.Value, System.StringComparer.OrdinalIgnoreCase);
         // The Dictionary indexer throws KeyNotFoundException unless both ids are players.
-        void Find(string who, string against) => players[who] = players[who].WithSpy(against, spied);
+        void Find(string who, string against) => players[who] = players[who] with
+        {
+            Spied = spied
+                ? players[who].Spied.Contains(against, System.StringComparer.OrdinalIgnoreCase)
+                    ? players[who].Spied : [.. players[who].Spied, against]
+                : [.. players[who].Spied.Where(x => !Same(x, against))],
+        };
         Find(a, b); Find(b, a);
         return players;
     }

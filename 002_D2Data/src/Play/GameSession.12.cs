@@ -175,10 +175,8 @@ public sealed partial class GameSession
         MapUnit UnitOf(string type, int level)
         {
             var unitId = NewId(ref idNext, units.Keys, prefix, "KW");
-            var items = new List<string>();
-            // Rank scales by priority in integer division, for example priority 3 with Rank 60
-            // gives 30.
-            var made = new MapUnit(unitId, "", type, level, template.AiPriority * MapUnit.Rank / 6, items);
+            // Hit points are set once the stack's modifiers are known.
+            var made = new MapUnit { Id = unitId, TypeId = type.ToUpperInvariant(), Level = level };
             units[unitId] = made;
             return made;
         }
@@ -310,4 +308,14 @@ public sealed partial class GameSession
         };
         return true;
     }
+}
+
+/// <summary>The six cells of a stack's marching order.</summary>
+internal static class MarchingOrder
+{
+    public const int Cells = 6;
+
+    /// <summary>The cell is free; a wide unit also needs an even cell with the next one free.</summary>
+    public static bool SizeOk(int[] slots, int cell, bool wide) =>
+        slots[cell] < 0 && (!wide || cell % 2 == 0 && cell + 1 < slots.Length && slots[cell + 1] < 0);
 }

@@ -190,8 +190,7 @@ public sealed partial class GameSession
 
     private bool ChangeRelation(string player1, string player2, Func<Relation, uint> change)
     {
-        var rules = new EventRules(RequireBook().Economy.Races, RequireBook().Diplomacy);
-        int? raceOf(string player) => rules.RaceOf(Map, player);
+        int? raceOf(string player) => RaceTypeOf(Map, player);
 
         // Unknown races or two players of one race leave relations unchanged.
         if (raceOf(player1) is not { } first || raceOf(player2) is not { } second || first == second) return true;
@@ -274,8 +273,8 @@ public sealed partial class GameSession
 
     private (int, int)? Races(string player1, string player2)
     {
-        var races = RequireBook().Economy.Races;
-        return RaceOf(player1, races) is { } first && RaceOf(player2, races) is { } second && first != second
+        RequireBook();
+        return RaceTypeOf(Map, player1) is { } first && RaceTypeOf(Map, player2) is { } second && first != second
             ? (first, second)
             : null;
     }

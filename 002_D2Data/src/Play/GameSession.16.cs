@@ -190,13 +190,12 @@ public sealed partial class GameSession
 
     /// <summary>
     /// The slot is the position in Equipment counted before empty entries are skipped, so ["", "A"]
-    /// gives A in slot 1. The third field is the resolved item id, or the raw id when the item is
-    /// unknown.
+    /// gives A in slot 1. The item type is the resolved type id, or the raw id when the item is
+    /// unknown; the charges are the item's talisman charges, 0 when it has none.
     /// </summary>
     IReadOnlyList<LeaderItem> WornItems(GameBook book, MapStack stack) =>
         [.. stack.Equipment.Select((id, slot) => (id, slot)).Where(x => x.id.Length != 0)
-            .Select(x => (x.slot, Up(x.id), Up(ItemOf(x.id)?.Id ?? x.id)))
-            .Select(x => new LeaderItem(x.Item1, x.Item2, x.Item3))];
+            .Select(x => new LeaderItem(x.slot, Up(ItemOf(x.id)?.Id ?? x.id), Map.TalismanCharges.GetValueOrDefault(x.id)))];
 
     /// <summary>
     /// The result is always upper-cased and falls back to the raw type id when no global type is
@@ -223,8 +222,8 @@ public sealed partial class GameSession
         // A null name counts as empty and whitespace-only names are refused. Only the displayed
         // look changes, not the map. Null means success.
         var trimmed = (name ?? "").Trim();
-        if (trimmed.Length == 0) return Mess("X005TA0473");
-        if (!Map.Stacks.ContainsKey(stackId)) return Mess("X005TA0477");
+        if (trimmed.Length == 0) return "X005TA0473";
+        if (!Map.Stacks.ContainsKey(stackId)) return "X005TA0477";
         State = State with { Looks = Looks with { Stacks = [.. Looks.Stacks.Select(s =>
             s.Id.Equals(stackId, StringComparison.OrdinalIgnoreCase) ? s with { LeaderName = trimmed } : s)] } };
         return null;

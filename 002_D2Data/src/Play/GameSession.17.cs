@@ -234,6 +234,15 @@ public sealed partial class GameSession
     private static bool Covers(D2.Data.Map.MountainLook m, int x, int y)
         => x >= m.X && x < m.X + m.Width && y >= m.Y && y < m.Y + m.Height;
 
+    /// <summary>The group's footprint meets the zone's square (centre ± radius).</summary>
+    private static bool InZone(D2.Data.Map.MountainLook m, EventZone zone)
+        => m.X <= zone.X + zone.Radius && m.X + m.Width > zone.X - zone.Radius
+           && m.Y <= zone.Y + zone.Radius && m.Y + m.Height > zone.Y - zone.Radius;
+
+    /// <summary>The cell lies on the tile grid.</summary>
+    private static bool In(Tile[,] tiles, int x, int y)
+        => x >= 0 && y >= 0 && x < tiles.GetLength(0) && y < tiles.GetLength(1);
+
     private static bool Fits(int cell) => cell >= 100 && cell <= 104;
 
     private static bool Square(int[,] grid, int x, int y, int size, int w, int h)

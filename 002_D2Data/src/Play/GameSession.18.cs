@@ -94,13 +94,24 @@ public sealed partial class GameSession
         // raceInfo stays null for an unknown race, which turns off own-land healing.
         var playable = book.Economy.Races.TryGetValue(player.RaceId, out var raceInfo) && raceInfo.Playable;
         var lordCategory = book.LordCategory(player.LordId);
+        var captured = player.CapturedBy.Length > 0;
         var terms = new List<RegenTerm>();
+        // A unit's own percent: its regeneration, the warlord's bonus outside any site and the
+        // own-land bonus; its maximum hit points are null when its stats are unknown.
+        RegenTerm Term(string unitId, string group, int percent, bool outside, bool ownLand)
+        {
+            var stats = map.Units.TryGetValue(unitId, out var unit) ? Stats(unit, book) : null;
+            return new RegenTerm(unitId, group, percent,
+                Regeneration.UnitPercent(stats?.Regeneration ?? 0, lordCategory, playable, captured,
+                    outside ? book.Vars.WarlordRegen : 0, ownLand),
+                stats?.HitPoints);
+        }
         foreach (var fort in map.Sites.Where(s => s.Owner.Equals(playerId, StringComparison.OrdinalIgnoreCase)))
         {
             // Guards of a rioting village get no term at all, not a zero percent.
             if (RiotingVillage(fort)) continue;
             var percent = FortPercent(map, fort, book);
-            terms.AddRange(fort.Guards.Select(id => new RegenTerm(id, percent)));
+            terms.AddRange(fort.Guards.Select(id => Term(id, fort.Id, percent, false, false)));
         }
         foreach (var stack in map.Stacks.Values.Where(s => Same(s.Owner, playerId)))
         {
@@ -114,7 +125,7 @@ public sealed partial class GameSession
             // its race's. Contains is checked before At.
             var ownLand = stack.Inside.Length == 0 && raceInfo != null
                 && map.Contains(stack.X, stack.Y) && map.At(stack.X, stack.Y).Terrain == Economy.TerrainOfRace(raceInfo.RaceType);
-            terms.AddRange(stack.UnitIds.Select(id => new RegenTerm(id, percent, UnitPercent: ownLand)));
+            terms.AddRange(stack.UnitIds.Select(id => Term(id, stack.Id, percent, stack.Inside.Length == 0, ownLand)));
         }
         return terms;
     }
@@ -131,7 +142,7 @@ public sealed partial class GameSession
         foreach (var id in map.Sites.Where(s => s.Kind == SiteKind.Ruin).SelectMany(s => s.Guards))
         {
             if (!map.Units.TryGetValue(id, out MapUnit? u) || u.Hp <= 0 || HpMax(u, book) is not { } max) continue;
-            var hp = Regeneration.Tick(u.Hp, max, percent);
+            var hp = Regeneration.Tick(u.Hp, max, percent, 0);
             if (hp != u.Hp) (units ??= map.Units.ToDictionary(p => p.Key, p => p.Value, StringComparer.OrdinalIgnoreCase))[id] = u with { Hp = hp };
         }
         return units == null ? map : With(map, units: units);

@@ -134,6 +134,13 @@ public sealed partial class GameSession
 		return cells;
 	}
 
+	/// <summary>Whether something on plan cell (x,y) matches one of the codes: an object by its type id (a landmark),
+	/// or any id by its kind, the fifth and sixth characters ("CR").</summary>
+	private bool Blocked(int x, int y, IReadOnlyList<string> codes)
+		=> Map.Plan.TryGetValue((x, y), out var ids) && ids.Any(id =>
+			(Map.Objects.TryGetValue(id, out var o) && codes.Contains(o.TypeId, StringComparer.OrdinalIgnoreCase))
+			|| (id.Length >= 6 && codes.Contains(id.Substring(4, 2), StringComparer.OrdinalIgnoreCase)));
+
 	/// <summary>Перекрасить собранные клетки в ландшафт заклинания.</summary>
 	private void TerrainSpell(Spell spell, int x, int y)
 	{

@@ -58,7 +58,7 @@ public sealed partial class GameSession
         {
             // The turn's own generator is used when there is one, so the visit follows that turn's
             // sequence.
-            var rng = turn?.Rng ?? Rng;
+            var rng = (IRng?)turn?.Rng ?? Rng;
             AiTactics.ThiefVisit(this, rng, a.Stack, a.Target);
         }
         return 5;
@@ -137,6 +137,9 @@ public sealed partial class GameSession
     /// </summary>
     private static bool Near((int, int) a, (int, int) b, int reach) =>
         Math.Max(Math.Abs(a.Item1 - b.Item1), Math.Abs(a.Item2 - b.Item2)) <= reach;
+    /// <summary>How many helpers an assist leader takes: its leadership.</summary>
+    private int MountCapacity(MapStack leader) => Leadership(leader);
+
     /// <summary>Hands the player's unassigned harassing stacks to the assist leaders,
     /// spreading them over the leaders' mount capacity; with no leaders, harassers
     /// go back to normal orders.</summary>
@@ -147,12 +150,11 @@ public sealed partial class GameSession
         // Players whose race is missing from the tables or not playable get no helpers.
         if (!book.Economy.Races.TryGetValue(player.RaceId, out var race) || !race.Playable)
             return;
-        // Lord category 2 is passed to CanAct as the diplomat flag.
-        var diplomat = book.LordCategory(player.LordId) == 2;
         var leaders = AiTactics.AssistLeaders(this, playerId);
-        var own = Map.Stacks.Values
-            .Where(s => AiTactics.Rules.Stacks.CanAct(s, diplomat) && !AiTactics.Rules.Stacks.IsBlinded(s))
-            .ToList();
+        // The player's own stacks whose leader is alive, other than the assist leaders, may take
+        // helper orders.
+        var own = Map.Stacks.Values.Where(s => Same(s.Owner, playerId) && s.LeaderAlive
+            && !leaders.Any(l => Same(l.Id, s.Id))).ToList();
         var helpers = new Dictionary<string, MapStack>(StringComparer.OrdinalIgnoreCase);
         if (leaders.Count == 0)
         {
@@ -161,7 +163,7 @@ public sealed partial class GameSession
             Apply(helpers, report);
             return;
         }
-        var horses = leaders.Select(Book.MountCapacity).ToArray();
+        var horses = leaders.Select(MountCapacity).ToArray();
         var planned = new int[leaders.Count];
         // Only harassers still without a target are dealt out. The case-insensitive id order keeps
         // the assignment repeatable between runs.

@@ -163,7 +163,7 @@ public sealed partial class GameSession
         return map;
     }
 
-    internal int? RaceTypeOf(MapState map, string playerId)
+    private int? RaceTypeOf(MapState map, string playerId)
         => Book is { } book && map.Players.TryGetValue(playerId, out var player)
             && book.Economy.Races.TryGetValue(player.RaceId, out var race) ? race.RaceType : null;
 

@@ -204,7 +204,7 @@ public sealed partial class GameSession
         // summoned, MapUnit.Creation) has run out.
         var gone = map.Stacks.Values.Where(s => Same(s.Owner, playerId)
             && map.Units.TryGetValue(s.LeaderId, out var leader)
-            && book.CategoryOf(leader.TypeId) == UnitCategory.Summon
+            && UnitCategory.IsSummonImpl(book.CategoryOf(leader.TypeId))
             && book.LifeTimeOf(leader.TypeId) is > 0 and var life && map.Turn - leader.Creation >= life)
             .Select(s => s.Id).ToHashSet(StringComparer.OrdinalIgnoreCase);
         // When nothing expires, the same map instance is returned unchanged.

@@ -355,12 +355,13 @@ public sealed partial class GameSession(GameState state, MapArtData art, GameBoo
         // Runs after the state holds the new position.
         LeftFort(stackId);
 
-        // Path events fire only when there is a rulebook, and only the tellable ones.
+        // Path events fire only when there is a rulebook, and only those that take effect on the
+        // moved stack while it is still on the map.
         if (pathEvents is { Count: > 0 } && Book is { } book)
         {
             var rules = new EventRules(book.Economy.Races, book.Diplomacy);
-            foreach (var firing in pathEvents.Where(Tellable))
-                Fire(firing, rules);
+            foreach (var firing in pathEvents.Where(f => Map.Stacks.TryGetValue(stackId, out var mover) && Produces(f, mover)))
+                Fire(firing, rules, null);
         }
 
         // Move events run whether or not there is a rulebook or path events.

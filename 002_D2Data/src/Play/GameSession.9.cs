@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using D2.Rules.Battle;
 using D2.Rules.Map;
+using D2.Rules.Magic;
+using D2.Rules.Units;
 using D2.Rules.Rng;
 
 namespace D2.Data.Play;
@@ -117,9 +119,9 @@ public sealed partial class GameSession
             && State.Info.SuggestedLevel >= AttackBlindReach)
             return map;
 
-        // Humans for whom no fog permissions come back are left out.
-        var fogs = State.Info.Humans.Select(h => FogPermissions.From(
-            State.Events.HumanPlayerVisibilities.TryGetValue(h, out var v) ? v : null, Book.Land.FogStates))
+        // The humans' own fog grids (true = hidden); humans with no grid on the map are left out.
+        var fogs = State.Info.Humans.Select(h => map.Players.TryGetValue(h, out var human)
+                && map.Fog.TryGetValue(human.FogId, out var fog) ? fog : null)
             .OfType<bool[,]>().ToList();
         var units = map.Units.ToDictionary(u => u.Key, u => u.Value, StringComparer.OrdinalIgnoreCase);
         var built = map.Players[playerId].Buildings.ToHashSet(StringComparer.OrdinalIgnoreCase);
@@ -142,6 +144,37 @@ public sealed partial class GameSession
 
         map = With(map, stacks, units);
         return map;
+
+        // Some human sees the cell.
+        static bool Visible(List<bool[,]> grids, int x, int y) =>
+            grids.Any(g => x >= 0 && y >= 0 && x < g.GetLength(0) && y < g.GetLength(1) && !g[x, y]);
+
+        // Each living unit that gains experience gets the day's share of its threshold (a fort's
+        // garrison twice over). A stack's unit advances as after a battle; a guard with no stack
+        // stops one point short of its threshold.
+        void Line(IReadOnlyList<string> unitIds, bool attack, MapStack? warStack)
+        {
+            foreach (var id in unitIds)
+            {
+                if (!units.TryGetValue(id, out var u) || u.Hp <= 0) continue;
+                var category = Book.CategoryOf(u.TypeId).GetValueOrDefault();
+                if (!Experience.GainsXp(category)
+                    || category == UnitCategory.Leader && maxLeader > 0 && u.Level >= maxLeader) continue;
+                var next = Book.XpNextOf(u.TypeId, u.Level);
+                var gain = Experience.AiDailyXp(next, p, attack);
+                if (gain <= 0) continue;
+                if (warStack is null)
+                {
+                    units[id] = u with { Xp = Math.Max(u.Xp, Math.Min(u.Xp + gain, next - 1)) };
+                    continue;
+                }
+                stacks ??= map.Stacks.ToDictionary(q => q.Key, q => q.Value, StringComparer.OrdinalIgnoreCase);
+                var host = stacks[warStack.Id];
+                var (after, skills) = BattleAftermath.Advance(With(map, stacks, units), u, host, u.Xp + gain, Book, null, gain);
+                units[id] = after;
+                if (skills != host.UpgradeCount) stacks[host.Id] = host with { UpgradeCount = skills };
+            }
+        }
     }
 
     /// <summary>
@@ -288,14 +321,16 @@ public sealed partial class GameSession
         var state = battle.State;
         var units = state.Units.Concat(state.Gone)
             .ToDictionary(u => u.Id, u => u, StringComparer.OrdinalIgnoreCase);
-        // Used entries with no item are dropped.
-        IReadOnlyList<string> left = [.. state.UsedItems.Select(u => u.Item).OfType<string>()];
+        // Each used entry names the bearer's battle item at its index; entries with no item are
+        // dropped.
+        IReadOnlyList<string> left = [.. state.UsedItems.Select(u => units.TryGetValue(u.UnitId, out var bearer)
+            && u.Index >= 0 && u.Index < bearer.BattleItems.Count ? bearer.BattleItems[u.Index].Id : null).OfType<string>()];
         var survivors = Order(true);
         var notFlyers = Order(false);
 
         // Ids are sorted case-insensitively, so the summary does not depend on the order of the
-        // unit list. Flying units are left out.
-        IReadOnlyList<string> Order(bool attacker) => [.. state.Units.Where(u => u.Attacker == attacker && !u.Flying).Select(u => u.Id).Order(StringComparer.OrdinalIgnoreCase)];
+        // unit list. Units hidden off the field are left out.
+        IReadOnlyList<string> Order(bool attacker) => [.. state.Units.Where(u => u.Attacker == attacker && !u.Hidden).Select(u => u.Id).Order(StringComparer.OrdinalIgnoreCase)];
 
         return new BattleSummary(survivors, notFlyers, left,
             state.Units.Count(u => u.Attacker && u.Retreated),

@@ -13,13 +13,8 @@ public sealed partial class GameSession
         if (_ending is not var (battle, fought, destroyed, summary)) throw new InvalidOperationException("конец боя не посчитан");
         _ending = null;
         var before = Map;
-        var stacks = Looks.Stacks.Where(looks => destroyed.Stacks.ContainsKey(looks.Id)).Select(looks =>
-        {
-            var state = destroyed.Stacks[looks.Id];
-            // RecruitLeft is matched to units by index. A value of zero or less keeps the unit as
-            // it was, and a positive value replaces its Count.
-            return looks with { Units = [.. state.RecruitLeft.Select((left, index) => left <= 0 ? looks.Units[index] : looks.Units[index] with { Count = left })] };
-        }).ToList();
+        // The looks of the stacks still standing are kept as they are.
+        var stacks = Looks.Stacks.Where(looks => destroyed.Stacks.ContainsKey(looks.Id)).ToList();
         var attackerId = battle.State.AttackerGroup;
         var defenderId = battle.State.DefenderGroup;
         var winner = destroyed.Stacks.ContainsKey(attackerId) && !battle.State.Units.Any(u => u.Attacker && u.Alive) ? attackerId : defenderId;
@@ -38,15 +33,14 @@ public sealed partial class GameSession
         // первый выживший берёт руины себе — тут же, не дожидаясь ночи (Game.pas:3275), иначе последний удар не в счёт
         if (Map.Stacks.TryGetValue(attackerId, out var prior) && !IsNeutral(prior.Owner)) destroyed = WithRuinVisitor(destroyed, battle.Target, prior.Owner);
         // The killer is the owner of the winning stack if it is still on the map. Otherwise it is
-        // the owner of a site above level 0 whose garrison stack is led by the winner. Failing
-        // both, it is empty.
-        var killer = Map.Stacks.TryGetValue(winner, out var victor) ? victor.Owner : destroyed.Sites.FirstOrDefault(site => site.Level > 0 && destroyed.Stacks.TryGetValue(site.Id, out var at) && at.LeaderId == winner)?.Owner ?? "";
-        var dead = Map.Stacks.Values.Where(stack => !destroyed.Stacks.ContainsKey(stack.Id)).Select(stack => new DestroyedStack(
-            stack.Id, stack.Name, stack.LeaderId, stack.Owner, stack.X, stack.Y, stack.Slot,
-            Group(stack), Items(stack), Array.Empty<int>(), true, Killed(stat => stat.Killed), killer)).ToList();
+        // the owner of the site that won (its guards) or whose garrison stack won. Failing both,
+        // it is empty.
+        var killer = Map.Stacks.TryGetValue(winner, out var victor) ? victor.Owner : destroyed.Sites.FirstOrDefault(site => Same(site.Id, winner) || site.StackId.Length > 0 && Same(site.StackId, winner))?.Owner ?? "";
+        var dead = Map.Stacks.Values.Where(stack => !destroyed.Stacks.ContainsKey(stack.Id))
+            .Select(stack => new DestroyedStack(stack.Id, killer, stack.TemplateId)).ToList();
         if (dead.Count > 0) destroyed = WithDestroyed(destroyed, [.. destroyed.Destroyed, .. dead]);
         // карман у строя, уничтоженного в бою, выпадает с тем занавесом, в котором выпал на него сам (Game.pas:4276/TStackList.Destroy на :2883): отряд его возьмётся на миг и кинет, а своего приоткроет позже
-        destroyed = Buried(destroyed, Map.Stacks.Values.Where(stack => !destroyed.Stacks.ContainsKey(stack.Id) && stack.Pocket.Length > 0), winner, killer);
+        destroyed = Buried(destroyed, Map.Stacks.Values.Where(stack => !destroyed.Stacks.ContainsKey(stack.Id) && stack.Items.Count > 0), winner, killer);
         // лагерь каждого строя REAL checkpoint id: StackGetCampItems — сначала стек, не лидер (Game.pas:748)
         var loot = new List<LootResult>();
         // This is a snapshot taken before looting. Each stack is looted in the form it had in
@@ -63,14 +57,14 @@ public sealed partial class GameSession
         {
             if (IllusionKilled(gone, winner) is { } lit) watching.Happened(lit);
             watching.Happened(new(TurnSightKind.Death, gone.Owner, gone.X, gone.Y, gone.Id,
-                destroyed.Tombs.Any(tomb => tomb.StackId == gone.Id)));
+                destroyed.Tombs.Any(tomb => tomb.X == gone.X && tomb.Y == gone.Y)));
         }
         State = State with {
             // пакет на земле ведётся как сумка (СПРАВКА перепись) и не растворяется после битвы
             Looks = Retold(Looks, destroyed, stacks) with
             {
                 Forts = FortLooks(Looks.Forts, destroyed),
-                Tombs = [.. destroyed.Tombs.Select(WireBags.Tomb)],
+                Tombs = [.. destroyed.Tombs.Select(t => new TombLook(t.Id, t.X, t.Y))],
                 Bags = [.. Looks.Bags, .. loot.Select(result => result.Bag).OfType<BagLook>()],
             } };
         foreach (var event_ in loot) AnnounceLoot(event_);
@@ -131,10 +125,11 @@ public sealed partial class GameSession
             int index = (start + step / 2 - (step % 2 == 1 ? step : 0)) % ring.Length;
             if (index < 0) continue;
             var point = (defender.X + ring[index].Item1, defender.Y + ring[index].Item2);
-            if (PathFinder.StandsIn(map, (point.Item1, point.Item2), options)) spot = point;
+            if (map.Contains(point.Item1, point.Item2)
+                && PathFinder.CellCost(map, defender, point.Item1, point.Item2, options, MovementRules.Vanilla) != 0) spot = point;
         }
         if (spot is not var (nx, ny)) return; // некуда — стоит где стоял
-        Relocate(defender.Id, (nx, ny), PathFinder.Facing(new(defender.X, defender.Y), new(nx, ny)));
+        Relocate(defender.Id, (nx, ny), PathFinder.Facing(new(defender.X, defender.Y, 0, 0), new(nx, ny, 0, 0)));
         // оставшийся отряд вытеснен на новые клетки — разведка там: у стека она уже была послана на старые,
         //   известное не забывается
         var after = Map;
@@ -153,14 +148,25 @@ public sealed partial class GameSession
         if (!IsIllusion(gone.LeaderId) || !Map.Stacks.TryGetValue(winner, out var slayer) || IsNeutral(slayer.Owner)) return null;
         var event_ = new TurnSight(TurnSightKind.IllusionKilled, gone.Owner, gone.X, gone.Y, gone.Id, false)
         {
-            Ids = [.. Group(slayer), .. Group(gone)],
+            Ids = [.. slayer.UnitIds, .. gone.UnitIds],
         };
         return event_;
     }
 
-    private static BattleOutcome Outcome(BattleStart battle, string winner, MapState before) => new(
-        battle.State.AttackerGroup, Classes(battle.State.AttackerGroup), battle.State.DefenderGroup, Classes(battle.State.DefenderGroup),
-        winner, battle.State.Round, Used(true), Used(false), Retreated(true), Retreated(false), before.Turn);
+    /// <summary>The battle's record for the watchers: each side's owner as the map stood before it,
+    /// the units each side lost, and the experience each side earned from the enemies it killed.</summary>
+    private static BattleOutcome Outcome(BattleStart battle, string winner, MapState before)
+    {
+        var state = battle.State;
+        string OwnerOf(string group) => before.Stacks.TryGetValue(group, out var stack) ? stack.Owner
+            : before.Sites.FirstOrDefault(s => Same(s.Id, group))?.Owner ?? "";
+        List<BattleUnit> Fallen(bool attacker) => [.. state.Units.Where(u => u.Attacker == attacker && !u.Alive)];
+        var attackersFallen = Fallen(true);
+        var defendersFallen = Fallen(false);
+        return new(state.AttackerGroup, OwnerOf(state.AttackerGroup), state.DefenderGroup, OwnerOf(state.DefenderGroup),
+            winner, state.Round, attackersFallen.Count, defendersFallen.Count,
+            defendersFallen.Sum(u => u.Type.XpKilled), attackersFallen.Sum(u => u.Type.XpKilled), before.Turn);
+    }
 
     private bool LeaderCaptures(MapState map, MapStack stack)
     {

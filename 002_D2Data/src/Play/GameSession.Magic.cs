@@ -62,7 +62,7 @@ public sealed partial class GameSession
         var book = RequireBook();
         var map = Map;
         var arrived = instances.Where(i => map.ItemTypes.TryGetValue(i, out var typeId)
-            && book.Items.TryGetValue(typeId, out var it) && it.Casts).ToList();
+            && book.Items.TryGetValue(typeId, out var it) && it.Category == ItemCategory.Talisman).ToList();
         // With no new talismans the state is left untouched.
         if (arrived.Count == 0) return;
         var charges = map.TalismanCharges.ToDictionary(p => p.Key, p => p.Value, StringComparer.OrdinalIgnoreCase);
@@ -87,8 +87,8 @@ public sealed partial class GameSession
         // Modifiers missing from the book are dropped, and so are all of them when the book has no
         // modifier table.
         var modifiers = leader.Modifiers.Select(m => book.Rules.Modifiers?.GetValueOrDefault(m)).OfType<Modifier>();
-        return LeaderAbilities.Innate(leader.TypeId, book.InnateAbilities)
-            .Concat(LeaderAbilities.FromChain(modifiers))
+        return D2.Rules.Units.LeaderAbilities.Innate(leader.TypeId, book.InnateAbilities)
+            .Concat(D2.Rules.Units.LeaderAbilities.FromChain(modifiers))
             .ToHashSet();
     }
 

@@ -65,7 +65,7 @@ public sealed partial class GameSession
     {
         // Empty slots, ids with no item, and items that are not equipment add nothing.
         var items = Equipment.Slots(stack).Where(slot => slot.Length > 0).Select(ItemOf).OfType<Item>()
-                             .Where(item => item.IsEquipment).ToList();
+                             .Where(Equipment.Equippable).ToList();
         if (items.Count == 0) return null;
 
         var arrived = nowUnits.Except(stack.UnitIds, StringComparer.OrdinalIgnoreCase).ToList();
@@ -80,8 +80,8 @@ public sealed partial class GameSession
         {
             if (!units.TryGetValue(unitId, out var unit)) continue;
             var modifiers = unit.Modifiers.ToList();
-            // An item that does not affect the stack reaches only the leader.
-            foreach (var item in items.Where(item => item.AffectsStack || Same(unitId, stack.LeaderId)))
+            // A banner reaches the whole stack; any other item only the leader.
+            foreach (var item in items.Where(item => item.Category == ItemCategory.Banner || Same(unitId, stack.LeaderId)))
             {
                 if (gained) modifiers.Add(item.EquipModifierId.ToUpperInvariant());
                 else
@@ -162,7 +162,7 @@ public sealed partial class GameSession
             || !map.Players.TryGetValue(stack.Owner, out var player))
             return [];
         return LeaderUpgrades.Available(book.LeaderUpgrades, player.LordId, (int)leader.Level,
-            Taken(book, leader), LeaderAbilities.Innate(leader.TypeId, book.InnateAbilities), book.Rules.Modifiers);
+            Taken(book, leader), D2.Rules.Units.LeaderAbilities.Innate(leader.TypeId, book.InnateAbilities), book.Rules.Modifiers);
     }
 
     /// <summary>Pick a skill for this stack's lord. The lord gains the skill's modifier; a
@@ -180,7 +180,7 @@ public sealed partial class GameSession
         // SkillOffer.
         var pick = SkillChoice.ByPlayer(book.LeaderUpgrades, player.LordId, (int)leader.Level, stack.UpgradeCount,
             Taken(book, leader), modifId, book.Vars.LeaderMaxAbilities,
-            LeaderAbilities.Innate(leader.TypeId, book.InnateAbilities),
+            D2.Rules.Units.LeaderAbilities.Innate(leader.TypeId, book.InnateAbilities),
             book.Rules.Modifiers);
         if (pick.Refusal != SkillRefusal.None) return pick.Refusal;
 

@@ -225,7 +225,7 @@ public sealed class UiScreenState
     /// <summary>
     /// Задаёт счётчик целиком: число вариантов и выбранный.
     /// </summary>
-    public void SetSpin(string id, int options, int selected)
+    public void SetSpin(string id, int options, int selected = 0)
     {
         var s = Spin(id);
         s.Options = Math.Max(0, options);
