@@ -46,7 +46,7 @@ public static class MenuLogic
         }, element => context.Setup.Saga = element == "BTN_NEW_TOURNEMENT"),
         "DLG_NEW_CUSTOM_TOURNEMENT" => new CustomCampaignLogic(context),
         "DLG_OPTIONS" => new Data.Map.MapOptionsLogic(context.Settings,
-            settings => { context.Settings = settings; context.SettingsChanged?.Invoke(settings); }, context.Text),
+            settings => { context.Settings = settings; context.SettingsChanged?.Invoke(settings); }, context.Text, inGame: false),
         "DLG_CREDITS" => new CreditsLogic(),
         "DLG_CINEMATIC" => new CinematicLogic(TakeCinematic(context)),
         _ => null,
