@@ -122,11 +122,11 @@ public static class Diplomacy
     }
 
     /// <summary>
-    /// The consequence of a noble theft: only against a delusion or a hero of a playable race,
+    /// The consequence of a noble theft: only against a city or a hero (stack) of a playable race,
     /// and only on success (THIEF_UseAbilities).
     /// </summary>
     public static bool NobleChangesRelations(ThiefTargetKind kind, bool targetPlayable, bool success) =>
-        success && targetPlayable && kind is ThiefTargetKind.Delusion or ThiefTargetKind.Hero;
+        success && targetPlayable && kind is ThiefTargetKind.Fortification or ThiefTargetKind.Stack;
 
     public static RelationsChange NobleAction(
         IReadOnlyList<Relation> relations,

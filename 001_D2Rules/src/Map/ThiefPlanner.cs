@@ -1,7 +1,7 @@
 namespace D2.Rules.Map;
 
 /// <summary>Вид цели вора.</summary>
-public enum ThiefTargetKind { Stack = 0, Fortification = 1, Ruin = 2, Merchant = 3, MageTower = 4, Delusion = 5, Hero = 6 }
+public enum ThiefTargetKind { Stack = 0, Fortification = 1, Ruin = 2, Merchant = 3, MageTower = 4 }
 
 /// <summary>Действие вора.</summary>
 public enum ThiefAction

@@ -274,7 +274,7 @@ public sealed partial class GameSession
         var map = Map;
         // Stacks are checked first, so an id that names both a stack and a site is treated as a
         // hero.
-        if (map.Stacks.ContainsKey(targetId)) return ThiefTargetKind.Hero;
+        if (map.Stacks.ContainsKey(targetId)) return ThiefTargetKind.Stack;
         return map.Sites.FirstOrDefault(s => Same(s.Id, targetId))?.Kind switch
         {
             SiteKind.Capital or SiteKind.Village => ThiefTargetKind.Fortification,

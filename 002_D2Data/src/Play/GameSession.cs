@@ -23,7 +23,7 @@ public sealed partial class GameSession
 
     ITurnObserver? _observer;
 
-    IReadOnlyList<ITurnObserver>? _watchers;
+    IReadOnlyList<ITurnObserver> _watchers = [];
 
     bool _endTurn;
 
