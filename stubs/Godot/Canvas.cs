@@ -59,8 +59,6 @@ public abstract partial class CanvasItem : Node
     public Vector2 GetGlobalMousePosition() => CanvasTransform().AffineInverse() * GetViewport().GetMousePosition();
 
     public Vector2 GetLocalMousePosition() => GetGlobalTransformWithCanvas().AffineInverse() * GetViewport().GetMousePosition();
-
-    public void QueueRedraw() => Draw?.Invoke();
 }
 
 public partial class Node2D : CanvasItem
@@ -101,7 +99,6 @@ public partial class SpriteFrames : Resource
     private readonly Dictionary<string, Anim> _anims = new() { ["default"] = new Anim() };
 
     public void AddAnimation(StringName anim) => _anims[anim!] = new Anim();
-    public bool HasAnimation(StringName anim) => _anims.ContainsKey(anim!);
 
     public void AddFrame(StringName anim, Texture2D texture, float duration = 1f, int atPosition = -1)
     {
@@ -111,7 +108,6 @@ public partial class SpriteFrames : Resource
     }
 
     public void SetAnimationSpeed(StringName anim, double fps) => Get(anim).Speed = fps;
-    public double GetAnimationSpeed(StringName anim) => Get(anim).Speed;
     public void SetAnimationLoop(StringName anim, bool loop) => Get(anim).Loop = loop;
     public int GetFrameCount(StringName anim) => _anims.TryGetValue(anim!, out var a) ? a.Frames.Count : 0;
 
@@ -123,8 +119,7 @@ public partial class AnimatedSprite2D : Node2D
 {
     public SpriteFrames? SpriteFrames { get; set; }
     public string Autoplay { get; set; } = "";
-    public StringName Animation { get; set; } = "default";
-
+    internal StringName Animation { get; private set; } = "default";
     internal bool Playing { get; private set; }
 
     public void Play(StringName? name = null, float customSpeed = 1f, bool fromEnd = false)
@@ -132,10 +127,6 @@ public partial class AnimatedSprite2D : Node2D
         if (name is { IsEmpty: false }) Animation = name;
         Playing = true;
     }
-
-    public void Stop() => Playing = false;
-
-    public bool IsPlaying() => Playing;
 
     private protected override void EnteredTree()
     {
@@ -157,15 +148,13 @@ public partial class Camera2D : Node2D
 
     public Vector2 Offset { get; set; }
     public Vector2 Zoom { get; set; } = Vector2.One;
-    public bool Enabled { get; set; } = true;
+    internal bool Enabled { get; set; } = true;
 
     public void MakeCurrent()
     {
         _wantCurrent = true;
         if (IsInsideTree()) GetViewport().Camera = this;
     }
-
-    public bool IsCurrent() => IsInsideTree() && GetViewport().Camera == this;
 
     /// <summary>No limits or smoothing are set, so the screen centre is the camera's position.</summary>
     public Vector2 GetScreenCenterPosition() => GetGlobalTransform().Origin;
@@ -205,13 +194,25 @@ public partial class Control : CanvasItem
         get => _size;
         set
         {
+            var old = _size;
+            _size = value;
             var min = GetMinimumSize();
-            var size = new Vector2(Math.Max(value.X, min.X), Math.Max(value.Y, min.Y));
-            if (size == _size) return;
-            _size = size;
-            Resized();
+            _size = new Vector2(Math.Max(value.X, min.X), Math.Max(value.Y, min.Y));
+            if (_size != old) Resized();
         }
     }
+
+    /// <summary>Grows the control to its minimum size, as the engine does when that size changes inside the tree.</summary>
+    private protected void Reclamp()
+    {
+        var min = GetMinimumSize();
+        var size = new Vector2(Math.Max(_size.X, min.X), Math.Max(_size.Y, min.Y));
+        if (size == _size) return;
+        _size = size;
+        Resized();
+    }
+
+    private protected override void EnteredTree() => Reclamp();
 
     internal bool Accepted;
 
@@ -244,7 +245,7 @@ public partial class Control : CanvasItem
     public void AddThemeFontSizeOverride(StringName name, int fontSize) => _themeOverrides["font_size/" + name] = fontSize;
 
     internal Variant? ThemeOverride(string kind, string name)
-        => _themeOverrides.TryGetValue(kind + "/" + name, out var v) ? v : null;
+        => _themeOverrides.TryGetValue(kind + "/" + name, out var v) ? v : (Variant?)null;
 
     internal override Transform2D LocalTransform() => new(0f, Scale, 0f, Position);
     internal override void SetLocalOrigin(Vector2 origin) => Position = origin;
@@ -294,6 +295,17 @@ public partial class SubViewportContainer : Container
         if (!_stretch || Size == Vector2.Zero) return;
         var size = new Vector2I((int)(Size.X / Math.Max(1, StretchShrink)), (int)(Size.Y / Math.Max(1, StretchShrink)));
         foreach (var viewport in Viewports()) viewport.Size = size;
+    }
+
+    /// <summary>As in the engine: its viewports update always and pass handled input up to this one's viewport.</summary>
+    private protected override void EnteredTree()
+    {
+        base.EnteredTree();
+        foreach (var viewport in Viewports())
+        {
+            viewport.RenderTargetUpdateMode = IsVisibleInTree() ? SubViewport.UpdateMode.Always : SubViewport.UpdateMode.Disabled;
+            viewport.HandleInputLocally = false;
+        }
     }
 
     internal void Forward(InputEvent @event)

@@ -142,6 +142,16 @@ public static class Input
         lock (Keys) Cursors[shape] = (image, hotspot ?? Vector2.Zero);
     }
 
+    internal static void Reset()
+    {
+        lock (Keys)
+        {
+            Keys.Clear();
+            Buttons.Clear();
+            Cursors.Clear();
+        }
+    }
+
     internal static void Track(InputEvent @event)
     {
         lock (Keys)

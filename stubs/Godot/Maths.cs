@@ -48,6 +48,7 @@ public struct Vector2I : IEquatable<Vector2I>
     public static bool operator ==(Vector2I a, Vector2I b) => a.Equals(b);
     public static bool operator !=(Vector2I a, Vector2I b) => !a.Equals(b);
     public static implicit operator Vector2(Vector2I value) => new(value.X, value.Y);
+    public static explicit operator Vector2I(Vector2 value) => new((int)value.X, (int)value.Y);
 
     public readonly bool Equals(Vector2I other) => X == other.X && Y == other.Y;
     public override readonly bool Equals(object? obj) => obj is Vector2I v && Equals(v);
@@ -69,9 +70,6 @@ public struct Rect2 : IEquatable<Rect2>
         readonly get => Position + Size;
         set => Size = value - Position;
     }
-
-    public readonly bool HasPoint(Vector2 point)
-        => point.X >= Position.X && point.Y >= Position.Y && point.X < Position.X + Size.X && point.Y < Position.Y + Size.Y;
 
     public static bool operator ==(Rect2 a, Rect2 b) => a.Equals(b);
     public static bool operator !=(Rect2 a, Rect2 b) => !a.Equals(b);

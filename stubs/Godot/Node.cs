@@ -74,8 +74,6 @@ public partial class Node : GodotObject
     }
 
     public void SetProcess(bool enable) => Processing = enable;
-    public bool IsProcessing() => Processing;
-    public void SetProcessInput(bool enable) => ProcessingInput = enable;
     public void SetProcessUnhandledInput(bool enable) => ProcessingUnhandledInput = enable;
     public bool IsProcessingUnhandledInput() => ProcessingUnhandledInput;
 
@@ -162,12 +160,19 @@ public partial class Node : GodotObject
         return node as T;
     }
 
-    internal IEnumerable<Node> Subtree()
+    /// <summary>This node and its descendants in tree order.</summary>
+    internal List<Node> Subtree()
     {
-        yield return this;
-        foreach (var child in _children.ToList())
-            foreach (var n in child.Subtree())
-                yield return n;
+        var result = new List<Node>();
+        var stack = new Stack<Node>();
+        stack.Push(this);
+        while (stack.Count > 0)
+        {
+            var node = stack.Pop();
+            result.Add(node);
+            for (int i = node._children.Count - 1; i >= 0; i--) stack.Push(node._children[i]);
+        }
+        return result;
     }
 
     private StringName UniqueName(Node node, string name)
@@ -187,6 +192,13 @@ public partial class Node : GodotObject
 
     internal void EnterAsRoot(SceneTree tree) => SetTree(tree);
 
+    /// <summary>Engine shutdown: every child leaves the tree (last first) before any is freed.</summary>
+    internal void ExitChildren()
+    {
+        foreach (var child in Enumerable.Reverse(_children.ToList()))
+            if (child._tree != null) child.PropagateExitTree();
+    }
+
     private void SetTree(SceneTree tree)
     {
         PropagateEnterTree(tree);
@@ -197,7 +209,7 @@ public partial class Node : GodotObject
     {
         _tree = tree;
         EnteredTree();
-        _EnterTree();
+        SceneTree.Guard(_EnterTree);
         tree.OnNodeAdded(this);
         foreach (var child in _children.ToList())
             if (child._parent == this && child._tree == null) child.PropagateEnterTree(tree);
@@ -214,7 +226,7 @@ public partial class Node : GodotObject
             if (Overrides(nameof(_Process))) Processing = true;
             if (Overrides(nameof(_Input))) ProcessingInput = true;
             if (Overrides(nameof(_UnhandledInput))) ProcessingUnhandledInput = true;
-            _Ready();
+            SceneTree.Guard(_Ready);
         }
     }
 
@@ -222,8 +234,8 @@ public partial class Node : GodotObject
     {
         foreach (var child in Enumerable.Reverse(_children.ToList()))
             if (child._tree != null) child.PropagateExitTree();
-        _ExitTree();
-        TreeExiting?.Invoke();
+        SceneTree.Guard(_ExitTree);
+        SceneTree.Guard(() => TreeExiting?.Invoke());
         ExitingTree();
         var tree = _tree;
         _tree = null;
@@ -240,7 +252,7 @@ public partial class Node : GodotObject
     {
         if (Freed || _freeing) return;
         _freeing = true;
-        _Notification((int)NotificationPredelete);
+        SceneTree.Guard(() => _Notification((int)NotificationPredelete));
         _parent?.RemoveChild(this);
         while (_children.Count > 0)
         {
@@ -298,7 +310,7 @@ public class Tween : RefCounted
         if (_current >= _steps.Count)
         {
             _finished = true;
-            Finished?.Invoke();
+            SceneTree.Guard(() => Finished?.Invoke());
             ResumeAwaiters("finished");
         }
     }

@@ -126,7 +126,7 @@ public sealed class SignalAwaiter : INotifyCompletion
         _completed = true;
         var next = _continuation;
         _continuation = null;
-        next?.Invoke();
+        if (next != null) SceneTree.Guard(next);
     }
 }
 

@@ -57,6 +57,24 @@ public partial class SceneTree : MainLoop
 
     internal static void Defer(Action action) => Deferred.Enqueue(action);
 
+    /// <summary>Runs an engine callback; an exception is printed and the engine goes on, as in the engine.</summary>
+    internal static void Guard(Action action)
+    {
+        try { action(); }
+        catch (Exception e)
+        {
+            GD.PrintErr($"ERROR: {e.GetType().FullName}: {e.Message}");
+            GD.PrintErr($"   at: {e.StackTrace?.Trim()}");
+        }
+    }
+
+    internal static void Reset()
+    {
+        Deferred.Clear();
+        DeleteQueue.Clear();
+        _current = null;
+    }
+
     internal static void QueueDelete(Node node) => DeleteQueue.Enqueue(node);
 
     internal static Tween AddTween(Tween tween)
@@ -90,9 +108,10 @@ public partial class SceneTree : MainLoop
         MainThreadContext.RunPending();
         ResumeAwaiters(SignalName.ProcessFrame);
         FlushDeferred();
-        foreach (var node in Root.Subtree().ToList())
+        var nodes = Root.Subtree();
+        foreach (var node in nodes)
             if (node.Processing && node.IsInsideTree() && !node.Freed)
-                node._Process(delta);
+                Guard(() => node._Process(delta));
         FlushDeferred();
         foreach (var timer in _timers.ToList())
             if (timer.Step(delta)) _timers.Remove(timer);
@@ -102,7 +121,8 @@ public partial class SceneTree : MainLoop
             tween.Step(delta);
             if (tween.Done) _tweens.Remove(tween);
         }
-        foreach (var player in Root.Subtree().OfType<IPlaybackClock>().ToList()) player.Advance(delta);
+        foreach (var node in nodes)
+            if (node is IPlaybackClock player && node.IsInsideTree() && !node.Freed) player.Advance(delta);
         FlushDeferred();
         FlushDeletes();
         return !QuitRequested;
@@ -112,9 +132,9 @@ public partial class SceneTree : MainLoop
     {
         for (int guard = 0; guard < 100_000; guard++)
         {
-            MainThreadContext.RunPending();
-            if (!Deferred.TryDequeue(out var action)) return;
-            action();
+            bool ran = MainThreadContext.RunPending() > 0;
+            if (Deferred.TryDequeue(out var action)) Guard(action);
+            else if (!ran) return;
         }
     }
 
@@ -128,7 +148,9 @@ public partial class SceneTree : MainLoop
     {
         FlushDeferred();
         FlushDeletes();
-        foreach (var child in Enumerable.Reverse(Root.GetChildren().ToList())) child.Free();
+        var children = Root.GetChildren().ToList();
+        Root.ExitChildren();
+        foreach (var child in Enumerable.Reverse(children)) child.Free();
         Root.DetachRoot();
         if (_current == this) _current = null;
     }
@@ -154,13 +176,13 @@ public class SceneTreeTimer : RefCounted
     {
         TimeLeft -= delta;
         if (TimeLeft > 0) return false;
-        Timeout?.Invoke();
+        SceneTree.Guard(() => Timeout?.Invoke());
         ResumeAwaiters("timeout");
         return true;
     }
 }
 
-/// <summary>A repeating timer node (one-shot when <see cref="OneShot"/>); started by Autostart when it enters the tree.</summary>
+/// <summary>A repeating timer node, started by Autostart when it enters the tree.</summary>
 public class Timer : Node
 {
     private double _left;
@@ -168,18 +190,14 @@ public class Timer : Node
 
     public double WaitTime { get; set; } = 1.0;
     public bool Autostart { get; set; }
-    public bool OneShot { get; set; }
 
     public event Action? Timeout;
 
-    public void Start(double timeSec = -1)
+    private void Start()
     {
-        if (timeSec > 0) WaitTime = timeSec;
         _left = WaitTime;
         _running = true;
     }
-
-    public void Stop() => _running = false;
 
     private protected override void EnteredTree()
     {
@@ -191,9 +209,8 @@ public class Timer : Node
         if (!_running) return;
         _left -= delta;
         if (_left > 0) return;
-        if (OneShot) _running = false;
-        else _left += Math.Max(WaitTime, 1e-6);
-        Timeout?.Invoke();
+        _left += Math.Max(WaitTime, 1e-6);
+        SceneTree.Guard(() => Timeout?.Invoke());
         ResumeAwaiters("timeout");
     }
 }
@@ -233,9 +250,15 @@ internal sealed class MainThreadContext : SynchronizationContext
 
     public override SynchronizationContext CreateCopy() => this;
 
-    internal static void RunPending()
+    /// <returns>How many continuations ran.</returns>
+    internal static int RunPending()
     {
-        int n = Pending.Count;
-        while (n-- > 0 && Pending.TryDequeue(out var item)) item.Item1(item.Item2);
+        int n = Pending.Count, ran = 0;
+        while (n-- > 0 && Pending.TryDequeue(out var item))
+        {
+            SceneTree.Guard(() => item.Item1(item.Item2));
+            ran++;
+        }
+        return ran;
     }
 }

@@ -41,12 +41,9 @@ public readonly struct Variant : IEquatable<Variant>
     public static implicit operator Variant(long from) => new(from);
     public static implicit operator Variant(float from) => new((double)from);
     public static implicit operator Variant(double from) => new(from);
-    public static implicit operator Variant(bool from) => new(from);
     public static implicit operator Variant(Vector2 from) => new(from);
-    public static implicit operator Variant(Vector2I from) => new(from);
-    public static implicit operator Variant(Color from) => new(from);
     public static implicit operator Variant(Rid from) => new(from);
-    public static implicit operator Variant(StringName from) => new(from);
+    public static implicit operator Variant(Color from) => new(from);
     public static implicit operator Variant(GodotObject from) => new(from);
     public static implicit operator Variant(Collections.Array from) => new(from);
     public static implicit operator Variant(Collections.Dictionary from) => new(from);
@@ -56,10 +53,9 @@ public readonly struct Variant : IEquatable<Variant>
     public static explicit operator long(Variant from) => from.AsInt64();
     public static explicit operator float(Variant from) => from.AsSingle();
     public static explicit operator double(Variant from) => from.AsDouble();
-    public static explicit operator bool(Variant from) => from.AsBool();
     public static explicit operator Vector2(Variant from) => from.AsVector2();
 
-    public bool AsBool() => Obj switch { bool b => b, long l => l != 0, double d => d != 0, _ => Obj is not null };
+    internal bool AsBool() => Obj switch { bool b => b, long l => l != 0, double d => d != 0, _ => Obj is not null };
 
     public string AsString() => Obj switch
     {
@@ -72,7 +68,7 @@ public readonly struct Variant : IEquatable<Variant>
     };
 
     public int AsInt32() => (int)AsInt64();
-    public long AsInt64() => Obj switch
+    internal long AsInt64() => Obj switch
     {
         long l => l,
         double d => (long)d,
@@ -81,7 +77,7 @@ public readonly struct Variant : IEquatable<Variant>
         _ => 0,
     };
     public float AsSingle() => (float)AsDouble();
-    public double AsDouble() => Obj switch
+    internal double AsDouble() => Obj switch
     {
         double d => d,
         long l => l,
@@ -91,7 +87,6 @@ public readonly struct Variant : IEquatable<Variant>
     };
     public Vector2 AsVector2() => Obj switch { Vector2 v => v, Vector2I v => v, _ => default };
     public Rid AsRid() => Obj is Rid r ? r : default;
-    public GodotObject? AsGodotObject() => Obj as GodotObject;
 
     public bool Equals(Variant other) => Equals(Obj, other.Obj);
     public override bool Equals(object? obj) => obj is Variant v && Equals(v);

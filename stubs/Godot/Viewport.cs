@@ -36,8 +36,16 @@ public abstract partial class Viewport : Node
     public Vector2 GetMousePosition() => _mouse;
     public ViewportTexture GetTexture() => new(this);
 
-    public void SetInputAsHandled() => _handled = true;
-    public bool IsInputHandled() => _handled;
+    /// <summary>A viewport that doesn't handle input locally (one in a SubViewportContainer) marks its parent's event.</summary>
+    public void SetInputAsHandled() => InputOwner()._handled = true;
+    public bool IsInputHandled() => InputOwner()._handled;
+
+    private Viewport InputOwner()
+    {
+        Viewport vp = this;
+        while (!vp.HandleInputLocally && vp.GetParent()?.GetViewport() is { } parent) vp = parent;
+        return vp;
+    }
 
     private protected void OnSizeChanged()
     {
@@ -65,19 +73,19 @@ public abstract partial class Viewport : Node
         if (@event is InputEventMouseButton { Pressed: true } down && !IsWheel(down)) _buttons.Add(down.ButtonIndex);
         else if (@event is InputEventMouseButton up) _buttons.Remove(up.ButtonIndex);
         var nodes = OwnNodes().ToList();
-        for (int i = nodes.Count - 1; i >= 0 && !_handled; i--)
+        for (int i = nodes.Count - 1; i >= 0 && !IsInputHandled(); i--)
         {
             var node = nodes[i];
             if (node.Freed || !node.IsInsideTree()) continue;
-            if (node.ProcessingInput) node._Input(@event);
-            if (!_handled && node is SubViewportContainer box && @event is not InputEventMouse && box.IsVisibleInTree())
+            if (node.ProcessingInput) SceneTree.Guard(() => node._Input(@event));
+            if (!IsInputHandled() && node is SubViewportContainer box && @event is not InputEventMouse && box.IsVisibleInTree())
                 box.Forward(@event);
         }
-        if (!_handled) GuiInput(@event);
-        for (int i = nodes.Count - 1; i >= 0 && !_handled; i--)
+        if (!IsInputHandled()) GuiInput(@event);
+        for (int i = nodes.Count - 1; i >= 0 && !IsInputHandled(); i--)
         {
             var node = nodes[i];
-            if (!node.Freed && node.IsInsideTree() && node.ProcessingUnhandledInput) node._UnhandledInput(@event);
+            if (!node.Freed && node.IsInsideTree() && node.ProcessingUnhandledInput) SceneTree.Guard(() => node._UnhandledInput(@event));
         }
     }
 
@@ -123,14 +131,15 @@ public abstract partial class Viewport : Node
                 if (control.MouseFilter != Control.MouseFilterEnum.Ignore)
                 {
                     control.Accepted = false;
-                    control._GuiInput(local);
-                    if (control.Accepted) _handled = true;
-                    if (!_handled && control is SubViewportContainer box) box.Forward(local);
+                    var ev = local;
+                    SceneTree.Guard(() => control._GuiInput(ev));
+                    if (control.Accepted) SetInputAsHandled();
+                    if (!IsInputHandled() && control is SubViewportContainer box) box.Forward(local);
                 }
-                if (_handled || !control.IsInsideTree()) break;
+                if (IsInputHandled() || !control.IsInsideTree()) break;
                 if (control.MouseFilter == Control.MouseFilterEnum.Stop && !(button != null && IsWheel(button)))
                 {
-                    _handled = true;
+                    SetInputAsHandled();
                     break;
                 }
             }
