@@ -19,7 +19,7 @@ public partial class AnimTest : AnimatedSprite2D
 
         var frames = new SpriteFrames();
         frames.AddAnimation("idle");
-        frames.SetAnimationLoopMode("idle", SpriteFrames.LoopMode.Linear);
+        frames.SetAnimationLoop("idle", true);
         frames.SetAnimationSpeed("idle", 10);
 
         // A missing anims root and a missing IDLEA1A folder both yield zero frames and end in the

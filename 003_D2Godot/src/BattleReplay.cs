@@ -75,7 +75,7 @@ namespace D2.Godot
                 return;
             }
             // The timer is created only with --show, so a headless run never steps turns.
-            var timer = new Timer { WaitTime = TurnSeconds, Autostart = true };
+            var timer = new global::Godot.Timer { WaitTime = TurnSeconds, Autostart = true };
             timer.Timeout += Advance;
             AddChild(timer);
         }
@@ -181,7 +181,7 @@ namespace D2.Godot
 
             var frames = new SpriteFrames();
             frames.AddAnimation("idle");
-            frames.SetAnimationLoopMode("idle", SpriteFrames.LoopMode.Loop);
+            frames.SetAnimationLoop("idle", true);
             frames.SetAnimationSpeed("idle", 10);
             Rect2I rect = default;
             foreach (var path in paths)
@@ -229,7 +229,7 @@ namespace D2.Godot
         }
 
         private static string GameDir() =>
-            Environment.GetEnvironmentVariable("D2_GAME_DIR")
+            System.Environment.GetEnvironmentVariable("D2_GAME_DIR")
             ?? GameData.FromRoot(Path.Combine("..", "disciples-modding", "game-pristine"));
 
         private static string ResolvePath(string path) => GameData.FromProject(path);

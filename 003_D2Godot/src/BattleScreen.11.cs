@@ -24,12 +24,12 @@ public partial class BattleScreen : Node
         int trollPortraits = _field.PanelUnits.Count(p => p == troll.Id);
         // Slot ^ 1 flips the lowest bit, pairing slots 0/1, 2/3 and 4/5, so slot 3 gives 2. That
         // is the cell of the big unit's other half.
-        var trollHalf = UnitAt(pk(_scene.PanelSlot(troll.Attacker, troll.Slot ^ 1, false)), false);
-        int? onTroll = SummonCellAt(pk(_scene.PanelSlot(troll.Attacker, troll.Slot ^ 1, false)), cells);
+        var trollHalf = UnitAt(Center(_scene.PanelSlot(troll.Attacker, troll.Slot ^ 1, false)), false);
+        int? onTroll = SummonCellAt(Center(_scene.PanelSlot(troll.Attacker, troll.Slot ^ 1, false)), cells);
         // The -1 default means no summon cell lies outside the troll. Then panel stays null, no
         // attack is made and the log shows "-".
         int free = cells.FirstOrDefault(c => !troll.Covers(c), -1);
-        int? panel = free >= 0 ? SummonCellAt(pk(_scene.PanelSlot(summoner.Attacker, free, false)), cells) : null;
+        int? panel = free >= 0 ? SummonCellAt(Center(_scene.PanelSlot(summoner.Attacker, free, false)), cells) : null;
         // The count is taken before the click, so the difference is what this summon added.
         int before = _session.State.Units.Count(u => u.Summoned);
         if (panel is int cell)

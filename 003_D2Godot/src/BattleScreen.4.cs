@@ -125,8 +125,6 @@ public partial class BattleScreen : Node
         return $"{me.Id}:ходов={ids.Count}:последний={(ids.Count > 0 && ids[^1] == me.Id ? 1 : 0)}:повтор={repeat}";
     }
 
-    private static Vector2 Center(UiRect r) => new(r.X + r.Width / 2f, r.Y + r.Height / 2f);
-
     private void ShowItem(BattleItemUse use)
     {
         var end = ItemStep(use, 0);

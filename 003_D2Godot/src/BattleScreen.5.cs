@@ -302,8 +302,7 @@ public partial class BattleScreen : Node
 
         lines.Add(SidesLine(role + "_ход", mover));
 
-        Pointer(Center(target.Type.SizeSmall ? _scene.Slot(target.Attacker, target.Slot)
-          : _scene.BigSlot(target.Attacker, target.Slot, allied: false)));
+        Pointer(Centre(target));
         lines.Add(SidesLine(role + "_мышь", mover));
 
         StrikeNotes before = StrikeNotes.Before(_session.State, mover);
@@ -372,7 +371,7 @@ public partial class BattleScreen : Node
         return delay is { } works ? works + AnimFrameMs / 1000 : null;
       } : DeathAfter;
       Queue(action[0].Unit, BattleSoundPlan.Of(action, _session.State.Unit, GameSound.Units, _soundRandom.Next,
-        actorType: actorType, withCasterEffect: casterEffect, itemStep: itemStep, deathAfter: deathAfter));
+        actorType: actorType, casterEffect: casterEffect, itemStep: itemStep, deathAfter: deathAfter));
     }
   }
 
@@ -468,7 +467,7 @@ public partial class BattleScreen : Node
         await SynthOrder();
         break;
       case "A2":
-        await SynthSummonRevive(WaitFor, UnitById, Rounds);
+        await SynthSummonAndRevive(UnitById, WaitFor, Rounds);
         await SynthDrain(WaitFor);
         break;
       case "A3":
@@ -484,7 +483,7 @@ public partial class BattleScreen : Node
         await SynthItems(WaitFor, Rounds);
         break;
       case "B1":
-        await SynthBigSummon(WaitFor, Rounds);
+        await SynthSummonBesideBig(WaitFor, Rounds);
         break;
       case "F":
         await SynthFaces();

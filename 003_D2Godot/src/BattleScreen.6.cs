@@ -63,14 +63,14 @@ public partial class BattleScreen : Node
             GD.Print("battle synth A1 cure нет_хода");
             return;
         }
-        string IconsOf() => string.Join("+", D2.Data.Gfx.BattlePanel.Icons(knight, !knight.Type.SizeSmall, _field!.Marks, false).Select(i => i.Icon));
+        string IconsOf() => string.Join("+", D2.Data.Gfx.BattlePanel.Icons(knight, !knight.Type.SizeSmall, _field!.Marks, false, 0).Select(i => i.Texture));
         var before = IconsOf();
-        var tintBefore = D2.Data.Gfx.BattlePanel.Tint(knight).Tint;
+        var tintBefore = D2.Data.Gfx.BattlePanel.Tint(knight).Whole;
         _session.Attack(knight);
         var after = IconsOf();
         GD.Print($"battle synth A1 cure {a.Id}→{knight.Id} значки_до={before} значки_после={(after.Length > 0 ? after : "-")} " +
             $"яд_до={(before.Contains("FIPOISON", StringComparison.Ordinal) ? 1 : 0)} яд_после={(after.Contains("FIPOISON", StringComparison.Ordinal) ? 1 : 0)} " +
-            $"подкраска_до={tintBefore} подкраска_после={D2.Data.Gfx.BattlePanel.Tint(knight).Tint} hp={knight.Hp}");
+            $"подкраска_до={tintBefore} подкраска_после={D2.Data.Gfx.BattlePanel.Tint(knight).Whole} hp={knight.Hp}");
         Refresh();
     }
 
@@ -213,9 +213,9 @@ public partial class BattleScreen : Node
         StartItemDrag(heal);
         // Hovering over each target in turn records the marks shown under a living unit and then
         // under the fallen one. The drag is cancelled before the real drop.
-        DragOver(_session.ItemTargets(heal).IndexOf(living));
+        DragOver(_session.ItemTargets(heal).ToList().IndexOf(living));
         int underLiving = _field!.HoverMarks;
-        DragOver(_session.ItemTargets(heal).IndexOf(fallen));
+        DragOver(_session.ItemTargets(heal).ToList().IndexOf(fallen));
         int underBones = _field.HoverMarks;
         CancelItemDrag();
         // Павший пишется поверх поля, отпустить — на его портрет, и применить должны именно его.
@@ -284,7 +284,7 @@ public partial class BattleScreen : Node
     {
         int gaps = 0;
         int merged = 0;
-        var flashes = _field!.FlashTimes.Where(f => f.Side == "target").ToList();
+        var flashes = _field!.FlashTimes.Where(f => f.Src == "target").ToList();
         for (int i = 1; i < flashes.Count; i++)
         {
             if (flashes[i].Face is not (BattleFace.Hit or BattleFace.Hurt or BattleFace.Miss))

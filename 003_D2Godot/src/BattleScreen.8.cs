@@ -32,7 +32,7 @@ public partial class BattleScreen : Node
     public int Speed { get; set; } = new MapSettings().BattleSpeed;
     public bool BattleAnim { get; set; } = true;
     public Func<string, string, string?> OwnName { get; set; } = (_, _) => null;
-    public List<(int Slot, int Who, double Seconds)> TickOrder { get; } = [];
+    public List<(int Index, int Action, double At)> TickOrder { get; } = [];
     private Vector2 _host = new(800f, 600f);
     private IReadOnlyDictionary<string, string> _strings = new Dictionary<string, string>();
     private readonly Dictionary<string, Dictionary<int, string>> _tables = new(StringComparer.OrdinalIgnoreCase);
@@ -129,4 +129,7 @@ public partial class BattleScreen : Node
     {
         return new Vector2(r.X + r.Width / 2f, r.Y + r.Height / 2f);
     }
+
+    private Vector2 Centre(BattleUnit u) =>
+        Center(u.Type.SizeSmall ? _scene.Slot(u.Attacker, u.Slot) : _scene.BigSlot(u.Attacker, u.Slot));
 }

@@ -10,7 +10,7 @@ namespace D2.Godot;
 
 public partial class BattleScreen : Node
 {
-    private async Task ResolveAsk()
+    private async Task CheckInterface()
     {
         while (!_session.Finished && !_session.WaitsPlayer) _session.AiStep();
         Refresh();

@@ -65,14 +65,7 @@ public partial class BattleScreen : Node
     int _dotsHeard; 
     int _itemSummons; 
     Dictionary<string, int>? _synthHp; 
-    string _place = null!;
-    Vector2 _host;
-    IReadOnlyDictionary<string, string> _strings = null!;
-    readonly Dictionary<string, Dictionary<int, string>> _tables = new();
-    readonly Dictionary<string, int> _xpBefore = new();
 
-    public bool CanClose { get; }
-    public bool PaperdollShown { get; }
     bool AwaitsHuman => !_playing && !_session.Finished && _session.WaitsPlayer;
     public event System.Action? Closed;
     public BattleState? Prepared { get; set; }
@@ -162,7 +155,7 @@ public partial class BattleScreen : Node
                 $"предметы_нап={Items(state, true)} предметы_защ={Items(state, false)} значков={_field.ItemIcons} " +
                 $"у_ходящего={(BattleScene.ShownItems(_session.Current, HumanTurn)).Count()} " +
                 $"подпись={(_field.BigTextLines.FirstOrDefault() ?? "-").Replace(' ', '_')} имена={Names(state)}");
-            if (Standalone && args.Contains("--check")) Failures.Run(this, () => RunCheck(MapSource.Arg(args, "--shot")), "BattleScreen.RunCheck");
+            if (Standalone && args.Contains("--check")) Failures.Run(this, () => Demo(MapSource.Arg(args, "--shot")), "BattleScreen.Demo");
         }
         catch (System.Exception error) when (error is IOException or InvalidDataException or FormatException or InvalidOperationException)
         {

@@ -889,7 +889,7 @@ public partial class BattleView : Node2D
         {
             // A big face's meter moves under the face and spans 150 pixels instead of the slot's
             // width.
-            slot.X = faceX;
+            slot = slot with { X = faceX };
         }
         var x = big ? 150 : slot.Width;
         if (big && UiAssetImage("SPLITLRG_BATTLE") is { } plate)

@@ -55,7 +55,7 @@ public partial class BenchScene : Node
             // In low-processor-usage mode Godot sleeps between frames. Zero removes that sleep, so
             // it doesn't end up inside the frame timings.
             OS.LowProcessorUsageModeSleepUsec = 0;
-            string? env = Environment.GetEnvironmentVariable("D2_CORPUS_DIR");
+            string? env = System.Environment.GetEnvironmentVariable("D2_CORPUS_DIR");
             _corpus = env is { Length: > 0 } ? env : Path.GetFullPath(Path.Combine(ProjectSettings.GlobalizePath("res://"), "..", "corpus"));
             // Waits one frame so that every case adds its nodes to a tree that has already
             // processed once, not from inside _Ready.
@@ -109,7 +109,7 @@ public partial class BenchScene : Node
         cases.Add(new SceneCase("ground_compose_view_t48", () => ComposeView(t48)));
         cases.Add(new SceneCase("ai_turn_view_t48", () => AiTurnOnView(t48)));
         cases.Add(new SceneCase("ai_turn_logic_t48", () => AiTurnLogic(t48)));
-        string? save = Environment.GetEnvironmentVariable("D2_BENCH_SAVE");
+        string? save = System.Environment.GetEnvironmentVariable("D2_BENCH_SAVE");
         if (save is { Length: > 0 })
             cases.Add(new SceneCase("ai_turn_shown_save", () => AiTurnShown(save)));
         cases.AddRange(BattleCases());

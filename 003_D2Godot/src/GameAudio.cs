@@ -561,8 +561,7 @@ public partial class GameAudio : Node
         player.VolumeDb = Db(_fxVolume * Math.Clamp(volume, 0, 1));
         player.Play();
         Traced(player, name, archive, percent, Center, false, Via(archive));
-        GD.Print(FormattableString.Invariant($"fx {archive}/{name} "
-                 + $"с={duration:0.###}"));
+        GD.Print(FormattableString.Invariant($"fx {archive}/{name} с={duration:0.###}"));
         return duration;
     }
 

@@ -21,21 +21,21 @@ public static class GfxBlending
     {
         // Each call resets all three properties, so an item reused with another mode drops earlier
         // alpha, material and hiding.
-        item.Modulate = blend == GfxBlend.HalfBlends ? new Color(1, 1, 1, HalfAlpha) : Colors.White;
+        item.Modulate = blend == GfxBlend.Half ? new Color(1, 1, 1, HalfAlpha) : Colors.White;
         item.Material = blend switch
         {
-            GfxBlend.Adds => AddMaterial,
-            GfxBlend.Subtracts => SubtractMaterial,
+            GfxBlend.Add => AddMaterial,
+            GfxBlend.Subtract => SubtractMaterial,
             _ => null,
         };
-        item.Visible = blend != GfxBlend.Hides;
+        item.Visible = blend != GfxBlend.Hidden;
     }
 
     /// <summary>what a sprite draws with — explicit blending wins, a shadow half-blends</summary>
     public static GfxBlend Of(MapSprite s, GfxAssets gfx)
     {
         var blend = gfx.BlendOf(s.Archive, s.Name, s.Anim);
-        // Only a shadow with no explicit mode half-blends; a shadow marked Adds keeps Adds.
-        return (s.Shadow && blend == GfxBlend.Normal) ? GfxBlend.HalfBlends : blend;
+        // Only a shadow with no explicit mode half-blends; a shadow marked Add keeps Add.
+        return (s.Shadow && blend == GfxBlend.Opaque) ? GfxBlend.Half : blend;
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using D2.Data.Gfx;
 using D2.Data.Import;
 using Godot;
 

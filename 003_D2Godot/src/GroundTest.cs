@@ -13,7 +13,7 @@ namespace D2.Godot;
 
 /// <summary>
 /// Composes a whole map's ground with the shared C# <see cref="GroundComposer"/>, a function of
-/// cells and the map seed fed by a <see cref="GfxCatalog"/>-backed <c>IGroundArt</c>
+/// cells and the map seed fed by a <see cref="GfxAssets"/>-backed <c>IGroundArt</c>
 /// (<see cref="GroundArt"/>), and turns the result into one engine <see cref="Image"/>.
 ///
 /// Prints one summary line (ground types, image size, painted coverage, magenta pass-through
@@ -81,39 +81,5 @@ public partial class GroundTest : Node
             GD.PrintErr($"GroundTest: {e.GetType().Name}: {e.Message}");
             GetTree().Quit(1);
         }
-    }
-
-    /// <summary>
-    /// Sources the ground art out of the data library's catalog, falling back to companion files
-    /// under the graphics root where the catalog has none.
-    /// </summary>
-    private sealed class GroundArt : IGroundArt
-    {
-        private readonly GfxCatalog _gfx;
-        private readonly string _gfxRoot;
-
-        public GroundArt(GfxCatalog gfx, string gfxRoot)
-        {
-            _gfx = gfx;
-            _gfxRoot = gfxRoot;
-        }
-
-        /// <summary>
-        /// The catalog entry wins. Otherwise the companion WIN file under the graphics root is
-        /// parsed.
-        /// </summary>
-        public GfxWin? Win(string stem) =>
-            _gfx.Win($"ART/{stem}.WIN") ?? WinCompanion.Parse(GfxTile.SourceBytes(_gfxRoot, "WIN", stem));
-
-        public GfxTile? Tile(string stem) => GfxTile.Lenient(GameData.Library, _gfx, _gfxRoot, stem, GameData.AllowFormatCompanions);
-
-        /// <summary>
-        /// Image, Arrangement and Pal have no companion fallback and come from the catalog alone.
-        /// </summary>
-        public byte[]? Image(string stem) => _gfx.Bltz($"TERR/{stem}.BLTZ");
-
-        public byte[]? Arrangement(string stem) => _gfx.Wrp($"TERR/{stem}.WRP");
-
-        public byte[]? Pal(string stem) => _gfx.Pal($"ART/TERR/{stem}.PAL");
     }
 }

@@ -636,7 +636,7 @@ public partial class MapObjects : Node2D
     }
 
     /// <summary>Worker threads for warming the later animation frames.</summary>
-    static readonly int WarmThreads = Math.Clamp(Environment.ProcessorCount / 8, 1, 4);
+    static readonly int WarmThreads = Math.Clamp(System.Environment.ProcessorCount / 8, 1, 4);
 
     /// <summary>
     /// Decode what the sprites name in the order it will be needed rather than file order: each

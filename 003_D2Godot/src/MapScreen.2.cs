@@ -12,7 +12,6 @@ using D2.Data.Ui;
 using D2.Data.Ui.Windows;
 using D2.Rules.Battle;
 using D2.Rules.Map;
-using static D2.Data.Ui.UiControlKinds;
 
 namespace D2.Godot;
 
@@ -165,17 +164,17 @@ public partial class MapScreen : Node
 	{
 		if (_card is null)
 			return "карточка=-";
-		var text = (_card.State.Screen.Elements.Any(e => e.Kind is TXT_INFO) ? "TXT_INFO" : "TXT_NAME");
+		var text = (_card.State.Screen.Elements.Any(e => e.Id == "TXT_INFO") ? "TXT_INFO" : "TXT_NAME");
 		var front = _card.State.TextOf(text) ?? "";
 		// Spaces become underscores so the whole text stays one field of the debug line.
 		front = front.Replace('\n', ' ').Replace(' ', '_');
-		var leader = (_card.State.Screen.Elements.Any(e => e.Kind is ICN_LEADER_SMALL) ? _card.State.Frame("IMG_LEADER") : null) ?? "-";
+		var leader = (_card.State.Screen.Elements.Any(e => e.Id == "ICN_LEADER_SMALL") ? _card.State.Frame("IMG_LEADER") : null) ?? "-";
 		var missing = _card.MissingFrames.Count > 0 ? string.Join(",", _card.MissingFrames) : "-";
-		var pictures = _card.State.Screen.Elements.Where(e => e.Kind is SUB_IMG_ICN_BTN)
-			.Select(e => _card.State.Frame(e.Name)).OfType<string>()
-			.Select(f => (Frame: f, Key: Keys.Split(f))).Where(p => p.Key is not null).ToList();
+		var pictures = _card.State.Screen.Elements.Where(e => e.Id.StartsWith("SUB_IMG_ICN_BTN", StringComparison.Ordinal))
+			.Select(e => _card.State.Frame(e.Id)).OfType<string>()
+			.Select(f => (Frame: f, Key: UiFrameRef.Layers(f))).Where(p => p.Key is not null).ToList();
 		// This counts every element that has a frame, not only the framed pictures.
-		var frame = _card.State.Screen.Elements.Count(e => _card.State.Frame(e.Name) is not null);
+		var frame = _card.State.Screen.Elements.Count(e => _card.State.Frame(e.Id) is not null);
 		var frames = pictures.Count == 0 ? "-" : string.Join(",",
 			pictures.GroupBy(p => p.Key!.Value.Item1).Select(g => $"{g.Key}×{g.Count()}"));
 		return $"карточка={_card.Hosted} текст={(front.Length > 60 ? front[..60] : front)} лидер={leader} нет_кадров={missing} "
@@ -281,7 +280,7 @@ public partial class MapScreen : Node
 			session.EventBattlesOnScreen = true;
 			// --at only applies to maps built from launch arguments.
 			if (Session is null && MapSource.Arg(args, "--at") is { } at)
-				_map.CenterOn(ParseCell(at));
+				_map.CenterOn(MapView.ParseCell(at));
 			else if (StartCell(session, player) is { } start)
 				_map.CenterOn(start);
 			_strings = GameData.Strings(GameData.Language);

@@ -5,7 +5,6 @@ using D2.Data.Game;
 using D2.Data.Menu;
 using D2.Data.Play;
 using D2.Data.Ui;
-using D2.Data.Ui.Map;
 using D2.Data.Ui.Windows;
 using D2.Rules.Battle;
 using D2.Rules.Map;
@@ -337,7 +336,7 @@ public partial class MapScreen : Node
         var playerIsAttacker = _map.Viewer is { } viewer
             && session.Map.Stacks.TryGetValue(state.AttackerGroup, out var attacker)
             && attacker.Owner.Equals(viewer, StringComparison.OrdinalIgnoreCase);
-        ShowMap(hidden: false, appear: false);
+        ShowMap(false, false);
         _battle = new BattleScreen
         {
             Name = "Battle",
@@ -511,9 +510,9 @@ public partial class MapScreen : Node
         if (_map!.AiRunning)
             ShowAiPanels();
         else
-            ShowMap(hidden: false, appear: true);
+            ShowMap(false, true);
         _overlay.SetProcessUnhandledInput(true);
-        WindowSound(screen, enter: true);
+        WindowSound(screen, opened: true);
 
         // Окно новости может нести свой звук.
         if (logic is NoticeLogic { Sound: { } song })

@@ -11,11 +11,7 @@ using D2.Data.Sound;
 using D2.Data.Ui;
 using D2.Data.Ui.Windows;
 using Godot;
-using D2.Rules.Core;
 using D2.Rules.Map;
-using D2.Rules.Play;
-using D2Hex = D2.Data.Hex;
-using DStrings = D2.Data.Strings;
 
 namespace D2.Godot;
 
@@ -738,7 +734,7 @@ public partial class MapScreen : Node
         RestorePanel(old);
         _aimArea?.QueueFree();
         _aimArea = null;
-        _map.ShowLayered(AimChannel);
+        _map.ShowLayered(AimChannel, []);
         _aimView = null;
         Cursor.Show(null);
         ShowMap(_dialogViews.Count == 0, playback: true);

@@ -1,4 +1,3 @@
-using D2.Data.Fs;
 using Godot;
 
 namespace D2.Godot;
@@ -273,19 +272,13 @@ public partial class MapScreen : Node
                     OpenWindow(open.Screen, open.Logic);
                     break;
                 case Data.Ui.Windows.UiFocus focus:
-                    Callable.From(() =>
-                    {
-                        _map.Center(focus.X, focus.Y);
-                        RefreshPlate();
-                        _map.Reload();
-                        PositionOverlays();
-                    }).CallDeferred();
+                    Callable.From(() => FocusStack(focus.StackId)).CallDeferred();
                     break;
                 case Data.Ui.Windows.UiCast cast:
-                    Callable.From(() => StartAim(cast.Spell)).CallDeferred();
+                    Callable.From(() => StartAim(cast.SpellId, cast.StackId, cast.ItemId)).CallDeferred();
                     break;
                 case Data.Ui.Windows.UiDrop drop:
-                    Callable.From(() => StartItemAim(drop.Hero, drop.Item, drop.Name)).CallDeferred();
+                    Callable.From(() => StartDrop(drop.StackId)).CallDeferred();
                     break;
                 case Data.Ui.Windows.UiClose:
                     // Only the window at the top of the stack may close itself; a close request
@@ -388,7 +381,7 @@ public partial class MapScreen : Node
     {
         if (view.DragImage is { } drag)
         {
-            Cursor.ShowWith("IsoCursr", cursor ?? "DEFAULT", drag, view.DragImageKey, throbs: true);
+            Cursor.ShowWith("IsoCursr", cursor ?? "DEFAULT", drag, view.DragImageKey, animated: true);
             return;
         }
         if (cursor is not null) Cursor.Show(cursor);

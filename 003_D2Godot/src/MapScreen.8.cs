@@ -42,7 +42,7 @@ public partial class MapScreen : Node
 #region Windows
     private IReadOnlyList<AimMark> _exchangeMarks = System.Array.Empty<AimMark>();
     private readonly Queue<GiveItemLogic> _givenQueue = new();
-    private readonly Queue<(string, IScreenLogic, string)> _overlayQueue = new();
+    private readonly Queue<(string, IScreenLogic Logic, string)> _overlayQueue = new();
 
     /// Своё сооружение под пару видов площадок.
     private bool IsOwnSite(MapSite f)

@@ -100,7 +100,7 @@ public partial class MapScreen : Node
 	AimView _aimView;
 	AnimatedCursor _cursor;
 	const string AimChannel = "aim";
-	(string, string)? _aimItem;
+	(string Hero, string Item)? _aimItem;
 	const int SpellAreaLayer = 895;
 	const int SpellFogLayer = 1590;
 	UiNavigator _dialogs;
@@ -307,7 +307,7 @@ public partial class MapScreen : Node
 			$"place={_battle.PlaceName} flip={(_battle.Flipped ? 1 : 0)} bg={_battle.BackgroundVariant}");
 		// Deferred so the screen enters the tree first. The null check covers a battle that was
 		// closed before the call ran.
-		if (OS.GetCmdlineUserArgs().Contains("--check")) Callable.From(() => _battle?.AutoFinish(debug: false)).CallDeferred();
+		if (OS.GetCmdlineUserArgs().Contains("--check")) Callable.From(() => _battle?.AutoFinish()).CallDeferred();
 	}
 	/// <summary>Без окна бой просчитывается сразу: так стоит и план, заказанный картой.</summary>
 	static BattleLog AutoLog(MapView.AiBattle request) => request.Resolve?.Invoke();
@@ -408,7 +408,7 @@ public partial class MapScreen : Node
 		ShowCapitalPicture();
 		var pals = CoverPalette();
 		var city = windows.Map.Players[windows.Map.Sites.First(s => s.Id == capitalId).Owner];
-		GD.Print($"capital open {capitalId} слоёв={_capitalView.Counts.Shown} нет={_capitalView.Counts.Hidden} пал_выкл={pals} " +
+		GD.Print($"capital open {capitalId} слоёв={_capitalView.Counts.PanesDrawn} нет={_capitalView.Counts.Missing} пал_выкл={pals} " +
 			$"постройки={string.Join(",", city.Buildings.DefaultIfEmpty("-"))}");
 		ShowMap(_dialogViews.Count == 0, true);
 		SyncPanels();

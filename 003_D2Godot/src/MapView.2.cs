@@ -543,7 +543,7 @@ public partial class MapView : Node2D
 
     private Vector2 Clamp(Vector2 p) => new(Math.Clamp(p.X, _bounds.Position.X, _bounds.End.X), Math.Clamp(p.Y, _bounds.Position.Y, _bounds.End.Y));
 
-    private static (int X, int Y) ParseCell(string text)
+    internal static (int X, int Y) ParseCell(string text)
     {
         var parts = text.Split(',');
         if (parts.Length != 2) throw new FormatException($"--at ждёт x,y, получено «{text}»");

@@ -92,7 +92,7 @@ public partial class MapView : Node2D
         Marks();
         if (today.Count == 0)
         {
-            Session.ActInPlace(stack.Id, _attackTarget is { } attackTarget && Attacks(attackTarget), leg.Charge ?? false);
+            Session.ActInPlace(stack.Id, _attackTarget is { } attackTarget && Attacks(attackTarget), leg.Charge ?? 0);
             _routes.Walked(stack.Id, path, 0, clickedTarget);
             Attack(stack.Id);
             if (!Session.InBattle) RestoreShownPath();
@@ -102,7 +102,7 @@ public partial class MapView : Node2D
         _walk = new Walk(stack, path, [.. today], 0, leg.Fired, -1, leg.Charge, clickedTarget);
         _walkAnim = (Time.GetTicksMsec(), WalkFrames.Item1);
         // The camera scrolls to the stack before the first frame.
-        ScrollThen((stack.X, stack.Y), cheap: true, () => BeginWalk(stack, path, today));
+        ScrollThen((stack.X, stack.Y), onlyIfFar: true, () => BeginWalk(stack, path, today));
     }
 
     private void BeginWalk(MapStack stack, StackPath path, List<PathPoint> today)
@@ -242,7 +242,7 @@ public partial class MapView : Node2D
         bool ok = Viewer is not null && Session.RevealFrom(stackId, to.X, to.Y);
         WalkFog = (WalkFog.Ok + (ok ? 1 : 0), WalkFog.Total + 1);
         if (!ok) return;
-        RefreshGround(fromPlacement: false);
+        RefreshGround();
         Reload(stackId);
     }
 
@@ -265,7 +265,7 @@ public partial class MapView : Node2D
         var before = Session.State.Messages;
         // Without a charge from the plan, the cost is that of Points[steps]. After three steps
         // that is Points[3].Cost, clamped to the last point.
-        Session.MoveStack(w.Stack.Id, to.X, to.Y, Facing(from, to), w.Charge ?? Spent(w.Path, w.Today.Count), w.Fired, w.Today, tracks: false);
+        Session.MoveStack(w.Stack.Id, to.X, to.Y, Facing(from, to), w.Charge ?? Spent(w.Path, w.Today.Count), w.Fired, w.Today);
         GD.Print($"walked {w.Stack.Id} в=({to.X},{to.Y}) событий={w.Fired.Count} туман_по_шагам={WalkFog.Ok}/{WalkFog.Total} "
                  + $"кадров={WalkFrames.Item1} вид_на_отряде={WalkFrames.Item2} "
                  + $"кадр_мс={(WalkTicks.Lower == 0 ? 0 : WalkTicks.Sum / WalkTicks.Lower).ToString("0.#", CultureInfo.InvariantCulture)} "
@@ -274,7 +274,7 @@ public partial class MapView : Node2D
         Session.LeftFort(w.Stack.Id);
         SelectionAfterWalk(before);
         HintEventFog(w.Fired); PlayFogChanges(false);
-        RefreshGround(fromPlacement: false);
+        RefreshGround();
         Reload(null);
         Marks();
         Changed?.Invoke();
@@ -331,7 +331,7 @@ public partial class MapView : Node2D
             if (report.Refused == "город бунтует") FortOpened?.Invoke(target);
             if (report.Refused is null && !IsBag(target))
                 VisitSound(report.Entered && !report.Captured, false);
-            RefreshGround(fromPlacement: false);
+            RefreshGround();
             Reload(null);
             Marks();
             Changed?.Invoke();

@@ -14,8 +14,6 @@ namespace D2.Godot;
 
 public partial class MapView : Node2D
 {
-    string _selected;                                // выбранная колода: её метка и её путь
-
     /// Метки выбора и пути, а под ними — номера дней пути.
     void Marks()
     {

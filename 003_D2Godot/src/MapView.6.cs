@@ -9,24 +9,6 @@ namespace D2.Godot;
 
 public partial class MapView : Node2D
 {
-    volatile GroundChunks _chunks;
-    Rect2 _bounds;
-    string _selected;
-    StackPath _preview;
-    (int X, int Y)? _target;
-    bool _selectionHeld;
-
-    public MapState Map { get; }
-
-    const string Archive = "Midgard";
-    const string WaterAnim = "WATERBKGND1";
-    const int WaterTile = 128;
-    Sprite2D _water;
-    double _waterClock;
-    int _waterFrame;
-    Texture2D[] _waterFrames = System.Array.Empty<Texture2D>();
-    bool _animatedIso;
-
     public bool WaterAnimated => _waterFrames.Length != 0;
 
     public bool AnimatedIso
@@ -107,11 +89,6 @@ public partial class MapView : Node2D
         Marks();
         Changed?.Invoke();
     }
-
-    /// <summary>
-    /// Static, so every view shares it, and entries are never removed.
-    /// </summary>
-    static readonly Dictionary<string, Texture2D> SpellTextures = new();
 
     static Texture2D Texture(string path) =>
         SpellTextures.TryGetValue(path, out var texture)

@@ -41,7 +41,7 @@ public partial class MapView : Node2D
 
     private readonly HashSet<(int, int)> _requested = new();
     private readonly BlockingCollection<((int, int), int)> _queue = new();
-    private readonly ConcurrentQueue<((int, int), RgbaImage, int)> _done = new();
+    private readonly ConcurrentQueue<((int, int) Key, RgbaImage Image, int Age)> _done = new();
     private readonly ConcurrentQueue<Exception> _failed = new();
     private readonly List<Thread> _workers = new();
 
@@ -59,7 +59,7 @@ public partial class MapView : Node2D
 
     private bool _stackSmooth = true;
 
-    private readonly AnimTicker _walkTicker = new(AnimClock.StackWalk(stacks: true));
+    private readonly AnimTicker _walkTicker = new(AnimClock.StackWalk(stackSmoothScroll: true));
     private double _walkLastKeyMs = -1d;
 
     private readonly Dictionary<(int, int), GroundType> _landHeld = new();
@@ -89,7 +89,7 @@ public partial class MapView : Node2D
     private int _spellFrame = -1;
     private float _spellSpeed = 1f;
     private readonly Random _shakeRandom = new();
-    private readonly List<(int, int)> _tombsShown = new();
+    private readonly List<(int x, int y)> _tombsShown = new();
     private readonly Queue<Func<bool>> _effectQueue = new();
     private Texture2D[] _waterFrames = Array.Empty<Texture2D>();
     private bool _animatedIso = true;
@@ -144,7 +144,7 @@ public partial class MapView : Node2D
         }
     }
 
-    private sealed partial class AiHooks(MapView view) : ITurnObserver
+    private sealed partial class AiHooks(MapView bof) : ITurnObserver
     {
         private const int WholeMap = 999;
 
@@ -152,7 +152,7 @@ public partial class MapView : Node2D
         /// Only the AI worker thread pauses for display, and only until cancelled; calls from any
         /// other thread pass through untouched.
         /// </summary>
-        private bool OnWorker => Thread.CurrentThread == view._aiThread && !view._aiCancel;
+        private bool OnWorker => Thread.CurrentThread == bof._aiThread && !bof._aiCancel;
 
         public void PlayerTurn(string playerId)
         {
@@ -166,8 +166,8 @@ public partial class MapView : Node2D
                 return;
             // Counted before the human-owner and fog checks, so this tallies every move made on
             // the worker thread, including ones never shown.
-            view._aiMoves++;
-            GameSession session = view.Session;
+            bof._aiMoves++;
+            GameSession session = bof.Session;
             if (session.State.Info.Humans.Contains(move.Owner, StringComparer.OrdinalIgnoreCase))
                 return;
             // A move is skipped only when every cell is hidden, so one visible cell is enough to

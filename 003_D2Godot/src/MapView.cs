@@ -91,7 +91,7 @@ public partial class MapView : Node2D
 
     private string _selected;
     private StackPath _preview;
-    private (int, int)? _target;
+    private (int X, int Y)? _target;
     private string _attackTarget;
     private Walk _walk;
     private (ulong Start, int Epoch) _walkAnim;
@@ -167,6 +167,7 @@ public partial class MapView : Node2D
     public event Action<BattleState, int, Action> AiBattleEnded;
 
     public bool AiRunning => _aiThread is not null;
+    public bool Walking => _walk is not null;
 
     private void FlushBattleNotes()
     {

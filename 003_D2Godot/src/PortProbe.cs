@@ -32,7 +32,7 @@ public partial class PortProbe : Node
     {
         // Only the exact strings "0" and "1" count. Any other value, including an empty one, falls
         // through to the headless check.
-        var flag = Environment.GetEnvironmentVariable("D2_PORT_PROBE");
+        var flag = System.Environment.GetEnvironmentVariable("D2_PORT_PROBE");
         if (flag == "0") return false;
         return flag == "1" || DisplayServer.GetName() != "headless";
     }
@@ -64,7 +64,7 @@ public partial class PortProbe : Node
         // A video not in the catalogue gets frames -1 and fps 0, so its close entry reports 0
         // frames through.
         long frames = video?.Frames ?? -1; double fps = video?.Fps ?? 0;
-        av.Video("open", name, frames, fps);
+        av.Video("open", name, frames, fps, 0, 0);
         ulong start = Time.GetTicksMsec(); bool closed = false;
         void up()
         {
@@ -112,7 +112,7 @@ public partial class PortProbe : Node
 
     void Start()
     {
-        string? given = Environment.GetEnvironmentVariable("D2_PORT_PROBE_DIR");
+        string? given = System.Environment.GetEnvironmentVariable("D2_PORT_PROBE_DIR");
         // An empty variable counts as unset.
         _dir = given is { Length: > 0 } ? given : ProjectSettings.GlobalizePath("user://probe");
         Directory.CreateDirectory(_dir);

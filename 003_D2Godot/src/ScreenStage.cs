@@ -74,7 +74,7 @@ void fragment() {
     {
         var root = GetTree().Root;
         // Движок масштаба отключен: свой растягивает игру.
-        if (Mode != ScreenScaling.Native || DisplayServer.GetName() != "headless")
+        if (Mode != ScreenScaling.Nearest || DisplayServer.GetName() != "headless")
             root.ContentScaleMode = Window.ContentScaleModeEnum.Disabled;
         // The buffer copies the root window's render settings, so content drawn into it renders as
         // it would in the root.

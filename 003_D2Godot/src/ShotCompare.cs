@@ -85,7 +85,7 @@ public partial class ShotCompare : Node
         }
         if (!synthetic)
             if (Outline(r565) is { } frame565)
-                MapComposite.Draw(shot, frame565, margin + dx - Area.Item1, margin + dy - Area.Item2, GfxBlend.Over, r565,
+                MapComposite.Draw(shot, frame565, margin + dx - Area.Item1, margin + dy - Area.Item2, GfxBlend.Opaque, r565,
                     (owner, OutlineOwner));
 
         ShotMatch match = MapComposite.Score(shot, captured, Area, margin, dx, dy, 1, mask);

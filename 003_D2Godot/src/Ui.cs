@@ -232,3 +232,23 @@ public static class UiArt
         return font.Line > 0 ? font.Line - face.GetHeight(font.Size) : 0;
     }
 }
+
+// Блок строк в рамке: сдвиг сверху по выравниванию и высота.
+public static class UiTextBlock
+{
+    // Сдвиг блока из lines строк по step пикселей в рамке высотой boxHeight; не выше верха рамки.
+    // For example, a 100 px box with 3 lines of 20 gives 0, 20 and 40 for Top, Center and Bottom.
+    public static int Top(int boxHeight, int lines, int step, UiVAlign v)
+    {
+        var free = boxHeight - Height(lines, step);
+        return Math.Max(0, v switch
+        {
+            UiVAlign.Center => free / 2,
+            UiVAlign.Bottom => free,
+            _ => 0,
+        });
+    }
+
+    // Высота блока: строки по шагу.
+    public static int Height(int lines, int step) => Math.Max(0, lines) * step;
+}

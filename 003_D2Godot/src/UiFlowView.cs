@@ -27,7 +27,7 @@ public partial class UiFlowView : Node
     /// <summary>
     /// Placeholder until _Ready builds the navigator from the content flow.
     /// </summary>
-    UiNavigator _nav = new(new UiFlow(), "-", UiPhase.Ready);
+    UiNavigator _nav = new(new UiFlow(), "-", UiPhase.Menu);
     MenuContext? _menu;
     MapScreen? _game;
     string _language = "ru";
@@ -320,14 +320,14 @@ public partial class UiFlowView : Node
                 StringComparison.OrdinalIgnoreCase)) is { } race)
             setup.Race = race.Type;
         _loaded = path;
-        _nav = new UiNavigator(GameData.Content.Flow, Briefing, phase: UiPhase.InputWait);
+        _nav = new UiNavigator(GameData.Content.Flow, Briefing, phase: UiPhase.Game);
         _replacedTop = true;
         PlayBriefingMusic();
         GD.Print($"load briefing save={Path.GetFileName(path).Replace(' ', '_')}"
             + $" scenario={scenario.Id.Replace(' ', '_')}");
         // В проверке — без пробега брифинга, партия начинается сразу.
         if (_scripted && OS.GetCmdlineUserArgs().Contains("--check"))
-            _nav = new UiNavigator(GameData.Content.Flow, GameScreen, phase: UiPhase.InputWait);
+            _nav = new UiNavigator(GameData.Content.Flow, GameScreen, phase: UiPhase.Game);
         return true;
     }
 
@@ -348,7 +348,7 @@ public partial class UiFlowView : Node
         {
             // В проверке случай не пересевается: прогоны повторяемы.
             uint? seed = OS.GetCmdlineUserArgs().Contains("--check")
-                ? null : (uint)Environment.TickCount;
+                ? null : (uint)System.Environment.TickCount;
             GameSession session;
             if (savePath != null)
             {
@@ -486,13 +486,13 @@ public partial class UiFlowView : Node
         setup.Carry = carry;
         GD.Print($"next chapter campaign={run.CampaignId}"
                  + $" chapter={run.Chapter + 1} scenario={setup.Scenario.Id}");
-        _nav = new UiNavigator(GameData.Content.Flow, Briefing, phase: UiPhase.InputWait);
+        _nav = new UiNavigator(GameData.Content.Flow, Briefing, phase: UiPhase.Game);
         _replacedTop = true;
         PlayBriefingMusic();
         // В проверке — без пробега брифинга, партия начинается сразу.
         if (_scripted && OS.GetCmdlineUserArgs().Contains("--check"))
         {
-            _nav = new UiNavigator(GameData.Content.Flow, GameScreen, phase: UiPhase.InputWait);
+            _nav = new UiNavigator(GameData.Content.Flow, GameScreen, phase: UiPhase.Game);
             // In scripted runs _Process stays idle while no load is pending, so nothing else would
             // call Sync. It is deferred because this runs inside the map's event handler.
             Callable.From(Sync).CallDeferred();
@@ -576,11 +576,11 @@ public partial class UiFlowView : Node
         _transitions.Add(t);
         GD.Print($"flow {t.Action} {t.From}.{t.Element ?? "-"} -> {t.Target ?? "-"}"
                  + $" via={t.Via ?? "-"} " + $"phase={t.Phase?.ToString() ?? "-"}" + $" message={t.Message ?? "-"}");
-        if (t.Action is UiFlowAction.Push or UiFlowAction.Replace or UiFlowAction.Pop)
+        if (t.Action is UiFlowAction.Open or UiFlowAction.Goto or UiFlowAction.Close)
             _stale = true;
-        if (t.Action is UiFlowAction.Replace)
+        if (t.Action is UiFlowAction.Goto)
             _replacedTop = true;
-        if (t.Message != null && t.Action is UiFlowAction.Push)
+        if (t.Message != null && t.Action is UiFlowAction.Open)
             _message = t.Message;
         if (t.Target == "DLG_CINEMATIC")
             GameAudio.Of(this).StopMusic(1500);
@@ -765,7 +765,7 @@ public partial class UiFlowView : Node
 
     string? TransitionVideo(UiTransition t)
     {
-        if (t.Target == null || t.Action is not (UiFlowAction.Replace or UiFlowAction.Push)
+        if (t.Target == null || t.Action is not (UiFlowAction.Goto or UiFlowAction.Open)
             || _menu == null)
             return null;
         var code = _menu.Catalog.Races.FirstOrDefault(r
@@ -874,11 +874,11 @@ public partial class UiFlowView : Node
         var videoRef = state.VideoOf(id);
         var video = videoRef != null ? $"{videoRef.Name}#{videoRef.Run}" : "-";
         var element = state.Screen.Elements.FirstOrDefault(e => e.Id == id);
-        if (element?.Kind is UiKind.ListBox or UiKind.TextListBox)
+        if (element?.Kind is UiKind.List or UiKind.TextList)
             items = $"{state.Items(id).Count}@{state.ListSelected(id)}";
         var frame = id == "BACKGROUND"
             ? state.Background.Length > 0 ? state.Background : "-"
-            : element?.Kind is UiKind.Picture or UiKind.Button or UiKind.Toggle
+            : element?.Kind is UiKind.Image or UiKind.Button or UiKind.Toggle
                 ? state.Frame(id) ?? "-"
                 : "-";
         var text = element?.Kind is UiKind.Text or UiKind.Edit or UiKind.Spin

@@ -453,10 +453,10 @@ public partial class UiScreenView : Node2D
             return;
         }
         // The screen id is matched case-insensitively in Load.
-        var id = ArgValue(args, "--screen") ?? "DLG_ACTION_RESULT";
-        var png = ArgValue(args, "--png");
+        var id = MapSource.Arg(args, "--screen") ?? "DLG_ACTION_RESULT";
+        var png = MapSource.Arg(args, "--png");
         var language = GameData.Language;
-        var loaded = Load(id, language, ArgValue(args, "--items"), ArgValue(args, "--state"));
+        var loaded = Load(id, language, MapSource.Arg(args, "--items"), MapSource.Arg(args, "--state"));
         if (loaded == null)
             return;
         var screen = loaded.Screen;
@@ -467,7 +467,7 @@ public partial class UiScreenView : Node2D
         if (args.Contains("--text"))
             DrawTexts(image);
         if (png != null)
-            image.SavePng(ResolvePath(png));
+            image.SavePng(GameData.FromProject(png));
         var (magenta, opaque) = Shares(image);
         GD.Print($"screen={screen.Id} drawn={frames.Count} skipped={skipped.Count} "
             + $"magenta={Num(magenta, "F6")} opaque={Num(opaque, "F4")} lang={language} "
@@ -481,7 +481,7 @@ public partial class UiScreenView : Node2D
             GetTree().Quit(1);
             return;
         }
-        var input = ArgValue(args, "--input");
+        var input = MapSource.Arg(args, "--input");
         // Scripted input switches to manual time.
         ManualTime |= input != null;
         if (input != null && !RunInput(input))
@@ -498,7 +498,7 @@ public partial class UiScreenView : Node2D
     {
         try
         {
-            UiShotState.Load(ResolvePath(path)).ApplyTo(_state);
+            UiShotState.Load(GameData.FromProject(path)).ApplyTo(_state);
             return true;
         }
         catch (Exception e) when (e is IOException or FormatException

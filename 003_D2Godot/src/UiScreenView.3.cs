@@ -76,27 +76,27 @@ public partial class UiScreenView : Node2D
     }
 
     // Позиция узла в прямоуголнике элемента с учётом способа выравнивания
-    // (UiImageAlign). При cover лишнее срезается регионом
+    // (UiImageAlign). При Clip лишнее срезается регионом
     void Fit(Sprite2D sprite, string id, Image image)
     {
         var element = _state.Screen.Elements.First(e => e.Id == id);
         var rect = element.Rect;
-        var align = element.Kind == UiKind.Image ? _state.ImageAlign(id) : UiImageAlign.Contain;
+        var align = element.Kind == UiKind.Image ? _state.ImageAlign(id) : UiImageAlign.Fit;
         var (dx, dy) = UiImagePlacement.Offset(align, rect.Width, rect.Height, image.GetWidth(), image.GetHeight());
         sprite.Position = new Vector2(rect.X + dx, rect.Y + dy) - Origin(_state.Screen);
 
-        if (align == UiImageAlign.Cover && rect.Width > 0 && rect.Height > 0)
+        if (align == UiImageAlign.Clip && rect.Width > 0 && rect.Height > 0)
         {
             sprite.Scale = Vector2.One;
-            // Cover never scales. It crops from the image's top-left only when the image is larger
+            // Clip never scales. It crops from the image's top-left only when the image is larger
             // than the rect in either direction. An 800x600 image in a 640x480 rect keeps 640x480.
             sprite.RegionEnabled = image.GetWidth() > rect.Width || image.GetHeight() > rect.Height;
             sprite.RegionRect = new Rect2(0, 0, Math.Min(image.GetWidth(), rect.Width), Math.Min(image.GetHeight(), rect.Height));
             return;
         }
-        // Only Contain scales, and only when the image is wider than the rect. A narrow but tall
+        // Only Fit scales, and only when the image is wider than the rect. A narrow but tall
         // image stays at scale 1, and a zero-width rect never reaches the division.
-        if (align != UiImageAlign.Contain || rect.Width <= 0 || image.GetWidth() <= rect.Width)
+        if (align != UiImageAlign.Fit || rect.Width <= 0 || image.GetWidth() <= rect.Width)
         {
             sprite.Scale = Vector2.One;
             sprite.RegionEnabled = false;
@@ -126,16 +126,16 @@ public partial class UiScreenView : Node2D
             // Matched ids are removed, and what is left afterwards names nothing on this screen.
             // An element absent from the list gets a count of 0.
             counts.Remove(element.Id, out var count);
-            if (element.Kind == UiKind.Spin) _state.SetSpin(element.Id, count);
-            if (element.Kind is UiKind.List or UiKind.GroupList)
+            if (element.Kind == UiKind.Spin) _state.SetSpin(element.Id, count, 0);
+            if (element.Kind is UiKind.TextList or UiKind.List)
             {
                 int line = 0;
-                if (element.Kind == UiKind.List)
+                if (element.Kind == UiKind.TextList)
                 {
                     var face = _fonts.Resolve(UiTextStyle.Parse(element.List?.Style).Font);
                     // The font's declared Line wins. Without it, the font height is rounded up to
                     // whole pixels.
-                    line = face.Line > 0 ? face.Line : Mathf.CeilToInt(Face(face).GetHeight(face.Size));
+                    line = face.Line > 0 ? face.Line : Mathf.CeilToInt(UiArt.Face(face).GetHeight(face.Size));
                 }
                 _state.SetList(element.Id, count, line);
             }

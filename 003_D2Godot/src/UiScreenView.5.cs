@@ -19,7 +19,7 @@ public partial class UiScreenView : Node2D
     private readonly List<string> _imageless = new();
     private readonly Dictionary<string, TextSlot> _texts = new();
     private readonly Dictionary<string, List<Row>> _rows = new();
-    private readonly Dictionary<string, (VideoStreamPlayer Player, int Was)> _players = new();
+    private readonly Dictionary<string, (VideoStreamPlayer Player, int Run)> _players = new();
     private string _backgroundFrame = "";
     private int _revision = -1;
 
@@ -100,5 +100,4 @@ public partial class UiScreenView : Node2D
         batch.frames.Add(new Frame(id, art, at - batch.origin, frame[0] == '+'));
     }
     private sealed record CardSlot(UiRect Cell, ReferenceRect Mark, Sprite2D Image, Label Text, Sprite2D Overlay);
-    private sealed partial record TextSlot(Label Label, UiTextStyle Style, string Markup, bool Edit);
 }

@@ -46,7 +46,7 @@ public partial class UiScreenView : Node2D {
   }
   void BuildCards(Node2D root, D2.Data.Ui.UiScreen screen) {
     var origin = Origin(screen);
-    foreach (var element in screen.Elements.Where(e => e.Kind == D2.Data.Ui.UiKind.Cards && e.List is { CellWidth: > 0, CellHeight: > 0 })) {
+    foreach (var element in screen.Elements.Where(e => e.Kind == D2.Data.Ui.UiKind.List && e.List is { CellWidth: > 0, CellHeight: > 0 })) {
       var list = element.List!; var pitchX = list.CellWidth + list.GapX; var pitchY = list.CellHeight + list.GapY;
       // The last cell needs no trailing gap, so the gap is added once. For example, width 100,
       // cell 30 and gap 5 give 105 / 35 = 3 columns. There is always at least one column and one
@@ -142,7 +142,7 @@ public partial class UiScreenView : Node2D {
     _backgroundSprite = Sprite(root, "BACKGROUND", background, Vector2I.Zero);
     _backgroundFrame = screen.Background;
     var origin = Origin(screen);
-    var elements = screen.Elements.Where(e => e.Kind is D2.Data.Ui.UiKind.Raster or D2.Data.Ui.UiKind.Frame or D2.Data.Ui.UiKind.Font).ToList();
+    var elements = screen.Elements.Where(e => e.Kind is D2.Data.Ui.UiKind.Image or D2.Data.Ui.UiKind.Button or D2.Data.Ui.UiKind.Toggle).ToList();
     void Build(D2.Data.Ui.UiElement e) {
       var has = byId.TryGetValue(e.Id, out var frame);
       var sprite = Sprite(root, e.Id, has ? frame : null, new Vector2I(e.Rect.X, e.Rect.Y) - origin);
@@ -170,16 +170,16 @@ public partial class UiScreenView : Node2D {
     root.AddChild(sprite); return sprite; }
   void BuildTexts(Node2D root, D2.Data.Ui.UiScreen screen) {
     var origin = Origin(screen);
-    foreach (var element in screen.Elements.Where(e => e.Kind is D2.Data.Ui.UiKind.Label or D2.Data.Ui.UiKind.Edit or D2.Data.Ui.UiKind.Text)) {
-      // Text elements start empty. The others take their string from the table, or "" when it is
+    foreach (var element in screen.Elements.Where(e => e.Kind is D2.Data.Ui.UiKind.Text or D2.Data.Ui.UiKind.Edit)) {
+      // Edit fields start empty. The others take their string from the table, or "" when it is
       // missing.
-      var text = element.Kind == D2.Data.Ui.UiKind.Text ? "" : element.TextId != null && _strings.TryGetValue(element.TextId, out var value) ? value : "";
+      var text = element.Kind == D2.Data.Ui.UiKind.Edit ? "" : element.TextId != null && _strings.TryGetValue(element.TextId, out var value) ? value : "";
       var label = NewLabel(element.Id, element.Rect, origin);
-      // Text elements and list rows never wrap.
-      if (element.Kind == D2.Data.Ui.UiKind.Text) _wrapping.Remove(label);
-      root.AddChild(label); _texts[element.Id] = new TextSlot(label, D2.Data.Ui.UiTextStyle.Parse(element.Style), text, element.Kind == D2.Data.Ui.UiKind.Text);
+      // Edit fields and list rows never wrap.
+      if (element.Kind == D2.Data.Ui.UiKind.Edit) _wrapping.Remove(label);
+      root.AddChild(label); _texts[element.Id] = new TextSlot(label, D2.Data.Ui.UiTextStyle.Parse(element.Style), text, element.Kind == D2.Data.Ui.UiKind.Edit);
     }
-    foreach (var list in screen.Elements.Where(e => e.Kind == D2.Data.Ui.UiKind.List)) {
+    foreach (var list in screen.Elements.Where(e => e.Kind == D2.Data.Ui.UiKind.TextList)) {
       var rowHeight = _state.RowHeight(list.Id);
       // Lists with no positive row height are skipped, which also avoids dividing by zero below.
       if (rowHeight <= 0) continue;

@@ -16,6 +16,10 @@ public sealed partial class UnitCard : IScreenLogic
     private readonly Func<int, string> _source;
     private readonly Func<int, string> _reach;
 
+    // Шаблоны страницы: характеристики (%LEVEL% … %WARD%) и строка действия атаки (%EFFECT% … %TARGETS%).
+    private const string Stats = "X005TA0423";
+    private const string Attack = "X005TA0788";
+
     /// <summary>
     /// The text delegate turns a template key into its text. Source and reach turn codes into
     /// display names.
