@@ -163,10 +163,7 @@ public sealed class GameContent
             if (_fonts is not null) return _fonts;
             // The base fonts file comes from the data folder, not the game data folder that
             // strings and scenarios use.
-            // The fonts step writes no file for a game without font files; then the bundled faces
-            // (UiFonts defaults) stay in use.
-            var own = Path.Combine(_dataDir, "ui", "fonts.json");
-            var fonts = File.Exists(own) ? UiFonts.Load(own) : new UiFonts();
+            var fonts = UiFonts.Load(Path.Combine(_dataDir, "ui", "fonts.json"));
             foreach (var mod in Mods)
             {
                 string file = Path.Combine(mod.Dir, "data", "ui", "fonts.json");

@@ -1,0 +1,226 @@
+// Stand-in generator for the original game's installed folder: the Globals tables, with made-up content.
+namespace GameFolder;
+
+/// <summary>Two playable races (type 0 and 1) and the neutrals, three lords and six units a race.</summary>
+internal static class Tables
+{
+    public const string Race0 = "G000RR0000", Race1 = "G000RR0001", Neutral = "G000RR0004";
+    private const string Empty = "G000000000";
+    private const string Cost = "g{0:0000}:r0000:y0000:e0000:w0000:b0000";
+
+    private static string Gold(int gold) => string.Format(Cost, gold);
+
+    /// <summary>Unit ids of a race: 1-3 leaders (warrior, scout, mage), 4 fighter, 5 archer, 6 guardian.</summary>
+    public static string Unit(int race, int n) => $"G000UU00{race}{n}";
+
+    public static string Lord(int race, int category) => $"G000LR000{race * 3 + category}";
+
+    public static IEnumerable<(string File, Dbf Table)> All()
+    {
+        yield return ("Gattacks.dbf", Attacks());
+        yield return ("Gunits.dbf", Units());
+        yield return ("GVars.dbf", Vars());
+        yield return ("Gimmu.dbf", new Dbf("UNIT_ID:C10 IMMUNITY:N3 IMMUNECAT:N3"));
+        yield return ("GimmuC.dbf", new Dbf("UNIT_ID:C10 IMMUNITY:N3 IMMUNECAT:N3"));
+        yield return ("Gtransf.dbf", new Dbf("ATTACK_ID:C10 TRANSF_ID:C10"));
+        yield return ("GDynUpgr.dbf", new Dbf("UPGRADE_ID:C10 ENROLL_C:C40 HIT_POINT:N5 ARMOR:N5 REGEN:N5 XP_KILLED:N5 XP_NEXT:N5 "
+            + "MOVE:N5 NEGOTIATE:N5 DAMAGE:N5 HEAL:N5 INITIATIVE:N5 POWER:N5")
+            .Row($"UPGRADE_ID=G000UG0001|ENROLL_C={Gold(10)}|HIT_POINT=10|XP_KILLED=5|XP_NEXT=50|DAMAGE=5"));
+        yield return ("Gmodif.dbf", new Dbf("MODIF_ID:C10 SOURCE:N3 DESC_TXT:C10"));
+        yield return ("GmodifL.dbf", new Dbf("BELONGS_TO:C10 TYPE:N3 PERCENT:N5 NUMBER:N5 ABILITY:N3 IMMUNITY:N3 IMMUNECAT:N3 MOVE:N3 IMMUNITYC:N3 IMMUNECATC:N3"));
+        yield return ("GleaUpg.dbf", new Dbf("BELONGS_TO:C10 MODIF_ID:C10 MIN_LEVEL:N3 PRIORITY:N3 NAME_TXT:C10 DESC_TXT:C10"));
+        yield return ("Glord.dbf", Lords());
+        yield return ("Grace.dbf", Races());
+        yield return ("GLabi.dbf", new Dbf("UNIT_ID:C10 L_ABILITY:N3"));
+        yield return ("GItem.dbf", new Dbf("ITEM_ID:C10 ITEM_CAT:N3 NAME_TXT:C10 DESC_TXT:C10 VALUE:C40 MOD_EQUIP:C10 MOD_POTION:C10 "
+            + "HP_POTION:N5 SPELL_ID:C10 CASTING:C40 ATTACK_ID:C10 UNIT_ID:C10"));
+        yield return ("Gspells.dbf", new Dbf("SPELL_ID:C10 CATEGORY:N3 LEVEL:N3 CASTING_C:C40 BUY_C:C40 AREA:N3 MODIF_ID:C10 UNIT_ID:C10 "
+            + "RESTORE_M:N3 DAMAGE_SRC:N3 DAMAGE_QTY:N5 HEAL_QTY:N5 GROUND_CAT:N3 WARD1:C10 WARD2:C10 WARD3:C10 WARD4:C10 AI_CAT:N3 "
+            + "NAME_TXT:C10 DESC_TXT:C10 MODIF_TXT:C10"));
+        yield return ("GAI.dbf", Ai());
+        yield return ("GcityInf.dbf", new Dbf("RACE_ID:C10 SIZE:N3 SCOUT:N3 REGEN_F:N3 PROTECTION:C10 GROWTH:C40 RES_M:N3"));
+        yield return ("Gbuild.dbf", Buildings());
+        yield return ("Gaction.dbf", new Dbf("CATEGORY:N3 CHANCE:N3 NAME_TXT:C10 DESC_TXT:C10"));
+        yield return ("GLmark.dbf", new Dbf("LMARK_ID:C10 NAME_TXT:C10 CX:N3 CY:N3 MOUNTAIN:L1"));
+        yield return ("GMabi.dbf", new Dbf("UNIT_ID:C10 ABILITY:N3"));
+        yield return ("LleadA.dbf", new Dbf("ID:N3 TEXT:C30"));
+        yield return ("LmagItm.dbf", new Dbf("ID:N3 TEXT:C30"));
+        yield return ("LDthAnim.dbf", new Dbf("ID:N3 TEXT:C30").Row("ID=0|TEXT=L_COMMON"));
+        yield return ("LattS.dbf", Names("L_WEAPON", "L_MIND", "L_LIFE", "L_DEATH", "L_FIRE", "L_WATER", "L_EARTH", "L_AIR"));
+        yield return ("LAttR.dbf", new Dbf("ID:N3 TEXT:C30").Row("ID=1|TEXT=L_ALL").Row("ID=2|TEXT=L_ANY").Row("ID=3|TEXT=L_ADJACENT"));
+        yield return ("LattC.dbf", new Dbf("ID:N3 TEXT:C30").Row("ID=1|TEXT=L_DAMAGE"));
+        yield return ("GbuiList.dbf", BuildingLists());
+        yield return ("Tleader.dbf", new Dbf("RACE_ID:C10 SEX_M:L1 TEXT:C40")
+            .Row($"RACE_ID={Race0}|SEX_M=T|TEXT=Aldren").Row($"RACE_ID={Race0}|SEX_M=T|TEXT=Borin")
+            .Row($"RACE_ID={Race0}|SEX_M=F|TEXT=Calla").Row($"RACE_ID={Race1}|SEX_M=T|TEXT=Morvek")
+            .Row($"RACE_ID={Race1}|SEX_M=T|TEXT=Skarn").Row($"RACE_ID={Race1}|SEX_M=F|TEXT=Veyla"));
+        yield return ("GspellR.dbf", new Dbf("LORD_ID:C10 SPELL_ID:C10 RESEARCH:C40"));
+        yield return ("TAiMsg.dbf", new Dbf("RACE_ID:C10 MSG_CAT:N3 TEXT:C200"));
+        yield return ("Tglobal.dbf", Texts());
+    }
+
+    private static Dbf Names(params string[] names)
+    {
+        var t = new Dbf("ID:N3 TEXT:C30");
+        for (int i = 0; i < names.Length; i++) t.Row($"ID={i}|TEXT={names[i]}");
+        return t;
+    }
+
+    private static Dbf Attacks() =>
+        new Dbf("ATT_ID:C10 NAME_TXT:C10 DESC_TXT:C10 INITIATIVE:N3 SOURCE:N3 CLASS:N3 POWER:N3 REACH:N3 QTY_HEAL:N5 QTY_DAM:N5 "
+            + "LEVEL:N3 ALT_ATTACK:C10 INFINITE:L1 QTY_WARDS:N3 WARD1:C10 WARD2:C10 WARD3:C10 WARD4:C10 CRIT_HIT:L1")
+        .Row("ATT_ID=G000AA0001|NAME_TXT=X900TG0101|INITIATIVE=50|SOURCE=0|CLASS=1|POWER=80|REACH=3|QTY_DAM=30|LEVEL=1|INFINITE=F|CRIT_HIT=F")
+        .Row("ATT_ID=G000AA0002|NAME_TXT=X900TG0102|INITIATIVE=60|SOURCE=0|CLASS=1|POWER=75|REACH=2|QTY_DAM=20|LEVEL=1|INFINITE=F|CRIT_HIT=F")
+        .Row("ATT_ID=G000AA0003|NAME_TXT=X900TG0103|INITIATIVE=40|SOURCE=4|CLASS=1|POWER=80|REACH=1|QTY_DAM=25|LEVEL=1|INFINITE=F|CRIT_HIT=F")
+        .Row("ATT_ID=G000AA0004|NAME_TXT=X900TG0104|INITIATIVE=30|SOURCE=0|CLASS=1|POWER=90|REACH=1|QTY_DAM=100|LEVEL=1|INFINITE=F|CRIT_HIT=F");
+
+    private static Dbf Units()
+    {
+        var t = new Dbf("UNIT_ID:C10 UNIT_CAT:N3 LEVEL:N3 PREV_ID:C10 RACE_ID:C10 SUBRACE:N3 BRANCH:N3 SIZE_SMALL:L1 SEX_M:L1 "
+            + "ENROLL_C:C40 ENROLL_B:C10 NAME_TXT:C10 DESC_TXT:C10 ABIL_TXT:C10 ATTACK_ID:C10 ATTACK2_ID:C10 ATCK_TWICE:L1 "
+            + "HIT_POINT:N5 BASE_UNIT:C10 ARMOR:N3 REGEN:N3 REVIVE_C:C40 HEAL_C:C40 TRAINING_C:C40 XP_KILLED:N5 UPGRADE_B:C10 "
+            + "XP_NEXT:N5 MOVE:N3 SCOUT:N3 LIFE_TIME:N3 LEADERSHIP:N3 NEGOTIATE:N3 LEADER_CAT:N3 DYN_UPG1:C10 DYN_UPG_LV:N3 "
+            + "DYN_UPG2:C10 WATER_ONLY:L1 DEATH_ANIM:N3");
+        for (int race = 0; race < 2; race++)
+        {
+            string raceId = race == 0 ? Race0 : Race1, subrace = race == 0 ? "1" : "2";
+            string common = $"LEVEL=1|PREV_ID={Empty}|RACE_ID={raceId}|SUBRACE={subrace}|SEX_M=T|ENROLL_B={Empty}|ATTACK2_ID={Empty}|"
+                + $"ATCK_TWICE=F|BASE_UNIT={Empty}|REGEN=0|REVIVE_C={Gold(50)}|HEAL_C={Gold(1)}|TRAINING_C={Gold(10)}|UPGRADE_B={Empty}|"
+                + $"LIFE_TIME=0|NEGOTIATE=0|DYN_UPG1=G000UG0001|DYN_UPG_LV=10|DYN_UPG2=G000UG0001|WATER_ONLY=F|DEATH_ANIM=0|ABIL_TXT=X900TG0100";
+            (int N, int Cat, int Branch, bool Small, int Gold, string Attack, int Hp, int Armor, int Xp, int Next, int Move, int Scout, int Lead, int LeaderCat)[] rows =
+            [
+                (1, 2, 5, true, 100, "G000AA0001", 150, 0, 40, 150, 20, 4, 3, 1),
+                (2, 2, 5, true, 100, "G000AA0002", 90, 0, 35, 150, 24, 5, 3, 2),
+                (3, 2, 5, true, 100, "G000AA0003", 80, 0, 35, 150, 20, 4, 3, 3),
+                (4, 0, 0, true, 50, "G000AA0001", 120, 0, 20, 80, 0, 0, 0, 0),
+                (5, 0, 1, true, 50, "G000AA0002", 60, 0, 20, 80, 0, 0, 0, 0),
+                (6, 8, 0, false, 0, "G000AA0004", 900, 50, 500, 0, 0, 0, 0, 0),
+            ];
+            foreach (var u in rows)
+            {
+                string id = Unit(race, u.N), text = $"X900TG{race + 2}{u.N:000}";
+                t.Row($"UNIT_ID={id}|UNIT_CAT={u.Cat}|BRANCH={u.Branch}|SIZE_SMALL={(u.Small ? "T" : "F")}|ENROLL_C={Gold(u.Gold)}|"
+                    + $"NAME_TXT={text}|DESC_TXT={text}|ATTACK_ID={u.Attack}|HIT_POINT={u.Hp}|ARMOR={u.Armor}|XP_KILLED={u.Xp}|"
+                    + $"XP_NEXT={u.Next}|MOVE={u.Move}|SCOUT={u.Scout}|LEADERSHIP={u.Lead}|{(u.LeaderCat > 0 ? $"LEADER_CAT={u.LeaderCat}|" : "")}{common}");
+            }
+        }
+        return t;
+    }
+
+    private static Dbf Vars()
+    {
+        string cols = "BAT_INIT BAT_DAMAGE DFENDBONUS BAT_BREAK BAT_BMODIF BATBOOSTD1 BATBOOSTD2 BATBOOSTD3 BATBOOSTD4 BATLOWERD1 "
+            + "BATLOWERD2 BATLOWERI1 BAT_ROUND INCOME_E INCOME_A INCOME_H INCOME_V CRYSTAL_P SELL_RATIO CONST_URG T_CAPITAL T_CITY1 "
+            + "T_CITY2 T_CITY3 T_CITY4 T_CITY5 ROD_RANGE T_CAPTURE REGEN_LWAR WEAPN_MSTR TALIS_CHRG LDRMAXABIL GAIN_SPELL REGEN_RUIN "
+            + "D_PEACE D_WAR D_NEUTRAL D_GOLD D_MK_ALLY D_BK_ALLY D_REF_ALLY D_ATTAK_PC D_ATTAK_SC D_ATTAK_FO D_ROD D_NOBLE MORALE_1 "
+            + "MORALE_2 MORALE_3 MORALE_4 MORALE_5 MORALE_6 POISON_S POISON_C BRIBE STEAL_RACE STEAL_NEUT RIOT_MIN RIOT_MAX RIOT_DMG "
+            + "D_BKA_TURN D_BKA_CHNC GU_RANGE PA_RANGE LO_RANGE SPY_DISCOV SPLPWR_0 SPLPWR_1 SPLPWR_2 SPLPWR_3 SPLPWR_4 BONUS_E "
+            + "BONUS_A BONUS_H BONUS_V PROT_1 PROT_2 PROT_3 PROT_4 PROT_5 PROT_CAP";
+        int[] values =
+        [
+            10, 10, 50, 30, 2, 25, 50, 75, 100, 50, 33, 50, 20, 100, 100, 100, 100, 50, 50, 2, 7, 1,
+            2, 3, 4, 5, 3, 4, 15, 10, 5, 6, 1, 10,
+            50, 20, 10, 5, 20, 30, 5, 10, 20, 10, 10, 5, 10,
+            20, 30, 40, 50, 60, 20, 30, 50, 20, 40, 1, 3, 5,
+            10, 5, 5, 5, 3, 10, 100, 80, 60, 40, 30, 150,
+            100, 75, 50, 10, 20, 30, 40, 50, 60,
+        ];
+        string[] names = cols.Split(' ');
+        if (names.Length != values.Length) throw new InvalidOperationException("GVars: колонок и значений не поровну");
+        // ROD_COST is a price, written like the other banks
+        return new Dbf(string.Join(' ', names.Select(n => n + ":N5")) + " ROD_COST:C40")
+            .Row(string.Join('|', names.Zip(values, (n, v) => $"{n}={v}")) + $"|ROD_COST={Gold(100)}");
+    }
+
+    private static Dbf Lords()
+    {
+        var t = new Dbf("LORD_ID:C10 RACE_ID:C10 CATEGORY:N3 NAME_TXT:C10 DESC_TXT:C10");
+        for (int race = 0; race < 2; race++)
+            for (int cat = 0; cat < 3; cat++)
+                t.Row($"LORD_ID={Lord(race, cat)}|RACE_ID={(race == 0 ? Race0 : Race1)}|CATEGORY={cat}|"
+                    + $"NAME_TXT=X900TG00{race * 3 + cat + 10}|DESC_TXT=X900TG00{race * 3 + cat + 20}");
+        return t;
+    }
+
+    private static Dbf Races()
+    {
+        var t = new Dbf("RACE_ID:C10 RACE_TYPE:N3 NAME_TXT:C10 PLAYABLE:L1 INCOME:C40 SCOUT:N3 REGEN_H:N3 PROTECTION:C10 "
+            + "SOLDIER_1:C10 SOLDIER_2:C10 SOLDIER_3:C10 SOLDIER_4:C10 SOLDIER_5:C10 LEADER_1:C10 LEADER_2:C10 LEADER_3:C10 "
+            + "LEADER_4:C10 NOBLE:C10");
+        for (int race = 0; race < 2; race++)
+            t.Row($"RACE_ID={(race == 0 ? Race0 : Race1)}|RACE_TYPE={race}|NAME_TXT=X900TG000{race + 1}|PLAYABLE=T|INCOME={Gold(100)}|"
+                + $"SCOUT=4|REGEN_H=15|PROTECTION={Unit(race, 6)}|SOLDIER_1={Unit(race, 4)}|SOLDIER_2={Unit(race, 5)}|"
+                + $"SOLDIER_3={Empty}|SOLDIER_4={Empty}|SOLDIER_5={Empty}|LEADER_1={Unit(race, 1)}|LEADER_2={Unit(race, 2)}|"
+                + $"LEADER_3={Unit(race, 3)}|LEADER_4={Empty}|NOBLE={Empty}");
+        t.Row($"RACE_ID={Neutral}|RACE_TYPE=4|NAME_TXT=X900TG0003|PLAYABLE=F|INCOME={Gold(0)}|SCOUT=0|REGEN_H=0|PROTECTION={Empty}|"
+            + $"SOLDIER_1={Empty}|SOLDIER_2={Empty}|SOLDIER_3={Empty}|SOLDIER_4={Empty}|SOLDIER_5={Empty}|LEADER_1={Empty}|"
+            + $"LEADER_2={Empty}|LEADER_3={Empty}|LEADER_4={Empty}|NOBLE={Empty}");
+        return t;
+    }
+
+    private static Dbf Ai()
+    {
+        string cols = "B_ISO B_UNITS B_LEADERS B_CAP B_CITIES HP_STAYMIN HP_HEALMIN D_EASY_M D_AVG_M D_HARD_M D_VHARD_M D_EASY_XP "
+            + "D_AVG_XP D_HARD_XP D_VHARD_XP I_CITIES_N I_CITIES_R I_CITIES_P I_STACKS_N I_STACKS_R I_STACKS_P I_BAGS I_RUINS "
+            + "I_TOWERS I_MERCHANT I_H_UNITS I_H_MERCS I_HEAL I_P_ROD I_A_ROD I_N_CITIES I_N_STACK I_TRAINER PCT_FIGHTR PCT_ROD "
+            + "PCT_THIEF L_MIN L_MAX T_MIN T_MAX R_MIN R_MAX";
+        int[] values = [25, 40, 30, 20, 10, 50, 30, 50, 100, 150, 200, 50, 100, 150, 200,
+            10, 10, 10, 10, 10, 10, 5, 5, 5, 5, 10, 5, 10, 5, 5, 10, 10, 5, 60, 20, 20, 1, 3, 0, 1, 0, 1];
+        string[] names = cols.Split(' ');
+        if (names.Length != values.Length) throw new InvalidOperationException("GAI: колонок и значений не поровну");
+        var t = new Dbf("CATEGORY:N3 " + string.Join(' ', names.Select(n => n + ":N5")));
+        for (int cat = 0; cat < 3; cat++)
+            t.Row($"CATEGORY={cat}|" + string.Join('|', names.Zip(values, (n, v) => $"{n}={v}")));
+        return t;
+    }
+
+    private static Dbf Buildings()
+    {
+        var t = new Dbf("BUILD_ID:C10 CATEGORY:N3 BRANCH:N3 LEVEL:N3 REQUIRED:C10 COST:C40 NAME_TXT:C10 DESC_TXT:C10");
+        for (int race = 0; race < 2; race++)
+        {
+            t.Row($"BUILD_ID=G000BB000{race * 2 + 1}|CATEGORY=0|BRANCH=0|LEVEL=1|REQUIRED={Empty}|COST={Gold(200)}|"
+                + $"NAME_TXT=X900TG00{race * 2 + 30}|DESC_TXT=X900TG00{race * 2 + 30}");
+            t.Row($"BUILD_ID=G000BB000{race * 2 + 2}|CATEGORY=2|BRANCH=0|LEVEL=1|REQUIRED={Empty}|COST={Gold(300)}|"
+                + $"NAME_TXT=X900TG00{race * 2 + 31}|DESC_TXT=X900TG00{race * 2 + 31}");
+        }
+        return t;
+    }
+
+    private static Dbf BuildingLists()
+    {
+        var t = new Dbf("LORD_ID:C10 BUILD_ID:C10");
+        for (int race = 0; race < 2; race++)
+            for (int cat = 0; cat < 3; cat++)
+                for (int b = 1; b <= 2; b++)
+                    t.Row($"LORD_ID={Lord(race, cat)}|BUILD_ID=G000BB000{race * 2 + b}");
+        return t;
+    }
+
+    /// <summary>Texts the tables and the menu screens name.</summary>
+    private static Dbf Texts()
+    {
+        var t = new Dbf("TXT_ID:C10 TEXT:C200");
+        (string Id, string Text)[] texts =
+        [
+            ("X900TG0001", "Sunward Realm"), ("X900TG0002", "Ashen Court"), ("X900TG0003", "Wildlands"),
+            ("X900TG0010", "Warlord"), ("X900TG0011", "Archmage"), ("X900TG0012", "Guildmaster"),
+            ("X900TG0013", "Bone Warlord"), ("X900TG0014", "Bone Archmage"), ("X900TG0015", "Bone Guildmaster"),
+            ("X900TG0020", "A lord who leads from the front."), ("X900TG0021", "A lord of spells."), ("X900TG0022", "A lord of trade and thieves."),
+            ("X900TG0023", "A lord who leads from the front."), ("X900TG0024", "A lord of spells."), ("X900TG0025", "A lord of trade and thieves."),
+            ("X900TG0030", "Guild Hall"), ("X900TG0031", "Spell Tower"), ("X900TG0032", "Crypt Guild"), ("X900TG0033", "Bone Tower"),
+            ("X900TG0100", ""), ("X900TG0101", "Strike"), ("X900TG0102", "Arrow"), ("X900TG0103", "Flare"), ("X900TG0104", "Sweep"),
+            ("X900TG2001", "Knight-Captain"), ("X900TG2002", "Wayfinder"), ("X900TG2003", "Sun Magus"), ("X900TG2004", "Pikeman"),
+            ("X900TG2005", "Bowman"), ("X900TG2006", "Sun Warden"),
+            ("X900TG3001", "Grave Knight"), ("X900TG3002", "Ghoul Scout"), ("X900TG3003", "Bone Magus"), ("X900TG3004", "Skeleton"),
+            ("X900TG3005", "Bone Archer"), ("X900TG3006", "Crypt Warden"),
+            ("X900TG0200", "New Game"), ("X900TG0201", "Load Game"), ("X900TG0202", "Options"), ("X900TG0203", "Quit"),
+            ("X900TG0204", "Single Player"), ("X900TG0205", "Hotseat"), ("X900TG0206", "Back"), ("X900TG0207", "Next"),
+            ("X900TG0208", "Previous"), ("X900TG0209", "Play"), ("X900TG0210", "Continue"), ("X900TG0211", "End Turn"),
+            ("X005TA0479", "This race is not available."), ("X005TA0484", "You have chosen %RACE%."), ("X005TA0830", "Choose your lord"),
+            ("X100TA0128", "<"), ("X100TA0129", ">"),
+        ];
+        foreach (var (id, text) in texts) t.Row($"TXT_ID={id}|TEXT={text}");
+        return t;
+    }
+}
