@@ -28,7 +28,8 @@ public sealed partial class GameSession
         var book = Book;
 
         var owner = map.Players[playerId];
-        var limits = map.Stacks.ToDictionary(p => p.Key, p => p.Value, StringComparer.OrdinalIgnoreCase);
+        // The player's own stacks open the turn with their full day of moves.
+        var limits = map.Stacks.ToDictionary(p => p.Key, p => Same(p.Value.Owner, playerId) ? Copy(p.Value, p.Value.X, p.Value.Y, Allowance(map, p.Value)) : p.Value, StringComparer.OrdinalIgnoreCase);
         // Only casts still live are kept: this player's own from his last turn end now. Null is
         // passed when none was dropped.
         var castFixed = map.SpellCasts.Where(c => SpellCast.Live(c.TurnStop, map.Turn, Same(c.PlayerId, playerId))).ToList();
