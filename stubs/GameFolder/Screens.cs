@@ -1,10 +1,11 @@
-// Stand-in generator for the original game's installed folder: the menu dialogs (Interf.dlg) and their blank pictures.
+// Stand-in generator for the original game's installed folder: the menu and game dialogs (Interf.dlg) and their blank pictures.
 using System.Text;
 
 namespace GameFolder;
 
 /// <summary>
-/// The screens of the main-menu path with the element ids their logic uses. Lines are
+/// The screens of the menu path and of the game (the ones data/ui/flow.json names and the windows they open),
+/// with the element ids their logic uses. Lines are
 /// "KIND ID,x1,y1,x2,y2,..." inside "DIALOG ID,x1,y1,x2,y2,background,cursor" ... BEGIN ... END.
 /// </summary>
 internal static class Screens
@@ -12,14 +13,14 @@ internal static class Screens
     private const string Style = @"\fNormal;\hC;\vC;";
     private static readonly Dictionary<string, (int W, int H)> Backgrounds = [];
 
-    private sealed class Dialog(StringBuilder text, string id)
+    private sealed class Dialog(StringBuilder text, int left, int top, int rows)
     {
         private int _row;
 
         private (int, int, int, int) Next(int w = 200, int h = 32)
         {
-            int column = _row / 14, row = _row++ % 14;
-            return (40 + column * 240, 60 + row * 38, 40 + column * 240 + w, 60 + row * 38 + h);
+            int column = _row / rows, row = _row++ % rows;
+            return (left + column * 240, top + row * 38, left + column * 240 + w, top + row * 38 + h);
         }
 
         /// <summary>A line with its own place.</summary>
@@ -29,115 +30,196 @@ internal static class Screens
             return this;
         }
 
-        public Dialog Button(string element, string textId = "")
+        /// <summary>The given place, or the next free row.</summary>
+        private (int, int, int, int) At((int X, int Y, int W, int H)? at, int w = 200, int h = 32) =>
+            at is var (x, y, cw, ch) ? (x, y, x + cw, y + ch) : Next(w, h);
+
+        /// <summary>Esc backs out, Enter goes on.</summary>
+        private static int Key(string element) => element switch
         {
-            var (a, b, c, d) = Next();
-            text.Append($"\tBUTTON\t{element},{a},{b},{c},{d},BTN_N,BTN_H,BTN_P,BTN_D,{textId},0,0\r\n");
+            "BTN_BACK" or "BTN_CANCEL" => 27,
+            "BTN_OK" or "BTN_CONTINUE" => 13,
+            _ => 0,
+        };
+
+        public Dialog Button(string element, string textId = "", (int, int, int, int)? at = null)
+        {
+            var (a, b, c, d) = At(at);
+            text.Append($"\tBUTTON\t{element},{a},{b},{c},{d},BTN_N,BTN_H,BTN_P,BTN_D,{textId},0,{Key(element)}\r\n");
             return this;
         }
 
-        public Dialog Text(string element, string textId = "", int w = 200, int h = 32)
+        public Dialog Text(string element, string textId = "", int w = 200, int h = 32, (int, int, int, int)? at = null)
         {
-            var (a, b, c, d) = Next(w, h);
+            var (a, b, c, d) = At(at, w, h);
             text.Append($"\tTEXT\t{element},{a},{b},{c},{d},{Style},{textId}\r\n");
             return this;
         }
 
-        public Dialog Image(string element, string image = "")
+        public Dialog Image(string element, (int, int, int, int)? at = null)
         {
-            var (a, b, c, d) = Next(64, 32);
-            text.Append($"\tIMAGE\t{element},{a},{b},{c},{d},{image},\r\n");
+            var (a, b, c, d) = At(at, 64, 32);
+            text.Append($"\tIMAGE\t{element},{a},{b},{c},{d},,\r\n");
             return this;
         }
 
-        public Dialog Toggle(string element, string textId = "")
+        public Dialog Toggle(string element, string textId = "", (int, int, int, int)? at = null)
         {
-            var (a, b, c, d) = Next();
+            var (a, b, c, d) = At(at);
             text.Append($"\tTOGGLE\t{element},{a},{b},{c},{d},BTN_N,BTN_H,BTN_P,BTN_D,BTN_P,BTN_P,BTN_D,{textId},0\r\n");
             return this;
         }
 
+        /// <summary>A radio group of toggles, each with its text id (Member=TEXTID).</summary>
         public Dialog Radio(string element, params string[] members)
         {
-            foreach (var m in members) Toggle(m);
-            text.Append($"\tRADIO\t{element},{string.Join(',', members)}\r\n");
+            var ids = members.Select(m => m.Split('=')[0]).ToArray();
+            foreach (var m in members) Toggle(m.Split('=')[0], m.Contains('=') ? m.Split('=')[1] : "");
+            text.Append($"\tRADIO\t{element},{string.Join(',', ids)}\r\n");
             return this;
         }
 
-        public Dialog Spin(string element)
+        /// <summary>A counter with its decrement and increment buttons.</summary>
+        public Dialog Spin(string element, string decrement, string increment)
         {
+            Button(decrement).Button(increment);
             var (a, b, c, d) = Next();
-            text.Append($"\tSPIN\t{element},{a},{b},{c},{d},,,{Style},\r\n");
+            text.Append($"\tSPIN\t{element},{a},{b},{c},{d},{increment},{decrement},{Style},\r\n");
             return this;
         }
 
-        public Dialog Edit(string element)
+        public Dialog Edit(string element, (int, int, int, int)? at = null)
         {
-            var (a, b, c, d) = Next();
+            var (a, b, c, d) = At(at);
             text.Append($"\tEDIT\t{element},{a},{b},{c},{d},{Style}\r\n");
             return this;
         }
 
-        /// <summary>A text list with its scroll buttons.</summary>
+        /// <summary>A list four rows high, kept in one column.</summary>
+        private (int, int, int, int) Tall()
+        {
+            if (_row % rows + 4 > rows) _row += rows - _row % rows;
+            var place = Next(200, 32 + 38 * 3);
+            _row += 3;
+            return place;
+        }
+
+        /// <summary>A text list (rows 36 high, four seen) with its scroll buttons.</summary>
         public Dialog List(string element)
         {
-            var (a, b, c, d) = Next(200, 32 + 38 * 3);
-            _row += 3;
-            text.Append($"\tTLBOX\t{element},{a},{b},{c},{d},0,0,0,BTN_{element}_UP,BTN_{element}_DOWN,,,,,,{Style},{Style}\r\n");
+            var (a, b, c, d) = Tall();
+            text.Append($"\tTLBOX\t{element},{a},{b},{c},{d},36,4,1,BTN_{element}_UP,BTN_{element}_DOWN,,,,,,{Style},{Style}\r\n");
             return Button($"BTN_{element}_UP").Button($"BTN_{element}_DOWN");
+        }
+
+        /// <summary>A list of cells (cards), cell by cell, with no scroll buttons.</summary>
+        public Dialog Cells(string element, int w = 200, int h = 36)
+        {
+            var (a, b, c, d) = Tall();
+            text.Append($"\tLBOX\t{element},{a},{b},{c},{d},{w},{h},4,2,,,,,,,,\r\n");
+            return this;
         }
     }
 
     public static string Dlg()
     {
         var text = new StringBuilder("; stand-in generator for the original game's installed folder: menu dialogs\r\n");
-        void Screen(string id, Action<Dialog> body, int w = 800, int h = 600)
+        void Screen(string id, Action<Dialog> body, int w = 800, int h = 600, int left = 40, int top = 60)
         {
             Backgrounds[id + "_BG"] = (w, h);
             text.Append($"DIALOG\t{id},0,0,{w},{h},{id}_BG,\r\nBEGIN\r\n");
-            body(new Dialog(text, id));
+            body(new Dialog(text, left, top, Math.Max(1, (h - top) / 38)));
             text.Append("END\r\n\r\n");
         }
+        const string Back = "X900TG0206", Ok = "X900TG0219", Cancel = "X900TG0220", Close = "X900TG0221";
+        // the menu path
+        Screen("DLG_CINEMATIC", d => d.Image("IMG_ANIM", (80, 94, 640, 360)));
         Screen("DLG_MAIN_MENU", d => d.Button("BTN_SINGLE_PLAYER", "X900TG0204").Button("BTN_HOTSEAT", "X900TG0205")
-            .Button("BTN_INTRO").Button("BTN_CREDITS").Button("BTN_QUIT", "X900TG0203"));
-        Screen("DLG_SINGLE_PLAYER", d => d.Button("BTN_NEW_SKIRMISH", "X900TG0200").Button("BTN_NEW_TOURNEMENT")
-            .Button("BTN_LOAD", "X900TG0201").Button("BTN_BACK", "X900TG0206"));
-        Screen("DLG_HOTSEAT", d => d.Button("BTN_NEW_SKIRMISH", "X900TG0200").Button("BTN_LOAD", "X900TG0201")
-            .Button("BTN_BACK", "X900TG0206"));
-        Screen("DLG_CHOOSE_SKIRMISH", d => d.List("TLBOX_GAME_SLOT").Text("TXT_DESCRIPTION", "", 200, 100).Text("TXT_MAP_SIZE")
-            .Image("IMG_RACE_1").Image("IMG_RACE_2").Image("IMG_RACE_3").Image("IMG_RACE_4")
-            .Button("BTN_LOAD", "X900TG0209").Button("BTN_BACK", "X900TG0206"));
+            .Button("BTN_OPTIONS", "X900TG0202").Button("BTN_INTRO", "X900TG0212").Button("BTN_CREDITS", "X900TG0213")
+            .Button("BTN_QUIT", "X900TG0203"));
+        Screen("DLG_CREDITS", d => d.Text("TXT_CREDITS", "X900TG0232", 700, 400));
+        Screen("DLG_SINGLE_PLAYER", d => d.Button("BTN_NEW_SKIRMISH", "X900TG0200").Button("BTN_NEW_TOURNEMENT", "X900TG0214")
+            .Button("BTN_CUSTOM_TOURNEMENT", "X900TG0215").Button("BTN_LOAD_SKIRMISH", "X900TG0216")
+            .Button("BTN_LOAD_TOURNEMENT", "X900TG0217").Button("BTN_LOAD_CUSTOM_TOURNEMENT", "X900TG0218").Button("BTN_BACK", Back));
+        Screen("DLG_HOTSEAT", d => d.Button("BTN_NEW_GAME", "X900TG0200").Button("BTN_LOAD_GAME", "X900TG0201")
+            .Button("BTN_BACK", Back));
+        foreach (var id in new[] { "DLG_CHOOSE_SKIRMISH", "DLG_HOTSEAT_NEW" })
+            Screen(id, d => d.List("TLBOX_GAME_SLOT").Text("TXT_DESCRIPTION", "", 200, 100).Text("TXT_MAP_SIZE")
+                .Image("IMG_RACE_1").Image("IMG_RACE_2").Image("IMG_RACE_3").Image("IMG_RACE_4")
+                .Button("BTN_LOAD", "X900TG0209").Button("BTN_BACK", Back));
+        Screen("DLG_NEW_CUSTOM_TOURNEMENT", d => d.List("TLBOX_GAME_SLOT").Text("TXT_QTY").Text("TXT_LEVEL").Text("TXT_AUTHOR")
+            .Image("IMG_RACE_1").Button("BTN_LOAD", "X900TG0209").Button("BTN_BACK", Back));
         Screen("DLG_CHOOSE_RACE", d => d.Image("IMG_WATER").Image("IMG_FIREFLY").Text("TXT_RACE_DESC", "", 300, 60)
-            .Button("BTN_PREV", "X100TA0128").Button("BTN_NEXT", "X100TA0129").Button("BTN_OK", "X900TG0207")
-            .Button("BTN_BACK", "X900TG0206"));
+            .Button("BTN_PREV_RACE", "X100TA0128").Button("BTN_NEXT_RACE", "X100TA0129").Button("BTN_OK", "X900TG0207")
+            .Button("BTN_BACK", Back));
         Screen("DLG_CHOOSE_LORD", d => d.Text("TXT_TITLE").Edit("EDIT_LORD_NAME").Button("BTN_FACE")
-            .Radio("RAD_LORD", "TOG_LORD_WARRIOR", "TOG_LORD_MAGE", "TOG_LORD_DIPLOMAT").Text("TXT_LORD_TYPE", "", 300, 60)
-            .Radio("RAD_DIFF", "TOG_DIFF_EASY", "TOG_DIFF_AVERAGE", "TOG_DIFF_HARD", "TOG_DIFF_VERYHARD").Text("TXT_DIFF")
-            .Button("BTN_IMPORT_LEADER").Text("TXT_IMPORT_NAME").Button("BTN_OK", "X900TG0207").Button("BTN_BACK", "X900TG0206"));
+            .Radio("RAD_LORD", "TOG_LORD_WARRIOR=X900TG0233", "TOG_LORD_MAGE=X900TG0234", "TOG_LORD_DIPLOMAT=X900TG0235")
+            .Text("TXT_LORD_TYPE", "", 300, 60)
+            .Radio("RAD_DIFF", "TOG_DIFF_EASY=X900TG0228", "TOG_DIFF_AVERAGE=X900TG0229", "TOG_DIFF_HARD=X900TG0230",
+                "TOG_DIFF_VERYHARD=X900TG0231").Text("TXT_DIFF")
+            .Button("BTN_IMPORT_LEADER").Text("TXT_IMPORT_NAME").Button("BTN_OK", "X900TG0207").Button("BTN_BACK", Back));
+        // no BTN_BACK: a loaded save or the next chapter starts on the briefing
         Screen("DLG_SCENARIO_BRIEFING", d => d.Image("IMG_BRIEFING").Text("TXT_DESC", "", 300, 100)
             .Text("TXT_TEXT_SCROLL", "", 300, 100).Button("BTN_SCROLL_UP").Button("BTN_SCROLL_DOWN")
-            .Button("BTN_CONTINUE", "X900TG0210").Button("BTN_REPLAY").Button("BTN_BACK", "X900TG0206"));
-        Screen("DLG_LOAD", d => d.List("TLBOX_GAME_LIST").Text("TXT_DESCRIPTION", "", 200, 100)
-            .Button("BTN_LOAD", "X900TG0201").Button("BTN_BACK", "X900TG0206"));
+            .Button("BTN_CONTINUE", "X900TG0210").Button("BTN_REPLAY"));
+        foreach (var id in new[] { "DLG_LOAD", "DLG_LOAD_TOURNEMENT", "DLG_LOAD_CUSTOM_TOURNEMENT" })
+            Screen(id, d => d.List("TLBOX_GAME_LIST").Text("TXT_DESCRIPTION", "", 200, 100)
+                .Button("BTN_LOAD", "X900TG0201").Button("BTN_BACK", Back));
+        // the lobby draws a DLG_HOTSEAT_LOBBY_RACE cell on each holder
+        Screen("DLG_HOTSEAT_LOBBY", d =>
+        {
+            for (int i = 0; i < 4; i++) d.Image($"IMG_RACE{i + 1}_HOLDER", (10 + i * 195, 10, 180, 330));
+            d.Spin("SPIN_GOLD", "BTN_GOLD_LEFT", "BTN_GOLD_RIGHT").Spin("SPIN_MANA", "BTN_MANA_LEFT", "BTN_MANA_RIGHT")
+                .Radio("RAD_DIFF", "TOG_DIFF_EASY=X900TG0228", "TOG_DIFF_AVERAGE=X900TG0229", "TOG_DIFF_HARD=X900TG0230",
+                    "TOG_DIFF_VERYHARD=X900TG0231")
+                .Button("BTN_OK", "X900TG0209").Button("BTN_BACK", Back);
+        }, top: 350);
+        Screen("DLG_HOTSEAT_LOBBY_RACE", d => d.Image("IMG_RACE", (10, 10, 160, 80)).Button("BTN_FACE", "", (10, 100, 160, 32))
+            .Button("BTN_LORD", "", (10, 140, 160, 32)).Edit("EDT_NAME", (10, 180, 160, 30))
+            .Button("BTN_IMPORT_LEADER", "", (10, 215, 160, 30)).Text("TXT_IMPORT_NAME", "", 0, 0, (10, 250, 160, 30))
+            .Image("IMG_COVERER", (0, 0, 180, 330)).Toggle("TOG_PLAYERTYPE", "", (10, 290, 160, 30)), 180, 330);
+        Screen("DLG_IMPORT_LEADER", d => d.Cells("LBOX_LEADERS").Text("TXT_SUGG_LEVEL").Button("BTN_VIEW_LEADER")
+            .Button("BTN_DELETE").Button("BTN_OK", Ok).Button("BTN_CANCEL", Cancel));
+        Screen("DLG_VIEW_EXPLEAD", d =>
+        {
+            d.Text("TXT_NAME").Text("TXT_STACK_STATS", "", 200, 60).Text("TXT_LEADER_ABILITY").Cells("LBOX_ITEM_ICON", 158, 36)
+                .Image("IMG_SLOTLEADER").Image("IMG_LEADER_FACE");
+            foreach (var slot in Slots) d.Image(slot);
+            d.Button("BTN_CLOSE", Close);
+        });
+        // menu and game
         Screen("DLG_OPTIONS", d =>
         {
-            foreach (var b in "ACKNOLEFT ACKNORIGHT AUDIRGN_LEFT AUDIRGN_RIGHT BATSPEED_LEFT BATSPEED_RIGHT FX_LEFT FX_RIGHT MUSIC_LEFT MUSIC_RIGHT OPPONENT_LEFT OPPONENT_RIGHT PLAYER_LEFT PLAYER_RIGHT SCROLL_LEFT SCROLL_RIGHT HIGHEND LOWEND EXPORT LOAD SAVE QUIT BACK".Split(' '))
+            foreach (var (s, dec, inc) in new[] { ("FX_VOLUME", "FX_LEFT", "FX_RIGHT"), ("MUSIC_VOLUME", "MUSIC_LEFT", "MUSIC_RIGHT"),
+                ("MOVEMENT_SPEED", "PLAYER_LEFT", "PLAYER_RIGHT"), ("OPPONENT_SPEED", "OPPONENT_LEFT", "OPPONENT_RIGHT"),
+                ("SCROLL_SPEED", "SCROLL_LEFT", "SCROLL_RIGHT"), ("BATTLE_SPEED", "BATSPEED_LEFT", "BATSPEED_RIGHT"),
+                ("ACKNO", "ACKNOLEFT", "ACKNORIGHT"), ("AUDIORGN", "AUDIRGN_LEFT", "AUDIRGN_RIGHT") })
+                d.Spin("SPIN_" + s, "BTN_" + dec, "BTN_" + inc);
+            foreach (var b in "HIGHEND LOWEND EXPORT LOAD SAVE QUIT".Split(' '))
                 d.Button("BTN_" + b);
-            foreach (var s in "ACKNO AUDIORGN BATTLE_SPEED FX_VOLUME MOVEMENT_SPEED MUSIC_VOLUME OPPONENT_SPEED SCROLL_SPEED".Split(' '))
-                d.Spin("SPIN_" + s);
+            d.Button("BTN_OK", Ok);
             foreach (var t in "ANIMISO AUTOSAVE BATTLEANIM CONFIRM_EOT FLIPBATTLE HIGHALPHA INVERSEDPALMAP ISOCLOUDS ISOHIGHLIGHT LOWENDVIDCARD PATHBATTLE PLAYAIISOANIM SHOWTURNSUMMARY SMOOTHSCROLL STACKSMOOTHSCROLL".Split(' '))
                 d.Toggle("TOG_" + t).Text("TXT_" + t);
             foreach (var t in "ACKNO AUDIORGN BATTLE_SPEED FX_VOLUME GAMESETTINGS GRAPHICS HELP MUSIC_VOLUME OPPONENT_MOVEMENT PERFORMANCE SCROLL_SPEED SOUNDMUSIC TITLE UNIT_MOVEMENT".Split(' '))
                 d.Text("TXT_" + t);
-        });
+        }, 1240, 760);
+        Screen("DLG_MESSAGE_BOX", d => d.Text("TXT_INFO", "", 300, 100).Button("BTN_OK", Ok).Button("BTN_YES").Button("BTN_NO"));
         // the map screen: the map frame and the frames its panels sit in
         Screen("DLG_ISO_VIEW", d => d.Place("IMAGE", "IMG_MAIN", 0, 0, 600, 600, ",").Place("IMAGE", "IMG_PALETTE", 600, 0, 200, 400, ",")
             .Place("IMAGE", "IMG_RESOURCE", 600, 400, 200, 200, ","));
         Screen("DLG_ISO", d => d.Place("TEXT", "TXT_CHAT_AREA", 10, 10, 380, 60, Style + ","), 400, 80);
-        Screen("DLG_ISO_PAL", d => d.Place("IMAGE", "IMG_PALMAP", 10, 10, 180, 120, ",")
-            .Place("BUTTON", "BTN_REPORT", 10, 140, 56, 32, "BTN_N,BTN_H,BTN_P,BTN_D,,0,0")
-            .Place("BUTTON", "BTN_QUESTLOG", 72, 140, 56, 32, "BTN_N,BTN_H,BTN_P,BTN_D,,0,0")
-            .Place("BUTTON", "BTN_OPTIONS", 134, 140, 56, 32, "BTN_N,BTN_H,BTN_P,BTN_D,,0,0"), 200, 200);
+        // the palette and its land twin: the same buttons and ticks, the land one with the race shares
+        foreach (var id in new[] { "DLG_ISO_PAL", "DLG_ISO_LAND" })
+            Screen(id, d =>
+            {
+                if (id == "DLG_ISO_PAL") d.Image("IMG_PALMAP", (10, 10, 180, 120));
+                else
+                    for (int i = 1; i <= 5; i++)
+                        d.Image($"IMG_RACE_{i}", (10, i * 24 - 14, 24, 20)).Text($"TXT_RACE_{i}", "", 0, 0, (40, i * 24 - 14, 150, 20));
+                d.Button("BTN_REPORT", "X900TG0227", (10, 140, 56, 32)).Button("BTN_QUESTLOG", "X900TG0226", (72, 140, 56, 32))
+                    .Button("BTN_OPTIONS", "X900TG0202", (134, 140, 56, 32)).Toggle("TOG_RESPOPUP", "", (10, 176, 56, 20))
+                    .Toggle("TOG_BANNERS", "", (72, 176, 56, 20)).Button("BTN_RES_PAL", "", (134, 176, 56, 20));
+            }, 200, 200);
         Screen("DLG_ISO_RESPOPUP", d =>
         {
             int y = 10;
@@ -148,16 +230,95 @@ internal static class Screens
         Screen("DLG_STRATEGIC", d =>
         {
             int n = 0;
-            foreach (var b in "CAPITAL CONT_MOVE DIPLOMACY DROP_ROD END_TURN EXCHANGE GUARD NEXT_LEADER OPTIONS WAND_SCROLL".Split(' '))
-                d.Place("BUTTON", "BTN_" + b, 10 + n % 2 * 95, 230 + n++ / 2 * 34, 85, 30,
-                    $"BTN_N,BTN_H,BTN_P,BTN_D,{(b == "END_TURN" ? "X900TG0211" : "")},0,0");
+            foreach (var b in "CAPITAL CAST_SPELL CONT_MOVE DIPLOMACY DROP_ROD END_TURN EXCHANGE GUARD NEXT_LEADER OPTIONS WAND_SCROLL".Split(' '))
+                d.Place("BUTTON", "BTN_" + b, 10 + n % 2 * 95, 230 + n++ / 2 * 28, 85, 26,
+                    $"BTN_N,BTN_H,BTN_P,BTN_D,{(b == "END_TURN" ? "X900TG0211" : b == "CAPITAL" ? "X900TG0223" : "")},0,0");
             d.Place("IMAGE", "IMG_LEADER", 50, 10, 100, 120, ",").Place("TEXT", "TXT_LEADER_NAME", 10, 135, 180, 24, Style + ",")
                 .Place("TEXT", "TXT_LEADER_STATS", 10, 160, 180, 40, Style + ",").Place("TEXT", "TXT_TURNNB", 10, 202, 180, 24, Style + ",");
         }, 200, 400);
-        Screen("DLG_MESSAGE_BOX", d => d.Text("TXT_INFO", "", 300, 100).Button("BTN_OK").Button("BTN_YES").Button("BTN_NO"));
-        Screen("DLG_CINEMATIC", d => d.Image("IMG_FULL").Image("IMG_ANIM").Image("IMG_ANIM_OVER"));
+        // the capital's panel, in place of the command panel
+        Screen("DLG_CAPITAL", d => d.Image("IMG_LEADER", (50, 10, 100, 120)).Text("TXT_LEADER_NAME", "", 0, 0, (10, 135, 180, 24))
+            .Text("TXT_LEADER_STATS", "", 0, 0, (10, 160, 180, 40)).Button("BTN_CITY_STACK", "X900TG0224", (10, 210, 180, 30))
+            .Button("BTN_BUILD_STRUCTURE", "X900TG0225", (10, 245, 180, 30)).Button("BTN_RESEARCH_SPELL", "", (10, 280, 180, 30))
+            .Button("BTN_EXIT_CAPITAL", "", (10, 315, 180, 30)).Button("BTN_CLOSE", Close, (10, 350, 180, 30)), 200, 400);
+        // the log's rows are plain lines, so a text list draws them
+        Screen("DLG_QUEST_LOG", d => d.List("LBOX_LOGS").Text("TXT_TEXT", "", 300, 100).Image("IMG_LEFTSIDE")
+            .Image("IMG_RIGHTSIDE").Button("BTN_CLOSE", Close));
+        Screen("DLG_SAVE_GAME", d => d.List("TLBOX_SAVE_LIST").Edit("EDIT_SAVE_EDIT").Text("TXT_DESCRIPTION", "", 200, 100)
+            .Button("BTN_SAVE", "X900TG0222").Button("BTN_DELETE_SLOT").Button("BTN_CANCEL", Cancel));
+        Screen("DLG_LOAD_GAME", d => d.List("TLBOX_GAME_LIST").Text("TXT_DESCRIPTION", "", 200, 100)
+            .Button("BTN_LOAD", "X900TG0201").Button("BTN_CANCEL", Cancel));
+        // windows: a unit group grows from its first cell (six cells, 150 by 297) left of the rows
+        Screen("DLG_CITY_STACK", d =>
+        {
+            d.Image("IMG_PAPERDOLL_BG", (10, 40, 340, 330)).Image("IMG_LSLOT1", (20, 60, 70, 85)).Image("IMG_RSLOT1", (270, 60, 70, 85))
+                .Cells("MLBOX_LINVENTORY", 40, 40).Cells("MLBOX_RINVENTORY", 40, 40).Cells("MLBOX_ITEM_ICON", 36, 36);
+            foreach (var t in "HEAL REVIVE DISMISS DYNLEVEL PAPERDOLL ENROLL".Split(' ')) d.Toggle("TOG_" + t);
+            foreach (var t in "CITYNAME GOLD LEFT_NAME LSTACK_STATS RSTACK_STATS".Split(' ')) d.Text("TXT_" + t);
+            d.Image("IMG_CITY").Image("IMG_LEADER").Image("IMG_MANA_GOLD").Button("BTN_GROW_CITY").Button("BTN_EXIT_CITY")
+                .Button("BTN_PREV_CITY", "X100TA0128").Button("BTN_NEXT_CITY", "X100TA0129").Button("BTN_CLOSE", Close);
+        }, 1080, left: 360);
+        Screen("DLG_BUILD_STRUCTURE", d =>
+        {
+            d.Image("IMG_FRAME_DLG", (20, 60, 320, 400))
+                .Radio("RAD_BUILDING_TYPE", "TOG_FIGHTER", "TOG_ARCHER", "TOG_MAGE", "TOG_SUPPORT");
+            foreach (var t in "CITY_DEVELOPMENT UPGRADED UPGRADING UPGRADE_INFO GOLD INFO COST STATUS UNIT_INFO UNIT_INFO_BIG".Split(' '))
+                d.Text("TXT_" + t);
+            d.Image("IMG_FACE").Image("IMG_FACE_BIG").Button("BTN_BUILD", "X900TG0225").Button("BTN_CLOSE", Close);
+        }, 840, left: 360);
+        Screen("DLG_MANAGE_STACK", d => d.Image("IMG_PAPERDOLL_BG", (10, 40, 340, 330)).Image("IMG_SLOT1", (20, 60, 70, 85))
+            .Cells("MLBOX_INVENTORY", 40, 40).Cells("LBOX_ITEM_ICON", 158, 36).Image("IMG_LEADER_FACE").Text("TXT_NAME")
+            .Text("TXT_STACK_STATS", "", 200, 60).Text("TXT_LEADER_ABILITY").Toggle("TOG_DISMISS").Toggle("TOG_DYNLEVEL")
+            .Button("BTN_PICK_UP_DROP").Button("BTN_CLOSE", Close), 840, left: 360);
+        Screen("DLG_HIRE_LEADER_2", d => d.Cells("LBOX_LEADER", 200, 60).Text("TXT_LEGENDE").Text("TXT_GOLD")
+            .Button("BTN_HIRE_LEADER").Button("BTN_CLOSE", Close));
+        Screen("DLG_GETINFO_BOX", d => d.Text("TXT_EXPLANATION", "", 300, 60).Image("IMG_FACE").Edit("EDIT_GET_INFO")
+            .Button("BTN_CLOSE", Ok));
+        foreach (var (id, action) in new[] { ("DLG_CAST_SPELL", "BTN_CAST_SPELL"), ("DLG_RESEARCH_SPELL", "BTN_RESEARCH_SPELL") })
+            Screen(id, d =>
+            {
+                d.Radio("RAD_SPELL_LEVEL", "TOG_LEVEL1", "TOG_LEVEL2", "TOG_LEVEL3", "TOG_LEVEL4", "TOG_LEVEL5")
+                    .Cells("LBOX_SPELL_LIST").Image("IMG_SPELL");
+                foreach (var t in "NO_SPELL AVAILABLE SPELL_INFO_2 SPELL_STATS COST ORANGE BLANC JAUNE ROUGE BLUE".Split(' '))
+                    d.Text("TXT_" + t);
+                d.Button(action);
+                if (id == "DLG_CAST_SPELL") d.Button("BTN_TRADE_SPELL");
+                d.Button("BTN_CLOSE", Close);
+            });
+        // the sites: the visiting group, its leader and the owner's gold
+        void Site(string id, string anchor, string name, Action<Dialog> body) => Screen(id, d =>
+        {
+            body(d.Image(anchor, (20, 60, 70, 85)).Image("IMG_LEADER").Text(name).Text("TXT_LABEL1").Text("TXT_GOLD"));
+            d.Button("BTN_CLOSE", Close);
+        }, 840, left: 360);
+        Site("DLG_MERCHANT", "IMG_SLOT1", "TXT_LEADER_NAME", d => d.Image("IMG_PAPERDOLL_BG", (10, 40, 340, 330))
+            .Cells("MLBOX_LINVENTORY", 40, 40).Cells("MLBOX_RINVENTORY", 40, 40).Image("IMG_MERCHANT").Toggle("TOG_PAPERDOLL")
+            .Text("TXT_LEADER").Text("TXT_DESCRIPTION", "", 200, 60).Text("TXT_DDFEEDBACK"));
+        Site("DLG_MAGE", "IMG_RSLOT01", "TXT_LDR_NAME", d => d.Cells("LBOX_MAGE_INV").Cells("LBOX_SPELL").Text("TXT_MAGE_NAME")
+            .Text("TXT_LABEL2").Button("BTN_KNOWN_SPELL"));
+        Site("DLG_MERCENARIES", "IMG_RSLOT01", "TXT_LEADER_NAME", d => d.Cells("LBOX_UNIT_LIST", 200, 60).Text("TXT_DISPLAY1")
+            .Text("TXT_PRICE").Text("TXT_STACK_INFO").Toggle("TOG_DISMISS"));
+        Site("DLG_TRAINING_CAMP", "IMG_RSLOT01", "TXT_LDR_NAME", d => d.Text("TXT_STACK_INFO").Text("TXT_TRAINER_INFO")
+            .Toggle("TOG_TRAINING"));
+        Screen("DLG_TRAINING_CONFIRM", d => d.Text("TXT_TITLE").Image("IMG_UNIT_FACE").Text("TXT_XP_INFO", "", 300, 60)
+            .Button("BTN_OK", Ok));
+        // what a turn shows by itself: the day's income, the hotseat hand-over, the computer's turn and the end
+        Screen("DLG_BEGIN_TURN", d =>
+        {
+            d.Text("TXT_TURN_NUMBER").Text("TXT_INCOME").Text("TXT_INFO", "", 300, 60);
+            foreach (var t in "GOLD ORANGE ROUGE JAUNE BLANC BLUE".Split(' ')) d.Text("TXT_INCOME_" + t);
+            d.Button("BTN_OK", Ok);
+        });
+        Screen("DLG_HOTSEAT_POPUP", d => d.Text("TXT_TEXT").Image("IMG_FACE").Button("BTN_OK", Ok));
+        Screen("DLG_STRAT_WAIT", d => d.Image("IMG_LORD_FACE", (50, 10, 100, 120)).Image("IMG_LEADER", (50, 140, 100, 120))
+            .Text("TXT_LEADER_NAME", "", 0, 0, (10, 270, 180, 24)), 200, 400);
+        Screen("DLG_END_WIN_LOSE_", d => d.Image("IMG_END_LOSE").Text("TXT_TEXT_SCROLL", "", 300, 100).Button("BTN_SCROLL_UP")
+            .Button("BTN_SCROLL_DOWN").Button("BTN_REPLAY").Button("BTN_CLOSE", Close));
         return text.ToString();
     }
+
+    /// <summary>The paperdoll's slot pictures, banner to boots.</summary>
+    private static readonly string[] Slots = ["IMG_BANNER", "IMG_TOME", "IMG_BATTLE1", "IMG_BATTLE2", "IMG_ARTIFACT1", "IMG_ARTIFACT2", "IMG_BOOTS"];
 
     /// <summary>Interface frames: a background per screen (Dlg first) and the four button states.</summary>
     public static Ff Interf()

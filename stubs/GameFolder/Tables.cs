@@ -217,6 +217,13 @@ internal static class Tables
             ("X900TG0200", "New Game"), ("X900TG0201", "Load Game"), ("X900TG0202", "Options"), ("X900TG0203", "Quit"),
             ("X900TG0204", "Single Player"), ("X900TG0205", "Hotseat"), ("X900TG0206", "Back"), ("X900TG0207", "Next"),
             ("X900TG0208", "Previous"), ("X900TG0209", "Play"), ("X900TG0210", "Continue"), ("X900TG0211", "End Turn"),
+            ("X900TG0212", "Intro"), ("X900TG0213", "Credits"), ("X900TG0214", "Campaign"), ("X900TG0215", "Custom Campaign"),
+            ("X900TG0216", "Load Skirmish"), ("X900TG0217", "Load Campaign"), ("X900TG0218", "Load Custom Campaign"),
+            ("X900TG0219", "OK"), ("X900TG0220", "Cancel"), ("X900TG0221", "Close"), ("X900TG0222", "Save"),
+            ("X900TG0223", "Capital"), ("X900TG0224", "Garrison"), ("X900TG0225", "Build"), ("X900TG0226", "Quests"),
+            ("X900TG0227", "Report"), ("X900TG0228", "Easy"), ("X900TG0229", "Average"), ("X900TG0230", "Hard"),
+            ("X900TG0231", "Very Hard"), ("X900TG0232", "A made-up game folder for tests."), ("X900TG0233", "Warrior"),
+            ("X900TG0234", "Mage"), ("X900TG0235", "Diplomat"),
             ("X005TA0479", "This race is not available."), ("X005TA0484", "You have chosen %RACE%."), ("X005TA0830", "Choose your lord"),
             ("X100TA0128", "<"), ("X100TA0129", ">"),
         ];
