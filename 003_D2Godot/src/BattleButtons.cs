@@ -82,7 +82,7 @@ public sealed class BattleButtons : IWindowLogic, IScreenLogic
             "BTN_WAIT" => allowed.Contains(BattleCommand.Wait),
             "BTN_RETREAT" => allowed.Contains(BattleCommand.Retreat),
             "BTN_RESOLVE" => allowed.Contains(BattleCommand.Resolve),
-            "TOG_AUTOBATTLE" => allowed.Contains(BattleCommand.Autobattle),
+            "TOG_AUTOBATTLE" => allowed.Contains(BattleCommand.Auto),
             "BTN_CLOSE" => _closable?.Invoke() ?? _session().Finished,
             "BTN_PAPERDOLL" => _paperdoll?.Invoke() ?? _closable?.Invoke() ?? _session().Finished,
             _ => true

@@ -46,14 +46,14 @@ public partial class BattleScreen : Node
         // current unit.
         if (args.Contains("--refusal")) while (!_session.Finished && !_session.WaitsPlayer) _session.AiStep();
         if (args.Contains("--refusal") && _session.WaitsPlayer && _session.Current is { } check &&
-            _session.State.Rules?.Attacks.Values.FirstOrDefault(a => a.Class == AttackClass.Defenceless) is { } harmless)
+            _session.State.Rules?.Attacks.Values.FirstOrDefault(a => a.Class == AttackClass.Revive) is { } harmless)
         {
-            // A Defenceless attack and a zero-Hp revived target are set up only for this one
+            // A revive attack and a zero-Hp revived target are set up only for this one
             // refusal attempt; Hp, Revived and the attack are put back afterwards.
             var oldAttack = check.Attack;
             check.Attack = harmless;
             // First throws if no living enemy is on the field.
-            var target = _session.State.Units.First(u => u.Side != check.Side && u.OnField && u.Alive);
+            var target = _session.State.Units.First(u => u.Attacker != check.Attacker && u.OnField && u.Alive);
             var hp = target.Hp;
             target.Hp = 0;
             target.Revived = true;
@@ -64,7 +64,7 @@ public partial class BattleScreen : Node
             target.Revived = false;
             // The slot is the first of six on the attacker's side with no cell; First throws if
             // all six are taken.
-            var add = new BattleUnit { Id = "CHECK-ALLY", Type = check.Type, Attack = check.Attack, Attack2 = check.Attack2, Attacker = check.Attacker, Slot = Enumerable.Range(0, 6).First(s => _scene.CellAt[check.Side, s] is null), HpMax = check.HpMax, Hp = 0, Revived = true };
+            var add = new BattleUnit { Id = "CHECK-ALLY", Type = check.Type, Attack = check.Attack, Attack2 = check.Attack2, Attacker = check.Attacker, Slot = Enumerable.Range(0, 6).First(s => !_session.State.Units.Any(u => u.Attacker == check.Attacker && u.Slot == s)), HpMax = check.HpMax, Hp = 0, Revived = true };
             _session.State.Units.Add(add);
             TryTarget(add);
             for (var i = 0; i < 3; i++) await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
@@ -80,7 +80,7 @@ public partial class BattleScreen : Node
         }
         if (args.Contains("--marks"))
         {
-            var left = _session.State.Units.First(u => u.Side == 0 && u.OnField);
+            var left = _session.State.Units.First(u => u.Attacker && u.OnField);
             left.BoostDamageLevel = 2;
             left.Paralyzed = true;
             left.Defending = true;

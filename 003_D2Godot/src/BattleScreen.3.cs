@@ -34,7 +34,7 @@ public partial class BattleScreen : Node
         // Ids are compared case-insensitively. A unit with an XpBonus note gets the bonus face and
         // a "рост" line instead of a gain note, even if its Xp also grew.
         var raised = _session!.State.Notes
-            .Where(n => n.Kind == BattleNoteKind.XpBonus)
+            .Where(n => n.Kind == BattleNoteKind.LevelUp)
             .Select(n => n.UnitId)
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
         foreach (var u in _session.State.Units)
@@ -45,8 +45,8 @@ public partial class BattleScreen : Node
             }
             if (raised.Contains(u.Id))
             {
-                _field!.FixFace(u, BattleFace.Bonus);
-                _field.Flash(_scene!, u, new BattleFlash(BattleFace.Up, false), true, "target");
+                _field!.FixFace(u, BattleFace.Boosted);
+                _field.Flash(_scene!, u, new BattleFlash(BattleFace.Boosted, false), true, "target");
                 lines.Add(FormattableString.Invariant($"{u.Id}:рост"));
                 continue;
             }
@@ -59,7 +59,7 @@ public partial class BattleScreen : Node
             }
             _field!.Note(_scene!, u, Text("X008TA0005").Replace("%GAIN%",
                 gain.ToString(CultureInfo.InvariantCulture)), true, "xp", true);
-            _field.FixFace(u, BattleFace.Up);
+            _field.FixFace(u, BattleFace.Experience);
             lines.Add(FormattableString.Invariant($"{u.Id}+{gain}"));
         }
         return lines;
@@ -353,7 +353,7 @@ public partial class BattleScreen : Node
         {
             return;
         }
-        var item = GameBook.Load(GameData.RulesDir).Items.Values.First(i => i.Category == ItemCategory.QuestForHero);
+        var item = GameBook.Load(GameData.RulesDir).Items.Values.First(i => i.Category == ItemCategory.Special);
         unit.Type = unit.Type with { IsLeader = true };
         unit.BattleItems.Add(item);
         ItemCard(item);

@@ -173,7 +173,7 @@ public partial class BattleScreen : Node
             Later(notesAt, () =>
             {
                 IEnumerable<(string, BattleFlash)> flashes = summoned != null
-                    ? [(summoned.Id, new BattleFlash(BattleFace.Summon, true))]
+                    ? [(summoned.Id, new BattleFlash(BattleFace.Summoned, true))]
                     : [];
                 ShowNotes(summoned?.Id ?? use.Target, Array.Empty<StrikeNote>(), flashes, true);
             });
@@ -336,7 +336,7 @@ public partial class BattleScreen : Node
         {
             var actor = _session!.State.Unit(action[0].Unit);
             if (actor == null) continue;
-            foreach (var sprite in _scene.UnitSprites(actor, BattleAction.Attack, actor.Type.SizeSmall, false))
+            foreach (var sprite in _scene.UnitSprites(actor, BattleAction.Hit, actor.Type.SizeSmall, false))
                 yield return sprite;
             foreach (var sprite in _scene.CasterEffects(actor.Type.GlobalId, TargetsAttackers(actor, action)))
                 yield return sprite;
@@ -351,7 +351,7 @@ public partial class BattleScreen : Node
                 if (touch != null) yield return touch;
                 // Hit sprites apply only to the other side, not to allies.
                 if (target.Attacker != actor.Attacker)
-                    foreach (var sprite in _scene.UnitSprites(target, BattleAction.Hit, target.Type.SizeSmall, false))
+                    foreach (var sprite in _scene.UnitSprites(target, BattleAction.Hurt, target.Type.SizeSmall, false))
                         yield return sprite;
                 if (!target.Alive)
                 {
@@ -375,7 +375,7 @@ public partial class BattleScreen : Node
         if (Instant || _session!.Finished || _session.Current is not { } actor)
             return;
         var sprites = new List<BattleSprite>();
-        sprites.AddRange(_scene.UnitSprites(actor, BattleAction.Attack, actor.Type.SizeSmall, false));
+        sprites.AddRange(_scene.UnitSprites(actor, BattleAction.Hit, actor.Type.SizeSmall, false));
         IReadOnlyList<BattleUnit> targets = _session.WaitsPlayer ? _session.Targets() : [];
         // With no known targets, caster effects are warmed for the opposite side.
         sprites.AddRange(_scene.CasterEffects(actor.Type.GlobalId, targets.FirstOrDefault()?.Attacker ?? !actor.Attacker));
@@ -384,7 +384,7 @@ public partial class BattleScreen : Node
             var effect = _scene.Effect(actor.Type.GlobalId, target);
             if (effect != null) sprites.Add(effect);
             if (target.Attacker != actor.Attacker)
-                sprites.AddRange(_scene.UnitSprites(target, BattleAction.Hit, target.Type.SizeSmall, false));
+                sprites.AddRange(_scene.UnitSprites(target, BattleAction.Hurt, target.Type.SizeSmall, false));
         }
         _field.Warm(sprites);
     }

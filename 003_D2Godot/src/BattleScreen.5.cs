@@ -37,20 +37,20 @@ public partial class BattleScreen : Node
 
       string? effect = note.Kind switch
       {
-        BattleNoteKind.Summoned => "USUMMONANIM",
-        BattleNoteKind.Transformed => before.Undo.GetValueOrDefault(note.UnitId, "UTRANSF"),
-        BattleNoteKind.Revived => BattleNoteSounds.Of(note.Kind, raceTypeOf(note.UnitId)),
+        BattleNoteKind.Unsummoned => "USUMMONANIM",
+        BattleNoteKind.Untransformed => before.Undo.GetValueOrDefault(note.UnitId, "UTRANSF"),
+        BattleNoteKind.LevelUp => BattleNoteSounds.Of(note.Kind, raceTypeOf(note.UnitId)),
         _ => null,
       };
       // An effect is built only for a unit on the field; a summoned note is the exception and
       // shows its effect even when the unit is not yet on the field.
-      BattleSprite? sprite = effect is null || !unit.OnField && note.Kind != BattleNoteKind.Summoned
+      BattleSprite? sprite = effect is null || !unit.OnField && note.Kind != BattleNoteKind.Unsummoned
         ? null : _scene.UnitEffect(effect, unit, 6);
       int frames = sprite is null ? 0 : _field.Length([sprite]);
       string sound = BattleNoteSounds.Of(note.Kind, raceTypeOf(note.UnitId));
       string? text;
       BattleFlash? flash;
-      if (note.Kind != BattleNoteKind.Transformed || sprite is null || effect != "UDRAINLVL")
+      if (note.Kind != BattleNoteKind.Untransformed || sprite is null || effect != "UDRAINLVL")
         (text, flash) = TurnStartFace(note.Kind, unit, sprite is not null);
       else
       {
@@ -74,7 +74,7 @@ public partial class BattleScreen : Node
       // stands it after 3 frames.
       Later(at + frames / 2 * AnimFrameMs, () =>
       {
-        _field.Show(unit, BattleAction.Stand);
+        _field.Show(unit, BattleAction.Still);
         RefreshPanels();
       });
       // Every note takes at least 1 ms, so the next note is queued strictly after this one rather
@@ -384,7 +384,7 @@ public partial class BattleScreen : Node
     if (!HurtShown || _session.State.Unit(target) is not { } unit)
       return null;
     // The length is in frames times AnimFrameMs, divided by 1000 to give seconds.
-    return _field.Length(_scene.UnitSprites(unit, BattleAction.Death, unit.Type.SizeSmall, false)) * AnimFrameMs / 1000;
+    return _field.Length(_scene.Death(unit) is { } death ? [death] : []) * AnimFrameMs / 1000;
   }
 
   public int NotesHeard { get; private set; }
@@ -610,8 +610,8 @@ public partial class BattleScreen : Node
           Attack(unit, summonSlots[0]);
         else if (_session.Targets() is { Count: > 0 } targets)
         {
-          // For an attack of class All, the unit picks itself when it is among the targets.
-          BattleUnit target = unit.Attack.Class is AttackClass.All && targets.Contains(unit)
+          // For an attack that reaches all, the unit picks itself when it is among the targets.
+          BattleUnit target = unit.Attack.Reach == AttackType.ReachAll && targets.Contains(unit)
             ? unit : targets.FirstOrDefault(t => t.Attacker != unit.Attacker) ?? targets[0];
           TryTarget(target);
         }

@@ -5,6 +5,7 @@ using Godot;
 using D2.Data.Gfx;
 using D2.Data.Play;
 using D2.Rules.Battle;
+using D2.Rules.Magic;
 using D2.Rules.Rng;
 
 namespace D2.Godot;
@@ -77,7 +78,7 @@ public partial class BattleScreen : Node
     /// <summary>Двойник и волк (А3): цели двойника, удары волка по врагу и превращение ударом по себе.</summary>
     async Task SynthDoppelWolf(Func<Func<BattleUnit, bool>, Task<bool>> until, Func<string, BattleUnit> of)
     {
-        if (await until(c => c.Attack.Class == AttackClass.Doppel) && _session!.Current is { } dop)
+        if (await until(c => c.Attack.Class == AttackClass.Doppelganger) && _session!.Current is { } dop)
         {
             var t = _session.Targets();
             GD.Print($"battle synth A3 doppel целей={t.Count} своих={t.Count(c => c.Attacker == dop.Attacker)} " +
@@ -199,8 +200,8 @@ public partial class BattleScreen : Node
         // revive hold the values seen when both items were first available.
         if (!await until(c =>
                 {
-                    heal = _session!.ItemIndex(i => i.Kind == BattleItem.Heal);
-                    revive = _session.ItemIndex(i => i.Kind == BattleItem.Revive);
+                    heal = ItemSlot(ItemCategory.PotionHeal);
+                    revive = ItemSlot(ItemCategory.PotionRevive);
                     return heal >= 0 && revive >= 0;
                 })
             || _session!.Current == null)
@@ -213,9 +214,9 @@ public partial class BattleScreen : Node
         StartItemDrag(heal);
         // Hovering over each target in turn records the marks shown under a living unit and then
         // under the fallen one. The drag is cancelled before the real drop.
-        DragOver(_session.ItemTargets(heal).ToList().IndexOf(living));
+        DragOver(Centre(living));
         int underLiving = _field!.HoverMarks;
-        DragOver(_session.ItemTargets(heal).ToList().IndexOf(fallen));
+        DragOver(Centre(fallen));
         int underBones = _field.HoverMarks;
         CancelItemDrag();
         // Павший пишется поверх поля, отпустить — на его портрет, и применить должны именно его.
@@ -247,7 +248,7 @@ public partial class BattleScreen : Node
             }
             if (_session.WaitsPlayer && _session.Current is { } unit)
             {
-                if (unit.Attack.Class == AttackClass.Ray && _session.Targets().FirstOrDefault(t => t.Attacker != unit.Attacker) is { } target)
+                if (unit.Attack.Class == AttackClass.Poison && _session.Targets().FirstOrDefault(t => t.Attacker != unit.Attacker) is { } target)
                 {
                     TryTarget(target);
                 }
@@ -287,18 +288,18 @@ public partial class BattleScreen : Node
         var flashes = _field!.FlashTimes.Where(f => f.Src == "target").ToList();
         for (int i = 1; i < flashes.Count; i++)
         {
-            if (flashes[i].Face is not (BattleFace.Hit or BattleFace.Hurt or BattleFace.Miss))
+            if (flashes[i].Face is not (BattleFace.Hit or BattleFace.Shielded or BattleFace.Missed))
             {
                 continue;
             }
             // This searches backwards from i - 1 for the nearest earlier flash of the same unit.
-            // Only a hit, hurt or miss that directly follows that unit's attack face is measured.
+            // Only a strike face that directly follows that unit's previous strike face is measured.
             int prev = flashes.FindLastIndex(i - 1, f => f.Unit == flashes[i].Unit);
-            if (prev < 0 || flashes[prev].Face != BattleFace.Attack)
+            if (prev < 0 || flashes[prev].Face is not (BattleFace.Hit or BattleFace.Shielded or BattleFace.Missed))
             {
                 continue;
             }
-            double gap = flashes[i].Time - flashes[prev].Time;
+            double gap = flashes[i].At - flashes[prev].At;
             // Under 100 the hit face counts as shown together with the attack face. At or above
             // NoteSeconds * 800 (1.5 gives 1200) it counts as shown separately. Gaps in between
             // are counted in neither total.

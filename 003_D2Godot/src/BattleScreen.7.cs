@@ -61,7 +61,7 @@ public partial class BattleScreen : Node
     {
         var total = 0;
         var hidden = 0;
-        var sprites = _scene.UnitSprites(unit, BattleAction.Default, unit.Type.SizeSmall)
+        var sprites = _scene.UnitSprites(unit, BattleAction.Still, unit.Type.SizeSmall)
             .Where(s => s.Archive == "BatUnits" && s.Name.Length > 4 && s.Name[^5] != 'S');
         foreach (var sprite in sprites)
             foreach (var path in BattleView.FirstFramePaths(sprite).Take(1))

@@ -17,10 +17,10 @@ public partial class BattleScreen : Node
     private string _place = "NEUTRAL";
     private static readonly BattleFace[] CheckedFaces =
     [
-        BattleFace.Run, BattleFace.GiveItem, BattleFace.Melee,
-        BattleFace.Bow, BattleFace.ThrowItem, BattleFace.Heal,
-        BattleFace.Dispell, BattleFace.Devour, BattleFace.Spells,
-        BattleFace.Cloud, BattleFace.Thrust
+        BattleFace.Hit, BattleFace.Missed, BattleFace.Shielded,
+        BattleFace.Healed, BattleFace.Boosted, BattleFace.Paralyzed,
+        BattleFace.Petrified, BattleFace.DrainHealed, BattleFace.Poisoned,
+        BattleFace.Transformed, BattleFace.Summoned
     ];
     private static readonly Stopwatch Clock = Stopwatch.StartNew();
     public BattleScreen()

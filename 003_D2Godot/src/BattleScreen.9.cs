@@ -19,12 +19,12 @@ public partial class BattleScreen : Node
         for (int i = 0; i < 3; i++) await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
         var mover = _session.Current;
         if (mover == null) return;
-        string tips = string.Join(",", new[] { "IMG_LITEMSBG", "IMG_RITEMSBG", "IMG_BIGFACESBG", "IMG_LUNITGROUPBG", "IMG_RUNITGROUPBG", "TOG_RIGHTUNITS" }.Select(n => _scene.Ui(n)));
+        string tips = string.Join(",", new[] { "IMG_LITEMSBG", "IMG_RITEMSBG", "IMG_BIGFACESBG", "IMG_LUNITGROUPBG", "IMG_RUNITGROUPBG", "TOG_RIGHTUNITS" }.Select(n => _panel!.State.Screen.Elements.FirstOrDefault(e => e.Id == n)?.Tooltip ?? "-"));
         string caption = _field.BigTextLines.FirstOrDefault() ?? "-";
-        var groupItem = D2.Data.Play.GameBook.Load(GameData.RulesDir).Items.Values.First(i => i.Category == ItemCategory.Offensive);
+        var groupItem = D2.Data.Play.GameBook.Load(GameData.RulesDir).Items.Values.First(i => i.Category == ItemCategory.Orb);
         UnitType moverType = mover.Type;
         BattleUnit partner = _session.State.Units.Where(u => u.Attacker == mover.Attacker && u != mover)
-            .OrderBy(u => u.Type.Line).FirstOrDefault();
+            .OrderBy(u => u.Slot).FirstOrDefault();
         int foreignIcons;
         if (partner != null)
         {
@@ -53,8 +53,9 @@ public partial class BattleScreen : Node
         int groupIcons = _field.ItemIcons;
         mover.AppliedItems.Add(0);
         Refresh();
-        // Reads as icons before and after the use, then the first two tile tips, e.g. "2>1:...".
-        string consume = $"{groupIcons}>{_field.ItemIcons}:{string.Concat(Enumerable.Range(0, 2).Select(i => _scene.TileTip(mover.Attacker, i)))}";
+        // Reads as icons before and after the use, then the items the first two tiles still show, e.g. "2>1:-id".
+        var tiles = BattleScene.ShownItems(mover, true).ToList();
+        string consume = $"{groupIcons}>{_field.ItemIcons}:{string.Concat(Enumerable.Range(0, 2).Select(i => tiles.Contains(i) ? mover.BattleItems[i].Id : "-"))}";
         mover.AppliedItems.Remove(0);
         // Both removals are needed because two copies were added.
         mover.BattleItems.Remove(groupItem);
@@ -64,12 +65,13 @@ public partial class BattleScreen : Node
         // items.
         int foreign = ForeignLeaderItems(groupItem);
         Refresh();
-        string StatPanel(BattleUnit target)
+        // The panels rebuilt around the focused unit: the units they list and their meters.
+        string StatPanel(BattleUnit? target)
         {
-            _scene.PlayStat(target);
-            // At most three updates, stopping as soon as Update returns false.
-            for (int i = 0; i < 3 && _scene.Update(Step(out string _)); i++) { }
-            return _scene.DebugStat;
+            if (target is null) return "-";
+            _focus = target;
+            RefreshPanels();
+            return string.Join("+", _field.PanelUnits.Concat(_field.MeterLines)).Replace(' ', '_');
         }
         string panelTarget = StatPanel(_session.Targets().FirstOrDefault(u => !u.Attacker));
         bool mainAttacker = _scene.MainShowsAttackers;
@@ -82,9 +84,8 @@ public partial class BattleScreen : Node
         string panelSpot = StatPanel(mover);
         _scene.SpotShown = false;
         Refresh();
-        string burner(bool left) => string.Concat(_scene.AttackBurnTips(left).Where(t => !t.StartsWith("IMG_LPB")));
-        string panels = burner(true) + burner(false);
-        string panelHaste = StatPanel(_session.State.Units.FirstOrDefault(u => u.IsLeaderHaste));
+        string panels = string.Join(",", _field.PanelIconsShown);
+        string panelHaste = StatPanel(_session.State.Units.FirstOrDefault(u => u.Type.AttackTwice));
         Message(ResolveAsk);
         for (int i = 0; i < 3; i++) await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
         string burnerSlot = _message is { } sc

@@ -23,14 +23,14 @@ public partial class BattleScreen : Node
         // instead.
         var baseAlive = blow && klass is not (AttackClass.Doppelganger or AttackClass.TransformSelf);
         int attackLength = baseAlive
-            ? _field.Length(_scene.UnitSprites(actor, BattleAction.Attack, actor.Type.SizeSmall, false)) : 0;
+            ? _field.Length(_scene.UnitSprites(actor, BattleAction.Hit, actor.Type.SizeSmall, false)) : 0;
         var sound = GameSound.Units.Of(actor.Type.GlobalId);
         // Without a positive hit frame, the sound lands mid-swing: a 20-frame attack puts it 10
         // frames after start.
         int hit = sound is { HitFrame: > 0 } ? sound.HitFrame : attackLength / 2;
         double baseSound = start + (baseAlive ? hit * AnimFrameMs : 0);
         double end = start + attackLength * AnimFrameMs;
-        if (baseAlive) Later(start, () => _field.Show(actor, BattleAction.Attack));
+        if (baseAlive) Later(start, () => _field.Show(actor, BattleAction.Hit));
         // The conditional binds first, so a follow-up that is not leading always slashes at start;
         // otherwise it slashes at the sound's attack frame, or 0 when there is no sound.
         double slash = start + (blow ? sound?.AttackFrame ?? 0 : 0) * AnimFrameMs;
@@ -219,7 +219,7 @@ public partial class BattleScreen : Node
                 if (text != null && unit.Alive) Note(unit, text);
                 if (flash is { } face && unit.Alive) _field.Flash(_scene, unit, face, false, "actor");
             });
-            if (effect != null && note.Kind == BattleNoteKind.Трансформация)
+            if (effect != null && note.Kind == BattleNoteKind.Untransformed)
                 Later(at + effectLength / 2 * AnimFrameMs, () => _field.Show(unit, BattleAction.Idle));
             // Time advances by the longer of the effect and the note pause; instant mode skips the
             // pause.
@@ -246,9 +246,9 @@ public partial class BattleScreen : Node
             {
                 var (id, face) = show.Kind switch
                 {
-                    BattleTurnShow.Casting => ("X008TA0010", BattleFace.Cast),
-                    BattleTurnShow.PowerStroke => ("X008TA0020", BattleFace.Power),
-                    _ => ("X008TA0021", BattleFace.Skill),
+                    BattleTurnShow.Wait => ("X008TA0010", BattleFace.Waited),
+                    BattleTurnShow.Defend => ("X008TA0020", BattleFace.Defending),
+                    _ => ("X008TA0021", BattleFace.Pass),
                 };
                 string text = Text(id);
                 Later(at, () =>
@@ -269,16 +269,16 @@ public partial class BattleScreen : Node
     {
         switch (kind)
         {
-            case BattleNoteKind.УНевозможно:
-            case BattleNoteKind.ПутаницаВместоАтаки:
-                return (StrikeNotes.NoteText(kind, Text), new BattleFlash(BattleFace.Succ, false));
-            case BattleNoteKind.Трансформация:
+            case BattleNoteKind.RefusedToFlee:
+            case BattleNoteKind.Fled:
+                return (StrikeNotes.NoteText(kind, Text), new BattleFlash(BattleFace.Pass, false));
+            case BattleNoteKind.Untransformed:
                 // The transformation gets a line only when its effect actually played.
-                if (played) return (Text("X008TA0023"), new BattleFlash(BattleFace.Fail, true));
+                if (played) return (Text("X008TA0023"), new BattleFlash(BattleFace.Transformed, true));
                 break;
-            case BattleNoteKind.USummon:
+            case BattleNoteKind.UnsummonedInBattle:
                 // The summon line shows only while the unit has hp above 0.
-                if (unit.Hp > 0) return (Text("X008TA0030"), new BattleFlash(BattleFace.Bad, true));
+                if (unit.Hp > 0) return (Text("X008TA0030"), new BattleFlash(BattleFace.Banished, true));
                 break;
         }
         return (null, null);
@@ -286,14 +286,14 @@ public partial class BattleScreen : Node
 
 
     static bool TurnStartNote(BattleNoteKind kind) => kind is
-        BattleNoteKind.УНевозможно or BattleNoteKind.ПутаницаВместоАтаки
-        or BattleNoteKind.Трансформация or BattleNoteKind.USummon;
+        BattleNoteKind.RefusedToFlee or BattleNoteKind.Fled
+        or BattleNoteKind.Untransformed or BattleNoteKind.UnsummonedInBattle;
 
     /// <summary>Эффект объекта начала хода: превращение или явка призванного.</summary>
     static string? TurnStartEffect(BattleNoteKind kind) => kind switch
     {
-        BattleNoteKind.Трансформация => "UTRANSF",
-        BattleNoteKind.USummon => "USUMMONANIM",
+        BattleNoteKind.Untransformed => "UTRANSF",
+        BattleNoteKind.UnsummonedInBattle => "USUMMONANIM",
         _ => null,
     };
 

@@ -158,7 +158,7 @@ public partial class BattleView : Node2D
         _fixedFaces[unit.Id] = face;
         // Traces in the "set" mode are not remembered in _tracedFlashes, so they never get an end
         // trace.
-        TraceFlash(null, unit, (int)face, true, "set", face == BattleFace.Xp ? "xp" : "xp_up");
+        TraceFlash(null, unit, (int)face, true, "set", face == BattleFace.Experience ? "xp" : "xp_up");
         Repaint(unit.Id);
     }
 
@@ -290,14 +290,14 @@ public partial class BattleView : Node2D
                 {
                     BattleAction.Still => "STIL",
                     BattleAction.Idle => "IDLE",
-                    BattleAction.Move => "HMOV",
+                    BattleAction.Hit => "HMOV",
                     _ => "HHIT",
                 }, longest);
             }
         }
         // Only Move and Hit are timed back to idle, one step per row of the longest strip. Still
         // and Idle stay until the unit is posed again.
-        if ((action is BattleAction.Move or BattleAction.Hit) && longest > 0)
+        if ((action is BattleAction.Hit or BattleAction.Hurt) && longest > 0)
         {
             _actions[unit.Id] = (unit, longest, longest);
             ActionsStarted++;
@@ -946,7 +946,7 @@ public partial class BattleView : Node2D
         // pixels down.
         var top = lines.Count > 0 ? lines[^1].Style.V : UiVAlign.Top;
         var y = rect.Y + (total > rect.Height ? 0
-            : top switch { UiVAlign.Middle => (rect.Height - total) / 2, UiVAlign.Bottom => rect.Height - total, _ => 0 });
+            : top switch { UiVAlign.Center => (rect.Height - total) / 2, UiVAlign.Bottom => rect.Height - total, _ => 0 });
         BigTextLines.Add(string.Join("|", lines.Select(static l => l.Style.Text)) + $" y={y} высоты={string.Join("+", lines.Select(static l => l.Height))}");
         foreach (var (style, font, height) in lines)
         {

@@ -7,6 +7,7 @@ using Godot;
 using D2.Data;
 using D2.Data.Content;
 using D2.Data.Game;
+using D2.Data.Import;
 using D2.Data.Play;
 using D2.Data.Ui;
 
@@ -146,6 +147,39 @@ public partial class GameData : Node
     }
 
     /// <summary>
+    /// Imports the original game folder — <c>D2_GAME_DIR</c> (through <see cref="GamePaths"/>), else the one
+    /// <see cref="GameDirFinder"/> finds — into <paramref name="root"/>. The importer's refusal or a failed
+    /// step is printed and gives false.
+    /// </summary>
+    static bool Import(string root)
+    {
+        var env = System.Environment.GetEnvironmentVariable("D2_GAME_DIR");
+        var original = env is { Length: > 0 } ? env : GameDirFinder.Find();
+        if (GameImporter.CheckGameDir(original) is { } refusal)
+        {
+            GD.PrintErr($"GameData: игра не импортирована — {original ?? "папка игры не найдена, задайте D2_GAME_DIR"}: {refusal}");
+            return false;
+        }
+        GamePaths.Use(original!);
+        GD.Print($"import: {GamePaths.GameDir} -> {root}");
+        try
+        {
+            var steps = GameImporter.Run(new ImportContext(GamePaths.GameDir, root, new GodotImageEncoder()));
+            GD.Print("import: " + string.Join(" ", steps.Select(s => $"{s.Key}={s.Value}")));
+        }
+        // Any failure of a required step ends the import, as in GameImporter.Run; the marker names the step.
+        catch (Exception e) when (e is not OperationCanceledException)
+        {
+            GD.PrintErr("GameData: игра не импортирована — " + GameImporter.Unwrap(e).Message);
+            return false;
+        }
+        if (GameImporter.IsComplete(root))
+            return true;
+        GD.PrintErr($"GameData: импорт не полон — {Path.Combine(root, GameImporter.MarkerFile)}");
+        return false;
+    }
+
+    /// <summary>
     /// The project folder: <c>res://</c> from the editor, the folder of the executable
     /// in the exported port.
     /// </summary>
@@ -178,7 +212,14 @@ public partial class GameData : Node
         RenderingServer.SetDefaultClearColor(Colors.Black);
         _dataDir = FromRoot("data");
         var args = OS.GetCmdlineUserArgs();
-        UseGameRoot(ResolveGameRoot(args));
+        var root = ResolveGameRoot(args);
+        // The user-data folder is imported from the original game first when it holds no complete import.
+        if (root == UserGameRoot && !GameImporter.IsComplete(root) && !Import(root))
+        {
+            GetTree().Quit(1);
+            return;
+        }
+        UseGameRoot(root);
         var m = System.Array.IndexOf(args, "--mods");
         // --no-mods wins over --mods. Entries are split on ';' and empty ones dropped, so an empty
         // value means no layers.

@@ -20,7 +20,7 @@ namespace D2.Godot;
 /// count, render time, pixel hash) and quits: success when no magenta remains and more than
 /// half the image is painted.
 ///
-///   godot --headless --path godot res://scenes/dev/GroundTest.tscn -- [map options] [--png file.png]
+///   godot --headless --path godot res://scenes/dev/GroundTest.tscn -- [--map file.sg|file.json] [--png file.png]
 /// </summary>
 public partial class GroundTest : Node
 {

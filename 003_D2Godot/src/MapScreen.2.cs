@@ -190,11 +190,10 @@ public partial class MapScreen : Node
 		// окно предложения уже открыто — следующее после него
 		if (_logics.Any(l => l is HotseatCourierLogic or AllianceOfferLogic or TradeOfferLogic))
 			return;
-		// Only offers from the viewer to another human count: alliances, exchanges, and trades
-		// other than hero demands.
+		// Only offers from the viewer to another human count: alliances, exchanges, and trades.
 		var offer = session.State.Offers.FirstOrDefault(o => o.From.Equals(viewer, StringComparison.OrdinalIgnoreCase)
 			&& session.State.Info.Humans.Contains(o.To, StringComparer.OrdinalIgnoreCase)
-			&& (o.IsAlliance || o.Exchange || o.Trade is { Kind: not AiGiftKind.DemandHero }));
+			&& (o.IsAlliance || o.Exchange || o.Trade is not null));
 		if (offer is null
 			|| !session.Map.Players.TryGetValue(offer.To, out MapPlayer? addressee)
 			|| !session.Map.Players.TryGetValue(offer.From, out MapPlayer? from))
@@ -207,7 +206,7 @@ public partial class MapScreen : Node
 			: new UiOpen("DLG_DIPLO_BOX", new AllianceOfferLogic(windows, offer, names));
 		if (answer is null)
 			return;
-		var probe = new HotseatTurnLogic(addressee, GameData.Catalog, Text, HotseatCall.Your, from);
+		var probe = new HotseatTurnLogic(addressee, GameData.Catalog, Text, HotseatCall.Turn, from);
 		GD.Print($"courier from={from.Id} to={addressee.Id} ответ={answer.Screen}");
 		OpenWindow("DLG_HOTSEAT_POPUP", new HotseatCourierLogic(probe, answer));
 	}
@@ -225,7 +224,7 @@ public partial class MapScreen : Node
 					// согласие не состоялось — предложение снимается отказом
 					_map.Session.AnswerTradeOffer(trade.From, trade.To, false);
 				var done = yes && stale is null;
-				context.Announce(done ? TurnSightKind.Accepted : TurnSightKind.Declined, trade.ThingId);
+				context.Announce(done ? TurnSightKind.Traded : TurnSightKind.TradeRefused, trade.ThingId);
 				var addressee = _map.Map.Players.TryGetValue(trade.To, out var p) ? p.Name : trade.To;
 				GD.Print($"courier trade {trade.From}→{trade.To} принято={(done ? 1 : 0)}");
 				// CallDeferred opens the result message box only after this answer callback has
@@ -398,7 +397,7 @@ public partial class MapScreen : Node
 			.OrderBy(s => s.Id, StringComparer.Ordinal).FirstOrDefault();
 		if (own is not null)
 			return (own.X, own.Y);
-		if (map.Sites.FirstOrDefault(f => f.Kind == SiteKind.Fortress && f.Owner.Equals(viewer, StringComparison.OrdinalIgnoreCase)) is { } fort)
+		if (map.Sites.FirstOrDefault(f => f.Kind == SiteKind.Capital && f.Owner.Equals(viewer, StringComparison.OrdinalIgnoreCase)) is { } fort)
 			return (fort.X + 2, fort.Y + 2); // центр крепости — не по углу
 		return null;
 	}

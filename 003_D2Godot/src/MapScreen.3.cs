@@ -433,7 +433,7 @@ public partial class MapScreen : Node
             return -1;
         MapState map = _map.Map;
         // Any word but "spell" gives an item grant; "empty" gives one with no ids.
-        TurnSightKind kind = what == "spell" ? TurnSightKind.GiftSpells : TurnSightKind.GiftItems;
+        TurnSightKind kind = what == "spell" ? TurnSightKind.SpellsGiven : TurnSightKind.ItemsGiven;
         IReadOnlyList<string> ids = what switch
         {
             "empty" => [],
@@ -474,12 +474,12 @@ public partial class MapScreen : Node
         GameSession session = _map.Session;
         switch (sight.Kind)
         {
-            case TurnSightKind.ResourceLost:
+            case TurnSightKind.ResourcesCaptured:
                 // Overlays are queued here and shown later, in order.
                 _overlayQueue.Enqueue(("DLG_BEGIN_TURN", new CaptureResourcesLogic(sight.Bank, Text), "BTN_OK"));
                 GD.Print($"notice resources loser={sight.Id} казна={sight.Bank.Gold}/{sight.Bank.Infernal}/{sight.Bank.Life}/{sight.Bank.Death}/{sight.Bank.Runic}/{sight.Bank.Grove}");
                 return;
-            case TurnSightKind.RuinLooted:
+            case TurnSightKind.Looted:
                 string text = NoticeWatch.RuinLoot(sight.Bank, Text);
                 _overlayQueue.Enqueue(("DLG_MESSAGE_BOX", new NoticeLogic(text, "ENTRRUIN"), "BTN_OK,BTN_YES,BTN_NO"));
                 GD.Print($"notice Looted for={sight.PlayerId} ruin={sight.Id} золото={sight.Bank.Gold} текст={text.Replace(' ', '_').Replace('\n', '/')}");
@@ -494,8 +494,7 @@ public partial class MapScreen : Node
                     return;
                 }
                 break;
-            case TurnSightKind.UnitSelected:
-            case TurnSightKind.UnitDeselected:
+            case TurnSightKind.OwnerChanged:
                 // Only the viewer's own stacks are selected, and not while Inside holds anything;
                 // both cases still return here.
                 if (session.Map.Stacks.TryGetValue(sight.Id, out var stack) && stack.Owner.Equals(viewer, StringComparison.OrdinalIgnoreCase))
@@ -507,7 +506,7 @@ public partial class MapScreen : Node
                 }
                 // A deselect for a stack that is missing or not the viewer's clears the selection
                 // only if it is the selected one.
-                if (sight.Kind == TurnSightKind.UnitDeselected)
+                if (sight.Kind == TurnSightKind.OwnerChanged)
                 {
                     if (string.Equals(_map.Selected, sight.Id, StringComparison.OrdinalIgnoreCase))
                     {

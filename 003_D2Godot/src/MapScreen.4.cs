@@ -81,7 +81,7 @@ public partial class MapScreen : Node
         _resumeQueued = true;
         var key = session.Hotseat ? "X005TA0828" : "X005TA0079";
         var text = Text(key).Replace("%NUMBER%", session.Map.Turn.ToString(System.Globalization.CultureInfo.InvariantCulture), StringComparison.Ordinal);
-        _resumeLogic = new MessageLogic(text, withCancel: true);
+        _resumeLogic = new MessageLogic(text);
         _overlayQueue.Enqueue(("DLG_MESSAGE_BOX", _resumeLogic, "BTN_OK,BTN_YES,BTN_NO"));
         GD.Print($"resume message day={session.Map.Turn} hotseat={(session.Hotseat ? 1 : 0)}");
     }
@@ -159,7 +159,7 @@ public partial class MapScreen : Node
                 AskExport(message);
             else
             {
-                _overlayQueue.Enqueue(("DLG_MESSAGE_BOX", new MessageLogic(message, withCancel: true), "BTN_OK,BTN_YES,BTN_NO"));
+                _overlayQueue.Enqueue(("DLG_MESSAGE_BOX", new MessageLogic(message), "BTN_OK,BTN_YES,BTN_NO"));
                 QueueEpilogue();
             }
             GD.Print($"game over winner={session.State.Info.Winner} viewer={who} won={(session.Won(who) == true ? 1 : 0)}");
@@ -418,8 +418,8 @@ public partial class MapScreen : Node
             var texts = _stackTexts ??= StackTexts.Load(GameData.RulesDir);
             OpenWindow("DLG_LEADER_PICKER",
                 new LeaderPickerLogic(context, UiFlowView.LeadersDir(OS.GetCmdlineUserArgs()),
-                    onCancel: () => Callable.From(EpilogueNow).CallDeferred(),
-                    editorFor: id => new ManageStackLogic(context, id, GameData.Content.Screens, texts)));
+                    done: () => Callable.From(EpilogueNow).CallDeferred(),
+                    manage: id => new ManageStackLogic(context, id, GameData.Content.Screens, texts)));
         }
     }
 
@@ -487,7 +487,7 @@ public partial class MapScreen : Node
             // An unknown race falls back to its raw id.
             var text = Text("X005TA0775").Replace("%RACE%", info == null ? loser.RaceId : Text(info.NameText), StringComparison.Ordinal);
 
-            _overlayQueue.Enqueue(("DLG_MESSAGE_BOX", new MessageLogic(text, withCancel: true), "BTN_OK,BTN_YES,BTN_NO"));
+            _overlayQueue.Enqueue(("DLG_MESSAGE_BOX", new MessageLogic(text), "BTN_OK,BTN_YES,BTN_NO"));
             GD.Print($"conquered race={loser.RaceId} by={loser.CapturedBy}");
         }
     }

@@ -435,7 +435,7 @@ public partial class MapScreen : Node
         if (DropRodLogic.StartRefusal(window, stack.Id) is { } refusal)
         {
             GD.Print($"droprod refused {stack.Id} {refusal.Replace(' ', '_')}");
-            OpenWindow("DLG_MESSAGE_BOX", new MessageBoxLogic(refusal));
+            OpenWindow("DLG_MESSAGE_BOX", new MessageBoxLogic(refusal, null));
             return;
         }
         _rodStack = stack.Id;
@@ -513,7 +513,7 @@ public partial class MapScreen : Node
             // stack leaves rod mode and selects that stack through a normal map click.
             if (DropRodLogic.ClickMessage(window, stackId, cell.Item1, cell.Item2) is { } note)
             {
-                OpenWindow("DLG_MESSAGE_BOX", new MessageBoxLogic(Text(note)));
+                OpenWindow("DLG_MESSAGE_BOX", new MessageBoxLogic(Text(note), null));
             }
             else if (SpellAimView.OwnStackAt(_map.Session, _map.Viewer ?? "", cell.Item1, cell.Item2))
             {
@@ -652,7 +652,7 @@ public partial class MapScreen : Node
         }
         if (!CastSpellLogic.AnyKnown(view))
         {
-            OpenWindow("DLG_MESSAGE_BOX", new MessageBoxLogic(Text("X005TA0406")));
+            OpenWindow("DLG_MESSAGE_BOX", new MessageBoxLogic(Text("X005TA0406"), null));
             return;
         }
         OpenWindow("DLG_CAST_SPELL", new CastSpellLogic(view, SpellTexts));
@@ -668,7 +668,7 @@ public partial class MapScreen : Node
         var stackId = _map.SelectedStack?.Id;
         if (!WandScrollLogic.CanOpen(Windows, stackId))
         {
-            OpenWindow("DLG_MESSAGE_BOX", new MessageBoxLogic(Text("X005TA0027")));
+            OpenWindow("DLG_MESSAGE_BOX", new MessageBoxLogic(Text("X005TA0027"), null));
             return;
         }
         // Stack texts are loaded on the first open and then cached.
@@ -684,7 +684,7 @@ public partial class MapScreen : Node
         }
         if (!ResearchSpellLogic.HasMagic(view))
         {
-            OpenWindow("DLG_MESSAGE_BOX", new MessageBoxLogic(Text("X005TA0405")));
+            OpenWindow("DLG_MESSAGE_BOX", new MessageBoxLogic(Text("X005TA0405"), null));
             return;
         }
         OpenWindow("DLG_RESEARCH_SPELL", new ResearchSpellLogic(view, SpellTexts));

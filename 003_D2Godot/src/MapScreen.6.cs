@@ -14,8 +14,8 @@ public partial class MapScreen : Node
         string? fault = _aimItem is { } item
             ? _map.Session.ItemCastRefusal(item.Hero, item.Item, cell.X, cell.Y)
                 ?? _map.Session.CastItem(item.Hero, item.Item, cell.X, cell.Y)
-            : _map.Session.SpellRefusal(_map.Viewer, _aimSpell, cell.X, cell.Y)
-                ?? _map.Session.CastSpell(_map.Viewer, _aimSpell, cell.X, cell.Y);
+            : _map.Session.SpellRefusal(_map.Viewer, _aimSpell, cell.X, cell.Y, true)
+                ?? _map.Session.CastSpell(_map.Viewer, _aimSpell, cell.X, cell.Y, true);
         // Spaces become underscores so the outcome is one token in the log line.
         GD.Print($"aim target {cell.X},{cell.Y} {(fault ?? "брошено").Replace(' ', '_')}");
         if (fault is null)
@@ -228,16 +228,16 @@ public partial class MapScreen : Node
                     _logics.Add(edge.Target == "DLG_MESSAGE_BOX" && edge.Message is { } note
                         ? new Data.Ui.Windows.MessageBoxLogic(Text(note), null, null) : null);
                     break;
-                case Data.Ui.UiFlowAction.Replace:
+                case Data.Ui.UiFlowAction.Goto:
                     // A null entry makes SyncDialogs build fresh logic for the replacing screen,
                     // since the id at this index differs.
                     _logics[^1] = null;
                     break;
-                case Data.Ui.UiFlowAction.Pop:
+                case Data.Ui.UiFlowAction.Close:
                     _logics.RemoveAt(_logics.Count - 1);
                     break;
             }
-            if (edge.Action is Data.Ui.UiFlowAction.Open or Data.Ui.UiFlowAction.Pop or Data.Ui.UiFlowAction.Replace)
+            if (edge.Action is Data.Ui.UiFlowAction.Open or Data.Ui.UiFlowAction.Close or Data.Ui.UiFlowAction.Goto)
                 _dialogsStale = true;
         }
         Drain(from);
@@ -437,8 +437,8 @@ public partial class MapScreen : Node
         // Entering a site does nothing while no window context exists.
         if (site is null || Windows is not { } context) return;
         if (RiotRefused(site)) return;
-        if (site.Kind == Rules.Map.SiteKind.Castle) OpenCapital(site.Id);
-        else if (site.Kind == Rules.Map.SiteKind.Town)
+        if (site.Kind == Rules.Map.SiteKind.Capital) OpenCapital(site.Id);
+        else if (site.Kind == Rules.Map.SiteKind.Village)
             OpenWindow("DLG_CITY_STACK", new Data.Ui.Windows.CityStackLogic(context, site.Id, GameData.Content.Screens));
     }
 
@@ -446,7 +446,7 @@ public partial class MapScreen : Node
     private bool RiotRefused(Rules.Map.MapSite site)
     {
         // Only towns can be refused; castles always open.
-        if (site.Kind != Rules.Map.SiteKind.Town
+        if (site.Kind != Rules.Map.SiteKind.Village
             || !Rules.Map.Fortifications.Rioting(site.RiotTurn)) return false;
         OpenWindow("DLG_MESSAGE_BOX", new Data.Ui.Windows.MessageBoxLogic(Text("X005TA0689"), null, null));
         return true;

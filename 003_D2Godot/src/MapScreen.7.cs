@@ -149,7 +149,7 @@ public partial class MapScreen : Node
                     // Only human senders get the outcome announced; the taken variant needs both
                     // "yes" and no refusal.
                     if (_map.Session.State.Info.Humans.Contains(from, StringComparer.OrdinalIgnoreCase))
-                        context.Announce(yes && refusal == null ? TurnSightKind.TradeTaken : TurnSightKind.TradeRefused, given);
+                        context.Announce(yes && refusal == null ? TurnSightKind.Traded : TurnSightKind.TradeRefused, given);
                     _map.Reload(); SyncPanels();
                 }));
         }
@@ -274,10 +274,10 @@ public partial class MapScreen : Node
     private void OpenCityForCheck(string which)
     {
         var own = _map!.Map.Sites.Where(s => s.Owner.Equals(_map.Viewer, StringComparison.OrdinalIgnoreCase)
-                                             && s.Kind is SiteKind.Capital or SiteKind.Tower).ToList();
+                                             && s.Kind is SiteKind.Capital or SiteKind.Village).ToList();
         var site = which switch
         {
-            "village" => own.Where(s => s.Kind == SiteKind.Tower).OrderBy(s => s.Id, StringComparer.Ordinal).FirstOrDefault(),
+            "village" => own.Where(s => s.Kind == SiteKind.Village).OrderBy(s => s.Id, StringComparer.Ordinal).FirstOrDefault(),
             "capital" => own.FirstOrDefault(s => s.Kind == SiteKind.Capital),
             _ => own.FirstOrDefault(s => s.Id.Equals(which, StringComparison.OrdinalIgnoreCase)),
         };
@@ -294,7 +294,7 @@ public partial class MapScreen : Node
         var top = _dialogViews.Count > 0 ? _dialogViews[^1] : null;
         var summary = top?.Logic is IWindowLogic kind ? kind.Summary : "";
         var counts = top == null ? "" : string.Join(" ",
-            top.State.Screen.Elements.Where(e => e.Kind == UiKind.CardList && top.CardsShown(e.Id) > 0)
+            top.State.Screen.Elements.Where(e => e.Kind == UiKind.List && top.CardsShown(e.Id) > 0)
                 .Select(e => $"{e.Id}={top.CardsShown(e.Id)}"));
         var missing = top?.MissingFrames is not { Count: > 0 } ? "" :
             $"нет_кадров={string.Join(",", top.MissingFrames)}";

@@ -48,7 +48,7 @@ public partial class MapScreen : Node
     private bool IsOwnSite(MapSite f)
     {
         // Owner matches the viewer regardless of letter case.
-        return f.Kind is SiteKind.Volcano or SiteKind.MagicGuild
+        return f.Kind is SiteKind.Capital or SiteKind.Village
             && f.Owner.Equals(_map.Viewer, System.StringComparison.OrdinalIgnoreCase);
     }
 

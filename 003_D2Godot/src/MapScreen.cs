@@ -206,7 +206,7 @@ public partial class MapScreen : Node
 				$"прокрутка={_settings.ScrollSpeed} за_отрядом={(_settings.StackSmoothScroll ? 1 : 0)} между_действиями={(_settings.SmoothScroll ? 1 : 0)} " +
 				$"фоны={_settings.AudioRegions} " +
 				$"голоса={_settings.Acknowledgements} слабая={(_settings.LowEndVideoCard ? 1 : 0)}");
-		}, Text, restoreOnClose: true);
+		}, Text, inGame: true);
 	void OnAiStarted()
 	{
 		_waitState = AiWaitState.Empty;
@@ -366,7 +366,7 @@ public partial class MapScreen : Node
 		// Under --check a failed AI turn ends the process with code 1.
 		if (_map.AiFailed && OS.GetCmdlineUserArgs().Contains("--check")) GetTree().Quit(1);
 	}
-	UiNavigator PanelNav => _panelNav ??= new UiNavigator(GameData.Content.Flow, "DLG_STRATEGIC", UiPhase.Screen);
+	UiNavigator PanelNav => _panelNav ??= new UiNavigator(GameData.Content.Flow, "DLG_STRATEGIC", UiPhase.Game);
 	bool CapitalOpen => _capitalPanel != null;
 	void OpenCapital(string capitalId = null)
 	{

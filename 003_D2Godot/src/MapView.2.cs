@@ -118,7 +118,7 @@ public partial class MapView : Node2D
             Place(cloud);
             _clouds.Add(cloud);
         }
-        _objects.ShowLayered(CloudChannel, new Layer<MapSprite>([.. _clouds.Select(c => c.Sprite)]), GameData.Content.Gfx, GameData.GfxRoot, false);
+        _objects.ShowLayered(CloudChannel, [.. _clouds.Select(c => c.Sprite)], GameData.Content.Gfx, GameData.GfxRoot, false);
     }
 
     /// <summary>
@@ -172,7 +172,7 @@ public partial class MapView : Node2D
             }
             Place(cloud);
         }
-        _objects.MoveLayered(CloudChannel, new Layer<MapSprite>([.. _clouds.Select(c => c.Sprite)]));
+        _objects.MoveLayered(CloudChannel, [.. _clouds.Select(c => c.Sprite)]);
     }
 
     /// <summary>Пауза между шагами прокрутки мс.</summary>

@@ -130,8 +130,8 @@ public partial class MapView : Node2D
         int n = Map.Size;
         return sp.Category switch
         {
-            SpellCategory.FogClear => (x, y, (sp.Area == WholeMapArea ? n : sp.Area / 2) + 1),
-            SpellCategory.FogDisperse =>
+            SpellCategory.Unfog => (x, y, (sp.Area == WholeMapArea ? n : sp.Area / 2) + 1),
+            SpellCategory.Fog =>
                 sp.Area == WholeMapArea ? (n / 2, n / 2, n / 2 + 1) : (x, y, sp.Area / 2 + 1),
             _ => null,
         };
@@ -366,8 +366,8 @@ public partial class MapView : Node2D
     public event Action<string, string> AttackRequested;
 
     private static bool Trading(SiteKind kind) => kind is
-        SiteKind.MagicGuild or SiteKind.Alchemy or SiteKind.ShrineOfKnowledge
-        or SiteKind.MercenaryGuild;
+        SiteKind.Mage or SiteKind.Merchant or SiteKind.Trainer
+        or SiteKind.Mercenaries;
     public event Action<string> Entered;
     public event Action<string> FortOpened;
     public event Action<string> CityArmyOpened;

@@ -153,7 +153,7 @@ public partial class MapView : Node2D
     private bool Attacks(string target)
         => Map.Stacks.ContainsKey(target)
            || Map.Sites.Any(s => s.Id.Equals(target, StringComparison.OrdinalIgnoreCase)
-                                 && s.Kind is SiteKind.Capital or SiteKind.City
+                                 && s.Kind is SiteKind.Capital or SiteKind.Village
                                  && !Owned(s.Owner));
 
     public bool StackSmooth
@@ -259,7 +259,7 @@ public partial class MapView : Node2D
         _objects.MoveOffset(Vector2.Zero);
         CenterOn((to.X, to.Y));
         PortProbe.Av?.MapAnim("end", "CMidAnim2Unit", to.X, to.Y, w.Stack.Id, (long)(Time.GetTicksMsec() - _walkAnim.Item1),
-            WalkFrames.Item1 - _walkAnim.Item2, Look: _walkTicker.Group == AnimGroup.Slow ? 1 : 0);
+            WalkFrames.Item1 - _walkAnim.Item2, group: _walkTicker.Group == AnimGroup.Slow ? 1 : 0);
         // The message list is kept from before the move, so SelectionAfterWalk can compare it with
         // the one after.
         var before = Session.State.Messages;
@@ -313,7 +313,7 @@ public partial class MapView : Node2D
                 _pendingAttack = (stackId, tradeSite.Id, true);
                 return;
             }
-            string? tradeRefused = Session.Enter(stackId, tradeSite.Id, attacked: true).Refused;
+            string? tradeRefused = Session.Enter(stackId, tradeSite.Id).Refused;
             if (tradeRefused is not null)
             {
                 GD.Print($"visit {tradeSite.Id} {tradeRefused}");
@@ -326,7 +326,7 @@ public partial class MapView : Node2D
         // A site that is our own or has no defender is entered directly, without a battle.
         if (sentry && (Owned(SiteOwner(target)) || MapBattle.DefenderOf(Map, target) == null))
         {
-            var report = Session.Enter(stackId, target, attacked: true);
+            var report = Session.Enter(stackId, target);
             GD.Print($"visit {target} {report.Refused ?? (report.Captured ? "захват" : report.Entered ? "вход" : "добыча")}");
             if (report.Refused == "город бунтует") FortOpened?.Invoke(target);
             if (report.Refused is null && !IsBag(target))
@@ -358,7 +358,7 @@ public partial class MapView : Node2D
     private string? OwnFortAt(int x, int y)
         => Map.Plan.TryGetValue((x, y), out var ids)
             ? ids.Select(id => Map.Sites.FirstOrDefault(s => s.Id.Equals(id, StringComparison.OrdinalIgnoreCase)))
-                 .FirstOrDefault(s => s is { Kind: SiteKind.Capital or SiteKind.City }
+                 .FirstOrDefault(s => s is { Kind: SiteKind.Capital or SiteKind.Village }
                                       && Owned(s.Owner))?.Id
             : null;
     private string SiteOwner(string siteId)
@@ -375,11 +375,11 @@ public partial class MapView : Node2D
         foreach (var id in ids)
         {
             if (Map.Sites.FirstOrDefault(s => s.Id.Equals(id, StringComparison.OrdinalIgnoreCase)) is not { } site) continue;
-            if (site.Kind == SiteKind.Sign && !site.Gone) return (site.Id, (site.X, site.Y));
+            if (site.Kind == SiteKind.Bag && !site.Gone) return (site.Id, (site.X, site.Y));
             bool free = site.Kind switch
             {
-                SiteKind.Capital or SiteKind.City => !Owned(site.Owner) || site.StackId.Length == 0,
-                SiteKind.Lookout => site.LooterId.Length == 0,
+                SiteKind.Capital or SiteKind.Village => !Owned(site.Owner) || site.StackId.Length == 0,
+                SiteKind.Ruin => site.LooterId.Length == 0,
                 _ when Trading(site.Kind) => true,
                 _ => false,
             };
@@ -389,12 +389,12 @@ public partial class MapView : Node2D
         return null;
     }
     private bool IsBag(string id)
-        => Map.Sites.Any(s => s.Kind == SiteKind.Sign && s.Id.Equals(id, StringComparison.OrdinalIgnoreCase));
+        => Map.Sites.Any(s => s.Kind == SiteKind.Bag && s.Id.Equals(id, StringComparison.OrdinalIgnoreCase));
     /// <summary>
     /// Unlike IsBag, this skips signs that are Gone.
     /// </summary>
     private string? BagIdAt(int x, int y)
-        => Map.Sites.FirstOrDefault(s => s.Kind == SiteKind.Sign && !s.Gone && s.X == x && s.Y == y)?.Id;
+        => Map.Sites.FirstOrDefault(s => s.Kind == SiteKind.Bag && !s.Gone && s.X == x && s.Y == y)?.Id;
     /// <summary>
     /// True for the same cell or any of the eight neighbours.
     /// </summary>

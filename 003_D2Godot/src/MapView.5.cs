@@ -180,7 +180,6 @@ public partial class MapView : Node2D
         // With no groups, all cells in sight form a single group.
         var groups = sight.Groups.Count > 0 ? sight.Groups : [sight.Cells];
         int ticks = LandTicks(groups);
-        var to = NewLand(sight.PlayerId);
         _landHeld.Clear();
         _landBase = Map.Tiles;
         _landDone = false;
@@ -189,7 +188,6 @@ public partial class MapView : Node2D
         var run = ++_landRun;
         // Every cell in sight keeps its old ground type until a tick reaches its group.
         foreach (var c in sight.Cells) _landHeld[c] = GroundGeometry.TypeOf(Map.Tiles[c.X, c.Y]);
-        var crystals = Looks.Crystals.Select(c => (c.X, c.Y)).ToList();
         var audio = GameAudio.Of(this);
         for (int tick = 1; tick <= ticks; tick++)
         {
@@ -201,17 +199,18 @@ public partial class MapView : Node2D
             {
                 // The tick is dropped if a newer spread started or the tile array was replaced.
                 if (_landRun != run || Map.Tiles != _landBase) return;
-                foreach (var (a, b) in crystals) Draw.Crystal(a, b, to, Map.Tiles, _landHeld);
-                int batch = LandBatch(groups.Count);
-                // The pattern row is chosen by tick modulo its length, and the group index is
-                // capped at the last group.
-                foreach (int s in grnd1pat[t % grnd1pat.Length])
-                    foreach (var a in groups[Math.Min(s * batch, groups.Count - 1)])
-                        _landHeld[a] = GroundGeometry.TypeOf(Map.LiveTiles[a.X, a.Y]);
-                // Ticks past the end of shadow1pat set the shadow to 0.
-                _land.Heat = _land.Heat with { Shadow = t >= shadow1pat.Length ? 0 : shadow1pat[t] };
+                // Every group turns in step: tick t takes its t-th batch of cells to the session's
+                // live ground.
+                foreach (var group in groups)
+                {
+                    int batch = LandBatch(group.Count);
+                    foreach (var a in group.Skip((t - 1) * batch).Take(batch))
+                        _landHeld[a] = GroundGeometry.TypeOf(Session.Map.Tiles[a.X, a.Y]);
+                }
+                _landDone = t == ticks;
+                RefreshGround(land: true);
                 Marks();
-                audio.Play(Speech.Landspr, odd: t % 2 == 1);
+                audio.PlayFx(Archive, "LANDSPR");
             };
         }
         GD.Print($"landspread клеток={sight.Cells.Count} групп={groups.Count} пачки={string.Join("+", groups.Select(g => LandBatch(g.Count)))} " +

@@ -46,7 +46,7 @@ public partial class MapView : Node2D
     private readonly List<Thread> _workers = new();
 
     private readonly Queue<FogReveal> _fogQueue = new();
-    private readonly AnimTicker _fogTicker = new(AnimGroup.FogChange);
+    private readonly AnimTicker _fogTicker = new(AnimGroup.Slow);
     private readonly List<int> _fogChanged = new();
     private readonly List<string> _fogCells = new();
     private bool _cloudsOn = true;
@@ -74,7 +74,7 @@ public partial class MapView : Node2D
 
     public bool SmoothScroll { get; set; } = true;
 
-    private readonly AnimTicker _scrollTicker = new(AnimGroup.Scroll);
+    private readonly AnimTicker _scrollTicker = new(AnimClock.SmoothScroll);
     private readonly List<(int, int)> _scrollShown = new();
     private IReadOnlyList<EventMessage> _heldBy = Array.Empty<EventMessage>();
 

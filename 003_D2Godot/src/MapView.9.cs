@@ -58,13 +58,13 @@ public partial class MapView : Node2D
             if (System.Threading.Thread.CurrentThread == bof._mainThread)
             {
                 // Land, Loot and Noble get no sight sound here. Loot has its own sound below.
-                if (sight.Kind is not (TurnSightKind.Land or TurnSightKind.Loot or TurnSightKind.Noble))
+                if (sight.Kind is not (TurnSightKind.LandSpread or TurnSightKind.Looted or TurnSightKind.NobleAction))
                 {
                     var sound = WindowSounds.OfSight(sight, bof.Session.Book);
                     if (sound != null) GameAudio.Of(bof).PlayFx(Archive, sound, 1f, "");
                 }
-                if (sight.Kind == TurnSightKind.Loot) bof.LootSound();
-                if (sight.Kind == TurnSightKind.Land && Seen(bof.Session, sight))
+                if (sight.Kind == TurnSightKind.Looted) bof.LootSound();
+                if (sight.Kind == TurnSightKind.LandSpread && Seen(bof.Session, sight))
                     bof.QueueEffect(() => bof.ScrolledPlay((sight.X, sight.Y), true,
                         () => bof.PlayLandSpread(sight, 1f) > 0d));
                 Xy cell = (sight.X, sight.Y);
@@ -81,13 +81,13 @@ public partial class MapView : Node2D
                 if (sight.Kind == TurnSightKind.Death && Seen(bof.Session, sight))
                     bof.QueueEffect(() => bof.ScrolledPlay(cell, true,
                         () => bof.PlayDeath(sight.Id, sight.X, sight.Y, 1f, sight.Tomb)));
-                if (sight.Kind == TurnSightKind.Create && Seen(bof.Session, sight))
+                if (sight.Kind == TurnSightKind.Created && Seen(bof.Session, sight))
                     bof.QueueEffect(() => bof.ScrolledPlay(cell, true,
                         () => bof.PlayCreate(sight.Id, sight.X, sight.Y, 1f)));
-                if (sight.Kind == TurnSightKind.OwnerChange && Seen(bof.Session, sight))
+                if (sight.Kind == TurnSightKind.OwnerChanged && Seen(bof.Session, sight))
                     bof.QueueEffect(() => bof.ScrolledPlay(cell, true,
                         () => bof.PlayOwnerChange(sight.Id, sight.PlayerId, sight.X, sight.Y, 1f)));
-                if (sight.Kind == TurnSightKind.Mountains && Seen(bof.Session, sight))
+                if (sight.Kind == TurnSightKind.MountainsRemoved && Seen(bof.Session, sight))
                     bof.QueueEffect(() => bof.ScrolledPlay(cell, true,
                         () => bof.PlayMountains(sight.Id, sight.X, sight.Y, 1f)));
                 return;
@@ -95,14 +95,14 @@ public partial class MapView : Node2D
 
             // Turn-end and message popups are requested only for the viewer's own player id,
             // compared case-insensitively.
-            if (sight.Kind == TurnSightKind.TurnEnd || NoticeWatch.IsMessage(sight.Kind))
+            if (sight.Kind == TurnSightKind.EventPopup || NoticeWatch.IsMessage(sight.Kind))
             {
                 if (OnWorker && bof.AiPopupRequested != null
                     && sight.PlayerId.Equals(bof.Viewer, StringComparison.OrdinalIgnoreCase))
                     Ask(new AiPopupRequest(sight.PlayerId));
                 return;
             }
-            if (sight.Kind == TurnSightKind.Battle)
+            if (sight.Kind == TurnSightKind.BattleStarted)
             {
                 // A battle is shown only when some cell around the attacking stack is visible. An
                 // attacker missing from the map shows nothing.
@@ -122,22 +122,22 @@ public partial class MapView : Node2D
                 || bof.Session.State.Info.Humans.Contains(sight.PlayerId, StringComparer.OrdinalIgnoreCase);
             switch (sight.Kind)
             {
-            case TurnSightKind.Grow:
-            case TurnSightKind.Loot:
+            case TurnSightKind.CityGrown:
+            case TurnSightKind.Looted:
                 if (shown && Seen(bof.Session, sight))
-                    Ask(new AiSightRequest(sight.Kind == TurnSightKind.Grow ? GrowKind : LootKind,
+                    Ask(new AiSightRequest(sight.Kind == TurnSightKind.CityGrown ? GrowKind : LootKind,
                         sight.Id, sight.X, sight.Y, null));
                 return;
-            case TurnSightKind.Land:
+            case TurnSightKind.LandSpread:
                 if (shown && Seen(bof.Session, sight))
                     Ask(new AiSightRequest(LandKind, sight.Cells.Count.ToString(CultureInfo.InvariantCulture),
                         sight.X, sight.Y, sight));
                 return;
-            case TurnSightKind.Mountains:
+            case TurnSightKind.MountainsRemoved:
                 if (shown && Seen(bof.Session, sight))
                     Ask(new AiSightRequest(MountainKind, sight.Id, sight.X, sight.Y, null));
                 return;
-            case TurnSightKind.Noble:
+            case TurnSightKind.NobleAction:
                 // Shown if either the stack's cell or the target cell is visible.
                 if (shown && bof.Session.Map.Stacks.TryGetValue(sight.Id, out var stack)
                     && (!Hidden(bof.Session, (stack.X, stack.Y)) || !Hidden(bof.Session, (sight.X, sight.Y))))
@@ -152,12 +152,12 @@ public partial class MapView : Node2D
                         Ask(new AiSightRequest(point.Felt ? ShakeKind : SpellKind, sight.Id, point.X, point.Y, sight));
                     return;
                 }
-                if (sight.Kind is TurnSightKind.Death or TurnSightKind.Create or TurnSightKind.OwnerChange)
+                if (sight.Kind is TurnSightKind.Death or TurnSightKind.Created or TurnSightKind.OwnerChanged)
                 {
                     string type = sight.Kind switch
                     {
                         TurnSightKind.Death => sight.Tomb ? TombDeathKind : DeathKind,
-                        TurnSightKind.Create => CreateKind,
+                        TurnSightKind.Created => CreateKind,
                         _ => "владелец:" + sight.PlayerId,
                     };
                     if (Seen(bof.Session, sight))
@@ -205,9 +205,9 @@ public partial class MapView : Node2D
                 }
                 return null;
             }
-            // Global and Realm spells show at the cast cell even under fog. Other spells need a
+            // Whole-map spells show at the cast cell even under fog. Other spells need a
             // visible cell nearby.
-            if (spell.Category is not (SpellCategory.Global or SpellCategory.Realm) && !Seen(session, sight))
+            if (spell.Area != WholeMap && !Seen(session, sight))
                 return null;
             return (sight.X, sight.Y, false);
         }

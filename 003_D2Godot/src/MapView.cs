@@ -343,7 +343,7 @@ public partial class MapView : Node2D
             case AiPopupRequest popup:
                 _objects.ShowMoving([], GameData.Content.Gfx, GameData.GfxRoot);
                 Reload();
-                GD.Print($"aipopup для={popup.PlayerId} сообщений={Session.State.Messages.Count(m => m.Receivers.Contains(popup.PlayerId))}");
+                GD.Print($"aipopup для={popup.PlayerId} сообщений={Session.State.Messages.Count(m => m.PlayerId.Equals(popup.PlayerId, StringComparison.OrdinalIgnoreCase))}");
                 AiPopupRequested?.Invoke();
                 break;
             case AiBattleRequest br:
@@ -477,7 +477,7 @@ public partial class MapView : Node2D
             if (seen) CenterOn(to);
             PortProbe.Av?.MapAnim("end", "CMidAnim2Unit", to.X, to.Y, walk.Move.StackId,
                         (long)(Time.GetTicksMsec() - _aiWalkAnim.Start), _aiWalkAnim.Epoch, null,
-                        _aiWalkTicker.Group == AnimGroup.Idle ? 1 : 0);
+                        _aiWalkTicker.Group == AnimGroup.Slow ? 1 : 0);
             _aiWalk = null;
             StepsDone();
             AiRelease();

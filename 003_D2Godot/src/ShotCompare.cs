@@ -96,7 +96,7 @@ public partial class ShotCompare : Node
         if (MapSource.Arg(args, "--frame") is { } frameOut)
             Save(shot, frameOut);
         string verdict = Path.GetFileNameWithoutExtension(path).Replace(' ', '_');
-        GD.Print(FormattableString.Invariant(
+        GD.Print(string.Create(System.Globalization.CultureInfo.InvariantCulture,
             $"shotcompare карта={verdict} зритель={viewer ?? "-"} центр={centerX},{centerY} сдвиг={match.Dx},{match.Dy} " +
             $"равно={match.Equal:F4} близко={match.Near:F4} разница={match.MeanDiff:F2} " +
             $"точек={match.Points} картинок={scene.Sprites.Count} цвет={(r565 ? "565" : "888")} " +

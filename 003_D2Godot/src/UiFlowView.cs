@@ -145,13 +145,15 @@ public partial class UiFlowView : Node
             var path = SettingsPath(args);
             if (path != null)
                 _menu.Settings = MapSettings.Load(path);
-            var imported = LeaderStore.Import(Arg(args, "--ldr") ?? GamePaths.Exports, _menu.LeadersDir);
+            // A game folder without an original one (hand-made, or its original gone) has nothing to bring in.
+            var original = GamePaths.GameDir;
+            var imported = LeaderStore.Import(Arg(args, "--ldr") ?? (original == null ? "" : GamePaths.Exports), _menu.LeadersDir);
             // Leaders are imported into LeadersDir before the menu opens.
             if (imported > 0)
                 GD.Print($"leaders imported={imported}");
             var campaigns = CampaignsDir(args);
             var imported2 = CampaignStore.Import(Arg(args, "--csg")
-                    ?? Path.Combine(GamePaths.GameDir, "Campaign"),
+                    ?? (original == null ? "" : Path.Combine(original, "Campaign")),
                 campaigns, content.Catalog.Races);
             if (imported2 > 0)
                 GD.Print($"campaigns imported={imported2}");

@@ -39,6 +39,9 @@ public sealed partial class GameSession
 
     BattleStart? _battle;
 
+    /// <summary>A battle was started and is not ended yet.</summary>
+    public bool InBattle => _battle is not null;
+
     (BattleStart Battle, MapState Start, MapState Before, BattleSummary Summary)? _ending;
 
     static readonly (int, int)[] RetreatRing = [(0, -1), (1, 0), (0, 1), (-1, 0), (1, -1), (1, 1), (-1, 1), (-1, -1)];
