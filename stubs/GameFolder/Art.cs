@@ -11,7 +11,77 @@ internal static class Art
         var ff = new Ff();
         for (int race = 0; race < 2; race++)
             for (int n = 1; n <= 6; n++)
-                ff.Plain(Tables.Unit(race, n) + "FACE", 64, 64, Grey);
+                ff.Plain(Tables.Unit(race, n) + "FACE", 64, 64, Grey).Plain(Tables.Unit(race, n) + "FACEB", 150, 150, Grey);
+        return ff;
+    }
+
+    /// <summary>Battle art: the neutral field's background and the marks under units and around panel cells.</summary>
+    public static Ff Battle()
+    {
+        var ff = new Ff().Plain("NEUTRAL_0_BG", 800, 600, (60, 70, 50)).Plain("MRKEMPTYSMALL", 100, 40, Grey);
+        foreach (var kind in new[] { "PLY", "SEL", "HEA", "MRK", "MRKCUR" })
+            foreach (var size in kind.StartsWith("MRK") ? new[] { "SMALL", "LARGE" } : new[] { "SMALL", "LARGE", "ALL" })
+                ff.Plain(kind + size, size == "SMALL" ? 100 : 200, 40, Grey);
+        return ff;
+    }
+
+    /// <summary>Battle figures: every unit standing, striking and hit, with its shadow, on either side; one frame each.</summary>
+    public static Ff BatUnits()
+    {
+        var ff = new Ff();
+        for (int race = 0; race < 2; race++)
+            for (int n = 1; n <= 6; n++)
+                foreach (var action in new[] { "IDLE", "HMOV", "HHIT" })
+                    foreach (var layer in new[] { "S1", "A1" })
+                        foreach (var side in new[] { 'A', 'D' })
+                        {
+                            string anim = $"{Tables.Unit(race, n)}{action}{layer}{side}00";
+                            ff.Frame(anim + "F0", n == 6 ? 200 : 100, 120, Grey).Anim(anim, anim + "F0");
+                        }
+        return ff;
+    }
+
+    /// <summary>A ground pattern (192x192 tile) for each land, as the map's ground is composed from them.</summary>
+    public static Ff Ground()
+    {
+        var ff = new Ff();
+        foreach (var land in new[] { "HU", "DW", "HE", "UN", "NE", "EL" }) ff.Plain(land + "_00", 192, 192, (70, 90, 50));
+        return ff;
+    }
+
+    /// <summary>Terrain art: the fog of every side mask (five variants each) and its frames at the map's edge.</summary>
+    public static Ff IsoTerrn()
+    {
+        var ff = new Ff();
+        for (int mask = 0; mask < 16; mask++)
+        {
+            for (int v = 0; v < 5; v++) ff.Plain($"FOG{mask:00}{v}", 64, 32, (20, 20, 24));
+            if (mask > 0) ff.Plain($"FOGBORDER{mask:00}", 64, 32, (10, 10, 12));
+        }
+        return ff;
+    }
+
+    /// <summary>Common map objects: the capitals (and taken ones) and their shields, the selection, route and highlight marks.</summary>
+    public static Ff IsoCmon()
+    {
+        var ff = new Ff();
+        // a capital's art is named by the number of its owner's race id (0 HU, 1 DW, ...)
+        foreach (var (race, code) in new[] { (Tables.Race0, "HU"), (Tables.Race1, "DW") })
+            ff.Plain($"G000FT0000{code}0", 320, 200, Grey).Plain($"G000FT0000{code}C0", 320, 200, Grey).Plain(race + "SHLC8", 32, 32, Grey);
+        foreach (var mark in new[] { "SELECTED", "MOVENORMAL", "MOVEOUT", "MOVEACTION", "MOVEBATTLE", "MOVENEGO", "TILE_HIGHLIGHT" })
+            ff.Plain(mark, 64, 32, Grey);
+        return ff;
+    }
+
+    /// <summary>Leaders on the map: standing and walking, in the eight facings.</summary>
+    public static Ff IsoUnit()
+    {
+        var ff = new Ff();
+        for (int race = 0; race < 2; race++)
+            for (int n = 1; n <= 3; n++)
+                foreach (var action in new[] { "STOP", "MOVE" })
+                    for (int facing = 0; facing < 8; facing++)
+                        ff.Plain($"{Tables.Unit(race, n)}{action}{facing}", 64, 64, Grey);
         return ff;
     }
 

@@ -24,9 +24,13 @@ Write(Path.Combine("Interf", "Interf.dlg"), Encoding.GetEncoding(1251).GetBytes(
 Write(Path.Combine("Interf", "Interf.ff"), Screens.Interf().Bytes());
 Write(Path.Combine("Interf", "IntfScen.ff"), Screens.Scenes().Bytes());
 Write(Path.Combine("Interf", "MenuImgs.ff"), Screens.MenuImages().Bytes());
-// the battle figures are left out: the archive only has to be there
-Write(Path.Combine("Imgs", "BatUnits.ff"), new Ff().Bytes());
+Write(Path.Combine("Imgs", "BatUnits.ff"), Art.BatUnits().Bytes());
+Write(Path.Combine("Imgs", "Battle.ff"), Art.Battle().Bytes());
 Write(Path.Combine("Imgs", "Faces.ff"), Art.Faces().Bytes());
+Write(Path.Combine("Imgs", "Ground.ff"), Art.Ground().Bytes());
+Write(Path.Combine("Imgs", "IsoTerrn.ff"), Art.IsoTerrn().Bytes());
+Write(Path.Combine("Imgs", "IsoCmon.ff"), Art.IsoCmon().Bytes());
+Write(Path.Combine("Imgs", "IsoUnit.ff"), Art.IsoUnit().Bytes());
 Write(Path.Combine("Imgs", "capital.dat"), Encoding.GetEncoding(1251).GetBytes(Art.CapitalDat()));
 Write(Path.Combine("Sounds", "Interf.wdb"), Ff.Wdb(("CLICK", Ff.Wav(441))));
 var battle = new Ff();

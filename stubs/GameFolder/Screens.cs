@@ -312,6 +312,31 @@ internal static class Screens
         Screen("DLG_HOTSEAT_POPUP", d => d.Text("TXT_TEXT").Image("IMG_FACE").Button("BTN_OK", Ok));
         Screen("DLG_STRAT_WAIT", d => d.Image("IMG_LORD_FACE", (50, 10, 100, 120)).Image("IMG_LEADER", (50, 140, 100, 120))
             .Text("TXT_LEADER_NAME", "", 0, 0, (10, 270, 180, 24)), 200, 400);
+        // the battle: six field cells a side (pairs are a row, front and back), the side panels and the command deck
+        Screen("DLG_BATTLE_A", d =>
+        {
+            for (int p = 0; p < 6; p++)
+            {
+                d.Place("IMAGE", $"IMG_AUNIT{p + 1}", 200 - p % 2 * 110, 120 + p / 2 * 90, 100, 80, ",")
+                    .Place("IMAGE", $"IMG_DUNIT{p + 1}", 500 + p % 2 * 110, 120 + p / 2 * 90, 100, 80, ",");
+                foreach (var (side, x) in new[] { ("L", 10), ("R", 630) })
+                    d.Place("IMAGE", $"IMG_{side}SLOT{p + 1}", x + p % 2 * 80, 400 + p / 2 * 64, 75, 56, ",")
+                        .Place("IMAGE", $"IMG_{side}METER{p + 1}", x + p % 2 * 80, 456 + p / 2 * 64, 75, 4, ",");
+            }
+            foreach (var (side, x) in new[] { ("L", 170), ("R", 480) })
+            {
+                d.Place("IMAGE", $"IMG_{side}BIGFACE", x, 400, 150, 150, ",").Place("IMAGE", $"IMG_{side}BIGTEXT", x, 555, 150, 40, ",")
+                    .Place("IMAGE", $"IMG_{side}ITEM1", x + 155, 400, 30, 30, ",").Place("IMAGE", $"IMG_{side}ITEM2", x + 155, 435, 30, 30, ",")
+                    .Place("IMAGE", $"IMG_{side}ITEMSBG", x + 155, 400, 30, 65, ",");
+            }
+            d.Place("IMAGE", "IMG_LUNITGROUPBG", 10, 400, 155, 192, ",").Place("IMAGE", "IMG_RUNITGROUPBG", 630, 400, 155, 192, ",")
+                .Place("IMAGE", "IMG_BIGFACESBG", 170, 400, 460, 195, ",").Place("IMAGE", "IMG_PUNITGROUP_SPOT", 630, 400, 155, 192, ",");
+            int n = 0;
+            foreach (var b in "DEFEND WAIT RETREAT RESOLVE CLOSE".Split(' '))
+                d.Place("BUTTON", "BTN_" + b, 360 + n % 2 * 45, 470 + n++ / 2 * 30, 40, 26, "BTN_N,BTN_H,BTN_P,BTN_D,,0,0");
+            foreach (var t in new[] { "TOG_AUTOBATTLE", "TOG_RIGHTUNITS", "BTN_PAPERDOLL" })
+                d.Place("TOGGLE", t, 360 + n % 2 * 45, 470 + n++ / 2 * 30, 40, 26, "BTN_N,BTN_H,BTN_P,BTN_D,BTN_P,BTN_P,BTN_D,,0");
+        });
         Screen("DLG_END_WIN_LOSE_", d => d.Image("IMG_END_LOSE").Text("TXT_TEXT_SCROLL", "", 300, 100).Button("BTN_SCROLL_UP")
             .Button("BTN_SCROLL_DOWN").Button("BTN_REPLAY").Button("BTN_CLOSE", Close));
         return text.ToString();

@@ -37,12 +37,12 @@ internal sealed class Sg
 
     public void Position(int x, int y) { Int("POS_X", x); Int("POS_Y", y); }
 
-    /// <summary>A group of six slots: unit ids (empty as G000000000) and their positions (-1 for none).</summary>
+    /// <summary>A group of six slots: unit ids (empty as G000000000), then for each of the six cells the index of the unit standing there (-1 for none).</summary>
     public void Group(string id, params (string Unit, int Pos)[] units)
     {
         Str("GROUP_ID", id);
         for (int i = 0; i < 6; i++) Str("UNIT_N", i < units.Length ? units[i].Unit : "G000000000");
-        for (int i = 0; i < 6; i++) Int("POS_N", i < units.Length ? units[i].Pos : -1);
+        for (int cell = 0; cell < 6; cell++) Int("POS_N", Array.FindIndex(units, u => u.Pos == cell));
     }
 
     public void Object(string what, string id, Action body)

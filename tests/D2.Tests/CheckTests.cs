@@ -1,0 +1,78 @@
+using System.Reflection;
+
+namespace D2.Tests;
+
+/// <summary>The engine host runs in this process with static state (output, user folder, the
+/// project's caches), so tests that start it never run side by side.</summary>
+[CollectionDefinition("GodotHost", DisableParallelization = true)]
+public class GodotHostCollection;
+
+/// <summary>A stand-in original game (stubs/GameFolder) in a temp folder, and a temp user folder
+/// that the first run imports it into.</summary>
+public sealed class StandInGame : IDisposable
+{
+    readonly string _temp = Directory.CreateTempSubdirectory("d2-check-").FullName;
+
+    public string GameDir => Path.Combine(_temp, "original");
+    public string UserDir => Path.Combine(_temp, "user");
+
+    public StandInGame()
+    {
+        var generate = Assembly.Load("GameFolder").EntryPoint!;
+        Assert.Equal(0, (int)generate.Invoke(null, [new[] { GameDir }])!);
+        Directory.CreateDirectory(UserDir);
+    }
+
+    public void Dispose() => Directory.Delete(_temp, true);
+}
+
+/// <summary>Issue 7: the map screen's and the battle screen's self-checks (<c>--check</c>) run
+/// through the engine host on the stand-in game, which the program imports at its start.</summary>
+[Collection("GodotHost")]
+public class CheckTests(StandInGame game) : IClassFixture<StandInGame>
+{
+    /// <summary>Runs the host with the stand-in game as the original and the temp user folder;
+    /// the environment and the screens' manual clock (the map check sets it) are put back afterwards.</summary>
+    (int Code, string Output) Host(params string[] args)
+    {
+        string[] names = ["GODOT_USER_DIR", "D2_GAME_DIR", "D2_DATA_DIR"];
+        var saved = names.ToDictionary(n => n, Environment.GetEnvironmentVariable);
+        bool manualTime = D2.Godot.UiScreenView.ManualTime;
+        Environment.SetEnvironmentVariable("GODOT_USER_DIR", game.UserDir);
+        Environment.SetEnvironmentVariable("D2_GAME_DIR", game.GameDir);
+        Environment.SetEnvironmentVariable("D2_DATA_DIR", null);
+        try
+        {
+            var output = new StringWriter();
+            int code = GodotHost.Program.Run(args, output, output);
+            return (code, output.ToString());
+        }
+        finally
+        {
+            foreach (var (name, value) in saved) Environment.SetEnvironmentVariable(name, value);
+            D2.Godot.UiScreenView.ManualTime = manualTime;
+        }
+    }
+
+    [Fact]
+    public void TheMapScreenCheckWalksTheLordOutAndEndsTheTurn()
+    {
+        var (code, output) = Host("--scene", "MapScreen", "--", "--check", "--clicks", "next;6,6;6,6;end");
+        Assert.True(code == 0, output);
+        var summary = output.Split('\n').Single(l => l.StartsWith("mapscreen ", StringComparison.Ordinal));
+        Assert.Contains("scenario=TWOBANNERS viewer=S143PL0000", summary);
+        Assert.Contains("click 6,6 выбран=S143KC0000 в=6,6", summary);
+        Assert.Contains("end день=1 ИИ=кончил", summary);
+    }
+
+    [Fact]
+    public void TheBattleScreenCheckFightsTheTwoLordStacksOutWithEverySprite()
+    {
+        var (code, output) = Host("--scene", "BattleScreen", "--", "--check", "--stacks", "S143KC0000,S143KC0001");
+        Assert.True(code == 0, output);
+        var summary = output.Split('\n').Single(l => l.StartsWith("battle units=", StringComparison.Ordinal));
+        Assert.Contains("battle units=2 ", summary);
+        Assert.Contains(" missing=0 ", summary);
+        Assert.DoesNotContain("winner=-", summary);
+    }
+}
