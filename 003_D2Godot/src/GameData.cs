@@ -216,6 +216,8 @@ public partial class GameData : Node
         // The user-data folder is imported from the original game first when it holds no complete import.
         if (root == UserGameRoot && !GameImporter.IsComplete(root) && !Import(root))
         {
+            // An empty GameRoot tells the main scene there is no game.
+            GameRoot = "";
             GetTree().Quit(1);
             return;
         }

@@ -104,7 +104,7 @@ public static class UiArt
         if (!File.Exists(path) && font.Fallback is { } clause)
         {
             GD.PrintErr($"шрифт {font.File}: нет файла {path} — рисуется запасным {clause} "
-                      + "(python tools/ui-assets/import_fonts.py)");
+                      + "(шрифты приносит шаг импорта fonts)");
             return LoadFile(clause);
         }
         return LoadFile(font.File);

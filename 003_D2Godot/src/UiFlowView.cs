@@ -117,6 +117,12 @@ public partial class UiFlowView : Node
 
     public override void _Ready()
     {
+        // GameData found no game (the import was refused) and quits; there is nothing to show.
+        if (GameData.GameRoot.Length == 0)
+        {
+            SetProcess(false);
+            return;
+        }
         var args = OS.GetCmdlineUserArgs();
         _stage = new ScreenStage { Name = "Stage", Mode = ScalingMode(args) };
         AddChild(_stage);
@@ -183,7 +189,8 @@ public partial class UiFlowView : Node
             or System.Text.Json.JsonException or KeyNotFoundException)
         {
             GD.PrintErr($"{nameof(UiFlowView)}: данные не читаются — {x.GetType().Name}: {x.Message}");
-            // Returning here skips Sync and the script, so no view is built on missing data.
+            // Returning here skips Sync and the script, and frames stop, so no view is built on missing data.
+            SetProcess(false);
             GetTree().Quit(1);
             return;
         }
@@ -784,7 +791,7 @@ public partial class UiFlowView : Node
             || !File.Exists(path))
         {
             GD.PrintErr($"{nameof(UiFlowView)}: нет ролика смены {name}"
-                        + " (python tools/video-import/build_videos.py)");
+                        + " (ролики приносит шаг импорта video, ему нужен ffmpeg)");
             return;
         }
         // Any playing video goes first, so only one transition layer exists at a time.

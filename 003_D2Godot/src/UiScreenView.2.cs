@@ -294,7 +294,7 @@ public partial class UiScreenView : Node2D
             if (path == null)
             {
                 GD.PrintErr($"{_state.Screen.Id}/{id}: нет ролика {video.Name} "
-                    + "(python tools/video-import/build_videos.py)");
+                    + "(ролики приносит шаг импорта video, ему нужен ffmpeg)");
                 // Без файла ролик считается сразу закончившимся.
                 if (!video.Loop && id != "BACKGROUND")
                     Callable.From(() => VideoEnded(id, video.Run)).CallDeferred();

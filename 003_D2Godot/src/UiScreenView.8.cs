@@ -460,7 +460,7 @@ public partial class UiScreenView : Node2D
         var path = UiAssets.PathOf(asset, GameData.UiAssetsRoot);
         if (!File.Exists(path))
         {
-            why = $" (нет файла {path} — python tools/ui-assets/build_ui_assets.py)";
+            why = $" (нет файла {path} — картинки приносит шаг импорта ui)";
             return null;
         }
         return Image.LoadFromFile(path) is { } image ? Rgba(image) : null;
