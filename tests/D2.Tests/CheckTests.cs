@@ -24,6 +24,30 @@ public sealed class StandInGame : IDisposable
     }
 
     public void Dispose() => Directory.Delete(_temp, true);
+
+    /// <summary>Runs the host in this process with <paramref name="original"/> as D2_GAME_DIR and
+    /// <paramref name="user"/> as the user folder; the environment and the screens' manual clock
+    /// (the map check and scripts set it) are put back afterwards.</summary>
+    public static (int Code, string Out, string Err) Host(string original, string user, params string[] args)
+    {
+        string[] names = ["GODOT_USER_DIR", "D2_GAME_DIR", "D2_DATA_DIR"];
+        var saved = names.ToDictionary(n => n, Environment.GetEnvironmentVariable);
+        bool manualTime = D2.Godot.UiScreenView.ManualTime;
+        Environment.SetEnvironmentVariable("GODOT_USER_DIR", user);
+        Environment.SetEnvironmentVariable("D2_GAME_DIR", original);
+        Environment.SetEnvironmentVariable("D2_DATA_DIR", null);
+        try
+        {
+            StringWriter output = new(), error = new();
+            int code = GodotHost.Program.Run(args, output, error);
+            return (code, output.ToString(), error.ToString());
+        }
+        finally
+        {
+            foreach (var (name, value) in saved) Environment.SetEnvironmentVariable(name, value);
+            D2.Godot.UiScreenView.ManualTime = manualTime;
+        }
+    }
 }
 
 /// <summary>Issue 7: the map screen's and the battle screen's self-checks (<c>--check</c>) run
@@ -31,27 +55,10 @@ public sealed class StandInGame : IDisposable
 [Collection("GodotHost")]
 public class CheckTests(StandInGame game) : IClassFixture<StandInGame>
 {
-    /// <summary>Runs the host with the stand-in game as the original and the temp user folder;
-    /// the environment and the screens' manual clock (the map check sets it) are put back afterwards.</summary>
     (int Code, string Output) Host(params string[] args)
     {
-        string[] names = ["GODOT_USER_DIR", "D2_GAME_DIR", "D2_DATA_DIR"];
-        var saved = names.ToDictionary(n => n, Environment.GetEnvironmentVariable);
-        bool manualTime = D2.Godot.UiScreenView.ManualTime;
-        Environment.SetEnvironmentVariable("GODOT_USER_DIR", game.UserDir);
-        Environment.SetEnvironmentVariable("D2_GAME_DIR", game.GameDir);
-        Environment.SetEnvironmentVariable("D2_DATA_DIR", null);
-        try
-        {
-            var output = new StringWriter();
-            int code = GodotHost.Program.Run(args, output, output);
-            return (code, output.ToString());
-        }
-        finally
-        {
-            foreach (var (name, value) in saved) Environment.SetEnvironmentVariable(name, value);
-            D2.Godot.UiScreenView.ManualTime = manualTime;
-        }
+        var (code, output, error) = StandInGame.Host(game.GameDir, game.UserDir, args);
+        return (code, output + error);
     }
 
     [Fact]

@@ -7,27 +7,8 @@ namespace D2.Tests;
 [Collection("GodotHost")]
 public class StartTests(StandInGame game) : IClassFixture<StandInGame>
 {
-    /// <summary>The host in this process with D2_GAME_DIR and the user folder set for the run; the
-    /// environment is put back afterwards.</summary>
-    static (int Code, string Out, string Err) Host(string original, string user, params string[] args)
-    {
-        string[] names = ["D2_GAME_DIR", "GODOT_USER_DIR", "D2_DATA_DIR"];
-        var saved = names.ToDictionary(n => n, Environment.GetEnvironmentVariable);
-        Environment.SetEnvironmentVariable("D2_GAME_DIR", original);
-        Environment.SetEnvironmentVariable("GODOT_USER_DIR", user);
-        Environment.SetEnvironmentVariable("D2_DATA_DIR", null);
-        try
-        {
-            StringWriter output = new(), error = new();
-            var code = GodotHost.Program.Run(["--quit-after", "600", "--", .. args], output, error);
-            return (code, output.ToString(), error.ToString());
-        }
-        finally
-        {
-            foreach (var (name, value) in saved)
-                Environment.SetEnvironmentVariable(name, value);
-        }
-    }
+    static (int Code, string Out, string Err) Host(string original, string user, params string[] args) =>
+        StandInGame.Host(original, user, ["--quit-after", "600", "--", .. args]);
 
     [Fact]
     public void TheStandInGameIsImportedAndTheMainMenuComesUp()
@@ -52,5 +33,17 @@ public class StartTests(StandInGame game) : IClassFixture<StandInGame>
             Assert.DoesNotContain("flow step=", output);
         }
         finally { tmp.Delete(true); }
+    }
+
+    [Fact]
+    public void ANewScenarioChosenThroughTheMenuStartsTheGame()
+    {
+        var (code, output, error) = Host(game.GameDir, Path.Combine(game.UserDir, "start"), "--input",
+            "wait 2;click BTN_SINGLE_PLAYER;click BTN_NEW_SKIRMISH;click BTN_LOAD;click BTN_OK;click BTN_OK;click BTN_CONTINUE");
+        Assert.True(code == 0, output + error);
+        Assert.Contains(output.Split('\n'), l => l.StartsWith("flow step=7 ", StringComparison.Ordinal)
+            && l.Contains(" go=Goto:DLG_STRATEGIC stack=GAME phase=Game ", StringComparison.Ordinal));
+        Assert.Contains(output.Split('\n'), l => l.StartsWith("game scenario=", StringComparison.Ordinal)
+            && l.Contains(" from=new ", StringComparison.Ordinal) && l.Contains(" day=1 ", StringComparison.Ordinal));
     }
 }
