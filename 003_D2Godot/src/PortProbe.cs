@@ -209,7 +209,12 @@ public partial class PortProbe : Node
         if (what == NotificationCrash) _journal?.Close("crash");
     }
 
-    public override void _ExitTree() => _journal?.Close("exit");
+    public override void _ExitTree()
+    {
+        _journal?.Close("exit");
+        // Проба ушла с деревом: следующий запуск в том же процессе подвешивает свою.
+        if (_instance == this) _instance = null;
+    }
 
     void Mark()
     {

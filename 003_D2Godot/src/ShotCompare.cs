@@ -189,7 +189,8 @@ public partial class ShotCompare : Node
     /// <summary>Эталон загружается и масштабируется до 800×600 (только 4:3).</summary>
     static RgbaImage LoadShot(string file)
     {
-        global::Godot.Image godot = global::Godot.Image.LoadFromFile(file);
+        global::Godot.Image godot = global::Godot.Image.LoadFromFile(file)
+            ?? throw new FileNotFoundException($"нет снимка {file}", file);
         if (godot.GetWidth() != ScreenWidth || godot.GetHeight() != ScreenHeight)
         {
             if (godot.GetWidth() * 3 != godot.GetHeight() * 4)
