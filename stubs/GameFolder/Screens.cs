@@ -262,10 +262,27 @@ internal static class Screens
         {
             d.Image("IMG_FRAME_DLG", (20, 60, 320, 400))
                 .Radio("RAD_BUILDING_TYPE", "TOG_FIGHTER", "TOG_ARCHER", "TOG_MAGE", "TOG_SUPPORT");
-            foreach (var t in "CITY_DEVELOPMENT UPGRADED UPGRADING UPGRADE_INFO GOLD INFO COST STATUS UNIT_INFO UNIT_INFO_BIG".Split(' '))
+            // the big portrait and its text are the window's own copies of IMG_FACE and TXT_UNIT_INFO (BuildLogic.Shape)
+            foreach (var t in "CITY_DEVELOPMENT UPGRADED UPGRADING UPGRADE_INFO GOLD INFO COST STATUS UNIT_INFO".Split(' '))
                 d.Text("TXT_" + t);
-            d.Image("IMG_FACE").Image("IMG_FACE_BIG").Button("BTN_BUILD", "X900TG0225").Button("BTN_CLOSE", Close);
+            d.Image("IMG_FACE").Button("BTN_BUILD", "X900TG0225").Button("BTN_CLOSE", Close);
         }, 840, left: 360);
+        Screen("DLG_EXCHANGE", d =>
+        {
+            d.Image("IMG_LPAPERDOLL_BG", (10, 40, 340, 330)).Image("IMG_RPAPERDOLL_BG", (360, 40, 340, 330))
+                .Image("IMG_LSLOT1", (20, 60, 70, 85)).Image("IMG_RSLOT1", (610, 60, 70, 85))
+                .Cells("MLBOX_LINVENTORY", 40, 40).Cells("MLBOX_RINVENTORY", 40, 40).Cells("LBOX_L_ITEM_ICON", 36, 36)
+                .Cells("LBOX_R_ITEM_ICON", 36, 36).Image("IMG_LLEADER").Image("IMG_RLEADER").Toggle("TOG_PAPERDOLL");
+            // each side's seven item slots, seen with the paperdoll
+            string[] slots = ["BANNER", "TOME", "BATTLE1", "BATTLE2", "ARTIFACT1", "ARTIFACT2", "BOOTS"];
+            for (int i = 0; i < slots.Length; i++)
+                d.Image("IMG_L" + slots[i], (20 + i * 44, 380, 40, 40)).Image("IMG_R" + slots[i], (370 + i * 44, 380, 40, 40));
+            foreach (var t in "LEFT_NAME RIGHT_NAME LSTACK_STATS RSTACK_STATS".Split(' ')) d.Text("TXT_" + t);
+            d.Button("BTN_CLOSE", Close);
+        }, 1200, left: 720);
+        Screen("DLG_PICKUP_DROP", d => d.Image("IMG_PAPERDOLL_BG", (10, 40, 340, 330)).Cells("MLBOX_LINVENTORY", 40, 40)
+            .Cells("MLBOX_RINVENTORY", 40, 40).Image("IMG_LEADER").Text("TXT_LEADER_NAME").Text("TXT_TITLE")
+            .Text("TXT_DESCRIPTION", "", 200, 60).Text("TXT_GOLD").Toggle("TOG_PAPERDOLL").Button("BTN_BACK", Back), 840, left: 360);
         Screen("DLG_MANAGE_STACK", d => d.Image("IMG_PAPERDOLL_BG", (10, 40, 340, 330)).Image("IMG_SLOT1", (20, 60, 70, 85))
             .Cells("MLBOX_INVENTORY", 40, 40).Cells("LBOX_ITEM_ICON", 158, 36).Image("IMG_LEADER_FACE").Text("TXT_NAME")
             .Text("TXT_STACK_STATS", "", 200, 60).Text("TXT_LEADER_ABILITY").Toggle("TOG_DISMISS").Toggle("TOG_DYNLEVEL")

@@ -197,6 +197,10 @@ public sealed partial class GameSession
             if (!map.Contains(x, y) || PathFinder.CellCost(map, stack, x, y, options, MovementRules.Vanilla) == 0)
                 continue;
             MoveStack(stackId, x, y, PathFinder.Facing(new PathPoint(entrance.Item1, entrance.Item2, 0, 0), new PathPoint(x, y, 0, 0)), 0, null, null, false);
+            // The exit cell may be one of the fort's own (the entrance first): the stack stands there outside it.
+            var stacks = Map.Stacks.ToDictionary(p => p.Key, p => p.Value, StringComparer.OrdinalIgnoreCase);
+            stacks[stackId] = stacks[stackId] with { Inside = "" };
+            State = State with { Looks = Retold(Looks, With(Map, stacks), [.. Looks.Stacks.Select(s => Same(s.Id, stackId) ? s with { Inside = "" } : s)]) };
             LeftFort(stackId);
             return null;
         }
