@@ -258,7 +258,7 @@ public partial class GameAudio : Node
         // The counter lives in this closure and wraps with the modulo: with three tracks it plays
         // 0, 1, 2, 0. An empty list yields null, and Start then stays silent.
         _main = () => menu.Count == 0 ? null : menu[next++ % menu.Count];
-        FadeThen(_plan.Fades.MenuOut, () => Start(_main(), _plan.Fades.MenuIn));
+        FadeThen(_plan.Fades.MenuOut, () => Start(_main?.Invoke(), _plan.Fades.MenuIn));
     }
 
     /// <summary>

@@ -43,7 +43,13 @@ public static class MenuLogic
             context.Setup.Hotseat = [];
             context.Setup.StartGold = 0;
             context.Setup.StartMana = 0;
-        }, element => context.Setup.Saga = element == "BTN_NEW_TOURNEMENT"),
+        }, element => {
+            // The menu stays open under its screens, so a campaign or race limit picked there and
+            // backed out of is dropped on the next click too.
+            context.Setup.Saga = element == "BTN_NEW_TOURNEMENT";
+            context.Setup.Campaign = null;
+            context.Setup.RaceLimit = [];
+        }),
         "DLG_NEW_CUSTOM_TOURNEMENT" => new CustomCampaignLogic(context),
         "DLG_OPTIONS" => new Data.Map.MapOptionsLogic(context.Settings,
             settings => { context.Settings = settings; context.SettingsChanged?.Invoke(settings); }, context.Text, inGame: false),
