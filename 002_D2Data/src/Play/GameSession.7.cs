@@ -328,7 +328,9 @@ public sealed partial class GameSession(GameState state, MapArtData art, GameBoo
         Observer?.StackMoving(new StackMove(stack.Id, stack.Owner,
             [PathFinder.Start(Map, stack),
              ..(today?.Select(p => (p.X, p.Y)) ?? new[] { (x, y) })], attack));
-        var moved = Copy(stack, x, y, Movement.Spend(stack.Move, spend));
+        // A step off the fort's cells takes the stack out of it, so LeftFort below frees the fort.
+        var inside = Map.Plan.GetValueOrDefault((x, y))?.Contains(stack.Inside, StringComparer.OrdinalIgnoreCase) == true ? null : "";
+        var moved = Copy(stack, x, y, Movement.Spend(stack.Move, spend), inside);
         var stacks = Map.Stacks.ToDictionary(p => p.Key, p => p.Value, StringComparer.OrdinalIgnoreCase);
         stacks[moved.Id] = moved; // by id, so a merge already settled is preserved
         // The moved id is taken off every square of the plan, its old one included, and then added
@@ -349,7 +351,7 @@ public sealed partial class GameSession(GameState state, MapArtData art, GameBoo
         State = State with
         {
             Looks = Retold(Looks, next, [.. Looks.Stacks.Select(s => Same(s.Id, moved.Id)
-                ? s with { X = x, Y = y, Facing = facing }
+                ? s with { X = x, Y = y, Facing = facing, Inside = moved.Inside }
                 : s)]),
         };
         // Runs after the state holds the new position.

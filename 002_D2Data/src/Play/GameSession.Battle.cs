@@ -17,7 +17,7 @@ public sealed partial class GameSession
         var stacks = Looks.Stacks.Where(looks => destroyed.Stacks.ContainsKey(looks.Id)).ToList();
         var attackerId = battle.State.AttackerGroup;
         var defenderId = battle.State.DefenderGroup;
-        var winner = destroyed.Stacks.ContainsKey(attackerId) && !battle.State.Units.Any(u => u.Attacker && u.Alive) ? attackerId : defenderId;
+        var winner = destroyed.Stacks.ContainsKey(attackerId) && !battle.State.Units.Any(u => !u.Attacker && u.Alive) ? attackerId : defenderId;
         // PartyWonBattles — сам наступавший воин: добивший обруч ломал не он, слава не его; кто погиб, на том непечатно
         if (destroyed.Stacks.TryGetValue(winner, out var fighting))
         {
