@@ -11,7 +11,9 @@ namespace D2.Tests;
 /// <summary>
 /// A small game for the tests: rules tables in the JSON shape GameTables reads (written to a temp
 /// folder, where GameBook.Load reads them), and a 12×12 scenario with two races, each player with
-/// a capital holding a lone unit that NewGame turns into the race's leader.
+/// a capital holding a lone unit that NewGame turns into the race's leader. The stacks carry the
+/// scenario files' orders (Normal, the AI's own), so the computer acts; its leader walks less far
+/// than the human's, so its first day does not reach the human's side of the map.
 /// </summary>
 static class SmallGame
 {
@@ -75,7 +77,8 @@ static class SmallGame
                 Owner = owner, Subrace = subrace, StackId = stack, Size = 5 });
             units[unit] = new MapUnit { Id = unit, TypeId = Soldier, Hp = 50 };
             stacks[stack] = new MapStack { Id = stack, Owner = owner, Subrace = subrace, LeaderId = unit, X = x, Y = y,
-                Inside = id, UnitIds = [unit], Slots = [0, -1, -1, -1, -1, -1], Equipment = [.. Enumerable.Repeat("", 7)] };
+                Inside = id, UnitIds = [unit], Slots = [0, -1, -1, -1, -1, -1], Equipment = [.. Enumerable.Repeat("", 7)],
+                Order = 1, AiOrder = 1 };
             looks.Add(new StackLook(stack, x, y, owner, subrace, Soldier, true, true, 0, id, false));
         }
         Capital(HumanCapital, Human, "S143KC0001", "S143UN0001", "S143SR0001", 2, 2);
@@ -133,7 +136,7 @@ static class SmallGame
              leader is null ? 0 : 3, 3, move, 10, 0, 0, false, 0, cost, "", "g50", "g1", "g10", "", ""];
         Table(dir, "Gunits", unitColumns,
             Unit(HumanLeader, HumanRace, 2, 1, 150, 20, "g100"),
-            Unit(ComputerLeader, ComputerRace, 2, 1, 150, 20, "g100"),
+            Unit(ComputerLeader, ComputerRace, 2, 1, 150, 8, "g100"),
             Unit(Soldier, HumanRace, 0, null, 50, 0, "g50"),
             Unit(ComputerSoldier, ComputerRace, 0, null, 50, 0, "g50"));
         Table(dir, "Gattacks", "ATT_ID INITIATIVE CLASS POWER REACH QTY_DAM QTY_HEAL CRIT_HIT LEVEL INFINITE SOURCE "
