@@ -157,7 +157,7 @@ public partial class BattleScreen : Node
                 $"подпись={(_field.BigTextLines.FirstOrDefault() ?? "-").Replace(' ', '_')} имена={Names(state)}");
             if (Standalone && args.Contains("--check")) Failures.Run(this, () => Demo(MapSource.Arg(args, "--shot")), "BattleScreen.Demo");
         }
-        catch (System.Exception error) when (error is IOException or InvalidDataException or FormatException or InvalidOperationException)
+        catch (System.Exception error) when (error is IOException or InvalidDataException or FormatException or InvalidOperationException or KeyNotFoundException)
         {
             GD.PrintErr($"BattleScreen: {error.GetType().Name}: {error.Message}");
             GetTree().Quit(1);

@@ -99,8 +99,9 @@ public partial class MapScreen : Node
     {
         var visible = shown || playback || _dialogViews.Count > 0;
         _mapBox.Visible = visible;
-        // Drop, exchange and rod modes keep the map pointer off until they end.
-        _map.PointerEnabled = shown && _dropStack is null && _exchangeStack is null && _rodStack is null;
+        // Aiming, drop, exchange and rod modes keep the map pointer off until they end, and so do the
+        // capital and the diplomacy field while they cover the map.
+        _map.PointerEnabled = shown && !Aiming && !CoversMap && _dropStack is null && _exchangeStack is null && _rodStack is null;
         _map.ScrollEnabled = shown;
         _map.RegionsPaused = !visible;
         _screensVisible = visible;
@@ -111,7 +112,11 @@ public partial class MapScreen : Node
         }
         ApplyResources();
         if (_mini is not null)
+        {
             _mini.Visible = visible && !_palette.Land;
+            // A window, an overlay or a battle over the minimap takes its clicks.
+            _mini.MouseFilter = shown ? Control.MouseFilterEnum.Pass : Control.MouseFilterEnum.Ignore;
+        }
         if (_face is not null)
             _face.Visible = visible && _face.Texture is not null;
         UpdateHighlight();
@@ -256,9 +261,10 @@ public partial class MapScreen : Node
         // A screen closed before its end was reached still leaves a finished battle to settle.
         if (!_battleEnded) _map.Session.EndBattle(screen.Session.Log);
         _battleEnded = false;
+        // The report is null unless the winner entered a site.
         var report = _map.Session.CommitBattle();
         GD.Print($"battle end winner={screen.Session.Winner ?? "-"} turns={screen.Session.Log.Count} " +
-                 $"победа={(report.Victory ? 1 : 0)} захват={(report.Captured ? 1 : 0)}");
+                 $"победа={(report?.Victory == true ? 1 : 0)} захват={(report?.Captured == true ? 1 : 0)}");
         RemoveChild(screen);
         screen.QueueFree();
         ShowMap(_dialogViews.Count == 0, true);
@@ -267,7 +273,7 @@ public partial class MapScreen : Node
         SyncPanels();
         var attacker = screen.Prepared?.AttackerGroup;
         if (screen.Paperdoll && attacker is not null) OpenPaperdoll(attacker);
-        else if (report.Entered && !report.Captured) OnEntered(report.SiteId);
+        else if (report is { Entered: true, Captured: false }) OnEntered(report.SiteId);
         OpenEventBattle();
     }
 

@@ -305,9 +305,9 @@ public partial class MapScreen : Node
 		AddChild(_battle);
 		GD.Print($"aibattle start attacker={state.AttackerGroup} defender={state.DefenderGroup} units={state.Units.Count} " +
 			$"place={_battle.PlaceName} flip={(_battle.Flipped ? 1 : 0)} bg={_battle.BackgroundVariant}");
-		// Deferred so the screen enters the tree first. The null check covers a battle that was
-		// closed before the call ran.
-		if (OS.GetCmdlineUserArgs().Contains("--check")) Callable.From(() => _battle?.AutoFinish()).CallDeferred();
+		// Deferred so the screen enters the tree first. The screen is captured: a battle that ended
+		// before the call ran has had _battle cleared, and its end screen still waits to be closed.
+		if (OS.GetCmdlineUserArgs().Contains("--check")) Callable.From(() => screen.AutoFinish()).CallDeferred();
 	}
 	/// <summary>Без окна бой просчитывается сразу: так стоит и план, заказанный картой.</summary>
 	static BattleLog AutoLog(MapView.AiBattle request) => request.Resolve?.Invoke();

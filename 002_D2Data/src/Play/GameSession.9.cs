@@ -264,7 +264,7 @@ public sealed partial class GameSession
         return state;
     }
 
-    public VisitReport FinishBattle(IReadOnlyList<TurnRecord> log)
+    public VisitReport? FinishBattle(IReadOnlyList<TurnRecord> log)
     {
         EndBattle(log);
         return CommitBattle();

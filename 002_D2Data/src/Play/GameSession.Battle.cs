@@ -6,7 +6,7 @@ namespace D2.Data.Play;
 
 public sealed partial class GameSession
 {
-    public VisitReport CommitBattle()
+    public VisitReport? CommitBattle()
     {
         // The pending ending is consumed here and cleared, so the battle can be committed only
         // once and a second call throws.

@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Globalization;
+using D2.Data.Battle;
 using D2.Data.Menu;
 using D2.Data.Play;
 using D2.Rules.Battle;
@@ -22,9 +23,14 @@ public sealed class UnitCardLogic : IWindowLogic
     private string _unitId;
     private MapUnit? _shown; // показываемый юнит вне карты или из боя
 
-    private static readonly AttackClass[] AlwaysHit;
-    private static readonly string[] SourceTexts;
-    private static readonly Dictionary<AttackClass, string> ClassTexts;
+    // Классы без силы (Formulas.ClassHasPower) не промахиваются: AttackPower даёт им 100.
+    private static readonly AttackClass[] AlwaysHit = [.. Enum.GetValues<AttackClass>().Where(c => !Formulas.ClassHasPower(c))];
+    // Источники 0–5 — X005TA0145…0150, 6 и 7 — свои тексты (как в BattleScreen.SourceName).
+    private static readonly string[] SourceTexts =
+        ["X005TA0145", "X005TA0146", "X005TA0147", "X005TA0148", "X005TA0149", "X005TA0150", "X005TA0152", "X005TA0151"];
+    // Тексты классов — те, что класс несёт в бою (StrikeNotes.ClassText); класс без текста карточка пропускает.
+    private static readonly Dictionary<AttackClass, string> ClassTexts = Enum.GetValues<AttackClass>()
+        .Where(c => StrikeNotes.ClassText(c) is not null).ToDictionary(c => c, c => StrikeNotes.ClassText(c)!);
 
     public UnitCardLogic(WindowContext context, string unitId, MapUnit? shown = null)
     {
