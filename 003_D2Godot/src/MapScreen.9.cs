@@ -18,6 +18,19 @@ public partial class MapScreen : Node
     /// <summary>Строка интерфейса по id; неизвестный id — пустая строка.</summary>
     private string Text(string id) => _strings.GetValueOrDefault(id, "");
 
+    /// <summary>Кадр экрана карты: окна хода, предложения курьера, срок строк чата, жезл после ходьбы и знамёна.
+    /// Каждая часть сама ждёт боя, хода компьютера и открытых окон.</summary>
+    public override void _Process(double delta)
+    {
+        if (!_placed || _leaving)
+            return;
+        PumpOverlays();
+        CourierOffers();
+        ExpireChat();
+        RodAfterWalk();
+        UpdateBanners();
+    }
+
     /// <summary>Место элемента экрана в его координатах (кадры <c>DLG_ISO_VIEW</c>: карта, палитра, панель).</summary>
     private static UiRect Slot(UiScreen screen, string elementId) =>
         screen.Elements.FirstOrDefault(e => e.Id == elementId)?.Rect
@@ -277,10 +290,19 @@ public partial class MapScreen : Node
         OpenEventBattle();
     }
 
+    /// <summary>Окна начала хода в проверке: всплывающие закрыты <paramref name="dismiss"/>, апгрейды и имя лидера приняты.</summary>
+    private async Task PastTurnWindows(Action dismiss)
+    {
+        for (int i = 0; i < 3; i++) await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
+        dismiss();
+        await AcceptUpgrades();
+        AcceptLeaderName();
+    }
+
     /// <summary>
     /// Проверка экрана карты (<c>--check</c>): ждёт землю, проходит шаги <c>--clicks</c> (клетки «x,y»,
     /// <c>end</c> — конец хода с ходом ИИ, <c>card:x,y</c> — карточка клетки, <c>city:capital|village|id</c> — окно
-    /// города, <c>next</c> — следующий лидер), пишет снимок <paramref name="shot"/> и строку итога.
+    /// города, <c>given:item|spell|empty</c> — окно подаренного, <c>next</c> — следующий лидер), пишет снимок <paramref name="shot"/> и строку итога.
     /// </summary>
     private async Task RunCheck(string? shot)
     {
@@ -290,6 +312,8 @@ public partial class MapScreen : Node
         while (!_map.GroundReady && (DateTime.UtcNow - began).TotalSeconds < 60)
             await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
         if (!_map.GroundReady) { lines.Add("земля: ТАЙМАУТ"); ok = false; }
+        // The game's first windows: a handover, a resume message, the day's notice, the leader's name.
+        await PastTurnWindows(DismissPopups);
 
         // The script runs once per process, even when the screen is built again after a load.
         var steps = _clicksDone ? Array.Empty<string>() : (MapSource.Arg(OS.GetCmdlineUserArgs(), "--clicks") ?? "")
@@ -302,6 +326,8 @@ public partial class MapScreen : Node
                 EndTurn();
                 for (int i = 0; i < 3; i++) await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
                 await AiTurnDone();
+                // The computer's popups are closed while it moves; the new day's windows are left.
+                await PastTurnWindows(DismissBeginTurn);
                 lines.Add($"end день={_map.Map.Turn} ИИ={(_map.AiRunning ? "идёт" : "кончил")} {WindowLine()}");
                 if (_map.AiFailed) ok = false;
             }
@@ -316,6 +342,11 @@ public partial class MapScreen : Node
                 OpenCard(MapView.ParseCell(step[5..]));
                 lines.Add(CardLine());
                 CloseCard();
+            }
+            else if (step.StartsWith("given:", StringComparison.Ordinal))
+            {
+                var ids = GivenForCheck(step[6..]);
+                lines.Add($"given {step[6..]} ids={ids} {WindowLine()}");
             }
             else if (step.StartsWith("city:", StringComparison.Ordinal))
             {
