@@ -59,11 +59,12 @@ public class DevJobTests(StandInGame game) : IClassFixture<StandInGame>
     }
 
     /// <summary>Job 41: the synthetic reference (--shot self) is cut from the frame at a known shift,
-    /// which the match finds with every point equal; a reference that cannot be read fails the run.</summary>
+    /// which the match finds with every point equal, in the human's fogged view too, whose flat areas
+    /// tie many shifts on the coarse grid; a reference that cannot be read fails the run.</summary>
     [Fact]
     public void TheShotComparisonFindsTheSelfShotAndRefusesAMissingReference()
     {
-        var (code, output) = Host("--scene", "ShotCompare", "--", "--shot", "self");
+        var (code, output) = Host("--scene", "ShotCompare", "--", "--shot", "self", "--player", "human");
         Assert.True(code == 0, output);
         var summary = Line(output, "shotcompare ");
         Assert.Contains("карта=TWOBANNERS ", summary);

@@ -50,6 +50,25 @@ public class PlayTests
     }
 
     [Fact]
+    public void AStepIntoARepeatableEventsZoneFiresItOnce()
+    {
+        bool[] all = [true, true, true, true, true, true];
+        var events = new ScenarioEventSet(
+            [new ScenarioEvent("S143EV0001", true, false, 100, 0, all, [new ZoneCondition("S143LO0001")], [new PopupEffect("A well")])],
+            new Dictionary<string, EventZone>(StringComparer.OrdinalIgnoreCase) { ["S143LO0001"] = new("S143LO0001", 4, 2, 0) },
+            new Dictionary<int, int>());
+        var s = NewGame.Begin(SmallGame.Scenario() with { Events = events }, SmallGame.Setup(), SmallGame.Catalog(),
+            SmallGame.Book(), MapArtData.Empty, new Random(1), 7);
+        var stack = CapitalStack(s, SmallGame.HumanCapital);
+        var path = s.PathTo(stack, 4, 2);
+
+        var leg = PlayerMove.Plan(s, stack.Id, path);
+        s.MoveStack(stack.Id, 4, 2, 0, path.Spend, leg.Fired, leg.Today);
+
+        Assert.Equal("S143EV0001", Assert.Single(s.TakeMessages(SmallGame.Human)).EventId);
+    }
+
+    [Fact]
     public void EndTurnLetsTheComputerPlayAndBeginsTheNextDay()
     {
         var s = SmallGame.Begin();

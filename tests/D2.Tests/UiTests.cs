@@ -62,6 +62,24 @@ public class UiTests
     }
 
     [Fact]
+    public void TheRaceScreenOfAOneRaceScenarioOffersThatRaceAlone()
+    {
+        var setup = SmallGame.Setup();
+        setup.Scenario = setup.Scenario with { Races = [1] };
+        var logic = MenuLogic.For("DLG_CHOOSE_RACE", new MenuContext(SmallGame.Catalog(), new Dictionary<string, string>(), setup, "user"))!;
+        var ui = new UiScreenState(logic.Shape(new UiScreen
+        {
+            Id = "DLG_CHOOSE_RACE",
+            Elements = [Element("IMG_WATER", UiKind.Image), Element("IMG_FIREFLY", UiKind.Image),
+                Element("TXT_RACE_DESC", UiKind.Text), Element("BTN_RIGHT", UiKind.Button, 100, "X100TA0129")],
+        }));
+        logic.Open(ui);
+
+        Assert.Equal(1, setup.Race);
+        Assert.True(ui.IsHidden("BTN_RIGHT"));
+    }
+
+    [Fact]
     public void ANavigatorGotoReplacesTheTopAndCloseOfTheRootQuits()
     {
         var flow = UiFlows.FromJson("""

@@ -145,8 +145,8 @@ public static class MapComposite
 
     /// <summary>
     /// Finds the shift within ±<paramref name="margin"/> that makes the most points equal: a
-    /// coarse pass over every shift on a sparse grid, then the full score at the best one. Ties go
-    /// to more near points, then to the smaller shift.
+    /// coarse pass over every shift on a sparse grid, then the full score at every shift within one
+    /// coarse step of the best one. Ties go to more near points, then to the smaller shift.
     /// </summary>
     public static ShotMatch Match(RgbaImage frame, RgbaImage shot, (int X, int Y, int W, int H) area, int margin,
         (int X, int Y, int W, int H)[]? mask)
@@ -168,7 +168,12 @@ public static class MapComposite
         var winner = best[0];
         foreach (var m in best)
             if (Better(m, winner)) winner = m;
-        return Score(frame, shot, area, margin, winner.Dx, winner.Dy, 1, mask);
+        // Many shifts tie on the sparse grid, so the ones round the coarse winner are scored in full.
+        var full = Score(frame, shot, area, margin, winner.Dx, winner.Dy, 1, mask);
+        for (var dy = Math.Max(-margin, winner.Dy - SearchStep); dy <= Math.Min(margin, winner.Dy + SearchStep); dy++)
+            for (var dx = Math.Max(-margin, winner.Dx - SearchStep); dx <= Math.Min(margin, winner.Dx + SearchStep); dx++)
+                if (Score(frame, shot, area, margin, dx, dy, 1, mask) is var m && Better(m, full)) full = m;
+        return full;
 
         static bool Better(ShotMatch a, ShotMatch b) =>
             a.Equal != b.Equal ? a.Equal > b.Equal

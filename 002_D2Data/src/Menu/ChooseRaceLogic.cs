@@ -41,12 +41,15 @@ internal sealed class ChooseRaceLogic(MenuContext context) : IScreenLogic {
 			: null;
 
 	public void Open(UiScreenState ui) {
-		// A saga offers the races whose saga exists; otherwise the playable races. A limit set by
-		// the custom campaign choice narrows either list. The order follows Ring, so the arrows
-		// step through neighbours.
+		// A saga offers the races whose saga exists; otherwise the playable races of the scenario's
+		// players. A limit set by the custom campaign choice narrows either list. The order follows
+		// Ring, so the arrows step through neighbours.
 		var offered = _context.Setup.Saga
 			? SagaOfRace.Where(HasSaga).Select(p => p.Key)
 			: _context.Catalog.Races.Where(r => r.Playable).Select(r => r.Type);
+		if (!_context.Setup.Saga && _context.Setup.Scenario.Races is { Count: > 0 } races) {
+			offered = offered.Where(races.Contains);
+		}
 		if (_context.Setup.RaceLimit is { Count: > 0 } limit) {
 			offered = offered.Where(limit.Contains);
 		}

@@ -359,15 +359,20 @@ public sealed partial class GameSession(GameState state, MapArtData art, GameBoo
 
         // Path events fire only when there is a rulebook, and only those that take effect on the
         // moved stack while it is still on the map.
+        var fired = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         if (pathEvents is { Count: > 0 } && Book is { } book)
         {
             var rules = new EventRules(book.Economy.Races, book.Diplomacy);
             foreach (var firing in pathEvents.Where(f => Map.Stacks.TryGetValue(stackId, out var mover) && Produces(f, mover)))
+            {
                 Fire(firing, rules, null);
+                fired.Add(firing.Event.Id);
+            }
         }
 
-        // Move events run whether or not there is a rulebook or path events.
-        RunMoveEvents(stackId);
+        // Move events run whether or not there is a rulebook or path events; those already fired
+        // on the way do not fire again.
+        RunMoveEvents(stackId, fired);
     }
 
     /// <summary>
