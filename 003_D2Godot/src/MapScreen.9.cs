@@ -302,13 +302,16 @@ public partial class MapScreen : Node
     /// <summary>
     /// Проверка экрана карты (<c>--check</c>): ждёт землю, проходит шаги <c>--clicks</c> (клетки «x,y»,
     /// <c>end</c> — конец хода с ходом ИИ, <c>card:x,y</c> — карточка клетки, <c>city:capital|village|id</c> — окно
-    /// города, <c>given:item|spell|empty</c> — окно подаренного, <c>next</c> — следующий лидер), пишет снимок <paramref name="shot"/> и строку итога.
+    /// города, <c>given:item|spell|empty</c> — окно подаренного, <c>window:ID</c> — щелчок по
+    /// элементу верхнего окна, <c>next</c> — следующий лидер), пишет снимок <paramref name="shot"/> и строку итога.
     /// </summary>
     private async Task RunCheck(string? shot)
     {
         var lines = new List<string>();
         var ok = true;
         var began = DateTime.UtcNow;
+        // Kept: a game that ends back at the menu takes this screen off the tree before the check ends.
+        var tree = GetTree();
         while (!_map.GroundReady && (DateTime.UtcNow - began).TotalSeconds < 60)
             await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
         if (!_map.GroundReady) { lines.Add("земля: ТАЙМАУТ"); ok = false; }
@@ -348,6 +351,15 @@ public partial class MapScreen : Node
                 var ids = GivenForCheck(step[6..]);
                 lines.Add($"given {step[6..]} ids={ids} {WindowLine()}");
             }
+            else if (step.StartsWith("window:", StringComparison.Ordinal))
+            {
+                // The window on top, an overlay first, takes a click on the element.
+                var top = _overlay ?? _dialogViews.LastOrDefault();
+                top?.Step("click " + step[7..], out _);
+                lines.Add($"window {top?.Hosted ?? "-"}.{step[7..]} {WindowLine()}");
+                for (int i = 0; i < 3; i++) await ToSignal(tree, SceneTree.SignalName.ProcessFrame);
+                if (_leaving) break;
+            }
             else if (step.StartsWith("city:", StringComparison.Ordinal))
             {
                 OpenCityForCheck(step[5..]);
@@ -370,7 +382,7 @@ public partial class MapScreen : Node
             }
         }
 
-        for (int i = 0; i < 5; i++) await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
+        for (int i = 0; i < 5; i++) await ToSignal(tree, SceneTree.SignalName.ProcessFrame);
         if (shot is not null)
         {
             GetViewport().GetTexture().GetImage().SavePng(shot);
@@ -380,6 +392,6 @@ public partial class MapScreen : Node
         GD.Print($"mapscreen scenario={_map.MapName.Replace(' ', '_')} viewer={_map.Viewer ?? "none"} день={panel.Turn} " +
                  $"лидер={(panel.LeaderName.Length > 0 ? panel.LeaderName.Replace(' ', '_') : "-")} ходы={panel.MoveLeft}/{panel.MoveMax} " +
                  $"золото={panel.Bank.Gold} {PaletteLine()} {WindowLine()} | " + string.Join(" | ", lines));
-        GetTree().Quit(ok ? 0 : 1);
+        tree.Quit(ok ? 0 : 1);
     }
 }

@@ -1,3 +1,5 @@
+using D2.Data.Play;
+using D2.Rules.Map;
 using System.Reflection;
 
 namespace D2.Tests;
@@ -26,8 +28,9 @@ public sealed class StandInGame : IDisposable
     public void Dispose() => Directory.Delete(_temp, true);
 
     /// <summary>Runs the host in this process with <paramref name="original"/> as D2_GAME_DIR and
-    /// <paramref name="user"/> as the user folder; the environment and the screens' manual clock
-    /// (the map check and scripts set it) are put back afterwards.</summary>
+    /// <paramref name="user"/> as the user folder; the environment, the screens' manual clock
+    /// (the map check and scripts set it) and the map check's once-a-process script are put back
+    /// afterwards.</summary>
     public static (int Code, string Out, string Err) Host(string original, string user, params string[] args)
     {
         string[] names = ["GODOT_USER_DIR", "D2_GAME_DIR", "D2_DATA_DIR"];
@@ -46,6 +49,7 @@ public sealed class StandInGame : IDisposable
         {
             foreach (var (name, value) in saved) Environment.SetEnvironmentVariable(name, value);
             D2.Godot.UiScreenView.ManualTime = manualTime;
+            typeof(D2.Godot.MapScreen).GetField("_clicksDone", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, false);
         }
     }
 }
@@ -81,5 +85,37 @@ public class CheckTests(StandInGame game) : IClassFixture<StandInGame>
         Assert.Contains("battle units=2 ", summary);
         Assert.Contains(" missing=0 ", summary);
         Assert.DoesNotContain("winner=-", summary);
+    }
+
+    static string MapSummary(string output) =>
+        output.Split('\n').Single(l => l.StartsWith("mapscreen ", StringComparison.Ordinal));
+
+    [Fact]
+    public void TheFirstHotseatHumansEndOfTurnHandsTheMapToTheSecond()
+    {
+        var (code, output) = Host("--scene", "MapScreen", "--", "--check", "--humans", "S143PL0000,S143PL0001", "--clicks", "end");
+        Assert.True(code == 0, output);
+        var handover = output[output.IndexOf("hotseat turn human=S143PL0001 ", StringComparison.Ordinal)..];
+        Assert.Contains("overlay DLG_HOTSEAT_POPUP", handover);
+        Assert.Contains(" viewer=S143PL0001 ", MapSummary(output));
+    }
+
+    [Fact]
+    public void AScenarioEventOnTheLordsWayShowsItsPopup()
+    {
+        var scenario = ScenarioFile.FromSg(Path.Combine(game.GameDir, "Exports", "TWOBANNERS.sg"));
+        bool[] all = [true, true, true, true, true, true];
+        var events = new ScenarioEventSet(
+            [new ScenarioEvent("S143EV0001", true, true, 100, 0, all, [new ZoneCondition("S143LO0001")], [new PopupEffect("A tower")])],
+            new Dictionary<string, EventZone> { ["S143LO0001"] = new("S143LO0001", 6, 6, 0) }, new Dictionary<int, int>());
+        var file = Path.Combine(game.UserDir, "events.json");
+        // Events run from the first day; the scenario file itself stands before it.
+        var looks = scenario.Looks with { Map = scenario.Looks.Map with { Turn = 1 } };
+        ScenarioFile.Write(file, scenario with { Looks = looks, Events = events });
+
+        var (code, output) = Host("--scene", "MapScreen", "--", "--map", file, "--player", "S143PL0000", "--check", "--clicks", "next;6,6;6,6");
+        Assert.True(code == 0, output);
+        var popup = output[output.IndexOf("event popup S143EV0001 ", StringComparison.Ordinal)..];
+        Assert.Contains("overlay DLG_EVENT_POPUP", popup);
     }
 }

@@ -203,12 +203,8 @@ public class MenuJobTests(StandInGame game) : IClassFixture<StandInGame>
     [Fact]
     public void ASavedGameLoadedFromTheMenuOpensOnItsBriefingThenPlays()
     {
-        Imported();
         var saves = Fresh("saves");
-        var setup = new NewGameSetup { Scenario = GameCatalog.Load(Path.Combine(Data, "game")).Scenarios.Single(), LordName = "Keeper" };
-        var session = NewGame.Begin(ScenarioFile.Read(Path.Combine(Data, "scenarios", "TWOBANNERS.json")), setup,
-            GameCatalog.Load(Path.Combine(Data, "game")), GameBook.Load(Path.Combine(Data, "rules")), MapArtData.Empty);
-        GameSave.Write(SaveSlots.PathFor(saves, "Keep"), session.State, "Keep");
+        GameSave.Write(SaveSlots.PathFor(saves, "Keep"), Keeper().State, "Keep");
         File.WriteAllText(Path.Combine(saves, "junk.d2save"), "not a save");
 
         var (code, output) = Host("--saves", saves, "--probe", "TLBOX_GAME_LIST", "--input",
@@ -225,6 +221,32 @@ public class MenuJobTests(StandInGame game) : IClassFixture<StandInGame>
         Assert.True(code == 0, output);
         Assert.Contains("flow refusal DLG_LOAD.BTN_LOAD message=X006TA0033", output);
         Assert.Contains(" stack=DLG_MAIN_MENU>DLG_HOTSEAT>DLG_LOAD>DLG_MESSAGE_BOX ", Step(output, 4));
+    }
+
+    [Fact]
+    public void AWonGameShowsItsEndThenLeadsBackToTheMenu()
+    {
+        var saves = Fresh("won");
+        var session = Keeper();
+        GameSave.Write(SaveSlots.PathFor(saves, "Won"), session.State with { Info = session.State.Info with { Winner = session.ActiveHuman } }, "Won");
+
+        var (code, output) = Host("--saves", saves, "--check", "--clicks", "window:BTN_NO;window:BTN_CLOSE", "--input",
+            "wait 2;click BTN_SINGLE_PLAYER;click BTN_LOAD_SKIRMISH;click BTN_LOAD");
+        Assert.True(code == 0, output);
+        Assert.Contains($"game over winner={session.ActiveHuman} viewer={session.ActiveHuman} won=1", output);
+        // The leader export is offered first; declined, the epilogue follows.
+        Assert.Contains("export ask answer=BTN_NO", output);
+        Assert.Contains("window DLG_END_WIN_LOSE_.BTN_CLOSE ", output);
+        Assert.Contains("game over closed → menu", output);
+    }
+
+    /// <summary>A new game of the imported stand-in scenario, as a save keeps it.</summary>
+    GameSession Keeper()
+    {
+        Imported();
+        var setup = new NewGameSetup { Scenario = GameCatalog.Load(Path.Combine(Data, "game")).Scenarios.Single(), LordName = "Keeper" };
+        return NewGame.Begin(ScenarioFile.Read(Path.Combine(Data, "scenarios", "TWOBANNERS.json")), setup,
+            GameCatalog.Load(Path.Combine(Data, "game")), GameBook.Load(Path.Combine(Data, "rules")), MapArtData.Empty);
     }
 
     /// <summary>An exported leader file as the reader takes it: a body of the leader's fields,
