@@ -3,6 +3,7 @@ using D2.Data.Game;
 using D2.Data.Map;
 using D2.Data.Menu;
 using D2.Data.Play;
+using D2.Rules.Battle;
 using D2.Rules.Map;
 using RaceInfo = D2.Data.Game.RaceInfo;
 
@@ -21,7 +22,9 @@ static class SmallGame
     public const string HumanRace = "G000RR0000", ComputerRace = "G000RR0001";
     public const string HumanLord = "G000LR0001", ComputerLord = "G000LR0002";
     public const string HumanLeader = "G000UU0001", ComputerLeader = "G000UU0002", Soldier = "G000UU0003",
-        ComputerSoldier = "G000UU0004";
+        ComputerSoldier = "G000UU0004", RodLeader = "G000UU0007", Healer = "G000UU0008", Illusion = "G000UU0009";
+    /// <summary>An attack spell no one knows yet.</summary>
+    public const string Spell = "G000SS0002";
     public const string HumanCapital = "S143FT0001", ComputerCapital = "S143FT0002";
     public const int Size = 12;
 
@@ -131,17 +134,27 @@ static class SmallGame
         const string unitColumns = "UNIT_ID RACE_ID UNIT_CAT LEADER_CAT LEVEL HIT_POINT ARMOR ATTACK_ID ATTACK2_ID ATCK_TWICE "
             + "SIZE_SMALL XP_KILLED XP_NEXT PREV_ID BRANCH DYN_UPG1 DYN_UPG_LV DYN_UPG2 UPGRADE_B LEADERSHIP SCOUT MOVE "
             + "REGEN NEGOTIATE SUBRACE WATER_ONLY LIFE_TIME ENROLL_C ENROLL_B REVIVE_C HEAL_C TRAINING_C BASE_UNIT NAME_TXT";
-        object?[] Unit(string id, string race, int category, int? leader, int hp, int move, string cost) =>
-            [id, race, category, leader, 1, hp, 0, "G000AA0001", "", false, true, 10, 100, "", 0, "", 0, "", "",
+        object?[] Unit(string id, string race, int category, int? leader, int hp, int move, string cost, string attack = "G000AA0001") =>
+            [id, race, category, leader, 1, hp, 0, attack, "", false, true, 10, 100, "", 0, "", 0, "", "",
              leader is null ? 0 : 3, 3, move, 10, 0, 0, false, 0, cost, "", "g50", "g1", "g10", "", ""];
         Table(dir, "Gunits", unitColumns,
             Unit(HumanLeader, HumanRace, 2, 1, 150, 20, "g100"),
             Unit(ComputerLeader, ComputerRace, 2, 1, 150, 8, "g100"),
             Unit(Soldier, HumanRace, 0, null, 50, 0, "g50"),
-            Unit(ComputerSoldier, ComputerRace, 0, null, 50, 0, "g50"));
+            Unit(ComputerSoldier, ComputerRace, 0, null, 50, 0, "g50"),
+            // A rod planter, a leader who heals and an illusion, none of them hired.
+            Unit(RodLeader, ComputerRace, 2, 4, 150, 8, "g100"),
+            Unit(Healer, HumanRace, 2, 1, 150, 20, "g100", "G000AA0002"),
+            Unit(Illusion, ComputerRace, 5, null, 50, 0, "g50"));
         Table(dir, "Gattacks", "ATT_ID INITIATIVE CLASS POWER REACH QTY_DAM QTY_HEAL CRIT_HIT LEVEL INFINITE SOURCE "
             + "WARD1 WARD2 WARD3 WARD4 ALT_ATTACK QTY_WARDS NAME_TXT",
-            ["G000AA0001", 50, 1, 80, 3, 25, 0, false, 1, false, 0, "", "", "", "", "", 0, ""]);
+            ["G000AA0001", 50, 1, 80, 3, 25, 0, false, 1, false, 0, "", "", "", "", "", 0, ""],
+            ["G000AA0002", 50, (int)AttackClass.Heal, 100, 3, 0, 25, false, 1, false, 0, "", "", "", "", "", 0, ""]);
+        // A town of the computer's race, for a test that gives it one.
+        Table(dir, "GcityInf", "RACE_ID SIZE SCOUT REGEN_F PROTECTION GROWTH RES_M", [ComputerRace, 1, 3, 10, "", "g100", 0]);
+        Table(dir, "Gspells", "SPELL_ID CATEGORY LEVEL CASTING_C BUY_C AREA MODIF_ID UNIT_ID RESTORE_M DAMAGE_SRC "
+            + "DAMAGE_QTY HEAL_QTY GROUND_CAT WARD1 WARD2 WARD3 WARD4 AI_CAT NAME_TXT DESC_TXT MODIF_TXT",
+            [Spell, 0, 1, "w10", "g50", 1, "", "", 0, 0, 30, 0, 0, "", "", "", "", 0, "", "", ""]);
         const string raceColumns = "RACE_ID RACE_TYPE PLAYABLE INCOME SCOUT REGEN_H PROTECTION "
             + "SOLDIER_1 SOLDIER_2 SOLDIER_3 SOLDIER_4 SOLDIER_5 LEADER_1 LEADER_2 LEADER_3 LEADER_4 NOBLE";
         Table(dir, "Grace", raceColumns,
@@ -169,9 +182,9 @@ static class SmallGame
              10, 10, 10, 10, 10, 10, 10, 10, 10, 10, 10, 10, 10, 10, 10, 10, 10, 10, 60, 20, 20, 1, 3, 0, 1, 0, 1];
         Table(dir, "GAI", aiColumns, Ai(0), Ai(1), Ai(2));
         // Tables the small game leaves empty.
-        foreach (var name in "Gimmu GimmuC Gtransf GDynUpgr Gmodif GmodifL GleaUpg GcityInf Gbuild Gaction GLmark GItem "
+        foreach (var name in "Gimmu GimmuC Gtransf GDynUpgr Gmodif GmodifL GleaUpg Gbuild Gaction GLmark GItem "
                      .Split(' ', StringSplitOptions.RemoveEmptyEntries)
-                     .Concat("GLabi Gspells GspellR Tleader GbuiList TAiMsg LmagItm LleadA Lspell GUmodif".Split(' ')))
+                     .Concat("GLabi GspellR Tleader GbuiList TAiMsg LmagItm LleadA Lspell GUmodif".Split(' ')))
             Table(dir, name, "");
         return dir;
     }

@@ -65,8 +65,8 @@ public static class AiTacticEval
             : !adjacent
                 ? AiFortStep.Move
                 : occupied
-                    ? AiFortStep.Enter
-                    : AiFortStep.KickOut;
+                    ? AiFortStep.KickOut
+                    : AiFortStep.Enter;
 
     /// <summary>
     /// Picks the reachable ring cell closest to the source by Chebyshev distance. Ties keep the

@@ -146,9 +146,8 @@ public static partial class AiTactics
 
 	// blocker scan cells: the centre first, then the neighbours
 	private static readonly (int, int)[] BlockerCells = [(0, 0), (1, 1), (0, 1), (1, 0), (-1, 1), (1, -1), (0, -1), (-1, -1), (-1, 0)];
-	// status attack classes that make a duel side weak
-	private static readonly HashSet<AttackClass> DuelSupportClasses = [AttackClass.Paralyze, AttackClass.Fear, AttackClass.Petrify, AttackClass.Poison,
-		AttackClass.Frostbite, AttackClass.Blister, AttackClass.LowerDamage, AttackClass.LowerInitiative, AttackClass.TransformOther];
+	// support-magic attack classes of a duel side
+	private static readonly HashSet<AttackClass> DuelSupportClasses = [.. Enum.GetValues<AttackClass>().Where(Attacks.TargetsAllies)];
 
 	private sealed record AttackSide(double P, bool Passed, bool Human, bool RaceNeutral, IReadOnlyList<string> Units, bool StackOutside, bool SpellBank);
 

@@ -265,12 +265,12 @@ public sealed partial class GameSession
     public System.Collections.Generic.List<AiDiploCheck> DiplomacyChecks { get; set; }
 
     /// <summary>
-    /// Excludes humans, the asking player, players without a race type and barbarians. Ordinal
-    /// sorting fixes the order, so the decisions and their rolls run in the same sequence each
-    /// time.
+    /// Humans included, excludes the asking player, players without a race type and barbarians.
+    /// Ordinal sorting fixes the order, so the decisions and their rolls run in the same sequence
+    /// each time.
     /// </summary>
     internal System.Collections.Generic.IReadOnlyList<string> DiplomacyTargets(string playerId)
-        => [.. Map.Players.Values.Where(p => !p.IsHuman && p.Id != playerId
+        => [.. Map.Players.Values.Where(p => p.Id != playerId
                 && RaceTypeOf(p.Id).HasValue && !IsNeutral(p.Id))
             .Select(p => p.Id).OrderBy(i => i, System.StringComparer.Ordinal)];
 

@@ -381,8 +381,9 @@ public sealed partial class GameSession
     static IReadOnlyDictionary<string, MapStack> ReleasedHelpers(
         IReadOnlyDictionary<string, MapStack> stacks, IReadOnlyList<string> killed)
     {
-        // A stack whose order or AI order targets a killed stack goes back to the normal order
-        // with no target. When nothing matches, the same dictionary is returned uncopied.
+        // A stack whose order targets a killed stack goes back to the normal order with no target;
+        // one whose AI order does keeps that order with no target, so it is dealt again. When
+        // nothing matches, the same dictionary is returned uncopied.
         bool Aims(string target) => target.Length > 0 && killed.Any(k => Same(k, target));
         if (killed.Count == 0 || !stacks.Values.Any(h => Aims(h.OrderTarget) || Aims(h.AiOrderTarget)))
             return stacks;
@@ -390,10 +391,10 @@ public sealed partial class GameSession
         {
             var h when Aims(h.OrderTarget) && Aims(h.AiOrderTarget) => h with
             {
-                Order = (int)StackOrder.Normal, OrderTarget = "", AiOrder = (int)StackOrder.Normal, AiOrderTarget = "",
+                Order = (int)StackOrder.Normal, OrderTarget = "", AiOrderTarget = "",
             },
             var h when Aims(h.OrderTarget) => h with { Order = (int)StackOrder.Normal, OrderTarget = "" },
-            var h when Aims(h.AiOrderTarget) => h with { AiOrder = (int)StackOrder.Normal, AiOrderTarget = "" },
+            var h when Aims(h.AiOrderTarget) => h with { AiOrderTarget = "" },
             var h => h,
         }, StringComparer.OrdinalIgnoreCase);
     }

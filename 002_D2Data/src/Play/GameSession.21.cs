@@ -117,7 +117,7 @@ public sealed partial class GameSession
     {
         AiActionType.PlantRod => PlaceRod(a.Stack, a.X, a.Y) is null ? 2 : 1,
         AiActionType.AttackRod => BreakRod(a.Stack, a.Target) is null ? 2 : 1,
-        AiActionType.StayInside
+        AiActionType.HealRevive or AiActionType.Retreat
             => Enter(a.Stack, a.Target).Refused is null ? 2 : 1,
         AiActionType.AttackStack
             => Strike(a.Stack, a.Target) ? 2 : 1, // landed, or spent, one way or the other

@@ -281,6 +281,7 @@ public sealed partial class GameSession
             SpellCategory.Attack when units.All(u => Immune(u, spell.DamageSource)) => "все иммунны",
             SpellCategory.Heal when units.Sum(u => HpMax(u) - u.Hp) <= 0 => "лечить некого",
             SpellCategory.RestoreMove when stack.Move >= DayAllowance(stack) => "запас хода полон",
+            SpellCategory.Attack when IsIllusion(stack.LeaderId) => "лидер — иллюзия",
             SpellCategory.Boost or SpellCategory.Lower
                 when CastOnLeader(stack.LeaderId, spell) => "уже наложено",
             SpellCategory.Lower

@@ -318,15 +318,15 @@ public sealed partial class GameSession {
         }
         if (o.Act == AiMoveAct.Stand) return ExecuteStand(o);
         switch (o.Type) {
-            case AiActionType.AttackStack or AiActionType.AttackCity or AiActionType.SummonAttack or AiActionType.AttackRod
+            case AiActionType.AttackStack or AiActionType.AttackCity or AiActionType.SummonAttack
                 or AiActionType.AttackStackBezerk or AiActionType.AttackCityBezerk or AiActionType.AttackParty or AiActionType.AttackStackRoam
                 or AiActionType.AttackCityRoam:
                 return ExecuteAttack(o, turn);
             case AiActionType.VisitTrainer:
                 return VisitTrainer(o, turn);
-            // Visiting a merchant needs a direct option;
-            // others fall through to the fort steps.
-            case AiActionType.VisitMerchant when o.Direct:
+            // The when applies to both types, so visiting a merchant or a mage needs a direct
+            // option; others fall through to the fort steps.
+            case AiActionType.VisitMerchant or AiActionType.VisitMage when o.Direct:
                 return VisitShop(o, turn);
             case AiActionType.HireMercs:
                 return VisitMercs(o, turn);
