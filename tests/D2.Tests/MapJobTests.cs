@@ -338,6 +338,20 @@ public class MapJobTests(StandInGame game) : IClassFixture<StandInGame>
         Assert.Equal(1, s.GroupCells(Stack)!.Occupied);
     }
 
+    [Fact]
+    public void AUnitCardOnAStackShowsItsLeadersAttackLine()
+    {
+        var s = Begin();
+        var strings = new Dictionary<string, string>
+        {
+            ["X005TA0424"] = "%PART1% / %PART2%", ["X005TA0787"] = "hit %HIT%", ["X005TA0788"] = "source %SOURCE%",
+            ["X005TA0145"] = "weapon",
+        };
+        var c = new WindowContext(s, SmallGame.Human, strings, new UnitFaces(new Dictionary<string, string>()));
+        var card = new Window(new UnitCardLogic(c, LeaderOf(s, Field)), ScreenOf(UnitCardLogic.Screen));
+        Assert.Equal("hit 80% / source weapon", card.Ui.TextOf("TXT_ATTACK_INFO"));
+    }
+
     /// <summary>The small game begun with a village of the human and four sites south-east of the capital, the capital's stack carrying a
     /// gem, and two stacks of the human standing side by side in the field, the first with a soldier and a potion.</summary>
     static GameSession Begin()
