@@ -12,14 +12,14 @@ namespace D2.Tests;
 /// and a temple added, and on the stand-in game's screens.</summary>
 public class MapJobTests(StandInGame game) : IClassFixture<StandInGame>
 {
-    const string Gem = "G000IG0001", Potion = "G000IG0002", Spell = "G000SS0001", Temple = "G000BB0001";
+    const string Gem = "G000IG0001", Potion = "G000IG0002", Spell = "G000SS0001", Temple = "G000BB0001", Tower = "G000BB0002";
     const string GemItem = "S143IM0001", PotionItem = "S143IM0002";
     const string Village = "S143FT0003";
     const string Merchant = "S143SI0001", Mage = "S143SI0002", Trainer = "S143SI0003", Camp = "S143SI0004";
     const string Field = "S143KC0003", Friend = "S143KC0004", Stack = "S143KC0001";
 
-    /// <summary>The small game's rules plus two items, a spell, a temple, the lord's building list and the
-    /// human race's village sizes.</summary>
+    /// <summary>The small game's rules plus two items, a spell, a temple and a tower, the lord's building list
+    /// (the temple alone) and the human race's village sizes.</summary>
     static readonly Lazy<string> Rules = new(() =>
     {
         var dir = Directory.CreateTempSubdirectory("d2-maprules-").FullName;
@@ -31,7 +31,7 @@ public class MapJobTests(StandInGame game) : IClassFixture<StandInGame>
             + "DAMAGE_QTY HEAL_QTY GROUND_CAT WARD1 WARD2 WARD3 WARD4 AI_CAT NAME_TXT DESC_TXT MODIF_TXT",
             [Spell, 2, 1, "g10", "g100", 1, "", "", 0, 0, 0, 20, 0, "", "", "", "", 0, "", "", ""]);
         SmallGame.Table(dir, "Gbuild", "BUILD_ID CATEGORY BRANCH LEVEL REQUIRED COST NAME_TXT DESC_TXT",
-            [Temple, Healing.TempleCategory, 0, 1, "", "g200", "", ""]);
+            [Temple, Healing.TempleCategory, 0, 1, "", "g200", "", ""], [Tower, 2, 0, 1, "", "g100", "", ""]);
         SmallGame.Table(dir, "GbuiList", "LORD_ID BUILD_ID", [SmallGame.HumanLord, Temple]);
         SmallGame.Table(dir, "GcityInf", "RACE_ID SIZE SCOUT REGEN_F PROTECTION GROWTH RES_M",
             [.. Enumerable.Range(1, 5).Select(size => new object?[] { SmallGame.HumanRace, size, 2, 10, "", $"g{size}00", 0 })]);
@@ -134,7 +134,7 @@ public class MapJobTests(StandInGame game) : IClassFixture<StandInGame>
     }
 
     [Fact]
-    public void ABuildingDoubleClickedInItsBranchIsBuiltForItsPrice()
+    public void OnlyTheLordsBuildingsShowAndOneDoubleClickedInItsBranchIsBuiltForItsPrice()
     {
         var s = Begin();
         var flow = UiFlows.FromJson("""
@@ -142,12 +142,17 @@ public class MapJobTests(StandInGame game) : IClassFixture<StandInGame>
                 { "Element": "TOG_SUPPORT", "Action": "Panel", "Target": "DLG_H_SUPPORT" } ] } ] }
             """);
         var panel = new UiScreen { Id = "DLG_H_SUPPORT", Design = new UiRect(0, 0, 300, 300),
-            Elements = [new UiElement { Id = "IMG_1", Kind = UiKind.Image, Rect = new UiRect(60, 100, 60, 60) }] };
+            Elements = [new UiElement { Id = "IMG_1", Kind = UiKind.Image, Rect = new UiRect(60, 100, 60, 60) },
+                new UiElement { Id = "IMG_2", Kind = UiKind.Image, Rect = new UiRect(160, 100, 60, 60) }] };
         var w = new Window(new BuildLogic(Context(s), flow, [panel], BuildLogic.LoadTexts(Rules.Value)), ScreenOf(BuildLogic.Screen));
         var gold = Gold(s);
 
         w.Click("TOG_SUPPORT");
         Assert.Equal("TOG_SUPPORT", ((BuildLogic)w.Logic).Branch);
+        // The tower is not in the lord's list: it has no icon, and a double click on its place asks nothing.
+        Assert.True(w.Ui.IsHidden("IMG_2"));
+        w.DoubleClick(w.At("IMG_2"));
+        Assert.Null(w.Take());
         w.DoubleClick(w.At("IMG_1"));
         w.Yes();
 

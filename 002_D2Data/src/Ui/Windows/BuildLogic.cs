@@ -283,13 +283,15 @@ public sealed class BuildLogic : IWindowLogic, IScreenLogic
     public BuildIcon Icon(string buildingId) => _shaded.Contains(buildingId) ? BuildIcon.OtherPath : BaseIcon(buildingId);
 
     /// <summary>
-    /// Walks the prerequisite chain with cost ignored, so lack of gold never changes an icon.
+    /// A building missing from the lord's list is hidden. Otherwise walks the prerequisite chain
+    /// with cost ignored, so lack of gold never changes an icon.
     /// ExceedsMaxLevel anywhere in the chain hides the icon, and SiblingUnitBuilding anywhere makes
     /// it another path. Otherwise the building's own NoRequiredBuilding gives NeedPrevious and any
     /// other status gives Can.
     /// </summary>
     private BuildIcon BaseIcon(string buildingId)
     {
+        if (!_c.Session.Buildable(_c.Player.Id).Contains(buildingId, StringComparer.OrdinalIgnoreCase)) return BuildIcon.Hidden;
         var all = _c.Session.RequireBook().Economy.Buildings;
         var status = Status(buildingId, ignoreCost: true);
         if (status == BuildStatus.AlreadyBuilt) return BuildIcon.Built;
