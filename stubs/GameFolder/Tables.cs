@@ -120,7 +120,7 @@ internal static class Tables
         [
             10, 10, 50, 30, 2, 25, 50, 75, 100, 50, 33, 50, 20, 100, 100, 100, 100, 50, 50, 2, 7, 1,
             2, 3, 4, 5, 3, 4, 15, 10, 5, 6, 1, 10,
-            50, 20, 10, 5, 20, 30, 5, 10, 20, 10, 10, 5, 10,
+            100, 33, 66, 50, 100, 10, 50, 66, -7, -10, -15, -5, 10,
             20, 30, 40, 50, 60, 20, 30, 50, 20, 40, 1, 3, 5,
             10, 5, 5, 5, 3, 10, 100, 80, 60, 40, 30, 150,
             100, 75, 50, 10, 20, 30, 40, 50, 60,
@@ -204,10 +204,10 @@ internal static class Tables
         (string Id, string Text)[] texts =
         [
             ("X900TG0001", "Sunward Realm"), ("X900TG0002", "Ashen Court"), ("X900TG0003", "Wildlands"),
-            ("X900TG0010", "Warlord"), ("X900TG0011", "Archmage"), ("X900TG0012", "Guildmaster"),
-            ("X900TG0013", "Bone Warlord"), ("X900TG0014", "Bone Archmage"), ("X900TG0015", "Bone Guildmaster"),
-            ("X900TG0020", "A lord who leads from the front."), ("X900TG0021", "A lord of spells."), ("X900TG0022", "A lord of trade and thieves."),
-            ("X900TG0023", "A lord who leads from the front."), ("X900TG0024", "A lord of spells."), ("X900TG0025", "A lord of trade and thieves."),
+            ("X900TG0010", "Archmage"), ("X900TG0011", "Warlord"), ("X900TG0012", "Guildmaster"),
+            ("X900TG0013", "Bone Archmage"), ("X900TG0014", "Bone Warlord"), ("X900TG0015", "Bone Guildmaster"),
+            ("X900TG0020", "A lord of spells."), ("X900TG0021", "A lord who leads from the front."), ("X900TG0022", "A lord of trade and thieves."),
+            ("X900TG0023", "A lord of spells."), ("X900TG0024", "A lord who leads from the front."), ("X900TG0025", "A lord of trade and thieves."),
             ("X900TG0030", "Guild Hall"), ("X900TG0031", "Spell Tower"), ("X900TG0032", "Crypt Guild"), ("X900TG0033", "Bone Tower"),
             ("X900TG0100", ""), ("X900TG0101", "Strike"), ("X900TG0102", "Arrow"), ("X900TG0103", "Flare"), ("X900TG0104", "Sweep"),
             ("X900TG2001", "Knight-Captain"), ("X900TG2002", "Wayfinder"), ("X900TG2003", "Sun Magus"), ("X900TG2004", "Pikeman"),
