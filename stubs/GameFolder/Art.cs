@@ -5,13 +5,15 @@ internal static class Art
 {
     private static readonly (byte, byte, byte) Grey = (96, 96, 96);
 
+    /// <summary>Every unit type: nine a race and the summoned sprite.</summary>
+    private static IEnumerable<string> Units() =>
+        Enumerable.Range(0, 2).SelectMany(race => Enumerable.Range(1, 9).Select(n => Tables.Unit(race, n))).Append(Tables.Sprite);
+
     /// <summary>A blank portrait (UNITIDFACE) for every unit type.</summary>
     public static Ff Faces()
     {
         var ff = new Ff();
-        for (int race = 0; race < 2; race++)
-            for (int n = 1; n <= 6; n++)
-                ff.Plain(Tables.Unit(race, n) + "FACE", 64, 64, Grey).Plain(Tables.Unit(race, n) + "FACEB", 150, 150, Grey);
+        foreach (var unit in Units()) ff.Plain(unit + "FACE", 64, 64, Grey).Plain(unit + "FACEB", 150, 150, Grey);
         return ff;
     }
 
@@ -29,15 +31,14 @@ internal static class Art
     public static Ff BatUnits()
     {
         var ff = new Ff();
-        for (int race = 0; race < 2; race++)
-            for (int n = 1; n <= 6; n++)
-                foreach (var action in new[] { "IDLE", "HMOV", "HHIT" })
-                    foreach (var layer in new[] { "S1", "A1" })
-                        foreach (var side in new[] { 'A', 'D' })
-                        {
-                            string anim = $"{Tables.Unit(race, n)}{action}{layer}{side}00";
-                            ff.Frame(anim + "F0", n == 6 ? 200 : 100, 120, Grey).Anim(anim, anim + "F0");
-                        }
+        foreach (var unit in Units())
+            foreach (var action in new[] { "IDLE", "HMOV", "HHIT" })
+                foreach (var layer in new[] { "S1", "A1" })
+                    foreach (var side in new[] { 'A', 'D' })
+                    {
+                        string anim = $"{unit}{action}{layer}{side}00";
+                        ff.Frame(anim + "F0", unit.EndsWith('6') ? 200 : 100, 120, Grey).Anim(anim, anim + "F0");
+                    }
         return ff;
     }
 
@@ -70,15 +71,19 @@ internal static class Art
             ff.Plain($"G000FT0000{code}0", 320, 200, Grey).Plain($"G000FT0000{code}C0", 320, 200, Grey).Plain(race + "SHLC8", 32, 32, Grey);
         foreach (var mark in new[] { "SELECTED", "MOVENORMAL", "MOVEOUT", "MOVEACTION", "MOVEBATTLE", "MOVENEGO", "TILE_HIGHLIGHT" })
             ff.Plain(mark, 64, 32, Grey);
+        // the sites, a ruin (and looted), a bag on land and a village of level 1
+        foreach (var site in new[] { "G000SI0000MERH00", "G000SI0000MAGE00", "G000SI0000MERC00", "G000SI0000TRAI00", "G000RU0000000",
+                     "G000RU0000100", "G000BG0000100", "G000FT0000NE1" })
+            ff.Plain(site, 192, 96, Grey);
         return ff;
     }
 
-    /// <summary>Leaders on the map: standing and walking, in the eight facings.</summary>
+    /// <summary>Leaders (and the thief and rod planter) on the map: standing and walking, in the eight facings.</summary>
     public static Ff IsoUnit()
     {
         var ff = new Ff();
         for (int race = 0; race < 2; race++)
-            for (int n = 1; n <= 3; n++)
+            foreach (var n in new[] { 1, 2, 3, 7, 8 })
                 foreach (var action in new[] { "STOP", "MOVE" })
                     for (int facing = 0; facing < 8; facing++)
                         ff.Plain($"{Tables.Unit(race, n)}{action}{facing}", 64, 64, Grey);

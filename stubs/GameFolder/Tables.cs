@@ -1,7 +1,8 @@
 // Stand-in generator for the original game's installed folder: the Globals tables, with made-up content.
 namespace GameFolder;
 
-/// <summary>Two playable races (type 0 and 1) and the neutrals, three lords and six units a race.</summary>
+/// <summary>Two playable races (type 0 and 1) and the neutrals, three lords and nine units a race, a summoned
+/// sprite, seven items, two spells and a leader skill.</summary>
 internal static class Tables
 {
     public const string Race0 = "G000RR0000", Race1 = "G000RR0001", Neutral = "G000RR0004";
@@ -10,8 +11,17 @@ internal static class Tables
 
     private static string Gold(int gold) => string.Format(Cost, gold);
 
-    /// <summary>Unit ids of a race: 1-3 leaders (warrior, scout, mage), 4 fighter, 5 archer, 6 guardian.</summary>
+    /// <summary>Unit ids of a race: 1-3 leaders (warrior, scout, mage), 4 fighter, 5 archer, 6 guardian, 7 thief,
+    /// 8 rod planter, 9 summoner.</summary>
     public static string Unit(int race, int n) => $"G000UU00{race}{n}";
+
+    /// <summary>What the summoner calls up: a neutral sprite.</summary>
+    public const string Sprite = "G000UU0090";
+
+    /// <summary>Items: a gem, a healing potion, a wand, a scroll, an orb, a banner and a horn (a special battle item).</summary>
+    public static string Item(int n) => $"G000IG000{n}";
+
+    public const string Heal = "G000SS0001", Fire = "G000SS0002", Skill = "G000UM0001", BannerMod = "G000UM0002";
 
     public static string Lord(int race, int category) => $"G000LR000{race * 3 + category}";
 
@@ -22,29 +32,55 @@ internal static class Tables
         yield return ("GVars.dbf", Vars());
         yield return ("Gimmu.dbf", new Dbf("UNIT_ID:C10 IMMUNITY:N3 IMMUNECAT:N3"));
         yield return ("GimmuC.dbf", new Dbf("UNIT_ID:C10 IMMUNITY:N3 IMMUNECAT:N3"));
-        yield return ("Gtransf.dbf", new Dbf("ATTACK_ID:C10 TRANSF_ID:C10"));
+        yield return ("Gtransf.dbf", new Dbf("ATTACK_ID:C10 TRANSF_ID:C10").Row($"ATTACK_ID=G000AA0005|TRANSF_ID={Sprite}"));
         yield return ("GDynUpgr.dbf", new Dbf("UPGRADE_ID:C10 ENROLL_C:C40 HIT_POINT:N5 ARMOR:N5 REGEN:N5 XP_KILLED:N5 XP_NEXT:N5 "
             + "MOVE:N5 NEGOTIATE:N5 DAMAGE:N5 HEAL:N5 INITIATIVE:N5 POWER:N5")
             .Row($"UPGRADE_ID=G000UG0001|ENROLL_C={Gold(10)}|HIT_POINT=10|XP_KILLED=5|XP_NEXT=50|DAMAGE=5"));
-        yield return ("Gmodif.dbf", new Dbf("MODIF_ID:C10 SOURCE:N3 DESC_TXT:C10"));
-        yield return ("GmodifL.dbf", new Dbf("BELONGS_TO:C10 TYPE:N3 PERCENT:N5 NUMBER:N5 ABILITY:N3 IMMUNITY:N3 IMMUNECAT:N3 MOVE:N3 IMMUNITYC:N3 IMMUNECATC:N3"));
-        yield return ("GleaUpg.dbf", new Dbf("BELONGS_TO:C10 MODIF_ID:C10 MIN_LEVEL:N3 PRIORITY:N3 NAME_TXT:C10 DESC_TXT:C10"));
+        // the skill adds a fifth to the leader's hit points, the banner 10 armour to its stack
+        yield return ("Gmodif.dbf", new Dbf("MODIF_ID:C10 SOURCE:N3 DESC_TXT:C10")
+            .Row($"MODIF_ID={Skill}|SOURCE=0|DESC_TXT=X900TG0602").Row($"MODIF_ID={BannerMod}|SOURCE=0|DESC_TXT=X900TG0416"));
+        yield return ("GmodifL.dbf", new Dbf("BELONGS_TO:C10 TYPE:N3 PERCENT:N5 NUMBER:N5 ABILITY:N3 IMMUNITY:N3 IMMUNECAT:N3 MOVE:N3 IMMUNITYC:N3 IMMUNECATC:N3")
+            .Row($"BELONGS_TO={Skill}|TYPE=6|PERCENT=20").Row($"BELONGS_TO={BannerMod}|TYPE=5|NUMBER=10"));
+        var skills = new Dbf("BELONGS_TO:C10 MODIF_ID:C10 MIN_LEVEL:N3 PRIORITY:N3 NAME_TXT:C10 DESC_TXT:C10");
+        for (int lord = 0; lord < 6; lord++)
+            skills.Row($"BELONGS_TO=G000LR000{lord}|MODIF_ID={Skill}|MIN_LEVEL=1|PRIORITY=1|NAME_TXT=X900TG0601|DESC_TXT=X900TG0602");
+        yield return ("GleaUpg.dbf", skills);
         yield return ("Glord.dbf", Lords());
         yield return ("Grace.dbf", Races());
-        yield return ("GLabi.dbf", new Dbf("UNIT_ID:C10 L_ABILITY:N3"));
-        yield return ("GItem.dbf", new Dbf("ITEM_ID:C10 ITEM_CAT:N3 NAME_TXT:C10 DESC_TXT:C10 VALUE:C40 MOD_EQUIP:C10 MOD_POTION:C10 "
-            + "HP_POTION:N5 SPELL_ID:C10 CASTING:C40 ATTACK_ID:C10 UNIT_ID:C10"));
+        // leaders use wands and scrolls (7), banners (9) and orbs (14); the warrior also weapons and armour (8)
+        var abilities = new Dbf("UNIT_ID:C10 L_ABILITY:N3");
+        for (int race = 0; race < 2; race++)
+            foreach (var (n, ability) in new[] { (1, 7), (1, 8), (1, 9), (1, 14), (2, 14), (3, 7), (3, 14) })
+                abilities.Row($"UNIT_ID={Unit(race, n)}|L_ABILITY={ability}");
+        yield return ("GLabi.dbf", abilities);
+        var items = new Dbf("ITEM_ID:C10 ITEM_CAT:N3 NAME_TXT:C10 DESC_TXT:C10 VALUE:C40 MOD_EQUIP:C10 MOD_POTION:C10 "
+            + "HP_POTION:N5 SPELL_ID:C10 CASTING:C40 ATTACK_ID:C10 UNIT_ID:C10");
+        (int Cat, int Gold, string Payload)[] kinds =
+        [
+            (10, 200, ""), (5, 50, "HP_POTION=50"), (9, 300, $"SPELL_ID={Heal}|CASTING=g0000:r0000:y0005:e0000:w0000:b0000"),
+            (8, 100, $"SPELL_ID={Fire}"), (11, 250, "ATTACK_ID=G000AA0006"), (3, 300, $"MOD_EQUIP={BannerMod}"), (14, 0, "ATTACK_ID=G000AA0003"),
+        ];
+        for (int i = 0; i < kinds.Length; i++)
+            items.Row($"ITEM_ID={Item(i + 1)}|ITEM_CAT={kinds[i].Cat}|NAME_TXT=X900TG040{i + 1}|DESC_TXT=X900TG041{i + 1}|"
+                + $"VALUE={Gold(kinds[i].Gold)}|{kinds[i].Payload}");
+        yield return ("GItem.dbf", items);
         yield return ("Gspells.dbf", new Dbf("SPELL_ID:C10 CATEGORY:N3 LEVEL:N3 CASTING_C:C40 BUY_C:C40 AREA:N3 MODIF_ID:C10 UNIT_ID:C10 "
             + "RESTORE_M:N3 DAMAGE_SRC:N3 DAMAGE_QTY:N5 HEAL_QTY:N5 GROUND_CAT:N3 WARD1:C10 WARD2:C10 WARD3:C10 WARD4:C10 AI_CAT:N3 "
-            + "NAME_TXT:C10 DESC_TXT:C10 MODIF_TXT:C10"));
+            + "NAME_TXT:C10 DESC_TXT:C10 MODIF_TXT:C10")
+            .Row($"SPELL_ID={Heal}|CATEGORY=2|LEVEL=1|CASTING_C=g0000:r0000:y0010:e0000:w0000:b0000|BUY_C={Gold(100)}|AREA=1|"
+                + "HEAL_QTY=30|AI_CAT=0|NAME_TXT=X900TG0501|DESC_TXT=X900TG0511")
+            .Row($"SPELL_ID={Fire}|CATEGORY=0|LEVEL=1|CASTING_C=g0000:r0010:y0000:e0000:w0000:b0000|BUY_C={Gold(150)}|AREA=1|"
+                + "DAMAGE_SRC=4|DAMAGE_QTY=20|AI_CAT=0|NAME_TXT=X900TG0502|DESC_TXT=X900TG0512"));
         yield return ("GAI.dbf", Ai());
         yield return ("GcityInf.dbf", new Dbf("RACE_ID:C10 SIZE:N3 SCOUT:N3 REGEN_F:N3 PROTECTION:C10 GROWTH:C40 RES_M:N3"));
         yield return ("Gbuild.dbf", Buildings());
         yield return ("Gaction.dbf", new Dbf("CATEGORY:N3 CHANCE:N3 NAME_TXT:C10 DESC_TXT:C10"));
         yield return ("GLmark.dbf", new Dbf("LMARK_ID:C10 NAME_TXT:C10 CX:N3 CY:N3 MOUNTAIN:L1"));
         yield return ("GMabi.dbf", new Dbf("UNIT_ID:C10 ABILITY:N3"));
-        yield return ("LleadA.dbf", new Dbf("ID:N3 TEXT:C30"));
-        yield return ("LmagItm.dbf", new Dbf("ID:N3 TEXT:C30"));
+        yield return ("LleadA.dbf", new Dbf("ID:N3 TEXT:C30").Row("ID=7|TEXT=L_WAND_SCROLL_USE").Row("ID=8|TEXT=L_WEAPON_ARMOR_USE")
+            .Row("ID=9|TEXT=L_BANNER_USE").Row("ID=14|TEXT=L_ORB_USE"));
+        yield return ("LmagItm.dbf", new Dbf("ID:N3 TEXT:C30").Row("ID=3|TEXT=L_BANNER").Row("ID=5|TEXT=L_POTION_HEAL")
+            .Row("ID=8|TEXT=L_SCROLL").Row("ID=9|TEXT=L_WAND").Row("ID=10|TEXT=L_VALUABLE").Row("ID=11|TEXT=L_ORB").Row("ID=14|TEXT=L_SPECIAL"));
         yield return ("LDthAnim.dbf", new Dbf("ID:N3 TEXT:C30").Row("ID=0|TEXT=L_COMMON"));
         yield return ("LattS.dbf", Names("L_WEAPON", "L_MIND", "L_LIFE", "L_DEATH", "L_FIRE", "L_WATER", "L_EARTH", "L_AIR"));
         yield return ("LAttR.dbf", new Dbf("ID:N3 TEXT:C30").Row("ID=1|TEXT=L_ALL").Row("ID=2|TEXT=L_ANY").Row("ID=3|TEXT=L_ADJACENT"));
@@ -54,7 +90,10 @@ internal static class Tables
             .Row($"RACE_ID={Race0}|SEX_M=T|TEXT=Aldren").Row($"RACE_ID={Race0}|SEX_M=T|TEXT=Borin")
             .Row($"RACE_ID={Race0}|SEX_M=F|TEXT=Calla").Row($"RACE_ID={Race1}|SEX_M=T|TEXT=Morvek")
             .Row($"RACE_ID={Race1}|SEX_M=T|TEXT=Skarn").Row($"RACE_ID={Race1}|SEX_M=F|TEXT=Veyla"));
-        yield return ("GspellR.dbf", new Dbf("LORD_ID:C10 SPELL_ID:C10 RESEARCH:C40"));
+        var research = new Dbf("LORD_ID:C10 SPELL_ID:C10 RESEARCH:C40");
+        for (int lord = 0; lord < 6; lord++)
+            research.Row($"LORD_ID=G000LR000{lord}|SPELL_ID={Heal}|RESEARCH={Gold(100)}").Row($"LORD_ID=G000LR000{lord}|SPELL_ID={Fire}|RESEARCH={Gold(150)}");
+        yield return ("GspellR.dbf", research);
         yield return ("TAiMsg.dbf", new Dbf("RACE_ID:C10 MSG_CAT:N3 TEXT:C200"));
         yield return ("Tglobal.dbf", Texts());
     }
@@ -72,7 +111,9 @@ internal static class Tables
         .Row("ATT_ID=G000AA0001|NAME_TXT=X900TG0101|INITIATIVE=50|SOURCE=0|CLASS=1|POWER=80|REACH=3|QTY_DAM=30|LEVEL=1|INFINITE=F|CRIT_HIT=F")
         .Row("ATT_ID=G000AA0002|NAME_TXT=X900TG0102|INITIATIVE=60|SOURCE=0|CLASS=1|POWER=75|REACH=2|QTY_DAM=20|LEVEL=1|INFINITE=F|CRIT_HIT=F")
         .Row("ATT_ID=G000AA0003|NAME_TXT=X900TG0103|INITIATIVE=40|SOURCE=4|CLASS=1|POWER=80|REACH=1|QTY_DAM=25|LEVEL=1|INFINITE=F|CRIT_HIT=F")
-        .Row("ATT_ID=G000AA0004|NAME_TXT=X900TG0104|INITIATIVE=30|SOURCE=0|CLASS=1|POWER=90|REACH=1|QTY_DAM=100|LEVEL=1|INFINITE=F|CRIT_HIT=F");
+        .Row("ATT_ID=G000AA0004|NAME_TXT=X900TG0104|INITIATIVE=30|SOURCE=0|CLASS=1|POWER=90|REACH=1|QTY_DAM=100|LEVEL=1|INFINITE=F|CRIT_HIT=F")
+        .Row("ATT_ID=G000AA0005|NAME_TXT=X900TG0105|INITIATIVE=45|SOURCE=0|CLASS=17|POWER=100|REACH=2|LEVEL=1|INFINITE=F|CRIT_HIT=F")
+        .Row("ATT_ID=G000AA0006|NAME_TXT=X900TG0106|INITIATIVE=50|SOURCE=4|CLASS=1|POWER=100|REACH=1|QTY_DAM=30|LEVEL=1|INFINITE=F|CRIT_HIT=F");
 
     private static Dbf Units()
     {
@@ -95,6 +136,9 @@ internal static class Tables
                 (4, 0, 0, true, 50, "G000AA0001", 120, 0, 20, 80, 0, 0, 0, 0),
                 (5, 0, 1, true, 50, "G000AA0002", 60, 0, 20, 80, 0, 0, 0, 0),
                 (6, 8, 0, false, 0, "G000AA0004", 900, 50, 500, 0, 0, 0, 0, 0),
+                (7, 1, 5, true, 100, "G000AA0002", 60, 0, 30, 150, 20, 4, 1, 5),
+                (8, 2, 5, true, 100, "G000AA0001", 70, 0, 30, 150, 20, 3, 1, 4),
+                (9, 0, 2, true, 80, "G000AA0005", 50, 0, 25, 90, 0, 0, 0, 0),
             ];
             foreach (var u in rows)
             {
@@ -104,6 +148,11 @@ internal static class Tables
                     + $"XP_NEXT={u.Next}|MOVE={u.Move}|SCOUT={u.Scout}|LEADERSHIP={u.Lead}|{(u.LeaderCat > 0 ? $"LEADER_CAT={u.LeaderCat}|" : "")}{common}");
             }
         }
+        t.Row($"UNIT_ID={Sprite}|UNIT_CAT=4|LEVEL=1|PREV_ID={Empty}|RACE_ID={Neutral}|SUBRACE=5|BRANCH=0|SIZE_SMALL=T|SEX_M=T|"
+            + $"ENROLL_C={Gold(0)}|ENROLL_B={Empty}|NAME_TXT=X900TG0109|DESC_TXT=X900TG0109|ABIL_TXT=X900TG0100|ATTACK_ID=G000AA0002|"
+            + $"ATTACK2_ID={Empty}|ATCK_TWICE=F|HIT_POINT=40|BASE_UNIT={Empty}|ARMOR=0|REGEN=0|REVIVE_C={Gold(0)}|HEAL_C={Gold(0)}|"
+            + $"TRAINING_C={Gold(0)}|XP_KILLED=10|UPGRADE_B={Empty}|XP_NEXT=0|MOVE=0|SCOUT=0|LIFE_TIME=1|LEADERSHIP=0|NEGOTIATE=0|"
+            + $"DYN_UPG1=G000UG0001|DYN_UPG_LV=10|DYN_UPG2=G000UG0001|WATER_ONLY=F|DEATH_ANIM=0");
         return t;
     }
 
@@ -150,8 +199,8 @@ internal static class Tables
         for (int race = 0; race < 2; race++)
             t.Row($"RACE_ID={(race == 0 ? Race0 : Race1)}|RACE_TYPE={race}|NAME_TXT=X900TG000{race + 1}|PLAYABLE=T|INCOME={Gold(100)}|"
                 + $"SCOUT=4|REGEN_H=15|PROTECTION={Unit(race, 6)}|SOLDIER_1={Unit(race, 4)}|SOLDIER_2={Unit(race, 5)}|"
-                + $"SOLDIER_3={Empty}|SOLDIER_4={Empty}|SOLDIER_5={Empty}|LEADER_1={Unit(race, 1)}|LEADER_2={Unit(race, 2)}|"
-                + $"LEADER_3={Unit(race, 3)}|LEADER_4={Empty}|NOBLE={Empty}");
+                + $"SOLDIER_3={Unit(race, 9)}|SOLDIER_4={Empty}|SOLDIER_5={Empty}|LEADER_1={Unit(race, 1)}|LEADER_2={Unit(race, 2)}|"
+                + $"LEADER_3={Unit(race, 3)}|LEADER_4={Unit(race, 8)}|NOBLE={Unit(race, 7)}");
         t.Row($"RACE_ID={Neutral}|RACE_TYPE=4|NAME_TXT=X900TG0003|PLAYABLE=F|INCOME={Gold(0)}|SCOUT=0|REGEN_H=0|PROTECTION={Empty}|"
             + $"SOLDIER_1={Empty}|SOLDIER_2={Empty}|SOLDIER_3={Empty}|SOLDIER_4={Empty}|SOLDIER_5={Empty}|LEADER_1={Empty}|"
             + $"LEADER_2={Empty}|LEADER_3={Empty}|LEADER_4={Empty}|NOBLE={Empty}");
