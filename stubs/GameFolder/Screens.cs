@@ -95,11 +95,11 @@ internal static class Screens
             return this;
         }
 
-        /// <summary>A list four rows high, kept in one column.</summary>
-        private (int, int, int, int) Tall()
+        /// <summary>A list four rows high, kept in one column, at least as wide as its cells.</summary>
+        private (int, int, int, int) Tall(int w = 200)
         {
             if (_row % rows + 4 > rows) _row += rows - _row % rows;
-            var place = Next(200, 32 + 38 * 3);
+            var place = Next(Math.Max(200, w), 32 + 38 * 3);
             _row += 3;
             return place;
         }
@@ -115,7 +115,7 @@ internal static class Screens
         /// <summary>A list of cells (cards), cell by cell, with no scroll buttons.</summary>
         public Dialog Cells(string element, int w = 200, int h = 36)
         {
-            var (a, b, c, d) = Tall();
+            var (a, b, c, d) = Tall(w);
             text.Append($"\tLBOX\t{element},{a},{b},{c},{d},{w},{h},4,2,,,,,,,,\r\n");
             return this;
         }
@@ -356,7 +356,133 @@ internal static class Screens
         });
         Screen("DLG_END_WIN_LOSE_", d => d.Image("IMG_END_LOSE").Text("TXT_TEXT_SCROLL", "", 300, 100).Button("BTN_SCROLL_UP")
             .Button("BTN_SCROLL_DOWN").Button("BTN_REPLAY").Button("BTN_CLOSE", Close));
+        Cards(Screen);
+        Windows(Screen);
         return text.ToString();
+    }
+
+    /// <summary>The right-click cards: of the map's squares, and of a unit, an item, a skill, a spell, a building and a player.</summary>
+    private static void Cards(Action<string, Action<Dialog>, int, int, int, int> screen)
+    {
+        void Card(string id, Action<Dialog> body) => screen(id, body, 800, 600, 40, 60);
+        // a group's six cells and their names, counted from the given number
+        static Dialog Cells(Dialog d, string image, string text, int first)
+        {
+            for (int i = first; i < first + 6; i++) d.Image(string.Format(image, i)).Text(string.Format(text, i));
+            return d;
+        }
+        Card("DLG_R_C_STACK", d => Cells(d.Text("TXT_NAME").Text("TXT_RACE").Text("TXT_BATTLES").Image("IMG_LEADER"), "IMG_UNIT_{0}", "TXT_UNIT_{0}", 1));
+        Card("DLG_R_C_RUIN", d => Cells(d.Text("TXT_NAME"), "IMG_UNIT_{0}", "TXT_UNIT_{0}", 1));
+        Card("DLG_R_C_STACK_NOSPY", d => d.Text("TXT_INFO", "", 300, 60).Image("IMG_BOOST").Image("IMG_LOWER"));
+        Card("DLG_R_C_CITY", d => Cells(Cells(d.Text("TXT_INFO", "", 300, 60).Text("TXT_STACK_NAME").Text("TXT_REINF"),
+            "IMG_STACK_{0}", "TXT_STACK_{0}", 0), "IMG_DEFENSE_{0}", "TXT_DEFENSE_{0}", 0));
+        foreach (var id in new[] { "DLG_R_C_MISC", "DLG_R_C_RES", "DLG_R_C_ROD", "DLG_R_C_LANDMARK", "DLG_TOMB", "DLG_R_C_LEADERABIL" })
+            Card(id, d => d.Text("TXT_INFO", "", 300, 100));
+        Card("DLG_R_C_UNIT", d => d.Image("IMG_UNIT_ICON", (40, 60, 150, 150)).Text("TXT_UNIT_NAME", "", 0, 0, (40, 220, 200, 32))
+            .Text("TXT_UNIT_INFO", "", 0, 0, (40, 260, 200, 100)).Text("TXT_STATS", "", 0, 0, (280, 60, 240, 150))
+            .Text("TXT_ATTACK_INFO", "", 0, 0, (280, 220, 240, 140)).Image("IMG_UPGRADE", (540, 60, 64, 64))
+            .Text("TXT_NEED_UPGRADE", "", 0, 0, (540, 130, 220, 60)).Text("TXT_LEADER_INFO", "", 0, 0, (540, 200, 220, 60))
+            .Text("TXT_LABILITIES", "", 0, 0, (540, 270, 220, 32)).Place("LBOX", "MLBOX_ITEM_ICON", 540, 310, 220, 80, "36,36,4,2,,,,,,,,"));
+        Card("DLG_R_C_ITEM", d => d.Image("IMG_SPELL_ICON").Text("TXT_SPELL_INFO", "", 300, 100).Text("TXT_PRICE"));
+        Card("DLG_R_C_SPELL", d =>
+        {
+            d.Image("IMG_SPELL_ICON").Text("TXT_SPELL_INFO", "", 300, 100).Text("TXT_BUY_COST").Text("TXT_CASTING_COST");
+            foreach (var mana in Manas) d.Text("TXT_" + mana);
+            foreach (var mana in Manas[..4]) d.Image("IMG_" + mana);
+        });
+        Card("DLG_R_C_BUILDING", d => d.Text("TXT_BUILDING_NAME").Text("TXT_BUILDING_INFO", "", 300, 100).Image("IMG_BUILDING")
+            .Image("IMG_FROM").Image("IMG_ARROW").Image("IMG_TO"));
+        Card("DLG_R_C_PLAYER", d => d.Image("IMG_FACE").Text("TXT_PLAYER", "", 300, 100));
+    }
+
+    /// <summary>The mana kinds, in the order the windows name them.</summary>
+    private static readonly string[] Manas = ["ORANGE", "BLANC", "JAUNE", "ROUGE", "BLUE"];
+
+    /// <summary>The game's other windows and panels: stack and items, building, diplomacy and offers, thief, turn and end.</summary>
+    private static void Windows(Action<string, Action<Dialog>, int, int, int, int> screen)
+    {
+        const string Ok = "X900TG0219", Cancel = "X900TG0220", Close = "X900TG0221";
+        void Window(string id, Action<Dialog> body) => screen(id, body, 800, 600, 40, 60);
+        // in place of the command panel (200 by 400) or of the palette (200 by 200)
+        void Panel(string id, Action<Dialog> body) => screen(id, body, 200, 400, 10, 10);
+        // the hero's seven item slots, beside the unit group of the windows it is laid over
+        screen("DLG_PAPERDOLL", d =>
+        {
+            for (int i = 0; i < Slots.Length; i++) d.Image(Slots[i], (190, 10 + i * 52, 48, 48));
+        }, 350, 386, 0, 0);
+        Panel("DLG_DROP_BAG", d => d.Image("IMG_SPELL_ICON", (50, 10, 100, 120)).Text("TXT_SPELL_INFO", "", 0, 0, (10, 135, 180, 100))
+            .Button("BTN_CLOSE", Close, (10, 350, 180, 30)));
+        Panel("DLG_STRAT_SPELL", d =>
+        {
+            d.Image("IMG_SPELL_ICON", (50, 10, 100, 120)).Text("TXT_SPELL_INFO", "", 0, 0, (10, 135, 180, 60));
+            for (int i = 0; i < Manas.Length; i++) d.Text("TXT_" + Manas[i], "", 0, 0, (10, 200 + i * 26, 180, 24));
+            d.Button("BTN_CLOSE", Close, (10, 350, 180, 30));
+        });
+        Panel("DLG_DIPLOMACY", d =>
+        {
+            d.Image("IMG_LORD_FACE", (50, 10, 100, 120)).Text("TXT_LABEL1", "", 0, 0, (10, 135, 180, 40)).Text("TXT_LABEL2", "", 0, 0, (10, 178, 180, 22));
+            string[] buttons = ["PROPOSE_ALLIANCE", "BREAK_ALLIANCE", "EXCHANGE_FOG", "GIVE_RESS", "TRADE_ITEM", "TRADE_SPELL", "BACK"];
+            for (int i = 0; i < buttons.Length; i++) d.Button("BTN_" + buttons[i], buttons[i] == "BACK" ? "X900TG0206" : "", (10, 205 + i * 27, 180, 25));
+        });
+        screen("DLG_BUILDING", d => d.Image("IMG_BUILDING", (10, 10, 180, 100)).Text("TXT_BUILDING", "", 0, 0, (10, 115, 180, 20))
+            .Button("BTN_REPORT", "X900TG0227", (10, 140, 56, 32)).Button("BTN_QUESTLOG", "X900TG0226", (72, 140, 56, 32))
+            .Button("BTN_OPTIONS", "X900TG0202", (134, 140, 56, 32)), 200, 200, 10, 10);
+        // the diplomacy field over the map: the players' faces, names and the meters of the viewer's relations
+        screen("DLG_ISO_DIPLO", d =>
+        {
+            for (int i = 1; i <= 4; i++)
+                d.Image($"IMG_RACE{i}", (20 + (i - 1) * 145, 20, 120, 120)).Text($"TXT_RACE{i}", "", 0, 0, (20 + (i - 1) * 145, 145, 120, 24));
+            for (int i = 1; i <= 3; i++)
+                d.Image($"IMG_METER{i}", (70 + i * 145, 180, 20, 150)).Image($"IMG_TENDENCY{i}_L", (45 + i * 145, 340, 20, 20))
+                    .Image($"IMG_TENDENCY{i}_R", (95 + i * 145, 340, 20, 20)).Image($"IMG_TENDENCYA{i}", (70 + i * 145, 365, 20, 20));
+            d.Text("TXT_PLAYER_CUR", "", 0, 0, (20, 420, 560, 60)).Text("TXT_PLAYER_SEL", "", 0, 0, (20, 490, 560, 60));
+        }, 600, 600, 0, 0);
+        // the build window's branch panels of each race (BuildLogic.Shape): an icon IMG_n for building G000BB000n and its name
+        foreach (var (id, n) in new[] { ("DLG_H_SUPPORT", 1), ("DLG_H_MAGE", 2), ("DLG_U_SUPPORT", 3), ("DLG_U_MAGE", 4) })
+            screen(id, d => d.Image($"IMG_{n}", (140, 160, 80, 80)).Text($"TXT_{n}", "", 0, 0, (100, 245, 160, 24)), 360, 460, 0, 0);
+        Window("DLG_WAND_SCROLL", d =>
+        {
+            d.Cells("LBOX_SPELL_LIST", 235, 85).Image("IMG_SPELL").Text("TXT_AVAILABLE");
+            foreach (var mana in Manas) d.Text("TXT_" + mana);
+            d.Text("TXT_SPELL_INFO_2").Text("TXT_SPELL_STATS", "", 200, 60).Text("TXT_COST").Text("TXT_LABEL1")
+                .Button("BTN_CAST_SPELL").Button("BTN_TRADE_SPELL").Button("BTN_CLOSE", Close);
+        });
+        Window("DLG_ITEM", d => d.Text("TXT_TITLE").Image("IMG_ITEM").Text("TXT_ITEM", "", 300, 60).Button("BTN_OK", Ok)
+            .Button("BTN_YES").Button("BTN_NO"));
+        // offers, gifts and trades
+        Window("DLG_DIPLO_BOX", d => d.Image("IMG_FACE").Text("TXT_MESSAGE", "", 300, 100).Button("BTN_OK", Ok)
+            .Button("BTN_OK2").Button("BTN_CANCEL", Cancel));
+        Window("DLG_CHAT_AI", d => d.Image("IMG_FACE").Text("TXT_MESSAGE", "", 300, 100).Button("BTN_OK", Ok));
+        Window("DLG_OFFER", d => d.Image("IMG_FACE2").Text("TXT_INFO", "", 300, 100).Image("IMG_TRADED_ITEM").Text("TXT_ITEM_NAME")
+            .Text("TXT_GOLD").Button("BTN_ACCEPT").Button("BTN_CANCEL", Cancel));
+        foreach (var id in new[] { "DLG_GIVE_RESOURCE", "DLG_GIVE_ITEM_SPELL" })
+            Window(id, d =>
+            {
+                d.Text("TXT_ACTION").Text("TXT_INFO", "", 300, 60).Image("IMG_FACE1").Image("IMG_FACE2");
+                if (id == "DLG_GIVE_ITEM_SPELL") d.Image("IMG_ITEM");
+                d.Text("TXT_GOLD").Button("BTN_UP").Button("BTN_DOWN").Button("BTN_OK", Ok).Button("BTN_CANCEL", Cancel);
+            });
+        Window("DLG_TRADE_ITEM", d => d.Text("TXT_TITLE").List("TLBOX_CITY_LISTING").Cells("MLBOX_RINVENTORY", 200, 40)
+            .Button("BTN_TRADE").Button("BTN_CLOSE", Close));
+        // the thief
+        Window("DLG_THIEF_ACTIONS", d => d.List("TLBOX_ACTIONS").Text("TXT_DESC", "", 300, 60).Image("IMG_ACTION")
+            .Button("BTN_OK", Ok).Button("BTN_CANCEL", Cancel));
+        foreach (var id in new[] { "DLG_STEAL_ITEM", "DLG_STEAL_SPELL" })
+            Window(id, d => d.Text("TXT_CHOOSE_ITEM_STR").Cells("MLBOX_LIST", 200, 60).Button("BTN_YES", Ok).Button("BTN_CANCEL", Cancel));
+        Window("DLG_ACTION_RESULT", d => d.Text("TXT_ACTION_RESULT").Image("IMG_ACTION").Text("TXT_ACTION_RESULT_2", "", 300, 60)
+            .Button("BTN_YES", Ok));
+        Window("DLG_THIEF_NOACTIONS", d => d.Text("TXT_MESSAGE", "", 300, 60).Button("BTN_OK", Ok));
+        // the turn and the end
+        Window("DLG_EVENT_POPUP", d => d.Image("IMG_LEFTSIDE").Image("IMG_RIGHTSIDE").Text("TXT_RIGHTSIDE", "", 300, 100)
+            .Button("BTN_RIGHTSIDE", Ok));
+        Window("DLG_TURNSUMMARY", d => d.Text("TXT_TITLE").Cells("LBOX_EVENTS", 400, 36).Button("BTN_OK", Ok));
+        Window("DLG_UPGRADE_LEADER", d => d.Image("IMG_LEADER").Text("TXT_INSTRUCT", "", 300, 60).List("TLBOX_BONUS_LIST")
+            .Text("TXT_INFO", "", 300, 60).Button("BTN_OK", Ok));
+        Window("DLG_LEADER_PICKER", d => d.Cells("LBOX_LEADERS", 250, 95).Button("BTN_OK", Ok).Button("BTN_CANCEL", Cancel)
+            .Button("BTN_MANAGESTACK"));
+        Window("DLG_CARRY_ITEM_LEADER", d => d.Text("TXT_TITLE").Text("TXT_SELECTED_LEADER").Cells("LBOX_LEADER", 150, 146)
+            .Text("TXT_LDR_INFO", "", 200, 60).Image("IMG_LEADER_KEEP").Text("TXT_LEADER_INFO", "", 200, 60).Cells("LBOX_ITEMS", 300, 40)
+            .Cells("LBOX_ITEMS_KEEP", 40, 40).Button("BTN_CLOSE", Close));
     }
 
     /// <summary>The paperdoll's slot pictures, banner to boots.</summary>
