@@ -18,6 +18,14 @@ internal sealed class Dbf
         }
     }
 
+    /// <summary>A table of text columns (name and width) holding the given rows.</summary>
+    public static Dbf Of(IEnumerable<(string Name, int Width)> columns, IEnumerable<Dictionary<string, string>> rows)
+    {
+        var t = new Dbf(string.Join(' ', columns.Select(c => $"{c.Name}:C{Math.Max(1, c.Width)}")));
+        t._rows.AddRange(rows);
+        return t;
+    }
+
     public Dbf Row(string values)
     {
         var row = new Dictionary<string, string>(StringComparer.Ordinal);

@@ -20,6 +20,10 @@ void Write(string rel, byte[] bytes)
 
 foreach (var (file, table) in Tables.All()) Write(Path.Combine("Globals", file), table.Bytes());
 Write(Path.Combine("Exports", "TWOBANNERS.sg"), Scenario.Bytes());
+var saga = new Scens(Scenario.Chapter);
+Scenario.Write(saga, true);
+foreach (var (table, dbf) in saga.Tables()) Write(Path.Combine("Scens", table + ".dbf"), dbf.Bytes());
+foreach (var (file, table) in Tables.Saga()) Write(Path.Combine("Campaign", file), table.Bytes());
 Write(Path.Combine("Interf", "Interf.dlg"), Encoding.GetEncoding(1251).GetBytes(Screens.Dlg()));
 Write(Path.Combine("Interf", "Interf.ff"), Screens.Interf().Bytes());
 Write(Path.Combine("Interf", "IntfScen.ff"), Screens.Scenes().Bytes());

@@ -3,12 +3,25 @@ using System.Text;
 
 namespace GameFolder;
 
+/// <summary>What a scenario is written to: the .sg records (<see cref="Sg"/>) or the saga tables (<see cref="Scens"/>).</summary>
+internal interface IRecords
+{
+    void Object(string what, string id, Action body);
+    void Str(string tag, string value);
+    void Int(string tag, int value);
+    void Bool(string tag, bool value);
+    void Bank(string tag, int gold, int mana);
+    void Position(int x, int y);
+    void Group(string id, params (string Unit, int Pos)[] units);
+    void Blob(string tag, byte[] bytes);
+}
+
 /// <summary>
 /// Writes a scenario file: the MidFile header (version 0), the object count, then each object as
 /// WHAT, OBJ_ID, BEGOBJECT, its records and ENDOBJECT. A record is its tag, then a 4-byte value,
 /// a length and bytes, or one byte.
 /// </summary>
-internal sealed class Sg
+internal sealed class Sg : IRecords
 {
     private readonly MemoryStream _body = new();
     private readonly BinaryWriter _w;
@@ -55,7 +68,8 @@ internal sealed class Sg
         _objects++;
     }
 
-    public void Raw(byte[] bytes) => _w.Write(bytes);
+    /// <summary>Bytes with their count in front.</summary>
+    public void Blob(string tag, byte[] bytes) { Int(tag, bytes.Length); _w.Write(bytes); }
 
     public byte[] Bytes()
     {

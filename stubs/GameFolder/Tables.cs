@@ -98,6 +98,15 @@ internal static class Tables
         yield return ("Tglobal.dbf", Texts());
     }
 
+    /// <summary>The campaign tables: the empire's saga, its one chapter the stand-in map.</summary>
+    public static IEnumerable<(string File, Dbf Table)> Saga()
+    {
+        yield return ("CCamp.dbf", new Dbf("CAMP_ID:C10 SKIRMISH:L1 PLAY_RACE:N3 NAME_ID:C10 DESC_ID:C10 CONCLUSION:C10 CANIMPORT:L1")
+            .Row($"CAMP_ID={Scenario.Campaign}|SKIRMISH=F|PLAY_RACE=0|NAME_ID=X900TG0701|DESC_ID=X900TG0702|CONCLUSION=X900TG0703|CANIMPORT=F"));
+        yield return ("CScen.dbf", new Dbf("CAMP_ID:C10 SCEN_ID:C10 SCEN_NO:N3 SMK_WIN:C10 SMK_LOSE:C10 WAV_WIN:C10 SMK_BRIEF:C10")
+            .Row($"CAMP_ID={Scenario.Campaign}|SCEN_ID={Scenario.Chapter}|SCEN_NO=1"));
+    }
+
     private static Dbf Names(params string[] names)
     {
         var t = new Dbf("ID:N3 TEXT:C30");

@@ -128,7 +128,7 @@ internal static class SagaLayouts
         ["MidScenVariables"] = new(null, null, [new ListOf("SVars", null, [I("ID"), S("NAME"), I("VALUE")])]),
         ["MidStack"] = new("Sstack", "STACK_ID",
         [
-            .. Group, Items, S("STACK_ID"), S(""),
+            .. Group, Items, S("STACK_ID"), S("SRCTMPL_ID"),
             S("LEADER_ID"), B("LEADR_ALIV"), I("POS_X"), I("POS_Y"), I("MORALE"), I("MOVE"), I("FACING"),
             S("BANNER"), S("TOME"), S("BATTLE1"), S("BATTLE2"), S("ARTIFACT1"), S("ARTIFACT2"), S("BOOTS"),
             S("OWNER"), S("INSIDE"), S("SUBRACE"),
@@ -190,7 +190,7 @@ internal static class SagaLayouts
             [S("TOMB_ID"), I("POS_X"), I("POS_Y"),
              new ListOf("STombE", "TOMB_ID", [S("STACK_OWNR"), S("KILLER"), I("TURN"), S("STACK_NAME")], "QTY_EP")]),
         ["MidStackDestroyed"] = new(null, null,
-            [new ListOf("SStkDstr", null, [S("ID_STACK"), S("ID_KILLER"), S("")])]),
+            [new ListOf("SStkDstr", null, [S("ID_STACK"), S("ID_KILLER"), S("SRCTMPL_ID")])]),
         ["MidRod"] = new("SRod", "ROD_ID", [S("ROD_ID"), S("OWNER"), I("POS_X"), I("POS_Y")]),
         ["MidQuestLog"] = new(null, null,
             [new ListOf("SQLog", null, [S("ID_PLAYER"), I("SEQ_NUM"), I("CUR_TURN"), I("TYPE"), S("ID_EVENT"), I("EFF_NUM")])]),
