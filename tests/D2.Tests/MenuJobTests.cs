@@ -117,23 +117,15 @@ public class MenuJobTests(StandInGame game) : IClassFixture<StandInGame>
     [Fact]
     public void ANewSagaStartsOnItsRacesFirstChapter()
     {
-        // The empire's saga comes in a mod, its one chapter the stand-in's scenario. Without a saga
-        // the race screen offers nothing and no game can start.
-        Imported();
-        var mods = Fresh("saga-mods");
-        var mod = Path.Combine(mods, "saga", "data", "game");
-        Directory.CreateDirectory(mod);
-        File.WriteAllText(Path.Combine(mods, "saga", "mod.json"), """{ "id": "saga" }""");
-        var chapter = GameCatalog.Load(Path.Combine(Data, "game")).Scenarios.Single();
-        File.WriteAllText(Path.Combine(mod, "campaigns.json"), GameCatalog.ToJson(
-            [new CampaignInfo { Id = "C000CC0002", Race = 0, Chapters = [new ChapterInfo(1, chapter)] }]));
-
-        var (code, output) = Host("--mods", mods, "--input",
+        // The stand-in game's empire saga, its one chapter from the Scens tables. Without a saga the race
+        // screen offers nothing and no game can start.
+        var (code, output) = Host("--input",
             "wait 2;click BTN_SINGLE_PLAYER;click BTN_NEW_TOURNEMENT;click BTN_OK;click BTN_OK;click BTN_CONTINUE");
         Assert.True(code == 0, output);
         Assert.Contains(" go=Goto:DLG_STRATEGIC stack=GAME ", Step(output, 6));
         Assert.Contains(" from=new ", GameLine(output));
         Assert.Contains(" race=G000RR0000 ", GameLine(output));
+        Assert.StartsWith("game scenario=First_Banner ", GameLine(output));
     }
 
     [Fact]
