@@ -17,11 +17,12 @@ internal static class Art
         return ff;
     }
 
-    /// <summary>Battle art: the neutral field's background and the marks under units and around panel cells.</summary>
+    /// <summary>Battle art: the neutral and the undead fields' backgrounds and the marks under units and around panel cells.</summary>
     public static Ff Battle()
     {
-        var ff = new Ff().Plain("NEUTRAL_0_BG", 800, 600, (60, 70, 50)).Plain("MRKEMPTYSMALL", 100, 40, Grey);
-        foreach (var kind in new[] { "PLY", "SEL", "HEA", "MRK", "MRKCUR" })
+        var ff = new Ff().Plain("NEUTRAL_0_BG", 800, 600, (60, 70, 50)).Plain("UNDEAD_0_BG", 800, 600, (50, 40, 60))
+            .Plain("MRKEMPTYSMALL", 100, 40, Grey);
+        foreach (var kind in new[] { "PLY", "SEL", "ISEL", "HEA", "MRK", "MRKCUR" })
             foreach (var size in kind.StartsWith("MRK") ? new[] { "SMALL", "LARGE" } : new[] { "SMALL", "LARGE", "ALL" })
                 ff.Plain(kind + size, size == "SMALL" ? 100 : 200, 40, Grey);
         return ff;

@@ -72,7 +72,12 @@ internal static class Tables
             .Row($"SPELL_ID={Fire}|CATEGORY=0|LEVEL=1|CASTING_C=g0000:r0010:y0000:e0000:w0000:b0000|BUY_C={Gold(150)}|AREA=1|"
                 + "DAMAGE_SRC=4|DAMAGE_QTY=20|AI_CAT=0|NAME_TXT=X900TG0502|DESC_TXT=X900TG0512"));
         yield return ("GAI.dbf", Ai());
-        yield return ("GcityInf.dbf", new Dbf("RACE_ID:C10 SIZE:N3 SCOUT:N3 REGEN_F:N3 PROTECTION:C10 GROWTH:C40 RES_M:N3"));
+        // a village of each level for each race: its sight, healing and the price to grow it
+        var cities = new Dbf("RACE_ID:C10 SIZE:N3 SCOUT:N3 REGEN_F:N3 PROTECTION:C10 GROWTH:C40 RES_M:N3");
+        foreach (var race in new[] { Race0, Race1, Neutral })
+            for (int size = 1; size <= 5; size++)
+                cities.Row($"RACE_ID={race}|SIZE={size}|SCOUT=2|REGEN_F={size * 5}|PROTECTION={Empty}|GROWTH={Gold(size * 100)}|RES_M=0");
+        yield return ("GcityInf.dbf", cities);
         yield return ("Gbuild.dbf", Buildings());
         yield return ("Gaction.dbf", new Dbf("CATEGORY:N3 CHANCE:N3 NAME_TXT:C10 DESC_TXT:C10"));
         yield return ("GLmark.dbf", new Dbf("LMARK_ID:C10 NAME_TXT:C10 CX:N3 CY:N3 MOUNTAIN:L1"));
