@@ -79,7 +79,10 @@ internal static class Tables
                 cities.Row($"RACE_ID={race}|SIZE={size}|SCOUT=2|REGEN_F={size * 5}|PROTECTION={Empty}|GROWTH={Gold(size * 100)}|RES_M=0");
         yield return ("GcityInf.dbf", cities);
         yield return ("Gbuild.dbf", Buildings());
-        yield return ("Gaction.dbf", new Dbf("CATEGORY:N3 CHANCE:N3 NAME_TXT:C10 DESC_TXT:C10"));
+        // the thief's fourteen actions, each with an even chance
+        var actions = new Dbf("CATEGORY:N3 CHANCE:N3 NAME_TXT:C10 DESC_TXT:C10");
+        for (int a = 0; a < 14; a++) actions.Row($"CATEGORY={a}|CHANCE=50|NAME_TXT=X900TG08{a:00}|DESC_TXT=X900TG0850");
+        yield return ("Gaction.dbf", actions);
         yield return ("GLmark.dbf", new Dbf("LMARK_ID:C10 NAME_TXT:C10 CX:N3 CY:N3 MOUNTAIN:L1"));
         yield return ("GMabi.dbf", new Dbf("UNIT_ID:C10 ABILITY:N3"));
         yield return ("LleadA.dbf", new Dbf("ID:N3 TEXT:C30").Row("ID=7|TEXT=L_WAND_SCROLL_USE").Row("ID=8|TEXT=L_WEAPON_ARMOR_USE")
@@ -300,6 +303,10 @@ internal static class Tables
             ("X900TG0417", "Its blast strikes one foe."),
             ("X900TG0501", "Mending"), ("X900TG0502", "Fire Rain"), ("X900TG0511", "Heals a stack by 30."), ("X900TG0512", "Burns a stack for 20."),
             ("X900TG0601", "Toughness"), ("X900TG0602", "+20% hit points."),
+            ("X900TG0800", "Poison the stack"), ("X900TG0801", "Spy"), ("X900TG0802", "Steal an item"), ("X900TG0803", "Assassinate"),
+            ("X900TG0804", "Sow discord"), ("X900TG0805", "Duel"), ("X900TG0806", "Poison the city"), ("X900TG0807", "Steal a spell"),
+            ("X900TG0808", "Bribe"), ("X900TG0809", "Steal gold"), ("X900TG0810", "Rob the merchant"), ("X900TG0811", "Rob the tower"),
+            ("X900TG0812", "Search the ruin"), ("X900TG0813", "Start a riot"), ("X900TG0850", "A thief's trick."),
             ("X900TG0701", "The Sunward Saga"), ("X900TG0702", "The first banner is raised."), ("X900TG0703", "The valley is yours."),
             // the cards
             ("X005TA0409", "%NAME% of the %RACE%"), ("X005TA0887", "Battles won: %QTY%"), ("X005TA0783", "%NAME%"), ("X005TA0784", "%NAME% (leader)"),
