@@ -91,6 +91,16 @@ public class CheckTests(StandInGame game) : IClassFixture<StandInGame>
         output.Split('\n').Single(l => l.StartsWith("mapscreen ", StringComparison.Ordinal));
 
     [Fact]
+    public void TheLordWalkedIntoAWeakEnemyStackWinsTheBattleAndTheMapComesBack()
+    {
+        var (code, output) = Host("--scene", "MapScreen", "--", "--check", "--clicks", "next;8,3;8,3");
+        Assert.True(code == 0, output);
+        Assert.Contains("battle start attacker=S143KC0000 defender=S143KC0002 ", output);
+        Assert.Contains("battle end winner=S143KC0000 ", output);
+        Assert.Contains("click 8,3 выбран=S143KC0000 в=7,4 ", MapSummary(output));
+    }
+
+    [Fact]
     public void TheFirstHotseatHumansEndOfTurnHandsTheMapToTheSecond()
     {
         var (code, output) = Host("--scene", "MapScreen", "--", "--check", "--humans", "S143PL0000,S143PL0001", "--clicks", "end");
