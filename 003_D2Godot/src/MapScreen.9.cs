@@ -293,10 +293,15 @@ public partial class MapScreen : Node
     /// <summary>Окна начала хода в проверке: всплывающие закрыты <paramref name="dismiss"/>, апгрейды и имя лидера приняты.</summary>
     private async Task PastTurnWindows(Action dismiss)
     {
-        for (int i = 0; i < 3; i++) await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
-        dismiss();
-        await AcceptUpgrades();
-        AcceptLeaderName();
+        // A window closed brings the next one up a few frames later: the day's notice, then the
+        // leader's name, then the upgrades.
+        for (int round = 0; round < 3; round++)
+        {
+            for (int i = 0; i < 3; i++) await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
+            dismiss();
+            await AcceptUpgrades();
+            AcceptLeaderName();
+        }
     }
 
     /// <summary>
