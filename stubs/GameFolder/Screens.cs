@@ -95,12 +95,14 @@ internal static class Screens
             return this;
         }
 
-        /// <summary>A list four rows high, kept in one column, at least as wide as its cells.</summary>
-        private (int, int, int, int) Tall(int w = 200)
+        /// <summary>A list four rows high, or more to show three of its cells (2 apart), kept in one column,
+        /// at least as wide as its cells.</summary>
+        private (int, int, int, int) Tall(int w = 200, int cell = 36)
         {
-            if (_row % rows + 4 > rows) _row += rows - _row % rows;
-            var place = Next(Math.Max(200, w), 32 + 38 * 3);
-            _row += 3;
+            int n = Math.Max(4, (3 * cell + 47) / 38);
+            if (_row % rows + n > rows) _row += rows - _row % rows;
+            var place = Next(Math.Max(200, w), 32 + 38 * (n - 1));
+            _row += n - 1;
             return place;
         }
 
@@ -115,7 +117,7 @@ internal static class Screens
         /// <summary>A list of cells (cards), cell by cell, with no scroll buttons.</summary>
         public Dialog Cells(string element, int w = 200, int h = 36)
         {
-            var (a, b, c, d) = Tall(w);
+            var (a, b, c, d) = Tall(w, h);
             text.Append($"\tLBOX\t{element},{a},{b},{c},{d},{w},{h},4,2,,,,,,,,\r\n");
             return this;
         }
