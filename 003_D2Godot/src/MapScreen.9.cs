@@ -308,7 +308,7 @@ public partial class MapScreen : Node
     /// Проверка экрана карты (<c>--check</c>): ждёт землю, проходит шаги <c>--clicks</c> (клетки «x,y»,
     /// <c>end</c> — конец хода с ходом ИИ, <c>card:x,y</c> — карточка клетки, <c>city:capital|village|id</c> — окно
     /// города, <c>given:item|spell|empty</c> — окно подаренного, <c>window:ID</c> — щелчок по
-    /// элементу верхнего окна, <c>next</c> — следующий лидер), пишет снимок <paramref name="shot"/> и строку итога.
+    /// элементу верхнего окна (без окон — панели карты), <c>next</c> — следующий лидер), пишет снимок <paramref name="shot"/> и строку итога.
     /// </summary>
     private async Task RunCheck(string? shot)
     {
@@ -358,8 +358,10 @@ public partial class MapScreen : Node
             }
             else if (step.StartsWith("window:", StringComparison.Ordinal))
             {
-                // The window on top, an overlay first, takes a click on the element.
-                var top = _overlay ?? _dialogViews.LastOrDefault();
+                // The window on top, an overlay first, takes a click on the element; with none, the
+                // panel or field on the map that holds it.
+                var top = _overlay ?? _dialogViews.LastOrDefault()
+                    ?? _screens.LastOrDefault(s => s.State.Screen.Elements.Any(e => e.Id == step[7..]));
                 top?.Step("click " + step[7..], out _);
                 lines.Add($"window {top?.Hosted ?? "-"}.{step[7..]} {WindowLine()}");
                 for (int i = 0; i < 3; i++) await ToSignal(tree, SceneTree.SignalName.ProcessFrame);

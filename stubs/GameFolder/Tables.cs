@@ -36,11 +36,11 @@ internal static class Tables
         yield return ("GDynUpgr.dbf", new Dbf("UPGRADE_ID:C10 ENROLL_C:C40 HIT_POINT:N5 ARMOR:N5 REGEN:N5 XP_KILLED:N5 XP_NEXT:N5 "
             + "MOVE:N5 NEGOTIATE:N5 DAMAGE:N5 HEAL:N5 INITIATIVE:N5 POWER:N5")
             .Row($"UPGRADE_ID=G000UG0001|ENROLL_C={Gold(10)}|HIT_POINT=10|XP_KILLED=5|XP_NEXT=50|DAMAGE=5"));
-        // the skill adds a fifth to the leader's hit points, the banner 10 armour to its stack
+        // the skill adds a fifth to the leader's hit points (NUMBER 2 would make PERCENT a flat amount), the banner 10 armour to its stack
         yield return ("Gmodif.dbf", new Dbf("MODIF_ID:C10 SOURCE:N3 DESC_TXT:C10")
             .Row($"MODIF_ID={Skill}|SOURCE=0|DESC_TXT=X900TG0602").Row($"MODIF_ID={BannerMod}|SOURCE=0|DESC_TXT=X900TG0416"));
         yield return ("GmodifL.dbf", new Dbf("BELONGS_TO:C10 TYPE:N3 PERCENT:N5 NUMBER:N5 ABILITY:N3 IMMUNITY:N3 IMMUNECAT:N3 MOVE:N3 IMMUNITYC:N3 IMMUNECATC:N3")
-            .Row($"BELONGS_TO={Skill}|TYPE=6|PERCENT=20").Row($"BELONGS_TO={BannerMod}|TYPE=5|NUMBER=10"));
+            .Row($"BELONGS_TO={Skill}|TYPE=6|PERCENT=20|NUMBER=0").Row($"BELONGS_TO={BannerMod}|TYPE=5|NUMBER=10"));
         var skills = new Dbf("BELONGS_TO:C10 MODIF_ID:C10 MIN_LEVEL:N3 PRIORITY:N3 NAME_TXT:C10 DESC_TXT:C10");
         for (int lord = 0; lord < 6; lord++)
             skills.Row($"BELONGS_TO=G000LR000{lord}|MODIF_ID={Skill}|MIN_LEVEL=1|PRIORITY=1|NAME_TXT=X900TG0601|DESC_TXT=X900TG0602");
@@ -102,7 +102,15 @@ internal static class Tables
         for (int lord = 0; lord < 6; lord++)
             research.Row($"LORD_ID=G000LR000{lord}|SPELL_ID={Heal}|RESEARCH={Gold(100)}").Row($"LORD_ID=G000LR000{lord}|SPELL_ID={Fire}|RESEARCH={Gold(150)}");
         yield return ("GspellR.dbf", research);
-        yield return ("TAiMsg.dbf", new Dbf("RACE_ID:C10 MSG_CAT:N3 TEXT:C200"));
+        // a computer lord's chat line for each message category (001 AiMessage), the same for both races
+        string[] chat = ["Together we stand.", "You will regret this.", "Our alliance is over.", "You break faith with us.",
+            "Let us be allies.", "Your gold is welcome.", "Take this gold.", "A fair trade.", "We refuse this trade.",
+            "We will not forget this.", "You lack the gold.", "A generous gift."];
+        var messages = new Dbf("RACE_ID:C10 MSG_CAT:N3 TEXT:C200");
+        foreach (var race in new[] { Race0, Race1 })
+            for (int category = 0; category < chat.Length; category++)
+                messages.Row($"RACE_ID={race}|MSG_CAT={category}|TEXT={chat[category]}");
+        yield return ("TAiMsg.dbf", messages);
         yield return ("Tglobal.dbf", Texts());
     }
 

@@ -128,4 +128,21 @@ public class CheckTests(StandInGame game) : IClassFixture<StandInGame>
         var popup = output[output.IndexOf("event popup S143EV0001 ", StringComparison.Ordinal)..];
         Assert.Contains("overlay DLG_EVENT_POPUP", popup);
     }
+
+    [Fact]
+    public void AHumanWhoBreaksAnAllianceWithAComputerLordSeesItsChatLine()
+    {
+        var scenario = ScenarioFile.FromSg(Path.Combine(game.GameDir, "Exports", "TWOBANNERS.sg"));
+        var map = scenario.Looks.Map;
+        // The two lords' races (0 and 1) start allied: bit 0 of their relation.
+        var allied = map with { Relations = [.. map.Relations.Select(r => r.Race1 + r.Race2 == 1 ? r with { Raw = r.Raw | 1u } : r)] };
+        var file = Path.Combine(game.UserDir, "allied.json");
+        ScenarioFile.Write(file, scenario with { Looks = scenario.Looks with { Map = allied } });
+
+        var (code, output) = Host("--scene", "MapScreen", "--", "--map", file, "--player", "S143PL0000", "--check",
+            "--clicks", "window:BTN_DIPLOMACY;window:IMG_RACE2;window:BTN_BREAK_ALLIANCE;window:BTN_YES");
+        Assert.True(code == 0, output);
+        Assert.Contains("notice AiChat for=S143PL0000 from=S143PL0001 реплика=You_break_faith_with_us.", output);
+        Assert.Contains("DLG_CHAT_AI", MapSummary(output));
+    }
 }

@@ -75,10 +75,10 @@ public sealed class NoticeWatch : ITurnObserver
     }
 
     /// <summary>
-    /// Looted and ResourcesCaptured are kept although they are neither selections nor messages.
+    /// Looted, ResourcesCaptured and AiChat are kept although they are neither selections nor messages.
     /// </summary>
     private static bool Kept(TurnSightKind kind) =>
-        IsSelection(kind) || kind is TurnSightKind.Looted or TurnSightKind.ResourcesCaptured
+        IsSelection(kind) || kind is TurnSightKind.Looted or TurnSightKind.ResourcesCaptured or TurnSightKind.AiChat
             || IsMessage(kind);
 
     /// <summary>The sights that change what a selection would offer</summary>
