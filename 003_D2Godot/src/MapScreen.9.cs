@@ -308,7 +308,8 @@ public partial class MapScreen : Node
     /// Проверка экрана карты (<c>--check</c>): ждёт землю, проходит шаги <c>--clicks</c> (клетки «x,y»,
     /// <c>end</c> — конец хода с ходом ИИ, <c>card:x,y</c> — карточка клетки, <c>city:capital|village|id</c> — окно
     /// города, <c>given:item|spell|empty</c> — окно подаренного, <c>window:ID</c> — щелчок по
-    /// элементу верхнего окна (без окон — панели карты), <c>next</c> — следующий лидер), пишет снимок <paramref name="shot"/> и строку итога.
+    /// элементу верхнего окна (без окон — панели карты), <c>next</c> — следующий лидер), пишет снимок
+    /// <paramref name="shot"/> и строку итога.
     /// </summary>
     private async Task RunCheck(string? shot)
     {

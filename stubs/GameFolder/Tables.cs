@@ -36,7 +36,8 @@ internal static class Tables
         yield return ("GDynUpgr.dbf", new Dbf("UPGRADE_ID:C10 ENROLL_C:C40 HIT_POINT:N5 ARMOR:N5 REGEN:N5 XP_KILLED:N5 XP_NEXT:N5 "
             + "MOVE:N5 NEGOTIATE:N5 DAMAGE:N5 HEAL:N5 INITIATIVE:N5 POWER:N5")
             .Row($"UPGRADE_ID=G000UG0001|ENROLL_C={Gold(10)}|HIT_POINT=10|XP_KILLED=5|XP_NEXT=50|DAMAGE=5"));
-        // the skill adds a fifth to the leader's hit points (NUMBER 2 would make PERCENT a flat amount), the banner 10 armour to its stack
+        // the skill adds a fifth to the leader's hit points (NUMBER 2 would make PERCENT a flat amount),
+        // the banner 10 armour to its stack
         yield return ("Gmodif.dbf", new Dbf("MODIF_ID:C10 SOURCE:N3 DESC_TXT:C10")
             .Row($"MODIF_ID={Skill}|SOURCE=0|DESC_TXT=X900TG0602").Row($"MODIF_ID={BannerMod}|SOURCE=0|DESC_TXT=X900TG0416"));
         yield return ("GmodifL.dbf", new Dbf("BELONGS_TO:C10 TYPE:N3 PERCENT:N5 NUMBER:N5 ABILITY:N3 IMMUNITY:N3 IMMUNECAT:N3 MOVE:N3 IMMUNITYC:N3 IMMUNECATC:N3")
