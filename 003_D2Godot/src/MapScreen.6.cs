@@ -337,7 +337,8 @@ public partial class MapScreen : Node
         if (DropFailed(reused)) return;
         // Only the front window takes unhandled input, so keys never reach windows underneath.
         for (int i = 0; i < _dialogViews.Count; i++) _dialogViews[i].SetProcessUnhandledInput(i == _dialogViews.Count - 1);
-        ShowMap(_dialogViews.Count == 0);
+        // An open overlay keeps the map shut, as ShowOverlay left it.
+        ShowMap(_dialogViews.Count == 0 && _overlay is null, _overlay is not null);
         // A newly pushed top window may have queued requests during construction; they are handled
         // here.
         if (stack.Count > reused && _dialogViews.Count > 0)

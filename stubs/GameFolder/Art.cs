@@ -9,11 +9,23 @@ internal static class Art
     private static IEnumerable<string> Units() =>
         Enumerable.Range(0, 2).SelectMany(race => Enumerable.Range(1, 9).Select(n => Tables.Unit(race, n))).Append(Tables.Sprite);
 
-    /// <summary>A blank portrait (UNITIDFACE) for every unit type.</summary>
+    /// <summary>A blank portrait (UNITIDFACE) for every unit type and the round lord portraits of both playable races.</summary>
     public static Ff Faces()
     {
         var ff = new Ff();
         foreach (var unit in Units()) ff.Plain(unit + "FACE", 64, 64, Grey).Plain(unit + "FACEB", 150, 150, Grey);
+        foreach (var race in new[] { Tables.Race0, Tables.Race1 })
+            for (int face = 1; face <= 4; face++) ff.Plain($"{race}LORD{face}", 64, 64, Grey);
+        return ff;
+    }
+
+    /// <summary>The lords' portraits, large and small: faces 1–4 of both playable races and the neutral lord's one.</summary>
+    public static Ff Lords()
+    {
+        var ff = new Ff();
+        foreach (var (race, faces) in new[] { ("HU", 4), ("UN", 4), ("NE", 1) })
+            for (int face = 1; face <= faces; face++)
+                ff.Plain($"LORD{race}L{face:00}", 100, 120, Grey).Plain($"LORD{race}S{face:00}", 60, 72, Grey);
         return ff;
     }
 

@@ -35,6 +35,7 @@ Write(Path.Combine("Imgs", "Ground.ff"), Art.Ground().Bytes());
 Write(Path.Combine("Imgs", "IsoTerrn.ff"), Art.IsoTerrn().Bytes());
 Write(Path.Combine("Imgs", "IsoCmon.ff"), Art.IsoCmon().Bytes());
 Write(Path.Combine("Imgs", "IsoUnit.ff"), Art.IsoUnit().Bytes());
+Write(Path.Combine("Imgs", "Lords.ff"), Art.Lords().Bytes());
 Write(Path.Combine("Imgs", "capital.dat"), Encoding.GetEncoding(1251).GetBytes(Art.CapitalDat()));
 Write(Path.Combine("Sounds", "Interf.wdb"), Ff.Wdb(("CLICK", Ff.Wav(441))));
 var battle = new Ff();
