@@ -91,9 +91,10 @@ public static class AiStrategic
         {
             foreach (var evaluation in lists(type, budget))
             {
-                // An empty EvalId is never skipped. Any other entry already stamped with this day
-                // or a later one is passed over.
+                // An empty EvalId is never skipped. Any other entry of a type that MemoBlocks
+                // already stamped with this day or a later one is passed over.
                 if (evaluation.EvalId.Length > 0
+                    && MemoBlocks(type)
                     && memo.TryGetValue((evaluation.EvalId, type), out var stored)
                     && stored >= day)
                 {
