@@ -39,9 +39,9 @@ public sealed record AiBudget(IReadOnlyDictionary<AiStepType, Bank> ByType, Bank
         AiStepType type, int day, int lastSpend, Bank bank, Bank spellBank, AiBudgetRules rules, bool reserve = false)
     {
         ArgumentNullException.ThrowIfNull(rules);
-        // A category outside the base table takes the whole bank, plus the spell bank when reserve
-        // is set, unscaled.
-        if (!rules.Base.TryGetValue(type, out var percent))
+        // A reserved category takes the whole bank plus the spell bank, unscaled; a category outside
+        // the base table takes the whole bank, unscaled.
+        if (reserve || !rules.Base.TryGetValue(type, out var percent))
         {
             return reserve ? bank + spellBank : bank;
         }
