@@ -115,13 +115,14 @@ public static class EventConditions
     {
         var city = w.Site(c.CityId);
         if (city == null) return false;
-        // For a non-city site the owner is tested directly. For a city, only the capturer of a
-        // captured owner is tested, so the city of an uncaptured player never satisfies this.
+        // For a non-city site the owner is tested directly. For a city of a captured owner, the
+        // capturer is tested instead of the owner.
         if (city.Kind != SiteKind.Village)
             return w.Affects(e, city.Owner);
         // Город побеждённого игрока засчитывается его победителю.
-        return w.Map.Players.TryGetValue(city.Owner, out var host) && host.CapturedBy.Length > 0
-            && w.Affects(e, host.CapturedBy);
+        if (w.Map.Players.TryGetValue(city.Owner, out var host) && host.CapturedBy.Length > 0)
+            return w.Affects(e, host.CapturedBy);
+        return w.Affects(e, city.Owner);
     }
 
     /// <summary>
