@@ -21,7 +21,7 @@ public static class LandWalk
         var viden = new HashSet<(int Kk, int Row)> { centre };
         var captured = new List<(int Kk, int Row)>();
         Expand(ochered, size, centre, 1);
-        while (ochered.Count > 0)
+        while (ochered.Count > 0 && captured.Count < quota)
         {
             var (dist, cell) = Pop(ochered);
             // A cell may be queued several times. Its first pop carries the smallest distance, and
