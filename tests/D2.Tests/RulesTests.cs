@@ -66,6 +66,10 @@ public class RulesTests
         var tired = PathFinder.Find(map, Stack(1, 1, 8), 7, 1, new MoveOptions(), MovementRules.Vanilla, 8);
         Assert.InRange(tired.Reachable, 1, 4);
         Assert.True(tired.Spend <= 8);
+
+        // A road step costs the road's 1 even for a stack with the plains bonus.
+        var road = Map(10) with { Objects = new Dictionary<string, MapObject> { ["S143RA0001"] = new() { Id = "S143RA0001", Kind = "RA", X = 2, Y = 1 } } };
+        Assert.Equal(1, Movement.Cost(road, 2, 1, new MoveOptions(PlainsBonus: true), MovementRules.Vanilla));
     }
 
     [Fact]

@@ -84,7 +84,7 @@ public static class Movement
             {
                 Ground.Water => Pick(rules.Water, opt.LeaderAlive, opt.WaterBonus),
                 Ground.Forest => Pick(rules.Forest, opt.LeaderAlive, opt.ForestBonus),
-                Ground.Plain => !opt.LeaderAlive ? rules.Plain.DeadLeader : opt.PlainsBonus ? rules.Plain.WithBonus : map.IsRoad(x, y) ? rules.Road : rules.Plain.Default,
+                Ground.Plain => !opt.LeaderAlive ? rules.Plain.DeadLeader : map.IsRoad(x, y) ? rules.Road : opt.PlainsBonus ? rules.Plain.WithBonus : rules.Plain.Default,
                 _ => Forbidden,
             };
     }
