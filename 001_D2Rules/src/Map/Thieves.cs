@@ -125,7 +125,6 @@ public static class Thieves
                 // Misfit needs at least two units in the stack.
                 Add(visiting && target.UnitCount > 1, ThiefAction.Misfit);
                 Add(visiting && target.ItemCount > 0, ThiefAction.StealItem);
-                Add(visiting && target.RiotPossible, ThiefAction.RiotCity);
                 break;
 
             case ThiefTargetKind.Fortification:
