@@ -241,7 +241,7 @@ public sealed class EngineRng : IRng
     {
         if (draws.Count == 0) throw new ArgumentException("нужен хотя бы один бросок", nameof(draws));
 
-        var (m0, r0) = draws[0];
+        var (m0, r0) = draws.FirstOrDefault(d => d.M != 0);
         // The first draw is tested inline as a cheap filter before the full replay in MatchesFrom.
         var limit0 = 65535 / m0 * m0;
         var walkers = new EngineRng[Size];
@@ -299,7 +299,7 @@ public sealed class EngineRng : IRng
     {
         if (draws.Count == 0) throw new ArgumentException("нужен хотя бы один бросок", nameof(draws));
 
-        var (m0, r0) = draws[0];
+        var (m0, r0) = draws.FirstOrDefault(d => d.M != 0);
         var limit0 = 65535 / m0 * m0;
         // This generator itself is advanced and stays advanced whether or not a match is found.
         for (long step = 0; step < minSteps; step++) Step();
