@@ -286,7 +286,7 @@ public sealed class StrikeNotes
         int critical = dealt >= record.Crit ? record.Crit : dealt;
         int damage = dealt - critical;
         // As with heals, zero damage is silent only on the primary attack.
-        if (damage == 0 && record.Attack == Primary) return null;
+        if (dealt == 0 && record.Attack == Primary) return null;
         return critical > 0
             ? text("X160TA0021").Replace("%DAMAGE%", Number(damage), StringComparison.Ordinal)
                 .Replace("%CRITICAL%", Number(critical), StringComparison.Ordinal)
