@@ -502,7 +502,7 @@ public sealed partial class BattleScene
         var sprites = new List<BattleSprite>(2);
         foreach (int layer in new[] { 1, 2 })
         {
-            foreach (char side in new[] { 'B', targetsAttackers ? 'A' : 'D' })
+            foreach (char side in new[] { 'B', left ? 'A' : 'D' })
             {
                 // For each frame layer, the side-neutral B name is tried before the side's own
                 // letter, and only the first found is used.
