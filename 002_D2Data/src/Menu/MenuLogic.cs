@@ -39,7 +39,7 @@ public static class MenuLogic
             context.Setup.Saga = false;
             context.Setup.Campaign = null;
             context.Setup.Carry = null;
-            context.Setup.RaceLimit = null;
+            context.Setup.RaceLimit = [];
             context.Setup.Hotseat = [];
             context.Setup.StartGold = 0;
             context.Setup.StartMana = 0;
