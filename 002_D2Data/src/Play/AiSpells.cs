@@ -45,8 +45,7 @@ public static class AiSpells
             if (books.Count == 0) return null;
         }
         var category = books.Select(s => s.Category).Distinct().ToList();
-        rng.Next(category.Count);                         // AIChooseWishedSpell (rand_0n(num))
-        var kind = category[0];
+        var kind = category[rng.Next(category.Count)];    // AIChooseWishedSpell (rand_0n(num))
         var rest = new List<Spell>();
         rest.AddRange(books.Where(s => s.Category == kind));
         var same = AiSpellRules.ListSort(rest, (a, b) => a.Level < b.Level).ToList();
