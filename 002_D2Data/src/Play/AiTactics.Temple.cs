@@ -109,27 +109,27 @@ public static partial class AiTactics
 		// call buys at most one item, and the first unit that gets nothing ends the pass.
 		foreach (string id in stack.UnitIds)
 		{
-			if (map.Units.TryGetValue(id, out MapUnit? body) && body.Hp <= 0 && !Temple()) // the dead first
+			if (map.Units.TryGetValue(id, out MapUnit? body) && body.Hp <= 0 && !Temple(ItemCategory.PotionRevive)) // the dead first
 			{
 				break;
 			}
 		}
 		foreach (string id in stack.UnitIds)
 		{
-			if (map.Units.TryGetValue(id, out MapUnit? body) && body.Hp < session.HpMax(body) && !Temple())
+			if (map.Units.TryGetValue(id, out MapUnit? body) && body.Hp > 0 && body.Hp < session.HpMax(body) && !Temple(ItemCategory.PotionHeal))
 			{
 				break;
 			}
 		}
 		return bought;
-		bool Temple()
+		bool Temple(ItemCategory kind)
 		{
 			IReadOnlyDictionary<string, Item> items = session.Book.Items;
 			// The site is looked up again on each call. First cannot miss here because the same id
 			// was found above.
 			foreach (MerchantStock r in map.Sites.First(s => Same(s.Id, siteId)).Stock)
 			{
-				if (r.Count > 0 && items.TryGetValue(r.Item, out Item? item) && session.ItemPrice(stack, item) is { } price && !Economy.NotEnough(purse, price))
+				if (r.Count > 0 && items.TryGetValue(r.Item, out Item? item) && item.Category == kind && session.ItemPrice(stack, item) is { } price && !Economy.NotEnough(purse, price))
 				{
 					purse = Treasury.Pay(purse, price);
 					bought.Add(r.Item);
