@@ -54,9 +54,18 @@ public class PlayTests
     {
         bool[] all = [true, true, true, true, true, true];
         var events = new ScenarioEventSet(
-            [new ScenarioEvent("S143EV0001", true, false, 100, 0, all, [new ZoneCondition("S143LO0001")], [new PopupEffect("A well")])],
+            [new ScenarioEvent("S143EV0001", true, false, 100, 0, all, [new ZoneCondition("S143LO0001")],
+                [new PopupEffect("A well"), new CreateStackEffect("S143ST0001", "S143LO0001")])],
             new Dictionary<string, EventZone>(StringComparer.OrdinalIgnoreCase) { ["S143LO0001"] = new("S143LO0001", 4, 2, 0) },
-            new Dictionary<int, int>());
+            new Dictionary<int, int>())
+        {
+            // The leader takes the template's first cell, a soldier the next free one.
+            Templates = new Dictionary<string, StackTemplate>(StringComparer.OrdinalIgnoreCase)
+            {
+                ["S143ST0001"] = new("S143ST0001", SmallGame.Computer, "", SmallGame.ComputerLeader, 1, "Guards", 1, "",
+                    [new(SmallGame.ComputerLeader, 1), new(SmallGame.ComputerSoldier, 1)], [-1, -1, 0, -1, 1, -1], false, 0, [], 3),
+            },
+        };
         var s = NewGame.Begin(SmallGame.Scenario() with { Events = events }, SmallGame.Setup(), SmallGame.Catalog(),
             SmallGame.Book(), MapArtData.Empty, new Random(1), 7);
         var stack = CapitalStack(s, SmallGame.HumanCapital);
@@ -66,6 +75,8 @@ public class PlayTests
         s.MoveStack(stack.Id, 4, 2, 0, path.Spend, leg.Fired, leg.Today);
 
         Assert.Equal("S143EV0001", Assert.Single(s.TakeMessages(SmallGame.Human)).EventId);
+        var raised = s.Map.Stacks.Values.Single(x => x.TemplateId == "S143ST0001");
+        Assert.Equal([SmallGame.ComputerLeader, SmallGame.ComputerSoldier], raised.UnitIds.Select(u => s.Map.Units[u].TypeId));
     }
 
     [Fact]

@@ -120,7 +120,7 @@ public sealed partial class GameSession
         Seat(first, 0, !leader.SizeSmall);
         for (var cell = 0; cell < 6 && cell < template.Slots.Count; cell++)
         {
-            if (template.Slots[cell] < 0 || slots[cell] >= 0 || Free(cell)) continue;
+            if (template.Slots[cell] < 0 || slots[cell] >= 0 || !Free(cell)) continue;
             var marker = template.Units[template.Slots[cell]];
             if (!book.Rules.Units.TryGetValue(marker.TypeId, out var type)) continue;
             var small = !type.SizeSmall;
