@@ -86,7 +86,7 @@ public sealed partial class GameSession
         // Only ids of the expected length are parsed. Their hex tail after the prefix and "TB"
         // gives the number, and other ids count as -1. With no tombs the first tail is 0000; with
         // a highest tail of 00ff the next id ends in "TB0100".
-        var used = tombs.Select(t => t.Id.Length == AttackBlindReach && int.TryParse(t.Id[6..], System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out var n) ? n : -1).DefaultIfEmpty(-1).Max();
+        var used = tombs.Select(t => t.Id.Length == 10 && int.TryParse(t.Id[6..], System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out var n) ? n : -1).DefaultIfEmpty(-1).Max();
         // The first tomb's id (or anyId) must be at least four characters long.
         var prefix = tombs.Count > 0 ? tombs[0].Id[..4] : anyId[..4];
         return prefix + "TB" + (used + 1).ToString("x4", System.Globalization.CultureInfo.InvariantCulture);
