@@ -48,7 +48,7 @@ public sealed partial class GameSession
         // six.
         var prone = fighting && (Map.Stacks.ContainsKey(a.Target) ||
             (a.Target.Length >= 6 && a.Target.Substring(4, 2).Equals("FT", StringComparison.OrdinalIgnoreCase)));
-        AiMove(a.Stack, today, sixth, step.Path.ChargeFor(today.Count, cut), fired, cut, path, attack: prone);
+        AiMove(a.Stack, today, sixth, step.Path.ChargeFor(today.Count, cut), fired, cut, step.Path, attack: prone);
         if (fighting && (Map.Stacks.ContainsKey(a.Target) || Map.Sites.Any(f => f.Id.Equals(a.Target, StringComparison.OrdinalIgnoreCase))))
         {
             // arrival lets the battle start even when the walk used up every move. Strike would
