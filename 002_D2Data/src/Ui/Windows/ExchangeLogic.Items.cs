@@ -183,6 +183,7 @@ public sealed partial class ExchangeLogic
         // The drag is cleared before acting so that an early return leaves no stale drag behind.
         _itemDrag = null;
         if (Stack(drag.Side) is not { } stack) return true;
+        if (drag.Bagged && drag.Slot >= BagCells(drag.Side).Count) return true;
         var code = drag.Bagged ? BagCells(drag.Side)[drag.Slot].Top : Equipment.Slots(stack)[drag.Slot];
         var bagSide = BagSide(x, y, ui);
         if (bagSide is not null)
