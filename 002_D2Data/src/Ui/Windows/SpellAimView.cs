@@ -80,7 +80,7 @@ public static class SpellAimView
         {
             int cx = x + dx, cy = y + dy;
             if (!map.Contains(cx, cy) || seen != null && seen[cx, cy] || !Selectable(session, viewer, cx, cy)) continue;
-            marks.Add(new(cx, cy, can(cx, cy) ? "SELECT_NO" : "SELECT_YES"));
+            marks.Add(new(cx, cy, can(cx, cy) ? "SELECT_YES" : "SELECT_NO"));
         }
         return marks;
     }
