@@ -104,8 +104,8 @@ public sealed class SpellCardLogic : IWindowLogic
         foreach (string name in ManaTexts.Concat(ManaImages).Append("TXT_CASTING_COST"))
         { ui.SetHidden(name, _hideCasting); }
         if (_hideCasting) { return; }
-        // A non-negative lord category counts as a magician. Everyone else gets blank numbers.
-        bool magician = C.Session.RequireBook().LordCategory(C.Player.LordId) >= 0;
+        // A lord category of 0 counts as a magician. Everyone else gets blank numbers.
+        bool magician = C.Session.RequireBook().LordCategory(C.Player.LordId) == 0;
         ui.SetText("TXT_CASTING_COST", C.Text(magician ? "X005TA0497" : "X005TA0496"));
         Bank price = spell.CastingCost;
         (string name, long qty)[] texts =
