@@ -49,7 +49,7 @@ public partial class UiScreenView : Node2D
             // Putting the clip at the label's index keeps the label's draw order among its
             // siblings.
             parent.MoveChild(clip, label.GetIndex());
-            label.Reparent(clip);
+            label.Reparent(clip, false);
             _overflow[label] = clip;
         }
         // Runs on both branches: children of the clip are placed relative to it, so the box origin
