@@ -90,7 +90,8 @@ public partial class UiScreenView : Node2D {
         if (card.Overlay is { Length: > 0 } flare && FrameImage(flare, out _) is { } frareImage) {
           slot.Overlay.Texture = Texture(frareImage);
           slot.Overlay.Position = new Vector2(slot.Cell.X + card.ImageAt.X - origin.X, slot.Cell.Y + card.ImageAt.Y - origin.Y);
-          GfxBlending.Apply(slot.Overlay, D2.Data.Ui.UiFrameRef.BlendOf(flare, GameData.Content.Gfx)); }
+          GfxBlending.Apply(slot.Overlay, D2.Data.Ui.UiFrameRef.BlendOf(flare, GameData.Content.Gfx));
+          slot.Overlay.Visible = true; }
         if (card.Image is { Length: > 0 } frame && FrameImage(frame, out _) is { } framed) {
           slot.Image.Texture = Texture(framed); slot.Image.SetMeta(FrameMeta, frame);
           slot.Image.Position = new Vector2(slot.Cell.X + card.ImageAt.X - origin.X, slot.Cell.Y + card.ImageAt.Y - origin.Y);
