@@ -7,7 +7,7 @@ using D2.Rules.Rng;
 
 namespace D2.Tests;
 
-/// <summary>Job 37: the computer's turns inside EndTurn, as the map's end-turn button runs them.</summary>
+/// <summary>The computer's turns inside EndTurn, as the map's end-turn button runs them.</summary>
 public class AiTests
 {
     [Fact]

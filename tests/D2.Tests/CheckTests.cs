@@ -54,7 +54,7 @@ public sealed class StandInGame : IDisposable
     }
 }
 
-/// <summary>Issue 7: the map screen's and the battle screen's self-checks (<c>--check</c>) run
+/// <summary>The map screen's and the battle screen's self-checks (<c>--check</c>) run
 /// through the engine host on the stand-in game, which the program imports at its start.</summary>
 [Collection("GodotHost")]
 public class CheckTests(StandInGame game) : IClassFixture<StandInGame>

@@ -2,7 +2,7 @@ using System.Text.Json;
 
 namespace D2.Tests;
 
-/// <summary>The developer jobs (jobs.md §3 F, 40-44) run through the engine host in this process on
+/// <summary>The developer jobs run through the engine host in this process on
 /// the stand-in game: the port journal, the shot comparison, the bench, a battle replay and the
 /// render and UI self-checks.</summary>
 [Collection("GodotHost")]
@@ -31,7 +31,7 @@ public class DevJobTests(StandInGame game) : IClassFixture<StandInGame>
     static List<JsonElement> Journal(string dir) =>
         [.. File.ReadLines(Directory.GetFiles(dir, "port-*.jsonl").Single()).Select(l => JsonDocument.Parse(l).RootElement)];
 
-    /// <summary>Job 40: D2_PORT_PROBE=1 turns the probe on without a screen; F9 on the menu writes a
+    /// <summary>D2_PORT_PROBE=1 turns the probe on without a screen; F9 on the menu writes a
     /// mark with its picture, and a map run gets the session's header from the watcher.</summary>
     [Fact]
     public void ThePortProbeJournalsTheF9MarkAndTheMapsSession()
@@ -58,7 +58,7 @@ public class DevJobTests(StandInGame game) : IClassFixture<StandInGame>
         Assert.Contains(lines, l => l.GetProperty("ev").GetString() == "attached");
     }
 
-    /// <summary>Job 41: the synthetic reference (--shot self) is cut from the frame at a known shift,
+    /// <summary>The synthetic reference (--shot self) is cut from the frame at a known shift,
     /// which the match finds with every point equal, in the human's fogged view too, whose flat areas
     /// tie many shifts on the coarse grid; a reference that cannot be read fails the run.</summary>
     [Fact]
@@ -75,7 +75,7 @@ public class DevJobTests(StandInGame game) : IClassFixture<StandInGame>
         Assert.Contains("ShotCompare: FileNotFoundException", output);
     }
 
-    /// <summary>Job 42: the bench needs the corpus; a corpus folder whose turn-48 save is the stand-in
+    /// <summary>The bench needs the corpus; a corpus folder whose turn-48 save is the stand-in
     /// scenario and whose sample battle is the recorded one below runs the map, AI, battle and screen
     /// cases it names, each with its summary line.</summary>
     [Fact]
@@ -115,7 +115,7 @@ public class DevJobTests(StandInGame game) : IClassFixture<StandInGame>
         ]);
     }
 
-    /// <summary>Job 43: the recorded battle is loaded onto the stand-in's rules and replayed turn by turn.</summary>
+    /// <summary>The recorded battle is loaded onto the stand-in's rules and replayed turn by turn.</summary>
     [Fact]
     public void ARecordedBattleIsReplayedTurnByTurn()
     {
@@ -128,7 +128,7 @@ public class DevJobTests(StandInGame game) : IClassFixture<StandInGame>
         Assert.Contains("2: S143UN0001 miss", output);
     }
 
-    /// <summary>Job 44: the render and UI self-checks each print their summary and pass on the
+    /// <summary>The render and UI self-checks each print their summary and pass on the
     /// stand-in game (StageHost runs a scene inside the game's window; --stage-shot saves the window).</summary>
     [Theory]
     [InlineData("AnimTest", "frames: 1")]

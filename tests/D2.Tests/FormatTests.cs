@@ -4,7 +4,7 @@ using Kaitai;
 
 namespace D2.Tests;
 
-/// <summary>Issue 3: the game's dBase tables and their JSON copies, and a Kaitai record read.</summary>
+/// <summary>The game's dBase tables and their JSON copies, and a Kaitai record read.</summary>
 public class FormatTests
 {
     /// <summary>A dBase III file: fields (name, type, width, decimals), then records of raw

@@ -10,7 +10,7 @@ using D2.Rules.Units;
 
 namespace D2.Tests;
 
-/// <summary>Jobs 25–39 of the map: spells, items, research, rods, diplomacy, offers, thieves, AI battles,
+/// <summary>The map's later jobs: spells, items, research, rods, diplomacy, offers, thieves, AI battles,
 /// leader upgrades, quest log, events and the end of a scenario — through the window logic classes and
 /// GameSession calls in the order the map screen makes them.</summary>
 public class GameJobTests
@@ -169,7 +169,7 @@ public class GameJobTests
         "BTN_TRADE_SPELL", "BTN_CLOSE",
     ];
 
-    // ---------------------------------------------------------------- 25: cast a spell on the map
+    // ---------------------------------------------------------------- cast a spell on the map
 
     [Fact]
     public void ASpellFromTheBookIsAimedAtAnEnemyStackPaidAndRefusedASecondTimeThatDay()
@@ -204,7 +204,7 @@ public class GameJobTests
         Assert.Equal("уже брошено сегодня", s.SpellRefusal(SmallGame.Human, Fireball, 4, 4, true));
     }
 
-    // ---------------------------------------------------------------- 26: wands, scrolls and orbs
+    // ---------------------------------------------------------------- wands, scrolls and orbs
 
     [Fact]
     public void AScrollOfTheLeaderIsReadAtAnEnemyStackAndGoesFromTheBag()
@@ -242,7 +242,7 @@ public class GameJobTests
         Assert.Equal("предмета нет в отряде", s.ItemCastRefusal(leaderStack, scroll, 4, 4));
     }
 
-    // ---------------------------------------------------------------- 27: research spells
+    // ---------------------------------------------------------------- research spells
 
     [Fact]
     public void AResearchNeedsAMagicBuildingAndOnceConfirmedTeachesTheSpellForItsPrice()
@@ -276,7 +276,7 @@ public class GameJobTests
         Assert.True(CastSpellLogic.AnyKnown(view));
     }
 
-    // ---------------------------------------------------------------- 28: rods
+    // ---------------------------------------------------------------- rods
 
     [Fact]
     public void ARodPlanterPlantsARodBesideHimAndBreaksAnEnemyRod()
@@ -315,7 +315,7 @@ public class GameJobTests
         Assert.DoesNotContain("S143RD0009", s.Map.Plan.GetValueOrDefault((4, 3)) ?? []);
     }
 
-    // ---------------------------------------------------------------- 29: diplomacy
+    // ---------------------------------------------------------------- diplomacy
 
     [Fact]
     public void TheDiplomacyPanelRefusesAllianceAtWarAndAtPeaceGivesGoldMakesAndBreaksAnAlliance()
@@ -369,7 +369,7 @@ public class GameJobTests
         Assert.False(model.Allies(model.Players[0], model.SelectedPlayer));
     }
 
-    // ---------------------------------------------------------------- 30: answer AI offers
+    // ---------------------------------------------------------------- answer AI offers
 
     [Fact]
     public void OffersOfTheComputerOpenOneBoxEachAndTheAnswersMakeTheAllianceAndShareTheMap()
@@ -405,7 +405,7 @@ public class GameJobTests
         Assert.IsType<UiTell>(Requests(again)[1]);
     }
 
-    // ---------------------------------------------------------------- 31: thief actions
+    // ---------------------------------------------------------------- thief actions
 
     [Fact]
     public void AThiefBesideAnEnemyStackGetsItsActionsAndASpyingEndsInTheResultWindow()
@@ -438,7 +438,7 @@ public class GameJobTests
         Assert.Empty(Requests(logic));
     }
 
-    // ---------------------------------------------------------------- 33: AI battles
+    // ---------------------------------------------------------------- AI battles
 
     /// <summary>The map view's watcher of a computer turn: a battle the human defends is played on the
     /// battle screen's own session, automatic, to its end.</summary>
@@ -487,7 +487,7 @@ public class GameJobTests
         Assert.True(outcome.AttackerWon);
     }
 
-    // ---------------------------------------------------------------- 34: leader upgrade
+    // ---------------------------------------------------------------- leader upgrade
 
     [Fact]
     public void ALeaderWithAPendingUpgradeIsQueuedAndTheChosenSkillRaisesHisHitPoints()
@@ -519,7 +519,7 @@ public class GameJobTests
         Assert.NotEqual(SkillRefusal.None, s.ChooseSkill(stack, Toughness));
     }
 
-    // ---------------------------------------------------------------- 35, 36, 39: events, quest log, end
+    // ---------------------------------------------------------------- events, quest log, end
 
     /// <summary>The small game with two events: a stack of the human on the tower's cell (4,2) shows a
     /// popup and sets the objective, once; on the field's cell (5,5) the human wins.</summary>

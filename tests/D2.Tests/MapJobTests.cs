@@ -7,7 +7,7 @@ using D2.Rules.Map;
 
 namespace D2.Tests;
 
-/// <summary>Jobs 14-24 (the strategic map): the windows the map screen opens, driven through the same
+/// <summary>The strategic map: the windows the map screen opens, driven through the same
 /// 002 logic classes and session calls, on the small game with a village, four sites, two items, a spell
 /// and a temple added, and on the stand-in game's screens.</summary>
 public class MapJobTests(StandInGame game) : IClassFixture<StandInGame>

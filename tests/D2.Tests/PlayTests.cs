@@ -4,7 +4,7 @@ using D2.Rules.Map;
 
 namespace D2.Tests;
 
-/// <summary>Issue 4: a game begun, a stack moved, a turn ended, a game saved and read back.</summary>
+/// <summary>A game begun, a stack moved, a turn ended, a game saved and read back.</summary>
 public class PlayTests
 {
     static MapStack CapitalStack(GameSession s, string capital) =>

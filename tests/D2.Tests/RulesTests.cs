@@ -4,7 +4,7 @@ using D2.Rules.Rng;
 
 namespace D2.Tests;
 
-/// <summary>Issue 2: rules of 001 the jobs rest on — a battle attack, a path, a fort.</summary>
+/// <summary>Rules of 001 the jobs rest on — a battle attack, a path, a fort.</summary>
 public class RulesTests
 {
     static BattleUnit Unit(string id, bool attacker, int slot, int armor, int hp) => new()

@@ -2,7 +2,7 @@ using D2.Data.Import;
 
 namespace D2.Tests;
 
-/// <summary>Issue 8: the program's start as the engine host runs it — the import of the stand-in
+/// <summary>The program's start as the engine host runs it — the import of the stand-in
 /// game into an empty user folder, then the main menu; and the refusal of a folder that is not a game.</summary>
 [Collection("GodotHost")]
 public class StartTests(StandInGame game) : IClassFixture<StandInGame>

@@ -6,7 +6,7 @@ using D2.Data.Ui.Windows;
 
 namespace D2.Tests;
 
-/// <summary>Issue 5: screens driven through UiScreenState and UiNavigator as the menu drives them,
+/// <summary>Screens driven through UiScreenState and UiNavigator as the menu drives them,
 /// and the hire window's rules.</summary>
 public class UiTests
 {
