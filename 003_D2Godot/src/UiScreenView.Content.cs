@@ -200,7 +200,7 @@ public partial class UiScreenView : Node2D
             clip = new Control
             {
                 Name = id + "_clip",
-                Position = _boxes.TryGetValue(label, out var blot) ? blot.Position
+                Position = _boxes.TryGetValue(label, out var box) ? box.Position
                     : label.Position,
                 Size = _boxes.TryGetValue(label, out var original)
                     ? original.Size : label.Size,

@@ -60,8 +60,8 @@ public partial class UiScreenView : Node2D
 
     string TipText()
     {
-        return _tip.Text != null && _strings.TryGetValue(_tip.Text, out var key)
-            ? UiTextStyle.Parse(key).Text
+        return _tip.Text != null && _strings.TryGetValue(_tip.Text, out var markup)
+            ? UiTextStyle.Parse(markup).Text
             : _tip.Text ?? "";
     }
 

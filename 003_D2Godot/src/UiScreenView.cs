@@ -87,8 +87,8 @@ public partial class UiScreenView : Node2D {
         // Everything is hidden first, so slots past the end of the card list stay blank.
         slot.Image.Visible = slot.Text.Visible = slot.Overlay.Visible = false;
         if (card == null) continue;
-        if (card.Overlay is { Length: > 0 } flare && FrameImage(flare, out _) is { } frareImage) {
-          slot.Overlay.Texture = Texture(frareImage);
+        if (card.Overlay is { Length: > 0 } flare && FrameImage(flare, out _) is { } flareImage) {
+          slot.Overlay.Texture = Texture(flareImage);
           slot.Overlay.Position = new Vector2(slot.Cell.X + card.ImageAt.X - origin.X, slot.Cell.Y + card.ImageAt.Y - origin.Y);
           GfxBlending.Apply(slot.Overlay, D2.Data.Ui.UiFrameRef.BlendOf(flare, GameData.Content.Gfx));
           slot.Overlay.Visible = true; }
