@@ -314,7 +314,7 @@ public partial class UiScreenView : Node2D
     // остальное — по Special
     static int? VirtualKey(Key key) => (long)key switch
     {
-        >= 65 and <= 90 or >= 48 and <= 57 => (int)(long)key,
+        >= 65 and <= 90 or >= 48 and <= 57 => (int)key,
         >= (long)Key.F1 and <= (long)Key.F12 => 112 + (int)((long)key - (long)Key.F1),
         _ => Special.FirstOrDefault(p => p.Key == key) is var (_, code) && code > 0 ? code : null
     };
