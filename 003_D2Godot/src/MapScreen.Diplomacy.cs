@@ -16,13 +16,12 @@ public partial class MapScreen : Node
 {
     private void ShowWindowCursor(UiScreenView window)
     {
-        UiCursor? owered = UiCursor.Of(GameData.Content.Screens.FirstOrDefault(s => s.Id == window.Hosted));
+        UiCursor? screenCursor = UiCursor.Of(GameData.Content.Screens.FirstOrDefault(s => s.Id == window.Hosted));
         // The cursor is changed only when the window's screen yields one; otherwise the current
         // cursor stays.
-        if (owered.HasValue)
+        if (screenCursor.HasValue)
         {
-            UiCursor cursor = owered.GetValueOrDefault();
-            Cursor.ShowUi(cursor);
+            Cursor.ShowUi(screenCursor.Value);
         }
     }
 
@@ -515,7 +514,7 @@ public partial class MapScreen : Node
                     }
                     return;
                 }
-                // Falls through to the generic message text.
+                // Never reached: the kind check above always holds in this case.
                 break;
         }
 
@@ -556,10 +555,10 @@ public partial class MapScreen : Node
         hero = default;
         if (!NewGame || _leaving || Windows is null || session.Map.Turn != 1)
             return false;
-        CampaignRun? oldChapter = session.State.Info.Campaign;
+        CampaignRun? campaign = session.State.Info.Campaign;
 
         // A campaign past chapter 0 does not ask; chapter 0 or no campaign still does.
-        if (oldChapter is { Chapter: > 0 })
+        if (campaign is { Chapter: > 0 })
             return false;
         if (_map.Viewer is string whoseTurn
             && session.State.Info.Humans.Contains(whoseTurn, StringComparer.OrdinalIgnoreCase)
