@@ -103,19 +103,19 @@ public partial class MapScreen : Node
             var turn = (session.ActiveHuman, session.Map.Turn);
             // The handover popup appears once per (human, turn). Players missing from the map get
             // none.
-            if (turn != _turnShown && session.Map.Players.TryGetValue(session.ActiveHuman, out var ended))
+            if (turn != _turnShown && session.Map.Players.TryGetValue(session.ActiveHuman, out var human))
             {
                 _turnShown = turn;
-                _overlayQueue.Enqueue(("DLG_HOTSEAT_POPUP", new HotseatTurnLogic(ended, GameData.Catalog, Text), "BTN_OK"));
-                GD.Print($"hotseat turn human={ended.Id} day={session.Map.Turn}");
+                _overlayQueue.Enqueue(("DLG_HOTSEAT_POPUP", new HotseatTurnLogic(human, GameData.Catalog, Text), "BTN_OK"));
+                GD.Print($"hotseat turn human={human.Id} day={session.Map.Turn}");
                 // Queued after the handover popup, so the captured-capital question follows it.
-                if (ended.CapturedBy.Length > 0)
-                    AskCaptured(ended.Id);
-                if (!string.Equals(_map.Viewer, ended.Id, StringComparison.OrdinalIgnoreCase))
+                if (human.CapturedBy.Length > 0)
+                    AskCaptured(human.Id);
+                if (!string.Equals(_map.Viewer, human.Id, StringComparison.OrdinalIgnoreCase))
                 {
                     // The map switches to the human whose turn begins, and the minimap must follow
                     // the new viewer.
-                    _map.ChangeViewer(ended.Id);
+                    _map.ChangeViewer(human.Id);
                     RebuildMiniMap();
                 }
             }
@@ -137,9 +137,9 @@ public partial class MapScreen : Node
 
         // Event popups are held back while an upgrade, handover, turn notice, leader-name window
         // or thief result is pending, so those always come first.
-        if (_map.Viewer is { } diplayer
+        if (_map.Viewer is { } viewer
             && !_map.AiRunning && !UpgradesPending && !GivenPending && !BeginTurnPending && !LeaderNamePending && !ThiefResultOpen)
-            foreach (var msg in session.TakeMessages(diplayer))
+            foreach (var msg in session.TakeMessages(viewer))
             {
                 _overlayQueue.Enqueue(
                     ("DLG_EVENT_POPUP",
