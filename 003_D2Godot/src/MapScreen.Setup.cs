@@ -174,11 +174,11 @@ public partial class MapScreen : Node
 			.Select(e => _card.State.Frame(e.Id)).OfType<string>()
 			.Select(f => (Frame: f, Key: UiFrameRef.Layers(f))).Where(p => p.Key is not null).ToList();
 		// This counts every element that has a frame, not only the framed pictures.
-		var frame = _card.State.Screen.Elements.Count(e => _card.State.Frame(e.Id) is not null);
+		var framedElements = _card.State.Screen.Elements.Count(e => _card.State.Frame(e.Id) is not null);
 		var frames = pictures.Count == 0 ? "-" : string.Join(",",
 			pictures.GroupBy(p => p.Key!.Value.Item1).Select(g => $"{g.Key}×{g.Count()}"));
 		return $"карточка={_card.Hosted} текст={(front.Length > 60 ? front[..60] : front)} лидер={leader} нет_кадров={missing} "
-			+ $"портреты={frame} в_рамке={pictures.Count} рамки={frames}";
+			+ $"портреты={framedElements} в_рамке={pictures.Count} рамки={frames}";
 	}
 
 	/// <summary>Предложение своего игрока другому человеку за тем же компьютером — по одному окну за раз.</summary>
@@ -217,13 +217,13 @@ public partial class MapScreen : Node
 		return new TradeOfferLogic(context, trade, raceNames, TradeThingName(trade.IsItem),
 			yes =>
 			{
-				var stale = _map.Session.AnswerTradeOffer(trade.From, trade.To, yes);
+				var refusal = _map.Session.AnswerTradeOffer(trade.From, trade.To, yes);
 				// When acceptance returns a non-null result, the deal did not happen, and the
 				// offer is then answered with a refusal so it leaves the session.
-				if (stale is not null && yes)
+				if (refusal is not null && yes)
 					// согласие не состоялось — предложение снимается отказом
 					_map.Session.AnswerTradeOffer(trade.From, trade.To, false);
-				var done = yes && stale is null;
+				var done = yes && refusal is null;
 				context.Announce(done ? TurnSightKind.Traded : TurnSightKind.TradeRefused, trade.ThingId);
 				var addressee = _map.Map.Players.TryGetValue(trade.To, out var p) ? p.Name : trade.To;
 				GD.Print($"courier trade {trade.From}→{trade.To} принято={(done ? 1 : 0)}");
@@ -332,8 +332,7 @@ public partial class MapScreen : Node
 			Place();
 			GetViewport().SizeChanged += Place;
 			_placed = true;
-			var show = Callable.From(ShowOffers);
-			show.CallDeferred();
+			Callable.From(ShowOffers).CallDeferred();
 			if (args.Contains("--check"))
 			{
 				UiScreenView.ManualTime = true;
@@ -437,11 +436,11 @@ public partial class MapScreen : Node
 	/// <summary>Вариант фона боя броском из Crt; следующий бросок тоже расходуется.</summary>
 	private static int BackgroundDraw(GameSession session, BattleState state)
 	{
-		var scene = GameData.Content.Gfx;
+		var gfx = GameData.Content.Gfx;
 		var place = MapBattle.PlaceOf(session.Map, state.DefenderGroup);
 		// The variant is the roll modulo the variant count for this place: a roll of 7 with 3
 		// variants gives variant 1.
-		var variant = session.Crt.Next() % BattleScene.BackgroundVariants(scene, place);
+		var variant = session.Crt.Next() % BattleScene.BackgroundVariants(gfx, place);
 		// The second draw is thrown away but still advances the Crt sequence, so every later roll
 		// depends on it; removing it shifts all following results.
 		session.Crt.Next();
