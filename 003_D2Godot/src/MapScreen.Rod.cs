@@ -27,7 +27,7 @@ public partial class MapScreen : Node
         {
             return;
         }
-        var game = view.Hosted == "DLG_END_WIN_LOSE_";
+        var gameOver = view.Hosted == "DLG_END_WIN_LOSE_";
         // Clearing _overlay right away is what lets the loops in DismissPopups and
         // DismissBeginTurn move on. If it stayed set, they would see the same view again.
         _overlay = null;
@@ -43,11 +43,11 @@ public partial class MapScreen : Node
         }
         // On the game-end dialog, a won chapter that is not the last opens the carry-over dialog
         // instead of leaving to the menu.
-        if (game && CarryToNextChapter())
+        if (gameOver && CarryToNextChapter())
         {
             return;
         }
-        if (game)
+        if (gameOver)
         {
             GD.Print("game over closed → menu");
             _leaving = true;
@@ -92,11 +92,11 @@ public partial class MapScreen : Node
         // Carry-over needs LastChapter to be exactly false and Won to be exactly true. A map
         // without a campaign gives null and falls through to the menu. A missing viewer is checked
         // as "".
-        if (Session is not null && session.State.Info.Campaign?.LastChapter == false && session.Won(_map.Viewer ?? "") == true && Windows is { } next)
+        if (Session is not null && session.State.Info.Campaign?.LastChapter == false && session.Won(_map.Viewer ?? "") == true && Windows is { } context)
         {
             GD.Print("chapter won → carry over");
             OpenWindow("DLG_CARRY_ITEM_LEADER",
-                new CarryOverLogic(next, carry => Callable.From(() =>
+                new CarryOverLogic(context, carry => Callable.From(() =>
                 {
                     // _leaving makes the callback request the next chapter at most once, and never
                     // after a quit has begun.

@@ -132,8 +132,7 @@ public partial class MapScreen : Node
 	{
 		// Without a recorded ending the battle was never shown in a window, so its notes play on
 		// the map and the AI turn resumes at once.
-		var done = _aiBattleEnding;
-		if (done is not { } ending) { _map.PlayBattleNotes(state, heard); resume(); return; }
+		if (_aiBattleEnding is not { } ending) { _map.PlayBattleNotes(state, heard); resume(); return; }
 		var (battle, end) = ending;
 		_aiBattleEnding = null;
 		GD.Print($"aibattle ending сообщений={state.Notes.Count - heard}");
@@ -399,9 +398,9 @@ public partial class MapScreen : Node
 		_capitalView.Clicked += () => { ShowBuildingPanel(null); OpenWindow("DLG_BUILD_STRUCTURE", CapitalWindow("DLG_BUILD_STRUCTURE", capital)); };
 		_capitalView.RightClicked += (building) =>
 		{
-			if (Windows is not { } pop) return;
+			if (Windows is not { } context) return;
 			ShowBuildingPanel(null);
-			OpenWindow("DLG_R_C_BUILDING", new BuildingCardLogic(pop, building, _buildingTexts ??= BuildLogic.LoadTexts(GameData.RulesDir)));
+			OpenWindow("DLG_R_C_BUILDING", new BuildingCardLogic(context, building, _buildingTexts ??= BuildLogic.LoadTexts(GameData.RulesDir)));
 		};
 		AddChild(_capitalView);
 		MoveChild(_capitalView, _mapBox.GetIndex() + 1);   // над картой и под палитрой
