@@ -16,21 +16,21 @@ public partial class BattleScreen : Node
     double Act(BattleUnit actor, IReadOnlyList<TurnRecord> action, double start,
                Action numbers, bool leading = false, List<DrainHeal>? healed = null)
     {
-        var klass = ClassOf(actor, action[0]);
+        var attackClass = ClassOf(actor, action[0]);
         var first = action[0].Attack != 2;
         var blow = first || leading;
         // Doppelganger and self-transform get no attack swing; their effect plays on the actor
         // instead.
-        var baseAlive = blow && klass is not (AttackClass.Doppelganger or AttackClass.TransformSelf);
-        int attackLength = baseAlive
+        var swings = blow && attackClass is not (AttackClass.Doppelganger or AttackClass.TransformSelf);
+        int attackLength = swings
             ? _field.Length(_scene.UnitSprites(actor, BattleAction.Hit, actor.Type.SizeSmall, false)) : 0;
         var sound = GameSound.Units.Of(actor.Type.GlobalId);
         // Without a positive hit frame, the sound lands mid-swing: a 20-frame attack puts it 10
         // frames after start.
         int hit = sound is { HitFrame: > 0 } ? sound.HitFrame : attackLength / 2;
-        double baseSound = start + (baseAlive ? hit * AnimFrameMs : 0);
+        double baseSound = start + (swings ? hit * AnimFrameMs : 0);
         double end = start + attackLength * AnimFrameMs;
-        if (baseAlive) Later(start, () => _field.Show(actor, BattleAction.Hit));
+        if (swings) Later(start, () => _field.Show(actor, BattleAction.Hit));
         // The conditional binds first, so a follow-up that is not leading always slashes at start;
         // otherwise it slashes at the sound's attack frame, or 0 when there is no sound.
         double slash = start + (blow ? sound?.AttackFrame ?? 0 : 0) * AnimFrameMs;
@@ -59,7 +59,7 @@ public partial class BattleScreen : Node
         }
         // Heal records are matched to the actor by id, ignoring case.
         bool Own(DrainHeal h) => h.Unit.Equals(actor.Id, StringComparison.OrdinalIgnoreCase);
-        if (klass is AttackClass.Drain or AttackClass.DrainOverflow && healed is { Count: > 0 })
+        if (attackClass is AttackClass.Drain or AttackClass.DrainOverflow && healed is { Count: > 0 })
         {
             end = Math.Max(end, DrainTouches(actor, healed.Where(Own), cueAt, start));
             // Drain heals for this actor are removed from the shared list, so a later call never
@@ -78,12 +78,12 @@ public partial class BattleScreen : Node
         // effect are skipped.
         foreach (var target in healed.Select(h => h.Target).Distinct(StringComparer.OrdinalIgnoreCase))
         {
-            var victim = _session.State.Unit(target);
-            if (victim is not { OnField: true }) continue;
-            var touch = _scene.ClassEffect(AttackClass.Heal, victim);
+            var healedUnit = _session.State.Unit(target);
+            if (healedUnit is not { OnField: true }) continue;
+            var touch = _scene.ClassEffect(AttackClass.Heal, healedUnit);
             if (touch == null) continue;
             end = Math.Max(end, touchAt + _field.Length([touch]) * AnimFrameMs);
-            if (!Instant) GD.Print(FormattableString.Invariant($"battle drain {actor.Id} → {victim.Id} на_нём={touch.Name} @{touchAt - start:0}"));
+            if (!Instant) GD.Print(FormattableString.Invariant($"battle drain {actor.Id} → {healedUnit.Id} на_нём={touch.Name} @{touchAt - start:0}"));
             Later(touchAt, () => _field.PlayOnce(touch, "HEAL", actor));
             DrainShown++;
         }
@@ -99,7 +99,7 @@ public partial class BattleScreen : Node
                  double touchAt, bool main, double start, string caster,
                  BattleItemUse? item = null)
     {
-        var klass = item == null ? ClassOf(actor, hits[0]) : item.Shown?.Class;
+        var attackClass = item == null ? ClassOf(actor, hits[0]) : item.Shown?.Class;
         // An empty hit list also counts as immune, because All is true on no elements.
         bool immune = hits.All(r => r.Miss) || item is { Immune: true };
         // A kill needs the target already dead and at least one landed hit that brought hp to 0 or
@@ -107,22 +107,22 @@ public partial class BattleScreen : Node
         bool killed = !target.Alive && hits.Any(r => !r.Miss && r.TargetHpAfter <= 0);
         var touch = immune ? null
             : item != null ? (string.IsNullOrEmpty(item.Item.UnitId) ? null : _scene.Effect(item.Item.UnitId, target))
-            : _scene.Touch(actor.Type.GlobalId, klass, main, target);
+            : _scene.Touch(actor.Type.GlobalId, attackClass, main, target);
         // The reaction starts one frame after the touch, or at the touch time when there is no
         // touch.
         double react = touchAt + (touch == null ? 0 : AnimFrameMs);
         // Hurt shows only when enabled, the hit landed, the class strikes, the target is on the
         // other side from the actor, and a damage-over-time class also killed the target.
-        bool hurt = HurtShown && !immune && klass is { } struck && Strikes(struck)
+        bool hurt = HurtShown && !immune && attackClass is { } struck && Strikes(struck)
             && (killed || !IsDot(struck)) && target.Attacker != actor.Attacker;
         int hurtLength = hurt ? _field.Length(_scene.UnitSprites(target, BattleAction.Hurt, target.Type.SizeSmall, false)) : 0;
         var death = killed ? _scene.Death(target) : null;
         double afterHurt = react + hurtLength * AnimFrameMs;
         // Transform classes play their effect on the actor, not the target.
-        var holder = klass is AttackClass.Doppelganger or AttackClass.TransformSelf ? actor : target;
-        var effect = !immune && klass is { } shown && ReactionEffect(shown) is { } effectName
+        var holder = attackClass is AttackClass.Doppelganger or AttackClass.TransformSelf ? actor : target;
+        var effect = !immune && attackClass is { } shown && ReactionEffect(shown) is { } effectName
             ? _scene.UnitEffect(effectName, holder, 6) : null;
-        bool summon = klass == AttackClass.Summon && holder != actor;
+        bool summon = attackClass == AttackClass.Summon && holder != actor;
         // A summon with no reaction effect still holds for the touch length as a pause.
         int pause = summon && touch != null ? _field.Length([touch]) : 0;
         int effectLength = effect == null ? pause : _field.Length([effect]);
@@ -132,8 +132,8 @@ public partial class BattleScreen : Node
         double end = Math.Max(touchAt + (touch == null ? 0 : _field.Length([touch])) * AnimFrameMs,
                               Math.Max(afterHurt + (death == null ? 0 : _field.Length([death])) * AnimFrameMs,
                                        react + effectLength * AnimFrameMs));
-        if (_checks) TouchLog.Add($"{actor.Id}:{klass?.ToString() ?? "-"}:{(main ? 1 : 2)}:{touch?.Name ?? "-"}");
-        if (!Instant) GD.Print(FormattableString.Invariant($"battle show {actor.Id} → {target.Id} класс={klass?.ToString() ?? "-"} удар@{touchAt - start:0} ")
+        if (_checks) TouchLog.Add($"{actor.Id}:{attackClass?.ToString() ?? "-"}:{(main ? 1 : 2)}:{touch?.Name ?? "-"}");
+        if (!Instant) GD.Print(FormattableString.Invariant($"battle show {actor.Id} → {target.Id} класс={attackClass?.ToString() ?? "-"} удар@{touchAt - start:0} ")
             + FormattableString.Invariant($"у_бьющего={caster} на_цели={touch?.Name ?? "-"} реакция@{react - start:0} цель={(hurt ? "HHIT" : "-")} ")
             + FormattableString.Invariant($"эффект={effect?.Name ?? (pause > 0 ? $"пауза{pause}" : "-")} смерть={death?.Name ?? "-"} до={end - start:0}"));
         if (touch != null)
@@ -145,7 +145,7 @@ public partial class BattleScreen : Node
             else if (pause > 0) PortProbe.Av?.BattleAnim(holder.Id, holder.Type.GlobalId, "EFFECT", pause);
         });
         // Integer division: a 7-frame effect returns the holder to idle after 3 frames.
-        if (effect != null || klass == AttackClass.Revive || summon)
+        if (effect != null || attackClass == AttackClass.Revive || summon)
             Later(react + effectLength / 2 * AnimFrameMs, () =>
                 _field.Show(holder, BattleAction.Idle));
         if (killed)
