@@ -41,7 +41,7 @@ public partial class BattleScreen : Node
     public List<string> TouchLog { get; } = [];
     private Vector2 _pointer = new(-1, -1);
     public List<string> SummonShows { get; } = [];
-    private readonly List<(double Due, long Order, int Delay, Action Act)> _later = new();
+    private readonly List<(double Due, long Order, int Run, Action Act)> _later = new();
     private readonly Random _soundRandom = new();
     private readonly List<int> _dotsBeforeAction = new();
     private readonly Dictionary<int, double> _actionEnds = new();

@@ -146,8 +146,7 @@ public partial class BattleScreen : Node
       length = Animate(records, numbers);
     else
     {
-      IReadOnlyList<BattleItemUse> uses = _session.ItemUses;
-      length = ItemStep(uses[uses.Count - 1], Pending(0));
+      length = ItemStep(_session.ItemUses[^1], Pending(0));
     }
 
     Timing(records.Count > 0 ? records[0].Unit : "-", fieldMs, Now - begun, length, late);
@@ -232,7 +231,7 @@ public partial class BattleScreen : Node
         continue;
       // A later due time loses, and an equal due time loses unless it was queued earlier, so the
       // result is the earliest and, among equals, the first queued.
-      if (first is { } best && (at > _later[best].Item1 || at == _later[best].Item1 && order >= _later[best].Item2))
+      if (first is { } best && (at > _later[best].Due || at == _later[best].Due && order >= _later[best].Order))
         continue;
       first = i;
     }
@@ -368,7 +367,7 @@ public partial class BattleScreen : Node
       Func<string, double?> deathAfter = itemStep ? target =>
       {
         double? delay = DeathAfter(target);
-        return delay is { } works ? works + AnimFrameMs / 1000 : null;
+        return delay is { } seconds ? seconds + AnimFrameMs / 1000 : null;
       } : DeathAfter;
       Queue(action[0].Unit, BattleSoundPlan.Of(action, _session.State.Unit, GameSound.Units, _soundRandom.Next,
         actorType: actorType, casterEffect: casterEffect, itemStep: itemStep, deathAfter: deathAfter));
@@ -555,11 +554,11 @@ public partial class BattleScreen : Node
       else
       {
         int actions = _session.State.Actions.Count;
-        bool wasOn = _panel.State.IsEnabled(command);
+        bool enabled = _panel.State.IsEnabled(command);
         _panel.Step("click " + command, out _);
         // A click counts as refused when the button was off, or when it added no action and left
         // the same unit to move.
-        if (!wasOn || _session.State.Actions.Count == actions && _session.Current == unit)
+        if (!enabled || _session.State.Actions.Count == actions && _session.Current == unit)
           refused++;
         else
           clicks++;
