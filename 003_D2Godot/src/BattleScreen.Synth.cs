@@ -137,7 +137,7 @@ public partial class BattleScreen : Node
     {
         if (!await until(c => c.Attack.Class == AttackClass.Drain)
             || _session!.Current is not { } vampire
-            || _session.Targets().FirstOrDefault(t => t.Attacker != vampire.Attacker) is not { } ally)
+            || _session.Targets().FirstOrDefault(t => t.Attacker != vampire.Attacker) is not { } enemy)
         {
             GD.Print("battle synth A2 drain нет_хода");
             return;
@@ -149,7 +149,7 @@ public partial class BattleScreen : Node
         var shown = DrainShown;
         // Drain heals already in the log are skipped, so only this attack's heals are summed.
         var from = _session.State.DrainHeals.Count;
-        TryTarget(ally);
+        TryTarget(enemy);
         while (_playing)
         {
             await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
@@ -370,10 +370,10 @@ public partial class BattleScreen : Node
                         level = book.Rules.Units.TryGetValue(code, out var u) ? u.Level : 1;
                     }
                     // Ids run CHECK00, CHECK01 and so on in two-digit hex.
-                    var son = new D2.Rules.Map.MapUnit { Id = $"CHECK{number++:X2}", TypeId = code, Level = level, Hp = 10000 };
+                    var unit = new D2.Rules.Map.MapUnit { Id = $"CHECK{number++:X2}", TypeId = code, Level = level, Hp = 10000 };
                     // A spec without ':' and a cell fails here, and so does a cell that is not an
                     // integer.
-                    battle.Units.Add(MapBattle.Unit(son, int.Parse(main[1], System.Globalization.CultureInfo.InvariantCulture), book.Rules, true));
+                    battle.Units.Add(MapBattle.Unit(unit, int.Parse(main[1], System.Globalization.CultureInfo.InvariantCulture), book.Rules, true));
                 }
             }
             return battle;
