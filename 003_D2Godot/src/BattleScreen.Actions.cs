@@ -127,7 +127,7 @@ public partial class BattleScreen
     private bool TargetsAll()
     {
         var unit = _session.Current;
-        return unit != null && unit.Attack.Reach == 1;
+        return unit != null && unit.Attack.Reach == AttackType.ReachAll;
     }
 
     private string ItemMarkKind(int index)

@@ -87,7 +87,7 @@ public partial class BattleScreen : Node
             left.Dots.Add(new DotEffect { Class = AttackClass.Poison, Damage = 1, AppliedRound = _session.Round, Long = false });
             Refresh();
             for (var i = 0; i < 3; i++) await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
-            GD.Print($"battle panel marks значков={_field.PanelIcons} подкраска={BattlePanel.Tint(left).Item1}");
+            GD.Print($"battle panel marks значков={_field.PanelIcons} подкраска={BattlePanel.Tint(left).Whole}");
             // Every living unit on both sides is marked, so the field mark count covers both
             // groups.
             _field.Marked = [.. _session.State.Units.Where(u => u.OnField && u.Alive)];
@@ -131,9 +131,9 @@ public partial class BattleScreen : Node
         {
             await CheckResolve();
         }
-        if (MapSource.Arg(args, "--synth") is { } pair)
+        if (MapSource.Arg(args, "--synth") is { } zone)
         {
-            await CheckSynth(pair);
+            await CheckSynth(zone);
         }
         if (shot is not null && !after)
         {
@@ -151,11 +151,11 @@ public partial class BattleScreen : Node
         }
         GD.Print($"battle panel end полосы={string.Join(",", _field.MeterLines)} значков={_field.PanelIcons} надписи={string.Join(",", _field.NoteLines).Replace(' ', '_')}");
         // Bytes per megabyte (1024 × 1024), so 52428800 bytes prints as 50.0.
-        const double VramMb = 1048576.0;
+        const double BytesPerMb = 1048576.0;
         // Invariant formatting keeps the decimal point as "." under any culture.
         GD.Print(FormattableString.Invariant($"battle playback шагов={StepsShown} действий={_field.ActionsStarted} повторов={_field.ActionRepeats} ") +
                  FormattableString.Invariant($"синхронно_макс={SyncMsMax:0} портреты={string.Join(",", _field.PanelUnits)} {CorpseLine()} ") +
-                 FormattableString.Invariant($"костей_на_поле={_field.CorpsesShown} черепов={_field.DeadMasks} видеопамять_мб={GfxTextures.Bytes / VramMb:0.0}"));
+                 FormattableString.Invariant($"костей_на_поле={_field.CorpsesShown} черепов={_field.DeadMasks} видеопамять_мб={GfxTextures.Bytes / BytesPerMb:0.0}"));
         GD.Print($"battle units={units} sprites={sprites} missing={_scene.Missing.Count} round={_session.Round} " +
                  $"turns={_session.Log.Count} card={(CardShown ? 1 : 0)} winner={_session.Winner ?? "-"} " +
                  $"фильтр={(int)_field.TextureFilter} ms={(DateTime.UtcNow - start).TotalMilliseconds:F0}" + (shot is null ? "" : $" shot={shot}"));

@@ -88,8 +88,8 @@ public partial class BattleScreen : Node
         string panelHaste = StatPanel(_session.State.Units.FirstOrDefault(u => u.Type.AttackTwice));
         Message(ResolveAsk);
         for (int i = 0; i < 3; i++) await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
-        string burnerSlot = _message is { } sc
-            ? $"{sc.SlotAt?.X ?? -1},{sc.SlotAt?.Y ?? -1} слой={((sc.GetParent() as CanvasLayer)?.Layer ?? 0)}" : "-";
+        string messageSlot = _message is { } box
+            ? $"{box.SlotAt?.X ?? -1},{box.SlotAt?.Y ?? -1} слой={((box.GetParent() as CanvasLayer)?.Layer ?? 0)}" : "-";
         // The screenshot is taken only with --message-shot, and before OK closes the box.
         if (MapSource.Arg(OS.GetCmdlineUserArgs(), "--message-shot") is { } shotPath) GetViewport().GetTexture().GetImage().SavePng(shotPath);
         _message?.Step("click BTN_OK", out _);
@@ -99,7 +99,7 @@ public partial class BattleScreen : Node
         string wait = WaitToRoundEnd();
         GD.Print($"battle d1 подсказки={tips} подпись={caption.Replace(' ', '_')} имена={Names(_session.State)} предметы_не_лидер={foreignIcons} " +
             $"предметы_лидер={leaderIcons} выпито={consume} " +
-            $"панель_цель={panelTarget} панель_свой={panelOwn} spot={panelSpot} окно={burnerSlot} закрыто={(_message == null ? 1 : 0)} место={places} " +
+            $"панель_цель={panelTarget} панель_свой={panelOwn} spot={panelSpot} окно={messageSlot} закрыто={(_message == null ? 1 : 0)} место={places} " +
             $"панели={panels} вторая={panelHaste} предметы_ИИ={foreign} лекарь={healers} ждать={wait}");
     }
 }

@@ -541,15 +541,15 @@ public partial class BattleScreen : Node
         // mark animation.
         int wraps = frames.Zip(frames.Skip(1)).Count(p => p.Second <= p.First);
         // указатель у ног юнита ходящей стороны
-        var battered = own.Type.SizeSmall ? _scene.Slot(own.Attacker, own.Slot)
+        var ownSlot = own.Type.SizeSmall ? _scene.Slot(own.Attacker, own.Slot)
                                           : _scene.BigSlot(own.Attacker, own.Slot);
-        Pointer(new Vector2(battered.X + battered.Width / 2, battered.Bottom + 8));
-        string behind = _field!.HoverMarks > 0 ? UnitAt(new Vector2(battered.X + battered.Width / 2, battered.Bottom + 8))?.Id ?? "-" : "-";
-        string ragged = $"{behind}:{_field.HoverFrame}";
+        Pointer(new Vector2(ownSlot.X + ownSlot.Width / 2, ownSlot.Bottom + 8));
+        string behind = _field!.HoverMarks > 0 ? UnitAt(new Vector2(ownSlot.X + ownSlot.Width / 2, ownSlot.Bottom + 8))?.Id ?? "-" : "-";
+        string ownHover = $"{behind}:{_field.HoverFrame}";
         // The pointer is moved off the field, so HoverMarks shows what stays lit with nothing
         // under the pointer.
         Pointer(new Vector2(-10, -10));
-        GD.Print($"battle hoveranim кадров={duration} кадры={string.Join(",", frames)} сбросов={wraps} другой={ragged} мимо_меток={_field.HoverMarks}");
+        GD.Print($"battle hoveranim кадров={duration} кадры={string.Join(",", frames)} сбросов={wraps} другой={ownHover} мимо_меток={_field.HoverMarks}");
         OverlapLine(target);
     }
 }

@@ -387,14 +387,14 @@ public partial class BattleScreen : Node
     // Клик мимо панели (как установка курсора): захват панели поймал бы сам.
     public override void _UnhandledInput(InputEvent @event)
     {
-        if (@event is InputEventMouseButton drag && drag.ButtonIndex == MouseButton.Right && drag.Pressed)
+        if (@event is InputEventMouseButton right && right.ButtonIndex == MouseButton.Right && right.Pressed)
         {
             // Any right click first drops the item being dragged.
             CancelItemDrag();
             // Правый клик: карточка предмета под курсором, иначе — юнита.
-            if (_card == null && ItemAt(ToField(drag.Position)) is { } slot && _session.Current is { } user)
+            if (_card == null && ItemAt(ToField(right.Position)) is { } slot && _session.Current is { } user)
             { ItemCard(user.BattleItems[slot]); return; }
-            Card(UnitAt(ToField(drag.Position)));
+            Card(UnitAt(ToField(right.Position)));
             return;
         }
         if (@event is InputEventKey key && key.Pressed && key.Keycode == Key.Escape)
