@@ -24,8 +24,8 @@ public partial class MapView : Node2D
     {
         public void Offered(AllianceOffer offer)
         {
-            if (!OnWorker || bof.AiOfferRequested == null
-                || !offer.To.Equals(bof.Viewer, StringComparison.OrdinalIgnoreCase)) return;
+            if (!OnWorker || view.AiOfferRequested == null
+                || !offer.To.Equals(view.Viewer, StringComparison.OrdinalIgnoreCase)) return;
             Ask(new AiOfferRequest(offer));
         }
 
@@ -36,16 +36,16 @@ public partial class MapView : Node2D
         public IReadOnlyList<TurnRecord> Battle(BattleState state)
         {
             if (!OnWorker) return null;
-            bof._aiBattles++;
-            if (bof.AiBattleRequested == null || !HumanDefends(bof.Session, state)) return null;
-            var battle = new AiBattle(state, bof);
+            view._aiBattles++;
+            if (view.AiBattleRequested == null || !HumanDefends(view.Session, state)) return null;
+            var battle = new AiBattle(state, view);
             Ask(new AiBattleRequest(battle));
             var log = battle.Log;
             // A null log means the view produced none. Without a cancel, null is returned; after a
             // cancel, the battle is resolved once here so the turn can still finish.
             if (log == null)
             {
-                if (!bof._aiCancel) return null;
+                if (!view._aiCancel) return null;
                 log = battle.ResolveOnce();
             }
             return log;
@@ -55,41 +55,41 @@ public partial class MapView : Node2D
         {
             // The main thread must not block. It only plays sounds and queues map effects, and
             // each effect is gated on visibility.
-            if (System.Threading.Thread.CurrentThread == bof._mainThread)
+            if (System.Threading.Thread.CurrentThread == view._mainThread)
             {
                 // Land, Loot and Noble get no sight sound here. Loot has its own sound below.
                 if (sight.Kind is not (TurnSightKind.LandSpread or TurnSightKind.Looted or TurnSightKind.NobleAction))
                 {
-                    var sound = WindowSounds.OfSight(sight, bof.Session.Book);
-                    if (sound != null) GameAudio.Of(bof).PlayFx(Archive, sound, 1f, "");
+                    var sound = WindowSounds.OfSight(sight, view.Session.Book);
+                    if (sound != null) GameAudio.Of(view).PlayFx(Archive, sound, 1f, "");
                 }
-                if (sight.Kind == TurnSightKind.Looted) bof.LootSound();
-                if (sight.Kind == TurnSightKind.LandSpread && Seen(bof.Session, sight))
-                    bof.QueueEffect(() => bof.ScrolledPlay((sight.X, sight.Y), true,
-                        () => bof.PlayLandSpread(sight, 1f) > 0d));
+                if (sight.Kind == TurnSightKind.Looted) view.LootSound();
+                if (sight.Kind == TurnSightKind.LandSpread && Seen(view.Session, sight))
+                    view.QueueEffect(() => view.ScrolledPlay((sight.X, sight.Y), true,
+                        () => view.PlayLandSpread(sight, 1f) > 0d));
                 Xy cell = (sight.X, sight.Y);
                 if (sight.Kind == TurnSightKind.Spell && SpellPoint(sight) is { } at)
-                    bof.QueueEffect(() => bof.ScrolledPlay((at.X, at.Y), false,
-                        () => bof.ShowSpell(sight.Id, at.X, at.Y, at.Felt, 1f)));
+                    view.QueueEffect(() => view.ScrolledPlay((at.X, at.Y), false,
+                        () => view.ShowSpell(sight.Id, at.X, at.Y, at.Felt, 1f)));
                 // The fog change is held before the effect is queued, so the fog holds until the
                 // queued effect plays it.
-                if (sight.Kind == TurnSightKind.Spell && bof.SpellFog(sight.Id, sight.X, sight.Y) is { } fog)
+                if (sight.Kind == TurnSightKind.Spell && view.SpellFog(sight.Id, sight.X, sight.Y) is { } fog)
                 {
-                    bof.HoldFog(fog.Item1, fog.Item2, fog.Item3);
-                    bof.QueueEffect(() => bof.PlayFogChanges(false));
+                    view.HoldFog(fog.X, fog.Y, fog.Radius);
+                    view.QueueEffect(() => view.PlayFogChanges(false));
                 }
-                if (sight.Kind == TurnSightKind.Death && Seen(bof.Session, sight))
-                    bof.QueueEffect(() => bof.ScrolledPlay(cell, true,
-                        () => bof.PlayDeath(sight.Id, sight.X, sight.Y, 1f, sight.Tomb)));
-                if (sight.Kind == TurnSightKind.Created && Seen(bof.Session, sight))
-                    bof.QueueEffect(() => bof.ScrolledPlay(cell, true,
-                        () => bof.PlayCreate(sight.Id, sight.X, sight.Y, 1f)));
-                if (sight.Kind == TurnSightKind.OwnerChanged && Seen(bof.Session, sight))
-                    bof.QueueEffect(() => bof.ScrolledPlay(cell, true,
-                        () => bof.PlayOwnerChange(sight.Id, sight.PlayerId, sight.X, sight.Y, 1f)));
-                if (sight.Kind == TurnSightKind.MountainsRemoved && Seen(bof.Session, sight))
-                    bof.QueueEffect(() => bof.ScrolledPlay(cell, true,
-                        () => bof.PlayMountains(sight.Id, sight.X, sight.Y, 1f)));
+                if (sight.Kind == TurnSightKind.Death && Seen(view.Session, sight))
+                    view.QueueEffect(() => view.ScrolledPlay(cell, true,
+                        () => view.PlayDeath(sight.Id, sight.X, sight.Y, 1f, sight.Tomb)));
+                if (sight.Kind == TurnSightKind.Created && Seen(view.Session, sight))
+                    view.QueueEffect(() => view.ScrolledPlay(cell, true,
+                        () => view.PlayCreate(sight.Id, sight.X, sight.Y, 1f)));
+                if (sight.Kind == TurnSightKind.OwnerChanged && Seen(view.Session, sight))
+                    view.QueueEffect(() => view.ScrolledPlay(cell, true,
+                        () => view.PlayOwnerChange(sight.Id, sight.PlayerId, sight.X, sight.Y, 1f)));
+                if (sight.Kind == TurnSightKind.MountainsRemoved && Seen(view.Session, sight))
+                    view.QueueEffect(() => view.ScrolledPlay(cell, true,
+                        () => view.PlayMountains(sight.Id, sight.X, sight.Y, 1f)));
                 return;
             }
 
@@ -97,8 +97,8 @@ public partial class MapView : Node2D
             // compared case-insensitively.
             if (sight.Kind == TurnSightKind.EventPopup || NoticeWatch.IsMessage(sight.Kind))
             {
-                if (OnWorker && bof.AiPopupRequested != null
-                    && sight.PlayerId.Equals(bof.Viewer, StringComparison.OrdinalIgnoreCase))
+                if (OnWorker && view.AiPopupRequested != null
+                    && sight.PlayerId.Equals(view.Viewer, StringComparison.OrdinalIgnoreCase))
                     Ask(new AiPopupRequest(sight.PlayerId));
                 return;
             }
@@ -106,46 +106,46 @@ public partial class MapView : Node2D
             {
                 // A battle is shown only when some cell around the attacking stack is visible. An
                 // attacker missing from the map shows nothing.
-                if (OnWorker && bof.AiAnimate
-                    && bof.Session.Map.Stacks.TryGetValue(sight.Id, out var attacker)
-                    && SpellMapAnim.SeenFrom.Any(d => !Hidden(bof.Session, (attacker.X + d.Item1, attacker.Y + d.Item2))))
+                if (OnWorker && view.AiAnimate
+                    && view.Session.Map.Stacks.TryGetValue(sight.Id, out var attacker)
+                    && SpellMapAnim.SeenFrom.Any(d => !Hidden(view.Session, (attacker.X + d.Dx, attacker.Y + d.Dy))))
                     Ask(new AiSightRequest(BattleKind, sight.Id, sight.X, sight.Y, null));
                 return;
             }
             if (!OnWorker) return;
             // This code runs on the worker, so the sound is deferred to the main thread.
             if (sight.Kind == TurnSightKind.Capture && sight.Occupy)
-                Callable.From<double>(() => GameAudio.Of(bof).PlayFx(Archive, "OCCUPY", 1f, "")).CallDeferred();
+                Callable.From<double>(() => GameAudio.Of(view).PlayFx(Archive, "OCCUPY", 1f, "")).CallDeferred();
 
             // Ходы людей показываются всегда, ходы ИИ — только с анимацией ИИ.
-            bool shown = bof.AiAnimate
-                || bof.Session.State.Info.Humans.Contains(sight.PlayerId, StringComparer.OrdinalIgnoreCase);
+            bool shown = view.AiAnimate
+                || view.Session.State.Info.Humans.Contains(sight.PlayerId, StringComparer.OrdinalIgnoreCase);
             switch (sight.Kind)
             {
             case TurnSightKind.CityGrown:
             case TurnSightKind.Looted:
-                if (shown && Seen(bof.Session, sight))
+                if (shown && Seen(view.Session, sight))
                     Ask(new AiSightRequest(sight.Kind == TurnSightKind.CityGrown ? GrowKind : LootKind,
                         sight.Id, sight.X, sight.Y, null));
                 return;
             case TurnSightKind.LandSpread:
-                if (shown && Seen(bof.Session, sight))
+                if (shown && Seen(view.Session, sight))
                     Ask(new AiSightRequest(LandKind, sight.Cells.Count.ToString(CultureInfo.InvariantCulture),
                         sight.X, sight.Y, sight));
                 return;
             case TurnSightKind.MountainsRemoved:
-                if (shown && Seen(bof.Session, sight))
+                if (shown && Seen(view.Session, sight))
                     Ask(new AiSightRequest(MountainKind, sight.Id, sight.X, sight.Y, null));
                 return;
             case TurnSightKind.NobleAction:
                 // Shown if either the stack's cell or the target cell is visible.
-                if (shown && bof.Session.Map.Stacks.TryGetValue(sight.Id, out var stack)
-                    && (!Hidden(bof.Session, (stack.X, stack.Y)) || !Hidden(bof.Session, (sight.X, sight.Y))))
+                if (shown && view.Session.Map.Stacks.TryGetValue(sight.Id, out var stack)
+                    && (!Hidden(view.Session, (stack.X, stack.Y)) || !Hidden(view.Session, (sight.X, sight.Y))))
                     Ask(new AiSightRequest(NobleKind, sight.Id, sight.X, sight.Y, null));
                 return;
             default:
                 // Window actions get no map animation.
-                if (!bof.AiAnimate || WindowSounds.IsWindowAction(sight.Kind)) return;
+                if (!view.AiAnimate || WindowSounds.IsWindowAction(sight.Kind)) return;
                 if (sight.Kind == TurnSightKind.Spell)
                 {
                     if (SpellPoint(sight) is { } point)
@@ -160,13 +160,13 @@ public partial class MapView : Node2D
                         TurnSightKind.Created => CreateKind,
                         _ => "владелец:" + sight.PlayerId,
                     };
-                    if (Seen(bof.Session, sight))
+                    if (Seen(view.Session, sight))
                         Ask(new AiSightRequest(type, sight.Id, sight.X, sight.Y, null));
                     return;
                 }
                 // Any kind that reaches here is shown as a capture or a hire, and only when its
                 // own cell is visible.
-                if (Hidden(bof.Session, (sight.X, sight.Y))) return;
+                if (Hidden(view.Session, (sight.X, sight.Y))) return;
                 Ask(new AiSightRequest(sight.Kind == TurnSightKind.Capture ? "захват" : "наём",
                     sight.Id, sight.X, sight.Y, null));
                 return;
@@ -179,7 +179,7 @@ public partial class MapView : Node2D
         /// </summary>
         private (int X, int Y, bool Felt)? SpellPoint(TurnSight sight)
         {
-            var session = bof.Session;
+            var session = view.Session;
             var map = session.Map;
             Spell spell = null;
             if (session.Book?.Spells.TryGetValue(sight.Id, out spell) != true || spell is null) return null;
@@ -187,17 +187,17 @@ public partial class MapView : Node2D
             // the cast cell is used. The caster's capital is used when the caster is the viewer or
             // its entrance is visible. Otherwise the viewer's own capital is used and marked Felt.
             // With neither available, nothing is shown.
-            if (spell.Area == 999)
+            if (spell.Area == WholeMap)
             {
                 var home = map.Sites.FirstOrDefault(s => s.Kind == SiteKind.Capital
                     && s.Owner.Equals(sight.PlayerId, StringComparison.OrdinalIgnoreCase));
                 if (home is null) return (sight.X, sight.Y, false);
                 var corner = Corner(map, home);
-                if (string.Equals(sight.PlayerId, bof.Viewer, StringComparison.OrdinalIgnoreCase)
+                if (string.Equals(sight.PlayerId, view.Viewer, StringComparison.OrdinalIgnoreCase)
                     || !Hidden(session, corner))
                     return (corner.X, corner.Y, false);
                 var own = map.Sites.FirstOrDefault(s => s.Kind == SiteKind.Capital
-                    && s.Owner.Equals(bof.Viewer, StringComparison.OrdinalIgnoreCase));
+                    && s.Owner.Equals(view.Viewer, StringComparison.OrdinalIgnoreCase));
                 if (own is not null)
                 {
                     var at = Corner(map, own);
@@ -216,7 +216,7 @@ public partial class MapView : Node2D
         /// A cell counts as seen when any offset in SeenFrom lands on a cell that is not hidden.
         /// </summary>
         private bool Seen(GameSession session, TurnSight sight)
-            => SpellMapAnim.SeenFrom.Any(d => !Hidden(session, (sight.X + d.Item1, sight.Y + d.Item2)));
+            => SpellMapAnim.SeenFrom.Any(d => !Hidden(session, (sight.X + d.Dx, sight.Y + d.Dy)));
 
         private static Xy Corner(MapState map, MapSite site)
             => PathFinder.EntranceOf(map, site.Id) ?? (site.X, site.Y);
@@ -227,7 +227,7 @@ public partial class MapView : Node2D
         /// </summary>
         private bool Hidden(GameSession session, Xy cell)
         {
-            string viewer = bof.Viewer;
+            string viewer = view.Viewer;
             if (viewer == null) return false;
             var map = session.Map;
             return map.Players.TryGetValue(viewer, out var player)
@@ -255,10 +255,10 @@ public partial class MapView : Node2D
         /// </summary>
         private void Ask(AiRequest request)
         {
-            bof._aiRequest = request;
-            while (!bof._aiResume.Wait(100))
+            view._aiRequest = request;
+            while (!view._aiResume.Wait(100))
             {
-                if (bof._aiCancel) break;
+                if (view._aiCancel) break;
             }
         }
     }

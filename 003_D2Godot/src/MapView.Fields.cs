@@ -144,7 +144,7 @@ public partial class MapView : Node2D
         }
     }
 
-    private sealed partial class AiHooks(MapView bof) : ITurnObserver
+    private sealed partial class AiHooks(MapView view) : ITurnObserver
     {
         private const int WholeMap = 999;
 
@@ -152,7 +152,7 @@ public partial class MapView : Node2D
         /// Only the AI worker thread pauses for display, and only until cancelled; calls from any
         /// other thread pass through untouched.
         /// </summary>
-        private bool OnWorker => Thread.CurrentThread == bof._aiThread && !bof._aiCancel;
+        private bool OnWorker => Thread.CurrentThread == view._aiThread && !view._aiCancel;
 
         public void PlayerTurn(string playerId)
         {
@@ -166,8 +166,8 @@ public partial class MapView : Node2D
                 return;
             // Counted before the human-owner and fog checks, so this tallies every move made on
             // the worker thread, including ones never shown.
-            bof._aiMoves++;
-            GameSession session = bof.Session;
+            view._aiMoves++;
+            GameSession session = view.Session;
             if (session.State.Info.Humans.Contains(move.Owner, StringComparer.OrdinalIgnoreCase))
                 return;
             // A move is skipped only when every cell is hidden, so one visible cell is enough to
