@@ -41,7 +41,7 @@ public partial class MapView : Node2D
                     done = true;
                     break;
                 }
-            } while ((DateTime.UtcNow - start).TotalMilliseconds <= 60000);
+            } while ((DateTime.UtcNow - start).TotalMilliseconds <= CheckTimeoutMs);
             if (!done)
             {
                 lines.Add($"({cell.X},{cell.Y}) ТАЙМАУТ: показано {visible.Count(_shown.ContainsKey)} из {visible.Count}");

@@ -29,8 +29,7 @@ public partial class MapView : Node2D
         // последней боевой клетки, а мы с ней разошлись.
         if (_aiShowing is AiBattleRequest request)
         {
-            var battle = request.Battle;
-            ResolveQuietly(battle);
+            ResolveQuietly(request.Battle);
         }
         // The battle is resolved first, so the release hands back a finished battle.
         if (_aiShowing is not null) AiRelease();
@@ -514,10 +513,10 @@ public partial class MapView : Node2D
             var size = GetViewportRect().Size;
             if (mouse.X >= 0 && mouse.Y >= 0 && mouse.X < size.X && mouse.Y < size.Y)
             {
-                if (mouse.X < 4) dx--;
-                if (mouse.X >= size.X - 4) dx++;
-                if (mouse.Y < 4) dy--;
-                if (mouse.Y >= size.Y - 4) dy++;
+                if (mouse.X < EdgeZone) dx--;
+                if (mouse.X >= size.X - EdgeZone) dx++;
+                if (mouse.Y < EdgeZone) dy--;
+                if (mouse.Y >= size.Y - EdgeZone) dy++;
             }
         }
 

@@ -19,12 +19,12 @@ public partial class MapView : Node2D
     {
         if (_objects == null) return;
         // Рамку выбора берём из колоды, которая сейчас в карте. Выбор придержан или колоды нет — рамка прячется.
-        var held = _selectionHeld || _selected == null || !Map.Stacks.TryGetValue(_selected, out var sel)
+        var selectedCell = _selectionHeld || _selected == null || !Map.Stacks.TryGetValue(_selected, out var sel)
             ? ((int X, int Y)?)null : (sel.X, sel.Y);
-        SelectionShown = held.HasValue;
+        SelectionShown = selectedCell.HasValue;
         var path = _preview?.Points.Select(p => (p.X, p.Y)).ToList() ?? [];
         var actionEnd = _preview is { Points.Count: > 0 } live && ActionAtEnd(live);
-        var newMarks = Scene.Marks(held, path, _preview?.Reachable ?? 0, actionEnd, false);
+        var newMarks = Scene.Marks(selectedCell, path, _preview?.Reachable ?? 0, actionEnd, false);
         _markNames = [.. newMarks.Select(m => m.Name)];
         _objects.ShowMarks(newMarks, GameData.Content.Gfx, GameData.GfxRoot, _preview == null ? null : _selected);
         var dayMarks = new List<(Vector2 At, int Day)>();
@@ -113,7 +113,7 @@ public partial class MapView : Node2D
         {
             var hostile = AiTactics.ObjectHostile(Session, stack);
             var goal = _target is { } t
-                ? PathFinder.Target(Map, stack, t.Item1, t.Item2, Options(stack), MovementRules.Vanilla)
+                ? PathFinder.Target(Map, stack, t.X, t.Y, Options(stack), MovementRules.Vanilla)
                 : (end.X, end.Y);
             if (PathFinder.ActionObject(Map, stack, path, goal, (o, at) => hostile(o, at) && !Session.IsInvisible(o.Id)) != null)
                 return true;
@@ -194,7 +194,7 @@ public partial class MapView : Node2D
             int t = tick;
             // Speed is floored at 0.01 so a zero or negative speed cannot divide by zero. At speed
             // 1, tick 3 fires after 3*5*0.066 = 0.99 s.
-            double when = t * 5 * 0.066 / Math.Max(0.01f, speed);
+            double when = t * LandEvery * LandTick / Math.Max(0.01f, speed);
             GetTree().CreateTimer(when, processAlways: true, processInPhysics: false, ignoreTimeScale: false).Timeout += () =>
             {
                 // The tick is dropped if a newer spread started or the tile array was replaced.
@@ -215,7 +215,7 @@ public partial class MapView : Node2D
         }
         GD.Print($"landspread клеток={sight.Cells.Count} групп={groups.Count} пачки={string.Join("+", groups.Select(g => LandBatch(g.Count)))} " +
             $"звуков={ticks} в=({sight.X},{sight.Y})");
-        return ticks * 5 * 0.066;
+        return ticks * LandEvery * LandTick;
     }
 
     /// Новая земля — по расе нового владельца.
@@ -238,8 +238,8 @@ public partial class MapView : Node2D
             ? _routes.Show(Session, st)
             : null;
         if (p is not { } shown) return false;
-        _preview = shown.Item1;
-        _target = shown.Item2;
+        _preview = shown.Path;
+        _target = shown.Target;
         return true;
     }
 
@@ -279,14 +279,14 @@ public partial class MapView : Node2D
         // Continuing requires a non-empty preview and a target.
         if (!CanContinueMove || _preview is not { Points.Count: > 0 } || _target is not { } goal
             || !Map.Stacks.TryGetValue(_selected, out var stack)) return;
-        Command(stack, goal.Item1, goal.Item2);
+        Command(stack, goal.X, goal.Y);
     }
 
     public string RouteLine()
     {
         var stack = SelectedStack;
         return $"выбран={_selected ?? "-"} в={(stack == null ? "-" : $"{stack.X},{stack.Y}")} ходы={stack?.Move ?? 0} " +
-            $"путь={_preview?.Points.Count ?? 0} дойдёт={_preview?.Reachable ?? 0} цель={(_target is { } t ? $"{t.Item1},{t.Item2}" : "-")} " +
+            $"путь={_preview?.Points.Count ?? 0} дойдёт={_preview?.Reachable ?? 0} цель={(_target is { } t ? $"{t.X},{t.Y}" : "-")} " +
             $"синих={MarkCount("MOVENORMAL")} белых={MarkCount("MOVEACTION")} красных={MarkCount("MOVEOUT")} " +
             $"у_цели={MarkCount("MOVEBATTLE") + MarkCount("MOVENEGO")} помнят={_routes.Count} " +
             $"свой={(_selected != null && _routes.Has(_selected) ? 1 : 0)} продолжить={(CanContinueMove ? 1 : 0)}";

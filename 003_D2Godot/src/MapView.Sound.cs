@@ -74,7 +74,7 @@ public partial class MapView
     /// <summary>
     /// The idle interval falls between 20 and 40 seconds.
     /// </summary>
-    private double NextIdle() => 20 + _soundRandom.NextDouble() * 20;
+    private double NextIdle() => IdleBase + _soundRandom.NextDouble() * IdleSpread;
 
     private void StepIdle(double delta)
     {
@@ -129,7 +129,7 @@ public partial class MapView
                         audio.PlayFx("Battle", name, 1f);
                 };
             }
-            delay += GameSound.Load("Battle", name).Item2;
+            delay += GameSound.Load("Battle", name).Seconds;
         }
     }
 

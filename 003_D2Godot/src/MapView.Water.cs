@@ -62,10 +62,10 @@ public partial class MapView : Node2D
     {
         if (_water == null) return;
         _waterClock += delta;
-        if (_waterClock < 0.066) return;                      // 15 fps
+        if (_waterClock < WaterFrameSeconds) return;          // 15 fps
         // Keep the leftover time so the frame rate stays steady. A long delta still advances only
         // one frame.
-        _waterClock %= 0.066;
+        _waterClock %= WaterFrameSeconds;
         // Never zero here, because _water is only created when frames were loaded.
         _waterFrame = (_waterFrame + 1) % _waterFrames.Length;
         _water.Texture = _waterFrames[_waterFrame];
