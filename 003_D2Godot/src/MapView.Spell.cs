@@ -52,17 +52,17 @@ public partial class MapView
 
     private void StepPendingAttack()
     {
-        // A pending attack or site visit fires only after every effect has finished. Item3 selects
+        // A pending attack or site visit fires only after every effect has finished. Avert selects
         // a visit instead of an attack.
         if (_pendingAttack is not { } pending || SpellPlaying)
             return;
         _pendingAttack = null;
-        if (pending.Item3)
+        if (pending.Avert)
         {
-            SiteVisited?.Invoke(pending.Item1, pending.Item2);
+            SiteVisited?.Invoke(pending.StackId, pending.City);
             return;
         }
-        AttackRequested?.Invoke(pending.Item1, pending.Item2);
+        AttackRequested?.Invoke(pending.StackId, pending.City);
     }
 
     /// <summary>
@@ -90,12 +90,11 @@ public partial class MapView
     /// </summary>
     public void Shake(float speed = 1f)
     {
-        const int Steps = 9;
-        _shakeLeft = Steps;
+        _shakeLeft = ShakeSteps;
         _shakeClock = 0;
         _spellSpeed = speed;
         _shakeStart = Time.GetTicksMsec();
-        GD.Print($"shake шагов={Steps}");
+        GD.Print($"shake шагов={ShakeSteps}");
     }
 
     private void StepShake(double delta)
@@ -109,7 +108,7 @@ public partial class MapView
         _shakeLeft--;
         if (_shakeLeft == 0)
             PortProbe.Av?.MapAnim("end", "CMidAnim2Shake", null, null, null,
-                (long)(Time.GetTicksMsec() - _shakeStart), 9, null);
+                (long)(Time.GetTicksMsec() - _shakeStart), ShakeSteps, null);
         // Next(-1, 2) yields -1, 0 or 1, so the offset jumps by whole 32x16 steps. The last step
         // restores zero.
         _camera.Offset = _shakeLeft == 0 ? Vector2.Zero
@@ -301,9 +300,9 @@ public partial class MapView
         _spellClock += delta * _spellSpeed;
         // Frames advance every 0.066 s scaled by speed. A long delta steps several frames in one
         // call.
-        while (_spellClock >= 0.066 && _spellFrame >= 0)
+        while (_spellClock >= SpellFrameSeconds && _spellFrame >= 0)
         {
-            _spellClock -= 0.066;
+            _spellClock -= SpellFrameSeconds;
             _spellFrame++;
             // The midpoint is length / 2, so 16 frames call it at frame 8.
             if (_spellFrame == _spellLength / 2)
@@ -339,8 +338,8 @@ public partial class MapView
         {
             _anim = null;
             // Reaching the last frame reports "end". Stopping earlier reports "cut".
-            PortProbe.Av?.MapAnim(_spellFrame >= _spellLength - 1 ? "end" : "cut", anim.Item1, anim.Item2, anim.Item3, anim.Item4,
-                (long)(Time.GetTicksMsec() - anim.Item5), Math.Max(0, _spellFrame), _spellLength);
+            PortProbe.Av?.MapAnim(_spellFrame >= _spellLength - 1 ? "end" : "cut", anim.Cls, anim.X, anim.Y, anim.Obj,
+                (long)(Time.GetTicksMsec() - anim.Start), Math.Max(0, _spellFrame), _spellLength);
         }
         foreach (var (sprite, _) in _spellParts)
             sprite.QueueFree();

@@ -145,7 +145,7 @@ public partial class MapView : Node2D
     private const string TombChannel = "tomb";
     private const int TombCanvas = 320;
     private Action _spellMiddle;
-    private (string Channel, int X, int Y, string Sound, ulong Start)? _anim;
+    private (string Cls, int X, int Y, string Obj, ulong Start)? _anim;
 
     /// <summary>Гладь позади карты тянется текстурой по камере; без неё край вида в ничто</summary>
     private const string WaterAnim = "WATERBKGND1";
@@ -198,14 +198,10 @@ public partial class MapView : Node2D
         _aiPlayers = _aiMoves = _aiShownMoves = _aiBattles = _aiHumanBattles = _aiSights = 0;
         _aiStart = DateTime.UtcNow;
         // Baselines for the final log, so it reports this turn's counts only.
-        var gaps = GroundGaps;
-        var builds = _objects.Builds;
-        var kept = _objects.PhaseKept;
-        var jumps = _objects.PhaseJumpsAvoided;
-        _aiGapsFrom = gaps;
-        _aiBuildsFrom = builds;
-        _aiKeptFrom = kept;
-        _aiJumpsFrom = jumps;
+        _aiGapsFrom = GroundGaps;
+        _aiBuildsFrom = _objects.Builds;
+        _aiKeptFrom = _objects.PhaseKept;
+        _aiJumpsFrom = _objects.PhaseJumpsAvoided;
         // The observer must be in place before the thread runs, since it is the path by which
         // requests reach this view.
         Session.Observer = new AiHooks(this);
@@ -347,11 +343,10 @@ public partial class MapView : Node2D
                 AiPopupRequested?.Invoke();
                 break;
             case AiBattleRequest br:
-                var battle = br.Battle;
                 _aiHumanBattles++;
                 _objects.ShowMoving([], GameData.Content.Gfx, GameData.GfxRoot);
                 Reload();
-                AiBattleRequested?.Invoke(battle);
+                AiBattleRequested?.Invoke(br.Battle);
                 break;
         }
     }
@@ -424,7 +419,7 @@ public partial class MapView : Node2D
         }
         if (s.Kind is SpellKind or ShakeKind)
             if (s.Sight is { } fog && SpellFog(fog.Id, fog.X, fog.Y) is { } range)
-                HoldFog(range.Item1, range.Item2, range.Item3);
+                HoldFog(range.X, range.Y, range.Radius);
         GD.Print($"aisight {s.Kind} {s.Id} в=({s.X},{s.Y})");
     }
     private double SoundPause(string name)
@@ -462,7 +457,7 @@ public partial class MapView : Node2D
             _aiWalkAnim.Epoch++;
             _aiWalk = walk with { Shown = next };
             if (next == 0) _aiWalkTicker.Reset();
-            var pos = new Vector2(slide[next].Item1, slide[next].Item2);
+            var pos = new Vector2(slide[next].X, slide[next].Y);
             _objects.MoveOffset(pos);
             FollowStack(from, pos);
             return;
@@ -483,15 +478,15 @@ public partial class MapView : Node2D
             AiRelease();
             return;
         }
-        var next2 = new AiWalk(walk.Move, walk.Step + 1, -1);
-        _aiWalk = next2;
+        var nextStep = new AiWalk(walk.Move, walk.Step + 1, -1);
+        _aiWalk = nextStep;
         // When a hidden step leads to a step that starts in view, the camera scrolls there first.
         // While Scrolling is set, StepAi does not advance the walk.
-        if (!seen && FirstSeenCell(walk.Move, next2.Step) is (var sx, var sy) landed &&
-            StepStart(next2) is var (atX, atY) && sx == atX && sy == atY &&
+        if (!seen && FirstSeenCell(walk.Move, nextStep.Step) is (var sx, var sy) landed &&
+            StepStart(nextStep) is var (atX, atY) && sx == atX && sy == atY &&
             _aiShowing is { } moving && StartScroll(landed, true, () => _aiShowing = moving))
             return;
-        ShowAiStep(next2);
+        ShowAiStep(nextStep);
         // Consecutive hidden steps are run through within one frame by this recursion, one level
         // per step.
         StepAiWalk(0);
@@ -538,7 +533,7 @@ public partial class MapView : Node2D
         GD.Print($"aiturn игроков={_aiPlayers} ходов={_aiMoves} показано={_aiShownMoves} под_туманом={_aiMoves - _aiShownMoves} " +
             $"боёв={_aiBattles} с_человеком={_aiHumanBattles} день={Map.Turn} ошибка={(_aiError is not null ? 1 : 0)} " +
             $"без_хода={_aiSights} " +
-            $"провалов_земли={GroundGaps.Item1 - _aiGapsFrom.Falls} удержано={GroundGaps.Item2 - _aiGapsFrom.Kept} кадров={GroundGaps.Item3 - _aiGapsFrom.Frames} " +
+            $"провалов_земли={GroundGaps.Missing - _aiGapsFrom.Falls} удержано={GroundGaps.StillMissing - _aiGapsFrom.Kept} кадров={GroundGaps.All - _aiGapsFrom.Frames} " +
             $"пересборок={_objects.Builds - _aiBuildsFrom} кадр_сохранён={_objects.PhaseKept - _aiKeptFrom} " +
             $"скачков_кадра_снято={_objects.PhaseJumpsAvoided - _aiJumpsFrom} " +
             $"ms={(DateTime.UtcNow - _aiStart).TotalMilliseconds:F0}");
@@ -558,13 +553,13 @@ public partial class MapView : Node2D
     private bool PassesToHuman()
     {
         var humans = Session.State.Info.Humans;
-        var first = -1;
+        var active = -1;
         // The loop does not break, so the last matching entry wins.
         for (var i = 0; i < humans.Count; i++)
-            if (humans[i].Equals(Session.ActiveHuman, StringComparison.OrdinalIgnoreCase)) first = i;
+            if (humans[i].Equals(Session.ActiveHuman, StringComparison.OrdinalIgnoreCase)) active = i;
         // This is true only when another human comes after the active one. With humans [A, B], A
         // passes to B, while B lets the AI play.
-        return Session.Book is not null && !Session.Over && first >= 0 && first + 1 < humans.Count;
+        return Session.Book is not null && !Session.Over && active >= 0 && active + 1 < humans.Count;
     }
     public bool AiFailed => _aiError is not null;
 }
