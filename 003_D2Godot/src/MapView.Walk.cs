@@ -77,12 +77,12 @@ public partial class MapView : Node2D
         // A path cut on a bag cell picks that bag as the target only when the whole of today's leg
         // is walked.
         if (_attackTarget is null && !leg.Cut && path.CutAt is { } cut && today.Count == path.Today.Count && stack.Move > 0
-                                && BagIdAt(cut.Item1, cut.Item2) is { } bag)
+                                && BagIdAt(cut.X, cut.Y) is { } bag)
         {
             _attackTarget = bag;
         }
         // An attack planned by PlayerMove overrides both targets chosen above.
-        if (leg.Attack is { } nobleTarget) _attackTarget = nobleTarget;
+        if (leg.Attack is { } plannedTarget) _attackTarget = plannedTarget;
         // Preview and target stay as they were when there is nothing to walk or attack.
         if (today.Count == 0 && _attackTarget is null) return;
         var clickedTarget = _target;
@@ -100,7 +100,7 @@ public partial class MapView : Node2D
         }
         // Shown starts at -1, meaning no frame of the first step is drawn yet.
         _walk = new Walk(stack, path, [.. today], 0, leg.Fired, -1, leg.Charge, clickedTarget);
-        _walkAnim = (Time.GetTicksMsec(), WalkFrames.Item1);
+        _walkAnim = (Time.GetTicksMsec(), WalkFrames.Total);
         // The camera scrolls to the stack before the first frame.
         ScrollThen((stack.X, stack.Y), onlyIfFar: true, () => BeginWalk(stack, path, today));
     }
@@ -209,7 +209,7 @@ public partial class MapView : Node2D
             StepSound(w.Stack.Id, next.X, next.Y, false, AttackStep(w.Step + 1, w.Today.Count));
             var lookNow = Looks.Stacks.FirstOrDefault(s => s.Id.Equals(w.Stack.Id, StringComparison.OrdinalIgnoreCase));
             if (lookNow is not null)
-                _objects.ShowMoving(Scene.StackSprites(lookNow with { X = to.Item1, Y = to.Item2 },
+                _objects.ShowMoving(Scene.StackSprites(lookNow with { X = to.X, Y = to.Y },
                     Facing(w.Today[w.Step], next), true), GameData.Content.Gfx, GameData.GfxRoot);
             _objects.MoveOffset(Vector2.Zero);
             StepWalk(0);
@@ -225,7 +225,7 @@ public partial class MapView : Node2D
         var offset = new Vector2(frames[shown].X, frames[shown].Y);
         _objects.MoveOffset(offset);
         FollowStack(from, offset);
-        var (sx, sy) = GroundGeometry.CellOrigin(from.Item1, from.Item2);
+        var (sx, sy) = GroundGeometry.CellOrigin(from.X, from.Y);
         bool parked = _camera.Position == Clamp(new Vector2(sx + 32, sy + 16) + _objects.MovingOffset);
         WalkFrames = (WalkFrames.Total + 1, WalkFrames.OnScreen + (parked ? 1 : 0));
         // Gaps are measured from the second keyframe on. The first sample replaces Min, because
@@ -258,8 +258,8 @@ public partial class MapView : Node2D
         _objects.ShowMoving([], GameData.Content.Gfx, GameData.GfxRoot);
         _objects.MoveOffset(Vector2.Zero);
         CenterOn((to.X, to.Y));
-        PortProbe.Av?.MapAnim("end", "CMidAnim2Unit", to.X, to.Y, w.Stack.Id, (long)(Time.GetTicksMsec() - _walkAnim.Item1),
-            WalkFrames.Item1 - _walkAnim.Item2, group: _walkTicker.Group == AnimGroup.Slow ? 1 : 0);
+        PortProbe.Av?.MapAnim("end", "CMidAnim2Unit", to.X, to.Y, w.Stack.Id, (long)(Time.GetTicksMsec() - _walkAnim.Start),
+            WalkFrames.Total - _walkAnim.Epoch, group: _walkTicker.Group == AnimGroup.Slow ? 1 : 0);
         // The message list is kept from before the move, so SelectionAfterWalk can compare it with
         // the one after.
         var before = Session.State.Messages;
@@ -267,7 +267,7 @@ public partial class MapView : Node2D
         // that is Points[3].Cost, clamped to the last point.
         Session.MoveStack(w.Stack.Id, to.X, to.Y, Facing(from, to), w.Charge ?? Spent(w.Path, w.Today.Count), w.Fired, w.Today);
         GD.Print($"walked {w.Stack.Id} в=({to.X},{to.Y}) событий={w.Fired.Count} туман_по_шагам={WalkFog.Ok}/{WalkFog.Total} "
-                 + $"кадров={WalkFrames.Item1} вид_на_отряде={WalkFrames.Item2} "
+                 + $"кадров={WalkFrames.Total} вид_на_отряде={WalkFrames.OnScreen} "
                  + $"кадр_мс={(WalkTicks.Lower == 0 ? 0 : WalkTicks.Sum / WalkTicks.Lower).ToString("0.#", CultureInfo.InvariantCulture)} "
                  + $"кадр_мин_мс={(WalkTicks.Lower == 0 ? 0 : WalkTicks.Min).ToString("0.#", CultureInfo.InvariantCulture)} "
                  + $"группа={_walkTicker.PeriodMs}");
@@ -295,15 +295,15 @@ public partial class MapView : Node2D
         if (!Map.Stacks.ContainsKey(stackId) || Session.EventBattleWaiting) return;
         if (Map.Rods.ContainsKey(target))
         {
-            var brokenContested = Session.BreakRod(stackId, target);
-            GD.Print($"rodbreak {stackId} {target} {brokenContested?.Replace(' ', '_') ?? "снесён"}");
+            var refused = Session.BreakRod(stackId, target);
+            GD.Print($"rodbreak {stackId} {target} {refused?.Replace(' ', '_') ?? "снесён"}");
             Reload(null); Marks(); Changed?.Invoke();
             return;
         }
-        bool sentry = !Map.Stacks.ContainsKey(target);
+        bool atSite = !Map.Stacks.ContainsKey(target);
         bool thief = !IsBag(target) && IsNoble(stackId)
                      && Session.ThiefActions(stackId, AiTactics.ThiefTargetOf(Session, target)).Count > 0;
-        if (sentry && Map.Sites.FirstOrDefault(s => s.Id.Equals(target, StringComparison.OrdinalIgnoreCase)) is { } tradeSite
+        if (atSite && Map.Sites.FirstOrDefault(s => s.Id.Equals(target, StringComparison.OrdinalIgnoreCase)) is { } tradeSite
             && Trading(tradeSite.Kind))
         {
             // The noble effect plays first, and entering is deferred through _pendingAttack with
@@ -324,7 +324,7 @@ public partial class MapView : Node2D
             return;
         }
         // A site that is our own or has no defender is entered directly, without a battle.
-        if (sentry && (Owned(SiteOwner(target)) || MapBattle.DefenderOf(Map, target) == null))
+        if (atSite && (Owned(SiteOwner(target)) || MapBattle.DefenderOf(Map, target) == null))
         {
             var report = Session.Enter(stackId, target);
             GD.Print($"visit {target} {report.Refused ?? (report.Captured ? "захват" : report.Entered ? "вход" : "добыча")}");
