@@ -295,7 +295,7 @@ public partial class BattleView : Node2D
                 }, longest);
             }
         }
-        // Only Move and Hit are timed back to idle, one step per row of the longest strip. Still
+        // Only Hit and Hurt are timed back to idle, one step per row of the longest strip. Still
         // and Idle stay until the unit is posed again.
         if ((action is BattleAction.Hit or BattleAction.Hurt) && longest > 0)
         {
@@ -447,8 +447,7 @@ public partial class BattleView : Node2D
         // and the units with the acting one's mark.
         var puts = new List<(BattleSprite, bool)>();
         void Queue(BattleSprite sprite, bool fromMiddle = false) => puts.Add((sprite, fromMiddle));
-        var place_layers = scene.PlaceLayers(place, Variant);
-        foreach (var sprite in place_layers)
+        foreach (var sprite in scene.PlaceLayers(place, Variant))
         {
             Queue(sprite);
         }
@@ -619,23 +618,23 @@ public partial class BattleView : Node2D
         }
         foreach (var sprite in frames.Where(static f => f is not null))
         {
-            var frames_ = Frames(sprite!);
-            if (frames_ is not { Length: > 0 })
+            var textures = Frames(sprite!);
+            if (textures is not { Length: > 0 })
             {
                 continue;
             }
             var node = new Sprite2D
             {
                 // The frame follows the field's own clock, not the step of the current strip.
-                Texture = frames_[PanelFrame(frames_.Length)], Centered = false,
+                Texture = textures[PanelFrame(textures.Length)], Centered = false,
                 Position = new Vector2(sprite!.X, sprite.Y), ZIndex = sprite.Layer,
                 TextureFilter = TextureFilterEnum.Nearest,
             };
             Blend(node, sprite);
             into.AddChild(node);
             PanelFrames.Add(sprite.Name);
-            if (frames_.Length > 1)
-                _panelFrames.Add((node, frames_));
+            if (textures.Length > 1)
+                _panelFrames.Add((node, textures));
         }
     }
     private readonly List<(Sprite2D Node, Texture2D[] Frames)> _panelFrames = new();
@@ -756,14 +755,14 @@ public partial class BattleView : Node2D
                     _faceSprites[unit.Id] = (faceImage, portrait, unit);
                 }
                 // Without a face picture, the icons are placed as if around a 70 x 85 face.
-                var image = bitmap?.GetWidth() ?? 70;
+                var imageW = bitmap?.GetWidth() ?? 70;
                 var imageH = bitmap?.GetHeight() ?? 85;
                 Meter(into, scene, unit, covered, rect.X);
                 var shade = LevelMarks?.Invoke(unit) ?? default;
                 // The status icons, placed around the face picture.
                 foreach (var ic in BattlePanel.Place(
                     BattlePanel.Icons(unit, covered, Marks, shade.None, shade.SelectedHp),
-                    image, imageH, n => IconSize(n), !scene.Layout.LeftSide(unit.Attacker)))
+                    imageW, imageH, n => IconSize(n), !scene.Layout.LeftSide(unit.Attacker)))
                 {
                     var frames = Frames(new BattleSprite("Battle", ic.Name, 0, 0, 0, unit.Id, false));
                     if (frames is { Length: > 0 })
@@ -853,8 +852,7 @@ public partial class BattleView : Node2D
         if (!File.Exists(path)) return null;
         using var image = GfxTextures.Canvas(path);
         image.Convert(Image.Format.Rgba8);
-        var rgba = (image.GetData(), image.GetWidth(), image.GetHeight());
-        return _pixels[path] = rgba;
+        return _pixels[path] = (image.GetData(), image.GetWidth(), image.GetHeight());
     }
 
     /// <summary>A cached mask image's decoded pixels and size, or null when it has none.</summary>
@@ -891,14 +889,14 @@ public partial class BattleView : Node2D
             // width.
             slot = slot with { X = faceX };
         }
-        var x = big ? 150 : slot.Width;
+        var width = big ? 150 : slot.Width;
         if (big && UiAssetImage("SPLITLRG_BATTLE") is { } plate)
         {
             // The plate is centred in that span with integer division, so a 140-wide plate sits 5
             // pixels in.
             into.AddChild(new Sprite2D
             { Texture = plate, Centered = false, TextureFilter = TextureFilterEnum.Nearest, ZIndex = 3001,
-              Position = new Vector2(slot.X + (x - plate.GetWidth()) / 2, slot.Y) });
+              Position = new Vector2(slot.X + (width - plate.GetWidth()) / 2, slot.Y) });
         }
         // HP is shown no lower than 0.
         var text = Text("X008TA0006").Replace("%NOW%", Math.Max(0, unit.Hp).ToString(CultureInfo.InvariantCulture))
@@ -916,7 +914,7 @@ public partial class BattleView : Node2D
         }
         label.Text = style.Text;
         into.AddChild(label);
-        UiArt.Place(label, new Rect2(slot.X, slot.Y, x, slot.Height), style.V, BlockStep("medbold", label));
+        UiArt.Place(label, new Rect2(slot.X, slot.Y, width, slot.Height), style.V, BlockStep("medbold", label));
     }
 
     /// <summary>The row step of a font, falling back to the label's own line height when the
@@ -944,9 +942,9 @@ public partial class BattleView : Node2D
         // The block is aligned by its last line's vertical setting, and a block taller than the
         // rect starts at its top. Two 14-pixel lines in a 40-pixel rect set to Middle start 6
         // pixels down.
-        var top = lines.Count > 0 ? lines[^1].Style.V : UiVAlign.Top;
+        var align = lines.Count > 0 ? lines[^1].Style.V : UiVAlign.Top;
         var y = rect.Y + (total > rect.Height ? 0
-            : top switch { UiVAlign.Center => (rect.Height - total) / 2, UiVAlign.Bottom => rect.Height - total, _ => 0 });
+            : align switch { UiVAlign.Center => (rect.Height - total) / 2, UiVAlign.Bottom => rect.Height - total, _ => 0 });
         BigTextLines.Add(string.Join("|", lines.Select(static l => l.Style.Text)) + $" y={y} высоты={string.Join("+", lines.Select(static l => l.Height))}");
         foreach (var (style, font, height) in lines)
         {
