@@ -290,20 +290,20 @@ public partial class MapObjects : Node2D
     readonly List<(Sprite2D Node, FrameSet Frames, int Phase)> _movingFrames = new();
 
     /// <summary>How many sprites are half-bright, how many brightened and how many blend some other way.</summary>
-    public (int A, int B, int Other) BlendCounts()
+    public (int Half, int Added, int Other) BlendCounts()
     {
-        int a = 0, b = 0, other = 0;
+        int half = 0, added = 0, other = 0;
         foreach (var child in Ordered.GetChildren())
         {
             if (child is not CanvasItem { Material: CanvasItemMaterial m } canvas)
             {
-                if (child is CanvasItem { Modulate.A: < 1f }) a++;
+                if (child is CanvasItem { Modulate.A: < 1f }) half++;
                 continue;
             }
-            if (m.BlendMode == CanvasItemMaterial.BlendModeEnum.Add) b++;
+            if (m.BlendMode == CanvasItemMaterial.BlendModeEnum.Add) added++;
             else other++;
         }
-        return (a, b, other);
+        return (half, added, other);
     }
 
     public int Shown { get; private set; }
@@ -468,13 +468,13 @@ public partial class MapObjects : Node2D
     /// </summary>
     public (int Free, int Total) Visibility(string channel)
     {
-        if (!_channelNodes.TryGetValue(channel, out var pair) || pair.Count == 0) return (0, 0);
-        if (Opaque(pair[0]) is not { } art) return (0, 0);
+        if (!_channelNodes.TryGetValue(channel, out var nodes) || nodes.Count == 0) return (0, 0);
+        if (Opaque(nodes[0]) is not { } art) return (0, 0);
 
         var coverers = new List<OpaqueImage>();
         // Only children after this one draw over it; the moving objects also draw above all of
         // Ordered.
-        for (int at = pair[0].GetIndex() + 1; at < Ordered.GetChildCount(); at++)
+        for (int at = nodes[0].GetIndex() + 1; at < Ordered.GetChildCount(); at++)
         {
             if (Ordered.GetChild(at) is not Sprite2D node || !node.Visible) continue;
             if (Opaque(node) is { } hides) coverers.Add(hides);

@@ -62,8 +62,8 @@ public partial class MiniMapView : SubViewportContainer
         var point = _mini.PointOf(Centre.X, Centre.Y);
         // Shift the raster so the player's point lands at the window centre: a 200x160 window with
         // the player at (300, 50) gives (-200, 30).
-        _raster.Position = new Vector2(_window.X / 2f - point.Item1,
-            _window.Y / 2f - point.Item2);
+        _raster.Position = new Vector2(_window.X / 2f - point.X,
+            _window.Y / 2f - point.Y);
         var half = FrameSize / 2f;
         var centre = _window / 2f;
         _frame.Points = new[]
@@ -90,7 +90,7 @@ public partial class MiniMapView : SubViewportContainer
         var local = button.Position - _raster.Position;
         var cell = _mini.CellAt((int)local.X, (int)local.Y);
         // A point off the map picks nothing, but the click is still consumed.
-        if (cell.Item1 >= 0 && cell.Item2 >= 0 && cell.Item1 < _mini.Size && cell.Item2 < _mini.Size)
+        if (cell.X >= 0 && cell.Y >= 0 && cell.X < _mini.Size && cell.Y < _mini.Size)
             Picked?.Invoke(cell);
         AcceptEvent();
     }

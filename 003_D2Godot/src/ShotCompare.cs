@@ -56,8 +56,8 @@ public partial class ShotCompare : Node
         MapScene scene = MapScene.Build(looks, GameData.Content.MapArt, GameData.Content.Gfx, false, viewer, null,
             Objectives(looks, path, viewer));
         (int ox, int oy) = GroundGeometry.CellOrigin(centerX, centerY);
-        int left = ox + 32 - Area.Item3 / 2 - margin, top = oy + 16 - Area.Item4 / 2 - margin;
-        int width = Area.Item3 + 2 * margin, height = Area.Item4 + 2 * margin;
+        int left = ox + 32 - Area.W / 2 - margin, top = oy + 16 - Area.H / 2 - margin;
+        int width = Area.W + 2 * margin, height = Area.H + 2 * margin;
 
         (ushort[] Stage, int BoardSize)? stage = args.Contains("--hash") ? null : GroundVariantDraws.ReadSaveState(path);
         GroundVariantDraws? draws = args.Contains("--hash") ? null : GroundVariantDraws.ForSave(stage?.Stage, stage?.BoardSize ?? 0, looks.Map.Size);
@@ -85,7 +85,7 @@ public partial class ShotCompare : Node
         }
         if (!synthetic)
             if (Outline(r565) is { } frame565)
-                MapComposite.Draw(shot, frame565, margin + dx - Area.Item1, margin + dy - Area.Item2, GfxBlend.Opaque, r565,
+                MapComposite.Draw(shot, frame565, margin + dx - Area.X, margin + dy - Area.Y, GfxBlend.Opaque, r565,
                     (owner, OutlineOwner));
 
         ShotMatch match = MapComposite.Score(shot, captured, Area, margin, dx, dy, 1, mask);
@@ -95,9 +95,9 @@ public partial class ShotCompare : Node
             Save(MapComposite.Difference(shot, captured, Area, margin, match), difOut);
         if (MapSource.Arg(args, "--frame") is { } frameOut)
             Save(shot, frameOut);
-        string verdict = Path.GetFileNameWithoutExtension(path).Replace(' ', '_');
+        string mapName = Path.GetFileNameWithoutExtension(path).Replace(' ', '_');
         GD.Print(string.Create(System.Globalization.CultureInfo.InvariantCulture,
-            $"shotcompare карта={verdict} зритель={viewer ?? "-"} центр={centerX},{centerY} сдвиг={match.Dx},{match.Dy} " +
+            $"shotcompare карта={mapName} зритель={viewer ?? "-"} центр={centerX},{centerY} сдвиг={match.Dx},{match.Dy} " +
             $"равно={match.Equal:F4} близко={match.Near:F4} разница={match.MeanDiff:F2} " +
             $"точек={match.Points} картинок={scene.Sprites.Count} цвет={(r565 ? "565" : "888")} " +
             $"варианты={(draws?.Origin ?? "хэш").Replace(' ', '_')} рамка={outline}/{zone}"));
@@ -116,13 +116,13 @@ public partial class ShotCompare : Node
             for (int y = 0; y < Area.H; y++)
                 for (int x = 0; x < Area.W; x++)
                 {
-                    int big = margin + match.Dx + x, box = margin + match.Dy + y;
-                    int ia = shot.Offset(big, box), ib = captured.Offset(Area.X + x, Area.Y + y);
+                    int frameX = margin + match.Dx + x, frameY = margin + match.Dy + y;
+                    int ia = shot.Offset(frameX, frameY), ib = captured.Offset(Area.X + x, Area.Y + y);
                     if (owner[ia / 4] < 0
                         && (mask is null || !mask.Any(r => x >= r.X && y >= r.Y && x < r.X + r.W && y < r.Y + r.H))
                         && !captured.Pixels.AsSpan(ib, 3).SequenceEqual(shot.Pixels.AsSpan(ia, 3)))
                     {
-                        (int cx, int cy) = GroundGeometry.CellAt(left + big, top + box);
+                        (int cx, int cy) = GroundGeometry.CellAt(left + frameX, top + frameY);
                         byCell[(cx, cy)] = byCell.GetValueOrDefault((cx, cy)) + 1;
                     }
                 }
