@@ -145,7 +145,7 @@ public partial class AnimatedCursor : Node
         // The hotspot is part of the key because it is baked into the cached frame.
         var key = $"ui:{cursor.Frame}+{cursor.HotspotX},{cursor.HotspotY}";
         if (Cache.TryGetValue(key, out var ui)) return ui;
-        var none = (IReadOnlyList<(Texture2D, Vector2)>)[];
+        var frames = (IReadOnlyList<(Texture2D, Vector2)>)[];
         if (GameData.Content.AssetsByName.TryGetValue(cursor.Frame, out var a))
         {
             var path = Data.Ui.UiAssets.PathOf(a, GameData.UiAssetsRoot);
@@ -158,16 +158,16 @@ public partial class AnimatedCursor : Node
                 var crop = used.Size == Vector2I.Zero ? image : image.GetRegion(used);
                 // Точка активирования сдвигается вместе с обрезкой прозрачных полей.
                 var hotspot = new Vector2(cursor.HotspotX, cursor.HotspotY) - (Vector2)used.Position;
-                none = [(ImageTexture.CreateFromImage(crop),
+                frames = [(ImageTexture.CreateFromImage(crop),
                      hotspot.Clamp(Vector2.Zero, (Vector2)crop.GetSize() - Vector2.One))];
-                Cache[key] = none;
-                return none;
+                Cache[key] = frames;
+                return frames;
             }
         }
 
         GD.PrintErr("AnimatedCursor: нет кадра курсора окна " + cursor.Frame + " (python tools/ui-assets/build_ui_assets.py)");
-        Cache[key] = none;
-        return none;
+        Cache[key] = frames;
+        return frames;
     }
 
     /// <summary>

@@ -143,7 +143,7 @@ public partial class BenchScene : Node
     /// smallest player key.
     /// </summary>
     private static string ViewerOf(GameSession session) =>
-        ((IReadOnlyList<string>)session.State.Info.Humans).FirstOrDefault() ?? session.Map.Players.Values.FirstOrDefault(p => p.IsHuman)?.Id ?? session.Map.Players.Keys.Order(StringComparer.Ordinal).FirstOrDefault()!;
+        session.State.Info.Humans.FirstOrDefault() ?? session.Map.Players.Values.FirstOrDefault(p => p.IsHuman)?.Id ?? session.Map.Players.Keys.Order(StringComparer.Ordinal).FirstOrDefault()!;
 
     private async Task<double> OpenMap(Func<GameSession> session, bool groundReady)
     {
@@ -320,7 +320,7 @@ public partial class BenchScene : Node
         GameSession session = new(state, GameData.Content.MapArt, GameData.Book);
         MapView view = new() { Standalone = false, Name = "BenchAiShown" };
         AddChild(view);
-        view.Show(session, "bench", ((IReadOnlyList<string>)state.Info.Humans).FirstOrDefault());
+        view.Show(session, "bench", state.Info.Humans.FirstOrDefault());
         view.AiAnimate = true;
         view.AiSpeed = D2.Data.Map.MapSettings.SpeedFactor(ShownOpponentSpeed);
         for (int i = 0; i < GroundTimeoutFrames && !view.GroundReady; i++)

@@ -38,7 +38,7 @@ public partial class CapitalView : Node2D
     /// <summary>
     /// Starts equal to BlinkSteps, so nothing blinks until Show finds a new building.
     /// </summary>
-    int _blinkStep = 4;
+    int _blinkStep = BlinkSteps;
     string? _blinking;
     /// <summary>
     /// Null until the first Show, so the buildings shown first never blink.

@@ -437,7 +437,7 @@ public partial class GameAudio : Node
         MusicNow = "";
         if (track is null || _musicVolume <= 0)
             return;
-        var loaded = folder == BriefingFolder ? BriefingVoice(track) : GameSound.Load("Music", track).Item1;
+        var loaded = folder == BriefingFolder ? BriefingVoice(track) : GameSound.Load("Music", track).Stream;
         if (loaded is null)
             return;
         _music.Stream = loaded;
@@ -720,7 +720,7 @@ public partial class GameAudio : Node
             var slot = _regions.FirstOrDefault(s => s.Key == key);
             if (slot == null)
             {
-                var loaded = GameSound.Load("AudioRgn", voice.Source.Name).Item1;
+                var loaded = GameSound.Load("AudioRgn", voice.Source.Name).Stream;
                 slot = loaded == null ? null : _regions.FirstOrDefault(s => s.Key.Length == 0);
                 // A zone with no sound or no free slot is skipped. With four slots, a fifth zone
                 // stays silent.

@@ -334,15 +334,15 @@ public static class GfxTextures
     {
         var inner = ImageTexture.CreateFromImage(loaded?.Image);
         if (loaded == null) return inner;
-        var loaded_size = loaded.Image.GetSize();
-        if (loaded_size == loaded.Full) return inner; // не обрезан
+        var size = loaded.Image.GetSize();
+        if (size == loaded.Full) return inner; // не обрезан
         // Example: a 200×150 frame trimmed to 120×90 at (30,20) gets Margin (30,20,80,60), so the
         // texture still reports 200×150.
         return new AtlasTexture
         {
             Atlas = inner,
-            Region = new(Vector2.Zero, loaded_size),
-            Margin = new(loaded.At, loaded.Full - loaded_size),
+            Region = new(Vector2.Zero, size),
+            Margin = new(loaded.At, loaded.Full - size),
         };
     }
 

@@ -18,7 +18,7 @@ namespace D2.Godot;
 ///
 /// Prints one summary line (ground types, image size, painted coverage, magenta pass-through
 /// count, render time, pixel hash) and quits: success when no magenta remains and more than
-/// half the image is painted.
+/// 49% of the image is painted.
 ///
 ///   godot --headless --path godot res://scenes/dev/GroundTest.tscn -- [--map file.sg|file.json] [--png file.png]
 /// </summary>

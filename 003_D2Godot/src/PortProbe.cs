@@ -66,7 +66,7 @@ public partial class PortProbe : Node
         long frames = video?.Frames ?? -1; double fps = video?.Fps ?? 0;
         av.Video("open", name, frames, fps, 0, 0);
         ulong start = Time.GetTicksMsec(); bool closed = false;
-        void up()
+        void Close()
         {
             if (closed) return; // конец потока и уход с экрана могут встретиться оба
             closed = true;
@@ -77,8 +77,8 @@ public partial class PortProbe : Node
             // Av is read again at close time, so if the probe is gone by then nothing is written.
             PortProbe.Av?.Video("close", name, frames, fps, thru, ms);
         }
-        player.Finished += up;
-        player.TreeExiting += up;
+        player.Finished += Close;
+        player.TreeExiting += Close;
     }
 
     /// <summary>Подвешивает пробу к host один раз, если она включена.</summary>

@@ -82,8 +82,8 @@ public partial class UiFlowView : Node
         try
         {
             // Баннеры принимает само меню: в приёмнике они те, что на диске.
-            var on = MapSettings.Load(path);
-            (settings with { Banners = on.Banners }).Save(path);
+            var onDisk = MapSettings.Load(path);
+            (settings with { Banners = onDisk.Banners }).Save(path);
         }
         catch (Exception x) when (x is IOException or UnauthorizedAccessException)
         {
@@ -158,11 +158,11 @@ public partial class UiFlowView : Node
             if (imported > 0)
                 GD.Print($"leaders imported={imported}");
             var campaigns = CampaignsDir(args);
-            var imported2 = CampaignStore.Import(Arg(args, "--csg")
+            var importedCampaigns = CampaignStore.Import(Arg(args, "--csg")
                     ?? (original == null ? "" : Path.Combine(original, "Campaign")),
                 campaigns, content.Catalog.Races);
-            if (imported2 > 0)
-                GD.Print($"campaigns imported={imported2}");
+            if (importedCampaigns > 0)
+                GD.Print($"campaigns imported={importedCampaigns}");
             // Свои кампании из каталога идут в меню вслед за встроенными.
             _menu = _menu with
             {
@@ -630,12 +630,12 @@ public partial class UiFlowView : Node
     /// экран под ним возобновляется.</summary>
     void Drain(UiScreenView view)
     {
-        if (view.Logic is not IWindowLogic game)
+        if (view.Logic is not IWindowLogic logic)
             return;
         var closed = false;
         // Requests are handled only until a close succeeds. Any left in the closed window's queue
         // are not taken.
-        while (!closed && game.TakeRequest() is { } request)
+        while (!closed && logic.TakeRequest() is { } request)
         {
             switch (request)
             {

@@ -53,7 +53,7 @@ public sealed partial class UnitCard : IScreenLogic
             .Replace("%SOURCE2%", "")
             .Replace("%INIT%", Num(_unit.Attack.Initiative))
             .Replace("%REACH%", _reach(_unit.Attack.Reach))
-            .Replace("%TARGETS%", Num(_unit.Attack.Reach == 1 ? 6 : 1)));
+            .Replace("%TARGETS%", Num(_unit.Attack.Reach == AttackType.ReachAll ? 6 : 1)));
     }
 
     public void Handle(UiEvent e, UiScreenState ui)
