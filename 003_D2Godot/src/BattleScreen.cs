@@ -278,8 +278,8 @@ public partial class BattleScreen : Node
         var texture = ImageTexture.CreateFromImage(GfxTextures.Canvas(path));
         var visible = GetViewport().GetVisibleRect().Size;
         // A single scale keeps the aspect ratio, and the leftover space is split evenly as
-        // margins. With an 800x600 host in a 1600x1000 window, the scale is 1.6 and the offset is
-        // (160, 20). The portrait is then centred inside the icon rectangle.
+        // margins. With an 800x600 host in a 1600x960 window, the scale is 1.6 and the offset is
+        // (160, 0). The portrait is then centred inside the icon rectangle.
         var scale = Mathf.Min(visible.X / _host.X, visible.Y / _host.Y);
         _cardFace = new Sprite2D { Texture = texture, Centered = false, TextureFilter = CanvasItem.TextureFilterEnum.Nearest,
             Position = (visible - _host * scale) / 2 +
