@@ -5,7 +5,7 @@ namespace D2.Rules.Map;
 /// дни действия и ступени квоты по дням.
 /// </summary>
 /// <param name="Id">код источника; «RD» в коде означает кольцо.</param>
-/// <param name="Centre">центр источника: (Kk, Row).</param>
+/// <param name="Centre">центр источника: (Col, Row).</param>
 /// <param name="Quota">расширений за ход.</param>
 /// <param name="Own">собственные клетки.</param>
 /// <param name="Since">день начала (по умолчанию 0).</param>
@@ -13,9 +13,9 @@ namespace D2.Rules.Map;
 /// <param name="Steps">ступени квоты [(День, Квота), …], отсортированные по дню по возрастанию; null — без ступеней.</param>
 public sealed record LandSource(
     string Id,
-    (int Kk, int Row) Centre,
+    (int Col, int Row) Centre,
     int Quota,
-    IReadOnlyList<(int Kk, int Row)> Own,
+    IReadOnlyList<(int Col, int Row)> Own,
     int Since = 0,
     int Until = int.MaxValue,
     IReadOnlyList<(int Day, int Quota)>? Steps = null)
@@ -25,13 +25,13 @@ public sealed record LandSource(
     /// </summary>
     public int QuotaOn(int day)
     {
-        var tekKv = Quota;
+        var quota = Quota;
         // Null Steps leaves the base quota. Any later entry whose day is not after the given one
         // overrides earlier ones, so list order decides. Example: Quota 3, Steps [(5,4),(9,2)]:
         // day 2 gives 3, day 7 gives 4, day 9 gives 2.
-        foreach (var (stDen, stKv) in Steps ?? [])
-            if (stDen <= day) tekKv = stKv;
-        return tekKv;
+        foreach (var (stepDay, stepQuota) in Steps ?? [])
+            if (stepDay <= day) quota = stepQuota;
+        return quota;
     }
 
     /// <summary>Код содержит «RD» (без учёта регистра) — источник-кольцо.</summary>

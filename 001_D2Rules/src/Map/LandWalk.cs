@@ -9,25 +9,25 @@ public static class LandWalk
     /// Берёт клетки в порядке расстояния от центра (по четырём соседям), пропуская отвергнутые
     /// и собственные, пока не наберёт квоту.
     /// </summary>
-    public static IReadOnlyList<(int Kk, int Row)> Walk(
-        int size, (int Kk, int Row) centre, int quota,
-        Func<(int Kk, int Row), bool> own,
-        Func<(int Kk, int Row), bool> rejected)
+    public static IReadOnlyList<(int Col, int Row)> Walk(
+        int size, (int Col, int Row) centre, int quota,
+        Func<(int Col, int Row), bool> own,
+        Func<(int Col, int Row), bool> rejected)
     {
         ArgumentNullException.ThrowIfNull(own);
         ArgumentNullException.ThrowIfNull(rejected);
-        var ochered = new List<Entry>();
+        var queue = new List<Entry>();
         // The centre is marked seen up front, so it is never captured.
-        var viden = new HashSet<(int Kk, int Row)> { centre };
-        var captured = new List<(int Kk, int Row)>();
-        Expand(ochered, size, centre, 1);
-        while (ochered.Count > 0 && captured.Count < quota)
+        var seen = new HashSet<(int Col, int Row)> { centre };
+        var captured = new List<(int Col, int Row)>();
+        Expand(queue, size, centre, 1);
+        while (queue.Count > 0 && captured.Count < quota)
         {
-            var (dist, cell) = Pop(ochered);
+            var (dist, cell) = Pop(queue);
             // A cell may be queued several times. Its first pop carries the smallest distance, and
             // later copies are dropped. Rejected cells are never expanded, so the walk does not
             // pass through them.
-            if (!viden.Add(cell) || rejected(cell)) continue;
+            if (!seen.Add(cell) || rejected(cell)) continue;
             // Own cells are walked through without counting toward the quota.
             if (!own(cell))
             {
@@ -35,16 +35,16 @@ public static class LandWalk
                 // The cell that fills the quota is not expanded.
                 if (captured.Count == quota) break;
             }
-            Expand(ochered, size, cell, dist);
+            Expand(queue, size, cell, dist);
         }
         return captured;
     }
 
     /// <summary>Элемент очереди: расстояние и клетка.</summary>
-    private readonly record struct Entry(int Dist, (int Kk, int Row) Cell);
+    private readonly record struct Entry(int Dist, (int Col, int Row) Cell);
 
-    private static readonly (int Dkk, int Dr)[] Four = [(0, 1), (0, -1), (1, 0), (-1, 0)];
-    private static readonly (int Dkk, int Dr)[] Around =
+    private static readonly (int DCol, int Dr)[] Four = [(0, 1), (0, -1), (1, 0), (-1, 0)];
+    private static readonly (int DCol, int Dr)[] Around =
         [(-1,-1), (0,-1), (1,-1), (-1,0), (1,0), (-1,1), (0,1), (1,1)];
 
     /// <summary>
@@ -52,42 +52,42 @@ public static class LandWalk
     /// для каждой берётся первый кристалл среди её соседей и её самой, а соседи кристалла в пределах
     /// карты попадают в результат и в дальнейший перебор.
     /// </summary>
-    public static IReadOnlyList<(int Kk, int Row)> WithCrystalSquares(
-        IReadOnlyList<(int Kk, int Row)> cells,
-        IReadOnlySet<(int Kk, int Row)> crystals, int size)
+    public static IReadOnlyList<(int Col, int Row)> WithCrystalSquares(
+        IReadOnlyList<(int Col, int Row)> cells,
+        IReadOnlySet<(int Col, int Row)> crystals, int size)
     {
         ArgumentNullException.ThrowIfNull(cells);
         ArgumentNullException.ThrowIfNull(crystals);
-        var lento = new List<(int Kk, int Row)>(cells);
-        var viden = new HashSet<(int Kk, int Row)>(cells);
-        if (crystals.Count == 0 || cells.Count == 0) return lento;
-            var braclet = new SortedSet<(int Row, int Kk)>(cells.Select(c => (c.Row, c.Kk)));
-        var cell = braclet.Min;
+        var result = new List<(int Col, int Row)>(cells);
+        var seen = new HashSet<(int Col, int Row)>(cells);
+        if (crystals.Count == 0 || cells.Count == 0) return result;
+        var scan = new SortedSet<(int Row, int Col)>(cells.Select(c => (c.Row, c.Col)));
+        var cell = scan.Min;
         while (true)
         {
-            foreach (var (dkk, dr) in CrystalProbe)
+            foreach (var (dcol, dr) in CrystalProbe)
             {
-                var crystal = (cell.Kk + dkk, cell.Row + dr);
+                var crystal = (cell.Col + dcol, cell.Row + dr);
                 if (!crystals.Contains(crystal)) continue;
-                foreach (var (ekk, er) in CrystalProbe)
+                foreach (var (ecol, er) in CrystalProbe)
                 {
-                    var next = (crystal.Item1 + ekk, crystal.Item2 + er);
+                    var next = (crystal.Item1 + ecol, crystal.Item2 + er);
                     if (next.Item1 < 0 || next.Item2 < 0 || next.Item1 >= size || next.Item2 >= size) continue;
                     // Cells added behind the current one reach the result but are never scanned,
                     // because the scan only moves forward.
-                    braclet.Add((next.Item2, next.Item1));
-                    if (viden.Add(next)) lento.Add(next);
+                    scan.Add((next.Item2, next.Item1));
+                    if (seen.Add(next)) result.Add(next);
                 }
                 // Only the first crystal in probe order counts, and the cell itself is probed
                 // last.
                 break;
             }
-            var most = braclet.Max;
+            var most = scan.Max;
             // Stop when the current cell is the largest. Cells added ahead of it extend the scan.
-            if (cell.Row > most.Row || (cell.Row == most.Row && !(cell.Kk < most.Kk))) break;
-            cell = braclet.GetViewBetween((cell.Row, cell.Kk + 1), most).Min;
+            if (cell.Row > most.Row || (cell.Row == most.Row && !(cell.Col < most.Col))) break;
+            cell = scan.GetViewBetween((cell.Row, cell.Col + 1), most).Min;
         }
-        return lento;
+        return result;
     }
 
     /// <summary>
@@ -95,15 +95,15 @@ public static class LandWalk
     /// результат — принадлежит ли первое найденное кольцо другому источнику; иначе false.
     /// </summary>
     public static bool NearForeignRodCrystal(
-        (int Kk, int Row) cell, IReadOnlySet<(int Kk, int Row)> crystals,
-        IReadOnlyDictionary<(int Kk, int Row), string> rods, string sourceId)
+        (int Col, int Row) cell, IReadOnlySet<(int Col, int Row)> crystals,
+        IReadOnlyDictionary<(int Col, int Row), string> rods, string sourceId)
     {
-        foreach (var (dkk, dr) in Around)
+        foreach (var (dcol, dr) in Around)
         {
-            var crystal = (cell.Kk + dkk, cell.Row + dr);
+            var crystal = (cell.Col + dcol, cell.Row + dr);
             if (!crystals.Contains(crystal)) continue;
-            foreach (var (ekk, er) in Around)
-                if (rods.TryGetValue((crystal.Item1 + ekk, crystal.Item2 + er), out var control))
+            foreach (var (ecol, er) in Around)
+                if (rods.TryGetValue((crystal.Item1 + ecol, crystal.Item2 + er), out var control))
                     return !control.Equals(sourceId, StringComparison.OrdinalIgnoreCase);
             // A first crystal with no rod beside it gives false, whatever later crystals hold.
             break;
@@ -112,15 +112,15 @@ public static class LandWalk
     }
 
     /// <summary>Восемь соседей и сама клетка.</summary>
-    private static readonly (int Dkk, int Dr)[] CrystalProbe =
+    private static readonly (int DCol, int Dr)[] CrystalProbe =
         [(-1,-1), (-1,0), (-1,1), (0,-1), (0,1), (1,-1), (1,0), (1,1), (0,0)];
 
-    private static void Expand(List<Entry> heap, int size, (int Kk, int Row) cell, int dist)
+    private static void Expand(List<Entry> heap, int size, (int Col, int Row) cell, int dist)
     {
-        foreach (var (dkk, dr) in Four)
+        foreach (var (dcol, dr) in Four)
         {
-            var (kk, row) = (cell.Kk + dkk, cell.Row + dr);
-            if (kk >= 0 && row >= 0 && kk < size && row < size) Push(heap, new(dist + 1, (kk, row)));
+            var (col, row) = (cell.Col + dcol, cell.Row + dr);
+            if (col >= 0 && row >= 0 && col < size && row < size) Push(heap, new(dist + 1, (col, row)));
         }
     }
 
