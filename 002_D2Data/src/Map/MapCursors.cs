@@ -1,4 +1,5 @@
 using D2.Data.Play;
+using D2.Rules.Battle;
 using D2.Rules.Map;
 using MapPoint = (int X, int Y);
 
@@ -78,9 +79,9 @@ public static class MapCursors
         MapState map = c.Looks.Map;
         if (!map.Contains(x, y) || c.Hidden(x, y)) return Strat(c, x, y);
         string type = map.Units.TryGetValue(selected.LeaderId, out MapUnit? leader) ? leader.TypeId : "";
-        // With no book, kind is null, so rebel and planter are both false.
+        // With no book, kind is null, so noble and illusion are both false.
         int? kind = c.Book?.CategoryOf(type);
-        bool rebel = kind == 1, planter = kind == 5,
+        bool noble = kind == UnitCategory.Noble, illusion = kind == UnitCategory.Illusion,
              leading = selected.LeaderAlive;
         MapStack? inCell = StackAt(map, x, y);
         // An empty cell can stand for someone else's visible, free-standing stack at (x+1, y+1).
@@ -96,8 +97,8 @@ public static class MapCursors
             // An invisible stack shows plain Move, so the cursor does not give it away.
             return work is { Invisible: true } ? Move
                  : Allied(c, inCell.Owner) ? Alliance
-                 : rebel ? (leading ? Nego : Strat(c, x, y))
-                 : planter ? Strat(c, x, y)
+                 : noble ? (leading ? Nego : Strat(c, x, y))
+                 : illusion ? Strat(c, x, y)
                  : (!leading && inCell.Inside.Length > 0 ? Strat(c, x, y) : MapCursors.Battle);
         }
         // Sites are tried in plan order, and the first one that decides returns.
@@ -106,7 +107,7 @@ public static class MapCursors
             {
                 case SiteKind.Village: case SiteKind.Capital:
                     if (Own(c, site.Owner))
-                        return InGate(map, site, x, y) && site.StackId.Length == 0 && !planter && kind != RodPlanter
+                        return InGate(map, site, x, y) && site.StackId.Length == 0 && !illusion && kind != UnitCategory.Summon
                             ? EnterCity
                             : Strat(c, x, y);
                     // A city whose owner player has been captured offers no action.
@@ -115,18 +116,18 @@ public static class MapCursors
                         && other.CapturedBy.Length > 0)
                         return Strat(c, x, y);
                     if (Allied(c, site.Owner)) return Alliance;
-                    return rebel ? Nego : leading && !planter ? MapCursors.Battle : Strat(c, x, y);
+                    return noble ? Nego : leading && !illusion ? MapCursors.Battle : Strat(c, x, y);
                 case SiteKind.Ruin:
                     // This continue moves on to the next site in the loop. A looted ruin does not
                     // decide the shape.
                     if (site.LooterId.Length > 0) continue;
-                    return !leading || planter ? Strat(c, x, y) : rebel ? Nego : MapCursors.Battle;
+                    return !leading || illusion ? Strat(c, x, y) : noble ? Nego : MapCursors.Battle;
                 case SiteKind.Bag:
                     // A cache that is gone does not decide the shape either.
                     if (site.Gone) continue;
-                    return planter ? Strat(c, x, y) : TakeBag;
+                    return illusion ? Strat(c, x, y) : TakeBag;
                 case SiteKind.Merchant: case SiteKind.Mage: case SiteKind.Mercenaries: case SiteKind.Trainer:
-                    return !leading || planter ? Strat(c, x, y) : rebel ? Nego : Visit;
+                    return !leading || illusion ? Strat(c, x, y) : noble ? Nego : Visit;
             }
         MapRod? rod = RodAt(map, x, y);
         // Rods are only broken by a leader whose leader category is RodPlanter. An allied rod
