@@ -25,11 +25,11 @@ public static class LdrFile
       var version=BinaryPrimitives.ReadInt32LittleEndian(file.AsSpan(6));
       if(version>MaxVersion) throw new InvalidDataException($"файл героя версии {version}, известно до {MaxVersion}");
       // сумма байтов тела, затем инверсия каждого байта
-      uint summ=0;
+      uint sum=0;
       // The checksum covers the body bytes as stored, before inversion. It cannot overflow: at
       // most 4096 × 255 = 1 044 480.
-      foreach(byte b in file.AsSpan(HeaderSize,BodySize)) summ+=b;
-      if(summ!=BinaryPrimitives.ReadUInt32LittleEndian(file.AsSpan(10))) throw new InvalidDataException("сумма файла героя не сходится");
+      foreach(byte b in file.AsSpan(HeaderSize,BodySize)) sum+=b;
+      if(sum!=BinaryPrimitives.ReadUInt32LittleEndian(file.AsSpan(10))) throw new InvalidDataException("сумма файла героя не сходится");
       var body=new byte[BodySize];
       for(int i=0;i<BodySize;i++) body[i]=(byte)(0xFF-file[HeaderSize+i]);
       // Reads past the body end surface from AsSpan as ArgumentOutOfRangeException and are
