@@ -144,11 +144,11 @@ public static class AiRareTargets
         {
             // The catalogue type the copy resolves to.
             var effective = ctx.State.Rules?.Units.GetValueOrDefault(target.Type.GlobalId) ?? target.Type;
-            var dopAttack = ctx.State.Rules?.AttackOf(effective) ?? target.Attack;
-            if (!EffectiveAgainst(dopAttack, mine)) continue;
+            var copyAttack = ctx.State.Rules?.AttackOf(effective) ?? target.Attack;
+            if (!EffectiveAgainst(copyAttack, mine)) continue;
             var xp = effective.XpKilled;
             // Once a same-reach candidate exists, other-reach candidates stop being recorded.
-            if ((dopAttack.Reach == 3) == reachForward)
+            if ((copyAttack.Reach == AttackReach.Adjacent) == reachForward)
             {
                 if (xp > bestSameXp || ctx.Tie(xp, bestSameXp)) { bestSameReach = target; bestSameXp = xp; }
             }

@@ -175,7 +175,7 @@ public static class AiStrength
         AttackClass.TransformSelf => 100,
         AttackClass.GiveAttack => 50,
         AttackClass.Doppelganger => ignoreCity ? 100 : 200,
-        AttackClass.TransformOther => a.Reach == 1 ? 100 : 60,
+        AttackClass.TransformOther => a.Reach == AttackReach.All ? 100 : 60,
         _ => 1
     };
 

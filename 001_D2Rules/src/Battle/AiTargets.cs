@@ -47,7 +47,7 @@ public static class AiTargets
     {
         // Small units, except reach-3 attackers and damage boosters, are ranked by kill XP instead
         // of by hp. XpKilled 50 with a Heal attack gives 10000 + 50 * 2 = 10100.
-        if (u.Type.SizeSmall && u.Attack.Reach != 3 &&
+        if (u.Type.SizeSmall && u.Attack.Reach != AttackReach.Adjacent &&
             u.Attack.Class != AttackClass.BoostDamage)
         {
             // XP-based priority for small units.
@@ -305,7 +305,7 @@ public static class AiTargets
     {
         // Reach 3 picks the lowest effective hp target. Other reaches rank by kill priority
         // without a dot filter.
-        return attack.Reach == 3
+        return attack.Reach == AttackReach.Adjacent
             ? FindAdjacent(ctx, targets, attack.Class, attack.Source)
             : FindAny(ctx, targets, dmg, attack.Class, attack.Source);
     }
@@ -548,7 +548,7 @@ public static class AiTargets
             : 0;
         return attack.Class switch
         {
-            _ when IsDirect(attack.Class) && attack.Reach != 1 =>
+            _ when IsDirect(attack.Class) && attack.Reach != AttackReach.All =>
                 FindNonAll(ctx, attack, Math.Min(c.MaxDamage, attack.QtyDamage), targets),
             AttackClass.Poison or AttackClass.Frostbite or AttackClass.Blister =>
                 FindAny(ctx, targets, dmg, attack.Class, attack.Source, attack.Class) ??
@@ -585,7 +585,7 @@ public static class AiTargets
             default:
                 if (IsDirect(attack.Class))
                 {
-                    if (attack.Reach == 1)
+                    if (attack.Reach == AttackReach.All)
                     {
                         // A single-reach attack takes the first possible target, so the order of
                         // the list decides.

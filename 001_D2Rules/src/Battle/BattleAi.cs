@@ -60,7 +60,7 @@ public static class BattleAi
 
         // Area attacks are handled before the kill check, so a kill target found above is ignored
         // for them.
-        if (a1.Reach == 1)
+        if (a1.Reach == AttackReach.All)
             return ChooseArea(ctx, unit, targets);
         if (kill != null)
             return new AiDecision(AiAction.Attack, kill);
@@ -109,7 +109,7 @@ public static class BattleAi
     // an area attack that is always immune falls through to defend
     private static BattleUnit? FindAreaAlt(AiContext ctx, AttackType alt, int dmg, List<BattleUnit> targets)
     {
-        if (alt.Reach != 1)
+        if (alt.Reach != AttackReach.All)
             return AiTargets.FindNonAll(ctx, alt, dmg, targets);
         return targets.All(t => AiTargets.AlwaysImmune(t, alt.Source, alt.Class))
             ? null

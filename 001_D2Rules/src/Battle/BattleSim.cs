@@ -225,7 +225,7 @@ public sealed class BattleSim(BattleState state, IRng rng, RulesConstants consta
                 }
 
                 // an area attack picks its own targets
-                return Act(round, unit, unit.Attack.Reach == 1 ? null : decision.Target).Count > 0;
+                return Act(round, unit, unit.Attack.Reach == AttackReach.All ? null : decision.Target).Count > 0;
         }
     }
 
@@ -255,7 +255,7 @@ public sealed class BattleSim(BattleState state, IRng rng, RulesConstants consta
                 UseItem(unit, choice.ItemIndex, choice.Target ?? unit);
                 return false;
             default:
-                return Act(round, unit, unit.Attack.Reach == 1 ? null : choice.Target).Count > 0;
+                return Act(round, unit, unit.Attack.Reach == AttackReach.All ? null : choice.Target).Count > 0;
         }
     }
 
@@ -855,7 +855,7 @@ public sealed class BattleSim(BattleState state, IRng rng, RulesConstants consta
     internal static bool SureFirstHit(AttackType attack, int listed, int round) =>
         // an area attack listing four or more targets; paralysis and petrification
         // only up to round SureHitLastRoundForStun
-        attack.Reach == 1
+        attack.Reach == AttackReach.All
         && listed >= SureHitMinTargets
         && (attack.Class is not (AttackClass.Paralyze or AttackClass.Petrify)
             || round <= SureHitLastRoundForStun);
@@ -870,7 +870,7 @@ public sealed class BattleSim(BattleState state, IRng rng, RulesConstants consta
     {
         // Reach 1 is the area case. Any other reach is single-target and needs a target, and a
         // target that cannot be targeted yields no records.
-        if (attack.Reach != 1)
+        if (attack.Reach != AttackReach.All)
         {
             if (target is null)
             {

@@ -100,8 +100,8 @@ internal sealed class LeaderFileCardLogic : IWindowLogic, IScreenLogic
       ("SOURCE", Source(leader.Attack.Source)),
       ("SOURCE2", second is null ? "" : UiTemplate.Fill(Text("X005TA0816"), ("SOURCE", Source(second.Source)))),
       ("INIT", Num(defaultInit) + Difference(defaultInit, leader.Attack.Initiative)),
-      ("REACH", Text(leader.Attack.Reach == 3 ? "X005TA0201" : "X005TA0200")),
-      ("TARGETS", Text(leader.Attack.Reach == 1 ? "X005TA0674" : "X005TA0675")));
+      ("REACH", Text(leader.Attack.Reach == AttackReach.Adjacent ? "X005TA0201" : "X005TA0200")),
+      ("TARGETS", Text(leader.Attack.Reach == AttackReach.All ? "X005TA0674" : "X005TA0675")));
     return UiTemplate.Fill(Text("X005TA0424"), ("PART1", part1), ("PART2", part2));
   }
 

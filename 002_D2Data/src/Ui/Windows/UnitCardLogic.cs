@@ -230,7 +230,7 @@ public sealed class UnitCardLogic : IWindowLogic
             ("SOURCE2", second is null ? "" : UiTemplate.Fill(Text("X005TA0816"), ("SOURCE", Source(second.Source)))),
             ("INIT", Num(raw.Initiative) + Difference(raw.Initiative, attack.Initiative)),
             ("REACH", Text(raw.Reach == ReachAdjacent ? "X005TA0201" : "X005TA0200")),
-            ("TARGETS", Text(raw.Reach == 1 ? "X005TA0674" : "X005TA0675")));
+            ("TARGETS", Text(raw.Reach == AttackReach.All ? "X005TA0674" : "X005TA0675")));
         return UiTemplate.Fill(Text("X005TA0424"), ("PART1", attackLine), ("PART2", effectLine));
     }
 
