@@ -65,7 +65,7 @@ public static class AiRetreat
         if (!ignoreHuman && side.IsHuman || !ignoreRace && !side.PlayableRace) return false;
         var leader = state.Allies(unit).FirstOrDefault(u => u.Type.IsLeader);
         // A side with no leader, a category-1 leader or a summoned leader cannot retreat.
-        if (leader == null || leader.Type.Category == 1
+        if (leader == null || leader.Type.Category == UnitCategory.Noble
             || UnitCategory.IsSummonImpl(leader.Type.Category)) return false;
         // For an attacker this is the defending group and for a defender the attacking one. An
         // attack-stack order allows retreat only when its target is some other group, compared

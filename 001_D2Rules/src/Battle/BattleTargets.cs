@@ -60,7 +60,7 @@ public static class BattleTargets
         var alive = pool.Where(u => Eligible(unit, attack, u)).OrderBy(u => u.Slot).ToList();
         // Only enemy-targeted attacks with Reach 3 are narrowed. The empty check keeps Min below
         // from throwing.
-        if (attack.Reach != 3 || allyTarget || alive.Count == 0) return alive;
+        if (attack.Reach != AttackReach.Adjacent || allyTarget || alive.Count == 0) return alive;
         // An odd-slot attacker gets no target while any ally in an even slot is on the field.
         if (unit.Slot % 2 == 1 && state.Allies(unit).Any(u => u.Slot % 2 == 0 && u.OnField)) return [];
         var near = alive.Min(u => Distance(unit.Slot, u.Slot, ally: false));
@@ -102,7 +102,7 @@ public static class BattleTargets
     private static List<BattleUnit> Copies(BattleState state, BattleUnit unit, AttackType attack, bool human) =>
         state.Enemies(unit).OrderByDescending(u => u.Slot).Concat(state.Allies(unit).OrderBy(u => u.Slot))
             .Where(u => u.OnField && u.Type.SizeSmall && u.Attack.Class != AttackClass.Doppelganger
-                && u.Type.Category is not (5 or 8)
+                && u.Type.Category is not (UnitCategory.Illusion or UnitCategory.Guardian)
                 && !NotCopyable.Contains(u.Type.Id)
                 && (human || !AiTargets.AlwaysImmune(u, attack.Source, attack.Class)))
             .ToList();

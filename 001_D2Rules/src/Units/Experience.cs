@@ -1,3 +1,4 @@
+using D2.Rules.Battle;
 using D2.Rules.Map;
 using Difficulty = D2.Rules.Map.Difficulty;
 
@@ -29,11 +30,11 @@ public static class Experience
 
 	/// <summary>Юнит получает опыт с боя: он жив, не скрыт и не из категорий 1, 4 и 5.</summary>
 	public static bool Receives(int category, bool alive, bool hidden = false)
-		=> alive && !hidden && category is not (1 or 4 or 5);
+		=> alive && !hidden && category is not (UnitCategory.Noble or UnitCategory.Summon or UnitCategory.Illusion);
 
 	/// <summary>Категория растит опыт с боя: все, кроме категорий 1, 4, 5 и 8.</summary>
 	public static bool GainsXp(int category)
-		=> category is not (1 or 4 or 5 or 8);
+		=> category is not (UnitCategory.Noble or UnitCategory.Summon or UnitCategory.Illusion or UnitCategory.Guardian);
 
 	/// <summary>Опыт с убийств: опыт убитого делится поровну между получателями (без призванных), доли суммируются по юнитам.</summary>
 	public static IReadOnlyDictionary<string, int> Accumulate(IEnumerable<Kill> kills)

@@ -208,7 +208,7 @@ public sealed class BattleSession
     private IReadOnlyList<TurnRecord> Strike(BattleUnit unit, BattleUnit? target)
     {
         // A Reach of 1 drops the chosen target and passes null to the simulator.
-        var records = _sim.Act(_round, unit, unit.Attack.Reach == 1 ? null : target);
+        var records = _sim.Act(_round, unit, unit.Attack.Reach == AttackReach.All ? null : target);
         _hit++;
         // The unit stays on turn while it has attacks left, no winner exists, it is still on the
         // field and something is left to hit. With AttacksPerTurn 2, the first strike sets _hit to
@@ -358,7 +358,7 @@ public sealed class BattleSession
             // The first revive or clone skill decides.
             if (attackType?.Class == AttackClass.Revive) return fallenAlly ? RevivedOnce : null;
             if (attackType?.Class == AttackClass.Doppelganger)
-                return target.Type.Category == 8 ? NoGuardianCopy : null;
+                return target.Type.Category == UnitCategory.Guardian ? NoGuardianCopy : null;
         }
         return null;
     }
