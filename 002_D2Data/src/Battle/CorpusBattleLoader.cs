@@ -179,7 +179,7 @@ public static class CorpusBattleLoader
                 .ToList();
             // A slot logged as null becomes "" so that slot 2 still comes before slot 3. If only
             // one slot is logged, the save's set is used instead.
-            var slots = consumed.Count == 2 ? consumed : (IReadOnlyList<string>)stack.BattleItems;
+            var slots = consumed.Count == 2 ? consumed : stack.BattleItems;
             foreach (var name in slots)
             {
                 // Item names missing from the table are dropped without failing the load.

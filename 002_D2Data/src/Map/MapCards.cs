@@ -148,7 +148,7 @@ public static class MapCards
         {
             ui.SetText("TXT_NAME", leaderName);
             ui.SetText("TXT_RACE", race);
-            ui.SetText("TXT_BATTLES", Fill(c.Text("X005TA0887"), ("QTY", (object)stack.BattlesWon)));
+            ui.SetText("TXT_BATTLES", Fill(c.Text("X005TA0887"), ("QTY", stack.BattlesWon)));
             ui.SetImage("IMG_LEADER", leaderType.Length > 0 ? c.Faces.Picture(leaderType) : null, UiImageAlign.Center);
             // Stack cell ids count from 1 (IMG_UNIT_1..6), while city groups count from 0.
             Group(c, ui, places, stack, StackImage, StackText, 1);

@@ -204,7 +204,7 @@ public static class MapLoader
         Func<T, IEnumerable<StringRecord>> list) where T : KaitaiStruct =>
         objects.Where(o => o.Data is T)
                .ToDictionary(o => o.ObjId.String,
-                             o => (IReadOnlyList<string>)Ids(list((T)o.Data)),
+                             o => Ids(list((T)o.Data)),
                              StringComparer.OrdinalIgnoreCase);
 
     /// <summary>Содержимое списка без пустых слотов.</summary>

@@ -97,7 +97,7 @@ public static class MapLooksLoader {
                 MidSiteMage m => (m.Site, "MAGE"),
                 MidSiteMercs m => (m.Site, "MERC"),
                 MidSiteTrainer m => (m.Site, "TRAI"),
-                _ => ((Site?)null, ""),
+                _ => (null, ""),
             };
             if (site is not null)
                 yield return new SiteLook(site.SiteId.String, X(site.Position), Y(site.Position), kind, (int)site.ImgIso.Value);

@@ -71,7 +71,7 @@ public sealed class SoundAssets
         // Parse throw. The query is lazy, so the reading and parsing happen inside the constructor
         // loop. A file holding JSON null throws FormatException.
         var archives = !Directory.Exists(dir)
-            ? (IEnumerable<SoundArchive>)[]
+            ? []
             : Directory.GetFiles(dir, "*.json").OrderBy(p => p, StringComparer.Ordinal)
                 .Select(File.ReadAllText)
                 .Where(text => JsonDocument.Parse(text).RootElement.TryGetProperty("archive", out _))

@@ -598,7 +598,7 @@ public sealed partial class CityStackLogic : IWindowLogic, IScreenLogic
         // Slot marks appear only on the paperdoll. The source slot is passed along when the item
         // was taken from a slot.
         Func<int, DropFrame>? slot = Paperdoll && dragged is { } item && Guest is { } guest
-            ? s => ItemFrames.Slot(_c.Session, guest.Id, item.item, s, pick is ('s', var from) ? from : (int?)null)
+            ? s => ItemFrames.Slot(_c.Session, guest.Id, item.item, s, pick is ('s', var from) ? from : null)
             : null;
         ItemFrames.Slots(ui, ManageStackLogic.SlotImages, slot);
         // A list is not marked as a target while the item came from that same list. The bag is

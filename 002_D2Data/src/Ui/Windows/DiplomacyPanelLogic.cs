@@ -60,7 +60,7 @@ public sealed class DiplomacyPanelLogic(
 		ui.SetImage("IMG_LORD_FACE", LordFaces.Small(_model.RaceType(selected), selected.Face), UiImageAlign.Fit);
 		ui.SetText("TXT_LABEL1", nobody ? context.Text("X005TA0325")
 			: UiTemplate.Fill(context.Text("X005TA0324"),
-				("LORDNAME", (object)selected.Name)));
+				("LORDNAME", selected.Name)));
 		ui.SetText("TXT_LABEL2", "");
 		foreach (string element in new[] { "BTN_TRADE_ITEM", "BTN_TRADE_SPELL", "BTN_GIVE_RESS", "BTN_EXCHANGE_FOG" })
 		{
@@ -105,7 +105,7 @@ public sealed class DiplomacyPanelLogic(
 				if (!_model.Peaceful(self, selected))
 				{
 					_requests.Add(new UiTell(UiTemplate.Fill(
-						context.Text("X005TA0597"), ("WHAT", (object)context.Text("X160TA0005")))));
+						context.Text("X005TA0597"), ("WHAT", context.Text("X160TA0005")))));
 				}
 				else if (self.LastMapExchange(selected.Id) is { } last && last >= context.Map.Turn)
 				{
@@ -134,8 +134,8 @@ public sealed class DiplomacyPanelLogic(
 							{
 								_requests.Add(new UiTell(UiTemplate.Fill(
 									context.Text(accepted ? "X160TA0009" : "X160TA0010"),
-									("PLAYER", (object)selected.Name),
-									("RACE", (object)_model.RaceName(selected)))));
+									("PLAYER", selected.Name),
+									("RACE", _model.RaceName(selected)))));
 							}
 
 							_model.Notify();
@@ -155,12 +155,12 @@ public sealed class DiplomacyPanelLogic(
 					StringComparer.OrdinalIgnoreCase))
 				{
 					_requests.Add(new UiTell(UiTemplate.Fill(
-						context.Text("X005TA0597"), ("WHAT", (object)context.Text("X005TA0600")))));
+						context.Text("X005TA0597"), ("WHAT", context.Text("X005TA0600")))));
 				}
 				else
 				{
 					_requests.Add(new UiAsk(UiTemplate.Fill(context.Text("X005TA0462"),
-						("NAME", (object)selected.Name), ("RACE", (object)_model.RaceName(selected))), () =>
+						("NAME", selected.Name), ("RACE", _model.RaceName(selected))), () =>
 					{
 						bool? offer = context.Session.ProposeAllianceBy(self.Id, selected.Id);
 						LastResult = offer switch { true => "союз", false => "отказ", null => "ждёт ответа" };
@@ -171,7 +171,7 @@ public sealed class DiplomacyPanelLogic(
 							context.Announce(accepted
 								? TurnSightKind.AllianceMade : TurnSightKind.AllianceRefused, selected.Id);
 							_requests.Add(new UiTell(UiTemplate.Fill(context.Text(accepted ? "X005TA0290" : "X005TA0300"),
-								("PLAYER", (object)selected.Name), ("RACE", (object)_model.RaceName(selected)))));
+								("PLAYER", selected.Name), ("RACE", _model.RaceName(selected)))));
 						}
 
 						_model.Notify();
@@ -180,7 +180,7 @@ public sealed class DiplomacyPanelLogic(
 				break;
 			case "BTN_BREAK_ALLIANCE":
 				_requests.Add(new UiAsk(
-					UiTemplate.Fill(context.Text("X005TA0319"), ("PLAYER", (object)selected.Name)), () =>
+					UiTemplate.Fill(context.Text("X005TA0319"), ("PLAYER", selected.Name)), () =>
 				{
 					string? refusal = context.Session.BreakAllianceBy(self.Id, selected.Id);
 					LastResult = refusal ?? "союз разорван";

@@ -55,7 +55,7 @@ public static class DropRodLogic
 			|| !session.LeaderAbilitiesOf(stack).Contains(13))
 		{
 			return UiTemplate.Fill(c.Text(NeedLeader),
-				("LEADER", (object)string.Join(", ", RodLeaders(c, player.RaceId))));
+				("LEADER", string.Join(", ", RodLeaders(c, player.RaceId))));
 		}
 
 		// The checks run in a fixed order and only the first failure is reported: leader, life,
@@ -78,7 +78,7 @@ public static class DropRodLogic
 		Bank cost = Treasury.RodPrice(book.Treasury);
 		// The bank must cover at least one whole rod price.
 		return Treasury.Affordable(player.Bank, cost) < 1
-			? UiTemplate.Fill(c.Text(NoGold), ("COST", (object)cost.Gold))
+			? UiTemplate.Fill(c.Text(NoGold), ("COST", cost.Gold))
 			: null;
 	}
 
@@ -147,7 +147,7 @@ public static class DropRodLogic
 		ArgumentNullException.ThrowIfNull(c);
 		GameBook book = c.Session.RequireBook();
 		return UiTemplate.Fill(c.Text(Ask),
-			("COST", (object)Treasury.RodPrice(book.Treasury).Gold));
+			("COST", Treasury.RodPrice(book.Treasury).Gold));
 	}
 
 	/// <summary>Нужно ли отряду подойти к цели.</summary>

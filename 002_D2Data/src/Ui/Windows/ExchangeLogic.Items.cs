@@ -70,7 +70,7 @@ public sealed partial class ExchangeLogic
 
     private void RefreshItems(UiScreenState ui, string side, MapStack? stack)
     {
-        var slots = stack is null ? (IReadOnlyList<string>)[] : Equipment.Slots(stack);
+        var slots = stack is null ? [] : Equipment.Slots(stack);
         for (var s = 0; s < ManageStackLogic.SlotImages.Length; s++)
         {
             var id = SlotImage(side, s);

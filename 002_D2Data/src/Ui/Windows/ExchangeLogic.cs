@@ -103,7 +103,7 @@ public sealed partial class ExchangeLogic(WindowContext context, string leftStac
         ui.SetText($"TXT_{side}STACK_STATS", shown ? Stats(stack!) : "");
         ui.SetCards($"LBOX_{side}_ITEM_ICON", shown
             ? [.. HeroSkills.Rows(context, stack!).Select(r => new UiCard($"Icons:{r.Item1}", new UiPoint(0, 0), null, new UiRect(0, 0, 0, 0), null, false))]
-            : (IReadOnlyList<UiCard>)[]);
+            : []);
         UnitCellsView.Render(ui, side, shown ? context.Session.GroupCells(stack!.Id) : null, context, stack?.Owner ?? "", !left);
         RefreshItems(ui, side, stack);
     }

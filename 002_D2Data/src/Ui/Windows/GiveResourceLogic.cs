@@ -42,7 +42,7 @@ public sealed class GiveResourceLogic(DiplomacyModel model) : IWindowLogic
 		MapPlayer self = _model.Players[0];
 		MapPlayer selected = _model.SelectedPlayer;
 		ui.SetText("TXT_ACTION", UiTemplate.Fill(context.Text("X005TA0329"),
-			("PLAYER", (object)selected.Name)));
+			("PLAYER", selected.Name)));
 		ui.SetText("TXT_INFO", context.Text("X005TA0322"));
 		ui.SetImage("IMG_FACE1", LordFaces.Small(_model.RaceType(self), self.Face), UiImageAlign.Fit);
 		ui.SetImage("IMG_FACE2", LordFaces.Small(_model.RaceType(selected), selected.Face), UiImageAlign.Fit);

@@ -26,7 +26,7 @@ public sealed record TradeOffer(string From, string To, string ThingId, bool IsI
         // For an item the trade names an instance, which the map resolves to its type. An unmapped
         // instance and any spell id pass through unchanged.
         string name = item && map.ItemTypes.TryGetValue(trade.Object, out string? type) ? type : trade.Object;
-        return new(offer.From, offer.To, name, item, (long)trade.Gold);
+        return new(offer.From, offer.To, name, item, trade.Gold);
     }
 }
 

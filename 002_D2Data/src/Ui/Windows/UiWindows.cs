@@ -519,7 +519,7 @@ public sealed class PickupDropLogic : IWindowLogic
         var items = SiteLogicLists.At(ui, Bag, StackCells.Count, x, y) is { } b ? StackCells[b].Top
             : SiteLogicLists.At(ui, Ground, GroundCells.Count, x, y) is int g ? GroundCells[g].Top
             : Paperdoll && _doll.SlotAt(x, y) is { } slot ? Worn(slot)
-            : (string?)null;
+            : null;
 
         if (items is not null && ItemCards.For(context, items, texts, false, 0) is { } open)
             _requests.Add(open);
