@@ -187,8 +187,7 @@ public sealed partial class BattleScene
         var spot = _screen.Elements.FirstOrDefault(e => e.Id == id)
                    ?? throw new KeyNotFoundException($"{_screen.Id}: нет места {id}");
         // Shift moves X only.
-        UiRect rect = spot.Rect with { X = spot.Rect.X + Layout.Shift };
-        return rect;
+        return spot.Rect with { X = spot.Rect.X + Layout.Shift };
     }
 
     /// <summary>Клетка крупного юнита: между двумя соседними малыми.</summary>

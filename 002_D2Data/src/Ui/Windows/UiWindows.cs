@@ -277,11 +277,7 @@ public sealed class PaperdollView
         Background = source.Background;
 
         var doll = source.Elements
-            .Select(e =>
-            {
-                var c = e with { Rect = e.Rect with { X = e.Rect.X + origin.X, Y = e.Rect.Y + origin.Y } };
-                return c;
-            })
+            .Select(e => e with { Rect = e.Rect with { X = e.Rect.X + origin.X, Y = e.Rect.Y + origin.Y } })
             .ToList();
 
         // Slot s is both the position in SlotImages and the index into Equipment.Slots; a slot
