@@ -64,9 +64,9 @@ public static class AiTacticScore
     public static (int X, int Y) AnchorCell(int x, int y, int size) => (x + size - 1, y + size - 1);
 
     /// <summary>The influence radius of a fort: the capital's fixed range, or the capital's range
-    /// widened by the city's own field.</summary>
-    public static int FortRadius(bool capital, int cityField90) =>
-        capital ? CapitalRadius : CapitalRadius + cityField90;
+    /// widened by the city's size.</summary>
+    public static int FortRadius(bool capital, int citySize) =>
+        capital ? CapitalRadius : CapitalRadius + citySize;
 
     /// <summary>D2::SimpleSqrt — <c>(int)sqrtf((float)n)</c> via the memory-speed table.</summary>
     public static int FastSqrt(int n)
