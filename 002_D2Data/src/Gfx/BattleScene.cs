@@ -196,26 +196,26 @@ public sealed partial class BattleScene
         // Rounds down to the first slot of the pair, so positions 2 and 3 both use slots 2 and 3.
         // Out-of-range positions are clamped first.
         int quad = Math.Clamp(position, 0, 5) / 2 * 2;
-        UiRect uppper = Slot(attacker, quad);
-        UiRect _lower = Slot(attacker, quad + 1);
+        UiRect upper = Slot(attacker, quad);
+        UiRect lower = Slot(attacker, quad + 1);
         // Direction comes from the left edges alone and also drives the vertical shift.
-        bool leftRight = uppper.X < _lower.X;
+        bool leftRight = upper.X < lower.X;
         if (retreating)
         {
             leftRight = !leftRight;
-            (uppper, _lower) = (_lower, uppper);
+            (upper, lower) = (lower, upper);
         }
 
-        int width = uppper.Width;
+        int width = upper.Width;
         // One slot wide and one and a half slots tall: a 60x80 slot gives a 60x120 box.
-        int height = 3 * uppper.Height / 2;
-        int dx = Math.Abs(Center(uppper) - Center(_lower));
-        int dy = Math.Abs(Bottom(uppper) - Bottom(_lower));
+        int height = 3 * upper.Height / 2;
+        int dx = Math.Abs(Center(upper) - Center(lower));
+        int dy = Math.Abs(Bottom(upper) - Bottom(lower));
         // The big unit stands a third of the way from the first slot toward the second. Centers
         // 100 and 160 with bottoms 300 and 330 give center 120 and bottom 310. Retreating starts
         // from the second slot and moves back, giving 140 and 320.
-        int centerX = leftRight ? Center(uppper) + dx / 3 : Center(uppper) - dx / 3;
-        int bottom = leftRight ? Bottom(uppper) + dy / 3 : Bottom(uppper) - dy / 3;
+        int centerX = leftRight ? Center(upper) + dx / 3 : Center(upper) - dx / 3;
+        int bottom = leftRight ? Bottom(upper) + dy / 3 : Bottom(upper) - dy / 3;
         return new UiRect(centerX - width / 2, bottom - height, width, height);
     }
 
