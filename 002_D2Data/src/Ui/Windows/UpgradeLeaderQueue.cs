@@ -1,5 +1,6 @@
 using D2.Data.Map;
 using D2.Data.Play;
+using D2.Rules.Battle;
 using D2.Rules.Map;
 using D2.Rules.Units;
 
@@ -33,7 +34,7 @@ public static class UpgradeLeaderQueue
             if (stack.UpgradeCount <= 0
                 || !stack.Owner.Equals(playerId, StringComparison.OrdinalIgnoreCase)
                 || !map.Units.TryGetValue(stack.LeaderId, out var unit)
-                || book.CategoryOf(unit.TypeId) == 1
+                || book.CategoryOf(unit.TypeId) == UnitCategory.Noble
                 || !book.RaceOf(unit.TypeId).Equals(player.RaceId, StringComparison.OrdinalIgnoreCase)) continue;
             // Example: two pending upgrades put the stack id in the queue twice. The order follows
             // the map's stack enumeration.
