@@ -123,11 +123,11 @@ public sealed partial class GameSession
             if (template.Slots[cell] < 0 || slots[cell] >= 0 || !Free(cell)) continue;
             var marker = template.Units[template.Slots[cell]];
             if (!book.Rules.Units.TryGetValue(marker.TypeId, out var type)) continue;
-            var small = !type.SizeSmall;
+            var wide = !type.SizeSmall;
             // A wide unit may only start on an even cell, and the next cell must be empty; because
             // the cell is even and below 6, cell + 1 stays in range.
-            if (small && (cell % 2 != 0 || slots[cell + 1] >= 0)) continue;
-            content.Add(UnitOf(marker.TypeId, marker.Level).Id); Seat(cell, content.Count - 1, small);
+            if (wide && (cell % 2 != 0 || slots[cell + 1] >= 0)) continue;
+            content.Add(UnitOf(marker.TypeId, marker.Level).Id); Seat(cell, content.Count - 1, wide);
         }
         foreach (var modifier in template.Modifiers)
         {
@@ -153,7 +153,7 @@ public sealed partial class GameSession
         var ordered = template.OrderTarget.Equals(NoPlayer, StringComparison.OrdinalIgnoreCase) ? "" : template.OrderTarget;
         stack = OrderAllowed(stack, (StackOrder)template.Order, ordered, map)
             ? stack with { Order = template.Order, OrderTarget = ordered }
-            : stack with { Order = template.Order == 4 ? AttackBlindReach : IsNeutral(template.Owner) ? 7 : 1, OrderTarget = "" };
+            : stack with { Order = template.Order == (int)StackOrder.AttackStack ? (int)StackOrder.Bezerk : IsNeutral(template.Owner) ? (int)StackOrder.Roam : (int)StackOrder.Normal, OrderTarget = "" };
         var stacks = map.Stacks.ToDictionary(p => p.Key, p => p.Value, StringComparer.OrdinalIgnoreCase);
         stacks[stackId] = stack;
         var plan = map.Plan.ToDictionary(p => p.Key, p => p.Value);

@@ -6,6 +6,7 @@ using System.Globalization;
 using System.Linq;
 using D2.Data.Map;
 using D2.Rules;
+using D2.Rules.Battle;
 using D2.Rules.Map;
 
 public sealed partial class GameSession
@@ -77,7 +78,7 @@ public sealed partial class GameSession
                 players[loser.Id] = loser with { Bank = capture.Loser, CapturedBy = capture.CapturedBy };
                 foreach (string sid in capture.Berserk)
                 {
-                    stacks[sid] = stacks[sid] with { Order = AttackBlindReach };
+                    stacks[sid] = stacks[sid] with { Order = (int)StackOrder.Bezerk };
                 }
                 after = capture.Capital;
                 // Sites are rebuilt with the capital returned by the capture, replacing the
