@@ -119,7 +119,7 @@ public sealed partial class GameSession
     public void CheatExperience(string playerId, bool fullLevel)
     {
         if (playerId is null) throw new ArgumentNullException(nameof(playerId));
-        var r = Book ?? throw new InvalidOperationException("код опыта: справочника нет");
+        var book = Book ?? throw new InvalidOperationException("код опыта: справочника нет");
         var map = Map;
         var maxLeader = map.Limits?.MaxLeader ?? int.MaxValue;
         var units = map.Units.ToDictionary(u => u.Key, u => u.Value, StringComparer.OrdinalIgnoreCase);
@@ -130,8 +130,8 @@ public sealed partial class GameSession
             var changed = false;
             foreach (var unitId in stack.UnitIds)
             {
-                if (!units.TryGetValue(unitId, out var unit) || SkipsExperienceCode(r, unit, maxLeader)) continue;
-                var next = r.XpNextOf(unit.TypeId, unit.Level);
+                if (!units.TryGetValue(unitId, out var unit) || SkipsExperienceCode(book, unit, maxLeader)) continue;
+                var next = book.XpNextOf(unit.TypeId, unit.Level);
                 // For example, a threshold of 100 gives 100, or 99 without fullLevel. A threshold
                 // of 0 stays 0 because of the clamp.
                 units[unitId] = unit with { Xp = Math.Clamp(next - (fullLevel ? 0 : 1), 0, next) };
@@ -159,7 +159,7 @@ public sealed partial class GameSession
             throw new ArgumentException($"постройки {buildingId} нет в списке лорда {player.LordId}", nameof(buildingId));
 
         var status = Economy.CanBuild(map, playerId, buildingId, book.Economy, ai,
-            map.Limits?.MaxUnit is > 0 and var at ? at : int.MaxValue, player.ConstructionTurn == map.Turn);
+            map.Limits?.MaxUnit is > 0 and var max ? max : int.MaxValue, player.ConstructionTurn == map.Turn);
         if (status != BuildStatus.CanBeBuilt) return status;
 
         var building = book.Economy.Buildings[buildingId];

@@ -24,11 +24,11 @@ public sealed partial class GameSession
             if (!found.HasValue) return ("некуда призвать", null);
             (x, y) = found.Value;
         }
-        var lodging = SpellRefusal(playerId, spellId, x, y, useSpellBank);
+        var refusal = SpellRefusal(playerId, spellId, x, y, useSpellBank);
         // A refusal stops an ordinary cast. A command cast overrides it, but the target check
         // still applies, except for categories that place or reshape rather than hit stacks.
-        if (lodging is not null && !command) return (lodging, null);
-        if (lodging is not null && spell.Category is not (SpellCategory.Summon
+        if (refusal is not null && !command) return (refusal, null);
+        if (refusal is not null && spell.Category is not (SpellCategory.Summon
             or SpellCategory.Unfog or SpellCategory.Fog or SpellCategory.ChangeTerrain or SpellCategory.RemoveRod)
             && TargetRefusal(playerId, spell, x, y) is { } refuse) return (refuse, null);
         var map = Map;
@@ -36,7 +36,7 @@ public sealed partial class GameSession
         var players = map.Players.ToDictionary(p => p.Key, p => p.Value, StringComparer.OrdinalIgnoreCase);
         var casts = map.SpellCasts;
         // Only an unrefused cast by a non-neutral owner pays and leaves a cast record.
-        if (lodging is null && !AiTactics.NeutralOwner(this, playerId))
+        if (refusal is null && !AiTactics.NeutralOwner(this, playerId))
         {
             var (bank, left) = SpellCast.Pay(players[playerId].Bank, players[playerId].SpellBank, spell, useSpellBank);
             players[playerId] = players[playerId] with { Bank = bank, SpellBank = left };
@@ -51,7 +51,7 @@ public sealed partial class GameSession
         Observer?.Happened(new TurnSight(TurnSightKind.Spell, playerId, x, y, spell.Id, false));
         ApplySpell(playerId, spell, x, y, summonTarget);
         // On a forced command cast, the overridden refusal is returned as the second value.
-        return (null, lodging);
+        return (null, refusal);
     }
 
     private void ApplySpell(string playerId, Spell spell, int x, int y, string? summonTarget)
@@ -187,10 +187,10 @@ public sealed partial class GameSession
         stacks[stackId] = stack;
         var plan = map.Plan.ToDictionary(p => p.Key, p => p.Value);
         plan[at] = [.. plan.GetValueOrDefault(at) ?? [], stackId];
-        var looks = new StackLook(stackId, at.x, at.y, playerId, subrace, spec.Id.ToUpperInvariant(),
+        var look = new StackLook(stackId, at.x, at.y, playerId, subrace, spec.Id.ToUpperInvariant(),
                                   true, true, 4, "", false, "");
         State = State with { Looks = Retold(Looks, With(map, stacks: stacks, units: units, plan: plan, idNext: ids),
-                                            [.. Looks.Stacks, looks]) };
+                                            [.. Looks.Stacks, look]) };
         // This runs after State is set, because Map.Stacks[stackId] exists only from then on.
         // Neutral-owner summons reveal nothing.
         if (!aiCast) RevealAround(Map, Map.Stacks[stackId], at.x, at.y);
@@ -230,18 +230,18 @@ public sealed partial class GameSession
     /// годится первая проходимая и не занятая клетка.</summary>
     public (int x, int y)? SummonCell(int x, int y, string unitType = "")
     {
-        var channel = 0;
-        for (var attempt = 0; attempt < 3; attempt++)
+        var radius = 0;
+        for (var attempt = 0; attempt < SummonPasses; attempt++)
         {
             // The radius grows by the attempt index, so the rings tried have radius 0, 1 and 3
             // (0+0, then +1, then +2).
-            channel += attempt;
+            radius += attempt;
             var ring = new List<(int, int)>();
             // A ring is every cell whose Chebyshev distance from (x, y) equals the radius. Radius
             // 0 gives only (x, y), and radius 1 gives its 8 neighbours.
-            for (var cx = x - channel; cx <= x + channel; cx++)
-            for (var cy = y - channel; cy <= y + channel; cy++)
-                if (Math.Max(Math.Abs(cx - x), Math.Abs(cy - y)) == channel) ring.Add((cx, cy));
+            for (var cx = x - radius; cx <= x + radius; cx++)
+            for (var cy = y - radius; cy <= y + radius; cy++)
+                if (Math.Max(Math.Abs(cx - x), Math.Abs(cy - y)) == radius) ring.Add((cx, cy));
             // The last cell moves to the front, and the scan below runs backwards. For radius 1
             // the first cell tried is (x+1, y) and the last is (x+1, y+1). A single-cell ring
             // needs no rotation.

@@ -126,13 +126,13 @@ public sealed partial class GameSession
             if (!cells.Any(c => Near(c.X, c.Y)) || !map.Players.TryGetValue(site.Owner, out var owner)) { continue; }
             // For the owner's race, the first city row of each size gives that size's scout
             // radius.
-            var rcp = Book.Economy.Cities.Where(c => Same(c.RaceId, owner.RaceId))
+            var scoutBySize = Book.Economy.Cities.Where(c => Same(c.RaceId, owner.RaceId))
                 .GroupBy(c => c.Size).ToDictionary(g => g.Key, g => g.First().Scout);
-            if (rcp.Count == 0) { continue; }
+            if (scoutBySize.Count == 0) { continue; }
             // A city is looked up as size 5, any other site by its own size or 1.
-            int cityScout = site.Kind == SiteKind.Village ? 5 : (site.Size ?? 1);
+            int lookupSize = site.Kind == SiteKind.Village ? 5 : (site.Size ?? 1);
             // An unknown size falls back to the smallest radius of the race.
-            int radius = rcp.TryGetValue(cityScout, out var hit) ? hit : rcp.Values.Min();
+            int radius = scoutBySize.TryGetValue(lookupSize, out var hit) ? hit : scoutBySize.Values.Min();
             Mark(cells.Min(c => c.X) - radius, cells.Min(c => c.Y) - radius,
                  cells.Max(c => c.X) + 1 + radius, cells.Max(c => c.Y) + 1 + radius);
         }
@@ -288,10 +288,8 @@ public sealed partial class GameSession
         if (pair)
         {
             // пара двигается от передней клетки своей колонки
-            var from = GroupArrange.ColumnFront(fromPos);
-            var to = GroupArrange.ColumnFront(toPos);
-            fromPos = from;
-            toPos = to;
+            fromPos = GroupArrange.ColumnFront(fromPos);
+            toPos = GroupArrange.ColumnFront(toPos);
         }
         // Two cells of the same column map to the same front and are refused.
         if (fromPos == toPos) { return null; }   // пара сама в себя

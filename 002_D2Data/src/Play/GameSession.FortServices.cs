@@ -115,7 +115,7 @@ public sealed partial class GameSession
         // A village with no size is priced and checked as size 1.
         var price = Treasury.CityGrowthPrice(book.Economy, player.RaceId, village.Size ?? 1, book.LordCategory(player.LordId));
         var check = Fortifications.CheckGrow(village.Size ?? 1, village.RiotTurn ?? 0, village.GrowthTurn ?? 0, map.Turn, player.Bank, price);
-        // Any result other than Ok is returned before payment or growth.
+        // Any result other than Allowed is returned before payment or growth.
         if (check != CityGrowCheck.Allowed) return check;
         var sites = map.Sites.Select(s => ReferenceEquals(s, village) ? Fortifications.Grow(s, map.Turn) : s).ToList();
         var players = map.Players.ToDictionary(p => p.Key, p => p.Value, StringComparer.OrdinalIgnoreCase);

@@ -125,9 +125,9 @@ public sealed partial class GameSession(GameState state, MapArtData art, GameBoo
     public (int X, int Y) ClickAim(MapStack stack, int x, int y)
     {
         ArgumentNullException.ThrowIfNull(stack);
-        // With no player label or no fog for it, every square reads as clear.
-        bool[,]? fog = Map.Players.TryGetValue(stack.Owner, out var label)
-            && Map.Fog.TryGetValue(label.FogId, out var f) ? f : null;
+        // With no player or no fog for it, every square reads as clear.
+        bool[,]? fog = Map.Players.TryGetValue(stack.Owner, out var player)
+            && Map.Fog.TryGetValue(player.FogId, out var f) ? f : null;
         return MapCursors.ClickCell(Map, stack.Owner, x, y,
             (cx, cy) => fog is not null && fog[cx, cy], Invisible);
     }
@@ -143,9 +143,9 @@ public sealed partial class GameSession(GameState state, MapArtData art, GameBoo
             || !Map.Plan.TryGetValue(aim, out var ids)
             || !Map.Units.TryGetValue(stack.LeaderId, out var leader)
             || !UnitCategory.IsSummonImpl(Book.CategoryOf(leader.TypeId))) return false;
-        // Only villages and towers count, and the first match is used.
+        // Only villages and capitals count, and the first match is used.
         var site = Map.Sites.FirstOrDefault(s => s.Kind is SiteKind.Village or SiteKind.Capital && ids.Contains(s.Id, StringComparer.OrdinalIgnoreCase));
-        // A rioting tower is left to its own line rather than refused.
+        // A rioting village is left to its own line rather than refused.
         return site is not null && site.Subrace.Length > 0
             && site.Subrace.Equals(stack.Subrace, StringComparison.OrdinalIgnoreCase)
             && !Map.Stacks.ContainsKey(site.StackId)

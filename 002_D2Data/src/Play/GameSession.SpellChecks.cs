@@ -111,12 +111,12 @@ public sealed partial class GameSession
         if (!(map.Players.TryGetValue(site.Owner, out var player)
             && book.Economy.Races.TryGetValue(player.RaceId, out var race) && race.Playable)) return map;
         int terrain = Economy.TerrainOfRace(race.RaceType);
-        var tribe = new HashSet<(int X, int Y)>();
+        var raceLand = new HashSet<(int X, int Y)>();
         for (int x = 0; x < map.Size; x++)
-            for (int y = 0; y < map.Size; y++) if (map.Tiles[x, y].Terrain == terrain) tribe.Add((x, y));
+            for (int y = 0; y < map.Size; y++) if (map.Tiles[x, y].Terrain == terrain) raceLand.Add((x, y));
         var fort = LandModel.FortCentre(site.X, site.Y);
         var plan = LandModel.PlanCells(map, site.Id);
-        var acquired = LandModel.AcquisitionLand(map, tribe,
+        var acquired = LandModel.AcquisitionLand(map, raceLand,
             new LandSource(site.Id, fort, book.Land.Village(site.Size ?? 1), plan.Count > 0 ? plan : [fort]),
             book.Land, LandModel.BlockedCells(map, map.Sites, book.MountainLandmarks));
         // If nothing is acquired, the same map instance is returned.
@@ -138,14 +138,14 @@ public sealed partial class GameSession
     private MapState DropOrders(MapState map, StackOrder order, string targetId, string subrace, bool templates = true)
     {
         // An empty subrace matches stacks of any subrace.
-        var leadings = map.Stacks.Values.Where(s => s.Order == (int)order
+        var ordered = map.Stacks.Values.Where(s => s.Order == (int)order
             && string.Equals(s.OrderTarget, targetId, StringComparison.OrdinalIgnoreCase)
             && (subrace.Length == 0 || string.Equals(s.Subrace, subrace, StringComparison.OrdinalIgnoreCase))).ToList();
-        if (leadings.Count > 0)
+        if (ordered.Count > 0)
         {
             var stacks = map.Stacks.ToDictionary(p => p.Key, p => p.Value, StringComparer.OrdinalIgnoreCase);
             // The order falls back to the owner's default order, and the target is cleared.
-            foreach (var s in leadings) stacks[s.Id] = s with { Order = StackOrderOf(s.Owner), OrderTarget = "" };
+            foreach (var s in ordered) stacks[s.Id] = s with { Order = StackOrderOf(s.Owner), OrderTarget = "" };
             map = With(map, stacks, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null);
         }
         // Event templates are left unchanged unless templates is true.
@@ -168,7 +168,7 @@ public sealed partial class GameSession
             && book.Economy.Races.TryGetValue(player.RaceId, out var race) ? race.RaceType : null;
 
     private bool IsNeutralIn(MapState map, string playerId)
-        => RaceTypeOf(map, playerId) == 4;
+        => RaceTypeOf(map, playerId) == NeutralRaceType;
 
     /// <summary>The order a stack or template falls back to once its target is gone: a neutral
     /// owner's stands, anyone else's moves normally.</summary>
@@ -201,7 +201,7 @@ public sealed partial class GameSession
         // Лорд категории 0 бросает заклинание дважды за ход, прочие — раз.
         int used = this.Map.SpellCasts.Count(c => Same(c.PlayerId, playerId) && Same(c.Origin, spellId)
             && SpellCast.Live(c.TurnStop, this.Map.Turn, true));
-        if (used >= (book.LordCategory(player.LordId) == 0 ? 2 : 1)) return "уже брошено сегодня";
+        if (used >= (book.LordCategory(player.LordId) == 0 ? CastsPerDayMage : CastsPerDay)) return "уже брошено сегодня";
         if (!SpellCast.CanPay(player.Bank, player.SpellBank, spell, useSpellBank)) return ItemCastNoMana;
         return TargetRefusal(playerId, spell, x, y);
     }
@@ -234,7 +234,7 @@ public sealed partial class GameSession
                 break;
             case SpellCategory.Invisibility:
                 // Бросается только на свой отряд.
-                if (StackAt(x, y) is { } node && Same(node.Owner, playerId)) return null;
+                if (StackAt(x, y) is { } target && Same(target.Owner, playerId)) return null;
                 else error = "нет цели";
                 break;
             default:

@@ -96,8 +96,7 @@ public sealed partial class GameSession
         if (Over)
             return;   // the events' deaths may have broken the game off
 
-        var forces = AiSpells.Forces(this, playerId);
-        _forces = forces;
+        _forces = AiSpells.Forces(this, playerId);
         _forcesOf = playerId;
         _hireLeaders = hireLeaders;
         _hireUnits = hireUnits;
@@ -243,10 +242,10 @@ public sealed partial class GameSession
         {
             if (Same(other.Id, playerId)) continue;
             // Same-realm sides never count as allies here.
-            var fromMine = RaceTypeOf(map, player.Id) is int mine && RaceTypeOf(map, other.Id) is int them && mine != them && Diplomacy.AreAllies(map.Relations, mine, them);
+            var allied = RaceTypeOf(map, player.Id) is int mine && RaceTypeOf(map, other.Id) is int them && mine != them && Diplomacy.AreAllies(map.Relations, mine, them);
             if (edits[playerId].Spied.Contains(other.Id, StringComparer.OrdinalIgnoreCase))
             {
-                if (fromMine || other.CapturedBy.Length > 0) continue;   // allies' spies are never found; a race the target swallowed has no spy left to hit
+                if (allied || other.CapturedBy.Length > 0) continue;   // allies' spies are never found; a race the target swallowed has no spy left to hit
                 // Found when the draw is below SpyDiscovery: with Percent 100 and SpyDiscovery 20,
                 // draws 0–19 find the spy, one time in five.
                 if (Rng.Next(Percent) >= book.SpyDiscovery) continue;
@@ -255,7 +254,7 @@ public sealed partial class GameSession
                 Observer?.Happened(new TurnSight(TurnSightKind.SpyCaught, other.Id, -1, -1, playerId, false));
                 Observer?.Happened(new TurnSight(TurnSightKind.SpyLost, playerId, -1, -1, other.Id, false));
             }
-            else if (fromMine)
+            else if (allied)
             {
                 // This branch runs only when the spy is not yet listed, so this side's list gains
                 // no duplicate; the check below does the same for the ally.
@@ -298,7 +297,6 @@ public sealed partial class GameSession
             // A centre at (10,7) that is no rod anchors the sight at (8,5).
             anchor = source.IsRod ? source.Centre : (source.Centre.Item1 - 2, source.Centre.Item2 - 2);
         }
-        var sight = new TurnSight(TurnSightKind.LandSpread, playerId, anchor.X, anchor.Y, "", false) { Cells = cells, Groups = [.. groups.Select(g => g.Cells)] };
-        return sight;
+        return new TurnSight(TurnSightKind.LandSpread, playerId, anchor.X, anchor.Y, "", false) { Cells = cells, Groups = [.. groups.Select(g => g.Cells)] };
     }
 }

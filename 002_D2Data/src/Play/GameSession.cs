@@ -215,7 +215,7 @@ public sealed partial class GameSession
         // the group's cells is refused before anything else.
         UnitCells? cells = GroupCells(groupId);
         if (cells is null || !cells.Units.Contains(unitId, StringComparer.OrdinalIgnoreCase)) return 4;
-        if (Map.Units.TryGetValue(unitId, out var unit) && RequireBook().CategoryOf(unit.TypeId) == 8) return 2;
+        if (Map.Units.TryGetValue(unitId, out var unit) && RequireBook().CategoryOf(unit.TypeId) == UnitCategory.Guardian) return 2;
         // Units that are not the leader of a stack, including units in a site's group, pass at
         // this point.
         if (!Map.Stacks.TryGetValue(groupId, out var stack) || !Same(stack.LeaderId, unitId)) return 0;
