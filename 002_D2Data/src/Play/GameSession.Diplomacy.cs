@@ -91,12 +91,12 @@ public sealed partial class GameSession
         // Guards the Min below, which throws on an empty sequence when the race has no city rows.
         if (scouting.Count == 0)
             return;
-        var site = map.Sites.Where(s => (s.Kind is SiteKind.Capital or SiteKind.Village)
+        var sites = map.Sites.Where(s => (s.Kind is SiteKind.Capital or SiteKind.Village)
                                         && s.Owner.Equals(playerId, System.StringComparison.OrdinalIgnoreCase));
-        foreach (var s in site)
+        foreach (var s in sites)
         {
             // A capital always counts as size 5, and a city without a size counts as size 1.
-            var size = s.Kind == SiteKind.Capital ? 5 : s.Size ?? 1;
+            var size = s.Kind == SiteKind.Capital ? CapitalCitySize : s.Size ?? 1;
             // A size the table lacks falls back to the smallest range. With a table {1: 2, 3: 4},
             // a size 2 city sees 2 cells.
             var radius = scouting.TryGetValue(size, out var r) ? r : scouting.Values.Min();
@@ -186,12 +186,12 @@ public sealed partial class GameSession
     {
         // Ids standing on plan cells and stacks without a leader go first. The remaining leaders
         // come last, so they are drawn over the others.
-        var last = map.Plan.Values.SelectMany(o => o)
+        var drawnFirst = map.Plan.Values.SelectMany(o => o)
             .Concat(map.Stacks.Values.Where(s => !s.LeaderAlive).Select(s => s.Id))
             .ToHashSet(System.StringComparer.Ordinal);
-        var followers = stacks.Where(l => last.Contains(l.Id)).ToList();
+        var followers = stacks.Where(l => drawnFirst.Contains(l.Id)).ToList();
         // Where keeps the input order inside each group.
-        return followers.Concat(stacks.Where(l => !last.Contains(l.Id))).ToList();
+        return followers.Concat(stacks.Where(l => !drawnFirst.Contains(l.Id))).ToList();
     }
 
     internal static MapPlayer WithBank(MapPlayer p, Bank bank)
@@ -441,14 +441,14 @@ public sealed partial class GameSession
     {
         var players = current.ToDictionary(p => p.Key, p => p.Value, System.StringComparer.OrdinalIgnoreCase);
         // The Dictionary indexer throws KeyNotFoundException unless both ids are players.
-        void Find(string who, string against) => players[who] = players[who] with
+        void SetSpied(string who, string against) => players[who] = players[who] with
         {
             Spied = spied
                 ? players[who].Spied.Contains(against, System.StringComparer.OrdinalIgnoreCase)
                     ? players[who].Spied : [.. players[who].Spied, against]
                 : [.. players[who].Spied.Where(x => !Same(x, against))],
         };
-        Find(a, b); Find(b, a);
+        SetSpied(a, b); SetSpied(b, a);
         return players;
     }
 }

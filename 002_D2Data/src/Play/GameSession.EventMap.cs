@@ -161,7 +161,7 @@ namespace D2.Data.Play
 
             Tile[,] tiles = null;
             var cells = new List<(int, int)>();
-            int terrain = Economy.TerrainOfRace(4);
+            int terrain = Economy.TerrainOfRace(NeutralRaceType);
             for (int x = zone.X - zone.Radius; x <= zone.X + zone.Radius; x++)
             {
                 for (int y = zone.Y - zone.Radius; y <= zone.Y + zone.Radius; y++)

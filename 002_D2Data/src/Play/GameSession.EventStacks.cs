@@ -8,12 +8,8 @@ namespace D2.Data.Play;
 
 public sealed partial class GameSession
 {
-    /// <summary>A battle between one human's armies — a machine move, a land
-    /// grab or the human's own move, made by another human in a shared game —
-    /// left this relationship unmoved: the end of that battle is the end of the
-    /// p-r truce. Peace is the human's call and the shortest rest day counts.
-    /// The attacker's vision is drawn through the change's mask, so the
-    /// observer sees his own diplomat talk and the other human stays quiet.</summary>
+    /// <summary>An attack on the target changes the relations between the attacker's race and
+    /// the defender's.</summary>
     private void AttackRelations(string attackerOwner, string targetId)
     {
         // The defender is a stack's owner, then a city's or node's owner; otherwise there is no
@@ -96,7 +92,7 @@ public sealed partial class GameSession
         if (!book.Rules.Units.TryGetValue(template.LeaderType, out var leader)) return false;
         // Neutral owners get no fog lifted, and an unlisted leader type scouts with the default
         // radius.
-        if (!IsNeutral(template.Owner) && Map.Players.TryGetValue(template.Owner, out var client) && Map.Fog.TryGetValue(client.FogId, out var view))
+        if (!IsNeutral(template.Owner) && Map.Players.TryGetValue(template.Owner, out var owner) && Map.Fog.TryGetValue(owner.FogId, out var view))
             Fog.Reveal(view, zone.X, zone.Y, book.ScoutByType.GetValueOrDefault(template.LeaderType), FogShape.Diamond);
         // The fog has already been lifted by this point, so the reveal stays even when no free
         // cell is found and no stack is placed.
@@ -134,7 +130,7 @@ public sealed partial class GameSession
             int i = modifier.Cell;
             // Modifiers aimed at a cell outside 0..5 or at an empty cell are dropped.
             if (i >= 0 && i < 6 && slots[modifier.Cell] >= 0 && units.TryGetValue(content[slots[modifier.Cell]], out var unit))
-                units[unit.Id] = unit with { Modifiers = [.. (IReadOnlyList<string>)unit.Modifiers, modifier.ModifierId.ToUpperInvariant()] };
+                units[unit.Id] = unit with { Modifiers = [.. unit.Modifiers, modifier.ModifierId.ToUpperInvariant()] };
         }
         // This runs after the modifiers are added, so HpMax sees them and every new unit starts at
         // full health.
@@ -182,23 +178,23 @@ public sealed partial class GameSession
         }
     }
 
-    private bool NeutralSubrace(MapStack stack) => Map.Subraces.TryGetValue(stack.Subrace, out var kind) && kind == 5;
+    private bool NeutralSubrace(MapStack stack) => Map.Subraces.TryGetValue(stack.Subrace, out var kind) && kind == NeutralSubraceCategory;
     private bool OrderAllowed(MapStack stack, StackOrder order, string target, MapState map)
     {
         // An id of six or more characters is typed by its fifth and sixth characters, so
         // "S000KC0012" reads as "KC"; shorter ids read as none.
-        var site = target.Length >= 6 ? target.Substring(4, 2).ToUpperInvariant() : "";
+        var tag = target.Length >= 6 ? target.Substring(4, 2).ToUpperInvariant() : "";
         var mark = map.Stacks.GetValueOrDefault(target);
         var neutral = NeutralSubrace(stack);
         return order switch
         {
             StackOrder.Roam => !IsNeutral(stack.Owner) && target.Length == 0,
-            StackOrder.AttackStack => site == "KC" && !Same(target, stack.Id) && mark is not null && (neutral || !Same(mark.Subrace, stack.Subrace)),
-            StackOrder.DefendStack => !neutral && site == "KC" && !Same(target, stack.Id) && mark is not null && Same(mark.Subrace, stack.Subrace),
-            StackOrder.SecureCity => !neutral && site == "FT",
-            StackOrder.MoveToLocation or StackOrder.DefendLocation => site == "LO",
+            StackOrder.AttackStack => tag == "KC" && !Same(target, stack.Id) && mark is not null && (neutral || !Same(mark.Subrace, stack.Subrace)),
+            StackOrder.DefendStack => !neutral && tag == "KC" && !Same(target, stack.Id) && mark is not null && Same(mark.Subrace, stack.Subrace),
+            StackOrder.SecureCity => !neutral && tag == "FT",
+            StackOrder.MoveToLocation or StackOrder.DefendLocation => tag == "LO",
             StackOrder.Assist => target.Length == 0 || mark is not null && Same(mark.Subrace, stack.Subrace) && mark.Order == 1 && mark.AiOrder == 1,
-            StackOrder.Bezerk => target.Length == 0 || site == "FT",
+            StackOrder.Bezerk => target.Length == 0 || tag == "FT",
             _ => target.Length == 0,
         };
     }

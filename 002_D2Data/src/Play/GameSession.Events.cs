@@ -137,8 +137,8 @@ public sealed partial class GameSession
 
     internal HashSet<string>? MoveCheckOf(MapStack stack)
     {
-        return _moveCheck is var (player, turn, x, y, fired)
-            && player.Equals(stack.Id, StringComparison.OrdinalIgnoreCase)
+        return _moveCheck is var (mover, turn, x, y, fired)
+            && mover.Equals(stack.Id, StringComparison.OrdinalIgnoreCase)
             && turn == Map.Turn && x == stack.X && y == stack.Y
             ? fired : null;
     }
@@ -338,7 +338,7 @@ public sealed partial class GameSession
     bool IsNeutral(string playerId) =>
         Map.Players.TryGetValue(playerId, out MapPlayer? player)
         && Book.Economy.Races.TryGetValue(player.RaceId, out RaceInfo? race)
-        && race.RaceType == 4;
+        && race.RaceType == NeutralRaceType;
 
     /// <summary>
     /// Returns "" when no player is neutral.

@@ -242,28 +242,28 @@ public sealed partial class GameSession
         RequireBook();
         var map = Map;
         if (!map.Stacks.TryGetValue(stackId, out var stack)) return "нет отряда " + stackId;
-        // The leader must be alive and have ability 7.
-        if (!map.Units.TryGetValue(stack.LeaderId, out var hero) || hero.Hp <= 0 || !LeaderAbilitiesOf(stack).Contains(7)) return "герой не применяет посохи и свитки";
+        // The leader must be alive and have the wand and scroll ability.
+        if (!map.Units.TryGetValue(stack.LeaderId, out var hero) || hero.Hp <= 0 || !LeaderAbilitiesOf(stack).Contains(WandScrollAbility)) return "герой не применяет посохи и свитки";
         if (!stack.Items.Contains(itemId, StringComparer.OrdinalIgnoreCase)) return "предмета нет в отряде";
         var item = ItemOf(itemId);
         if (item == null || ItemUse.SpellOf(item, Book.Spells) is not { } spell) return "у предмета нет заклинания";
         var player = map.Players[stack.Owner];
-        // Wands need mana. A righteous lord may have two live casts of the same wand at once;
+        // Wands need mana. A mage lord may have two live casts of the same wand at once;
         // every other lord may have one.
         if (item.Category == ItemCategory.Wand)
         {                                            // NOSPELL.DBF:3171-3175, ...DBF:40363-40377
             if (!ItemUse.CanPay(player.Bank, item)) return ItemCastNoMana;     // NOSPELL.DBF:3195-3200, SESSION.CPP:26502-26505, MOMAGIC.CPP:3772-3775
-            var righteous = (LordCategory)Book.LordCategory(player.LordId) == LordCategory.Mage;
+            var mage = (LordCategory)Book.LordCategory(player.LordId) == LordCategory.Mage;
             var casts = map.ItemCasts.Count(c => Same(c.PlayerId, stack.Owner) && Same(c.Origin, itemId) && SpellCast.Live(c.TurnStop, map.Turn, true));
-            if (casts >= (righteous ? 2 : 1)) return righteous ? ItemCastWandUsedTwice : ItemCastWandUsed;  // NOSPELL.DBF:8491-8497,61245-61251, MOMAGIC.CPP:3776-3782
+            if (casts >= (mage ? CastsPerDayMage : CastsPerDay)) return mage ? ItemCastWandUsedTwice : ItemCastWandUsed;  // NOSPELL.DBF:8491-8497,61245-61251, MOMAGIC.CPP:3776-3782
         }
         // Whole-map spells skip all tile checks. Showing spells need a tile still under fog, all
-        // others a tile already seen. A player with no fog entry counts every tile as unseen.
+        // others a tile already seen. A player with no fog entry counts every tile as seen.
         if (spell.Area != WholeMap)
         {
             if (!map.Contains(x, y)) return "клетка вне карты";
-            var known = map.Fog.TryGetValue(player.FogId, out var f) && f[x, y];
-            if ((spell.Category == SpellCategory.Unfog ? !known : known)) return spell.Category == SpellCategory.Unfog ? "клетка не под туманом" : "клетка под туманом";
+            var fogged = map.Fog.TryGetValue(player.FogId, out var f) && f[x, y];
+            if ((spell.Category == SpellCategory.Unfog ? !fogged : fogged)) return spell.Category == SpellCategory.Unfog ? "клетка не под туманом" : "клетка под туманом";
         }
         return TargetRefusal(stack.Owner, spell, x, y);
     }

@@ -38,13 +38,13 @@ public sealed partial class GameSession
         // A killer that is a site carries the loot itself.
         var sites = map.Sites.ToList();
         // Only ruin sites can count as the killer.
-        int across = killer.Length > 0
+        int ruin = killer.Length > 0
             ? sites.FindIndex(s => Same(s.Id, killer) && s.Kind == SiteKind.Ruin)
             : -1;
-        if (across >= 0)
+        if (ruin >= 0)
         {
-            sites[across] = sites[across] with
-                { Items = [.. sites[across].Items, .. carried] };
+            sites[ruin] = sites[ruin] with
+                { Items = [.. sites[ruin].Items, .. carried] };
             return new LootResult(With(map, stacks, sites: sites), killer, carried, null);
         }
 
@@ -243,7 +243,7 @@ public sealed partial class GameSession
     private static bool In(Tile[,] tiles, int x, int y)
         => x >= 0 && y >= 0 && x < tiles.GetLength(0) && y < tiles.GetLength(1);
 
-    private static bool Fits(int cell) => cell >= 100 && cell <= 104;
+    private static bool Fits(int cell) => cell >= LetterHuman && cell <= LetterNeutral;
 
     private static bool Square(int[,] grid, int x, int y, int size, int w, int h)
     {
@@ -259,12 +259,12 @@ public sealed partial class GameSession
     /// </summary>
     private static int Letter(int terrain) => terrain switch
     {
-        1 => 100,
-        2 => 101,
-        3 => 102,
-        4 => 103,
-        6 => 105,
-        _ => 104,
+        1 => LetterHuman,
+        2 => LetterDwarf,
+        3 => LetterHeretic,
+        4 => LetterUndead,
+        6 => LetterElf,
+        _ => LetterNeutral,
     };
 
     /// <summary>The race most of a square's cells carry; ties are the first race seen.</summary>
@@ -273,16 +273,16 @@ public sealed partial class GameSession
         var race = new int[5];
         for (int a = 0; a < size; a++)
             for (int b = 0; b < size; b++)
-                race[grid[x + a, y + b] - 100]++;
+                race[grid[x + a, y + b] - LetterHuman]++;
         int best = 0;
         // The comparison is strict, so on a tie the lower letter keeps the lead, and 100 wins if
         // nothing else outnumbers it.
         for (int i = 1; i < race.Length; i++) if (race[i] > race[best]) best = i;
         // This maps a landscape letter to a race code: 100 to 0, 101 to 3, 102 to 2, 103 to 1, and
         // 104 to 4.
-        return (best + 100) switch
+        return (best + LetterHuman) switch
         {
-            100 => 0, 101 => 3, 102 => 2, 103 => 1, _ => 4,
+            LetterHuman => 0, LetterDwarf => 3, LetterHeretic => 2, LetterUndead => 1, _ => 4,
         };
     }
 

@@ -166,8 +166,8 @@ public sealed partial class GameSession
 		var rods = map.Rods.Where(p => !Same(p.Key, rod.Id)).ToDictionary(p => p.Key, p => p.Value, StringComparer.OrdinalIgnoreCase);
 		var plan = map.Plan.ToDictionary(p => p.Key, p => p.Value);
 		// The rod id is also removed from the plan list for its cell.
-		if (plan.TryGetValue((rod.X, rod.Y), out var path))
-			plan[(rod.X, rod.Y)] = [.. path.Where(id => !Same(id, rod.Id))];
+		if (plan.TryGetValue((rod.X, rod.Y), out var ids))
+			plan[(rod.X, rod.Y)] = [.. ids.Where(id => !Same(id, rod.Id))];
 		var state = WithRods(With(map, plan: plan), rods);
 		State = State with
 		{

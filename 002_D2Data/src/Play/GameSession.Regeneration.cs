@@ -248,12 +248,12 @@ public sealed partial class GameSession
             .ToDictionary(p => p.Key, p => p.Value, StringComparer.OrdinalIgnoreCase);
         ApplyRod(stack with { Move = cmd.MoveLeft }, player, rods, null, rod, null);
         // Relations change only when the break is blamed and both owners have a race type.
-        if (cmd.Blamed && RaceTypeOf(stack.Owner) is { } droppedBy && RaceTypeOf(rod.Owner) is { } droppedOn)
+        if (cmd.Blamed && RaceTypeOf(stack.Owner) is { } breakerRace && RaceTypeOf(rod.Owner) is { } ownerRace)
         {
             var book = RequireBook();
             // Map is read again here so the relations come from the state after the rod was
             // removed.
-            var diplomacy = Diplomacy.RodDestroyed(Map.Relations, Diplomacy.PlayerRaces(Map, book.Economy), book.Diplomacy, droppedBy, droppedOn, blamed: true);
+            var diplomacy = Diplomacy.RodDestroyed(Map.Relations, Diplomacy.PlayerRaces(Map, book.Economy), book.Diplomacy, breakerRace, ownerRace, blamed: true);
             State = State with { Looks = Retold(Looks, With(Map, relations: diplomacy.Relations), Looks.Stacks) };
         }
         return null;
@@ -268,7 +268,7 @@ public sealed partial class GameSession
             || !map.Plan.TryGetValue((x, y), out IReadOnlyList<string>? here)) return null;
         // Only the first known rod on the cell is tried; if that one is refused the result is null
         // even when a later rod could be broken.
-        var rod = here.Select(id => (MapRod?)map.Rods.GetValueOrDefault(id)).OfType<MapRod>().FirstOrDefault();
+        var rod = here.Select(id => map.Rods.GetValueOrDefault(id)).OfType<MapRod>().FirstOrDefault();
         return rod != null && Rods.Break(stack, rod, player.Bank, LeaderAbilities(stack), RodOwnerAlly(stack.Owner, rod.Owner)).Refused == null ? rod : null;
     }
 

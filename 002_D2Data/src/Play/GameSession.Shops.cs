@@ -83,7 +83,7 @@ public sealed partial class GameSession
         if (!state.Units.TryGetValue(unitId, out MapUnit? unit)) return $"нет юнита {unitId}";
         // Zero or negative gold refuses before any unit checks.
         if (owner.Bank.Gold <= 0) return "у хозяина нет золота";
-        if (book.CategoryOf(unit.TypeId) is 1 or 4 or 5) return $"{unitId} не растёт опытом";
+        if (book.CategoryOf(unit.TypeId) is UnitCategory.Noble or UnitCategory.Summon or UnitCategory.Illusion) return $"{unitId} не растёт опытом";
         if (AiTactics.NeutralOwner(this, ownerId)) return "хозяин — нейтрал";
         int goal = book.XpNextOf(unit.TypeId, unit.Level);
         // A zero threshold means the type has no next level. This is checked first, so Xp is never
@@ -95,7 +95,7 @@ public sealed partial class GameSession
         if (unit.Hp <= 0) return $"{unitId} пал";
         // Category 2 is capped by the map's MaxLeader. Without map limits it has no cap. Every
         // other category uses UnitLevelCap.
-        int cap = book.CategoryOf(unit.TypeId) == 2 ? state.Limits?.MaxLeader ?? int.MaxValue : UnitLevelCap;
+        int cap = book.CategoryOf(unit.TypeId) == UnitCategory.Leader ? state.Limits?.MaxLeader ?? int.MaxValue : UnitLevelCap;
         return unit.Level >= cap ? $"{unitId} на потолке уровня" : null;
     }
 
@@ -139,11 +139,11 @@ public sealed partial class GameSession
         IReadOnlyDictionary<string, int>? idNext = state.IdNext;
         // NewId advances idNext through ref. The advanced counter is stored with the map below, so
         // the next purchase gets a fresh id.
-        string grown = NewId(ref idNext, types.Keys, stackId, "IM");
+        string itemId = NewId(ref idNext, types.Keys, stackId, "IM");
         // Item types are stored in upper case whatever case the caller passed.
-        types[grown] = itemType.ToUpperInvariant();
+        types[itemId] = itemType.ToUpperInvariant();
         var stacks = state.Stacks.ToDictionary(p => p.Key, p => p.Value, StringComparer.OrdinalIgnoreCase);
-        stacks[stackId] = stack with { Items = stack.Items.Append(grown).ToArray() };
+        stacks[stackId] = stack with { Items = stack.Items.Append(itemId).ToArray() };
         var players = state.Players.ToDictionary(p => p.Key, p => p.Value, StringComparer.OrdinalIgnoreCase);
         players[buyer.Id] = buyer with { Bank = trade.Purse };
         // Only the site found above gets the stock left after the trade.
@@ -153,8 +153,8 @@ public sealed partial class GameSession
             Looks = Retold(Looks, With(state, stacks, players: players, sites: sites,
                 itemTypes: types, idNext: idNext), Looks.Stacks),
         };
-        ChargeNewTalismans([grown]);
-        Observer?.Happened(new TurnSight(TurnSightKind.Bought, buyer.Id, 0, 0, grown));
+        ChargeNewTalismans([itemId]);
+        Observer?.Happened(new TurnSight(TurnSightKind.Bought, buyer.Id, 0, 0, itemId));
         return null;
     }
 

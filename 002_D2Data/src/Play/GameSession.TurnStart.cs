@@ -29,13 +29,13 @@ public sealed partial class GameSession
 
         var owner = map.Players[playerId];
         // The player's own stacks open the turn with their full day of moves.
-        var limits = map.Stacks.ToDictionary(p => p.Key, p => Same(p.Value.Owner, playerId) ? Copy(p.Value, p.Value.X, p.Value.Y, Allowance(map, p.Value)) : p.Value, StringComparer.OrdinalIgnoreCase);
+        var stacks = map.Stacks.ToDictionary(p => p.Key, p => Same(p.Value.Owner, playerId) ? Copy(p.Value, p.Value.X, p.Value.Y, Allowance(map, p.Value)) : p.Value, StringComparer.OrdinalIgnoreCase);
         // Only casts still live are kept: this player's own from his last turn end now. Null is
         // passed when none was dropped.
-        var castFixed = map.SpellCasts.Where(c => SpellCast.Live(c.TurnStop, map.Turn, Same(c.PlayerId, playerId))).ToList();
-        var itemFixed = map.ItemCasts.Where(c => SpellCast.Live(c.TurnStop, map.Turn, Same(c.PlayerId, playerId))).ToList();
-        map = With(map, limits, spellCasts: castFixed.Count == map.SpellCasts.Count ? null : castFixed,
-            itemCasts: itemFixed.Count == map.ItemCasts.Count ? null : itemFixed);
+        var liveSpellCasts = map.SpellCasts.Where(c => SpellCast.Live(c.TurnStop, map.Turn, Same(c.PlayerId, playerId))).ToList();
+        var liveItemCasts = map.ItemCasts.Where(c => SpellCast.Live(c.TurnStop, map.Turn, Same(c.PlayerId, playerId))).ToList();
+        map = With(map, stacks, spellCasts: liveSpellCasts.Count == map.SpellCasts.Count ? null : liveSpellCasts,
+            itemCasts: liveItemCasts.Count == map.ItemCasts.Count ? null : liveItemCasts);
         map = ExpireEffects(map, playerId);
 
         if (spies) map = Spies(map, playerId);
@@ -48,7 +48,7 @@ public sealed partial class GameSession
         map = ExpireSummons(map, playerId);
 
         var hasRace = book.Economy.Races.TryGetValue(owner.RaceId, out var race);
-        IReadOnlySet<(int X, int Y)>? landLagging = null;
+        IReadOnlySet<(int X, int Y)>? land = null;
         if (grow && hasRace && race.Playable && owner.CapturedBy.Length == 0)
         {
             try
@@ -56,28 +56,28 @@ public sealed partial class GameSession
                 var model = LandModel.Build(map, playerId, book.Economy, book.Land,
                     book.MountainLandmarks);
                 // The same set feeds both the repaint and the day's income below.
-                landLagging = model.Certain(2);
+                land = model.Certain(2);
 
                 // Recolor returns the very same map when no tile changed, so keeping the old
                 // reference is how the check below recognises a day without spread.
-                var settled = map;
-                map = Recolor(map, landLagging, Economy.TerrainOfRace(race.RaceType));
+                var before = map;
+                map = Recolor(map, land, Economy.TerrainOfRace(race.RaceType));
                 // A day that moved no border says nothing.
-                if (!ReferenceEquals(settled, map) && Observer is not null)
-                    Observer.Happened(LandSpread(settled, map, playerId, landLagging, model));
+                if (!ReferenceEquals(before, map) && Observer is not null)
+                    Observer.Happened(LandSpread(before, map, playerId, land, model));
             }
             catch (ArgumentException)
             {
                 // If the land model fails, the day has no spread, and income is computed with no
                 // land set.
-                landLagging = null;
+                land = null;
             }
         }
 
         map = FinishRiotEnds(map, ended);
 
         var difficulty = (Difficulty)State.Info.Difficulty;
-        var income = Economy.DailyIncome(map, playerId, book.Economy, difficulty, landLagging);
+        var income = Economy.DailyIncome(map, playerId, book.Economy, difficulty, land);
         // Human income is noted before the zero check, so a day with no income is noted as well.
         if (!ai) NoteIncome(playerId, income);
         if (income != Bank.Zero)
@@ -92,7 +92,7 @@ public sealed partial class GameSession
                 // stays as it was, while the spell share is still taken.
                 gold = purseIncome
                     ? Treasury.AiResourceCheat(gold,
-                        Economy.DailyIncome(map, playerId, book.Economy, difficulty, landLagging),
+                        Economy.DailyIncome(map, playerId, book.Economy, difficulty, land),
                         book.AiCheats.Resource(difficulty))
                     : owner.Bank;
                 players[playerId] = owner with { Bank = gold, SpellBank = spell };
@@ -114,8 +114,8 @@ public sealed partial class GameSession
     /// </summary>
     private MapState AiXpCheat(MapState map, string playerId)
     {
-        var p = Book.AiCheats.UnitXp((Difficulty)State.Info.Difficulty);
-        if (p <= 0 || map.Players[playerId].CapturedBy.Length > 0) return map;
+        var percent = Book.AiCheats.UnitXp((Difficulty)State.Info.Difficulty);
+        if (percent <= 0 || map.Players[playerId].CapturedBy.Length > 0) return map;
         if (!(Book.Economy.Races.TryGetValue(map.Players[playerId].RaceId, out var r) && r.Playable)
             && State.Info.SuggestedLevel >= HighSuggestedLevel)
             return map;
@@ -162,7 +162,7 @@ public sealed partial class GameSession
                 if (!Experience.GainsXp(category)
                     || category == UnitCategory.Leader && maxLeader > 0 && u.Level >= maxLeader) continue;
                 var next = Book.XpNextOf(u.TypeId, u.Level);
-                var gain = Experience.AiDailyXp(next, p, attack);
+                var gain = Experience.AiDailyXp(next, percent, attack);
                 if (gain <= 0) continue;
                 if (warStack is null)
                 {
@@ -214,7 +214,7 @@ public sealed partial class GameSession
 
         // In a sortie the free-standing, invisible target strikes first. Roles swap, and the named
         // attacker becomes the defender.
-        var sortie = !duel && Map.Stacks.TryGetValue(targetId, out var entered) && entered.Inside.Length == 0
+        var sortie = !duel && Map.Stacks.TryGetValue(targetId, out var target) && target.Inside.Length == 0
             && Invisible(targetId);
         var defender = sortie
             ? attackerId
@@ -254,8 +254,8 @@ public sealed partial class GameSession
         // A stack standing free is attacked where it stands, anything else at its entrance.
         if (Observer is { } o)
         {
-            var (ax, ay) = Map.Stacks.TryGetValue(targetId, out var at) && at.Inside.Length == 0
-                ? (at.X, at.Y)
+            var (ax, ay) = Map.Stacks.TryGetValue(targetId, out var stack) && stack.Inside.Length == 0
+                ? (stack.X, stack.Y)
                 : D2.Rules.Map.PathFinder.EntranceOf(Map, targetId) ?? (attacker.X, attacker.Y);
             o.Happened(new TurnSight(TurnSightKind.BattleStarted, attacker.Owner, ax, ay,
                 attackerId, false));
@@ -324,16 +324,16 @@ public sealed partial class GameSession
             .ToDictionary(u => u.Id, u => u, StringComparer.OrdinalIgnoreCase);
         // Each used entry names the bearer's battle item at its index; entries with no item are
         // dropped.
-        IReadOnlyList<string> left = [.. state.UsedItems.Select(u => units.TryGetValue(u.UnitId, out var bearer)
+        IReadOnlyList<string> items = [.. state.UsedItems.Select(u => units.TryGetValue(u.UnitId, out var bearer)
             && u.Index >= 0 && u.Index < bearer.BattleItems.Count ? bearer.BattleItems[u.Index].Id : null).OfType<string>()];
-        var survivors = Order(true);
-        var notFlyers = Order(false);
+        var attackers = Order(true);
+        var defenders = Order(false);
 
         // Ids are sorted case-insensitively, so the summary does not depend on the order of the
         // unit list. Units hidden off the field are left out.
         IReadOnlyList<string> Order(bool attacker) => [.. state.Units.Where(u => u.Attacker == attacker && !u.Hidden).Select(u => u.Id).Order(StringComparer.OrdinalIgnoreCase)];
 
-        return new BattleSummary(survivors, notFlyers, left,
+        return new BattleSummary(attackers, defenders, items,
             state.Units.Count(u => u.Attacker && u.Retreated),
             state.Units.Count(u => !u.Attacker && u.Retreated),
             RetreatedUnits: [.. state.Units.Where(u => u.Retreated).Select(u => u.Id).Order(StringComparer.OrdinalIgnoreCase)]);

@@ -58,7 +58,7 @@ public sealed partial class GameSession
         Dictionary<string, MapStack> stacks = map.Stacks.ToDictionary(p => p.Key, p => p.Value, StringComparer.OrdinalIgnoreCase);
         MapLooks looks = Looks;
         bool over = false;
-        Bank? old = null;
+        Bank? loserBank = null;
         if (site.Kind == SiteKind.Capital && result.Captured)
         {
             // A refusal returns before any change is stored. Only Unhide has taken effect by then.
@@ -73,7 +73,7 @@ public sealed partial class GameSession
             {
                 MapPlayer loser = players[site.Owner];
                 // The loser's bank before the transfer is kept for the ResourcesCaptured notice.
-                old = loser.Bank;
+                loserBank = loser.Bank;
                 players[stack.Owner] = players[stack.Owner] with { Bank = capture.Captor };
                 players[loser.Id] = loser with { Bank = capture.Loser, CapturedBy = capture.CapturedBy };
                 foreach (string sid in capture.Berserk)
@@ -87,8 +87,7 @@ public sealed partial class GameSession
                 HashSet<string> razed = capture.RodsRazed.ToHashSet(StringComparer.OrdinalIgnoreCase);
                 // Razed rods leave both the map and what the map shows.
                 map = WithRods(map, map.Rods.Where(r => !razed.Contains(r.Key)).ToDictionary(r => r.Key, r => r.Value, StringComparer.OrdinalIgnoreCase));
-                MapLooks adjusted = looks with { Rods = [.. looks.Rods.Where(r => !razed.Contains(r.Id))] };
-                looks = adjusted;
+                looks = looks with { Rods = [.. looks.Rods.Where(r => !razed.Contains(r.Id))] };
             }
         }
         // Gains must follow the capital transfer above, because that transfer overwrites the
@@ -155,7 +154,7 @@ public sealed partial class GameSession
         // Only freshly minted items are charged.
         ChargeNewTalismans(granted);
         if (result.Captured) Observer?.Happened(new TurnSight(TurnSightKind.Capture, stack.Owner, site.X, site.Y, site.Id) { Occupy = occupied });
-        if (old is Bank bank) Observer?.Happened(new TurnSight(TurnSightKind.ResourcesCaptured, stack.Owner, site.X, site.Y, site.Owner) { Bank = bank });
+        if (loserBank is Bank bank) Observer?.Happened(new TurnSight(TurnSightKind.ResourcesCaptured, stack.Owner, site.X, site.Y, site.Owner) { Bank = bank });
         if (loot.Count > 0) Given(TurnSightKind.ItemsGiven, stack.Owner, site.X, site.Y, site.Id, loot, false);
         if (spells.Count > 0) Given(TurnSightKind.SpellsGiven, stack.Owner, site.X, site.Y, site.Id, spells, true);
         // Reported only on the first looting, when the ruin had no looter before this visit and
@@ -227,8 +226,8 @@ public sealed partial class GameSession
         // The stack is removed from every plan cell and then appended at the site's cell, so it
         // appears there exactly once.
         var places = map.Plan.ToDictionary(p => p.Key, p => (IReadOnlyList<string>)p.Value.Where(id => !id.Equals(stack.Id, StringComparison.OrdinalIgnoreCase)).ToList());
-        IReadOnlyList<string> lived = places.GetValueOrDefault((site.X, site.Y), Array.Empty<string>());
-        places[(site.X, site.Y)] = [.. lived, stack.Id];
+        IReadOnlyList<string> here = places.GetValueOrDefault((site.X, site.Y), Array.Empty<string>());
+        places[(site.X, site.Y)] = [.. here, stack.Id];
         IReadOnlyList<MapSite> sites = map.Sites.Select(s => s.Id.Equals(site.Id, StringComparison.OrdinalIgnoreCase) ? s with { StackId = stack.Id } : s).ToList();
         var map2 = With(map, stacks, null, null, places, null, default(int?), null, sites, null, null, null, null, null, null, null, null, null);
         return Retold(looks, map2, [.. looks.Stacks.Select(s => s.Id.Equals(stack.Id, StringComparison.OrdinalIgnoreCase) ? s with { X = site.X, Y = site.Y, Inside = site.Id } : s)]) with { Forts = FortLooks(looks.Forts, map2) };
