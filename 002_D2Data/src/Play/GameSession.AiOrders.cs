@@ -22,12 +22,12 @@ public sealed partial class GameSession
         var moved = false;
         if (!arrived)
         {
-            var (route, blade) = AiCommand(stack, AiTactics.Route(this, stack, a), a);
+            var (route, stale) = AiCommand(stack, AiTactics.Route(this, stack, a), a);
             // Complete only when today's path already ends on the target tile itself.
             var complete = route.Today.Count > 0 && route.Today[^1].X == target.Item1 && route.Today[^1].Y == target.Item2;
             // The target tile is dropped so the thief stops beside it instead of stepping onto it.
             var planned = complete ? (IReadOnlyList<PathPoint>)route.Today.Take(route.Today.Count - 1).ToList() : route.Today;
-            var (plan, schedule, blocked) = AiToday(a.Stack, planned);
+            var (plan, fired, blocked) = AiToday(a.Stack, planned);
             // A blocked route cannot count as complete, even if it was planned to reach the
             // target.
             if (blocked) complete = false;
@@ -36,8 +36,8 @@ public sealed partial class GameSession
             {
                 var facing = steps > 1 ? plan[^2] : route.Points[0];
                 // The attack target is passed on only when it differs from the thief's own target.
-                var go = blade is not null && !blade.Equals(a.Target, StringComparison.OrdinalIgnoreCase) ? blade : null;
-                if (AiMove(a.Stack, plan.Take(steps), facing, route.ChargeFor(steps, blocked), schedule, blocked, route, false, go, turn))
+                var strike = stale is not null && !stale.Equals(a.Target, StringComparison.OrdinalIgnoreCase) ? stale : null;
+                if (AiMove(a.Stack, plan.Take(steps), facing, route.ChargeFor(steps, blocked), fired, blocked, route, false, strike, turn))
                     return 5;
                 moved = true;
             }
@@ -46,10 +46,10 @@ public sealed partial class GameSession
             var reached = steps > 0 ? (plan[^1].X, plan[^1].Y) : start;
             // The route stopped short of the target, but every planned step was walked, it was the
             // whole route, and the stack ended within one tile of the target.
-            var stop_on_site = !blocked && !complete && steps == planned.Count && steps == route.Points.Count - 1 && Near(reached, target, 1);
+            var stopOnSite = !blocked && !complete && steps == planned.Count && steps == route.Points.Count - 1 && Near(reached, target, 1);
             // Against a stack, arrival needs the route to have exactly one point left beyond the
             // walked steps, with the stack standing next to the target.
-            arrived = enemyStack ? !blocked && Near(reached, target, 1) && route.Points.Count - 1 == steps + 1 : complete || stop_on_site;
+            arrived = enemyStack ? !blocked && Near(reached, target, 1) && route.Points.Count - 1 == steps + 1 : complete || stopOnSite;
             // Returns 1 only when the stack neither moved nor arrived; a stack that walked but
             // fell short returns 5.
             if (!arrived && !moved) return 1;
@@ -69,12 +69,12 @@ public sealed partial class GameSession
         var stack = Map.Stacks[a.Stack];
         var route = AiTactics.Route(this, stack, a);
         var step = AiToday(a.Stack, route, a);
-        var (plan, schedule, blocked) = step;
+        var (plan, fired, blocked) = step;
         var start = AiTactics.Position(Map, stack);
         if (plan.Count > 0)
         {
             var facing = plan.Count > 1 ? plan[^2] : route.Points[0];
-            if (AiMove(a.Stack, plan, facing, step.Path.ChargeFor(plan.Count, blocked), schedule, blocked, step.Path, false, step.Attack, turn))
+            if (AiMove(a.Stack, plan, facing, step.Path.ChargeFor(plan.Count, blocked), fired, blocked, step.Path, false, step.Attack, turn))
                 return 5;
         }
         var after = AiTactics.Position(Map, Map.Stacks[a.Stack]);
@@ -163,7 +163,7 @@ public sealed partial class GameSession
             Apply(helpers, report);
             return;
         }
-        var horses = leaders.Select(MountCapacity).ToArray();
+        var capacities = leaders.Select(MountCapacity).ToArray();
         var planned = new int[leaders.Count];
         // Only harassers still without a target are dealt out. The case-insensitive id order keeps
         // the assignment repeatable between runs.
@@ -173,11 +173,11 @@ public sealed partial class GameSession
             var typeId = Map.Units.TryGetValue(stack.LeaderId, out var unit) ? unit.TypeId : "";
             // Summoned leaders are never handed to a leader.
             if (UnitCategory.IsSummonImpl(book.CategoryOf(typeId))) continue;
-            var noble = book.CategoryOf(typeId) == 1;
-            var n = noble ? planned : horses;
+            var noble = book.CategoryOf(typeId) == UnitCategory.Noble;
+            var n = noble ? planned : capacities;
             // Takes the first leader with spare capacity, or -1 when none has any. For example,
             // capacities [2,1] with counts [2,0] pick index 1.
-            var fewest = Enumerable.Range(0, leaders.Count).FirstOrDefault(i => n[i] + 1 <= horses[i], -1);
+            var fewest = Enumerable.Range(0, leaders.Count).FirstOrDefault(i => n[i] + 1 <= capacities[i], -1);
             // When every leader is full, the lowest count takes the stack.
             if (fewest < 0) fewest = Array.IndexOf(n, Enumerable.Min(n));
             n[fewest]++;
@@ -200,9 +200,9 @@ public sealed partial class GameSession
         var stacks = AiSpells.NormalStacks(this, playerId).Select(s => (s.Id, role: map.Units.TryGetValue(s.LeaderId, out var unit)
             ? AiStrategicRules.RoleOf(book.LeaderCategoryOf(unit.TypeId)) : AiLeaderRole.Fighter)).ToList();
         var wanted = AiEconomy.LeaderFlags(this, playerId, AiEconomy.LeaderCounts(this, playerId));
-        IReadOnlyList<string> rolesFor = [.. stacks.Where(r => r.role == AiLeaderRole.Thief).Select(r => r.Id)];
+        IReadOnlyList<string> thieves = [.. stacks.Where(r => r.role == AiLeaderRole.Thief).Select(r => r.Id)];
         IReadOnlyList<string> searchers = [.. stacks.Where(r => r.role == AiLeaderRole.Fighter).Select(r => r.Id)];
-        var changes = AiTacticOrders.Strategic(rolesFor, searchers, wanted.Assist, wanted.DefendCity, wanted.Steal);
+        var changes = AiTacticOrders.Strategic(thieves, searchers, wanted.Assist, wanted.DefendCity, wanted.Steal);
         if (changes.Count == 0) return;
         // The case-insensitive copy lets change ids match the map's keys regardless of case. A
         // change for an unknown stack throws.

@@ -13,7 +13,7 @@ public sealed partial class GameSession
     {
         // The killer's owner is read before LootNow runs. An empty or unknown killer is recorded
         // as Neutral().
-        var prevOwner = Map.Stacks.TryGetValue(killer, out var k) ? k.Owner : Neutral();
+        var killerOwner = Map.Stacks.TryGetValue(killer, out var k) ? k.Owner : Neutral();
         LootNow(stackId, killer, true);
         // If the stack is already gone after looting, nothing is removed or recorded as destroyed.
         if (!Map.Stacks.TryGetValue(stackId, out var dead)) return;
@@ -26,7 +26,7 @@ public sealed partial class GameSession
         var updated = Map with
         {
             Stacks = stacks, Units = units, Plan = PlanWithout(Map, stackId), Sites = sites,
-            Destroyed = Map.Destroyed.Concat(new[] { new DestroyedStack(dead.Id, prevOwner, dead.TemplateId) }).ToArray(),
+            Destroyed = Map.Destroyed.Concat(new[] { new DestroyedStack(dead.Id, killerOwner, dead.TemplateId) }).ToArray(),
         };
         State = State with { Looks = Retold(Looks, updated, [.. Looks.Stacks.Where(s => !Same(s.Id, stackId))]) };
     }
@@ -132,12 +132,11 @@ public sealed partial class GameSession
     {
         var spells = Book.Spells;
         var known = new HashSet<string>(Map.Players[targetId].KnownSpells, StringComparer.OrdinalIgnoreCase);
-        var picks = Map.Players[playerId].KnownSpells
+        return Map.Players[playerId].KnownSpells
             .Where(id => spells.TryGetValue(id, out var spell) && spell.Category != SpellCategory.Summon && !known.Contains(id))
             .Select(id => id.ToUpperInvariant()).Distinct(StringComparer.Ordinal).Order(StringComparer.Ordinal)
             .Select(id => new AiGiftSpell(id, spells[id].Level, (int)spells[id].BuyCost.Gold))
             .ToList();
-        return picks;
     }
 
     /// <summary>Забирает припасённый подарок игрока цели, если он есть.</summary>
@@ -181,9 +180,9 @@ public sealed partial class GameSession
 
         var answering = Map.Players[target];
         // This is true only for a spell offer the answering player already knows.
-        var wants = offer.Kind == AiGiftKind.Spell && answering.KnownSpells.Contains(offer.Object, StringComparer.OrdinalIgnoreCase);
+        var known = offer.Kind == AiGiftKind.Spell && answering.KnownSpells.Contains(offer.Object, StringComparer.OrdinalIgnoreCase);
         var accept = AiDiplomacy.AnswerTrade(Rng, offer.Gold, TradePrice(offer),
-            (int)answering.Bank.Gold, wants);
+            (int)answering.Bank.Gold, known);
         return SettleTrade(proposer, target, offer, accept, report);
     }
 
@@ -208,8 +207,8 @@ public sealed partial class GameSession
         if (kind == AiGiftKind.Spell)
         {
             if (!map.Players[playerId].KnownSpells.Contains(thing, StringComparer.OrdinalIgnoreCase)
-                || !Book.Spells.TryGetValue(thing, out var canSell)) return new ProposalResult(null, "заклинание не известно");
-            if (canSell.Category == SpellCategory.Summon) return new ProposalResult(null, "призыв не продаётся");
+                || !Book.Spells.TryGetValue(thing, out var spell)) return new ProposalResult(null, "заклинание не известно");
+            if (spell.Category == SpellCategory.Summon) return new ProposalResult(null, "призыв не продаётся");
             return new ProposalResult(ProposeTrade(playerId, targetId, new AiTradeOffer(kind, thing.ToUpperInvariant(), "", gold), report), null);
         }
         else if (fort is null || !map.Sites.Any(s => s.Id.Equals(fort, StringComparison.OrdinalIgnoreCase)
@@ -293,15 +292,15 @@ public sealed partial class GameSession
         var fromFog = map.Players[proposer].FogId;
         var toFog = map.Players[target].FogId;
         // If either fog grid is missing, nothing is merged, but the exchange turn stays recorded.
-        if (!map.Fog.TryGetValue(fromFog, out var fromCell) || !map.Fog.TryGetValue(toFog, out var toCell)) return;
+        if (!map.Fog.TryGetValue(fromFog, out var fromGrid) || !map.Fog.TryGetValue(toFog, out var toGrid)) return;
 
         // Fog cells hold true where the area is still hidden, so AND-ing both grids leaves a cell
         // hidden only if neither player has explored it. For example, hidden for one and open for
         // the other gives false, so the cell becomes open to both. The loop bounds come from
-        // fromCell, so toCell must be at least as large.
-        var crossed = (bool[,])fromCell.Clone();
+        // fromGrid, so toGrid must be at least as large.
+        var crossed = (bool[,])fromGrid.Clone();
         for (var y = 0; y < crossed.GetLength(0); y++)
-            for (var x = 0; x < crossed.GetLength(1); x++) crossed[y, x] = fromCell[y, x] && toCell[y, x];
+            for (var x = 0; x < crossed.GetLength(1); x++) crossed[y, x] = fromGrid[y, x] && toGrid[y, x];
         var fog = map.Fog.ToDictionary(p => p.Key, p => p.Value, StringComparer.OrdinalIgnoreCase);
         fog[fromFog] = crossed;
         // Each fog id gets its own copy, so a later change to one player's fog does not show up in

@@ -82,7 +82,7 @@ public sealed partial class GameSession
         GameRules rules = RequireBook().Rules;
         // Bribe cost counts the guards and the units of any visiting stack; an empty or unknown
         // StackId adds nothing.
-        IEnumerable<string> living = fort.Guards.Concat(map.Stacks.TryGetValue(fort.StackId, out MapStack in_) ? in_.UnitIds : (IReadOnlyList<string>)Array.Empty<string>());
+        IEnumerable<string> living = fort.Guards.Concat(map.Stacks.TryGetValue(fort.StackId, out MapStack visitor) ? visitor.UnitIds : (IReadOnlyList<string>)Array.Empty<string>());
         int xp = living.Where(map.Units.ContainsKey)
             .Sum(id => MapBattle.Unit(map.Units[id], 0, rules, false, -1).Type.XpKilled);
         // A site without a size is priced as size 1.
@@ -198,8 +198,8 @@ public sealed partial class GameSession
             case ThiefAction.Spy:
                 // A stack target gives its own owner; otherwise the owner of the site with this id
                 // is marked.
-                MarkSpied(thief.Owner, Map.Stacks.TryGetValue(targetId, out MapStack scout)
-                    ? scout.Owner : Map.Sites.First(f => Same(f.Id, targetId)).Owner);
+                MarkSpied(thief.Owner, Map.Stacks.TryGetValue(targetId, out MapStack spied)
+                    ? spied.Owner : Map.Sites.First(f => Same(f.Id, targetId)).Owner);
                 return "";
             case ThiefAction.PoisonStack:
                 value = rules.PoisonStack;

@@ -258,13 +258,13 @@ public sealed partial class GameSession
             return ("группы нет", null, null);
         if (GroupArrange.Swap(from, fromPos, to, toPos) is not { } swap)
             return ("клетки не годятся", null, null);
-        var (left, arrived, out_, in_) = swap;
-        // out_ units leave fromGroup and in_ units leave toGroup, so each list is checked against
-        // the group it is leaving.
-        var slip = Pinned(fromGroup, out_) ?? Pinned(toGroup, in_);
-        if (slip is not null) return (slip + " не покидает группу", null, null);
+        var (left, arrived, outgoing, incoming) = swap;
+        // outgoing units leave fromGroup and incoming units leave toGroup, so each list is checked
+        // against the group it is leaving.
+        var pinned = Pinned(fromGroup, outgoing) ?? Pinned(toGroup, incoming);
+        if (pinned is not null) return (pinned + " не покидает группу", null, null);
         // Из отряда с мёртвым вожаком воинов не вывести.
-        if (out_.Count > 0 && LeaderDead(fromGroup) || in_.Count > 0 && LeaderDead(toGroup))
+        if (outgoing.Count > 0 && LeaderDead(fromGroup) || incoming.Count > 0 && LeaderDead(toGroup))
             return ("лидер отряда мёртв — воинов не вывести", null, null);
         // Each side may end up no fuller than the larger of its capacity and its current count. A
         // group already over its limit can still swap as long as it does not grow. For example,
