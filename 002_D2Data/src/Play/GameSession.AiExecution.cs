@@ -29,26 +29,26 @@ public sealed partial class GameSession
         if (today.Count == 0)
             return TakeBagAtFirstStep(a.Stack, path) || StrikeInPlace(a.Stack, step, turn) ? spent : 1;
 
-        var before = today[^1];
+        var last = today[^1];
         // The point before the last one sets the facing. With a single step, that point is the
         // route's start.
-        var sixth = today.Count > 1 ? today[^2] : path.Points[0];
+        var before = today.Count > 1 ? today[^2] : path.Points[0];
         // The command rewrote the day and chose an object other than the tactic's target. The
         // stack walks the rewritten path and strikes that object, and the tactic's own target is
         // not fought this turn.
-        if (step.Attack is { } vital &&
-            !vital.Equals(a.Target, StringComparison.OrdinalIgnoreCase))
+        if (step.Attack is { } foe &&
+            !foe.Equals(a.Target, StringComparison.OrdinalIgnoreCase))
         {
-            AiMove(a.Stack, today, sixth, step.Path.ChargeFor(today.Count, cut), fired, cut, step.Path, strike: vital, turn: turn);
+            AiMove(a.Stack, today, before, step.Path.ChargeFor(today.Count, cut), fired, cut, step.Path, strike: foe, turn: turn);
             return spent;
         }
-        var fighting = !cut && a.Reach == 0 && Near(new(before.X, before.Y), (tx, ty), 1);
+        var fighting = !cut && a.Reach == 0 && Near(new(last.X, last.Y), (tx, ty), 1);
         // The move is flagged as an attack for a stack target or for an id whose fifth and sixth
         // characters read "FT". The length check keeps Substring from throwing on ids shorter than
         // six.
-        var prone = fighting && (Map.Stacks.ContainsKey(a.Target) ||
+        var asAttack = fighting && (Map.Stacks.ContainsKey(a.Target) ||
             (a.Target.Length >= 6 && a.Target.Substring(4, 2).Equals("FT", StringComparison.OrdinalIgnoreCase)));
-        AiMove(a.Stack, today, sixth, step.Path.ChargeFor(today.Count, cut), fired, cut, step.Path, attack: prone);
+        AiMove(a.Stack, today, before, step.Path.ChargeFor(today.Count, cut), fired, cut, step.Path, attack: asAttack);
         if (fighting && (Map.Stacks.ContainsKey(a.Target) || Map.Sites.Any(f => f.Id.Equals(a.Target, StringComparison.OrdinalIgnoreCase))))
         {
             // arrival lets the battle start even when the walk used up every move. Strike would
@@ -112,7 +112,7 @@ public sealed partial class GameSession
 
         // Moving can remove either stack, so the strike runs only while both still exist. This is
         // the only way AiMove answers true, and callers read true as the walk ending in a strike.
-        if (!cut && strike is { } vital && Map.Stacks.ContainsKey(stackId) && Map.Stacks.ContainsKey(strike))
+        if (!cut && strike is not null && Map.Stacks.ContainsKey(stackId) && Map.Stacks.ContainsKey(strike))
             return StrikeObject(stackId, strike, turn);
 
         foreach (var step in points)
@@ -135,21 +135,21 @@ public sealed partial class GameSession
     {
         // A stack strikes in place only when it stands outside, its day is uncut, and its object
         // still exists.
-        if (step.Cut || step.Attack is not { } vital ||
+        if (step.Cut || step.Attack is not { } foe ||
             !Map.Stacks.TryGetValue(stackId, out var stack) || stack.Inside.Length > 0 ||
-            !Map.Stacks.ContainsKey(vital)) return false;
+            !Map.Stacks.ContainsKey(foe)) return false;
         // The zero-step charge is paid before the strike. The action may remove the stack, so it
         // is checked again.
         ActInPlace(stackId, attack: true, step.Path.ChargeFor(0, false));
-        return Map.Stacks.ContainsKey(stackId) && StrikeObject(stackId, vital, turn);
+        return Map.Stacks.ContainsKey(stackId) && StrikeObject(stackId, foe, turn);
     }
 
     /// <summary>A thief visits a foe that is not invisible; anything else fights it.</summary>
     private bool StrikeObject(string stackId, string foe, AiTacticTurn turn)
     {
-        var thief = Map.Stacks[stackId];
+        var stack = Map.Stacks[stackId];
         // An invisible foe is fought even by a thief. A visit always answers true.
-        if (AiTactics.KindOf(this, thief) == AiStackKind.Thief && !Invisible(foe))
+        if (AiTactics.KindOf(this, stack) == AiStackKind.Thief && !Invisible(foe))
             AiTactics.ThiefVisit(this, turn?.Rng ?? (IRng)Rng, stackId, foe);
         else return AiBattle(stackId, foe, arrival: true);
         return true;
@@ -290,10 +290,10 @@ public sealed partial class GameSession
 
         if (prep.Kind == AiPrepKind.Spell)
         {
-            var keyStack = a with { Target = prep.CastTarget, X = prep.X, Y = prep.Y };
+            var cast = a with { Target = prep.CastTarget, X = prep.X, Y = prep.Y };
             CastSpell(attacker.Owner, prep.Id, prep.X, prep.Y, prep.SpellBank,
-                      RequireBook().Spells.TryGetValue(prep.Id, out var mount) && mount.Category == SpellCategory.Summon ? a.Target : null);
-            return (2, keyStack);
+                      RequireBook().Spells.TryGetValue(prep.Id, out var spell) && spell.Category == SpellCategory.Summon ? a.Target : null);
+            return (2, cast);
         }
 
         // The helper walks with Reach 0 and no direct flag, so it routes until it stands beside
@@ -310,16 +310,16 @@ public sealed partial class GameSession
         if (today.Count == 0) return (1, helper);
         var before = today.Count > 1 ? today[^2] : path.Points[0];
         if (AiMove(recruit.Id, today, before, step.Path.ChargeFor(today.Count, cut), fired, cut, step.Path, strike: step.Attack, turn: turn)) return (2, helper);
-        bool answered;
-        if (!cut && attackPoint is { } keystone)
+        bool beside;
+        if (!cut && attackPoint is { } point)
         {
-            var (lx, ly) = keystone;
-            answered = Near(new(today[^1].X, today[^1].Y), (lx, ly), 1);
+            var (lx, ly) = point;
+            beside = Near(new(today[^1].X, today[^1].Y), (lx, ly), 1);
         }
-        else answered = false;
+        else beside = false;
 
         // The outcome stays 2 whether or not the helper's strike lands.
-        if (answered) HelperStrike(recruit.Id, a.Target, turn);
+        if (beside) HelperStrike(recruit.Id, a.Target, turn);
         return (2, helper);
     }
 

@@ -74,8 +74,7 @@ public sealed partial class GameSession
     /// <summary>
     /// One stack's day: the silent sub-moves in table order (empty = the stack
     /// stands), the events they fired, whether a fired event cut the walk
-    /// short, and - when the schedule had the stack put into a hex - its
-    /// destination. Revealed points and flips are not held here; each planning
+    /// short, and the object the day strikes, if any. Revealed points and flips are not held here; each planning
     /// tick derives them from <see cref="Path"/> and the complement instead.
     /// </summary>
     private readonly partial record struct AiStep(

@@ -7,8 +7,7 @@ using D2.Rules.Rng;
 namespace D2.Data.Play;
 
 public sealed partial class GameSession {
-    private const int ArcherCategory = 4;
-    private const int LeaderCategory = 1;
+    private const int RodLeaderCategory = 4;
 
     /// <summary>
     /// Makes a hidden stack visible again. Only its look changes; the units stay where they are.
@@ -36,11 +35,10 @@ public sealed partial class GameSession {
     /// </summary>
     private void UnfogSpell(string playerId, Spell spell, int x, int y) {
         // Each of these ends the spell with no change.
-        if (IsNeutral(playerId) || !Map.Players.TryGetValue(playerId, out var played) || !Map.Fog.TryGetValue(played.FogId, out var grid)) return;
+        if (IsNeutral(playerId) || !Map.Players.TryGetValue(playerId, out var player) || !Map.Fog.TryGetValue(player.FogId, out var grid)) return;
         var whole = spell.Area == WholeMap;
         if (whole) {
-            var n = Map.Size / 2;
-            x = y = n;
+            x = y = Map.Size / 2;
         }
         // The radius is half the area, so an area of 5 clears a 5 × 5 square less its corners.
         foreach (var (cx, cy) in SpellFogCells(x, y, whole ? Map.Size : spell.Area / 2, Map.Size)) grid[cx, cy] = false;
@@ -54,8 +52,7 @@ public sealed partial class GameSession {
         var map = Map;
         var whole = spell.Area == WholeMap;
         if (whole) {
-            var n = map.Size / 2;
-            x = y = n;
+            x = y = map.Size / 2;
         }
         var cells = SpellFogCells(x, y, whole ? map.Size / 2 : spell.Area / 2, map.Size).ToList();
         foreach (var player in map.Players.Values) {
@@ -200,25 +197,25 @@ public sealed partial class GameSession {
                 var knownStacks = Map.Stacks.Keys.ToHashSet(StringComparer.OrdinalIgnoreCase);
                 var (code, taken) = ExecuteTactic(option, turn);
                 if (Map.Destroyed.Count != destroyed) { AiTactics.StackDestroyed(this, turn); _forces = turn.Forces; }
-                var jousted = option.Type == AiActionType.ChangeOrder
+                var toAssist = option.Type == AiActionType.ChangeOrder
                     && Map.Stacks.TryGetValue(id, out var after)
                     && AiTactics.OrderOf(after) is (StackOrder.Assist, "");
                 // After a loss, any own stack left assisting with no target also triggers new
                 // helper assignments.
                 var fell = Map.Destroyed.Count != destroyed && Map.Stacks.Values.Any(s =>
                     Same(s.Owner, playerId) && AiTactics.OrderOf(s) is (StackOrder.Assist, ""));
-                if (jousted || fell) AssignHelpers(playerId, report);
+                if (toAssist || fell) AssignHelpers(playerId, report);
                 turn.Memo = turn.Memo.With(taken.Stack, taken.Target, taken.X, taken.Y, turn.Day, code);
                 // TryAdd keeps the first stack recorded for a target.
                 if (code == 5) turn.Captured.TryAdd(taken.Target, taken.Stack);
                 var via = option.Prep is { } p ? $" {p.Kind} {p.Id}".TrimEnd() : "";
                 report.Add($"тактика {taken.Stack} {option.Type}{via} {taken.Target} ({taken.X},{taken.Y}) → {code}");
                 // Stacks the step brought into being go first, the same day.
-                var split = Summoned(playerId, knownStacks);
+                var created = Summoned(playerId, knownStacks);
                 // New stacks go before the current one, and consumed keeps the current stack
                 // queued. It then resumes from cycle 0 once they are done.
-                if (split.Count > 0) {
-                    queue.InsertRange(0, split);
+                if (created.Count > 0) {
+                    queue.InsertRange(0, created);
                     consumed = true;
                     break;
                 }
@@ -245,12 +242,12 @@ public sealed partial class GameSession {
     }
 
     /// <summary>
-    /// Only new stacks of this player led by the archer category, highest IdKey first.
+    /// Only new stacks of this player led by a summoned unit, highest IdKey first.
     /// </summary>
     private List<string> Summoned(string playerId, IReadOnlySet<string> known) {
         var book = RequireBook();
         return Map.Stacks.Values.Where(s => !known.Contains(s.Id) && Same(s.Owner, playerId)
-                && Map.Units.TryGetValue(s.LeaderId, out var u) && book.CategoryOf(u.TypeId) == ArcherCategory)
+                && Map.Units.TryGetValue(s.LeaderId, out var u) && book.CategoryOf(u.TypeId) == UnitCategory.Summon)
             .OrderByDescending(s => IdKey(s.Id)).Select(s => s.Id).ToList();
     }
 
@@ -268,7 +265,7 @@ public sealed partial class GameSession {
 
     private IReadOnlyList<string> Queue(string playerId) {
         var book = RequireBook();
-        var players = new List<AiQueued>();
+        var queued = new List<AiQueued>();
         foreach (var stack in Map.Stacks.Values.Where(s => s.Owner.Equals(playerId, StringComparison.OrdinalIgnoreCase))) {
             var (order, target) = AiTactics.OrderOf(stack);
             // Standing stacks never take a tactic turn.
@@ -279,13 +276,13 @@ public sealed partial class GameSession {
             var group = order switch {
                 StackOrder.Assist => AiStackGroup.Assist,
                 StackOrder.DefendCity => AiStackGroup.DefendCity,
-                _ when book.CategoryOf(leader) == ArcherCategory => AiStackGroup.Summon,
-                _ when book.CategoryOf(leader) == LeaderCategory => AiStackGroup.Noble,
-                _ when book.LeaderCategoryOf(leader) == ArcherCategory => AiStackGroup.Rod,
+                _ when book.CategoryOf(leader) == UnitCategory.Summon => AiStackGroup.Summon,
+                _ when book.CategoryOf(leader) == UnitCategory.Noble => AiStackGroup.Noble,
+                _ when book.LeaderCategoryOf(leader) == RodLeaderCategory => AiStackGroup.Rod,
                 _ => AiStackGroup.Other};
-            players.Add(new AiQueued(stack.Id, IdKey(stack.Id), group, target));
+            queued.Add(new AiQueued(stack.Id, IdKey(stack.Id), group, target));
         }
-        return AiTacticOrders.TurnQueue(players, null);
+        return AiTacticOrders.TurnQueue(queued, null);
     }
 
     /// <summary>
@@ -346,37 +343,37 @@ public sealed partial class GameSession {
         if (Near(from, (o.X, o.Y), reaches ? 1 : 0) || o.Fort == AiFortStep.Enter) return Arrive(o);
         var route = AiTactics.Route(this, enterer, o);
         var reaching = AiToday(o.Stack, route, o);
-        var (path, firings, falls) = reaching;
+        var (path, firings, cut) = reaching;
         // With no cell to walk today, 5 is reported only if a bag was taken at the first step or a
         // strike happened in place, otherwise 1.
         if (path.Count == 0) return TakeBagAtFirstStep(o.Stack, route) || StrikeInPlace(o.Stack, reaching, turn) ? 5 : 1;
-        var mark = path[^1];
+        var last = path[^1];
         // The cell before the last, or the route's start when only one cell is walked.
-        var baseMark = path.Count > 1 ? path[^2] : route.Points[0];
-        var hit = AiMove(o.Stack, path, baseMark, reaching.Path.ChargeFor(path.Count, falls), firings, falls, reaching.Path, false, reaching.Attack, turn);
+        var before = path.Count > 1 ? path[^2] : route.Points[0];
+        var hit = AiMove(o.Stack, path, before, reaching.Path.ChargeFor(path.Count, cut), firings, cut, reaching.Path, false, reaching.Attack, turn);
         if (hit) return 5;
-        if (falls) return 5;
+        if (cut) return 5;
         // The path being one shorter than the route's points means the whole route was covered
         // today, since the points include the start cell.
         if (path.Count == route.Points.Count - 1 && IntoOwnFort(o))
             Enter(o.Stack, o.Target);
         else if (path.Count == route.Points.Count - 1 && ScenarioFort(o) is { } wanted
-                && Map.Stacks.TryGetValue(o.Stack, out var set)
-                && (wanted.Owner.Length == 0 || !AiTactics.Allied(this, set.Owner, wanted.Owner))) {
-            if (wanted.Owner.Equals(set.Owner, StringComparison.OrdinalIgnoreCase))
+                && Map.Stacks.TryGetValue(o.Stack, out var mover)
+                && (wanted.Owner.Length == 0 || !AiTactics.Allied(this, mover.Owner, wanted.Owner))) {
+            if (wanted.Owner.Equals(mover.Owner, StringComparison.OrdinalIgnoreCase))
                 Enter(o.Stack, o.Target);
             else if (MapBattle.DefenderOf(Map, o.Target) is not null)
                 AiBattle(o.Stack, o.Target, duel: false, arrival: true);
             else
                 Strike(o.Stack, o.Target);
         } else if (path.Count == route.Points.Count - 1 && Map.Stacks.ContainsKey(o.Stack)
-            && BagAt(o.X, o.Y) is { } near && Near((mark.X, mark.Y), (o.X, o.Y), 1))
-            Enter(o.Stack, near.Id);
-        else if (o.Type == AiActionType.VisitRuin && path.Count == route.Points.Count - 1 && Map.Stacks.ContainsKey(o.Stack) && Near((mark.X, mark.Y), (o.X, o.Y), 1)) {
+            && BagAt(o.X, o.Y) is { } bag && Near((last.X, last.Y), (o.X, o.Y), 1))
+            Enter(o.Stack, bag.Id);
+        else if (o.Type == AiActionType.VisitRuin && path.Count == route.Points.Count - 1 && Map.Stacks.ContainsKey(o.Stack) && Near((last.X, last.Y), (o.X, o.Y), 1)) {
             if (MapBattle.DefenderOf(Map, o.Target) is not null) AiBattle(o.Stack, o.Target, duel: false, arrival: true);
             else Strike(o.Stack, o.Target);
         } else if (o.Type == AiActionType.AttackRod && path.Count == route.Points.Count - 1
-            && Map.Stacks.ContainsKey(o.Stack) && Near((mark.X, mark.Y), (o.X, o.Y), 1))
+            && Map.Stacks.ContainsKey(o.Stack) && Near((last.X, last.Y), (o.X, o.Y), 1))
             BreakRod(o.Stack, o.Target);
         // Every step that moved and got this far reports 5, whichever branch ran.
         return 5;
