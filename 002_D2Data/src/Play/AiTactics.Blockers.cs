@@ -159,14 +159,14 @@ public static partial class AiTactics
         }
         // The second search allows bags. The goal cell is checked first, then every point of the
         // path, and the first bag found wins.
-        StackPath cycle = SearchPath(session, stack, point, 1, true);
-        if (cycle.Points.Count > 0 && PathUseful(session, stack, cycle, point))
+        StackPath bagPath = SearchPath(session, stack, point, 1, true);
+        if (bagPath.Points.Count > 0 && PathUseful(session, stack, bagPath, point))
         {
-                if (cycle.Points.Count < minLen) return null;
-                var (gX, gY) = cycle.CutAt ?? Goal(session, stack, point);
-                var avoid = new List<(int X, int Y)> { (gX, gY) };
-                avoid.AddRange(cycle.Points.Select(static p => (p.X, p.Y)));
-                foreach (var (nX, nY) in avoid)
+                if (bagPath.Points.Count < minLen) return null;
+                var (gX, gY) = bagPath.CutAt ?? Goal(session, stack, point);
+                var cells = new List<(int X, int Y)> { (gX, gY) };
+                cells.AddRange(bagPath.Points.Select(static p => (p.X, p.Y)));
+                foreach (var (nX, nY) in cells)
                 {
                     string? block = map.Plan.GetValueOrDefault((nX, nY))?.FirstOrDefault(o => Kind(o) == "BG");
                     if (block is not null) return new Blocking(block, nX, nY, true);
@@ -280,17 +280,17 @@ public static partial class AiTactics
     {
         if (Same(stack.Id, other.Id)) return false;
         MapState map = session.Map;
-        int kindI;
+        int subraceKind;
         // Same-subrace stacks are never hostile, except when the own subrace is the neutral one.
         // Then this check is skipped, and only the race and visibility rules below decide.
-        if (!(map.Subraces.TryGetValue(stack.Subrace, out kindI) && kindI == NeutralSubrace) && Same(stack.Subrace, other.Subrace)) return false;
+        if (!(map.Subraces.TryGetValue(stack.Subrace, out subraceKind) && subraceKind == NeutralSubrace) && Same(stack.Subrace, other.Subrace)) return false;
         if (!ignoreRace)
         {
             var races = session.Book.Economy.Races;
             int? ownRace = PlayerRaceType(map, races, stack.Owner);
             // Owners of the same race type are peaceful toward each other, except for race type 4.
             // An owner with no known race type also gets no peace.
-            if (ownRace is { } race && race != 4 && ownRace == PlayerRaceType(map, races, other.Owner)) return false;
+            if (ownRace is { } race && race != NeutralRaceType && ownRace == PlayerRaceType(map, races, other.Owner)) return false;
         }
         // A stack inside a site is not hostile unless countInside asks for it.
         if (!countInside && other.Inside.Length > 0) return false;

@@ -13,7 +13,7 @@ public static partial class AiTactics
         ArgumentNullException.ThrowIfNull(turn);
         ArgumentNullException.ThrowIfNull(stack);
         IReadOnlyList<AiScored<AiTacticOption>> all = [];
-        var (order, orderKind) = OrderOf(stack);
+        var (order, orderTarget) = OrderOf(stack);
         var position = Position(session.Map, stack);
         // Path exclusions belong to one stack at one cell. A different stack, or the same stack
         // after it moves, starts with an empty set, so cells blocked for an earlier route do not
@@ -28,19 +28,19 @@ public static partial class AiTactics
         // it moves. Distances stay measured from where this stack was first handled.
         if (!Same(turn.FilterFor.Item1, stack.Id))
             turn.FilterFor = (stack.Id, position.X, position.Y);
-        // Under a DefendLocation order whose kind names a known zone, distances are measured from that
+        // Under a DefendLocation order whose target names a known zone, distances are measured from that
         // zone instead of from the stack.
         var here = order == StackOrder.DefendLocation
-                && session.State.Events.Zones.GetValueOrDefault(orderKind)
-                    is { } loitered
-            ? (loitered.X, loitered.Y)
+                && session.State.Events.Zones.GetValueOrDefault(orderTarget)
+                    is { } zone
+            ? (zone.X, zone.Y)
             : (turn.FilterFor.Item2, turn.FilterFor.Item3);
         foreach (var type in Types(session, stack))
         foreach (var (action, score) in Build(session, turn, stack, type))
         {
             var evaluated = action.Eval ?? new AiEvalTarget(action.Target, action.X, action.Y);
-            // An empty order kind never marks a candidate as the order's own target.
-            bool isOrder = orderKind.Length > 0 && Same(evaluated.Target, orderKind);
+            // An empty order target never marks a candidate as the order's own target.
+            bool isOrder = orderTarget.Length > 0 && Same(evaluated.Target, orderTarget);
             int distance = Cheb(here, (evaluated.X, evaluated.Y));
             if (!AiTactic.Admits(order, type, isOrder, distance, session.Book.LocationRange)) continue;
             int memo = turn.Memo.Status(
@@ -167,9 +167,9 @@ public static partial class AiTactics
             var action = scored.Action;
             // A fort action whose target stack stands on the action's own cell overrides every
             // other priority with "cover" at 400.
-            if (action.Fort is not null && map.Stacks.TryGetValue(action.Target, out var owner))
+            if (action.Fort is not null && map.Stacks.TryGetValue(action.Target, out var target))
             {
-                var (x, y) = Position(map, owner);
+                var (x, y) = Position(map, target);
                 if (x == action.X && y == action.Y)
                     return scored with { Action = action with { Reason = "cover", Priority = 400 } };
             }
@@ -247,8 +247,8 @@ public static partial class AiTactics
         // exact cell.
         if (action.Prep is not { Kind: AiPrepKind.Assist }
             || !AttackReady(session, stack, action, routes)) return score;
-        return session.Map.Stacks.TryGetValue(action.Prep.Id, out var self)
-               && ArrivesToday(session, self, action with { Stack = self.Id, Direct = false, Reach = 0 }, routes)
+        return session.Map.Stacks.TryGetValue(action.Prep.Id, out var helper)
+               && ArrivesToday(session, helper, action with { Stack = helper.Id, Direct = false, Reach = 0 }, routes)
             ? score : Rejected;
     }
 

@@ -36,7 +36,7 @@ public static partial class AiTactics
         return [.. Forts(map)
             .Where(f => !Same(f.Subrace, stack.Subrace) && !Allied(session, stack.Owner, f.Owner))
             .Where(f => f.StackId.Length > 0 || !barredFromEmpty)
-            .Where(f => !(f.Kind == SiteKind.Capital && map.Players.TryGetValue(f.Owner, out MapPlayer? diggerOwner) && diggerOwner.CapturedBy.Length > 0))
+            .Where(f => !(f.Kind == SiteKind.Capital && map.Players.TryGetValue(f.Owner, out MapPlayer? fortOwner) && fortOwner.CapturedBy.Length > 0))
             // караван в бунте не цель
             .Where(f => !(f.Kind == SiteKind.Village && f.RiotTurn is > 0))
             .Where(f => !Guarded(session, stack, f))
@@ -59,7 +59,7 @@ public static partial class AiTactics
 
         (int ex, int ey) = Entrance(fort);
         return session.Map.Stacks.Values.Any(s => Same(s.Subrace, fort.Subrace)
-            && s.X >= ex - 3 && s.X <= ex + 3 && s.Y >= ey - 3 && s.Y <= ey + 3 && !session.WaterOnly(s)
+            && s.X >= ex - GuardReach && s.X <= ex + GuardReach && s.Y >= ey - GuardReach && s.Y <= ey + GuardReach && !session.WaterOnly(s)
             && StackTargetOk(session, attacker, s));
     }
 
@@ -88,18 +88,18 @@ public static partial class AiTactics
         guard += UnitsStrength(session, fort.Guards, false, size, AiFortArmor(session, fort.Id));
         // With no inner stack, or an empty one, the defender count falls back to the fort guards.
         if (guardSize == 0) guardSize = fort.Guards.Count;
-        double I = GroupStrength(session, own, true, guardSize, false);
+        double attack = GroupStrength(session, own, true, guardSize, false);
         (int gx, int gy) = Entrance(fort);
         // Nearby defenders add to the guard only when the attacker is farther than CityHelpFrom.
         // Those defenders must share the fort's subrace, have Order other than 2, sit outside any
         // site and be within distance 8.
         if (AiTacticScore.SetDistance(own.X - gx, own.Y - gy) > CityHelpFrom)
         {
-            foreach (MapStack S in map.Stacks.Values.Where(s => Same(s.Subrace, fort.Subrace) && s.Order != 2
-                && s.Inside.Length == 0 && AiTacticScore.SetDistance(s.X - gx, s.Y - gy) < 8))
-                guard += GroupStrength(session, S, false, size, false);
+            foreach (MapStack helper in map.Stacks.Values.Where(s => Same(s.Subrace, fort.Subrace) && s.Order != (int)StackOrder.Stand
+                && s.Inside.Length == 0 && AiTacticScore.SetDistance(s.X - gx, s.Y - gy) < CityHelpReach))
+                guard += GroupStrength(session, helper, false, size, false);
         }
-        return AiTacticScore.CityStrength(I, guard);
+        return AiTacticScore.CityStrength(attack, guard);
     }
 
     // Атаки на крепости-цели без стека внутри, с подготовкой хода
@@ -129,8 +129,8 @@ public static partial class AiTactics
             double P = CityStrength(session, stack, fort);
             bool human = owner?.IsHuman ?? false;
             // These two flags hold whether the owner is neutral, not a race.
-            bool attackerRace = NeutralOwner(session, stack.Owner);
-            bool targetRace = NeutralOwner(session, fort.Owner);
+            bool attackerNeutral = NeutralOwner(session, stack.Owner);
+            bool targetNeutral = NeutralOwner(session, fort.Owner);
             var facts = new AttackCityFacts(
                 Hostile: !Allied(session, stack.Owner, fort.Owner), TargetHuman: human,
                 MaxInfluence: AiTacticScore.MaxInfluence(turn.Grid, fort.X, fort.Y, size, size),
@@ -140,9 +140,9 @@ public static partial class AiTactics
 
                 // осада вчерашнего дня, не сегодняшнего
                 StatusYesterday: turn.Memo.Status(stack.Id, fort.Id, ex, ey, turn.Day - 1),
-                SummonAttacker: summon, Kind: kind, AttackerRaceNeutral: attackerRace, TargetRaceNeutral: targetRace);
-            var side = new AttackSide(P, AiTacticScore.CityThresholdPassed(P, attackerRace, human, targetRace),
-                human, targetRace, fort.Guards, false, false);
+                SummonAttacker: summon, Kind: kind, AttackerRaceNeutral: attackerNeutral, TargetRaceNeutral: targetNeutral);
+            var side = new AttackSide(P, AiTacticScore.CityThresholdPassed(P, attackerNeutral, human, targetNeutral),
+                human, targetNeutral, fort.Guards, false, false);
             var attack = new AiTacticOption(type, stack.Id, fort.Id, ex, ey);
             if (kind == AttackEvalKind.Normal)
             {
@@ -271,9 +271,9 @@ public static partial class AiTactics
             // A dead unit keeps the stack inside regardless of the threshold.
             if (unit.Hp <= 0) return true;
             int max = session.HpMax(unit);
-            // Health is scaled to DuelLeaderHp with integer division: Hp 30 of max 120 gives a
-            // quarter of DuelLeaderHp, rounded down. Units with no positive max are skipped.
-            if (max > 0 && unit.Hp * DuelLeaderHp / max < minimum) return true;
+            // Health is scaled to Percent with integer division: Hp 30 of max 120 gives a
+            // quarter of Percent, rounded down. Units with no positive max are skipped.
+            if (max > 0 && unit.Hp * Percent / max < minimum) return true;
         }
         return false;
     }
@@ -296,12 +296,12 @@ public static partial class AiTactics
             int unitMax = session.HpMax(unit);
             // Units with no positive max neither fail the check nor count toward the totals.
             if (unitMax <= 0) continue;
-            if (current * DuelLeaderHp / unitMax < minimum) return false;
+            if (current * Percent / unitMax < minimum) return false;
             hp += current;
             max += unitMax;
         }
         // A stack with no counted units passes.
-        return max <= 0 || hp * DuelLeaderHp / max >= minimum;
+        return max <= 0 || hp * Percent / max >= minimum;
     }
 
     // Наибольшая доля потерянного здоровья; одинокий раненый в первом ряду — почти 1
@@ -347,7 +347,7 @@ public static partial class AiTactics
             UnitCategory.Illusion => AiLeaderKind.Illusion,
             _ => AiLeaderKind.Other,
         };
-        return AiTacticLists.Classify(barred, leaderKind, book.LeaderCategoryOf(type) == 4);
+        return AiTacticLists.Classify(barred, leaderKind, book.LeaderCategoryOf(type) == RodLeaderCategory);
     }
 
     // Приказ стека: при Order==1 — приказ ИИ
@@ -355,7 +355,7 @@ public static partial class AiTactics
     {
         ArgumentNullException.ThrowIfNull(stack);
         // Order 1 means the AI's own order and target are used instead of the stack's.
-        return stack.Order == 1 ? ((StackOrder)stack.AiOrder, stack.AiOrderTarget)
+        return stack.Order == (int)StackOrder.Normal ? ((StackOrder)stack.AiOrder, stack.AiOrderTarget)
             : ((StackOrder)stack.Order, stack.OrderTarget);
     }
 

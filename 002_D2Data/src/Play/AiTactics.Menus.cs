@@ -245,7 +245,7 @@ public static partial class AiTactics
     }
     static bool RodLeader(GameSession session, MapStack stack) =>
         session.Map.Units.TryGetValue(stack.LeaderId, out var leader)
-        && session.Book.LeaderCategoryOf(leader.TypeId) == 4;
+        && session.Book.LeaderCategoryOf(leader.TypeId) == RodLeaderCategory;
     internal static (AiTacticOption, double)? SelfChangeOrder(GameSession session, MapStack stack) =>
         ChangeOrderOption(session, stack, stack.Id, (stack.X, stack.Y));
     internal static (AiTacticOption, double)? ChangeOrderOption(

@@ -18,7 +18,7 @@ public static partial class AiTactics
         var book = session.Book;
         var units = fort.Guards.Where(map.Units.ContainsKey).Select(id => map.Units[id]).ToList();
         // The garrison qualifies only if at least one guard is outside category 8.
-        if (!units.Any(u => book.CategoryOf(u.TypeId) != 8))
+        if (!units.Any(u => book.CategoryOf(u.TypeId) != UnitCategory.Guardian))
         {
             return false;
         }
@@ -31,7 +31,7 @@ public static partial class AiTactics
     {
         MapState map = session.Map;
         var free = session.FreeCells(stack);
-        var high = session.State.Info.SuggestedLevel >= SupportRange;
+        var high = session.State.Info.SuggestedLevel >= HighSuggestedLevel;
         // At the normal setting a full army cannot hire. At the high setting it may still swap out
         // its weakest unit.
         if (!high && free == 0)
@@ -83,7 +83,7 @@ public static partial class AiTactics
         ArgumentNullException.ThrowIfNull(site);
         // At the high setting with no free cell, the site is worth visiting only if some
         // affordable offer outranks the weakest unit.
-        if (session.State.Info.SuggestedLevel >= SupportRange && free == 0)
+        if (session.State.Info.SuggestedLevel >= HighSuggestedLevel && free == 0)
         {
             return site.Roster.Count > 0 && CanReplaceWeakest(session, turn.Purse, site, stack);
         }
@@ -149,7 +149,7 @@ public static partial class AiTactics
 
     private static Bank? MercPrice(GameSession session, MercenaryOffer offer)
         => session.Book.HirePrice(offer.UnitType, offer.Level) is { } price
-            ? SiteTrade.AiPrice(price, session.State.Info.SuggestedLevel >= SupportRange, session.State.Info.Difficulty)
+            ? SiteTrade.AiPrice(price, session.State.Info.SuggestedLevel >= HighSuggestedLevel, session.State.Info.Difficulty)
             : null;
 
     /// <summary>Hires at the named mercenary guild. Fills every free cell it can; at the high setting, when nothing was hired, dismisses the
@@ -169,7 +169,7 @@ public static partial class AiTactics
         var roster = map.Sites.First(s => Same(s.Id, siteId)).Roster.ToList();
         // Without a turn, the owner's actual bank is the purse.
         var purse = turn?.Purse ?? map.Players[stack.Owner].Bank;
-        var high = session.State.Info.SuggestedLevel >= SupportRange;
+        var high = session.State.Info.SuggestedLevel >= HighSuggestedLevel;
         var any = false;
         if (session.FreeCells(stack) > 0)
         {
@@ -188,14 +188,14 @@ public static partial class AiTactics
             return any;
         }
 
-        var shrunk = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var swappedIn = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         // Each pass dismisses the current weakest non-leader and refills the freed cells with
         // offers worth at least its XP. The pass runs only while the dismissal returns 0. The loop
         // ends when the weakest is a unit hired in an earlier pass.
-        while (Weakest(session, session.Map.Stacks[stackId]) is { } weak && !shrunk.Contains(weak.Id) && session.DismissUnit(stackId, weak.Id) == 0)
+        while (Weakest(session, session.Map.Stacks[stackId]) is { } weak && !swappedIn.Contains(weak.Id) && session.DismissUnit(stackId, weak.Id) == 0)
         {
-            var hired = false;
-            for (var cell = 0; cell < 6 && !hired; cell++)
+            var failed = false;
+            for (var cell = 0; cell < 6 && !failed; cell++)
             {
                 if (!EmptyCell(session, stackId, cell))
                 {
@@ -206,7 +206,7 @@ public static partial class AiTactics
                 // loop. A success keeps scanning, because a dismissed big unit frees two cells.
                 if (!TryHireAt(session, turn, rng, stackId, siteId, roster, cell, ref purse, true, weak.Xp))
                 {
-                    hired = true;
+                    failed = true;
                     continue;
                 }
 
@@ -214,10 +214,10 @@ public static partial class AiTactics
                 var after = session.Map.Stacks[stackId];
                 // The unit just hired is recorded, so once it becomes the weakest the loop stops
                 // instead of swapping it back out.
-                shrunk.Add(UnitCells.Of(after.UnitIds, after.Slots).Cells[cell]);
+                swappedIn.Add(UnitCells.Of(after.UnitIds, after.Slots).Cells[cell]);
             }
 
-            if (hired)
+            if (failed)
             {
                 break;
             }
@@ -258,10 +258,10 @@ public static partial class AiTactics
                     continue;
                 }
 
-                var unit = session.Map.Stacks[stackId];
+                var stack = session.Map.Stacks[stackId];
                 // At the high setting a big offer needs an even cell whose next cell is empty. The
                 // cells pair as 0-1, 2-3 and 4-5.
-                if (session.Book.Grown(offer.UnitType, offer.Level) is { Type.SizeSmall: false } && (cell % 2 != 0 || UnitCells.Of(unit.UnitIds, unit.Slots).Cells[cell + 1].Length > 0))
+                if (session.Book.Grown(offer.UnitType, offer.Level) is { Type.SizeSmall: false } && (cell % 2 != 0 || UnitCells.Of(stack.UnitIds, stack.Slots).Cells[cell + 1].Length > 0))
                 {
                     continue;
                 }
@@ -492,9 +492,9 @@ public static partial class AiTactics
         }
 
         IReadOnlyList<ThiefAction> available = session.ThiefActions(stackId, targetId);
-        var ledBy11 = OrderOf(stack).Item1 == StackOrder.Assist;
-        var thief = map.Players.TryGetValue(stack.Owner, out MapPlayer? owner) && session.Book.LordCategory(owner.LordId) is 2;
-        if (AiThief.Choose(ledBy11, thief, available, ThiefFacts(session, stack, targetId), rng) is not { } c)
+        var assist = OrderOf(stack).Item1 == StackOrder.Assist;
+        var diplomat = map.Players.TryGetValue(stack.Owner, out MapPlayer? owner) && session.Book.LordCategory(owner.LordId) is 2;
+        if (AiThief.Choose(assist, diplomat, available, ThiefFacts(session, stack, targetId), rng) is not { } c)
         {
             return null;
         }

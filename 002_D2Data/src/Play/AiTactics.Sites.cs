@@ -17,7 +17,7 @@ public static partial class AiTactics
     public static (int X, int Y) SiteEntrance(MapSite site)
     {
         ArgumentNullException.ThrowIfNull(site);
-        return AiTacticScore.AnchorCell(site.X, site.Y, 3);
+        return AiTacticScore.AnchorCell(site.X, site.Y, SiteSize);
     }
 
     // A visitable place: a merchant, trainer or mage site, or the kind between them.
@@ -46,12 +46,12 @@ public static partial class AiTactics
         var map = session.Map;
         // Groups whose owner has been captured produce no trainer options.
         if (map.Players.TryGetValue(stack.Owner, out var owner) && owner.CapturedBy.Length > 0) yield break;
-        // The higher difficulties are those whose suggested level is at least SupportRange. The
+        // The higher difficulties are those whose suggested level is at least HighSuggestedLevel. The
         // same test recurs in Trainable and MerchantWants.
-        var high = session.State.Info.SuggestedLevel >= SupportRange;
+        var high = session.State.Info.SuggestedLevel >= HighSuggestedLevel;
         // On the higher difficulties, trainer visits also need at least 500 gold in the turn's
         // purse.
-        if (high && (turn.Purse.Gold < 500L || !TrainerWanted(session, turn, stack)))
+        if (high && (turn.Purse.Gold < TrainerHighLevelGold || !TrainerWanted(session, turn, stack)))
             yield break;
         var self = Position(map, stack);
         foreach (var site in PlaceTargets(session, turn, stack))
@@ -75,7 +75,7 @@ public static partial class AiTactics
         ArgumentNullException.ThrowIfNull(session);
         ArgumentNullException.ThrowIfNull(turn);
         ArgumentNullException.ThrowIfNull(stack);
-        var high = session.State.Info.SuggestedLevel >= SupportRange;
+        var high = session.State.Info.SuggestedLevel >= HighSuggestedLevel;
         foreach (var id in stack.UnitIds)
         {
             if (session.TrainRefusal(stack.Owner, id) is not null
@@ -107,7 +107,7 @@ public static partial class AiTactics
         var strength = GroupStrength(session, stack, true, other.UnitIds.Count, true);
         var otherStrength = GroupStrength(session, other, false, stack.UnitIds.Count, true);
         // Example: own strength 300 against 700 gives 300 < 350, so training is wanted.
-        return strength < otherStrength * 0.5;
+        return strength < otherStrength * TrainerHumanRatio;
     }
 
     /// <summary>
@@ -174,7 +174,7 @@ public static partial class AiTactics
         ArgumentNullException.ThrowIfNull(session);
         ArgumentNullException.ThrowIfNull(stack);
         var wants = stack.Items.Count;
-        if (session.State.Info.SuggestedLevel >= SupportRange)
+        if (session.State.Info.SuggestedLevel >= HighSuggestedLevel)
             wants -= stack.Items
                 .Select(session.ItemOf).Count(it => it is not null && it.Category == ItemCategory.Valuable);
         // Can be zero or negative when the group carries more items than it has units. Callers
@@ -376,7 +376,7 @@ public static partial class AiTactics
     /// </summary>
     private static bool SummonOrIllusionLeader(GameSession session, MapStack stack) =>
         session.Map.Units.TryGetValue(stack.LeaderId, out var leader)
-        && session.Book.CategoryOf(leader.TypeId) is 4 or 5;
+        && session.Book.CategoryOf(leader.TypeId) is UnitCategory.Summon or UnitCategory.Illusion;
 
     /// <summary>
     /// Scores every stack on the map, in id order, as a summon target: neutral ones by distance, others only when
@@ -425,7 +425,7 @@ public static partial class AiTactics
     public static (int X, int Y) RuinEntrance(MapSite ruin)
     {
         ArgumentNullException.ThrowIfNull(ruin);
-        return AiTacticScore.AnchorCell(ruin.X, ruin.Y, 3);
+        return AiTacticScore.AnchorCell(ruin.X, ruin.Y, RuinSize);
     }
 
     /// <summary>
@@ -474,16 +474,16 @@ public static partial class AiTactics
         var y0 = Math.Max(at.Y - SupportRange, 0);
         var y1 = Math.Min(at.Y + SupportRange, map.Size);
         var sum = 0.0;
-        var second = 0.0;
+        var bestStrength = 0.0;
         var best = "";
         foreach (var s in map.Stacks.Values
                      .Where(s => s.X >= x0 && s.X < x1 && s.Y >= y0 && s.Y < y1)
-                     .Where(s => !Same(s.Subrace, own.Subrace) && s.Order != 2)
+                     .Where(s => !Same(s.Subrace, own.Subrace) && s.Order != (int)StackOrder.Stand)
                      .OrderBy(s => s.Y).ThenBy(s => s.X))
         {
             var strength = GroupStrength(session, s, false, own.UnitIds.Count, false);
             sum += strength;
-            if (strength > second) { (best, second) = (s.Id, strength); }
+            if (strength > bestStrength) { (best, bestStrength) = (s.Id, strength); }
         }
         // With no stacks in range, best stays empty and the sum is 0. A named defender only zeroes
         // the support when it is the strongest stack found.
@@ -510,7 +510,7 @@ public static partial class AiTactics
         var map = session.Map;
         if (map.Players.TryGetValue(stack.Owner, out var owner) && owner.CapturedBy.Length > 0) yield break;
         // A leader type without a category reads as 0, so such groups never visit ruins.
-        if (!map.Units.TryGetValue(stack.LeaderId, out var leader) || session.Book.CategoryOf(leader.TypeId).GetValueOrDefault() != 2)
+        if (!map.Units.TryGetValue(stack.LeaderId, out var leader) || session.Book.CategoryOf(leader.TypeId).GetValueOrDefault() != UnitCategory.Leader)
             yield break;
         if (!GroupCanFight(session, stack)) yield break;
         var self = Position(map, stack);

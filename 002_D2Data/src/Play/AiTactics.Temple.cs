@@ -35,7 +35,7 @@ public static partial class AiTactics
 			// The revive flag is code 6 alone: the leader is dead, and the rate and funds allow a
 			// revive, but the owner has no temple built.
 			double score = AiTacticEval.VisitTemple(turn.Weights, damage, Cheb(self, at),
-				AiTactics.TempleHelps(session, turn.Purse, stack, site), AiTactics.LeaderReviveCode(session, stack) == 6,
+				AiTactics.TempleHelps(session, turn.Purse, stack, site), AiTactics.LeaderReviveCode(session, stack) == NoTempleCode,
 				turn.Memo.Status(stack.Id, site.Id, at.X, at.Y, turn.Day));
 			// This exact score is the rejection value and is skipped. The test is exact equality,
 			// so a score that differs even slightly is still yielded.
@@ -54,9 +54,9 @@ public static partial class AiTactics
 		ArgumentNullException.ThrowIfNull(session); ArgumentNullException.ThrowIfNull(purse); ArgumentNullException.ThrowIfNull(stack); ArgumentNullException.ThrowIfNull(site);
 		MapState map = session.Map;
 		// Unit ids missing from map.Units are dropped rather than failing.
-		List<MapUnit> body = stack.UnitIds.Select(u => map.Units.GetValueOrDefault(u)).OfType<MapUnit>().ToList();
+		List<MapUnit> units = stack.UnitIds.Select(u => map.Units.GetValueOrDefault(u)).OfType<MapUnit>().ToList();
 		// Hp at or below zero counts as dead. Injured means strictly between zero and HpMax.
-		bool dead = body.Any(u => u.Hp <= 0), injured = body.Any(u => u.Hp > 0 && u.Hp < session.HpMax(u));
+		bool dead = units.Any(u => u.Hp <= 0), injured = units.Any(u => u.Hp > 0 && u.Hp < session.HpMax(u));
 		IReadOnlyDictionary<string, Item> items = session.Book.Items;
 		return site.Stock.Any(r =>
 		{
@@ -81,13 +81,13 @@ public static partial class AiTactics
 			return 5;
 		}
 		// A null ReviveRate is reported as 2, the same as a shortfall in funds.
-		if (!map.Players.TryGetValue(stack.Owner, out MapPlayer? body) || session.ReviveRate(leader.Id) is not { } rate || Economy.NotEnough(body.Bank, rate))
+		if (!map.Players.TryGetValue(stack.Owner, out MapPlayer? player) || session.ReviveRate(leader.Id) is not { } rate || Economy.NotEnough(player.Bank, rate))
 		{
 			return 2;
 		}
-		if (!Healing.HasTemple(body.Buildings, session.Book.Economy.Buildings))
+		if (!Healing.HasTemple(player.Buildings, session.Book.Economy.Buildings))
 		{
-			return 6;
+			return NoTempleCode;
 		}
 		return stack.Inside.Length == 0 ? 7 : 0;
 	}

@@ -15,6 +15,12 @@ public static partial class AiTactics
     /// <summary>Tiles around the target within which another stack counts as its helper.</summary>
     private const int SupportRange = 10;
 
+    /// <summary>The scenario's suggested level from which the AI plays by the higher difficulties' rules.</summary>
+    private const int HighSuggestedLevel = 10;
+
+    /// <summary>Health shares are counted in percent.</summary>
+    private const int Percent = 100;
+
     /// <summary>A leader of categories 1..3 counts as a field leader.</summary>
     private const int FieldLeaderCategoryMax = 3;
 
@@ -451,13 +457,13 @@ public static partial class AiTactics
 
         IEnumerable<MapStack> ByKey(IEnumerable<MapStack> group) => group.OrderByDescending(s => IdKey(s.Id));
 
-        var inside = new List<AiPrep>();
+        var preps = new List<AiPrep>();
         // A stack within both reaches appears in both groups. Each group runs from the highest id
         // key down.
-        inside.AddRange(ByKey(ours.Where(s => Cheb(Position(map, s), (attack.X, attack.Y)) <= HelpReach))
+        preps.AddRange(ByKey(ours.Where(s => Cheb(Position(map, s), (attack.X, attack.Y)) <= HelpReach))
             .Concat(ByKey(ours.Where(s => Cheb(Position(map, s), (attack.X, attack.Y)) <= HelpSpellReach)))
             .Select(s => new AiPrep(AiPrepKind.Assist, s.Id, "", attack.X, attack.Y, false)));
-        return inside;
+        return preps;
     }
 
     /// <summary>
