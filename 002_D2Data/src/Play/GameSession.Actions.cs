@@ -33,11 +33,11 @@ public sealed partial class GameSession
         // Map is read only after the unequip loop, because UnequipItem replaces the state and an
         // earlier snapshot would undo its changes when written back.
         var st = Map;
-        var s2 = st.Stacks.ToDictionary(p => p.Key, p => p.Value, StringComparer.OrdinalIgnoreCase);
-        s2[targetId] = s2[targetId] with { Items = [.. s2[targetId].Items.Where(i => !Same(i, item))] };
-        s2[thiefId] = s2[thiefId] with { Items = [.. s2[thiefId].Items, item] };
+        var nextStacks = st.Stacks.ToDictionary(p => p.Key, p => p.Value, StringComparer.OrdinalIgnoreCase);
+        nextStacks[targetId] = nextStacks[targetId] with { Items = [.. nextStacks[targetId].Items.Where(i => !Same(i, item))] };
+        nextStacks[thiefId] = nextStacks[thiefId] with { Items = [.. nextStacks[thiefId].Items, item] };
 
-        State = State with { Looks = Retold(Looks, With(st, stacks: s2),
+        State = State with { Looks = Retold(Looks, With(st, stacks: nextStacks),
             Looks.Stacks) };
         return item;
     }
@@ -120,8 +120,8 @@ public sealed partial class GameSession
         }
 
         // the non-leader worth the least experience when killed
-        string? freed = null;
-        int freedExp = 0;
+        string? victimId = null;
+        int victimExp = 0;
         foreach (var u in live.Where(id => !Same(id, leader)))
         {
             var unit = st.Units[u];
@@ -129,15 +129,15 @@ public sealed partial class GameSession
             int exp = g?.Type.XpKilled ?? 0;
             // On a tie the earlier unit in list order stays chosen. Units with no grown type count
             // as worth 0.
-            if (freed is not null && exp >= freedExp) continue;
-            freed = u;
-            freedExp = exp;
+            if (victimId is not null && exp >= victimExp) continue;
+            victimId = u;
+            victimExp = exp;
         }
-        freed ??= leader;
-        if (!st.Units.TryGetValue(freed, out var victim)) return "";
+        victimId ??= leader;
+        if (!st.Units.TryGetValue(victimId, out var victim)) return "";
 
         var nextUnits = st.Units.ToDictionary(p => p.Key, p => p.Value, StringComparer.OrdinalIgnoreCase);
-        nextUnits[freed] = victim with { Hp = 0 };
+        nextUnits[victimId] = victim with { Hp = 0 };
         var sites = st.Sites;
         // Here a single living guard means the victim was the last one. Without an existing thief
         // stack the guard only dies and the site keeps its guard list.
@@ -150,12 +150,11 @@ public sealed partial class GameSession
                 ? s with { Guards = [], GuardSlots = [] }
                 : s)];
         }
-        var next = State with { Looks = Retold(Looks, With(st, units: nextUnits, sites: sites), Looks.Stacks) };
         // The state is committed before Enter, so the thief enters a site that already has no
         // guards.
-        State = next;
+        State = State with { Looks = Retold(Looks, With(st, units: nextUnits, sites: sites), Looks.Stacks) };
         if (cleared) Enter(thiefStackId, targetId);
-        return freed;
+        return victimId;
     }
 
     /// <summary>
@@ -186,17 +185,17 @@ public sealed partial class GameSession
             .ToDictionary(p => p.Key, p => p.Value, StringComparer.OrdinalIgnoreCase);
 
         var captured = Thieves.Bribe(fort, st.Stacks[thiefId]);
-        var sitesA = st.Sites
+        var nextSites = st.Sites
             .Select(s => Same(s.Id, fortId) ? captured : s).ToList();
-        var mid = With(st, units: nextUnits, players: nextPlayers, sites: sitesA);
+        var mid = With(st, units: nextUnits, players: nextPlayers, sites: nextSites);
         if (fort.Kind == SiteKind.Village)
             mid = VillageCaptured(mid, fort, captured).Map;
         // The site is looked up again because VillageCaptured may have replaced the captured site.
         captured = mid.Sites.First(s => Same(s.Id, fortId));
-        var mid2 = Retold(Looks, mid, Looks.Stacks);
+        var looks = Retold(Looks, mid, Looks.Stacks);
         // The fort views are rebuilt from the new map after capture.
-        mid2 = mid2 with { Forts = FortLooks(mid2.Forts, mid2.Map) };
-        State = State with { Looks = Inside(mid2, mid2.Map, mid2.Map.Stacks[thiefId], captured) };
+        looks = looks with { Forts = FortLooks(looks.Forts, looks.Map) };
+        State = State with { Looks = Inside(looks, looks.Map, looks.Map.Stacks[thiefId], captured) };
     }
 
     /// <summary>

@@ -10,81 +10,81 @@ public sealed partial class GameSession
     {
         // The pending ending is consumed here and cleared, so the battle can be committed only
         // once and a second call throws.
-        if (_ending is not var (battle, fought, destroyed, summary)) throw new InvalidOperationException("конец боя не посчитан");
+        if (_ending is not var (battle, fought, settled, summary)) throw new InvalidOperationException("конец боя не посчитан");
         _ending = null;
         var before = Map;
         // The looks of the stacks still standing are kept as they are.
-        var stacks = Looks.Stacks.Where(looks => destroyed.Stacks.ContainsKey(looks.Id)).ToList();
+        var stacks = Looks.Stacks.Where(looks => settled.Stacks.ContainsKey(looks.Id)).ToList();
         var attackerId = battle.State.AttackerGroup;
         var defenderId = battle.State.DefenderGroup;
-        var winner = destroyed.Stacks.ContainsKey(attackerId) && !battle.State.Units.Any(u => !u.Attacker && u.Alive) ? attackerId : defenderId;
+        var winner = settled.Stacks.ContainsKey(attackerId) && !battle.State.Units.Any(u => !u.Attacker && u.Alive) ? attackerId : defenderId;
         // PartyWonBattles — сам наступавший воин: добивший обруч ломал не он, слава не его; кто погиб, на том непечатно
-        if (destroyed.Stacks.TryGetValue(winner, out var fighting))
+        if (settled.Stacks.TryGetValue(winner, out var fighting))
         {
             // The copy uses a case-insensitive comparer before the winner's BattlesWon is raised
             // by one.
-            var stated = destroyed.Stacks.ToDictionary(
+            var stackCopy = settled.Stacks.ToDictionary(
                 pair => pair.Key,
                 pair => pair.Value,
                 StringComparer.OrdinalIgnoreCase);
-            stated[winner] = fighting with { BattlesWon = fighting.BattlesWon + 1 };
-            destroyed = With(destroyed, stated);
+            stackCopy[winner] = fighting with { BattlesWon = fighting.BattlesWon + 1 };
+            settled = With(settled, stackCopy);
         }
         // первый выживший берёт руины себе — тут же, не дожидаясь ночи (Game.pas:3275), иначе последний удар не в счёт
-        if (Map.Stacks.TryGetValue(attackerId, out var prior) && !IsNeutral(prior.Owner)) destroyed = WithRuinVisitor(destroyed, battle.Target, prior.Owner);
+        if (Map.Stacks.TryGetValue(attackerId, out var attacker) && !IsNeutral(attacker.Owner)) settled = WithRuinVisitor(settled, battle.Target, attacker.Owner);
         // The killer is the owner of the winning stack if it is still on the map. Otherwise it is
         // the owner of the site that won (its guards) or whose garrison stack won. Failing both,
         // it is empty.
-        var killer = Map.Stacks.TryGetValue(winner, out var victor) ? victor.Owner : destroyed.Sites.FirstOrDefault(site => Same(site.Id, winner) || site.StackId.Length > 0 && Same(site.StackId, winner))?.Owner ?? "";
-        var dead = Map.Stacks.Values.Where(stack => !destroyed.Stacks.ContainsKey(stack.Id))
+        var killer = Map.Stacks.TryGetValue(winner, out var victor) ? victor.Owner : settled.Sites.FirstOrDefault(site => Same(site.Id, winner) || site.StackId.Length > 0 && Same(site.StackId, winner))?.Owner ?? "";
+        var dead = Map.Stacks.Values.Where(stack => !settled.Stacks.ContainsKey(stack.Id))
             .Select(stack => new DestroyedStack(stack.Id, killer, stack.TemplateId)).ToList();
-        if (dead.Count > 0) destroyed = WithDestroyed(destroyed, [.. destroyed.Destroyed, .. dead]);
+        if (dead.Count > 0) settled = WithDestroyed(settled, [.. settled.Destroyed, .. dead]);
         // карман у строя, уничтоженного в бою, выпадает с тем занавесом, в котором выпал на него сам (Game.pas:4276/TStackList.Destroy на :2883): отряд его возьмётся на миг и кинет, а своего приоткроет позже
-        destroyed = Buried(destroyed, Map.Stacks.Values.Where(stack => !destroyed.Stacks.ContainsKey(stack.Id) && stack.Items.Count > 0), winner, killer);
+        settled = Buried(settled, Map.Stacks.Values.Where(stack => !settled.Stacks.ContainsKey(stack.Id) && stack.Items.Count > 0), winner, killer);
         // лагерь каждого строя REAL checkpoint id: StackGetCampItems — сначала стек, не лидер (Game.pas:748)
         var loot = new List<LootResult>();
         // This is a snapshot taken before looting. Each stack is looted in the form it had in
         // battle, when there is one, and each result's map feeds the next.
-        foreach (var stack in Map.Stacks.Values.Where(stack => !destroyed.Stacks.ContainsKey(stack.Id)).ToList())
+        foreach (var stack in Map.Stacks.Values.Where(stack => !settled.Stacks.ContainsKey(stack.Id)).ToList())
         {
-            var result = Loot(destroyed, fought.Stacks.GetValueOrDefault(stack.Id) ?? stack, winner);
-            destroyed = result.Map;
+            var result = Loot(settled, fought.Stacks.GetValueOrDefault(stack.Id) ?? stack, winner);
+            settled = result.Map;
             loot.Add(result);
         }
         // Map has not been replaced yet, so this is the same set of fallen stacks recorded as dead
         // above.
-        if (Observer is { } watching) foreach (var gone in Map.Stacks.Values.Where(stack => !destroyed.Stacks.ContainsKey(stack.Id)).ToList())
+        if (Observer is { } watching) foreach (var gone in Map.Stacks.Values.Where(stack => !settled.Stacks.ContainsKey(stack.Id)).ToList())
         {
-            if (IllusionKilled(gone, winner) is { } lit) watching.Happened(lit);
+            if (IllusionKilled(gone, winner) is { } sight) watching.Happened(sight);
             watching.Happened(new(TurnSightKind.Death, gone.Owner, gone.X, gone.Y, gone.Id,
-                destroyed.Tombs.Any(tomb => tomb.X == gone.X && tomb.Y == gone.Y)));
+                settled.Tombs.Any(tomb => tomb.X == gone.X && tomb.Y == gone.Y)));
         }
         State = State with {
             // пакет на земле ведётся как сумка (СПРАВКА перепись) и не растворяется после битвы
-            Looks = Retold(Looks, destroyed, stacks) with
+            Looks = Retold(Looks, settled, stacks) with
             {
-                Forts = FortLooks(Looks.Forts, destroyed),
-                Tombs = [.. destroyed.Tombs.Select(t => new TombLook(t.Id, t.X, t.Y))],
+                Forts = FortLooks(Looks.Forts, settled),
+                Tombs = [.. settled.Tombs.Select(t => new TombLook(t.Id, t.X, t.Y))],
                 Bags = [.. Looks.Bags, .. loot.Select(result => result.Bag).OfType<BagLook>()],
             } };
-        foreach (var event_ in loot) AnnounceLoot(event_);
+        foreach (var looted in loot) AnnounceLoot(looted);
         UnequipFallen(attackerId);
         UnequipFallen(defenderId);
         RetreatFled(battle.State, attackerId, defenderId);
         VisitReport? report = null;
         // A neutral-owned target cannot be entered by a neutral-owned attacker. The entry
         // condition below checks this.
-        var neutral = destroyed.Sites.Any(site => site.Id == battle.Target && IsNeutral(site.Owner));
+        var neutral = settled.Sites.Any(site => site.Id == battle.Target && IsNeutral(site.Owner));
         // сдавшийся встал не на место боя, а ВСЕГДА в тот город от которого наступал: и в свой — в нём его не ждут,
         //   и в чужой — в опустевшем (Game.pas:4610 — Occ[LastAttackerX, LastAttackerY])
         var entry = battle.Target;
         // When the target is not a site and the defender stack is gone, the attacker enters the
         // site the defender stood inside.
-        if (!destroyed.Sites.Any(site => site.Id == entry) && !destroyed.Stacks.ContainsKey(defenderId) && before.Stacks.TryGetValue(defenderId, out var refugee) && refugee.Inside.Length > 0) entry = refugee.Inside;
+        if (!settled.Sites.Any(site => site.Id == entry) && !settled.Stacks.ContainsKey(defenderId) && before.Stacks.TryGetValue(defenderId, out var refugee) && refugee.Inside.Length > 0) entry = refugee.Inside;
         // осадный лагерь: сам стек вошёл (Game.pas:14262 — MoveTo(LastDefenderX)).
         //   Нейтрал — только когда ЕГО город уже взят (Game.pas:14244)
-        if (destroyed.Stacks.TryGetValue(attackerId, out var camp) && destroyed.Sites.Any(site => site.Id == entry) && MapBattle.DefenderOf(destroyed, entry) is null
-            && (!neutral || !IsNeutral(camp.Owner)))
+        if (settled.Stacks.TryGetValue(attackerId, out var entering) && settled.Sites.Any(site => site.Id == entry) && MapBattle.DefenderOf(settled, entry) is null
+            && (!neutral || !IsNeutral(entering.Owner)))
             report = Enter(attackerId, entry, false, neutral);
         Observer?.BattleEnded(Outcome(battle, winner, before) with
         {
@@ -146,11 +146,10 @@ public sealed partial class GameSession
         // A notice is raised only for an illusion leader whose winner is still on the map and is
         // not neutral.
         if (!IsIllusion(gone.LeaderId) || !Map.Stacks.TryGetValue(winner, out var slayer) || IsNeutral(slayer.Owner)) return null;
-        var event_ = new TurnSight(TurnSightKind.IllusionKilled, gone.Owner, gone.X, gone.Y, gone.Id, false)
+        return new TurnSight(TurnSightKind.IllusionKilled, gone.Owner, gone.X, gone.Y, gone.Id, false)
         {
             Ids = [.. slayer.UnitIds, .. gone.UnitIds],
         };
-        return event_;
     }
 
     /// <summary>The battle's record for the watchers: each side's owner as the map stood before it,
@@ -176,6 +175,6 @@ public sealed partial class GameSession
         // An unknown category becomes -1, which passes the check against category 1.
         var category = book.CategoryOf(leader.TypeId) ?? -1;
         // командир флота только в море, но сидит в морском городе: сам он город не берёт (Game.pas:9649)
-        return category != 1 && Fortifications.CanCapture(category, book.LeaderCategoryOf(leader.TypeId));
+        return category != UnitCategory.Noble && Fortifications.CanCapture(category, book.LeaderCategoryOf(leader.TypeId));
     }
 }

@@ -49,7 +49,7 @@ public sealed partial class GameSession
             // The leader is looked up in Map, not in after.
             var buryable = stack.Inside.Length == 0
                 && Map.Units.TryGetValue(stack.LeaderId, out var leader)
-                && book.CategoryOf(leader.TypeId) is not ((int)UnitCategory.Summon or (int)UnitCategory.Illusion)
+                && book.CategoryOf(leader.TypeId) is not (UnitCategory.Summon or UnitCategory.Illusion)
                 && Map.Contains(stack.X, stack.Y)
                 && Map.Tiles[stack.X, stack.Y].Ground is not (Ground.Water or Ground.Mountain);
             if (!buryable) continue;

@@ -161,7 +161,7 @@ public sealed partial class GameSession
             || stack.UpgradeCount <= 0 || !map.Units.TryGetValue(stack.LeaderId, out var leader)
             || !map.Players.TryGetValue(stack.Owner, out var player))
             return [];
-        return LeaderUpgrades.Available(book.LeaderUpgrades, player.LordId, (int)leader.Level,
+        return LeaderUpgrades.Available(book.LeaderUpgrades, player.LordId, leader.Level,
             Taken(book, leader), D2.Rules.Units.LeaderAbilities.Innate(leader.TypeId, book.InnateAbilities), book.Rules.Modifiers);
     }
 
@@ -178,7 +178,7 @@ public sealed partial class GameSession
 
         // The pending count is checked by SkillChoice.ByPlayer rather than here, unlike
         // SkillOffer.
-        var pick = SkillChoice.ByPlayer(book.LeaderUpgrades, player.LordId, (int)leader.Level, stack.UpgradeCount,
+        var pick = SkillChoice.ByPlayer(book.LeaderUpgrades, player.LordId, leader.Level, stack.UpgradeCount,
             Taken(book, leader), modifId, book.Vars.LeaderMaxAbilities,
             D2.Rules.Units.LeaderAbilities.Innate(leader.TypeId, book.InnateAbilities),
             book.Rules.Modifiers);
