@@ -403,13 +403,13 @@ public static class AiEconomy
                 continue;
             }
             // AiOrder is stored as an int and compared as a StackOrder.
-            StackOrder tickets = (StackOrder)stack.AiOrder;
+            StackOrder aiOrder = (StackOrder)stack.AiOrder;
             switch (AiStrategicRules.RoleOf(book.LeaderCategoryOf(leader.TypeId)))
             {
                 case AiLeaderRole.Fighter:
                     fighters++;
-                    if (tickets == StackOrder.DefendCity) fighterDefend++;
-                    else if (tickets == StackOrder.Assist) fighterAssist++;
+                    if (aiOrder == StackOrder.DefendCity) fighterDefend++;
+                    else if (aiOrder == StackOrder.Assist) fighterAssist++;
                     else fighterNormal++;
                     break;
                 case AiLeaderRole.Rod:
@@ -417,8 +417,8 @@ public static class AiEconomy
                     break;
                 case AiLeaderRole.Thief:
                     thieves++;
-                    if (tickets == StackOrder.Steal) thiefSteal++;
-                    else if (tickets == StackOrder.Assist) thiefAssist++;
+                    if (aiOrder == StackOrder.Steal) thiefSteal++;
+                    else if (aiOrder == StackOrder.Assist) thiefAssist++;
                     else thiefNormal++;
                     break;
             }
@@ -453,13 +453,13 @@ public static class AiEconomy
         // Only villages count here, so the capital never needs a defender.
         int cities = map.Sites.Count(x => x.Kind == SiteKind.Village
             && x.Owner.Equals(playerId, StringComparison.OrdinalIgnoreCase));
-        bool needy = map.Sites.Any(x => x.Kind == SiteKind.Merchant);
+        bool merchantExists = map.Sites.Any(x => x.Kind == SiteKind.Merchant);
         // Targets are other players who are not neutral and not yet spied on.
         bool targets = map.Players.Keys.Any(p => !p.Equals(playerId,
             StringComparison.OrdinalIgnoreCase) && !AiTactics.NeutralOwner(session, p)
             && !player.Spied.Contains(p, StringComparer.OrdinalIgnoreCase));
         return new AiLeaderFlags(mission, guild,
-            counts.FighterNormal > 0, counts.FighterDefend < cities, targets, needy);
+            counts.FighterNormal > 0, counts.FighterDefend < cities, targets, merchantExists);
     }
 
     /// <summary>
@@ -580,7 +580,7 @@ public static class AiEconomy
             if (!below)
                 continue;
             // The last array holds the order codes each slot returns: fighters get normal=0,
-            // assist=2, defend=1, and thieves get assist=1, normal=0, steal=2. The tickets switch
+            // assist=2, defend=1, and thieves get assist=1, normal=0, steal=2. The aiOrder switch
             // and the count update below depend on this mapping.
             int order = role != AiLeaderRole.Thief ? AiStrategicRules.PickByShare(
                 new[] { true, flags.Assist, flags.DefendCity },
@@ -602,11 +602,11 @@ public static class AiEconomy
                 yield break;
             if (!budget.Allows(AiStepType.HireLeader, option.Cost))
                 continue;
-            StackOrder tickets = StackOrder.Normal;
+            StackOrder aiOrder = StackOrder.Normal;
             switch (role)
             {
                 case AiLeaderRole.Fighter:
-                    tickets = order == 1 ? StackOrder.DefendCity
+                    aiOrder = order == 1 ? StackOrder.DefendCity
                         : order == 2 ? StackOrder.Assist
                         : StackOrder.Normal;
                     // Counts are bumped when the proposal is yielded, not when it is executed, so
@@ -623,7 +623,7 @@ public static class AiEconomy
                     };
                     break;
                 case AiLeaderRole.Thief:
-                    tickets = order == 2 ? StackOrder.Steal
+                    aiOrder = order == 2 ? StackOrder.Steal
                         : order == 1 ? StackOrder.Assist : StackOrder.Normal;
                     counts = counts with
                     {
@@ -642,7 +642,7 @@ public static class AiEconomy
             // The leader target packs the unit type and the numeric stack order as "type|order".
             // ExecuteHireLeader splits on '|' and falls back to Normal when the order part is
             // missing or not a number, so a unit id containing '|' would break the round trip.
-            string target = unitType + "|" + (int)tickets;
+            string target = unitType + "|" + (int)aiOrder;
             yield return new AiEvaluation(fortId, () => new[]
             {
                 new AiStepAction(AiStepType.HireLeader, fortId, target),

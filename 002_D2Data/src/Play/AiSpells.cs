@@ -290,20 +290,20 @@ public static class AiSpells
         foreach (var fort in AiTactics.Forts(map).Where(f => Same(f.Owner, playerId))
                      .OrderBy(f => IdKey(f.Id)))
         {
-            var fp = AiTactics.Entrance(fort);
+            var entrance = AiTactics.Entrance(fort);
             foreach (var rod in map.Rods.Values.OrderBy(r => IdKey(r.Id)))
             {
-                bool own2 = Same(rod.Owner, playerId);
+                bool ownRod = Same(rod.Owner, playerId);
                 // This test is against the fort's entrance, not the rod. A playable enemy within 7
                 // of the fort blocks every own rod near that fort.
-                if (own2 && map.Stacks.Values.Any(s => !Same(s.Owner, playerId) && Intruded(s.Owner)
-                    && Cheb(AiTactics.Position(map, s), fp) <= 7)) continue;  // an enemy stands by
-                if (Cheb((rod.X, rod.Y), fp) > 7) continue;
+                if (ownRod && map.Stacks.Values.Any(s => !Same(s.Owner, playerId) && Intruded(s.Owner)
+                    && Cheb(AiTactics.Position(map, s), entrance) <= 7)) continue;  // an enemy stands by
+                if (Cheb((rod.X, rod.Y), entrance) > 7) continue;
                 // A rod near two forts is listed once. Its first entry comes from the fort with
                 // the lowest id key.
                 if (targets.Any(e => e.X == rod.X && e.Y == rod.Y)) continue;
                 // Dist is measured from the main site's entrance, not from the fort.
-                targets.Add((rod.X, rod.Y, Cheb(own, (rod.X, rod.Y)), own2));
+                targets.Add((rod.X, rod.Y, Cheb(own, (rod.X, rod.Y)), ownRod));
             }
         }
         if (targets.Count == 0) return;

@@ -84,11 +84,11 @@ public static class BattleAftermath
         IReadOnlyDictionary<string, int> hp, GameBook book,
         IReadOnlySet<string>? sharing = null, IReadOnlySet<string>? gone = null)
     {
-        var dead_ = dead.ToList();
-        var victimsAttack = dead_[0].Attacker;
+        var victims = dead.ToList();
+        var victimsAttack = victims[0].Attacker;
         // Two victims worth 30 and 50 give a kill of 80. The original type counts when there is
         // one.
-        var xp = dead_.Sum(v => (v.OrigType ?? v.Type).XpKilled);
+        var xp = victims.Sum(v => (v.OrigType ?? v.Type).XpKilled);
         // Killers are the other side, minus retreated units, alive by the hit point map or in the
         // sharing set.
         var killers = state.Units
@@ -139,15 +139,15 @@ public static class BattleAftermath
             var owner = map.Players.GetValueOrDefault(stack.Owner);
             // A missing owner is handled the same as this race: no boost, and its own upgrade
             // path.
-            var modder = owner is null || owner.RaceId.EndsWith("RR0004", StringComparison.OrdinalIgnoreCase);
+            var neutralOwner = owner is null || owner.RaceId.EndsWith("RR0004", StringComparison.OrdinalIgnoreCase);
             var built = owner is null ? new HashSet<string>() : owner.Buildings.ToHashSet(StringComparer.OrdinalIgnoreCase);
             var untyped = UnitUpgrade.Successors(book.Rules.Units, u.TypeId, u.Level);
             // A successor is open when it needs no building or the owner has built it.
             var needs = untyped.Any(s => { var b = book.UpgradeBuilding.GetValueOrDefault(s.Id, ""); return b.Length == 0 || built.Contains(b); });
-            var path = Experience.PathOf(category, u.DynLevel, untyped.Count, needs, modder);
+            var path = Experience.PathOf(category, u.DynLevel, untyped.Count, needs, neutralOwner);
 
             var boost = owner is not null && owner.IsHuman ? new XpBoost(difficulty == 0, 100)
-                : modder ? XpBoost.None
+                : neutralOwner ? XpBoost.None
                 : new XpBoost(false, Experience.AiXpPercent((Difficulty)difficulty, suggestedLevel));
             var next = book.XpNextOf(u.TypeId, u.Level);
             var cap = map.Limits?.MaxLeader ?? 0;
@@ -163,19 +163,19 @@ public static class BattleAftermath
             units[id] = after;
             GeneratedImpls.AddUpTo(generated, u, after, book);
 
-            var herald = state.Units.FirstOrDefault(u2 => u2.Id.Equals(id, StringComparison.OrdinalIgnoreCase));
+            var battleUnit = state.Units.FirstOrDefault(u2 => u2.Id.Equals(id, StringComparison.OrdinalIgnoreCase));
             // Adds only the gain. With 40 before and 75 after, the battle unit gets 35.
-            if (herald is not null) herald.Xp += total - u.Xp;
+            if (battleUnit is not null) battleUnit.Xp += total - u.Xp;
             if (after.Level != u.Level || !after.TypeId.Equals(u.TypeId, StringComparison.OrdinalIgnoreCase))
             {
                 state.Notes.Add(new BattleNote(state.Round, id, BattleNoteKind.LevelUp));
-                if (herald is not null && !after.TypeId.Equals(u.TypeId, StringComparison.OrdinalIgnoreCase)
+                if (battleUnit is not null && !after.TypeId.Equals(u.TypeId, StringComparison.OrdinalIgnoreCase)
                     && book.Rules.Units.TryGetValue(after.TypeId, out var nextType))
                 {
-                    herald.Type = nextType;
+                    battleUnit.Type = nextType;
                     // The maximum never drops below the new hit points.
-                    herald.HpMax = Math.Max(herald.HpMax, after.Hp);
-                    herald.Hp = after.Hp;
+                    battleUnit.HpMax = Math.Max(battleUnit.HpMax, after.Hp);
+                    battleUnit.Hp = after.Hp;
                 }
             }
             if (skills != stack.UpgradeCount)
@@ -199,11 +199,11 @@ public static class BattleAftermath
         // path.
         var category = book.CategoryOf(unit.TypeId).GetValueOrDefault();
         var owner = map.Players.GetValueOrDefault(stack.Owner);
-        var modder = owner is null || owner.RaceId.EndsWith("RR0004", StringComparison.OrdinalIgnoreCase);
+        var neutralOwner = owner is null || owner.RaceId.EndsWith("RR0004", StringComparison.OrdinalIgnoreCase);
         var built = owner is null ? new HashSet<string>() : owner.Buildings.ToHashSet(StringComparer.OrdinalIgnoreCase);
         var untyped = UnitUpgrade.Successors(book.Rules.Units, unit.TypeId, unit.Level);
         var needs = untyped.Any(s => { var b = book.UpgradeBuilding.GetValueOrDefault(s.Id, ""); return b.Length == 0 || built.Contains(b); });
-        var path = Experience.PathOf(category, unit.DynLevel, untyped.Count, needs, modder);
+        var path = Experience.PathOf(category, unit.DynLevel, untyped.Count, needs, neutralOwner);
 
         if (path == Experience.UpgradePath.Leader)
         {

@@ -272,7 +272,7 @@ public static class AiStackUnits
         var book = session.RequireBook();
         // Units of book category 8 are never taken from the garrison.
         var garrison = fort.Guards
-            .Where(id => map.Units.TryGetValue(id, out var u) && book.CategoryOf(u.TypeId) != 8);
+            .Where(id => map.Units.TryGetValue(id, out var u) && book.CategoryOf(u.TypeId) != UnitCategory.Guardian);
 
         // Очередь: юниты стека без лидера, затем гарнизон
         var orderAttack = AiTactics.OrderOf(stack).Item1 is StackOrder.Assist or StackOrder.DefendStack;
@@ -306,7 +306,7 @@ public static class AiStackUnits
         bool rod, bool high, List<string> report)
     {
         var rec = queue[0];
-        // With leader ability 13, Rod-role units are never taken. From HighSuggestedLevel on,
+        // With leader ability 13, Support-role units are never taken. From HighSuggestedLevel on,
         // units above level 1 are not taken either.
         if (rod && (rec.Role == ArrangeRole.Support || (high && session.Map.Units[rec.Id].Level > 1))) return;
         var stack = session.GroupCells(stackId);
@@ -318,7 +318,7 @@ public static class AiStackUnits
         // Tests that the swap would be accepted before a cell is chosen.
         bool Free(int c) => session.SwapRefusal(fortId, pos, stackId, c) is null;
         var cell = layout.FirstOrDefault(c => stack.Cells[c].Length == 0 && Free(c), -1);
-        // Only occupants still in `order` behind the head can be pushed back to the fort. Units
+        // Only occupants still in `queue` behind the head can be pushed back to the fort. Units
         // already taken from the queue keep their cells.
         if (cell < 0) cell = layout.FirstOrDefault(c => stack.Cells[c].Length > 0
                                 && queue.FirstOrDefault(q => Same(q.Id, stack.Cells[c])) is not null && Free(c), -1);

@@ -29,11 +29,11 @@ public static class HotseatCalls
         if (map.Stacks.TryGetValue(defenderGroup, out var stack))
         {
             owner = stack.Owner;
-            var name2 = session.Looks.Stacks.FirstOrDefault(s => s.Id.Equals(stack.Id, StringComparison.OrdinalIgnoreCase))
+            var lookName = session.Looks.Stacks.FirstOrDefault(s => s.Id.Equals(stack.Id, StringComparison.OrdinalIgnoreCase))
                 ?.LeaderName;
             // An empty look name falls back to the leader's type name; a missing leader gives "".
-            name = name2 is { Length: > 0 }
-                ? name2
+            name = lookName is { Length: > 0 }
+                ? lookName
                 : (map.Units.TryGetValue(stack.LeaderId, out var leader)
                     ? text(session.Art.Unit(leader.TypeId)?.NameTxt ?? "") : "");
         }

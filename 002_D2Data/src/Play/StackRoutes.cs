@@ -41,8 +41,8 @@ public sealed class StackRoutes
         string stackId, StackPath path, int walked, (int X, int Y)? target)
     {
         ArgumentNullException.ThrowIfNull(path);
-        if (target is { } te && path.Points.Count > 0)
-            _routes[stackId] = new Route(path, walked, te);
+        if (target is { } goal && path.Points.Count > 0)
+            _routes[stackId] = new Route(path, walked, goal);
         else _routes.Remove(stackId);
     }
 
