@@ -6,8 +6,8 @@ namespace D2.Data.Play;
 /// One open game of the console client (D2D.txt §4 modal UI walk,
 /// §7 client modes). Pure state + actions — no I/O; the console shell
 /// renders whatever this exposes. Every transition is validated through the
-/// owning rule (never written directly — D2D.txt §5 external rules; U15 /
-/// bootstrap §A.1), and an action the rules refuse returns the rule's own
+/// owning rule (never written directly — D2D.txt §5 external rules), and an
+/// action the rules refuse returns the rule's own
 /// reason instead of throwing, so the shell can print it.
 /// </summary>
 public sealed partial class GameSession
