@@ -31,7 +31,7 @@ public static partial class AiTactics
     {
         MapState map = session.Map;
         var free = session.FreeCells(stack);
-        var high = session.State.Info.SuggestedLevel >= HighSuggestedLevel;
+        var high = session.State.Info.SuggestedLevel >= AiStackUnits.HighSuggestedLevel;
         // At the normal setting a full army cannot hire. At the high setting it may still swap out
         // its weakest unit.
         if (!high && free == 0)
@@ -83,7 +83,7 @@ public static partial class AiTactics
         ArgumentNullException.ThrowIfNull(site);
         // At the high setting with no free cell, the site is worth visiting only if some
         // affordable offer outranks the weakest unit.
-        if (session.State.Info.SuggestedLevel >= HighSuggestedLevel && free == 0)
+        if (session.State.Info.SuggestedLevel >= AiStackUnits.HighSuggestedLevel && free == 0)
         {
             return site.Roster.Count > 0 && CanReplaceWeakest(session, turn.Purse, site, stack);
         }
@@ -149,7 +149,7 @@ public static partial class AiTactics
 
     private static Bank? MercPrice(GameSession session, MercenaryOffer offer)
         => session.Book.HirePrice(offer.UnitType, offer.Level) is { } price
-            ? SiteTrade.AiPrice(price, session.State.Info.SuggestedLevel >= HighSuggestedLevel, session.State.Info.Difficulty)
+            ? SiteTrade.AiPrice(price, session.State.Info.SuggestedLevel >= AiStackUnits.HighSuggestedLevel, session.State.Info.Difficulty)
             : null;
 
     /// <summary>Hires at the named mercenary guild. Fills every free cell it can; at the high setting, when nothing was hired, dismisses the
@@ -169,7 +169,7 @@ public static partial class AiTactics
         var roster = map.Sites.First(s => Same(s.Id, siteId)).Roster.ToList();
         // Without a turn, the owner's actual bank is the purse.
         var purse = turn?.Purse ?? map.Players[stack.Owner].Bank;
-        var high = session.State.Info.SuggestedLevel >= HighSuggestedLevel;
+        var high = session.State.Info.SuggestedLevel >= AiStackUnits.HighSuggestedLevel;
         var any = false;
         if (session.FreeCells(stack) > 0)
         {

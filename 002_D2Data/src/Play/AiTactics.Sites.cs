@@ -46,9 +46,9 @@ public static partial class AiTactics
         var map = session.Map;
         // Groups whose owner has been captured produce no trainer options.
         if (map.Players.TryGetValue(stack.Owner, out var owner) && owner.CapturedBy.Length > 0) yield break;
-        // The higher difficulties are those whose suggested level is at least HighSuggestedLevel. The
-        // same test recurs in Trainable and MerchantWants.
-        var high = session.State.Info.SuggestedLevel >= HighSuggestedLevel;
+        // The higher difficulties are those whose suggested level is at least
+        // AiStackUnits.HighSuggestedLevel. The same test recurs in Trainable and MerchantWants.
+        var high = session.State.Info.SuggestedLevel >= AiStackUnits.HighSuggestedLevel;
         // On the higher difficulties, trainer visits also need at least 500 gold in the turn's
         // purse.
         if (high && (turn.Purse.Gold < TrainerHighLevelGold || !TrainerWanted(session, turn, stack)))
@@ -75,7 +75,7 @@ public static partial class AiTactics
         ArgumentNullException.ThrowIfNull(session);
         ArgumentNullException.ThrowIfNull(turn);
         ArgumentNullException.ThrowIfNull(stack);
-        var high = session.State.Info.SuggestedLevel >= HighSuggestedLevel;
+        var high = session.State.Info.SuggestedLevel >= AiStackUnits.HighSuggestedLevel;
         foreach (var id in stack.UnitIds)
         {
             if (session.TrainRefusal(stack.Owner, id) is not null
@@ -174,7 +174,7 @@ public static partial class AiTactics
         ArgumentNullException.ThrowIfNull(session);
         ArgumentNullException.ThrowIfNull(stack);
         var wants = stack.Items.Count;
-        if (session.State.Info.SuggestedLevel >= HighSuggestedLevel)
+        if (session.State.Info.SuggestedLevel >= AiStackUnits.HighSuggestedLevel)
             wants -= stack.Items
                 .Select(session.ItemOf).Count(it => it is not null && it.Category == ItemCategory.Valuable);
         // Can be zero or negative when the group carries more items than it has units. Callers

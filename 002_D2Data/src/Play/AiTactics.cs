@@ -15,9 +15,6 @@ public static partial class AiTactics
     /// <summary>Tiles around the target within which another stack counts as its helper.</summary>
     private const int SupportRange = 10;
 
-    /// <summary>The scenario's suggested level from which the AI plays by the higher difficulties' rules.</summary>
-    private const int HighSuggestedLevel = 10;
-
     /// <summary>Health shares are counted in percent.</summary>
     private const int Percent = 100;
 

@@ -30,7 +30,7 @@ public sealed partial class GameSession
 		if (paid is null || grown is null) return $"{unitType} нет в правилах";
 		// The AI surcharge is applied on top of the price that already has the leadership
 		// discount.
-		if (ai) paid = SiteTrade.AiPrice(paid, State.Info.SuggestedLevel >= HighSuggestedLevel, State.Info.Difficulty); //—ИИ дороже
+		if (ai) paid = SiteTrade.AiPrice(paid, State.Info.SuggestedLevel >= AiStackUnits.HighSuggestedLevel, State.Info.Difficulty); //—ИИ дороже
 		var player = map.Players[stack.Owner];
 		var cells = UnitCells.Of(stack.UnitIds, stack.Slots);
 		var large = !type.SizeSmall;
@@ -94,7 +94,7 @@ public sealed partial class GameSession
 		var unit = map.Units[unitId];
 		var next = rules.XpNextOf(unit.TypeId, unit.Level);
 		var trade = ai
-			? SiteTrade.TrainAi(unit.Xp, next, rate, player.Bank, State.Info.SuggestedLevel >= HighSuggestedLevel, State.Info.Difficulty) //—ИИ платит дороже
+			? SiteTrade.TrainAi(unit.Xp, next, rate, player.Bank, State.Info.SuggestedLevel >= AiStackUnits.HighSuggestedLevel, State.Info.Difficulty) //—ИИ платит дороже
 			: SiteTrade.Train(unit.Xp, next, rate, player.Bank);
 		if (trade.Refused is { } refused) return refused;
 		// Taking the difference of the two purses means the AI surcharge is included in paid.

@@ -110,14 +110,14 @@ public sealed partial class GameSession
     /// <summary>
     /// The daily unit-experience cheat of an AI player. Nothing happens when the cheat table gives
     /// no amount, while he is captured, or for a race that is not playable from
-    /// <see cref="HighSuggestedLevel"/> suggested level on.
+    /// <see cref="AiStackUnits.HighSuggestedLevel"/> suggested level on.
     /// </summary>
     private MapState AiXpCheat(MapState map, string playerId)
     {
         var percent = Book.AiCheats.UnitXp((Difficulty)State.Info.Difficulty);
         if (percent <= 0 || map.Players[playerId].CapturedBy.Length > 0) return map;
         if (!(Book.Economy.Races.TryGetValue(map.Players[playerId].RaceId, out var r) && r.Playable)
-            && State.Info.SuggestedLevel >= HighSuggestedLevel)
+            && State.Info.SuggestedLevel >= AiStackUnits.HighSuggestedLevel)
             return map;
 
         // The humans' own fog grids (true = hidden); humans with no grid on the map are left out.

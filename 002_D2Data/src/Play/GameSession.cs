@@ -119,7 +119,6 @@ public sealed partial class GameSession
 
     static readonly (int X, int Y)[] StepNeighbours = [(0, -1), (1, 0), (0, 1), (-1, 0), (1, -1), (-1, -1), (1, 1), (-1, 1)];
     const int AttackBlindReach = 10;
-    const int HighSuggestedLevel = 10;
     const int StrategicOrdersDay = 1;
     readonly Dictionary<(string Giver, string Taker), AiTradeOffer> _gifts = new();
 
