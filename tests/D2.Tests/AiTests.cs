@@ -83,12 +83,13 @@ public class AiTests
     [Fact]
     public void TheHelpersOfAKilledLeaderAreDealtToAnotherLeader()
     {
-        // Two assist leaders of the computer, its capital's and one by the human's capital, and a rod
-        // planter helping the second.
+        // Three assist leaders of the computer, its capital's, one by the human's capital and a soldier
+        // who leads no one, and a rod planter helping the second.
         const string fallen = "S143KC0008", helper = "S143KC0007";
         var s = Game(g => EditMap(g, m => EditStack(m, ComputerStack, x => x with { AiOrder = (int)StackOrder.Assist })),
             (fallen, SmallGame.Computer, SmallGame.ComputerSoldier, 5, 3, 3, StackOrder.Assist, ""),
-            (helper, SmallGame.Computer, SmallGame.RodLeader, 150, 6, 6, StackOrder.Assist, fallen));
+            (helper, SmallGame.Computer, SmallGame.RodLeader, 150, 6, 6, StackOrder.Assist, fallen),
+            ("S143KC0009", SmallGame.Computer, SmallGame.ComputerSoldier, 5, 10, 2, StackOrder.Assist, ""));
 
         // The human's leader kills the second one.
         var state = s.StartBattle("S143KC0001", fallen);

@@ -374,7 +374,10 @@ public class GameJobTests
     [Fact]
     public void OffersOfTheComputerOpenOneBoxEachAndTheAnswersMakeTheAllianceAndShareTheMap()
     {
-        var s = Edit(BeginMagic(), l => l with { Map = l.Map with { Relations = [new Relation(0, 1, 90u << 1)] } });
+        const string scroll = "S143IM0001";
+        var s = Edit(BeginMagic(), l => l with { Map = l.Map with { Relations = [new Relation(0, 1, 90u << 1)],
+            ItemTypes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase) { [scroll] = Scroll },
+            Sites = [.. l.Map.Sites.Select(x => x.Id == SmallGame.ComputerCapital ? x with { Items = [scroll] } : x)] } });
         s.ProposeAllianceBy(SmallGame.Computer, SmallGame.Human);
         s.ProposeExchangeMapBy(SmallGame.Computer, SmallGame.Human);
         var view = Context(s);
@@ -403,6 +406,12 @@ public class GameJobTests
         Click(Show(again, screen), again, "BTN_CANCEL");
         Assert.NotNull(again.LastRefusal);
         Assert.IsType<UiTell>(Requests(again)[1]);
+
+        // An item of the computer's capital offered for trade and taken leaves it for the human's capital.
+        s.ProposeTradeBy(SmallGame.Computer, SmallGame.Human, AiGiftKind.Item, scroll, 50, SmallGame.ComputerCapital);
+        Assert.Null(s.AnswerTradeOffer(SmallGame.Computer, SmallGame.Human, true));
+        Assert.Contains(scroll, s.Map.Sites.First(x => x.Id == SmallGame.HumanCapital).Items);
+        Assert.DoesNotContain(scroll, s.Map.Sites.First(x => x.Id == SmallGame.ComputerCapital).Items);
     }
 
     // ---------------------------------------------------------------- thief actions
@@ -571,6 +580,27 @@ public class GameJobTests
         Walk(s, "S143KC0001", 4, 2);
         Assert.Empty(s.TakeMessages(SmallGame.Human));
         Assert.False(s.Over);
+    }
+
+    [Fact]
+    public void ALandShareEventCountsOnlyThePlainGround()
+    {
+        // The human's land on the forest of columns 0–5 and on half the plain, columns 6–8 of 6–11.
+        bool[] all = [true, true, true, true, true, true];
+        ScenarioEvent Share(string id, int percent) =>
+            new(id, true, true, 100, 0, all, [new TransformLandCondition(percent)], [new PopupEffect(id)]);
+        var scenario = SmallGame.Scenario();
+        var tiles = scenario.Looks.Map.Tiles;
+        for (var x = 0; x < SmallGame.Size; x++)
+            for (var y = 0; y < SmallGame.Size; y++)
+                tiles[x, y] = new Tile((byte)(x < 6 ? 1 | (int)Ground.Forest << 3 : x < 9 ? 1 : 0));
+        var events = new ScenarioEventSet([Share("S143EV0001", 40), Share("S143EV0002", 60)],
+            new Dictionary<string, EventZone>(StringComparer.OrdinalIgnoreCase), new Dictionary<int, int>());
+
+        var s = NewGame.Begin(scenario with { Events = events }, SmallGame.Setup(), SmallGame.Catalog(),
+            SmallGame.Book(), MapArtData.Empty, new Random(1), 7);
+
+        Assert.Equal(["S143EV0001"], s.TakeMessages(SmallGame.Human).Select(m => m.EventId));
     }
 
     [Fact]

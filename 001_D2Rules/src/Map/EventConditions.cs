@@ -162,9 +162,9 @@ public static class EventConditions
             for (int y = 0; y < w.Map.Size; y++)
             {
                 var tile = w.Map.Tiles[x, y];
-                // Only Plain tiles add to the land total, but every tile's terrain is counted.
-                // Non-Plain tiles of a race's terrain therefore still count toward its share.
-                if (tile.Ground == Ground.Plain) land++;
+                // Only Plain tiles count, both toward the land total and toward a race's share.
+                if (tile.Ground != Ground.Plain) continue;
+                land++;
                 counts[tile.Terrain]++;
             }
         // The product is taken in long and then truncated. For example, 1000 land tiles at 33%

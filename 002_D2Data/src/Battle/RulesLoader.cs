@@ -56,7 +56,7 @@ public static class RulesLoader
 				HitPoints: r.GetInt("HIT_POINT"),
 				Armor: r.GetInt("ARMOR"),
 				AttackId: r.GetString("ATTACK_ID"),
-				Attack2Id: r.GetString("ATTACK2_ID"),
+				Attack2Id: Ref(r.GetString("ATTACK2_ID")),
 				AttackTwice: r.GetBool("ATCK_TWICE"),
 				SizeSmall: r.GetBool("SIZE_SMALL"),
 				XpKilled: r.GetInt("XP_KILLED"),

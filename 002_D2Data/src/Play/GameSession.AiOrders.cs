@@ -165,6 +165,7 @@ public sealed partial class GameSession
         }
         var capacities = leaders.Select(MountCapacity).ToArray();
         var planned = new int[leaders.Count];
+        var plannedOthers = new int[leaders.Count];
         // Only harassers still without a target are dealt out. The case-insensitive id order keeps
         // the assignment repeatable between runs.
         foreach (var stack in own.Where(s => s.AiOrder == (int)StackOrder.Assist && s.AiOrderTarget.Length == 0)
@@ -174,7 +175,8 @@ public sealed partial class GameSession
             // Summoned leaders are never handed to a leader.
             if (UnitCategory.IsSummonImpl(book.CategoryOf(typeId))) continue;
             var noble = book.CategoryOf(typeId) == UnitCategory.Noble;
-            var n = noble ? planned : capacities;
+            // Nobles and other helpers are counted apart, each against the leaders' capacity.
+            var n = noble ? planned : plannedOthers;
             // Takes the first leader with spare capacity, or -1 when none has any. For example,
             // capacities [2,1] with counts [2,0] pick index 1.
             var fewest = Enumerable.Range(0, leaders.Count).FirstOrDefault(i => n[i] + 1 <= capacities[i], -1);

@@ -119,10 +119,11 @@ public sealed partial class GameSession
             {
                 // An unknown item is valued at 0.
                 value = ItemTradeValue(offer.Object);
-                // Предмет ложится в столицу плательщика.
+                // Предмет уходит со склада предлагающего и ложится в столицу плательщика.
                 var capital = CapitalOf(payerId)!.Id; // есть по TradeRefusal
                 sites = [.. sites.Select(s => Same(s.Id, capital)
-                    ? s with { Items = s.Items.Append(offer.Object).ToArray() } : s)];
+                    ? s with { Items = s.Items.Append(offer.Object).ToArray() }
+                    : Same(s.Id, offer.Container) ? s with { Items = [.. s.Items.Where(i => !Same(i, offer.Object))] } : s)];
             }
 
             var next = Diplomacy.Change(map.Relations, Diplomacy.PlayerRaces(map, book.Economy),
